@@ -1,0 +1,498 @@
+using System.Drawing.Drawing2D;
+
+namespace JalvaTec;
+
+internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
+{
+    /// <summary>저장한 매입을 포스로 보낼지 묻는다 — 매출 화면에서 쓰던 전송을 매입으로도 쓴다.</summary>
+    private void OfferPosSend(long txId)
+    {
+        // This runs before every early return, so it still happens in tests, when POS sending is
+        // off or unconfigured, and when txId is 0 or less.
+        LinkPosPdaBatches(txId);
+        if (SuppressMessagesForTest || txId <= 0 || !PosSettings.IsEnabled(_db) || !PosSettings.IsConfigured(_db)) return;
+        TransactionDraft? tx = _db.GetTransaction(txId);
+        if (tx is null) return;
+        PosSendPlan plan = PosSend.BuildPlan(tx, _db.GetPosItemMap(), _db.GetPosPartnerMap(),
+            null, _db.GetPosGroupMap(), _db.GetProducts().ToDictionary(p => p.Id), PosSendKind.Purchase);
+        // With no sendable rows the question is not asked, even when blockers exist.
+        if (plan.Rows.Count == 0) return;
+
+        // At most four blockers are listed, and "…" marks any more.
+        string ask = "방금 저장한 매입을 포스(핸드터미널 수신함)로 보낼까요?\n\n"
+                     + $"보낼 수 있는 품목: {plan.Rows.Count}건"
+                     + (plan.Blockers.Count > 0
+                         ? "\n\n전송 화면에서 해결할 것:\n - " + string.Join("\n - ", plan.Blockers.Take(4)) + (plan.Blockers.Count > 4 ? "\n - …" : "")
+                         : "");
+        if (MessageBox.Show(this, ask, "핸드터미널 전송", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+        using var dlg = new PosSendDialog(_db, new List<TransactionDraft> { tx });
+        dlg.ShowDialog(this);
+    }
+
+    /// <summary>
+    /// 영수증 사진을 영수증 보관함에 넣는다.
+    /// 원본은 건드리지 않고(복사), 실패해도 장부 저장을 막지 않는다(실패는 서류 실패 목록에 남긴다).
+    /// </summary>
+    private void ArchiveReceipt(string imagePath, long txId, string partnerName, decimal amount)
+    {
+        // A blank path is skipped without recording any failure.
+        if (string.IsNullOrWhiteSpace(imagePath)) return;
+        try
+        {
+            ArchiveReceiptCore(imagePath, txId, partnerName, amount);
+            // 서류 허브 원본 탭용 — 원본 PDF를 별도 등록(이미지 보관 경로는 건드리지 않음)
+            if (PcScanDocument.OriginalOf(imagePath) is var o && o.HasValue)
+                _db.SaveReceiptFile(new ReceiptFile(0, DateTime.Now, "auto_purchase_pdf",
+                    partnerName, 0m, o.Value.pdf, Path.GetFileName(o.Value.pdf), txId,
+                    $"원본 PDF {o.Value.page}쪽"));
+        }
+        catch (Exception ex)
+        {
+            // Recording the failure can itself throw. That exception is swallowed so that
+            // archiving never interrupts the ledger save.
+            try { _db.RecordReceiptArchiveFailure(txId, imagePath, ex.Message); } catch (Exception) { /* 장부 저장을 지키는 길 */ }
+        }
+    }
+
+    private void ArchiveReceiptCore(string imagePath, long txId, string partnerName, decimal amount)
+    {
+        // The file counts as archived only when it sits directly in ReceiptDir, compared by full
+        // path and ignoring case. Files in subfolders are copied again.
+        bool inArchive = File.Exists(imagePath)
+                         && string.Equals(Path.GetFullPath(Path.GetDirectoryName(imagePath) ?? ""),
+                                          Path.GetFullPath(AppPaths.ReceiptDir), StringComparison.OrdinalIgnoreCase);
+        if (inArchive)
+        {
+            // An archived image with no record of its own can still be matched through a PDF of
+            // the same name. That record is then linked instead of a second one being saved.
+            ReceiptFile? existing = _db.FindReceiptFileByPath(imagePath)
+                                    ?? FindCompanionPdfReceipt(imagePath);
+            if (existing is not null)
+            {
+                _db.LinkReceiptToTransaction(existing.Id, txId, partnerName, amount); // 중복 보관하지 않는다
+                return;
+            }
+        }
+        // This throw is caught in ArchiveReceipt and recorded as an archive failure.
+        if (!File.Exists(imagePath)) throw new FileNotFoundException("원본 사진 파일이 없습니다.", imagePath);
+        // A file already in the archive but without a record is registered at its own path,
+        // without copying.
+        string archived = inArchive ? imagePath : ReceiptArchiveService.Archive(imagePath); // 보관함 밖의 파일만 복사한다
+        _db.SaveReceiptFile(new ReceiptFile(0, DateTime.Now, "auto_purchase", partnerName, amount,
+                                            archived, Path.GetFileName(imagePath), txId, ""));
+    }
+
+    private ReceiptFile? FindCompanionPdfReceipt(string imagePath)
+    {
+        // A PDF is never its own companion.
+        if (string.IsNullOrWhiteSpace(imagePath) || imagePath.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) return null;
+        var pdf = Path.ChangeExtension(imagePath, ".pdf");
+        return File.Exists(pdf) ? _db.FindReceiptFileByPath(pdf) : null;
+    }
+
+    private void DeleteCurrent()
+    {
+        if (_current is null)
+        {
+            MessageBox.Show(this, "휴지통으로 보낼 스캔 건을 선택하세요.", "휴지통으로");
+            return;
+        }
+        // Saved scans are deleted outright instead of being trashed, so they cannot be restored
+        // from the trash.
+        if (_current.Status == "저장완료")
+        {
+            if (MessageBox.Show(this,
+                    "저장완료된 스캔 기록을 목록에서 삭제할까요?\n" + Path.GetFileName(_current.ImagePath)
+                    + "\n(이미 저장한 전표는 원장에 그대로 남습니다.)",
+                    "기록 삭제", MessageBoxButtons.YesNo) != DialogResult.Yes)
+                return;
+            _db.DeleteAutoScanItem(_current.Id);
+        }
+        else
+        {
+            if (MessageBox.Show(this,
+                    "선택한 스캔 건을 휴지통으로 보낼까요?\n" + Path.GetFileName(_current.ImagePath)
+                    + "\n\n매출·매입 원장에는 영향이 없고, 30일 안에 [휴지통]에서 복원할 수 있습니다.",
+                    "휴지통으로", MessageBoxButtons.YesNo) != DialogResult.Yes)
+                return;
+            // 이미지 파일은 바로 지우지 않는다 — 휴지통에서 복원하면 그대로 쓰인다.
+            _db.TrashAutoScanItems(new[] { _current });
+        }
+        ClearCurrentScan();
+        RefreshTree();
+    }
+
+    /// <summary>스캔 사진이 명함이었을 때 — 명함철로 옮기고 스캔 목록에서 뺀다(사진도 명함 사진으로 쓴다).</summary>
+    private void MoveCurrentToCard()
+    {
+        // Text orders have no photo, so they get the same "select a scan" message as having no
+        // selection.
+        string? path = _current is not null && !IsTextOrder(_current) ? ResolveScanPath(_current) : null;
+        if (_current is null || path is null)
+        {
+            MessageBox.Show(this, "명함 사진이 있는 스캔 건을 왼쪽 목록에서 먼저 선택하세요.", "명함철로");
+            return;
+        }
+        var scan = _current;
+        using var form = new BusinessCardEditForm(null, _db);
+        form.CreateControl();                 // 핸들을 만들어 두고
+        form.StoreImage(path);                // 이 사진을 명함 사진으로 넣는다
+        // The test hook replaces the modal dialog and decides acceptance itself.
+        bool accepted = CardFormForTest is not null ? CardFormForTest(form) : form.ShowDialog(this) == DialogResult.OK;
+        // Cancelling saves nothing and leaves the scan in the list.
+        if (!accepted) return;
+        // The card is saved before the scan is trashed, so if saving throws, the scan stays in the
+        // list.
+        _db.SaveBusinessCard(form.Value);
+        _db.TrashAutoScanItems(new[] { scan });
+        ClearCurrentScan();
+        RefreshTree();
+        if (CardFormForTest is null)
+            MessageBox.Show(this, "명함철에 넣었습니다. 이 사진은 매입 목록에서 뺐습니다(휴지통에서 30일 안 복원할 수 있음).", "명함철로");
+    }
+
+    internal void MoveCurrentToCardForTest() => MoveCurrentToCard();
+
+    private void ClearCurrentScan()
+    {
+        _pairBanner.Visible = false;
+        _checkBanner.Visible = false;
+        _offlineBanner.Visible = false;
+        _scanIsOffline = false;
+        _current = null;
+        _currentResult = null;
+        _merged.Clear();
+        ResetMeatMode();
+        // The totals are zeroed here so that UpdateTotal below shows an empty scan.
+        _scanSupply = _scanVat = _scanDeposit = _scanGrand = 0;
+        _items.Rows.Clear();
+        _humanCells.Clear();
+        _viewer.SetImage(null);
+        // 어디서 건을 골라야 하는지와 무엇이 여기에 뜨는지를 함께 말해 준다.
+        _viewer.Text = "왼쪽 목록에서 스캔 건을 선택하면 사진이 여기에 보입니다";
+        _viewer.Caption = "";
+        UpdateTotal();
+    }
+
+    /// <summary>왼쪽 목록에서 체크한(≠ 펼쳐 본) 건 — 매입처 묶음 칸을 체크하면 안의 건이 모두 들어온다.</summary>
+    private List<AutoScanItem> CheckedScanItems()
+    {
+        // Only child nodes tagged with an AutoScanItem count. A checked group node adds nothing on
+        // its own, which is why group checking must also check its children.
+        var items = new List<AutoScanItem>();
+        foreach (TreeNode node in _tree.Nodes)
+            foreach (TreeNode child in node.Nodes)
+                if (child.Checked && child.Tag is AutoScanItem it) items.Add(it);
+        return items;
+    }
+
+    private void UpdateTrashButton()
+    {
+        // Saved scans are never counted, so the button stays disabled when only saved scans are
+        // checked.
+        int n = CheckedScanItems().Count(x => x.Status != "저장완료");
+        _trashButton.Text = n > 0 ? $"🗑 체크한 {n}건 휴지통으로" : "🗑 체크한 건 휴지통으로";
+        _trashButton.Enabled = n > 0;
+    }
+
+    private void TrashChecked()
+    {
+        var checkedItems = CheckedScanItems();
+        var items = checkedItems.Where(x => x.Status != "저장완료").ToList();
+        int keptDone = checkedItems.Count - items.Count;
+        if (items.Count == 0)
+        {
+            if (!SuppressMessagesForTest) MessageBox.Show(this,
+                keptDone > 0 ? "체크한 건이 모두 저장완료(이미 장부에 들어간 이력)라 옮기지 않았습니다."
+                             : "왼쪽 스캔 목록의 체크 칸으로 휴지통에 보낼 건을 선택하세요.\n"
+                               + "매입처 묶음 칸을 체크하면 그 안의 건이 모두 골라집니다.",
+                "휴지통으로");
+            return;
+        }
+        string webNote = keptDone > 0 ? $"\n(저장완료 {keptDone}건은 장부 이력이라 그대로 둡니다.)" : "";
+        if (!SuppressMessagesForTest
+            && MessageBox.Show(this,
+                   $"체크한 스캔 {items.Count}건을 휴지통으로 보낼까요?{webNote}\n\n" +
+                   "· 매출·매입 원장(이미 저장한 전표)에는 영향이 없습니다.\n" +
+                   "· 30일 안에 [휴지통]에서 복원할 수 있습니다.",
+                   "휴지통으로", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+            return;
+        _db.TrashAutoScanItems(items);
+
+        // The viewer is cleared only when the scan being shown was among those trashed.
+        if (_current is not null && items.Any(x => x.Id == _current.Id)) ClearCurrentScan();
+        // The remembered checks are dropped before RefreshTree rebuilds the list.
+        _checkedScanIds.Clear();
+        RefreshTree();
+    }
+
+    /// <summary>통합 검수용 — 왼쪽 스캔 목록에서 조건에 맞는 건의 체크 칸을 켠다(체크 흐름 자체를 검수한다).</summary>
+    internal void CheckScansForTest(Func<AutoScanItem, bool> pick)
+    {
+        foreach (TreeNode node in _tree.Nodes)
+            foreach (TreeNode child in node.Nodes)
+                if (child.Tag is AutoScanItem it && pick(it)) child.Checked = true;
+    }
+
+    /// <summary>통합 검수용 — 매입처 묶음 칸 체크(안의 건이 모두 들어온다). 들어온 건 수를 돌려준다.</summary>
+    internal int CheckGroupForTest(int index)
+    {
+        TreeNode node = _tree.Nodes[index];
+        node.Checked = true;
+        // The children are checked explicitly because CheckedScanItems reads only child nodes.
+        foreach (TreeNode child in node.Nodes) child.Checked = true;
+        return node.Nodes.Count;
+    }
+
+    internal int CheckedCountForTest => CheckedScanItems().Count;
+    internal string TrashButtonTextForTest => _trashButton.Text;
+    internal void TrashCheckedForTest() => TrashChecked();
+    internal void RefreshTreeForTest() => RefreshTree();
+    internal int SalePriceChangedForTest { get; private set; }
+    internal long LastSavedTxIdForTest => _lastSavedTxId;
+    /// <summary>
+    /// A row removed from the grid no longer belongs to _items and is skipped. Rows tagged true and
+    /// rows with a blank name are skipped as well.
+    /// </summary>
+    private List<DataGridViewRow> MarginTargetRows() =>
+        _menuRows.Where(r => ReferenceEquals(r.DataGridView, _items) && r.Tag is not true
+                             && !string.IsNullOrWhiteSpace(Convert.ToString(r.Cells["Name"].Value))).ToList();
+
+    private static decimal SaleRowCost(DataGridViewRow row) =>
+        PurchaseMath.EffectiveUnitCost(UiHelpers.DecimalFrom(row.Cells["UnitPrice"].Value),
+                                       UiHelpers.DecimalFrom(row.Cells["Qty"].Value),
+                                       UiHelpers.DecimalFrom(row.Cells["CommissionAmount"].Value),
+                                       UiHelpers.DecimalFrom(row.Cells["CommissionRate"].Value));
+
+    /// <summary>컨텍스트 메뉴에서 부른다 — 메뉴를 열 때 잡아 둔 품목 줄에 판매단가를 일괄로 건다.</summary>
+    private void AskBulkMargin()
+    {
+        var targets = MarginTargetRows();
+        if (targets.Count == 0) return;
+        (bool percent, decimal value, int roundTo)? ask = PurchaseSalePrice.AskMargin(this, _db, targets.Count);
+        if (ask is null) return;
+        int done = PurchaseSalePrice.ApplyMargin(_items, targets, ask.Value.percent, ask.Value.value, ask.Value.roundTo, SaleRowCost);
+        // Rows without a purchase cost are skipped by ApplyMargin, and the difference from the
+        // target count is reported.
+        if (done < targets.Count && !SuppressMessagesForTest)
+            MessageBox.Show(this, $"{targets.Count - done}행은 매입단가가 없어 넣지 못했습니다.", "판매단가 일괄 적용");
+    }
+
+    /// <summary>화면 검수용 — 줄 번호로 고른 줄에 판매단가를 일괄 적용한다.</summary>
+    internal int ApplyMarginForTest(IEnumerable<int> rowIndexes, bool percent, decimal value, int roundTo)
+    {
+        // This overwrites the rows captured when the context menu opened.
+        _menuRows = rowIndexes.Select(i => _items.Rows[i]).ToList();
+        return PurchaseSalePrice.ApplyMargin(_items, MarginTargetRows(), percent, value, roundTo, SaleRowCost);
+    }
+
+    /// <summary>검수용 — 마지막 판매단가 질문을 남긴다.</summary>
+    internal string? LastHhtSalePriceQuestionForTest { get; private set; }
+
+    /// <summary>화면 검수용 — 줄의 칸에 값을 넣는다(사람이 고른 것으로 친다: "user").</summary>
+    internal void SetItemCellForTest(int rowIndex, string column, object value)
+    {
+        _items.Rows[rowIndex].Cells[column].Value = value;
+        // Setting a name marks the match as chosen by a person, as a manual pick would.
+        if (column == "Name") _items.Rows[rowIndex].Cells["MatchBy"].Value = "user";
+    }
+
+    private static bool IsHhtReturnMemo(AutoScanItem item) =>
+        (item.Memo ?? "").EndsWith("· 반품", StringComparison.Ordinal);
+
+    /// <summary>
+    /// The order of these arms matters. A return memo turns both "스캔완료" and "대기" red before the
+    /// plain "대기" arm is reached, and any status not listed falls through to grey.
+    /// </summary>
+    internal static Color HhtTreeColorFor(AutoScanItem item) => item.Status switch
+    {
+        "스캔완료" when !IsHhtReturnMemo(item) => HhtPendingPurchaseColor,
+        "스캔완료" or "대기" when IsHhtReturnMemo(item) => UiTheme.Danger,
+        "대기" => UiTheme.TextStrong,
+        "실패" => UiTheme.Danger,
+        _ => TreeDoneGrey,
+    };
+
+    /// <summary>핸드터미널(PDA) 매입 건의 트리 묶음 — 아직 끝나지 않은 건만, 최신순.</summary>
+    private List<AutoScanItem> AddHhtTreeGroup(List<AutoScanItem> items, Func<AutoScanItem, string> dupMark)
+    {
+        var hht = items.Where(x => HhtBatches.IsHhtScan(x) && IsUnfinished(x.Status)).OrderByDescending(x => x.Id).ToList();
+        if (hht.Count == 0) return hht;
+
+        var node = new TreeNode($"📟 PDA ({hht.Count})")
+        {
+            NodeFont = TreeGroupFont,
+            ForeColor = HhtPendingPurchaseColor,
+        };
+        foreach (AutoScanItem item in hht)
+        {
+            string m = item.Memo ?? "";
+            // "PDA " takes 4 characters and the time takes 11, so 15 is the shortest memo the
+            // Substring can read. Shorter memos, or memos without the prefix, fall back to
+            // ScanDate.
+            string when = (m.Length >= 15 && m.StartsWith("PDA ", StringComparison.Ordinal))
+                ? m.Substring(4, 11)                       // "04-29 14:03"
+                : item.ScanDate.ToString("MM-dd HH:mm");
+            string supplier = string.IsNullOrWhiteSpace(item.PartnerName) ? "매입처 미정" : item.PartnerName;
+            int lines = ItemCountOf(item);
+            node.Nodes.Add(new TreeNode(
+                $"{(IsHhtReturnMemo(item) ? "↩ 반품" : "📟")} {when} · {supplier} · {lines}품목 · {UiHelpers.Money(item.TotalAmount)}원 · {StatusLabel(item.Status)}{dupMark(item)}")
+            {
+                Tag = item,
+                ForeColor = HhtTreeColorFor(item),
+                NodeFont = item.Status == "스캔완료" ? TreePendingFont : null,
+            });
+        }
+        _tree.Nodes.Add(node);
+        node.Expand();
+        return hht;
+    }
+
+    /// <summary>PDA가 보낸 매입처(묶음의 매입처 번호)를 고른다 — 찾지 못했으면 false.</summary>
+    private bool ResolveHhtSupplier(AutoScanItem item)
+    {
+        // The supplier is accepted only when it is active and of the supplier kind. Otherwise this
+        // returns false and the supplier is not changed.
+        HhtBatchRow? b = _db.GetHhtBatch(HhtBatches.BatchIdOf(item));
+        if (b is not null && b.SupplierId > 0)
+        {
+            Partner? p = _db.GetPartner(b.SupplierId);
+            if (p is not null && p.IsActive && p.Kind == PartnerKind.Supplier)
+            {
+                SelectSupplier(p);
+                _partnerHint.Text = "✔ " + p.Name + " 선택됨 · PDA에서 선택한 매입처";
+                return true;
+            }
+        }
+        return false;
+    }
+
+    /// <summary>PDA 매입 건의 줄을 PDA가 보낸 품목에 맞추고, 확인할 것을 경고 줄에 적는다.</summary>
+    private void ApplyHhtView(AutoScanItem item)
+    {
+        if (!HhtBatches.IsHhtScan(item)) return;
+        HhtBatchRow? batch = _db.GetHhtBatch(HhtBatches.BatchIdOf(item));
+        if (batch is null) return;
+        var lines = HhtBatches.LinesOf(batch);
+        // When _productById is filled, byId is that same dictionary. The item added further down
+        // is therefore written into the page's own product cache, not into a copy.
+        var byId = _productById.Count > 0 ? _productById : _db.GetProducts().ToDictionary(p => p.Id);
+
+        // Grid rows and PDA lines are paired by position. Only rows of this scan that have a name
+        // take part, and any rows or lines beyond the shorter list are left alone.
+        var rows = _items.Rows.Cast<DataGridViewRow>()
+            .Where(r => !r.IsNewRow && ScanIdOf(r) == item.Id && Str(r, "Name").Length > 0).ToList();
+        int priceMoved = 0;   // 판매가가 바로장부 것과 다른 줄(메모에 함께 적었다)
+        for (int i = 0; i < rows.Count && i < lines.Count; i++)
+        {
+            DataGridViewRow row = rows[i];
+            HhtLine line = lines[i];
+            // A product ID sent by the PDA overrides whatever the row had been matched to before.
+            if (line.GoodsId > 0 && byId.TryGetValue(line.GoodsId, out Product p) && PidOf(row) != p.Id)
+            {
+                row.Cells["ProductId"].Value = p.Id;
+                row.Cells["Code"].Value = p.Code;
+                row.Cells["Name"].Value = p.Name;
+                row.Cells["MatchBy"].Value = "exact";
+            }
+            // 미등록 바코드 — 포스 상품에서 그 바코드의 품목을 새로 만들어 이어 준다. 못 만들면 그대로 남긴다.
+            if (PidOf(row) <= 0 && line.GoodsId <= 0 && line.Barcode.Length >= 4)
+            {
+                long made = PosProductImport.CreateForBarcode(_db, line.Barcode, _posCacheForHht ??= PosProductImport.PosCache(_db));
+                if (made > 0)
+                {
+                    Product? p2 = _db.GetProduct(made);
+                    if (p2 is not null)
+                    {
+                        row.Cells["ProductId"].Value = p2.Id;
+                        row.Cells["Code"].Value = p2.Code;
+                        row.Cells["Name"].Value = p2.Name;
+                        row.Cells["MatchBy"].Value = "exact";
+                        row.Cells["Memo"].Value = string.Join(" · ",
+                            new[] { Str(row, "Memo"), "포스 상품으로 새 품목" }.Where(s => s.Length > 0));
+                        byId[p2.Id] = p2;                    // 같은 바코드 뒤 줄도 이 품목으로 잡힌다
+                    }
+                }
+            }
+            // PDA 판매가가 지금 판매가와 다르면 메모에 적는다.
+            if (line.SalePrice is decimal sp && sp > 0 && PidOf(row) > 0
+                && byId.TryGetValue(PidOf(row), out Product cur) && cur.DefaultSalePrice != sp)
+            {
+                row.Cells["Memo"].Value = string.Join(" · ",
+                    new[] { Str(row, "Memo"), $"PDA 판매가 {UiHelpers.Money(sp)}원(지금 {UiHelpers.Money(cur.DefaultSalePrice)}원)" }
+                        .Where(s => s.Length > 0));
+                priceMoved++;    // 대조 문구에 함께 적는다
+            }
+            RecolorRow(row);                                // 칸 값을 바꿨으니 여기서 다시 칠한다
+            // The tooltip is set only on rows still unmatched. line.Unknown chooses between the
+            // unregistered-barcode text and the not-found text.
+            if (PidOf(row) <= 0)
+                row.Cells["Name"].ToolTipText = line.Unknown
+                    ? "미등록 바코드 " + line.Barcode + " — 품목을 고르거나 품목명을 넣어 주세요. 저장하면 바코드를 그 품목에 이어 둡니다."
+                    : "바로장부 품목에서 찾지 못했습니다 — 품목을 선택해 주세요.";
+        }
+
+        var parts = new List<string> { (batch.Mode == "R"
+            ? $"↩ PDA 반품 묶음 #{batch.Id} · {batch.DeviceName} · {batch.ReceivedAt:MM-dd HH:mm} — 표에는 플러스로 보이고 [저장]하면 마이너스(반품)로 들어갑니다."
+            : $"📟 PDA 매입 묶음 #{batch.Id} · {batch.DeviceName} · {batch.ReceivedAt:MM-dd HH:mm} — 영수증과 맞춰 본 뒤 [저장]하세요.") };
+        if (batch.SupplierId <= 0)
+            parts.Add("⚠ PDA가 보낸 매입처 '" + (batch.SupplierName.Length > 0 ? batch.SupplierName : "없음")
+                      + "'를 바로장부에서 찾지 못했습니다 — 위에서 매입처를 선택해 주세요.");
+        int noMatch = rows.Count(r => PidOf(r) <= 0);
+        if (noMatch > 0) parts.Add($"⚠ 품목을 못 찾은 줄 {noMatch}개(노란 줄, 미등록 바코드) — 품목을 고르거나 품목명을 넣어 주세요.");
+        // Flags is a comma-separated list, and only the exact token "date" triggers this warning.
+        if (batch.Flags.Split(',').Contains("date"))
+            parts.Add("⚠ PDA 거래일 " + batch.TradeDay + "이 멀어 받은 날로 넣었습니다 — 날짜를 확인해 주세요.");
+        if (priceMoved > 0) parts.Add($"판매가가 지금과 다른 품목 {priceMoved}개(메모 칸) — 저장할 때 바꿀지 묻습니다.");
+        _checkBanner.Text = string.Join("\n", parts);
+        _viewer.Caption = $"📟 PDA {(batch.Mode == "R" ? "반품" : "매입")} · {batch.DeviceName} · {lines.Count}품목 · {StatusLabel(item.Status)}";
+    }
+
+    /// <summary>저장 전 — 핸드터미널 건을 장부로 넘기기 전에 막아야 할 것. false면 저장을 멈춘다.</summary>
+    private bool HhtCheckBeforeSave()
+    {
+        bool involvesHht = HhtBatches.IsHhtScan(_current)
+                           || _merged.Any(HhtBatches.IsHhtScan);
+        if (!involvesHht) return true;
+
+        // 미등록 바코드 줄 — 품목을 고르거나 이름을 넣게 한다.
+        var unknown = _items.Rows.Cast<DataGridViewRow>()
+            .Where(r => !r.IsNewRow && r.Tag is not true
+                        && Str(r, "Name").StartsWith("미등록 바코드 ", StringComparison.Ordinal)
+                        && UiHelpers.DecimalFrom(r.Cells["Qty"].Value) > 0)
+            .ToList();
+        if (unknown.Count > 0)
+        {
+            if (!SuppressMessagesForTest)
+                MessageBox.Show(this,
+                    $"미등록 바코드 줄 {unknown.Count}개가 남아 있습니다.\n\n" +
+                    "품목명 칸에서 품목을 고르거나 새 품목 이름을 넣어 주세요.\n" +
+                    "필요 없는 줄이면 [취소]하세요.",
+                    "PDA 매입");
+            return false;
+        }
+
+        // 반품 묶음은 다른 묶음·다른 건과 합쳐 저장하지 않는다.
+        var pendingModes = (_merged.Concat(_current is not null ? new[] { _current } : Array.Empty<AutoScanItem>()))
+            .Where(HhtBatches.IsHhtScan)
+            .Select(s => _db.GetHhtBatch(HhtBatches.BatchIdOf(s))?.Mode ?? "P").Distinct().ToList();
+        bool mixedWithOthers = _merged.Concat(_current is not null ? new[] { _current } : Array.Empty<AutoScanItem>()).Any(s => !HhtBatches.IsHhtScan(s));
+        // Several return batches saved together still pass here, because Distinct leaves only "R".
+        // A return is refused only when it is combined with a purchase batch or with a non-PDA
+        // scan.
+        if (pendingModes.Contains("R") && (pendingModes.Count > 1 || mixedWithOthers))
+        {
+            if (!SuppressMessagesForTest)
+                MessageBox.Show(this,
+                    "PDA 반품 묶음에 매입 건을 합쳐 저장할 수 없습니다.\n반품은 따로 저장해 주세요.",
+                    "PDA 반품");
+            return false;
+        }
+        return true;
+    }
+
+    /// <summary>반품 묶음의 장부 저장은 수량을 마이너스로 친다(입력 칸은 사람 확인용으로 플러스) — 줄 합계도 음수가 된다.</summary>
+    private int HhtQtySign() =>
+        HhtBatches.IsHhtScan(_current) && _db.GetHhtBatch(HhtBatches.BatchIdOf(_current!))?.Mode == "R"
+            ? -1 : 1;
+}

@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+
+namespace JalvaTec;
+
+/// <summary>
+///     배송 라벨 파싱 결과.
+///     확정 인원수, 확인이 필요한 후보, 식별 실패 이름을 함께 담음.
+/// </summary>
+/// <param name="Confirmed">이름 → 확정 인원수.</param>
+/// <param name="Ambiguous">확인이 필요한 후보 목록.</param>
+/// <param name="UnknownName">식별에 실패한 이름 (null이면 없음).</param>
+internal sealed record LabelParseResult(
+	Dictionary<string, int> Confirmed,
+	List<LabelAmbiguous> Ambiguous,
+	string? UnknownName);

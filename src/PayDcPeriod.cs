@@ -1,0 +1,6 @@
+namespace JalvaTec;
+
+/// <summary>
+/// Discount date range; nothing here checks that From is not after To.
+/// </summary>
+sealed record PayDcPeriod(DateTime From, DateTime To);
