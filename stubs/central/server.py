@@ -1,0 +1,101 @@
+#!/usr/bin/env python3
+"""Stand-in for the vendor's central server (the program's setting central.base_url points here).
+
+Not the vendor's server: a small local replacement, listening on 127.0.0.1 only, so that the
+program's calls to central.base_url run here. Each part of the program that talks to the central
+server adds its routes in a file routes_<part>.py beside this one, as
+    ROUTES = {("POST", "/path"): handler}
+where handler(req) gets a Request and returns (status, json_value) or (status, bytes, content_type).
+State lives in memory for the life of the process (and in files under --data where a route keeps files).
+The licence endpoints always refuse.
+
+Usage: python3 stubs/central/server.py [--port 8790] [--data DIR]
+"""
+import argparse, importlib.util, json, os, pathlib, sys, threading
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from urllib.parse import urlsplit, parse_qs
+
+HERE = pathlib.Path(__file__).resolve().parent
+ROUTES = {}
+PREFIX_ROUTES = []  # (method, prefix, handler) for paths that carry an id
+STATE = {}
+LOCK = threading.Lock()
+DATA = HERE / "data"
+
+
+class Request:
+    def __init__(self, handler, method, body):
+        u = urlsplit(handler.path)
+        self.method, self.path = method, u.path
+        self.query = {k: v[-1] for k, v in parse_qs(u.query).items()}
+        self.headers = handler.headers
+        self.body = body
+
+    def json(self):
+        try:
+            return json.loads(self.body.decode("utf-8")) if self.body else {}
+        except ValueError:
+            return {}
+
+
+def load_routes():
+    for f in sorted(HERE.glob("routes_*.py")):
+        spec = importlib.util.spec_from_file_location(f.stem, f)
+        mod = importlib.util.module_from_spec(spec)
+        mod.STATE, mod.LOCK, mod.DATA = STATE, LOCK, DATA
+        spec.loader.exec_module(mod)
+        ROUTES.update(getattr(mod, "ROUTES", {}))
+        PREFIX_ROUTES.extend(getattr(mod, "PREFIX_ROUTES", []))
+
+
+class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
+    def _serve(self, method):
+        length = int(self.headers.get("Content-Length") or 0)
+        req = Request(self, method, self.rfile.read(length) if length else b"")
+        fn = ROUTES.get((method, req.path))
+        if fn is None:
+            fn = next((h for m, p, h in PREFIX_ROUTES if m == method and req.path.startswith(p)), None)
+        if fn is None:
+            result = (404, {"ok": False, "error": "not_found"})
+        else:
+            try:
+                result = fn(req)
+            except Exception as e:  # a route's fault answers 500, as a real server would
+                result = (500, {"ok": False, "error": str(e)})
+        status, payload = result[0], result[1]
+        if isinstance(payload, (bytes, bytearray)):
+            body, ctype = bytes(payload), result[2] if len(result) > 2 else "application/octet-stream"
+        else:
+            body, ctype = json.dumps(payload, ensure_ascii=False).encode("utf-8"), "application/json; charset=utf-8"
+        self.send_response(status)
+        self.send_header("Content-Type", ctype)
+        self.send_header("Content-Length", str(len(body)))
+        self.end_headers()
+        self.wfile.write(body)
+
+    def do_GET(self): self._serve("GET")
+    def do_POST(self): self._serve("POST")
+    def do_PUT(self): self._serve("PUT")
+    def do_DELETE(self): self._serve("DELETE")
+
+    def log_message(self, fmt, *args):
+        if os.environ.get("CENTRAL_LOG"):
+            sys.stderr.write("central: " + fmt % args + "\n")
+
+
+def main():
+    global DATA
+    ap = argparse.ArgumentParser()
+    ap.add_argument("--port", type=int, default=8790)
+    ap.add_argument("--data", default=str(HERE / "data"))
+    a = ap.parse_args()
+    DATA = pathlib.Path(a.data)
+    DATA.mkdir(parents=True, exist_ok=True)
+    load_routes()
+    ThreadingHTTPServer(("127.0.0.1", a.port), Handler).serve_forever()
+
+
+if __name__ == "__main__":
+    main()
