@@ -30,8 +30,8 @@ internal static partial class AgentAccess
     internal const string Cap = "agent";
 
     /// <summary>전화번호(010-1234-5678·0512-12-3456 등)와 사업자번호(123-45-67890). 앞뒤로 숫자가 더 붙은 긴 숫자는 건드리지 않는다.</summary>
-    [GeneratedRegex(@"(?<!\d)(?:0\d{1,2}[-. ]?\d{3,4}[-. ]?\d{4}|\d{3}-\d{2}-\d{5})(?!\d)")]
-    private static partial Regex PrivateNumber();
+    private static readonly Regex PrivateNumberRegex = new(@"(?<!\d)(?:0\d{1,2}[-. ]?\d{3,4}[-. ]?\d{4}|\d{3}-\d{2}-\d{5})(?!\d)");
+    private static Regex PrivateNumber() => PrivateNumberRegex;
 
     /// <summary>글자 속 전화번호를 가린다. 이름은 가리지 않는다.</summary>
     internal static string Mask(string text) => PrivateNumber().Replace(text ?? "", "(번호 가림)").Trim();
@@ -56,7 +56,7 @@ internal static partial class AgentAccess
                     // Any kind other than purchase, including none, selects sales receivables.
                     return Receivables(db, A("kind") != "purchase");
                 case "partners":
-                    return new { partners = WebShareService.PartnersFor(db, A("kind") == "purchase" ? PartnerKind.Supply : PartnerKind.Customer, A("q")).Take(MaxPartners).Select(p => new { partner_id = Id(p.Id), partner_name = Mask(p.Name) }).ToList() };
+                    return new { partners = WebShareService.PartnersFor(db, A("kind") == "purchase" ? PartnerKind.Supply : PartnerKind.Store, A("q")).Take(MaxPartners).Select(p => new { partner_id = Id(p.Id), partner_name = Mask(p.Name) }).ToList() };
                 case "entries":
                     {
                         var (from, to) = Days(A("from"), A("to"));
@@ -141,7 +141,7 @@ internal static partial class AgentAccess
         // Balance is the raw partner balance, sign-flipped for suppliers, minus payments of the
         // matching kind. A customer with raw 50000 and 20000 collected shows 30000; a supplier
         // with raw -80000 and 30000 paid shows 50000. Zero and negative balances are dropped.
-        var all = db.GetPartners(store ? PartnerKind.Customer : PartnerKind.Supply)
+        var all = db.GetPartners(store ? PartnerKind.Store : PartnerKind.Supply)
             .Select(p => (p.Id, p.Name, Balance: (store ? 1 : -1) * raw.GetValueOrDefault(p.Id) - paid.GetValueOrDefault(p.Id)))
             .Where(x => x.Balance > 0)
             .OrderByDescending(x => x.Balance).ThenBy(x => x.Name, StringComparer.CurrentCulture).ToList();

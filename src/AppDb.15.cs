@@ -9,8 +9,6 @@ internal sealed partial class AppDb
     /// another thread's save is logged or priced.
     /// </summary>
     [ThreadStatic]
-    private static string? _activityActionOverride;
-    [ThreadStatic]
     private static List<TrashLineVat>? _restoreLineVats;
     private bool _suppressTransactionChanged;
     public void SetBusinessCardGroups(IEnumerable<long> ids, IEnumerable<string> add, IEnumerable<string> remove)

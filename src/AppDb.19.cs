@@ -29,7 +29,7 @@ internal sealed partial class AppDb
 
     /// <summary>LAN 환경에서 호출 측이 사본/주 설정 경로로 옮겨야 하는 키인지 — 단독(Solo) 환경에서는 항상 false.</summary>
     private bool UsesPcSettings(string key)
-        => _lanRole != LanRole.Solo && PcSettings.IsPerPcKey(key);
+        => _lanRole != LanRole.Standalone && PcSettings.IsPerPcKey(key);
 
     private bool TryGetPcSetting(string key, out string? value)
     {
@@ -89,7 +89,7 @@ internal sealed partial class AppDb
 
     private void MergePcSettings(Dictionary<string, string> map, string prefix)
     {
-        if (_lanRole == LanRole.Solo) return;
+        if (_lanRole == LanRole.Standalone) return;
         if (_lanRole == LanRole.Sub)
         {
             // A Sub first drops per-PC keys read from the shared ledger so the Main's per-PC
@@ -107,7 +107,7 @@ internal sealed partial class AppDb
 
     private List<string> MergePcSettingKeys(List<string> keys, string prefix)
     {
-        if (_lanRole == LanRole.Solo) return keys;
+        if (_lanRole == LanRole.Standalone) return keys;
         IEnumerable<string> kept = _lanRole != LanRole.Sub ? keys : keys.Where(k => !PcSettings.IsPerPcKey(k));
         SortedSet<string> merged = new(kept, StringComparer.Ordinal);
         foreach (string key in PcSnapshotWithFallback().Keys)
@@ -120,7 +120,7 @@ internal sealed partial class AppDb
 
     private void OverlayPcSettings(Dictionary<string, string> current)
     {
-        if (_lanRole == LanRole.Solo) return;
+        if (_lanRole == LanRole.Standalone) return;
         if (_lanRole == LanRole.Sub)
         {
             foreach (string key in current.Keys.Where(PcSettings.IsPerPcKey).ToList())

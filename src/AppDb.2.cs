@@ -377,7 +377,7 @@ internal sealed partial class AppDb
         if (ActivityQuiet) return;
         try
         {
-            string kind = now.Kind == PartnerKind.Sales ? "매출처" : "매입처";
+            string kind = now.Kind == PartnerKind.Store ? "매출처" : "매입처";
             if (old == null)
             {
                 LogActivityIn(db, null, "거래처", "새 " + kind, "새 " + kind + ": " + now.Name.Trim()
@@ -391,7 +391,7 @@ internal sealed partial class AppDb
             void Check(string label, string a, string b) { if (!string.Equals((a ?? "").Trim(), (b ?? "").Trim(), StringComparison.Ordinal)) changed.Add(label); }
             // A name change is spelled out with both values, unlike the fields handled by Check.
             if (!string.Equals(old.Name.Trim(), now.Name.Trim(), StringComparison.Ordinal)) changed.Add("이름 " + old.Name.Trim() + " → " + now.Name.Trim());
-            if (old.Kind != now.Kind) changed.Add("구분 " + (old.Kind == PartnerKind.Sales ? "매출처" : "매입처") + " → " + kind);
+            if (old.Kind != now.Kind) changed.Add("구분 " + (old.Kind == PartnerKind.Store ? "매출처" : "매입처") + " → " + kind);
             Check("사업자번호", old.BusinessNumber, now.BusinessNumber);
             Check("대표자", old.Representative, now.Representative);
             Check("전화", old.Phone, now.Phone);

@@ -328,7 +328,7 @@ create index if not exists ix_partner_app_contacts_partner on partner_app_contac
         foreach (var (table, where, label, only) in PartnerBlockers)
         {
             // Blockers flagged only apply to customer partners alone.
-            if (only && partner.Kind != PartnerKind.Customer) continue;
+            if (only && partner.Kind != PartnerKind.Store) continue;
             long n = CountWhere(db, table, where, partner);
             if (n > 0) blockers.Add($"{label} {n:N0}건");
         }
@@ -418,7 +418,7 @@ select last_insert_rowid();";
             del.ExecuteNonQuery();
         }
 
-        string kind = partner.Kind == PartnerKind.Customer ? "매출처" : "매입처";
+        string kind = partner.Kind == PartnerKind.Store ? "매출처" : "매입처";
         // The log entry is written in the same transaction, so it commits or rolls back with the
         // deletion.
         LogActivityIn(db, tx, "거래처", "거래처 완전 삭제",

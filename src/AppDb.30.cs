@@ -221,7 +221,7 @@ internal sealed partial class AppDb
         // The partner must exist and be a customer. If the invoice's own partner row exists, it
         // must be that same partner. Invoices without a business number fall back to matching
         // partner ids. Otherwise the business numbers are compared by digits only.
-        if (partner is null || partner.Kind != PartnerKind.Customer ||
+        if (partner is null || partner.Kind != PartnerKind.Store ||
             invoicePartner is not null && invoicePartner.Id != partner.Id ||
             (invoiceBusinessNumber.Length == 0
                 ? invoice.PartnerId != partner.Id

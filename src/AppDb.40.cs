@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using JalvaTec.Models;
 using Microsoft.Data.Sqlite;
 
 namespace JalvaTec;

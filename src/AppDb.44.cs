@@ -7,14 +7,6 @@ namespace JalvaTec;
 
 internal sealed partial class AppDb
 {
-    private sealed record PaymentLogState(
-        long PartnerId,
-        string Kind,
-        DateTime Date,
-        decimal Amount,
-        string Memo,
-        long TransactionId);
-
     internal sealed class AggPartnerLedgerSummary
     {
         public int Count { get; set; }
@@ -26,27 +18,6 @@ internal sealed partial class AppDb
         public long LeadId { get; set; }          // 대표행(표시 기준 정렬의 1번째: 가장 최근 작업) Id, 0=없음
         public string LeadDate { get; set; } = ""; // 대표행과 같은 정렬 기준의 일자 문자열
     }
-    internal sealed record AggLedgerTotal(long Id, string Kind, string TxDate, string PartnerName, decimal Total);
-    internal sealed class CleanupPartnerLinks
-    {
-        public Dictionary<long, int> Prices { get; } = new();
-        public Dictionary<long, int> Invoices { get; } = new();
-        public Dictionary<string, int> InvoicesByName { get; } = new(StringComparer.Ordinal);
-        public Dictionary<long, int> PassReports { get; } = new();
-        public Dictionary<long, int> Drafts { get; } = new();
-        public HashSet<long> Pos { get; } = new();
-        public Dictionary<string, int> OrdersByName { get; } = new(StringComparer.Ordinal);
-    }
-
-    internal sealed class CleanupProductLinks
-    {
-        public Dictionary<long, int> Prices { get; } = new();
-        public Dictionary<long, int> Aliases { get; } = new();
-        public Dictionary<long, int> Barcodes { get; } = new();
-        public HashSet<long> Pos { get; } = new();
-        public Dictionary<string, int> OrdersByName { get; } = new(StringComparer.Ordinal);
-    }
-
     /// <summary>
     /// Record struct equality compares all four fields, so two stamps match only when every counter
     /// matches.

@@ -18,6 +18,8 @@ internal sealed partial class AppDb {
 		private sealed partial class SubCommand : SqliteCommand {
 			private readonly LanSubWriteConnection _db;
 
+			public SubCommand(LanSubWriteConnection db, SqliteTransaction? transaction) : base(null, db, transaction) => _db = db;
+
 			private Exception? WriteWarning(SqliteException error) {
 				// Only this extended code, with one of these two texts in the message, maps
 				// straight to an update message. Anything else with this code falls through to the
@@ -177,5 +179,4 @@ internal sealed partial class AppDb {
 		decimal Amount,
 		decimal Paid);
 
-	internal sealed partial record PartnerTrashPayload(long PartnerId, Dictionary<string, List<Dictionary<string, System.Text.Json.JsonElement>>> Tables);
 }

@@ -1,6 +1,5 @@
 using System.Globalization;
 using Microsoft.Data.Sqlite;
-using JalvaTec.Net;
 
 namespace JalvaTec;
 
@@ -47,7 +46,7 @@ limit @limit";
             result.Add(new ProductPriceHistoryRow(
                 reader.GetInt64(0),
                 DateTime.Parse(reader.GetString(1), CultureInfo.InvariantCulture),
-                Enum.TryParse<TransactionKind>(reader.GetString(2), out var k) ? k : TransactionKind.매입,
+                Enum.TryParse<TransactionKind>(reader.GetString(2), out var k) ? k : TransactionKind.Purchase,
                 reader.GetString(3),
                 reader.GetString(4),
                 reader.GetString(5),
@@ -261,7 +260,7 @@ values(@transaction_id, @product_id, @product_code, @product_name, @origin, @spe
             // 매출 slips. Throwing here rolls back the whole save, including the header change.
             if (line.ManualUnitCost is < 0 or > 999_999_999) throw new ArgumentOutOfRangeException(nameof(line.ManualUnitCost));
             AddParam(itemCmd, "@manual_cost",
-                (draft.Kind == TransactionKind.매출 && line.ManualUnitCost is not null)
+                (draft.Kind == TransactionKind.Sale && line.ManualUnitCost is not null)
                     ? line.ManualUnitCost.Value : DBNull.Value);
             AddParam(itemCmd, "@shipper", (line.Shipper ?? "").Trim());
             AddParam(itemCmd, "@corner", (line.Corner ?? "").Trim());

@@ -82,16 +82,6 @@ internal sealed partial class AppDb
     // 기간 거래 한 건의 총액 — 종류·날짜·거래처 이름과 함께.
     internal sealed record AggLedgerTotal(long Id, string Kind, string Date, string Partner, decimal Total);
 
-    // (§130) 거래처마다 쌓는 모자 — 거래 수·총액·최근 거래일, 그리고 맨 앞 거래(날짜가 같으면 id 큰 쪽).
-    internal sealed class AggPartnerLedgerSummary
-    {
-        public int Count;
-        public decimal Total;
-        public DateTime LastDate;
-        public long LeadId;
-        public string LeadDate = "";
-    }
-
     // 기간(from~to, 날짜 그대로 — §89)의 거래처별 거래 쪽수·총액.
     public Dictionary<long, AggPartnerLedgerSummary> GetPartnerLedgerSummaries(
         TransactionKind kind, DateTime from, DateTime to)

@@ -6,9 +6,9 @@ internal sealed partial class AppDb
 {
     /// <summary>
     /// Value is the trimmed grade; Lines counts item lines, Products counts distinct products;
-    /// First and Last are the earliest and latest tx_date.
+    /// FirstDate and LastDate are the earliest and latest tx_date.
     /// </summary>
-    internal sealed record GradeShipperRow(string Value, int Lines, int Products, string First, string Last);
+    internal sealed record GradeShipperRow(string Value, int Lines, int Products, string FirstDate, string LastDate);
 
     public List<GradeShipperRow> GradeShipperCandidates(DateTime? from = null)
     {

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using JalvaTec.Services;
 using Microsoft.Data.Sqlite;
 
 namespace JalvaTec;
@@ -59,7 +58,7 @@ internal sealed partial class AppDb
         { }
     }
 
-    internal sealed record TaxLedgerSale(
+    internal sealed partial record TaxLedgerSale(
         TransactionDraft Draft,
         decimal Total,
         decimal Tax,

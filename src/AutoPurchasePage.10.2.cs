@@ -7,72 +7,6 @@ namespace JalvaTec;
 
 partial class AutoPurchasePage
 {
-    /// <summary>목록에서 한 칸을 잡은 상태로, 엑셀처럼 복사한 칸들을 그대로 붙여넣는다.
-    /// <para>한 칸만 복사한 것이면 고른 칸마다 넣는다. 줄을 통째로 골랐으면(전체 선택 포함) 그 줄들의 현재 열에 넣는다.
-    /// 블록이면 현재 칸부터 보이는 열 순서대로 행·열 차례로 넣고, 목록 끝이나 마지막 열을 넘는 것은 버린다.</para>
-    /// <para>읽기 전용·숨긴 칸, 새 줄 자리, No·Raw·Code 열은 건너뛴다. 넣은 칸 수를 돌려준다.</para></summary>
-    internal int PasteIntoCells(string text)
-    {
-        if (_items.ReadOnly || _items.CurrentCell == null) { return 0; }
-        // Normalise CR/LF and lone CR to LF, then drop trailing newlines, because spreadsheet
-        // copies end with one. Without the trim, a single copied cell would split into two rows
-        // and miss the single-value branch below.
-        string[][] block = text.Replace("\r\n", "\n").Replace('\r', '\n').TrimEnd('\n').Split('\n')
-            .Select(l => l.Split('\t')).ToArray();
-        var targets = new List<(DataGridViewCell Cell, string Text)>();
-        if (block.Length == 1 && block[0].Length == 1)
-        {
-            string one = block[0][0].Trim();
-            int col = _items.CurrentCell.ColumnIndex;
-            var picked = _items.SelectedCells.Cast<DataGridViewCell>().ToList();
-            // Full-row check: every selected row fully selected gives rows × visible columns ≤
-            // selected cells. For example, 3 whole rows with 10 visible columns is 30 cells, and 3
-            // × 10 ≤ 30, so the value goes to 3 cells in the current column. Math.Max keeps the
-            // product from being 0 when no column is visible.
-            var cells = picked.Count == 0 ? new List<DataGridViewCell> { _items.CurrentCell }
-                : picked.Select(c => c.RowIndex).Distinct().Count() * Math.Max(1, _items.Columns.Cast<DataGridViewColumn>().Count(c => c.Visible)) <= picked.Count
-                    ? picked.Select(c => c.RowIndex).Distinct().Select(r => _items.Rows[r].Cells[col]).ToList()
-                    : picked;   // 줄을 통째로 잡았으면(전체 선택 포함) 그 줄들의 현재 열에 한 번에
-            foreach (var c in cells) { targets.Add((c, one)); }
-        }
-        else
-        {
-            var cols = _items.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible)
-                .OrderBy(c => c.DisplayIndex).ToList();
-            // Block columns follow on-screen order (DisplayIndex), not column Index. A hidden
-            // column between two visible ones takes no pasted value.
-            int startCol = cols.IndexOf(_items.CurrentCell.OwningColumn);
-            int startRow = _items.CurrentCell.RowIndex;
-            // Rows past the end of the list and columns past the last visible one are dropped, not
-            // wrapped. Rows.Count includes the new-row slot, which the filter below skips.
-            for (int r = 0; r < block.Length && startRow + r < _items.Rows.Count; r++)
-            {
-                for (int c = 0; c < block[r].Length && startCol + c < cols.Count; c++)
-                {
-                    // Cells are addressed by the column's Index even though position was counted
-                    // in display order.
-                    targets.Add((_items.Rows[startRow + r].Cells[cols[startCol + c].Index], block[r][c].Trim()));
-                }
-            }
-        }
-        int changed = 0;
-        // Apply top-left to bottom-right whatever order the cells were selected in, so edit
-        // callbacks run in a stable order.
-        foreach (var (cell, t) in targets.OrderBy(t => t.Cell.RowIndex).ThenBy(t => t.Cell.ColumnIndex))
-        {
-            if (cell.ReadOnly || !cell.Visible || cell.OwningRow.IsNewRow
-                || cell.OwningColumn.Name is "No" or "Raw" or "Code") { continue; }
-            object? before = cell.Value;
-            cell.Value = t;
-            // The third argument tells OnCellEdited whether the value really changed, and the old
-            // value goes with it.
-            OnCellEdited(cell.RowIndex, cell.ColumnIndex, !SameCellValue(before, t), before);
-            // Every written cell counts, even when it held the same value already.
-            changed++;
-        }
-        if (changed > 0) { _items.Invalidate(); }
-        return changed;
-    }
 
     /// <summary>PasteScanAsync의 fire-and-forget 껍질. 이벤트 핸들러에서 비동기 메서드를 직접 부르면 예외가 조용히 삼켜진다.</summary>
     private async Task PasteScanGuardedAsync(IDataObject? data)
@@ -118,41 +52,6 @@ partial class AutoPurchasePage
         if (paths.Count == 0) { return true; }   // 받긴 했다(모두 실패해도 — 안내는 위에서 했다)
         AddScanPathsAndOpen(paths);
         return true;
-    }
-
-    /// <summary>붙여넣은 사진을 증빙용 이미지 파일로 놓는다. 같은 날 같은 사진을 두 번 붙여넣어도 파일은 한 벌이다(파일명이 내용 해시).</summary>
-    internal static string SavePastedImage(Image image)
-    {
-        byte[] bytes;
-        using (var buffer = new MemoryStream())
-        {
-            image.Save(buffer, ImageFormat.Png);
-            bytes = buffer.ToArray();
-        }
-        // The name is the date plus the first 16 hex characters of the SHA-256 of the PNG bytes.
-        // The same picture pasted twice on one day maps to one file, while on another day it gets
-        // a new file.
-        string path = Path.Combine(PasteDir, $"붙여넣기_{DateTime.Now:yyyyMMdd}_{Convert.ToHexString(SHA256.HashData(bytes))[..16]}.png");
-        if (!File.Exists(path))
-        {
-            // A fresh GUID per call keeps two concurrent saves from sharing a temp file. Writing
-            // to the temp first means the final name never holds a partly written file.
-            string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            try
-            {
-                File.WriteAllBytes(temp, bytes);
-                // overwrite: a racing writer can only have produced the same bytes, since the name
-                // is the hash.
-                File.Move(temp, path, overwrite: true);
-            }
-            finally
-            {
-                // After a successful move the temp is gone, so this only removes leftovers from a
-                // failed write or move.
-                if (File.Exists(temp)) { File.Delete(temp); }   // 쓰다 만 임시 파일을 남기지 않는다
-            }
-        }
-        return path;
     }
 
     /// <summary>넣은 증빙 파일을 배치 이름으로 목록에 올리고, 방금 넣은 것 가운데 가장 새 것을 목록에서 고른다.
@@ -201,12 +100,6 @@ partial class AutoPurchasePage
         Walk(this);
     }
 
-    private static void OnScanDragEnter(object? sender, DragEventArgs e)
-    {
-        // The copy effect is shown only when file paths are present.
-        e.Effect = ScanFilesIn(e.Data).Count > 0 ? DragDropEffects.Copy : DragDropEffects.None;
-    }
-
     /// <summary>
     /// async void because it is an event handler; the catch keeps exceptions from escaping to the
     /// message loop.
@@ -217,9 +110,6 @@ partial class AutoPurchasePage
         try { await PasteScanAsync(e.Data, true); }
         catch (Exception ex) { Notice("끌어다 놓은 파일을 넣지 못했습니다: " + ex.Message, UiTheme.Warning); }
     }
-
-    /// <summary>테스트용 — 붙여넣기와 같은 일을 한다.</summary>
-    internal Task<bool> PasteScanForTest(IDataObject data, bool explicitClick) => PasteScanAsync(data, explicitClick);
     internal long? CurrentScanIdForTest => _current?.Id;
     /// <summary>목록 트리에서 그 항목 줄에 보이는 이름(테스트). 없으면 빈 글자.</summary>
     internal string TreeLabelForTest(long id)
@@ -251,35 +141,6 @@ partial class AutoPurchasePage
     private long CurrentPosSupplierCode()
     {
         return _selectedSupplierId > 0 && _db.GetPosPartnerMap().TryGetValue(_selectedSupplierId, out long code) ? code : 0;
-    }
-
-    /// <summary>맞춰 보기를 낼 수 있는지 — 현재 명세서가 있고 PDA 묶음 스캔이 아니며 포스 연동이 켜져 설정돼 있을 때.</summary>
-    private bool PdaMatchApplies()
-    {
-        return _current != null && !HhtBatches.IsHhtScan(_current) && PosSettings.IsEnabled(_db) && PosSettings.IsConfigured(_db);
-    }
-
-    /// <summary>맞춰 보기 띠를 다시 그린다 — 무거운 읽기(포스)는 백그라운드에서 하고 글만 UI에서 바꾼다.</summary>
-    private void RefreshPdaBanner()
-    {
-        // Each refresh takes a new token and passes it along with the read, so a result can be
-        // matched to the refresh that started it.
-        int token = ++_pdaToken;
-        // Hidden first, so any early return below leaves the banner hidden.
-        _pdaBanner.Visible = false;
-        if (!PdaMatchApplies()) { return; }
-        long code = CurrentPosSupplierCode();
-        if (code <= 0) { return; }
-        var day = PosPdaInbox.DayOf(_date.Value);
-        if (PdaReadSyncForTest)
-        {
-            ShowPdaGroups(token, PosPdaInbox.ReadGroups(_db, code, day));
-            return;
-        }
-        // With TaskScheduler.Default the continuation runs on a pool thread, not the UI thread,
-        // and it receives faulted reads too.
-        Task.Run(() => PosPdaInbox.ReadGroups(_db, code, day))
-            .ContinueWith(read => OnPdaGroupsRead(token, read), TaskScheduler.Default);
     }
 
     /// <summary>맞춰 볼 명세서 행들 — 새 줄·뺀 줄·이름 없는 줄·수량 0·부대비용 줄은 빼고, 포스 상품코드와 바코드를 함께 싣는다.</summary>
@@ -475,36 +336,6 @@ partial class AutoPurchasePage
             }
         }
         ClosePdaMatchedBatches(txId);
-    }
-
-    /// <summary>맞춰 본 PDA 묶음(입고·반품 두 벌)을 저장됨으로 닫고, 딸린 스캔도 저장완료로 돌린다.</summary>
-    private void ClosePdaMatchedBatches(long txId)
-    {
-        PdaGroup? group = _pdaMatchedGroup;
-        if (group == null) { return; }
-        // Cleared before the loop, so a later save never closes the same group again, even if this
-        // loop throws.
-        _pdaMatchedGroup = null;
-        // A matched group can have two batches, one for receipts and one for returns, each with
-        // its own key.
-        foreach (bool isReturn in new[] { false, true })
-        {
-            HhtBatchRow? batch = _db.GetHhtBatchByKey(PosPdaImport.KeyOf(group, isReturn));
-            // Batches already saved keep the transaction they were saved with.
-            if (batch != null && batch.Status != "saved")
-            {
-                _db.MarkHhtBatchSaved(batch.Id, txId);
-                if (batch.ScanId > 0)
-                {
-                    AutoScanItem? scan = _db.GetAutoScanItem(batch.ScanId);
-                    if (scan != null)
-                    {
-                        _db.SaveAutoScanItem(scan with { Status = "저장완료" });
-                        _db.MarkTelegramInboxProcessed(Path.GetFileName(scan.ImagePath), "명세서와 맞춰 저장");
-                    }
-                }
-            }
-        }
     }
 
     private void ImportPosPdaInBackground()

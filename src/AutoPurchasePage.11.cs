@@ -15,95 +15,6 @@ namespace JalvaTec;
 
 internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
 {
-    // 수량 칸의 "×배수" 입력이나 입수 배수의 수량을 박스 수량으로 풀어 쓰고, 금액은 명세서 그대로 둡니다.
-    private bool TryPackEdit(DataGridViewRow row, object? before)
-    {
-        // Lines whose name counts as a charge are never converted.
-        if (ReceiptCharges.IsChargeName(Str(row, "Name")))
-        {
-            return false;
-        }
-        var text = Convert.ToString(row.Cells["Qty"].Value) ?? "";
-        var pack = PackOf(row);
-        var amount = UiHelpers.DecimalFrom(row.Cells["Amount"].Value);
-        decimal qty, times;
-        var remember = true;
-        if (PurchasePack.TimesOf(text) is { } factor)
-        {
-            // With a factor, the base is the pack size when one is known, otherwise the quantity
-            // before this edit. For example, pack 12 with a factor of 3 gives 36, and no pack with
-            // a previous 5 and a factor of 2 gives 10.
-            qty = pack is { } direct ? direct.PackQty : UiHelpers.DecimalFrom(before);
-            // Without a usable base, the typed text is replaced by the previous number, and true
-            // is returned because the cell was rewritten.
-            if (qty <= 0)
-            {
-                row.Cells["Qty"].Value = UiHelpers.DecimalFrom(before);
-                return true;
-            }
-            // A missing amount is taken from the quantity before multiplying, times the current
-            // unit price. The total then stays what the slip billed, and only the unit price is
-            // recomputed against the larger quantity.
-            if (amount <= 0)
-            {
-                amount = PurchaseMath.LineAmount(qty, UiHelpers.DecimalFrom(row.Cells["UnitPrice"].Value));
-            }
-            qty *= factor;
-            times = factor;
-        }
-        else if (pack is { } founded)
-        {
-            qty = UiHelpers.DecimalFrom(text);
-            // A plain quantity is accepted only as a positive whole multiple of the pack size.
-            // Pack 10 with 30 gives 3 packs, and 25 is rejected.
-            if (qty <= 0 || qty % founded.PackQty != 0)
-            {
-                return false;
-            }
-            times = qty / founded.PackQty;
-            var stored = PurchasePack.Remembered(_db, PackPartnerId, PidOf(row));
-            // The pack count must agree with one of three sources: the pack's Away value, the
-            // count read from the Spec text, or the count stored for this supplier and product.
-            var matched = times == founded.Away || times == PurchasePack.FromSpec(Str(row, "Spec")) || times == stored;
-            // One pack counts only when the pack carries a note, and two or more count only when a
-            // source agrees. An ordinary quantity that merely happens to be a multiple is
-            // therefore not rewritten.
-            if (!(times == 1 && founded.Note.Length > 0) && !(times >= 2 && matched))
-            {
-                return false;
-            }
-            // In this branch, offering to remember the count follows the pack's own flag. A typed
-            // factor always offers it.
-            remember = founded.Remember;
-        }
-        else
-        {
-            return false;
-        }
-        row.Cells["Qty"].Value = qty;
-        // Only a positive amount drives a new unit price, so a line whose amount is still zero
-        // keeps its unit price.
-        if (amount > 0)
-        {
-            row.Cells["Amount"].Value = amount;
-            row.Cells["UnitPrice"].Value = PurchaseMath.UnitFromAmount(qty, amount);
-        }
-        if (pack is { } f)
-        {
-            // The summary is built only for two or more packs. Invariant formatting keeps "." as
-            // the separator and drops trailing zeros up to two decimals, e.g. "박스 12 × 3 = 36".
-            var box = times > 1
-                ? string.Create(CultureInfo.InvariantCulture, $"박스 {f.PackQty:0.##} × {times:0.##} = {qty:0.##}")
-                  + (remember ? string.Create(CultureInfo.InvariantCulture, $" · 저장하면 이 매입처에 입수 {times:0.##} 기억") : "") + " · 금액은 명세서 그대로"
-                : "";
-            // A "b" marker is added when the pack has Remember set, and an ",L" marker with the
-            // count when this edit offers remembering. Both are passed to PackCell along with the
-            // box size, Away and the summary.
-            var geometry = (f.Remember ? "b" : "") + (remember ? string.Create(CultureInfo.InvariantCulture, $",L{times}") : "");
-            row.Cells[PackColumn].Value = PackCell(f.PackQty, f.Away, box, geometry);
-        }
-        return true;
-    }
 
     /// <summary>
     /// Adds the pack note to the quantity cell's tooltip, on a new line after any existing text.
@@ -126,20 +37,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
     internal string PackNoteForTest(int rowIndex) => PackOf(_items.Rows[rowIndex])?.Note ?? "";
 
     internal void SetFoldChargesForTest(bool on) => _foldCharges.Checked = on;
-
-    /// <summary>
-    /// Each read creates the folder if it is missing, so callers can write into it straight away. A
-    /// test override replaces the default folder under the receipt directory.
-    /// </summary>
-    private static string PasteDir
-    {
-        get
-        {
-            var dir = PasteDirOverrideForTest ?? Path.Combine(AppPaths.ReceiptDir, "붙여넣기");
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-    }
 
     private Control[] CreatePasteImageControls()
     {
@@ -218,47 +115,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         return [paste, slip, hint];
     }
 
-    /// <summary>
-    /// 명세표 링크가 담긴 클립보드를 가져옵니다(#68) — 사진·AI 사용량 없이 검수함에 넣어요.
-    /// 링크가 아닌 내용은 false를 돌려 보통 붙여 넣기로 흘립니다.
-    /// </summary>
-    internal async Task<bool> TryImportSlipAsync(IDataObject? data)
-    {
-        string? text = null;
-        try
-        {
-            text = data?.GetDataPresent(DataFormats.UnicodeText) == true ? data.GetData(DataFormats.UnicodeText) as string : null;
-        }
-        catch (Exception)
-        {
-            // 읽을 수 없는 클립보드는 링크가 없는 것으로 봅니다.
-        }
-        return await TryImportSlipText(text);
-    }
-
-    /// <summary>
-    /// Returns false only when no link is found. Once a link is found it returns true whether or
-    /// not the import succeeds, with the outcome on the notice line. A positive scan id means an
-    /// item was created, so the tree is reloaded first and the new item can then be selected.
-    /// </summary>
-    internal async Task<bool> TryImportSlipText(string? text)
-    {
-        var link = SlipImport.Find(text);
-        if (link is null)
-        {
-            return false;
-        }
-        Notice("바로장부 명세표를 받아 오는 중…", UiTheme.TextFaint);
-        var (ok, message, scanId) = await SlipImport.ImportAsync(_db, link, "PC 붙여넣기");
-        Notice(message, ok ? UiTheme.Success : UiTheme.Warning);
-        if (scanId > 0)
-        {
-            RefreshTree();
-            SelectTreeItem(scanId);   // 받은 명세표로 바로 옮겨요
-        }
-        return true;
-    }
-
     /// <summary>질문 창 — 테스트는 대답을 SlipPromptForTest로 갈아 끼웁니다.</summary>
     private string SlipLinkPrompt()
     {
@@ -289,32 +145,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         _progress.ForeColor = color;
     }
 
-    // 다른 앱이 잡고 있는 클립보드는 비어 있는 것으로 봅니다.
-    private static IDataObject? SafeClipboard()
-    {
-        try
-        {
-            return Clipboard.GetDataObject();
-        }
-        catch (ExternalException)
-        {
-            return null;
-        }
-    }
-
-    /// <summary>
-    /// 클립보드·끌어다 놓기에 담긴 파일 중 스캔할 수 있는 확장자(대소문자 무시)의
-    /// 실제 파일 경로만 꺼냅니다.
-    /// </summary>
-    internal static List<string> ScanFilesIn(IDataObject? data)
-    {
-        if (data?.GetDataPresent(DataFormats.FileDrop) != true || data.GetData(DataFormats.FileDrop) is not string[] all)
-        {
-            return [];
-        }
-        return [.. all.Where(f => ScanFileExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()) && File.Exists(f))];
-    }
-
     /// <summary>붙여 넣을 사진이 클립보드에 있는지(명시 클릭은 텍스트가 함께 들어 있어도 허용).</summary>
     internal static bool HasScanImage(IDataObject? data, bool explicitClick)
     {
@@ -341,61 +171,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         {
             return null; // 원격 데스크톱 세션 등 잠긴 클립보드
         }
-    }
-
-    /// <summary>글을 고치는 중 — 이 칸에서 사진·표 붙여넣기를 가로채지 않습니다.</summary>
-    internal static bool IsTextEditing(Control? focused)
-    {
-        for (var current = focused; current is not null; current = current.Parent)
-        {
-            switch (current)
-            {
-                // 읽기전용 칸은 글을 쓰지 않으니 붙여넣기를 이 화면이 받습니다(#126).
-                case TextBoxBase { ReadOnly: false } or UpDownBase:
-                case ComboBox { DropDownStyle: not ComboBoxStyle.DropDownList }:
-                case DataGridView { IsCurrentCellInEditMode: true }:
-                    return true;
-            }
-        }
-        return false;
-    }
-
-    /// <summary>
-    /// Ctrl+V 자체를 처리합니다(#70).
-    /// 글을 고치는 중이면 손대지 않고(IsTextEditing), 텍스트가 명세표 링크면
-    /// 바로 검수함에 넣고, 사진·PDF 복사면 스캔 묶음으로 들여오고,
-    /// 표 안에서는 여러 칸 값을 붙여 넣어 줍니다.
-    /// </summary>
-    internal bool HandlePasteKey(Control? focused, IDataObject? data)
-    {
-        if (IsTextEditing(focused))
-        {
-            return false;
-        }
-        string? text = null;
-        try
-        {
-            text = data?.GetDataPresent(DataFormats.UnicodeText) == true ? data.GetData(DataFormats.UnicodeText) as string : null;
-        }
-        catch (Exception)
-        {
-            // 글을 읽지 못하면 사진·파일 붙여넣기만 살핍니다.
-        }
-        if (SlipImport.Find(text) is not null)
-        {
-            // The import is started without awaiting, so the key is reported as handled at once
-            // and the result appears on the notice line later.
-            TryImportSlipText(text);
-            return true;
-        }
-        if (ScanFilesIn(data).Count == 0 && !HasScanImage(data, explicitClick: false))
-        {
-            return text is { Length: > 0 } && IsInside(focused, _items) && PasteIntoCells(text) > 0;
-        }
-        // The scan import is likewise started and the key handled at once. Its wrapper reports any
-        // failure.
-        PasteScanGuardedAsync(data);
-        return true;
     }
 
     private static bool IsInside(Control? focused, Control target)
@@ -485,60 +260,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         return filled;
     }
 
-    /// <summary>Ctrl+V로 받은 사진·파일을 넣고, 실패하면 알림 줄에 보여요.</summary>
-    private async Task PasteScanGuardedAsync(IDataObject? data)
-    {
-        try { await PasteScanAsync(data, false); }
-        catch (Exception ex) { Notice("붙여넣은 사진을 넣지 못했습니다: " + ex.Message, UiTheme.Warning); }
-    }
-
-    /// <summary>
-    /// 붙여 넣은 스캔 입력(파일 묶음 또는 사진)을 묶음에 넣고 엽니다.
-    /// 파일은 스캔용으로 준비해 넣고, 사진은 PNG로 저장합니다. 배치명·촬영모드를 그대로 적용합니다.
-    /// </summary>
-    internal async Task<bool> PasteScanAsync(IDataObject? data, bool explicitClick)
-    {
-        var files = ScanFilesIn(data);
-        var paths = new List<string>();
-        if (files.Count > 0)
-        {
-            foreach (var file in files)
-            {
-                try
-                {
-                    // Each file is prepared separately. One that throws gets its own warning while
-                    // the rest carry on, and a null result is skipped without a message.
-                    var input = await PcScanDocument.PrepareAsync(this, file);
-                    if (input is not null)
-                    {
-                        paths.Add(input);
-                    }
-                }
-                catch (Exception)
-                {
-                    Notice($"{Path.GetFileName(file)}을 열지 못했습니다 — 20MB 이하의 정상 PDF·사진인지 확인해 주세요.", UiTheme.Warning);
-                }
-            }
-        }
-        else if (ScanImageIn(data, explicitClick) is { } image)
-        {
-            using (image)
-            {
-                paths.Add(SavePastedImage(image));
-            }
-        }
-        else
-        {
-            return false;   // 넣을 사진·파일이 없습니다
-        }
-        if (paths.Count == 0)
-        {
-            return true; // 열 수 있는 파일이 없었습니다 — 알림은 위에서 했어요.
-        }
-        AddScanPathsAndOpen(paths);
-        return true;
-    }
-
     internal static string SavePastedImage(Image image)
     {
         byte[] png;
@@ -572,79 +293,12 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         return path;
     }
 
-    private void AddScanPathsAndOpen(List<string> paths)
-    {
-        // An empty batch name becomes the current month, day and time and is written back to the
-        // box, so later pastes join the same batch.
-        var batch = _batchName.Text.Trim();
-        if (batch.Length == 0)
-        {
-            batch = $"배치 {DateTime.Now:MM-dd HH:mm}";
-            _batchName.Text = batch;
-        }
-        // Photo mode selects the "produce" tag. When AddFilePaths reports nothing added, nothing
-        // is selected.
-        if (AddFilePaths(paths, batch, _photoMode.Checked ? "produce" : "").Item1 == 0) return;
-        // 새로 넣은 스캔을 경로로 찾아 바로 보여 줘요(#45).
-        var last = new HashSet<string>(paths, StringComparer.OrdinalIgnoreCase);
-        var item = _db.GetAutoScanItems("purchase", DateTime.Today.AddMonths(-3), DateTime.Today.AddDays(1))
-            .Where(x => last.Contains(x.ImagePath)).OrderByDescending(x => x.Id).FirstOrDefault();
-        if (item is not null)
-        {
-            SelectTreeItem(item.Id);
-        }
-    }
-
-    /// <summary>
-    /// 화면의 모든 컨트롤에 파일 끌어다 놓기를 겁니다 — 텍스트 상자와
-    /// 이미 끌어다 놓기를 받는 컨트롤은 뺍니다.
-    /// </summary>
-    private void WireScanDrop()
-    {
-        void Wire(Control c)
-        {
-            if (c is TextBoxBase || c.AllowDrop) return;
-            c.AllowDrop = true;
-            c.DragEnter += OnScanDragEnter;
-            c.DragDrop += OnScanDragDrop;
-        }
-        void Walk(Control root)
-        {
-            Wire(root);
-            foreach (Control child in root.Controls) Walk(child);
-        }
-        Walk(this);
-    }
-
     /// <summary>
     /// Shows the copy cursor only when the drag carries at least one scannable file.
     /// </summary>
     private static void OnScanDragEnter(object? sender, DragEventArgs e)
         => e.Effect = ScanFilesIn(e.Data).Count > 0 ? DragDropEffects.Copy : DragDropEffects.None;
 
-    /// <summary>
-    /// This is an async void handler, so exceptions are caught here. A drop is treated like an
-    /// explicit click.
-    /// </summary>
-    private async void OnScanDragDrop(object? sender, DragEventArgs e)
-    {
-        try { await PasteScanAsync(e.Data, true); }
-        catch (Exception ex) { Notice("끌어다 놓은 파일을 넣지 못했습니다: " + ex.Message, UiTheme.Warning); }
-    }
-
     /// <summary>테스트용 — 붙여넣기 경로를 그대로 부릅니다.</summary>
     internal Task<bool> PasteScanForTest(IDataObject? data, bool explicitClick) => PasteScanAsync(data, explicitClick);
-
-    internal long? CurrentScanIdForTest => _current?.Id;
-    /// <summary>
-    /// Searches two levels, group nodes and their children, and returns an empty string when no
-    /// node carries that scan id.
-    /// </summary>
-    internal string TreeLabelForTest(long id)
-        => _tree.Nodes.Cast<TreeNode>().SelectMany(g => g.Nodes.Cast<TreeNode>())
-            .FirstOrDefault(n => n.Tag is AutoScanItem item && item.Id == id)?.Text ?? "";
-    /// <summary>
-    /// Empty while the banner is hidden.
-    /// </summary>
-    internal string PdaBannerForTest => _pdaBanner.Visible ? _pdaText.Text : "";
 }

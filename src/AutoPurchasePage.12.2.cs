@@ -215,13 +215,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
     // 来单人 | 日期 | 粘贴文本 拼成的当前状态键
     private string SnapshotKey() => $"{_partner.Text}|{_date.Value:yyyy-MM-dd}|{_pasteText.Text}";
 
-    private void AddTextColumn(string name, string header, int width, bool visible = false)
-    {
-        var col = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = width, Visible = visible };
-        // Columns are added hidden unless visible is passed.
-        _items.Columns.Add(col);
-    }
-
     // 不横向滚动、不可折叠的平铺树
     private sealed class FlatListTree : TreeView
     {

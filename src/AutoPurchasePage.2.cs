@@ -177,48 +177,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
                 }
     }
 
-    // ================================================================ 품목 참조 (ItemSuggest.cs)
-
-    /// <summary>content_grid의 상품명 한칸 콤보가 묶는 후보 — 최근 쓴 것이며, 같은 이름 아래의
-    /// 규격[·단위]별 행을 펼쳐 여러 개가 들어 있다. 직접 입력은 품번이 없고 명세서가 보내는
-    /// 단가 제안을 실어 나른다(docs/item_memory.md).</summary>
-    private void BuildItemCands()
-    {
-        List<Product> prods = _db.GetProducts();
-        // Indexes every product, including inactive ones, by id, so a row's bound ProductId can be
-        // checked later in ResolveEditedProduct.
-        _productById = prods.ToDictionary(p => p.Id);
-        _groupBadges = ProductGroupHierarchy.Analyze(prods);
-        // 라이브 입력이 없으면 입력 중인 텍스트로 찾는다 — 금액 합계처럼 리드로우에서 부르는 경로는 텍스트도 비어 있다.
-        _candPartnerId = _selectedSupplierId > 0 ? _selectedSupplierId
-            : (PartnerEntryFilter.FindActiveByName(_supplierCache, _partner.Text.Trim())?.Id ?? 0);
-        var freq = _db.GetRecentPartnerProductFrequency(TransactionKind.Purchase, _candPartnerId);
-        // Per-supplier last prices are loaded only for a known supplier. Rows without a product
-        // are dropped, and the first row returned for each product is kept.
-        var partnerRecent = _candPartnerId > 0
-            ? _db.GetPartnerRecentProductPrices(_candPartnerId, TransactionKind.Purchase)
-                .Where(r => r.ProductId > 0)
-                .GroupBy(r => r.ProductId)
-                .ToDictionary(g => g.Key, g => g.First())
-            : new Dictionary<long, PartnerPrice>();
-        var lastPurchases = _db.GetRecentPurchaseDates();          // 최근 3년 매입 날짜
-        // 자기 매입일이 없는 품목만 같은 품목군의 매입일을 쓴다.
-        var groupPurchases = ProductGroupConversion.BuildGroupLastDates(prods, lastPurchases);
-        // Candidates come only from products allowed for new entry. The group purchase date is
-        // filled only when the product has no purchase date of its own, and the role defaults to
-        // None for products the group analysis did not list.
-        _cands = ProductEntryFilter.ForNewEntry(prods).Select(p =>
-            new ItemSuggest.Cand(p.Id, p.Code, p.Name, p.Origin, p.Spec, p.Unit,
-                p.DefaultSalePrice, p.DefaultPurchasePrice,
-                freq.GetValueOrDefault(p.Id),
-                p.Grade,
-                lastPurchases.TryGetValue(p.Id, out var d) ? d as DateTime? : null,
-                !lastPurchases.ContainsKey(p.Id) && groupPurchases.TryGetValue(p.Id, out var gd) ? gd as DateTime? : null,
-                partnerRecent.TryGetValue(p.Id, out var pr) ? pr.UpdatedAt : null,
-                partnerRecent.TryGetValue(p.Id, out var pu) ? pu.UnitPrice : 0m,
-                _groupBadges.TryGetValue(p.Id, out var badgeInfo) ? badgeInfo.Role : ProductGroupRole.None)).ToList();
-    }
-
     /// <summary>품목의 규격을 줄에 넣는다. 줄에 규격이 비어 있으면 그대로 채우고, 이미 다른 규격이
     /// 적혀 있으면(치수처럼 보이지 않고 등급 칸이 비어 있을 때) 그 값을 등급 칸으로 옮긴 뒤 품목 규격을 넣는다.</summary>
     internal static void ApplyProductSpec(DataGridViewRow row, string productSpec)
@@ -245,164 +203,10 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         row.Cells["Spec"].Value = spec;
     }
 
-    /// <summary>규격이 치수·용량 같은 측정값으로 보이는지.</summary>
-    internal static bool LooksLikeMeasure(string spec) => MeasureRe.IsMatch(spec);
-
-    /// <summary>콤보드롭에서 직접 골랐을 때 — 쓰는 사람의 판단이라 수정=신규가 아님.
-    /// 단가가 비어 있으면 품목군의 더 새로운 매입 단가 → 이 매입처의 마지막 단가 →
-    /// 품목의 마지막 매입 단가 → 기본 매입 단가 → 마지막 판매 단가 순으로 채운다.</summary>
-    private void OnPickItemCand(int rowIndex, ItemSuggest.Cand cand)
-    {
-        var row = _items.Rows[rowIndex];
-        _editedRows.Remove(row);                               // 후보 선택은 명시적 지정 — 수정 취급 해제
-        // Marks the row as chosen from a candidate; a later rename of this row is then remembered
-        // in _renamedFromProduct.
-        _userPickedRows.Add(row);
-        _renamedFromProduct.Remove(row);                       // 진짜 후보 선택 — 다른 이력의 이름 덮어쓰기 권유 근거를 비운다
-        row.Cells["ProductId"].Value = cand.ProductId;
-        row.Cells["Code"].Value = cand.Code;
-        row.Cells["Name"].Value = cand.Name;
-        ApplyProductSpec(row, cand.Spec);
-        row.Cells["MatchBy"].Value = "user";                   // pick = 쓰는 사람의 판단 — 단가번호 할당 트리거
-        MarkHuman(row, "Name");                                // 품목 — 보강이 다시 채우지 않음(사람 우선)
-        ApplyRowDefaults(row);                                 // 수량이 비어 있으면 1
-        // Fills a price only when the cell holds none, so a price already typed or read from the
-        // invoice is kept.
-        if (UiHelpers.DecimalFrom(row.Cells["UnitPrice"].Value) == 0)
-        {
-            // 같은 이름·규격의 다른 품번 행에 이 거래처가 더 최근에 낸 단가가 있으면 그것을 따른다
-            // — 품목등록에서 이 장의 거래처 코드를 복붙해 품번을 새 행으로 갈라 쓰는 경우,
-            // 새 행은 세대이력이 비어 있어 매번 같은 입력을 다시 쳐야 했다.
-            long pickSupId = _selectedSupplierId > 0 ? _selectedSupplierId
-                : (PartnerEntryFilter.FindActiveByName(_db.GetPartners(PartnerKind.Supplier), _partner.Text.Trim())?.Id ?? 0);
-            // The first non-null source wins: the group's newer purchase price, then this
-            // supplier's last price, then the item's last purchase price. After that comes the
-            // default purchase price if it is above zero, and otherwise the last sale price or 0.
-            decimal price = _db.GetGroupNewerPurchasePrice(cand.ProductId, cand.Name, stockPrice: false)
-                ?? (pickSupId > 0 ? _db.GetPartnerItemLastPrice(pickSupId, cand.ProductId, cand.Name, TransactionKind.Purchase) : null)
-                ?? _db.GetItemLastPrice(cand.ProductId, cand.Name, TransactionKind.Purchase)
-                ?? (cand.PurchasePrice > 0 ? cand.PurchasePrice : _db.GetItemLastPrice(cand.ProductId, cand.Name, TransactionKind.Sale) ?? 0m);
-            if (price > 0) row.Cells["UnitPrice"].Value = price;
-        }
-        // 수량이 비어 있으면 ApplyRowDefaults가 1을 채우고, 팩단가 줄이면 금액도 곧바로 잡힌다.
-        row.Cells["Amount"].Value = PurchaseMath.LineAmount(
-            UiHelpers.DecimalFrom(row.Cells["Qty"].Value),
-            UiHelpers.DecimalFrom(row.Cells["UnitPrice"].Value),
-            UiHelpers.DecimalFrom(row.Cells["Amount"].Value));
-        // The commission row is updated before the recolor and the total so both see the new
-        // product and amount.
-        RefreshCommissionRow(row);
-        RecolorRow(row);
-        UpdateTotal();
-    }
-
-    /// <summary>셀 수정을 제자리에서 판단 — 베끼기 붙여넣기도 같은 길이다.
-    /// 이름이 지금 품목 이름과 같으면 그대로 둔다. 이름이 품목 하나와 확실히 맞으면 그 후보를 고른 것과 같게 하고,
-    /// 아니면 품번 바인딩을 풀어 새 품목으로 보고 editedRows로 묶어 AI 덮어쓰기를 막는다.</summary>
-    private void ResolveEditedProduct(DataGridViewRow row)
-    {
-        string name = (Convert.ToString(row.Cells["Name"].Value) ?? "").Trim();
-        long currentProductId = Convert.ToInt64(UiHelpers.DecimalFrom(row.Cells["ProductId"].Value));
-        // 로드해 둔 품목을 고치면 기존 품번은 처음 선택한 채 묶는다 —
-        // 다른 규격 이력이 한 품목으로 합쳐지는 상황을 막고, 저장할 때 이름을 그 품목 이름으로 맞춘다.
-        if (_productById.TryGetValue(currentProductId, out Product currentProduct)
-            && currentProduct.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
-        {
-            return;
-        }
-        // Matches by name and spec only, with no unit and no preferred id, against products
-        // allowed for new entry.
-        var (matched, how, score) = MatchProductEx(ProductEntryFilter.ForNewEntry(_productById.Values),
-            name, Convert.ToString(row.Cells["Spec"].Value) ?? "",
-            "");
-        // A fuzzy match, or a product missing from the candidate list, is not treated as a pick.
-        ItemSuggest.Cand matchedCand = matched == null || how == "fuzzy" ? null
-            : _cands.FirstOrDefault(x => x.ProductId == matched.Id);   // 유사 일치는 후보 선택만큼 확실하진 않다
-        if (matchedCand != null) OnPickItemCand(row.Index, matchedCand);
-        else
-        {
-            // 이름이 품목 테이블에 없으면 이 줄은 새 품목이다 — 이전에 품번을 쓰고 있었어도
-            // 품번 바인딩이 그대로 남으면 TrySave가 옛 이름을 되살려 새 이름으로 저장을 거부한다.
-            if (name.Length == 0)
-            {
-                _renamedFromProduct.Remove(row);   // 이름을 지우면 건드린 게 아니다
-                _lastEditedVariantField.Remove(row);
-            }
-            else if (currentProduct != null && _userPickedRows.Contains(row))
-            {
-                _renamedFromProduct[row] = currentProduct;   // 후보에서 고른 줄을 이름으로 바꿨다 — 이전 이력 이름으로 되돌릴지 묻는 근거
-                _lastEditedVariantField[row] = "Name";
-            }
-            // Unbinding clears ProductId and Code, so the row is saved as a new product under the
-            // typed name.
-            row.Cells["ProductId"].Value = 0;
-            row.Cells["Code"].Value = "";
-            row.Cells["MatchBy"].Value = "user";               // rename = 사람 — 단가번호 할당 트리거
-            // The row is marked as edited so later AI filling leaves it alone.
-            _editedRows.Add(row);
-        }
-    }
-
     /// <summary>이름이 같은 품목이 여럿일 때 찍힌 품번으로 정한다(SalesPage.MatchProduct 포팅으로 축약).
     /// 이름 단독은 편집값 추적으로 지목한 ID를 우선한다 — 다른 품목까지 묶으면 단가 기억과 저장에서 섞인다.</summary>
     private static Product MatchProduct(IEnumerable<Product> source, string name, string spec, string unit, long preferredId = 0)
         => MatchProductEx(source, name, spec, unit, preferredId).product;
-
-    /// <summary>MatchProduct와 판정 경로(how)를 함께 낸다: exact=이름 기준 고유 일치,
-    /// fuzzy=유사 어근 일치, ""=일치 없음 또는 모호. 묶음 명세서 제목 추론의 근거로 쓴다.
-    /// 유사 어근(COSMOS→COMOS 같은 영문·약칭/전체 차이)은 유사도 0.75 이상인 후보가 하나이거나,
-    /// 1위가 2위보다 0.05 이상 앞설 때만 묶는다.</summary>
-    private static (Product product, string how, double score) MatchProductEx(IEnumerable<Product> source, string name, string spec, string unit, long preferredId = 0)
-    {
-        // Tries these steps in order: a preferred id, a name with spec and unit, the single
-        // same-name product with a spec, a unique name, and finally a fuzzy name. Any step that
-        // finds it ambiguous returns no match.
-        var products = source.ToList();
-        name = name.Trim(); spec = spec.Trim(); unit = unit.Trim();
-        var byName = products.Where(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
-        if (preferredId > 0)
-        {
-            var preferred = products.FirstOrDefault(x => x.Id == preferredId);
-            // 같은 이름의 품목이 여럿이어도 모두 009 계열 신규품목이면 지목한 품번을 쓴다
-            // — 규격·단위가 주어졌으면 그것도 맞아야 한다.
-            if (preferred != null && (byName.Count == 0 || byName.Any(x => x.Id == preferredId)
-                || byName.All(x => x.Category is "신규" or "신규품목" && x.Code.StartsWith("009", StringComparison.Ordinal)))
-                && (spec.Length == 0 || preferred.Spec.Equals(spec, StringComparison.OrdinalIgnoreCase))
-                && (unit.Length == 0 || preferred.Unit.Equals(unit, StringComparison.OrdinalIgnoreCase)))
-                return (preferred, "alias", 1);
-        }
-        // This branch runs only when a spec or unit was given; with both empty, matching is by
-        // name alone further down.
-        if (spec.Length > 0 || unit.Length > 0)
-        {
-            var exact = byName.Where(x => (spec.Length == 0 || x.Spec.Equals(spec, StringComparison.OrdinalIgnoreCase))
-                                       && (unit.Length == 0 || x.Unit.Equals(unit, StringComparison.OrdinalIgnoreCase))).Take(2).ToList();
-            // Take(2) is enough to tell one match from more than one.
-            if (exact.Count == 1) return (exact[0], "exact", 1);
-            // 같은 이름에 규격 다른 카탈로그가 따로(+W12 220V-50Hz / +W12 220V-60Hz)가 되어
-            // 팩단가 품목의 규격 없는 명세서가 어느 쪽에도 정하지 못하던 경우 —
-            // 그 이름이 규격 있는 행'만' 있을 때는 기존 품목 재사용을 우선해(이름+규격이 정체성) 묶는다.
-            // 같은 이름의 규격 없는 행이 이미 있으면 그 모호성은 사람이 정하도록 건드리지 않는다.
-            if (exact.Count == 0 && byName.Count == 1 && spec.Length > 0 && !LooksLikeMeasure(spec)
-                && byName[0].Spec.Trim().Length > 0
-                && (unit.Length == 0 || byName[0].Unit.Equals(unit, StringComparison.OrdinalIgnoreCase)))
-                return (byName[0], "exact", 1);
-            // The name matched but spec or unit did not, so the fuzzy step is skipped.
-            if (byName.Count > 0) return (null, "", 0);               // 이름은 맞는데 규격·단위만 다름 — 자동으로 묶지 않는다
-        }
-        if (byName.Count == 1) return (byName[0], "exact", 1);
-        if (byName.Count > 1) return (null, "", 0);                    // 이름이 같은 품목이 여럿이면 정하지 않는다
-        // 유사 어근 일치 — 동점·근소한 차이로 여럿이면 묶지 않는다.
-        // ProductSize.Conflicts: 같은 브랜드·색 안에서 숫자(mm 등)가 다르면 다른 품목으로 보고 떼어 놓는다 — 유사도 임계값보다 이쪽을 먼저 본다.
-        var similar = products.Where(x => !ProductSize.Conflicts(name, spec, x))
-            .Select(x => (p: x, score: GeminiScanService.NameSimilarity(name, x.Name)))
-            .Where(x => x.score >= 0.75).OrderByDescending(x => x.score).Take(2).ToList();
-        // Both 0.90 alone and 0.90 against 0.80 (a gap of 0.10) give a match, but 0.82 against
-        // 0.80 (a gap of 0.02) gives none.
-        if (similar.Count != 1 && !(similar.Count == 2 && similar[0].score - similar[1].score >= 0.05))
-            return (null, "", 0);
-        return (similar[0].p, "fuzzy", similar[0].score);
-    }
 
     /// <summary>명세서 품번표에 적힌 품번이 기존 품목의 품번과 일치하고 이름도(공백을 빼고) 같으면 그 품목(I-03).
     /// 같은 이름·규격의 품목(=한팩단가 등)이 여럿일 때 이름만으로는 정할 수 없으므로 품번을 근거로 쓴다.
@@ -426,10 +230,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
     internal static long MatchByOwnCodeForTest(IEnumerable<Product> products, string code, string name)
         => MatchByOwnCode(products, code, name)?.Id ?? 0;
 
-    /// <summary>테스트 전용: 실제 매칭 경로(규격 있는 품목 승계 포함).</summary>
-    internal static long MatchProductIdForTest(IEnumerable<Product> products, string name, string spec, string unit, long preferredId = 0)
-        => MatchProduct(products, name, spec, unit, preferredId)?.Id ?? 0;
-
     /// <summary>이름이 같고 규격·단위가 겹치는(비었거나 같은) 사용 중 품목이 둘 이상이면 모호하다.</summary>
     private static bool IsAmbiguousProductMatch(IEnumerable<Product> products, string name, string spec, string unit)
     {
@@ -442,10 +242,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             .Take(2).Count() > 1;
     }
 
-    /// <summary>테스트 전용 — 이름이 같고 규격·단위가 겹치는 품목이 여럿이면 묶지 않는다.</summary>
-    internal static bool IsAmbiguousProductMatchForTest(IEnumerable<Product> products, string name, string spec, string unit)
-        => IsAmbiguousProductMatch(products, name, spec, unit);
-
     /// <summary>테스트 전용: 품목 후보를 다시 만들고 그 품번 목록을 낸다.</summary>
     internal List<long> ItemCandIdsForTest()
     {
@@ -453,11 +249,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         BuildItemCands();
         return _cands.Select(c => c.ProductId).ToList();
     }
-
-    /// <summary>품목 셀 편집이 완료되고 IME가 비활성 상태인지 — 테스트용 상태 재현 수단이다.
-    /// Windows 키보드 입력과 HWND 기반 입력기 판정을 순수 테스트에서 그대로 실행하지 않으므로
-    /// 직접 입력 가능 상태를 검증 가능한 형태로 노출한다.</summary>
-    internal bool NameImeReadyForTest => _autoComplete?.NameImeReadyForTest ?? false;
 
     private void MoveToQtyAfterPick(int rowIndex)
     {
@@ -477,9 +268,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             _items.Rows[i].Cells["No"].Value = i + 1;
     }
 
-    /// <summary>화면 바코드 스캔.</summary>
-    internal GridBarcodeScan Scan { get; private set; }
-
     private int AddOneBlankRow()
     {
         // ProductId 같은 바인딩 셀을 먼저 채워 두지 않으면 품목 칸 값 대입 시 알림 주황 경고가 뜬다.
@@ -494,46 +282,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         // Rows without a name are left alone, so a blank row never gets quantity 1.
         if (string.IsNullOrWhiteSpace(Convert.ToString(row.Cells["Name"].Value))) return;   // 빈 시드 줄은 건드리지 않음
         if (string.IsNullOrWhiteSpace(Convert.ToString(row.Cells["Qty"].Value))) row.Cells["Qty"].Value = 1;
-    }
-
-    // ================================================================ 매입처 검색 (HeaderPanel.cs)
-
-    private void PickPartner()
-    {
-        // The using statement disposes the dialog when the method returns, on both the OK and the
-        // cancel path.
-        using var dlg = new PartnerSearchDialog(_db, PartnerKind.Supplier);
-        if (dlg.ShowDialog(this) != DialogResult.OK || dlg.Selected == null) return;
-        // Reloads suppliers so one created inside the dialog is in the cache used by later
-        // lookups.
-        _supplierCache = _db.GetPartners(PartnerKind.Supplier);
-        SelectSupplier(dlg.Selected);
-    }
-
-    private void SearchSupplier(bool focusFirst = false)   // 동기 폴백 — 테스트 경로가 쓴다
-    {
-        var keyword = _partnerSearch.Text.Trim();
-        // An empty keyword clears the match row and shows no hint text.
-        if (keyword.Length == 0) { ShowSupplierMatches(new List<Partner>(), null); return; }
-        var matches = FindSuppliers(keyword);
-        // 못 찾으면 매입처를 다시 받아 새로 등록한 곳이 바로 잡히게 한다.
-        if (matches.Count == 0) { _supplierCache = _db.GetPartners(PartnerKind.Supplier); matches = FindSuppliers(keyword); }
-        // 0건이면 왜 비었는지도 함께 밝힌다.
-        ShowSupplierMatches(matches, matches.Count == 0 ? ExplainSupplierMiss(keyword) : null, focusFirst);
-    }
-
-    /// <summary>검색어로 매입처가 안 잡힐 때 이유를 설명하는 문구.
-    /// 1) 같은 이름이 사용중지로 등록돼 있으면 그 사실, 2) 매출처에만 있으면 그 사실,
-    /// 3) 그 어느 것도 아니면 신규 등록을 안내한다.</summary>
-    internal string ExplainSupplierMiss(string keyword)
-    {
-        // Checks run in this order: an inactive supplier, then an active sales-only partner, then
-        // no match at all. Each uses a case-insensitive substring match.
-        if (_supplierCache.Any(x => !x.IsActive && x.Name.Contains(keyword, StringComparison.OrdinalIgnoreCase)))
-            return $"'{keyword}' 매입처는 사용 중지 상태입니다 — [3.매입처 관리]에서 다시 켤 수 있습니다";
-        if (_db.GetPartners(PartnerKind.Store).Any(x => x.IsActive && x.Name.Contains(keyword, StringComparison.OrdinalIgnoreCase)))
-            return $"'{keyword}' 은(는) 매출처로만 등록돼 있습니다 — 매입처로도 쓰려면 [＋ 신규 매입처]로 만들어 주세요";
-        return $"'{keyword}' 로 찾은 매입처가 없습니다 — [＋ 신규 매입처]로 만들어 주세요";
     }
 
     /// <summary>사용 중인 매입처에서 검색어와 맞는 것을 최대 8건.</summary>

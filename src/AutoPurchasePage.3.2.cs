@@ -59,19 +59,9 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
 
     internal string PartnerTextForTest => _partner.Text;
 
-    internal bool PartnerBoxDisplayOnlyForTest =>
-        _partner.ReadOnly && !_partner.TabStop && !_partner.ShortcutsEnabled
-        && _partner.ImeMode == ImeMode.Disable && _partner.Cursor == Cursors.Hand;
-
     internal long SelectedSupplierIdForTest => _selectedSupplierId;
 
     internal void ClearPartnerForTest() => ClearSupplier();
-
-    internal void SearchPartnerForTest(string keyword)
-    {
-        _partnerSearch.Text = keyword;
-        SearchSupplier(createWhenMissing: false);
-    }
 
     internal int PartnerMatchCountForTest =>
         _partnerMatchRow.Controls.Cast<Control>().Count(x => x is Button);
@@ -80,19 +70,6 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
         (_partnerMatchRow.Controls.Cast<Control>().Where(x => x is Button).ElementAt(index) as Button)?.PerformClick();
 
     internal bool SaveManualForTest() => SaveAsPurchase();
-
-    /// <summary>
-    /// An empty grid yields 0 rather than throwing.
-    /// </summary>
-    internal long FirstRowProductIdForTest => _items.Rows.Count == 0 ? 0 : Convert.ToInt64(UiHelpers.DecimalFrom(_items.Rows[0].Cells["ProductId"].Value));
-
-    internal string FirstRowNameForTest => _items.Rows.Count == 0 ? "" : (Convert.ToString(_items.Rows[0].Cells["Name"].Value) ?? "").Trim();
-
-    internal decimal FirstRowQtyForTest => _items.Rows.Count == 0 ? 0 : UiHelpers.DecimalFrom(_items.Rows[0].Cells["Qty"].Value);
-
-    internal decimal FirstRowPriceForTest => _items.Rows.Count == 0 ? 0 : UiHelpers.DecimalFrom(_items.Rows[0].Cells["UnitPrice"].Value);
-
-    internal string FirstRowBarcodeForTest => _items.Rows.Count == 0 ? "" : (Convert.ToString(_items.Rows[0].Cells["Barcode"].Value) ?? "").Trim();
 
     internal void LoadScanForTest(long scanId)
     {
@@ -110,70 +87,18 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
 
     internal int AllRowCountForTest => _items.Rows.Count;
 
-    /// <summary>
-    /// Rows whose Name is null or only whitespace count as blank. The new-row placeholder is
-    /// included.
-    /// </summary>
-    internal int BlankRowCountForTest =>
-        _items.Rows.Cast<DataGridViewRow>().Count(r => (Convert.ToString(r.Cells["Name"].Value) ?? "").Trim().Length == 0);
-
-    internal int MergeScanForTest(AutoScanItem scan)
-    {
-        var appended = AppendScanLines(scan);
-        _merged.Add(scan);
-        // The total is recalculated after lines are appended, so the total state matches the
-        // merged rows.
-        UpdateTotal();
-        return appended;
-    }
-
     internal int MergedCountForTest => _merged.Count;
 
     internal void SaveCurrentForTest() => SaveCurrent();
     internal int PendingSheetCountForTest => _pendingSheets.Count;   // 분리 장부 남은 분
-    internal List<(string name, long productId, decimal amount)> RowsForTest() =>
-        _items.Rows.Cast<DataGridViewRow>()
-              .Where(r => !r.IsNewRow && (Convert.ToString(r.Cells["Name"].Value) ?? "").Trim().Length > 0)
-              .Select(r => ((Convert.ToString(r.Cells["Name"].Value) ?? "").Trim(), Convert.ToInt64(UiHelpers.DecimalFrom(r.Cells["ProductId"].Value)), UiHelpers.DecimalFrom(r.Cells["Amount"].Value)))
-              .ToList();
-    internal List<(string parent, string child, Color color, bool bold, bool expanded)> TreeNodeStylesForTest() =>
-        _tree.Nodes.Cast<TreeNode>().SelectMany(p => p.Nodes.Cast<TreeNode>().Select(n => (p.Text, (n.Tag as AutoScanItem)?.Status ?? "", n.ForeColor, n.NodeFont?.Bold == true, p.IsExpanded))).ToList();
     internal long SelectedScanIdForTest => (_tree.SelectedNode?.Tag as AutoScanItem)?.Id ?? 0;
     internal int TreeSelectLoadsForTest { get; private set; }
     internal string TreeTopForTest => _tree.TopNode?.Text ?? "";                // 스크롤 자리
     internal string CheckBannerForTest => _checkBanner.Visible ? _checkBanner.Text : "";   // 교차 점검 경고 배지
 
-    internal List<(string date, string child)> TreeLabelsForTest() =>
-        _tree.Nodes.Cast<TreeNode>().SelectMany(p => p.Nodes.Cast<TreeNode>().Select(n => (p.Text, n.Text))).ToList();
-
-    internal void SelectScanForTest(long scanId)
-    {
-        RefreshTree();
-        foreach (TreeNode date in _tree.Nodes)
-        foreach (TreeNode node in date.Nodes)
-            if (node.Tag is AutoScanItem a && a.Id == scanId)
-            {
-                var before = TreeSelectLoadsForTest;
-                _tree.SelectedNode = node;
-                // Selecting the node that is already selected raises no select event. The
-                // unchanged load counter detects this case, and the node is then loaded directly.
-                if (TreeSelectLoadsForTest == before) OnTreeSelect(node);  // 이미 선택된 행이면 직접 불러온다
-                return;
-            }
-    }
-
     internal int SheetIndexForTest => _sheetIndex;
 
     internal string SheetBannerForTest => _sheetBanner.Visible ? _sheetBanner.Text : "";
-
-    internal void PasteTextForTest(string text)
-    {
-        _pasteText.Text = text;
-        ApplyPastedText();
-    }
-
-    internal int ItemRowCountForTest =>
-        _items.Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow && !string.IsNullOrWhiteSpace(Convert.ToString(r.Cells["Name"].Value)));
 
     internal string ItemCellForTest(int rowIndex, string column) =>
         Convert.ToString(_items.Rows[rowIndex].Cells[column].Value) ?? "";
@@ -190,21 +115,10 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
     internal string ReviewStripTextForTest => _reviewFullText?.Length > 0 ? _reviewFullText!
         : string.Join(" ", _reviewItems.Controls.Cast<Control>().Select(c => c.Text));             // 전표 문제 사유 전체
     internal string ReviewStripShownForTest => string.Join(" ", _reviewItems.Controls.Cast<Control>().Select(c => c.Text));  // 칩 줄에 보이는 그대로
-
-    internal List<string> IssueCellsForTest() =>
-        CollectIssues().Select(i => $"{i.Row.Index}:{i.Column}:{i.Kind}").ToList();
     internal string GoToIssueForTest(bool forward)
     {
         GoToIssue(forward);
         return CurrentCellForTest;
-    }
-    internal string CurrentCellForTest
-    {
-        get
-        {
-            var c = _items.CurrentCell;
-            return c is null ? "" : $"{c.RowIndex}:{_items.Columns[c.ColumnIndex].Name}";
-        }
     }
     internal void SetCurrentCellForTest(int rowIndex, string column) =>
         SetCurrentCell(_items.Rows[rowIndex], column);
@@ -220,27 +134,14 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
         // no change.
         OnCellEdited(rowIndex, cell.ColumnIndex, !SameCellValue(before, value), before);
     }
-    internal Color CellBackForTest(int rowIndex, string column) => _items.Rows[rowIndex].Cells[column].Style.BackColor;
-    internal Color CellForeForTest(int rowIndex, string column) => _items.Rows[rowIndex].Cells[column].Style.ForeColor;
     internal bool RawVisibleForTest(int rowIndex) => RawVisibleFor(_items.Rows[rowIndex]);
     internal string RawDisplayForTest(int rowIndex) => Convert.ToString(_items.Rows[rowIndex].Cells["Raw"].FormattedValue) ?? "";
-    internal string FormattedCellForTest(int rowIndex, string column) => Convert.ToString(_items.Rows[rowIndex].Cells[column].FormattedValue) ?? "";
     internal ScanImageViewer ViewerForTest => _viewer;
     internal void ClickImageForTest(PointF norm) => OnImageClicked(norm);
     internal void RotateForTest(int degrees) => RotateImage(degrees);
     internal int RotationForTest => _rotation;
-    /// <summary>
-    /// Disposed chips are skipped so that removed matches are not reported.
-    /// </summary>
-    internal string PartnerChipTextForTest => string.Join(" | ", _partnerMatchRow.Controls.Cast<Control>().Where(c => !c.IsDisposed).Select(c => c.Text));
     internal string PartnerHintForTest => _partnerHint.Text;
-    internal void ClickPartnerChipForTest(string textPart) =>
-        _partnerMatchRow.Controls.Cast<Control>().OfType<Button>().FirstOrDefault(b => b.Text.Contains(textPart, StringComparison.Ordinal))?.PerformClick();
     internal long FindNextPendingIdForTest(long id) => FindNextPendingId(id);
-    internal List<long> ScanIdsInTreeOrderForTest() => ScanNodesInOrder().Select(n => ((AutoScanItem)n.Tag!).Id).ToList();
-
-    internal RectangleF? ScanBoxForTest(int rowIndex) =>
-        ScanChecks.TryDecodeBox(Str(_items.Rows[rowIndex], "Box"), out var b, out _) ? b : null;
     internal void KeyForTest(Keys keys)
     {
         var m = new Message();
@@ -318,13 +219,6 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
         });
     }
 
-    // 시험 경계: 좌측 트리 분할 상태
-    internal (int panel1, int panel1Min, bool collapsed) TreeSplitForTest()
-    {
-        var o = _outerSplit;
-        return o is null ? (0, 0, true) : (o.Panel1Collapsed ? 0 : o.Panel1.Width, o.Panel1MinSize, o.Panel1Collapsed);
-    }
-
     // 최소 폭을 잠시 풀고 거리를 맞춘 뒤 다시 건다 — 폭이 모자라면 손대지 않는다.
     private static void SetPanel1Width(SplitContainer? sc, int panel1, int min1, int min2)
     {
@@ -347,82 +241,5 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
         }
         catch (InvalidOperationException) { }   // 레이아웃 중 크기 재계산 실패
         catch (ArgumentException) { }           // 잘못된 SplitterDistance
-    }
-
-    // 아이콘 글꼴 — Segoe Fluent Icons가 없으면 Segoe MDL2 Assets로 대신한다.
-    static Font IconFont()
-    {
-        if (_iconFont is not null) return _iconFont;
-        var font = new Font("Segoe Fluent Icons", 12f);
-        // If the family is missing, the Font constructor substitutes another face, so a different
-        // Name means the icon font is absent.
-        if (!font.Name.Equals("Segoe Fluent Icons", StringComparison.OrdinalIgnoreCase))
-        {
-            font.Dispose();
-            font = new Font("Segoe MDL2 Assets", 12f);
-        }
-        // The font is cached statically and shared by every icon button, so it must not be
-        // disposed per button.
-        return _iconFont = font;
-    }
-
-    Button MakeIconButton(string glyph, string tip, bool symbolFont = true)
-    {
-        var button = new Button
-        {
-            Text = glyph,
-            Size = new Size(34, 27),
-            FlatStyle = FlatStyle.Flat,
-            BackColor = Color.FromArgb(241, 245, 249),
-            ForeColor = UiTheme.TextSecondary,
-            Font = symbolFont ? IconFont() : new Font("Segoe UI Symbol", 13f, FontStyle.Bold),
-            Cursor = Cursors.Hand,
-            Margin = new Padding(0, 0, 3, 3),
-            Padding = Padding.Empty,
-            UseMnemonic = false,
-            AccessibleName = tip.Split('—', '(')[0].Trim(),
-        };
-        button.FlatAppearance.BorderColor = UiTheme.Border;
-        // No tooltip is registered for an empty tip.
-        if (tip.Length > 0) _iconTips.SetToolTip(button, tip);
-        return button;
-    }
-
-    static Button MakeToolButton(string text, string tip)
-    {
-        var button = new StandardActionButton
-        {
-            Text = text,
-            Size = new Size(52, 26),
-            FlatStyle = FlatStyle.Flat,
-            BackColor = Color.FromArgb(241, 245, 249),
-            Font = ToolButtonFont,
-            Cursor = Cursors.Hand,
-            Margin = new Padding(0, 0, 3, 3),
-            Padding = Padding.Empty,
-        };
-        button.FlatAppearance.BorderColor = UiTheme.Border;
-        new HelpTip().SetToolTip(button, tip);
-        return button;
-    }
-
-    static Button MakeBottomButton(string text, Color bg)
-    {
-        var button = new StandardActionButton
-        {
-            Text = text,
-            Height = 30,
-            AutoSize = true,
-            MinimumSize = new Size(84, 30),
-            FlatStyle = FlatStyle.Flat,
-            BackColor = bg,
-            ForeColor = Color.White,
-            Font = new Font("맑은 고딕", 9.5f, FontStyle.Bold),
-            Cursor = Cursors.Hand,
-            Margin = new Padding(0, 3, 4, 0),
-            FlatAppearance = { BorderSize = 0 },
-        };
-        UiHelpers.ApplyButtonRole(button, bg);
-        return button;
     }
 }

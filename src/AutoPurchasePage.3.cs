@@ -140,14 +140,14 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
         if (hits.Count > 1)
         {
             // 여러 곳이 맞으면 후보만 보여 주고 고르게 한다.
-            ShowSupplierMatches(hits.Take(8).ToList(), null, found: false);
+            ShowSupplierMatches(hits.Take(8).ToList(), null, false);
             return;
         }
         // With no hit, the extracted name is left in the search box.
         _partnerSearch.Text = core;
         ShowSupplierMatches(new List<Partner>(),
             "'" + core + "' 로 찾은 매입처가 없습니다 — [＋ 신규 매입처]로 만들어 주세요",
-            found: false);
+            false);
     }
 
     /// <summary>＋ 신규 매입처 — ERP 등록창을 열고, 저장하면 그 매입처를 곧장 건다.</summary>
@@ -205,14 +205,14 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
         string name = (result?.PartnerName is { Length: > 0 } scanned ? scanned : _current.PartnerName).Trim();
         // The business number is prefilled only for a Valid or Unsupported verdict; any other
         // verdict, or no check at all, leaves it empty.
-        string biz = _scanBizNo is { Verdict: ScanChecks.BizNoVerdict.Valid or ScanChecks.BizNoVerdict.Unsupported }
+        string biz = _scanBizNo is { Verdict: ScanChecks.BizNoVerdict.NotFound }
             ? _scanBizNo.Formatted : "";
         if (name.Length == 0 && biz.Length == 0) return null;
         // Id 0 marks a record not yet saved. Phone and manager are never prefilled.
         return new Partner(Id: 0, Kind: PartnerKind.Supplier, Name: name, BusinessNumber: biz,
             Representative: (result?.Representative ?? "").Trim(), Phone: "",
-            Address: (result?.Address ?? "").Trim(), Manager: "", IsActive: true,
-            BizType: (result?.BizType ?? "").Trim(), BizItem: (result?.BizItem ?? "").Trim());
+            Address: (result?.Address ?? "").Trim(), Notes: "", IsActive: true,
+            BusinessType: (result?.BizType ?? "").Trim(), BusinessItem: (result?.BizItem ?? "").Trim());
     }
 
     /// <summary>표 전체 비우기 — 붙여넣은 글과 품목을 모두 지우고 붙여넣기 칸을 연다.</summary>
@@ -253,9 +253,6 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
         else _viewer.BringToFront();
     }
 
-    /// <summary>검증용 — 글·사진 자동 판별 없이 곧장 글을 품목으로 읽는다.</summary>
-    internal void PasteClipboardNow() => PasteFromClipboard();
-
     /// <summary>자동 인식 붙여넣기 — 전표 파일 → 사진 → 글.</summary>
     internal async Task PasteAnyAsync()
     {
@@ -268,8 +265,8 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
             if (await TryImportSlipAsync(data)) return;
             // allowScreenshot is false here, so only scan files or a scan-like image send this
             // paste down the image path.
-            bool screenshotCandidate = ScanFilesIn(data).Count > 0 || HasScanImage(data, allowScreenshot: false);
-            if (screenshotCandidate && await PasteScanAsync(data, fromUserAction: false)) return;
+            bool screenshotCandidate = ScanFilesIn(data).Count > 0 || HasScanImage(data, false);
+            if (screenshotCandidate && await PasteScanAsync(data, false)) return;
         }
         catch (Exception ex)
         {
@@ -502,94 +499,19 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
         }
     }
 
-    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
-    {
-        // Returning true marks a key as handled, so neither the base class nor the focused control
-        // sees it.
-        switch (keyData)
-        {
-            case Keys.F2: PickPartner(); return true;
-            case Keys.F3: CreatePartner(); return true;
-            case Keys.F5: SaveCurrent(); return true;
-            case Keys.F8: GoToIssue(straightToKeyIn: true); return true;
-            case Keys.Shift | Keys.F8: GoToIssue(straightToKeyIn: false); return true;
-            case Keys.F11: OpenStockAdjust(_items.CurrentRow); return true;
-            case Keys.Control | Keys.V:
-            {
-                // The control owning the focused handle is passed along. If HandlePasteKey
-                // declines, Ctrl+V falls through to the base class, so the control pastes
-                // normally.
-                Control? pasteOwner = Control.FromChildHandle(msg.HWnd);
-                if (HandlePasteKey(pasteOwner, SafeClipboard())) return true;
-                break;
-            }
-            case Keys.Control | Keys.PageDown: SelectAdjacentScan(1); return true;
-            case Keys.Control | Keys.PageUp: SelectAdjacentScan(-1); return true;
-
-            // 보기 확대/축소 — 사진 보기가 떠 있을 때만 받는다.
-            case Keys.Control | Keys.Add:
-            case Keys.Control | Keys.Oemplus:
-            case Keys.Control | Keys.Shift | Keys.Oemplus:
-                // Zoom keys are consumed only while the image viewer is visible; otherwise they
-                // reach the focused control.
-                if (_viewer.Visible) { _viewer.ZoomIn(); return true; }
-                break;
-            case Keys.Control | Keys.Subtract:
-            case Keys.Control | Keys.OemMinus:
-                if (_viewer.Visible) { _viewer.ZoomOut(); return true; }
-                break;
-            case Keys.Control | Keys.D0:
-            case Keys.Control | Keys.NumPad0:
-                if (_viewer.Visible) { _viewer.FitToWindow(); return true; }
-                break;
-        }
-
-        return base.ProcessCmdKey(ref msg, keyData);
-    }
-
-    /// <summary>검증용</summary>
-    internal void ClearPasteAndRowsForTest() => ClearPasteAndRows();
-
-    /// <summary>검증용: 이름으로 매입처를 고른다.</summary>
-    internal void SetPartnerForTest(string name)
-    {
-        // Uses an exact, case-sensitive name match in the cached list; no match changes nothing.
-        Partner? found = _supplierCache.FirstOrDefault(x => x.Name == name);
-        if (found != null) SelectSupplier(found);
-    }
-
-    /// <summary>검증용</summary>
-    internal string PartnerTextForTest => _partner.Text;
-
     /// <summary>검증용: 공급처 글상자가 그리기 전용으로 세팅됐는지.</summary>
     internal bool PartnerBoxDisplayOnlyForTest =>
         _partner.ReadOnly && !_partner.TabStop && !_partner.ShortcutsEnabled
         && _partner.ImeMode == ImeMode.Disable
         && _partner.Cursor == Cursors.Hand;
 
-    /// <summary>검증용: 공급처 선택 상태(저장 가드 표면).</summary>
-    internal long SelectedSupplierIdForTest => _selectedSupplierId;
-
-    /// <summary>검증용: 공급처 지움.</summary>
-    internal void ClearPartnerForTest() => ClearSupplier();
-
     /// <summary>검증용: 공급처 검색 타이핑.</summary>
     internal void SearchPartnerForTest(string keyword)
     {
         _partnerSearch.Text = keyword;
         // Candidate buttons are built with showEmpty false.
-        SearchSupplier(showEmpty: false);
+        SearchSupplier(false);
     }
-
-    /// <summary>검증용: 후보 단추 수.</summary>
-    internal int PartnerMatchCountForTest => _partnerMatchRow.Controls.Cast<Control>().Count(x => x is Button);
-
-    /// <summary>검증용: 후보 단추 누름.</summary>
-    internal void ClickPartnerMatchForTest(int index)
-        => (_partnerMatchRow.Controls.Cast<Control>().Where(x => x is Button).ElementAt(index) as Button)?.PerformClick();
-
-    /// <summary>검증용: 수동 매입 저장 직결.</summary>
-    internal bool SaveManualForTest() => SaveAsPurchase();
 
     /// <summary>검증용: 첫 행의 상품ID·품목·수량·단가·바코드.</summary>
     internal long FirstRowProductIdForTest =>
@@ -607,23 +529,6 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
     internal string FirstRowBarcodeForTest =>
         _items.Rows.Count == 0 ? "" : (Convert.ToString(_items.Rows[0].Cells["Barcode"].Value) ?? "").Trim();
 
-    /// <summary>검증용: 명세표 읽힘 한 건을 골라 불러온다.</summary>
-    internal void LoadScanForTest(long scanId)
-    {
-        // Only scans dated from yesterday through tomorrow are searched.
-        AutoScanItem? found = _db.GetAutoScanItems("purchase", DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1))
-            .FirstOrDefault(x => x.Id == scanId);
-        if (found != null)
-        {
-            _current = found;
-            LoadItems(found);
-            UpdateXdocReconcile(found);
-        }
-    }
-
-    /// <summary>검증용: 표의 전체 행 수.</summary>
-    internal int AllRowCountForTest => _items.Rows.Count;
-
     /// <summary>검증용: 내용이 비어 있는 행 수.</summary>
     internal int BlankRowCountForTest => _items.Rows.Cast<DataGridViewRow>()
         .Count(r => (Convert.ToString(r.Cells["Name"].Value) ?? "").Trim().Length == 0);
@@ -638,15 +543,6 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
         UpdateTotal();
         return n;
     }
-
-    /// <summary>검증용</summary>
-    internal int MergedCountForTest => _merged.Count;
-
-    /// <summary>검증용: 저장 단추 경로.</summary>
-    internal void SaveCurrentForTest() => SaveCurrent();
-
-    /// <summary>검증용: 붙여넣기로 받아들인 장수.</summary>
-    internal int PendingSheetCountForTest => _pendingSheets.Count;
 
     /// <summary>검증용: 이름이 있는 행의 품목·상품ID·금액.</summary>
     internal List<(string Name, long ProductId, decimal Amount)> RowsForTest()
@@ -672,18 +568,6 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
     }
 
     /// <summary>검증용</summary>
-    internal long SelectedScanIdForTest => (_tree.SelectedNode?.Tag as AutoScanItem)?.Id ?? 0;
-
-    /// <summary>검증용: 트리 선택마다 명세표를 읽는 횟수</summary>
-    internal int TreeSelectLoadsForTest { get; private set; }
-
-    /// <summary>검증용</summary>
-    internal string TreeTopForTest => _tree.TopNode?.Text ?? "";
-
-    /// <summary>검증용</summary>
-    internal string CheckBannerForTest => _checkBanner.Visible ? _checkBanner.Text : "";
-
-    /// <summary>검증용</summary>
     internal List<(string Parent, string Node)> TreeLabelsForTest()
     {
         return _tree.Nodes.Cast<TreeNode>()
@@ -705,12 +589,6 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
                 { int loads = TreeSelectLoadsForTest; _tree.SelectedNode = n; if (TreeSelectLoadsForTest == loads) OnTreeSelect(n); return; }
     }
 
-    /// <summary>검증용</summary>
-    internal int SheetIndexForTest => _sheetIndex;
-
-    /// <summary>검증용</summary>
-    internal string SheetBannerForTest => _sheetBanner.Visible ? _sheetBanner.Text : "";
-
     /// <summary>검증용: 글을 붙여넣기 칸에 넣고 품목으로 읽는다.</summary>
     internal void PasteTextForTest(string text)
     {
@@ -723,15 +601,4 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
     /// <summary>검증용</summary>
     internal int ItemRowCountForTest => _items.Rows.Cast<DataGridViewRow>()
         .Count(r => !r.IsNewRow && !string.IsNullOrWhiteSpace(Convert.ToString(r.Cells["Name"].Value)));
-
-    /// <summary>검증용</summary>
-    internal string ItemCellForTest(int rowIndex, string column)
-        => Convert.ToString(_items.Rows[rowIndex].Cells[column].Value) ?? "";
-
-    /// <summary>검증용</summary>
-    internal bool OfflineFlagForTest => _scanIsOffline;
-    /// <summary>검증용</summary>
-    internal bool OfflineBannerShownForTest => _offlineBanner.Visible;
-    /// <summary>검증용</summary>
-    internal string TotalTextForTest => _totalFull.Length > 0 ? _totalFull : _total.Text;
 }

@@ -215,17 +215,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         }
     }
 
-    private Button MakeSupplierButton(Partner supplier)
-    {
-        // Active suppliers that share a name also show their id and address so the chips can be
-        // told apart.
-        var button = MakeChipButton(_supplierCache.Count(p => p.IsActive && p.Name == supplier.Name) > 1 ? $"{supplier.Name} · 거래처 {supplier.Id} · {supplier.Address}" : supplier.Name,
-            Color.FromArgb(239, 246, 255), Color.FromArgb(30, 64, 175));
-        button.FlatAppearance.BorderColor = Color.FromArgb(147, 197, 253);
-        button.Click += (_, _) => SelectSupplier(supplier);
-        return button;
-    }
-
     private static Button MakeChipButton(string text, Color back, Color fore)
         => new StandardActionButton
         {
@@ -234,32 +223,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             Font = MatchButtonFont, Cursor = Cursors.Hand, Margin = new Padding(0, 0, 4, 0),
             FlatAppearance = { BorderColor = UiTheme.Border },
         };
-
-    private void ClearMatchRowControls()
-    {
-        // The hint label is taken off the row by Clear but kept out of the dispose list, because
-        // the field is reused after the row is rebuilt.
-        var old = _partnerMatchRow.Controls.Cast<Control>().Where(c => c != _partnerHint).ToList();
-        _partnerMatchRow.Controls.Clear();
-        if (old.Count == 0)
-        {
-            return;
-        }
-        // 클릭 이벤트 안에서 버튼이 자기 자신을 지우면 앱이 죽을 수 있어 다음 틱으로 미룬다.
-        if (IsHandleCreated && !IsDisposed)
-        {
-            BeginInvoke(() => old.ForEach(c => c.Dispose()));
-        }
-        else
-        {
-            old.ForEach(c => c.Dispose());
-        }
-    }
-
-    /// <summary>
-    /// A text order is recognised only by the .txt extension of its path.
-    /// </summary>
-    private static bool IsTextOrder(AutoScanItem item) => item.ImagePath.EndsWith(".txt", StringComparison.OrdinalIgnoreCase);
 
     // 스캔 건 사진의 실제 파일 위치
     private string? ResolveScanPath(AutoScanItem? item)
@@ -368,68 +331,8 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         catch (Exception) { return 0; }   // 손상된 PDF는 장별 보기를 넘어간다
     }
 
-    // 저장된 사진이 이미 세로로 이어 붙인 한 장짜리면 장별 보기를 켜지 않는다
-    private static bool LooksStitched(Image img, string pdfPath)
-    {
-        try
-        {
-            using var p1 = DocCabinet.RenderPdfPage(pdfPath, 0, 200);
-            var pageRatio = (double)p1.Height / Math.Max(1, p1.Width);
-            // Stitched means the image is over 1.6 times as tall, relative to width, as one PDF
-            // page. For a 1000x1400 page (1.4) the limit is 2.24, so a 1000x4200 image (4.2)
-            // counts as stitched. Max(1, …) keeps a zero width from dividing.
-            return (double)img.Height / Math.Max(1, img.Width) > pageRatio * 1.6;
-        }
-        catch (Exception) { return true; }   // 판단할 수 없으면 사진 그대로 보여 준다
-    }
-
-    private void ShowScanPage(int index)
-    {
-        if (_pagePdf is null || _current is null || index < 0 || index >= _pageCount)
-        {
-            return;
-        }
-        // Copied first because LoadImage on the first page resets _pagePdf and _pageCount, and the
-        // label below still needs the count.
-        var pdf = _pagePdf;
-        var count = _pageCount;
-        if (index == 0)
-        {
-            LoadImage(_current.ImagePath);
-        }
-        else
-        {
-            System.Drawing.Bitmap page;
-            try
-            {
-                page = DocCabinet.RenderPdfPage(pdf, index, 3200);
-            }
-            catch (Exception)
-            {
-                _viewer.PageLabel = $"{index + 1}장을 열지 못했습니다 · 영수증철 PDF로 확인해 주세요";
-                return;
-            }
-            _viewer.SetImage(page);
-            if (_rotation != 0)
-            {
-                _viewer.Rotation = _rotation;   // 돌려 둔 각도를 그대로 이어간다
-            }
-            _pagePdf = pdf;
-            _pageCount = count;
-            _pageButton.Visible = true;
-        }
-        _pageIndex = index;
-        _viewer.PageLabel = $"{index + 1}/{count}장 · 오른쪽 [다음 장]";
-        // Highlight boxes belong to the first page only, so they clear on other pages.
-        UpdateHighlight();
-        SyncZoomPopupIfOpen();
-    }
-
     internal int ScanPageCountForTest => _pageCount;
     internal int ScanPageIndexForTest => _pageIndex;
-
-    // 다음 장 단추를 누른 것과 같이 처리하는 테스트용 입구
-    internal void NextScanPageForTest() => _pageButton.PerformClick();
 
     private void RotateImage(int degrees)
     {
@@ -450,19 +353,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
     {
         _viewer.ShowHighlight = !_viewer.ShowHighlight;
         UpdateBoxToggle();
-    }
-
-    private void UpdateBoxToggle()
-    {
-        if (_boxToggle is null)
-        {
-            return;
-        }
-        _boxToggle.BackColor = _viewer.ShowHighlight ? Color.FromArgb(254, 243, 199) : Color.FromArgb(241, 245, 249);
-        _boxToggle.ForeColor = _viewer.ShowHighlight ? Color.FromArgb(146, 64, 14) : UiTheme.TextMuted;
-        _iconTips.SetToolTip(_boxToggle, _viewer.ShowHighlight
-            ? "위치 표시 켜짐 — 표에서 선택한 행이 사진의 어디인지 노란 띠로 보여 줍니다(누르면 끔)"
-            : "위치 표시 꺼짐 — 누르면 표에서 선택한 행을 사진에 노란 띠로 보여 줍니다");
     }
 
     // 표에서 고른 품목 행의 추출 상자를 사진 위에 표시(선택한 사진 건의 추출이 있을 때만)
@@ -502,75 +392,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         }
     }
 
-    // 사진 클릭 → 그 지점을 덮는 품목 행을 골라 둔다
-    private void OnImageClicked(PointF norm)
-    {
-        if (_current is null)
-        {
-            return;
-        }
-        // 섹션 헤더 행은 후보에서 뺀다
-        var candidates = new List<(int rowIndex, RectangleF rect)>();
-        foreach (DataGridViewRow r in _items.Rows)
-        {
-            // Rows whose Tag is true are section headers.
-            if (r.IsNewRow || r.Tag is bool h && h)
-            {
-                continue;
-            }
-            if (ScanChecks.TryDecodeBox(Str(r, "Box"), out var rect, out var scanId) && scanId == _current.Id)
-            {
-                candidates.Add((r.Index, rect));
-            }
-        }
-
-        var hit = ScanChecks.HitTest(candidates, norm);
-        if (hit >= 0)
-        {
-            SetCurrentCell(_items.Rows[hit], "Name");
-        }
-    }
-
-    // 현재 칸만 옮겨 둔다(편집 상자는 열지 않는다)
-    private void SetCurrentCell(DataGridViewRow row, string column)
-    {
-        try
-        {
-            // A cell still in edit mode is committed before the current cell moves.
-            if (_items.IsCurrentCellInEditMode)
-            {
-                _items.EndEdit();   // 편집 중이던 칸은 내려 둔다
-            }
-            // 숨은 칸이면 이름 칸으로 옮긴다
-            DataGridViewCell target = row.Cells[column];
-            if (!target.Visible)
-            {
-                target = row.Cells["Name"];
-            }
-            _items.CurrentCell = target;
-        }
-        catch (InvalidOperationException)
-        {
-        }
-        catch (ArgumentException)
-        {
-        }
-    }
-
-    // 열려 있는 크게 보기 창을 현재 건·강조에 맞춰 갈아 끼운다
-    private void SyncZoomPopupIfOpen()
-    {
-        var popup = _zoomPopup;
-        if (popup is null || popup.IsDisposed)
-        {
-            return;
-        }
-        var path = ResolveScanPath(_current) ?? _lastLoadedImagePath ?? _current?.ImagePath;
-        var title = _current?.PartnerName is { Length: > 0 } nm ? nm : _partner.Text;
-        ScanZoomForm.ShowOrUpdate(FindForm(), ref _zoomPopup, _viewer.Image, title, path,
-            _viewer.Rotation, _viewer.HighlightRect, _viewer.HighlightColor, OnImageClicked);
-    }
-
     private void OpenLargeViewer()
     {
         if (_viewer.Image is null)
@@ -587,34 +408,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             _viewer.Rotation, _viewer.HighlightRect, _viewer.HighlightColor, OnImageClicked, forceWindow: true);
     }
 
-    private void OpenImageExternal()
-    {
-        var path = ResolveScanPath(_current) ?? ResolveScanPath(_lastLoadedImagePath) ?? _lastLoadedImagePath;   // 디스크의 진짜 파일을 연다
-        if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
-        {
-            // UseShellExecute opens the file in the program associated with it.
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
-        }
-    }
-
-    private void CropCurrentImage()
-    {
-        var path = _current is null || IsTextOrder(_current) ? null : ResolveScanPath(_current);
-        if (_current is null || path is null)
-        {
-            MessageBox.Show(this, "사진이 있는 스캔 건을 왼쪽 목록에서 먼저 선택하세요.", "배경 잘라내기");
-            return;
-        }
-        // 진짜 디스크 파일을 넘긴다
-        using var dialog = new ReceiptCropDialog(path);
-        if (dialog.ShowDialog(this) == DialogResult.OK)
-        {
-            // Rotation is reset because the cropped file replaces what was being rotated.
-            _rotation = 0;
-            LoadImage(_current.ImagePath);
-        }
-    }
-
     /// <summary>
     /// This returns other text orders that finished scanning within 40 minutes of the image,
     /// nearest first. For an image at 10:00, orders at 09:30 and 10:35 come back in that order and
@@ -629,18 +422,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
                     Math.Abs((x.ScanDate - image.ScanDate).TotalMinutes) <= 40)   // 받은 시각이 40분 이내
         .OrderBy(x => Math.Abs((x.ScanDate - image.ScanDate).TotalMinutes))
         .ToList();
-
-    internal void AttachImageAsEvidence(AutoScanItem image, AutoScanItem target)
-    {
-        // The text order takes over the image path before the image's own item is deleted.
-        _db.SaveAutoScanItem(target with { ImagePath = image.ImagePath });
-        _db.DeleteAutoScanItem(image.Id);   // 텔레그램 대기열의 같은 사진도 처리완료로 표시
-        // The inbox entry is matched by file name alone.
-        _db.MarkTelegramInboxProcessed(Path.GetFileName(image.ImagePath), (target.PartnerName.Trim().Length > 0 ? target.PartnerName + " " : "") + "텍스트 매입의 증빙으로 첨부");
-        _pairBanner.Visible = false;   // 묶었으니 이 사진에는 더 띄우지 않는다
-        RefreshTree();
-        SelectTreeItem(target.Id);     // 사진이 텍스트 건으로 들어갔으니 그 건을 본다
-    }
 
     // 왼쪽 목록에서 id의 건을 찾아 고른다
     private bool SelectTreeItem(long id)
@@ -676,54 +457,5 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         var next = scanItems.Skip(idx + 1).FirstOrDefault(x => x.Status == "스캔완료" && x.Id != currentId)
             ?? scanItems.FirstOrDefault(x => x.Status == "스캔완료" && x.Id != currentId);
         return next?.Id ?? 0L;
-    }
-
-    // 목록의 이전·다음 스캔 건으로 옮긴다
-    private void SelectAdjacentScan(int delta)
-    {
-        var nodes = ScanNodesInOrder();
-        if (nodes.Count == 0)
-        {
-            return;
-        }
-        var cur = _tree.SelectedNode is { } sel ? nodes.IndexOf(sel) : -1;
-        // With nothing selected, forward starts at the first item and backward at the last. At
-        // either end the clamp leaves target equal to cur, so the selection stays put instead of
-        // wrapping.
-        var target = cur < 0 ? (delta > 0 ? 0 : nodes.Count - 1) : Math.Clamp(cur + delta, 0, nodes.Count - 1);
-        if (target == cur)
-        {
-            return;
-        }
-        nodes[target].Parent?.Expand();   // 접힌 칸에 숨지 않게
-        _tree.SelectedNode = nodes[target];
-        nodes[target].EnsureVisible();
-    }
-
-    private void UpdatePairBanner(AutoScanItem item)
-    {
-        // Cleared before the early returns so candidates from the previously viewed item never
-        // linger.
-        _pairCandidates = [];
-        if (IsTextOrder(item) || item.Status == "저장완료" || TradeLink.IsXdocScan(item))
-        {
-            _pairBanner.Visible = false;
-            return;
-        }
-
-        // The range runs one day either side of the scan date, so the 40-minute window can cross
-        // midnight: an image at 00:10 still finds a text order received at 23:50 the day before.
-        _pairCandidates = PairCandidates(_db.GetAutoScanItems("purchase", item.ScanDate.Date.AddDays(-1), item.ScanDate.Date.AddDays(1)), item);
-        if (_pairCandidates.Count == 0)
-        {
-            _pairBanner.Visible = false;
-            return;
-        }
-
-        var candidate = _pairCandidates[0];
-        _pairText.Text = $"💡 이 사진, {candidate.ScanDate:HH:mm}에 받은 " +
-                         (candidate.PartnerName.Trim().Length > 0 ? $"'{candidate.PartnerName}' " : "") +
-                         "텍스트 매입의 영수증 같습니다.";
-        _pairBanner.Visible = true;
     }
 }

@@ -9,23 +9,10 @@ namespace JalvaTec;
 /// </summary>
 internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
 {
-    /// <summary>Last verdict behind the save-blocked/banner text (test only).</summary>
-    internal ScanChecks.TotalVerdict TotalVerdictForTest => _lastTotalVerdict;
-
-    internal string ReviewStripTextForTest => _reviewFullText.Length > 0 ? _reviewFullText : string.Join(" ", _reviewItems.Controls.Cast<Control>().Select(c => c.Text));
-
-    internal string ReviewStripShownForTest => string.Join(" ", _reviewItems.Controls.Cast<Control>().Select(c => c.Text));
 
     internal List<string> IssueCellsForTest()
     {
         return CollectIssues().Select(i => $"{i.Row.Index}:{i.Column}:{i.Kind}").ToList();
-    }
-
-    /// <summary>실제 오류 이동을 같은 논리로 실행합니다. Runs the real issue cursor.</summary>
-    internal string GoToIssueForTest(bool forward)
-    {
-        GoToIssue(forward);
-        return CurrentCellForTest;
     }
 
     internal string CurrentCellForTest
@@ -37,45 +24,19 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         }
     }
 
-    internal void SetCurrentCellForTest(int rowIndex, string column) =>
-        SetCurrentCell(_items.Rows[rowIndex], column);
-
-    internal string ExplainTextForTest => _explain.Text;
-
-    internal void EditCellForTest(int rowIndex, string column, object? value)
-    {
-        DataGridViewCell cell = _items.Rows[rowIndex].Cells[column];
-        object? oldValue = cell.Value;
-        cell.Value = value;
-        OnCellEdited(rowIndex, cell.ColumnIndex, !SameCellValue(oldValue, value), oldValue);
-    }
-
     /// <summary>셀에 칠해진 색. The painted colours of a cell.</summary>
     internal Color CellBackForTest(int rowIndex, string column) =>
         _items.Rows[rowIndex].Cells[column].Style.BackColor;
     internal Color CellForeForTest(int rowIndex, string column) =>
         _items.Rows[rowIndex].Cells[column].Style.ForeColor;
 
-    /// <summary>원본 글자 표시 여부와 표시 값.</summary>
-    internal bool RawVisibleForTest(int rowIndex) => RawVisibleFor(_items.Rows[rowIndex]);
-    internal string RawDisplayForTest(int rowIndex) => Convert.ToString(_items.Rows[rowIndex].Cells["Raw"].FormattedValue) ?? "";
-
     /// <summary>검증 근거의 표시 값. Displayed value for test.</summary>
     internal string FormattedCellForTest(int rowIndex, string column) =>
         Convert.ToString(_items.Rows[rowIndex].Cells[column].FormattedValue) ?? "";
 
-    internal ScanImageViewer ViewerForTest => _viewer;
-
-    internal void ClickImageForTest(PointF norm) => OnImageClicked(norm);
-
-    internal void RotateForTest(int degrees) => RotateImage(degrees);
-    internal int RotationForTest => _rotation;
-
     /// <summary>검증 프로필 묶음 창 표시값. Match-profile chip text for test.</summary>
     internal string PartnerChipTextForTest =>
         string.Join(" | ", _partnerMatchRow.Controls.Cast<Control>().Where(c => !c.IsDisposed).Select(c => c.Text));
-
-    internal string PartnerHintForTest => _partnerHint.Text;
 
     /// <summary>글자를 포함한 거래처 칩을 누릅니다. Clicks the chip whose text contains the given part.</summary>
     internal void ClickPartnerChipForTest(string textPart)
@@ -83,8 +44,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         Button? b = _partnerMatchRow.Controls.Cast<Control>().OfType<Button>().FirstOrDefault(x => x.Text.Contains(textPart, StringComparison.Ordinal));
         b?.PerformClick();
     }
-
-    internal long FindNextPendingIdForTest(long id) => FindNextPendingId(id);
 
     internal List<long> ScanIdsInTreeOrderForTest() =>
         ScanNodesInOrder().Select(n => ((AutoScanItem)n.Tag!).Id).ToList();
@@ -96,102 +55,12 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         return box;
     }
 
-    internal void KeyForTest(Keys keys)
-    {
-        Message msg = default;
-        ProcessCmdKey(ref msg, keys);
-    }
-
-    internal bool OpenNextAfterSaveForTest => _openNextAfterSave.Checked;
-
-    internal void SetOpenNextAfterSaveForTest(bool on) => _openNextAfterSave.Checked = on;
-
-    internal SplitContainer? ImageSplitForTest => _imageSplit;
-
-    internal DataGridView ItemsGridForTest => _items;
-
-    internal List<string> SortedConfidenceForTest()
-    {
-        _items.Sort(_items.Columns["Confidence"], System.ComponentModel.ListSortDirection.Descending);
-        return _items.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells["Confidence"].FormattedValue) ?? "").ToList();
-    }
-
-    private void SaveManual() => SaveCurrent();
-
-    protected override void OnLoad(EventArgs e)
-    {
-        base.OnLoad(e);
-        ScheduleSplitInit();
-    }
-
-    protected override void OnSizeChanged(EventArgs e)
-    {
-        base.OnSizeChanged(e);
-        ScheduleSplitInit();
-    }
-
-    private void ScheduleSplitInit()
-    {
-        if (_splitReady || !IsHandleCreated || Width < 600)
-            return;
-        _splitReady = true;
-        BeginInvoke(new Action(() =>
-        {
-            SplitContainer? outer = _outerSplit;
-            if (outer is not null)
-            {
-                outer.Panel1Collapsed = false;
-                int min = outer.LogicalToDeviceUnits(TreeMinWidth);
-                int width = SplitStore.HasSaved("AutoPurchase.tree")
-                    ? Math.Max(outer.SplitterDistance, min)
-                    : outer.LogicalToDeviceUnits(ScreenMode.IsCompact ? 190 : 250);
-                SetPanel1Width(outer, width, min, outer.LogicalToDeviceUnits(340));
-            }
-
-            SplitContainer? inner = _innerSplit;
-            if (inner is not null && SplitStore.HasSaved("AutoPurchase.recent") && !inner.Panel2Collapsed
-                && inner.Width > 600 && inner.Panel2.Width < inner.LogicalToDeviceUnits(150))
-            {
-                SetPanel1Width(inner, inner.Width - (ScreenMode.IsCompact ? 300 : Math.Max(296, (_recent?.PreferredInlineWidth ?? 290) + 6)), 360, 150);
-            }
-
-            if (_innerSplit is not null && !SplitStore.HasSaved("AutoPurchase.recent"))
-            {
-                int recentWidth = ScreenMode.IsCompact ? 300 : Math.Max(296, (_recent?.PreferredInlineWidth ?? 290) + 6);
-                SetPanel1Width(_innerSplit, _innerSplit.Width - recentWidth, 360, 150);
-            }
-        }));
-    }
-
     internal (int, int, bool) TreeSplitForTest()
     {
         SplitContainer? outer = _outerSplit;
         if (outer is null)
             return (0, 0, true);
         return (outer.Panel1Collapsed ? 0 : outer.Panel1.Width, outer.Panel1MinSize, outer.Panel1Collapsed);
-    }
-
-    private static void SetPanel1Width(SplitContainer? sc, int panel1, int min1, int min2)
-    {
-        if (sc is null)
-            return;
-        try
-        {
-            sc.Panel1MinSize = 0;
-            sc.Panel2MinSize = 0;
-            int total = sc.Width;
-            if (total <= min1 + min2 + sc.SplitterWidth + 4)
-                return;
-            sc.SplitterDistance = Math.Max(min1, Math.Min(panel1, total - min2 - sc.SplitterWidth));
-            sc.Panel1MinSize = min1;
-            sc.Panel2MinSize = min2;
-        }
-        catch (InvalidOperationException)
-        {
-        }
-        catch (ArgumentException)
-        {
-        }
     }
 
     private static Font IconFont()
@@ -445,34 +314,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             if (col is not null)
                 GridLayoutKit.SetProgramVisible(col, DefaultItemsColumnVisible(name));
         }
-    }
-
-    private bool HasCommissionVendors()
-    {
-        try
-        {
-            return _hasCommissionVendors ??= _db.GetCommissionVendors(true).Count > 0;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    private bool AnyRowValue(string column)
-    {
-        return _items.Rows.Cast<DataGridViewRow>().Any(r =>
-        {
-            if (r.IsNewRow)
-                return false;
-            object? value = r.Cells[column].Value;
-            if (value is null or DBNull)
-                return false;
-            if (value is decimal d)
-                return d != 0m;
-            string text = (Convert.ToString(value) ?? "").Trim();
-            return text.Length > 0 && text != "0";
-        });
     }
 
     private bool DefaultItemsColumnVisible(string name)

@@ -79,11 +79,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         return added;
     }
 
-    private void MarkDuplicateGuard()
-    {
-        RenumberItems();
-    }
-
     /// <summary>
     /// 확정 때 고친 칸 수를 누적해 저장 한 건당 평균 수정 칸 수를 보여 줍니다.
     /// </summary>
@@ -101,15 +96,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         double avg = runCount > 0 ? (double)cellsAcc / runCount : 0;
         _progress.Text = $"확정 완료 — 이번 {cells}칸 수정 · 평균 {avg:0.0}칸/건 (누적 {runCount}건)";
         _progress.ForeColor = avg <= 2 ? UiTheme.Success : UiTheme.Warning;
-    }
-
-    private bool Confirm(string title, string text)
-    {
-        // In test mode, a missing ConfirmForTest delegate counts as Yes.
-        if (SuppressMessagesForTest) return ConfirmForTest?.Invoke(title) ?? true;
-        // No is the default button, so pressing Enter does not confirm.
-        return MessageBox.Show(this, text, title, MessageBoxButtons.YesNo, MessageBoxIcon.Warning,
-            MessageBoxDefaultButton.Button2) == DialogResult.Yes;
     }
 
     /// <summary>

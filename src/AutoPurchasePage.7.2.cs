@@ -82,46 +82,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
                                             archived, Path.GetFileName(imagePath), txId, ""));
     }
 
-    private ReceiptFile? FindCompanionPdfReceipt(string imagePath)
-    {
-        // A PDF is never its own companion.
-        if (string.IsNullOrWhiteSpace(imagePath) || imagePath.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) return null;
-        var pdf = Path.ChangeExtension(imagePath, ".pdf");
-        return File.Exists(pdf) ? _db.FindReceiptFileByPath(pdf) : null;
-    }
-
-    private void DeleteCurrent()
-    {
-        if (_current is null)
-        {
-            MessageBox.Show(this, "휴지통으로 보낼 스캔 건을 선택하세요.", "휴지통으로");
-            return;
-        }
-        // Saved scans are deleted outright instead of being trashed, so they cannot be restored
-        // from the trash.
-        if (_current.Status == "저장완료")
-        {
-            if (MessageBox.Show(this,
-                    "저장완료된 스캔 기록을 목록에서 삭제할까요?\n" + Path.GetFileName(_current.ImagePath)
-                    + "\n(이미 저장한 전표는 원장에 그대로 남습니다.)",
-                    "기록 삭제", MessageBoxButtons.YesNo) != DialogResult.Yes)
-                return;
-            _db.DeleteAutoScanItem(_current.Id);
-        }
-        else
-        {
-            if (MessageBox.Show(this,
-                    "선택한 스캔 건을 휴지통으로 보낼까요?\n" + Path.GetFileName(_current.ImagePath)
-                    + "\n\n매출·매입 원장에는 영향이 없고, 30일 안에 [휴지통]에서 복원할 수 있습니다.",
-                    "휴지통으로", MessageBoxButtons.YesNo) != DialogResult.Yes)
-                return;
-            // 이미지 파일은 바로 지우지 않는다 — 휴지통에서 복원하면 그대로 쓰인다.
-            _db.TrashAutoScanItems(new[] { _current });
-        }
-        ClearCurrentScan();
-        RefreshTree();
-    }
-
     /// <summary>스캔 사진이 명함이었을 때 — 명함철로 옮기고 스캔 목록에서 뺀다(사진도 명함 사진으로 쓴다).</summary>
     private void MoveCurrentToCard()
     {
@@ -224,14 +184,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         // The remembered checks are dropped before RefreshTree rebuilds the list.
         _checkedScanIds.Clear();
         RefreshTree();
-    }
-
-    /// <summary>통합 검수용 — 왼쪽 스캔 목록에서 조건에 맞는 건의 체크 칸을 켠다(체크 흐름 자체를 검수한다).</summary>
-    internal void CheckScansForTest(Func<AutoScanItem, bool> pick)
-    {
-        foreach (TreeNode node in _tree.Nodes)
-            foreach (TreeNode child in node.Nodes)
-                if (child.Tag is AutoScanItem it && pick(it)) child.Checked = true;
     }
 
     /// <summary>통합 검수용 — 매입처 묶음 칸 체크(안의 건이 모두 들어온다). 들어온 건 수를 돌려준다.</summary>
@@ -365,87 +317,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             }
         }
         return false;
-    }
-
-    /// <summary>PDA 매입 건의 줄을 PDA가 보낸 품목에 맞추고, 확인할 것을 경고 줄에 적는다.</summary>
-    private void ApplyHhtView(AutoScanItem item)
-    {
-        if (!HhtBatches.IsHhtScan(item)) return;
-        HhtBatchRow? batch = _db.GetHhtBatch(HhtBatches.BatchIdOf(item));
-        if (batch is null) return;
-        var lines = HhtBatches.LinesOf(batch);
-        // When _productById is filled, byId is that same dictionary. The item added further down
-        // is therefore written into the page's own product cache, not into a copy.
-        var byId = _productById.Count > 0 ? _productById : _db.GetProducts().ToDictionary(p => p.Id);
-
-        // Grid rows and PDA lines are paired by position. Only rows of this scan that have a name
-        // take part, and any rows or lines beyond the shorter list are left alone.
-        var rows = _items.Rows.Cast<DataGridViewRow>()
-            .Where(r => !r.IsNewRow && ScanIdOf(r) == item.Id && Str(r, "Name").Length > 0).ToList();
-        int priceMoved = 0;   // 판매가가 바로장부 것과 다른 줄(메모에 함께 적었다)
-        for (int i = 0; i < rows.Count && i < lines.Count; i++)
-        {
-            DataGridViewRow row = rows[i];
-            HhtLine line = lines[i];
-            // A product ID sent by the PDA overrides whatever the row had been matched to before.
-            if (line.GoodsId > 0 && byId.TryGetValue(line.GoodsId, out Product p) && PidOf(row) != p.Id)
-            {
-                row.Cells["ProductId"].Value = p.Id;
-                row.Cells["Code"].Value = p.Code;
-                row.Cells["Name"].Value = p.Name;
-                row.Cells["MatchBy"].Value = "exact";
-            }
-            // 미등록 바코드 — 포스 상품에서 그 바코드의 품목을 새로 만들어 이어 준다. 못 만들면 그대로 남긴다.
-            if (PidOf(row) <= 0 && line.GoodsId <= 0 && line.Barcode.Length >= 4)
-            {
-                long made = PosProductImport.CreateForBarcode(_db, line.Barcode, _posCacheForHht ??= PosProductImport.PosCache(_db));
-                if (made > 0)
-                {
-                    Product? p2 = _db.GetProduct(made);
-                    if (p2 is not null)
-                    {
-                        row.Cells["ProductId"].Value = p2.Id;
-                        row.Cells["Code"].Value = p2.Code;
-                        row.Cells["Name"].Value = p2.Name;
-                        row.Cells["MatchBy"].Value = "exact";
-                        row.Cells["Memo"].Value = string.Join(" · ",
-                            new[] { Str(row, "Memo"), "포스 상품으로 새 품목" }.Where(s => s.Length > 0));
-                        byId[p2.Id] = p2;                    // 같은 바코드 뒤 줄도 이 품목으로 잡힌다
-                    }
-                }
-            }
-            // PDA 판매가가 지금 판매가와 다르면 메모에 적는다.
-            if (line.SalePrice is decimal sp && sp > 0 && PidOf(row) > 0
-                && byId.TryGetValue(PidOf(row), out Product cur) && cur.DefaultSalePrice != sp)
-            {
-                row.Cells["Memo"].Value = string.Join(" · ",
-                    new[] { Str(row, "Memo"), $"PDA 판매가 {UiHelpers.Money(sp)}원(지금 {UiHelpers.Money(cur.DefaultSalePrice)}원)" }
-                        .Where(s => s.Length > 0));
-                priceMoved++;    // 대조 문구에 함께 적는다
-            }
-            RecolorRow(row);                                // 칸 값을 바꿨으니 여기서 다시 칠한다
-            // The tooltip is set only on rows still unmatched. line.Unknown chooses between the
-            // unregistered-barcode text and the not-found text.
-            if (PidOf(row) <= 0)
-                row.Cells["Name"].ToolTipText = line.Unknown
-                    ? "미등록 바코드 " + line.Barcode + " — 품목을 고르거나 품목명을 넣어 주세요. 저장하면 바코드를 그 품목에 이어 둡니다."
-                    : "바로장부 품목에서 찾지 못했습니다 — 품목을 선택해 주세요.";
-        }
-
-        var parts = new List<string> { (batch.Mode == "R"
-            ? $"↩ PDA 반품 묶음 #{batch.Id} · {batch.DeviceName} · {batch.ReceivedAt:MM-dd HH:mm} — 표에는 플러스로 보이고 [저장]하면 마이너스(반품)로 들어갑니다."
-            : $"📟 PDA 매입 묶음 #{batch.Id} · {batch.DeviceName} · {batch.ReceivedAt:MM-dd HH:mm} — 영수증과 맞춰 본 뒤 [저장]하세요.") };
-        if (batch.SupplierId <= 0)
-            parts.Add("⚠ PDA가 보낸 매입처 '" + (batch.SupplierName.Length > 0 ? batch.SupplierName : "없음")
-                      + "'를 바로장부에서 찾지 못했습니다 — 위에서 매입처를 선택해 주세요.");
-        int noMatch = rows.Count(r => PidOf(r) <= 0);
-        if (noMatch > 0) parts.Add($"⚠ 품목을 못 찾은 줄 {noMatch}개(노란 줄, 미등록 바코드) — 품목을 고르거나 품목명을 넣어 주세요.");
-        // Flags is a comma-separated list, and only the exact token "date" triggers this warning.
-        if (batch.Flags.Split(',').Contains("date"))
-            parts.Add("⚠ PDA 거래일 " + batch.TradeDay + "이 멀어 받은 날로 넣었습니다 — 날짜를 확인해 주세요.");
-        if (priceMoved > 0) parts.Add($"판매가가 지금과 다른 품목 {priceMoved}개(메모 칸) — 저장할 때 바꿀지 묻습니다.");
-        _checkBanner.Text = string.Join("\n", parts);
-        _viewer.Caption = $"📟 PDA {(batch.Mode == "R" ? "반품" : "매입")} · {batch.DeviceName} · {lines.Count}품목 · {StatusLabel(item.Status)}";
     }
 
     /// <summary>저장 전 — 핸드터미널 건을 장부로 넘기기 전에 막아야 할 것. false면 저장을 멈춘다.</summary>

@@ -7,16 +7,6 @@ namespace JalvaTec;
 /// <summary>매입 검수함 — 입수(박스→낱개) 환산과 사진·명세표 링크 붙여넣기.</summary>
 internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
 {
-    /// <summary>
-    /// "1|vat|total" when VAT is positive, "0|0|total" when it is zero, and null when it is missing
-    /// or negative. The invariant culture keeps '.' as the decimal point, e.g. "1|1000|11000".
-    /// </summary>
-    private static string FoldVatCell(GeminiScanLine line, decimal lineTotal) => line.Vat switch
-    {
-        > 0m => FormattableString.Invariant($"1|{line.Vat.Value}|{lineTotal}"),
-        0m => FormattableString.Invariant($"0|0|{lineTotal}"),
-        _ => null,
-    };
 
     private void ApplyPackToRow(DataGridViewRow row, GeminiScanLine line, long partnerId)
     {
@@ -51,11 +41,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         }
     }
 
-    /// <summary>PackColumn 값 — 수량|입수|환산 설명|태그(쉼표로 잇는다). 칸 안의 | 는 / 로 바꿉니다.
-    /// 태그: b = 박스 행, L = 저장할 때 기억할 입수.</summary>
-    private static string PackCell(decimal paperQty, decimal? aiPack, string note, string flags) =>
-        FormattableString.Invariant($"{paperQty}|{aiPack}|{note.Replace('|', '/')}|{flags.Replace('|', '/')}");
-
     /// <summary>
     /// Reads back PackCell's text and gives null unless there are four fields and a positive paper
     /// quantity. A pack of 1 or less reads as none, and an L value below 1 as nothing to remember.
@@ -71,16 +56,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         // L 태그: 저장할 때 기억할 입수
         decimal? left = flags.FirstOrDefault(f => f.StartsWith('L')) is { } lf && decimal.TryParse(lf[1..], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var l) && l >= 1m ? l : null;
         return (paper, ea, p[2], flags.Contains("b"), left);
-    }
-
-    /// <summary>저장한 행 중 손으로 고친 입수(L 태그)를 이 매입처의 품목에 기억합니다.</summary>
-    private void RememberPackOnSave(IEnumerable<(DataGridViewRow, long)> saved, long partnerId, string partnerName)
-    {
-        // Only rows with an L tag and a product id above 0 are remembered. Other rows are skipped
-        // without notice.
-        foreach (var (row, pid) in saved)
-            if (PackOf(row) is { Leftover: { } ea } pack && pid > 0)
-                PurchasePack.Remember(_db, partnerId, pid, ea, Str(row, "Name"), partnerName);
     }
 
     /// <summary>수량 칸 편집을 입수 환산으로 받을지 판단합니다 — 받았으면 true.</summary>
@@ -169,19 +144,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         return true;
     }
 
-    /// <summary>수량 칸 툴팁에 환산 설명 한 줄을 덧붙입니다.</summary>
-    private void PaintPackCell(DataGridViewRow row)
-    {
-        if (PackOf(row) is { Note.Length: > 0 } pack)
-        {
-            var cell = row.Cells["Qty"];
-            cell.ToolTipText = cell.ToolTipText.Length == 0 ? pack.Note : cell.ToolTipText + "\n" + pack.Note;
-        }
-    }
-
-    internal string PackNoteForTest(int rowIndex) => PackOf(_items.Rows[rowIndex])?.Note ?? "";
-    internal void SetFoldChargesForTest(bool on) => _foldCharges.Checked = on;
-
     /// <summary>붙여넣은 사진을 저장할 폴더 — 영수증 폴더 아래 '붙여넣기'. 없으면 만듭니다.</summary>
     private static string PasteDir
     {
@@ -193,66 +155,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             Directory.CreateDirectory(dir);
             return dir;
         }
-    }
-    /// <summary>스캔 옆에 둘 버튼들 — 사진 붙여넣기, 명세표 링크, Ctrl+V 안내.</summary>
-    private Control[] CreatePasteImageControls()
-    {
-        var paste = UiHelpers.SoftButton("📋 사진 붙여넣기");
-        paste.Name = "PasteScanButton";
-        paste.Margin = new(6, 1, 0, 0);
-        AiUsagePolicy.Tip(paste, "복사한 영수증 사진(화면 캡처·카톡 사진 복사)이나 탐색기에서 복사한 PDF·사진 파일을 목록에 넣습니다(스캔 전, 무료).\n단축키 Ctrl+V · 파일을 이 화면에 끌어다 놓아도 됩니다. AI스캔을 시작할 때 사용량이 차감됩니다.");
-        paste.Click += async (_, _) =>
-        {
-            // Disabled while awaiting so a second click cannot start another paste. The finally
-            // block re-enables it even after the early return.
-            paste.Enabled = false;
-            try
-            {
-                // 명세표 링크가 복사돼 있으면 사진보다 먼저 받는다.
-                if (await TryImportSlipAsync(SafeClipboard()))
-                    return;
-                if (!await PasteScanAsync(SafeClipboard(), explicitClick: true))
-                    Notice("클립보드에 사진이나 PDF·사진 파일이 없습니다 — 영수증 사진을 복사(Ctrl+C)한 뒤 다시 눌러 주세요.", UiTheme.Warning);
-            }
-            catch (Exception ex)
-            {
-                Notice("붙여넣은 사진을 넣지 못했습니다: " + ex.Message, UiTheme.Warning);
-            }
-            finally
-            {
-                paste.Enabled = true;
-            }
-        };
-        var hint = new StandardIconLabel { Text = "Ctrl+V로 붙여넣기", AutoSize = true, Padding = new(4, 9, 0, 0), Font = new("맑은 고딕", 8.5f), ForeColor = UiTheme.TextFaint, Name = "PasteScanHint" };
-        var slip = UiHelpers.SoftButton("🧾 명세표 링크");
-        slip.Name = "PasteSlipButton";
-        slip.Margin = new(6, 1, 0, 0);
-        AiUsagePolicy.Tip(slip, "다른 바로장부 매장이 보낸 명세표 링크(s.slip.example/q/v#… 또는 s.slip.example/s/…)를 복사한 뒤 누르세요.\n품목·수량·단가를 그대로 매입 검수함에 넣습니다 — 사진을 읽지 않아 AI 사용량이 없습니다. Ctrl+V로 붙여도 됩니다.");
-        slip.Click += async (_, _) =>
-        {
-            slip.Enabled = false;
-            try
-            {
-                if (await TryImportSlipAsync(SafeClipboard()))
-                    return;
-                // Asked only when the clipboard held no link. A closed dialog returns empty text,
-                // and then no warning is shown.
-                string typed = SlipLinkPrompt();
-                if (typed.Length > 0 && !await TryImportSlipText(typed))
-                    Notice("바로장부 명세표 링크가 아닙니다 — 카톡·문자로 받은 링크를 통째로 복사해 붙여 주세요.", UiTheme.Warning);
-            }
-            finally
-            {
-                slip.Enabled = true;
-            }
-        };
-        return [paste, slip, hint];
-    }
-
-    private void Notice(string text, Color color)
-    {
-        _progress.Text = text;
-        _progress.ForeColor = color;
     }
 
     /// <summary>클립보드를 열지 못하면 없는 것으로 — Clipboard.GetDataObject가 예외를 던질 수 있어요.</summary>
@@ -292,27 +194,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         return true;
     }
 
-    /// <summary>클립보드에 링크가 없을 때 링크 입력칸을 띄웁니다. 닫으면 빈 글자.</summary>
-    private string SlipLinkPrompt()
-    {
-        if (SlipPromptForTest is not null) return SlipPromptForTest();
-        using var form = new Form { Text = "명세표 링크 입력", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, ClientSize = new(520, 150), Font = UiHelpers.BaseFont };
-        var lbl = new Label { Text = "카톡·문자로 받은 바로장부 명세표 링크를 붙여 넣으세요.", AutoSize = true, Location = new(16, 16) };
-        var box = new TextBox { Location = new(16, 46), Width = 488 };
-        var ok = UiHelpers.PrimaryButton("입력");
-        ok.Location = new(404, 92);
-        ok.Size = new(100, 36);
-        ok.DialogResult = DialogResult.OK;
-        var cancel = UiHelpers.OutlineButton("닫기");
-        cancel.Location = new(296, 92);
-        cancel.Size = new(100, 36);
-        cancel.DialogResult = DialogResult.Cancel;
-        form.Controls.AddRange([lbl, box, ok, cancel]);
-        form.AcceptButton = ok;
-        form.CancelButton = cancel;
-        return form.ShowDialog(this.FindForm()) == DialogResult.OK ? box.Text.Trim() : "";
-    }
-
     /// <summary>클립보드에 복사된 파일 중 스캔할 수 있는 사진·PDF 파일만 고릅니다.</summary>
     internal static System.Collections.Generic.List<string> ScanFilesIn(IDataObject? data)
     {
@@ -323,26 +204,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         // they were copied.
         return [.. drop.Where(f => ScanFileExtensions.Contains(
             Path.GetExtension(f).ToLowerInvariant()) && File.Exists(f))];
-    }
-
-    /// <summary>클립보드에 스캔할 그림이 있는지 — 버튼을 누른 게 아니면, 글자가 같이 있을 때는 글자 붙여넣기에 양보합니다.</summary>
-    internal static bool HasScanImage(IDataObject? data, bool explicitClick)
-    {
-        // Outside a button click, any text alongside the picture hands Ctrl+V to text paste, as
-        // with copied spreadsheet cells that carry both.
-        return data is not null && (data.GetDataPresent(DataFormats.Bitmap)
-            || data.GetDataPresent(DataFormats.Dib))
-            && (explicitClick
-                || (!data.GetDataPresent(DataFormats.UnicodeText)
-                    && !data.GetDataPresent(DataFormats.Text)));
-    }
-    internal static Bitmap? ScanImageIn(IDataObject? data, bool explicitClick)
-    {
-        if (!HasScanImage(data, explicitClick))
-            return null;
-        // An unreadable picture gives null, the same as having no picture.
-        try { return data?.GetData(DataFormats.Bitmap) is Image img ? new Bitmap(img) : null; }
-        catch (Exception) { return null; } // 읽을 수 없는 그림은 예외 대신 없음으로
     }
 
     /// <summary>포커스가 글자를 고치는 칸 안인지 — 그렇다면 Ctrl+V는 그 칸의 붙여넣기로 둡니다.</summary>
@@ -390,10 +251,13 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         return true;
     }
 
-    private static bool IsInside(Control? focused, Control target)
+    /// <summary>저장한 행 중 손으로 고친 입수(L 태그)를 이 매입처의 품목에 기억합니다.</summary>
+    private void RememberPackOnSave(IEnumerable<(DataGridViewRow, long)> saved, long partnerId, string partnerName)
     {
-        for (var c = focused; c is not null; c = c.Parent)
-            if (c == target) return true;
-        return false;
+        // Only rows with an L tag and a product id above 0 are remembered. Other rows are skipped
+        // without notice.
+        foreach (var (row, pid) in saved)
+            if (PackOf(row) is { Leftover: { } ea } pack && pid > 0)
+                PurchasePack.Remember(_db, partnerId, pid, ea, Str(row, "Name"), partnerName);
     }
 }

@@ -82,48 +82,6 @@ internal sealed partial class AutoPurchasePage
         UpdateExplain();
     }
 
-    // 확인 줄 한 식구 라벨.
-    private static Label StripLabel(string text, Color fore, Font font)
-        => new StandardIconLabel
-        {
-            Text = text,
-            AutoSize = true,
-            ForeColor = fore,
-            Font = font,
-            Margin = new Padding(0, 0, 2, 0),
-            Padding = new Padding(0, 1, 0, 0)
-        };
-
-    // 다음/이전 쟁점 칸으로 — 행 순서, 같은 행은 보이는 열 순서.
-    private void GoToIssue(bool forward)
-    {
-        if (_scanView == ScanView.Photo)
-            SetScanView(ScanView.Both);
-        // Ending the edit commits the typed value first, so CollectIssues sees it.
-        if (_items.IsCurrentCellInEditMode)
-            _items.EndEdit();
-        _issues = CollectIssues();
-        // Several issues on one cell collapse into one stop. Sorting by DisplayIndex follows the
-        // on-screen column order, even when columns have been reordered.
-        List<(int Row, int Display, string Column)> spots = [.. _issues.Where(i => IssueTargetsVisible(i))
-            .Select(i => (Row: i.Row.Index, Display: _items.Columns[i.Column].DisplayIndex, i.Column)).Distinct()
-            .OrderBy(x => x.Row).ThenBy(x => x.Display)];
-        if (spots.Count == 0)
-        {
-            ShowStatus("✔ 확인할 것이 없습니다 — 저장(F5)하셔도 됩니다", UiTheme.Success);
-            return;
-        }
-        DataGridViewCell? cur = _items.CurrentCell;
-        (int row, int display) key = (cur?.RowIndex ?? -1, cur == null ? -1 : _items.Columns[cur.ColumnIndex].DisplayIndex);
-        // Past the last stop, forward wraps to spots[0]. Before the first stop, backward wraps to
-        // spots[^1].
-        var target = forward
-            ? spots.FirstOrDefault(s => s.Row > key.row || (s.Row == key.row && s.Display > key.display), spots[0])
-            : spots.LastOrDefault(s => s.Row < key.row || (s.Row == key.row && s.Display < key.display), spots[^1]);
-        SetCurrentCell(_items.Rows[target.Row], target.Column);
-        _items.Focus();
-    }
-
     // 범례 — 색 견본과 설명 라벨(줄인 글도 함께 기억).
     private void BuildLegend()
     {
@@ -144,16 +102,6 @@ internal sealed partial class AutoPurchasePage
             _legend.Controls.Add(label);
             _legendLabels.Add((label, text, shortText));
         }
-    }
-
-    // 합계 문구(전체·줄임)를 정하고 범례 표시 방식을 다시 맞춘다.
-    private void SetTotalText(string full, string shortText, Color color)
-    {
-        _totalFull = full;
-        _totalShort = shortText;
-        _total.Text = full;
-        _total.ForeColor = color;
-        UpdateLegendMode();
     }
 
     // 칸이 모자라면 범례를 줄인 글로, 그래도 모자라면 합계도 짧게 보인다.
@@ -223,53 +171,6 @@ internal sealed partial class AutoPurchasePage
         catch (InvalidOperationException) { }
         _explain.Text = text.Length > 0 ? text : "";
         _explain.ForeColor = text.Length > 0 ? UiTheme.TextSecondary : UiTheme.TextFaint;
-    }
-
-    // 진행 줄 표시 — 상태 타이머를 다시 시작한다.
-    private void ShowStatus(string text, Color color)
-    {
-        _statusTimer.Stop();
-        _statusLine.Text = text;
-        _statusLine.ForeColor = color;
-        _statusLine.Font = StripBoldFont;
-        _statusTip.SetToolTip(_statusLine, text);
-        _statusTimer.Start();
-    }
-
-    // 진행 줄 비우기.
-    private void ResetStatusLine()
-    {
-        _statusTimer.Stop();
-        _statusLine.Text = "";
-        _statusLine.ForeColor = UiTheme.TextFaint;
-        _statusLine.Font = StripFont;
-        _statusTip.SetToolTip(_statusLine, "");
-    }
-
-    // 처음 보일 때 이미지/표 나눔을 저장값(AutoPurchase.image) 또는 기본 비율로 한 번 잡는다.
-    private void InitImageSplit()
-    {
-        // This runs once, and only after the handle exists and the container is at least 220 px
-        // tall. BeginInvoke applies the split after the current layout pass.
-        if (!_imageSplitReady
-            && _imageSplit is { } sc
-            && sc.IsHandleCreated
-            && sc.Height >= 220)
-        {
-            _imageSplitReady = true;
-            BeginInvoke(() =>
-            {
-                // A saved split keeps the current distance. Otherwise the image gets 45% of the
-                // height, capped so at least 230 px stay for the table, and never less than 120.
-                // Height 600 gives min(270, 370) = 270. Height 300 gives min(135, 70) = 70, which
-                // is raised to 120.
-                int target = SplitStore.HasSaved("AutoPurchase.image")
-                    ? sc.SplitterDistance
-                    : Math.Max(120,
-                        Math.Min((int)(sc.Height * 0.45), sc.Height - 230));
-                SetPanel1Height(sc, target, 120, 150);
-            });
-        }
     }
 
     // Panel1 높이 지정 + 두 칸 최소치 복귀 — 공간이 모자라면 그대로 둔다.
@@ -351,103 +252,11 @@ internal sealed partial class AutoPurchasePage
         }
     }
 
-    private void SaveCurrent()
-    {
-        bool fromScan = _current != null;
-        // The next pending id is read before saving, because the save refreshes the tree and
-        // clears _current.
-        long nextId = fromScan ? FindNextPendingId(_current!.Id) : 0;
-        // This uses the same row filter as SaveWithPayment, so the status count and total match
-        // what was saved.
-        int itemCount = _items.Rows.Cast<DataGridViewRow>()
-            .Count(r => !r.IsNewRow && r.Tag is not true
-                && Str(r, "Name").Length > 0 && UiHelpers.DecimalFrom(r.Cells["Qty"].Value) != 0);
-        decimal total = _items.Rows.Cast<DataGridViewRow>()
-            .Where(r => !r.IsNewRow && r.Tag is not true
-                && Str(r, "Name").Length > 0 && UiHelpers.DecimalFrom(r.Cells["Qty"].Value) != 0)
-            .Sum(r => UiHelpers.DecimalFrom(r.Cells["Amount"].Value));
-        if (!SaveAsPurchase())
-            return;
-        string partnerName = _partner.Text.Trim();
-        string bundleNote = FinishPdfBundleAfterSave(partnerName);
-        // 병합된 각 건과 현재 건을 저장완료로.
-        foreach (AutoScanItem x in _merged.Concat(_current != null ? new[] { _current } : Array.Empty<AutoScanItem>()))
-        {
-            // The record is saved as a modified copy, so the items in _merged are not changed in
-            // place.
-            _db.SaveAutoScanItem(x with { PartnerName = partnerName, Status = "저장완료" });
-            if (TradeLink.IsXdocScan(x) && _lastSavedTxId > 0)
-                _db.LinkXdocInboxTx(x.Id, _lastSavedTxId);
-            if (HhtBatches.IsHhtScan(x) && _lastSavedTxId > 0)
-                AfterHhtSaved(x, _lastSavedTxId);
-            else if (_lastSavedTxId > 0)
-                ClosePdaMatchedBatches(_lastSavedTxId);
-            // 같은 사진이 인박스에서 다시 처리되지 않도록 닫는다.
-            _db.MarkTelegramInboxProcessed(Path.GetFileName(x.ImagePath), $"{partnerName} 매입 저장 ({DateTime.Now:MM-dd HH:mm})");
-        }
-        if (bundleNote.Length > 0 && !SuppressMessagesForTest)
-            MessageBox.Show(this, "매입은 저장했습니다. 다만 " + bundleNote + "\n매입 통합 검수에서 원본을 다시 연결할 수 있습니다.", "PDF 묶음");
-        // This is checked before _current is cleared below.
-        if (_current != null) // 스캔 건만 수정 지표를 남긴다
-            RecordEditMetric(_editCount);
-        _merged.Clear();
-        _current = null;
-        _currentResult = null;
-        _scanIsOffline = false;
-        _offlineBanner.Visible = false;
-        _checkBanner.Visible = false;
-        _scanSupply = _scanVat = _scanDeposit = _scanGrand = 0;
-        ResetMeatMode();
-        RefreshTree();
-        string msg = $"✔ {partnerName} {itemCount}품목 {UiHelpers.Money(total)}원 저장";
-        // 저장 후 다음 건 열기 — 못 열면 스캔 건이거나 대기 시트가 하나 이하일 때 표를 비운다.
-        bool opened = false;
-        if (fromScan && _openNextAfterSave.Checked && nextId > 0)
-            opened = SelectTreeItem(nextId);
-        // If the next item did not open, the grid is cleared for a scan item, or when at most one
-        // pending sheet exists.
-        if (!opened && (fromScan || _pendingSheets.Count <= 1))
-        {
-            _items.Rows.Clear();
-            _humanCells.Clear();
-            UpdateTotal();
-            UnsavedEntry.MarkSaved(this); // 저장이 끝났다 — 이후 변경만 새 '저장 안 함'으로 붙는다
-        }
-        // This counts after RefreshTree, so the item just saved is no longer included.
-        int remaining = ScanNodesInOrder().Count(n => n.Tag is AutoScanItem { Status: "스캔완료" });
-        if (opened)
-            msg += $" — 다음 건을 열었습니다 (확인 대기 {remaining}건 남음)";
-        else if (fromScan && remaining > 0)
-            msg += $" (확인 대기 {remaining}건 남음)";
-        if (_lastLearnedNotice.Length > 0)
-            msg += "  ·  " + _lastLearnedNotice;
-        ShowStatus(msg, UiTheme.Success);
-    }
-
-    // ── 테스트 접점 ──
-    internal string StatusLineTextForTest => _statusLine.Text;
-
-    internal string LearnedNoticeForTest => _lastLearnedNotice;
-
-    internal void SetDateForTest(DateTime date) => _date.Value = date;
-
     internal string StockTextForTest(int rowIndex)
         => _stock?.TextFor(_items.Rows[rowIndex], true, out _) ?? "";
 
-    internal void OpenStockAdjustForTest(int rowIndex) => OpenStockAdjust(_items.Rows[rowIndex]);
-
     internal bool ClickStockCellForTest(int rowIndex)
         => _stock?.ClickForTest(rowIndex) ?? false;
-
-    // 재고 칸에서 Enter를 눌렀을 때 옮겨 간 칸(열 이름, 행 번호)을 돌려준다.
-    internal (string, int) EnterFromStockForTest(int rowIndex)
-    {
-        GridLayoutKit.RevealColumn(_items, "Stock"); // 재고 숨김일 때도 칸을 보이게 연 뒤 선택
-        _items.CurrentCell = _items.Rows[rowIndex].Cells["Stock"];
-        if (_items is EnterFlowGrid enterGrid)
-            enterGrid.DataGridViewKeyForTest(Keys.Enter);
-        return (_items.CurrentCell?.OwningColumn?.Name ?? "", _items.CurrentCell?.RowIndex ?? -1);
-    }
 
     // 다른 건 합치기 — 최근 30일의 미저장 건을 골라 현재 표에 잇는다(저장 시 함께 처리완료). 건 정체성은 ID로.
     private void MergeOtherScans()

@@ -16,112 +16,6 @@ namespace JalvaTec;
 
 internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
 {
-    /// <summary>
-    /// Clears the image, page label, PDF paging fields, page button and paste panel before anything
-    /// else, so every early return below leaves nothing from the previous item.
-    /// _lastLoadedImagePath keeps the raw path when resolution fails, and the zoom popup and
-    /// external open fall back on it.
-    /// </summary>
-    private void LoadImage(string path)
-    {
-        var resolved = ResolveScanPath(path);
-        _lastLoadedImagePath = resolved ?? path;
-        _viewer.SetImage(null);
-        _viewer.Text = "왼쪽 목록에서 스캔 건을 선택하면 사진이 여기에 보입니다";
-        _viewer.PageLabel = "";
-        _pagePdf = null;
-        _pageCount = 0;
-        _pageIndex = 0;
-        _pageButton!.Visible = false;
-        ShowPastePanel(false);
-        if (resolved == null)
-        {
-            _viewer.Text = ScanImagePath.MissingNotice(path);
-            _viewer.Invalidate();
-            SyncZoomPopupIfOpen();
-            return;
-        }
-        try
-        {
-            // A .txt order is drawn as a 960-wide picture and returns before any page counting, so
-            // text orders never get paging.
-            if (resolved.EndsWith(".txt", StringComparison.OrdinalIgnoreCase))
-            {
-                // 텍스트 주문 — 글자를 그림으로 그려 보여 준다
-                _viewer.SetImage(UiHelpers.RenderTextImage(File.ReadAllText(resolved, Encoding.UTF8), 960));
-                SyncZoomPopupIfOpen();
-                return;
-            }
-            // The page count is taken from _current only when its ImagePath matches the requested
-            // or the resolved path; otherwise pages is 0 and the file is treated as a single
-            // image.
-            var pages = _current != null && (string.Equals(_current.ImagePath, path, StringComparison.OrdinalIgnoreCase)
-                                            || string.Equals(_current.ImagePath, resolved, StringComparison.OrdinalIgnoreCase))
-                ? PhoneLink.PageCount(_current) : 0;
-            // 다중 페이지는 긴 변 9000, 단일 이미지는 3200으로 읽는다.
-            var img = ScanImagePath.LoadPreviewWithFallback(resolved, pages > 1 ? 9000 : 3200, 3200, null);
-            // Example: a single image first read with its long side capped at 3200 that comes back
-            // as 1000x3200 has a ratio of 3.2, which is at least 2.1, so it is read again up to
-            // 9000. A 1600x3200 image (ratio 2.0) keeps the first read. The first bitmap is
-            // disposed only when the second read succeeds.
-            if (img != null && pages <= 1
-                && Math.Max(img.Width, img.Height) >= 3180
-                && Math.Min(img.Width, img.Height) > 0
-                && Math.Max(img.Width, img.Height) / (double)Math.Min(img.Width, img.Height) >= 2.1)
-            {
-                // 단일 긴 증명서 — 긴 변 9000px까지 다시 읽는다.
-                var tall = UiHelpers.LoadPreviewImage(resolved, 9000);
-                if (tall != null) { img.Dispose(); img = tall; }
-            }
-            if (img == null)
-            {
-                _viewer.Text = ScanImagePath.UnreadableNotice(path);
-                _viewer.Invalidate();
-                SyncZoomPopupIfOpen();
-                return;
-            }
-            _viewer.SetImage(img);
-            // Paging is offered only for multi-page items still in the awaiting status that are
-            // not xdoc scans; otherwise the label just says the pages continue downward in the one
-            // image.
-            if (pages > 1 && _current!.Status == "스캔완료" && !TradeLink.IsXdocScan(_current))
-            {
-                _viewer.PageLabel = $"{pages}장 · 아래로 이어짐";
-                // 같은 이름의 PDF가 있고 합본 이미지가 아니면 장 넘기기를 켠다.
-                var pdf = Path.ChangeExtension(resolved, ".pdf");
-                if (File.Exists(pdf))
-                {
-                    // A PDF that fails to count gives 0 here, so docPages > 1 fails and paging
-                    // stays off; the minimum also keeps the page count no larger than what the
-                    // scan record claims.
-                    var docPages = Math.Min(pages, SafePdfPageCount(pdf));
-                    if (docPages > 1 && !LooksStitched(img, pdf))
-                    {
-                        _pagePdf = pdf;
-                        _pageCount = docPages;
-                        _pageIndex = 0;
-                        _pageButton!.Visible = true;
-                        _viewer.PageLabel = $"1/{docPages}장 · 오른쪽 [다음 장]";
-                    }
-                }
-            }
-            SyncZoomPopupIfOpen();
-        }
-        catch (Exception)
-        {
-            // 손상·잠금 이미지 — 목록은 유지된다.
-            _viewer.Text = ScanImagePath.UnreadableNotice(path);
-            _viewer.Invalidate();
-        }
-    }
-
-    /// <summary>
-    /// Any exception from the page count becomes 0, which callers read as no paging.
-    /// </summary>
-    private static int SafePdfPageCount(string pdf)
-    {
-        try { return DocCabinet.PdfPageCount(pdf); } catch (Exception) { return 0; }
-    }
 
     /// <summary>표시 이미지가 합본 PNG(종이보다 훨씬 긴 세로)인지 — PDF 첫 페이지와 세로 비율을 비교.</summary>
     private static bool LooksStitched(System.Drawing.Image img, string pdf)
@@ -183,32 +77,11 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         UpdateHighlight();
         SyncZoomPopupIfOpen();
     }
-
-    internal int ScanPageCountForTest => _pageCount;
-    internal int ScanPageIndexForTest => _pageIndex;
     /// <summary>
     /// The test hook pages forward by clicking the real page button, so it runs the same handler as
     /// a user.
     /// </summary>
     internal void NextScanPageForTest() => _pageButton!.PerformClick();
-
-    private void RotateImage(int degrees)
-    {
-        if (_viewer.Image == null) return;
-        // Keeps the angle within 0–359; example: 0 with -90 gives (0 - 90 + 360) % 360 = 270, and
-        // 270 with +90 gives 0.
-        _rotation = (_rotation + degrees + 360) % 360;
-        _viewer.Rotation = _rotation;
-        UpdateHighlight();
-        SyncZoomPopupIfOpen();
-    }
-
-    /// <summary>표 품목↔사진 위치 표시 on/off.</summary>
-    private void ToggleBoxHighlight()
-    {
-        _viewer.ShowHighlight = !_viewer.ShowHighlight;
-        UpdateBoxToggle();
-    }
 
     private void UpdateBoxToggle()
     {
@@ -223,33 +96,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         _iconTips.SetToolTip(_boxToggle, _viewer.ShowHighlight
             ? "위치 표시 켜짐 — 표에서 선택한 행이 사진의 어디인지 노란 띠로 보여 줍니다(누르면 끔)"
             : "위치 표시 꺼짐 — 누르면 표에서 선택한 행을 사진에 노란 띠로 보여 줍니다");
-    }
-
-    /// <summary>품목표의 선택 행과 사진의 같은 위치를 밝힌다.</summary>
-    private void UpdateHighlight()
-    {
-        if (_loadingGrid) return;               // 표 그리는 중의 CurrentRow는 유령 행일 수 있다
-        DataGridViewRow? row = null;
-        // Reading CurrentRow can throw while the grid is changing; row then stays null and the
-        // highlight is cleared.
-        try { row = _items.CurrentRow; } catch (InvalidOperationException) { }
-        // A box is shown only for a real row on the first page whose encoded box belongs to the
-        // current scan item; boxes linked to another item id are ignored.
-        if (row is { IsNewRow: false } && _current != null && _pageIndex == 0
-            && ScanChecks.TryDecodeBox(Str(row, "Box"), out var box, out var boxLink) && boxLink == _current.Id)
-        {
-            var conf = ConfidenceOf(row);
-            // Example: confidence 0.5 gives orange, while 0 (no value) or 0.7 and above gives
-            // gold.
-            var color = conf > 0 && conf < 0.7 ? HighlightOrange : HighlightGold;
-            _viewer.Highlight(box, color, true);
-            _zoomPopup?.SyncHighlight(box, color);
-        }
-        else
-        {
-            _viewer.Highlight(null, HighlightGold, false);
-            _zoomPopup?.SyncHighlight(null, HighlightGold);
-        }
     }
 
     /// <summary>사진을 누르면 그 위치에 해당하는 품목행으로 커서가 이동한다.</summary>
@@ -306,23 +152,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             _viewer.HighlightRect, _viewer.HighlightColor, OnImageClicked, activate: false);
     }
 
-    /// <summary>
-    /// Same call as the popup sync, but activate: true, so the window is created if needed and
-    /// brought forward.
-    /// </summary>
-    private void OpenLargeViewer()
-    {
-        if (_viewer.Image == null)
-        {
-            MessageBox.Show(this, "크게 볼 스캔 건이나 사진을 먼저 선택해 주세요.", "크게 보기");
-            return;
-        }
-        var path = ResolveScanPath(_current) ?? _lastLoadedImagePath ?? _current?.ImagePath;
-        var header = _current?.PartnerName is { Length: > 0 } snap ? snap : _partner.Text;
-        ScanZoomForm.ShowOrUpdate(FindForm(), ref _zoomPopup, _viewer.Image, header, path, _viewer.Rotation,
-            _viewer.HighlightRect, _viewer.HighlightColor, OnImageClicked, activate: true);
-    }
-
     private void OpenImageExternal()
     {
         // Opens the file in its default app through the shell, and only when the path resolves to
@@ -353,15 +182,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         }
     }
 
-    /// <summary>비슷한 시각(±40분)에 받은 텍스트 매입(확정 대기) — 자기 자신 제외, 시각 차이순.</summary>
-    internal static List<AutoScanItem> PairCandidates(IEnumerable<AutoScanItem> items, AutoScanItem image) =>
-        items.Where(x => x.Id != image.Id && x.Status == "스캔완료" && IsTextOrder(x)
-                         && !TradeLink.IsXdocScan(x)
-                         && !string.IsNullOrWhiteSpace(x.ResultJson)
-                         && Math.Abs((x.ScanDate - image.ScanDate).TotalMinutes) <= 40)
-              .OrderBy(x => Math.Abs((x.ScanDate - image.ScanDate).TotalMinutes))
-              .ToList();
-
     /// <summary>영수증 사진을 텍스트 주문 건에 증빙으로 붙인다.</summary>
     internal void AttachImageAsEvidence(AutoScanItem image, AutoScanItem target)
     {
@@ -376,40 +196,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         _pairBanner.Visible = false;
         RefreshTree();
         SelectTreeItem(target.Id);
-    }
-
-    /// <summary>
-    /// Searches only two levels, group nodes and their direct children; it returns false when the
-    /// id is not in the tree.
-    /// </summary>
-    private bool SelectTreeItem(long id)
-    {
-        foreach (TreeNode group in _tree.Nodes)
-            foreach (TreeNode node in group.Nodes)
-                if (node.Tag is AutoScanItem item && item.Id == id)
-                {
-                    _tree.SelectedNode = node;
-                    node.EnsureVisible();
-                    return true;
-                }
-        return false;
-    }
-
-    /// <summary>화면 순서의 스캔 건 노드 목록(폴더 접기 상태 무관).</summary>
-    private List<TreeNode> ScanNodesInOrder() =>
-        _tree.Nodes.Cast<TreeNode>().SelectMany(p => p.Nodes.Cast<TreeNode>()).Where(n => n.Tag is AutoScanItem).ToList();
-
-    /// <summary>현재 건 다음의 확정 대기 건(끝까지 왔으면 처음부터 찾는다).</summary>
-    private long FindNextPendingId(long currentId)
-    {
-        // When currentId is missing, idx is -1 and Skip(0) searches from the start; otherwise the
-        // search wraps to the top after the end. The result is 0 when no other awaiting item
-        // exists.
-        var items = ScanNodesInOrder().Select(n => (AutoScanItem)n.Tag!).ToList();
-        var idx = items.FindIndex(x => x.Id == currentId);
-        var next = items.Skip(idx + 1).FirstOrDefault(x => x.Status == "스캔완료" && x.Id != currentId)
-                   ?? items.FirstOrDefault(x => x.Status == "스캔완료" && x.Id != currentId);
-        return next?.Id ?? 0;
     }
 
     /// <summary>화면 순서로 이전·다음 건을 선택한다.</summary>
@@ -542,8 +328,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         RefreshTree();
     }
 
-    internal bool ClosedViewForTest => _closedView;
-
     /// <summary>마감 기간의 날짜면 표 입력·저장을 막고 회색으로 표시한다. 열람은 허용.</summary>
     private void ApplyClosedState()
     {
@@ -577,18 +361,6 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             row.DefaultCellStyle.ForeColor = Color.Empty;
             row.DefaultCellStyle.BackColor = Color.Empty;
             if (!row.IsNewRow) RecolorRow(row);
-        }
-    }
-
-    /// <summary>
-    /// Paints every row, including the new row, with the gray colors.
-    /// </summary>
-    private void GrayRows()
-    {
-        foreach (DataGridViewRow row in _items.Rows)
-        {
-            row.DefaultCellStyle.BackColor = Color.FromArgb(243, 244, 246);
-            row.DefaultCellStyle.ForeColor = Color.FromArgb(107, 114, 128);
         }
     }
 

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using BaroJangbu;
 using QRCoder;
 
 namespace JalvaTec
@@ -22,18 +21,10 @@ namespace JalvaTec
     /// </summary>
     internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
     {
-        private readonly AppDb _db;
         /// <summary>
         /// Stays null until the first PosNameOf call, and the shown code never reloads it.
         /// </summary>
         private Dictionary<string, string> _posNameByBarcode;
-        private ScanZoomForm _zoomPopup;
-        private string _lastLoadedImagePath;
-        private long _selectedSupplierId;
-        private Button _retryButton;
-        private int _sheetIndex;
-        private AutoScanItem _current;
-        private int _rotation;
 
         /// <summary>바코드(앞의 0 제외) → 포스 상품명(Name + Spec, Trim). 첫 호출에 로드 후 캐시.</summary>
         private string PosNameOf(string barcode)
@@ -158,166 +149,21 @@ namespace JalvaTec
             head.SelectionForeColor = palette.GridHeadText;
             EntryZoneColors.ApplyGridLines(_items, false);
         }
-
-        /// <summary>
-        /// Marks a grid load in progress.
-        /// </summary>
-        private bool _loadingGrid;
-        private bool _scanning;
-        private int _pageCount;
-        private int _pageIndex;
-        private int _editCount;
-        private string _pagePdf;
-        private long _currentPartnerId;
-        private readonly List<CommissionVendor> _commissionVendors;
-        private const string EffectiveCostColumn = "EffectiveUnitCost";
-        private bool _stopRequested;
-        private long _autoVendorPartnerId;
-        private long _autoVendorId;
-        private long _candPartnerId;
-        private RecentPricePanel _recent;
-        private GridItemAutoComplete _autoComplete;
-        private readonly DataGridView _items;
-        private readonly FlowLayoutPanel _partnerMatchRow;
-        private readonly HelpTip _iconTips;
-        private SplitContainer _outerSplit;
-        private SplitContainer _innerSplit;
-        private bool _splitReady;
-
-        /// <summary>가로분할 하한.</summary>
-        internal const int TreeMinWidth = 160;
-        internal Control PartnerMatchRowForTest { get { return _partnerMatchRow; } }
-        private SplitContainer _imageSplit;
-        private bool _imageSplitReady;
-
-        private ScanView _scanView;
-        private Button _photoBigButton;
-        private Button _tableBigButton;
-        private Button _boxToggle;
-        private TableLayoutPanel _legendRow;
-        private bool _legendCompact;
-        internal const string ShortcutHint = "⌨ F8 다음 확인칸 · Ctrl+PgDn 다음 건 · F5 저장 · Ctrl+휠 사진 확대";
-        /// <summary>
-        /// Key under which the "open next slip" choice is stored in settings.
-        /// </summary>
-        internal const string OpenNextSettingKey = "autopurchase.open_next";
-        private decimal _scanSupply;
-        private decimal _scanVat;
-        private decimal _scanDeposit;
-        private decimal _scanGrand;
-        private bool _scanIsOffline;
-        private GeminiScanResult _currentResult;
-        private ScanChecks.BizNoResult _scanBizNo;
-        private ScanChecks.TotalVerdict _lastTotalVerdict;
-        private object _editBefore;
-        private bool _selectingScan;
         private bool _phoneFixWaiting;
         internal bool? PhoneFixAnswerForTest;
 
         internal ScanView ScanViewForTest { get { return _scanView; } }
-
-        /// <summary>사진/품목 표 보기 전환 — 사진 크게면 표를, 표 크게면 사진을 접는다.</summary>
-        internal void SetScanView(ScanView view)
-        {
-            // Returns before recording the view if the image split has not been built yet, so
-            // _scanView changes only when the layout actually changes.
-            SplitContainer split = _imageSplit;
-            if (split == null) return;
-            _scanView = view;
-            // Both panels are opened first so that each call starts from a known state. Any view
-            // other than Photo or Table leaves both panels shown.
-            split.Panel1Collapsed = false;
-            split.Panel2Collapsed = false;
-            if (view == ScanView.Photo)
-                split.Panel2Collapsed = true;
-            else if (view == ScanView.Table)
-                split.Panel1Collapsed = true;
-            if (_photoBigButton != null)
-            {
-                // The glyph and tooltip describe what the next click will do: go back to the
-                // shared view from Photo, or enlarge the photo otherwise.
-                _photoBigButton.Text = view == ScanView.Photo ? GlyphBackToWindow : GlyphFullScreen;
-                _iconTips.SetToolTip(_photoBigButton, view == ScanView.Photo
-                    ? "같이 보기 — 품목 표를 다시 폅니다"
-                    : "사진 크게 — 품목 표를 잠시 접고 사진을 크게 봅니다(다시 누르면 같이 보기)");
-            }
-            if (_tableBigButton != null)
-                _tableBigButton.Text = view == ScanView.Table ? "같이 보기" : "표 크게";
-            // The grid takes keyboard focus only when it can accept it, so a hidden or disabled
-            // grid is not forced.
-            if (view == ScanView.Table && _items.CanFocus)
-                _items.Focus();
-        }
-
-        private bool _keepingTreeView;
-
-        /// <summary>
-        /// Fields ending in ForTest are hooks and records read or set by self-tests; when a hook is
-        /// left null, the normal dialogs and prompts run.
-        /// </summary>
-        internal RawReceiptTextGuard.Verdict LastRawReceiptVerdictForTest;
-        /// <summary>자가시험 전용 — true면 팝업을 막고 기본값으로 지나간다.</summary>
-        internal static bool SuppressMessagesForTest;
-
-        private const string GlyphFullScreen = "\uE740";
-        private const string GlyphBackToWindow = "\uE73F";
-        private static Font _iconFont;
-
-        private bool? _hasCommissionVendors;
-
-        private EntryStockColumn _stock;
-        private ContextMenuStrip _commissionMenu;
 
         internal static System.Func<AutoScanItem, bool> RereadDuplicateForTest;
 
         internal static System.Func<FreeAiReadDialog, bool> FreeAiDialogForTest;
         internal static System.Func<string[]> FreeAiPickForTest;
 
-        /// <summary>마지막 스캔이 정지로 끝났을 때의 안내.</summary>
-        private string _scanStopNotice;
-
-        internal const int ScanListAheadDays = 30;
-
-        private bool _closedView;
-        private long _lastSavedTxId;
-        private long _lastSavedPartnerId;
-
         internal System.Func<PaymentQuickDialog, DialogResult> PaymentDialogForTest;
         internal static System.Func<string, bool> ConfirmForTest;
         internal static System.Func<BusinessCardEditForm, bool> CardFormForTest;
         internal static System.Func<string, bool> HhtSalePriceAnswerForTest;
-        /// <summary>
-        /// Built lazily inside GuardBarcodeMatch from PosProductImport.PosCache and then shared by
-        /// every later row.
-        /// </summary>
-        private Dictionary<string, PosItem> _posCacheForHht;
-
-        /// <summary>
-        /// Grid column names used for meat-specific fields; the internal ones are also referenced
-        /// outside this page.
-        /// </summary>
-        internal const string MeatTraceColumn = "MeatTrace";
-        internal const string MeatPartColumn = "MeatPart";
-        internal const string MeatKgColumn = "MeatKg";
-        internal const string MeatBoxesColumn = "MeatBoxes";
-        private const string MeatSpeciesColumn = "MeatSpecies";
-        private const string MeatGradeColumn = "MeatGrade";
-        private const string MeatColdColumn = "MeatCold";
-        internal const string SrcPageColumn = "SrcPage";
-        private bool _meatMode;
-        private Button _meatSplitButton;
-        private Button _meatKeepButton;
-        internal static MeatScan.SaveResult LastMeatResultForTest;
-        internal const string PackColumn = "PackInfo";
-        private const string FoldSettingKey = "purchase.fold_charges";
-        internal static string PasteDirOverrideForTest;
         internal static System.Func<string> SlipPromptForTest;
-        private int _pdaToken;
-        internal static bool PdaReadSyncForTest;
         internal static System.Action<PdaMatchDialog> PdaDialogForTest;
-        private PdaGroup _pdaMatchedGroup;
-        internal const string DocVatColumn = "DocVat";
-        internal const string TradeSrcColumn = "TradeSrc";
-        private const char TradeSrcSep = '\u001F';
     }
 }

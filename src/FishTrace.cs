@@ -197,7 +197,7 @@ internal static class FishTrace
             var tx = db.GetTransaction(transactionId);
             // A deleted transaction, a non-sale, or a sale before the start date loses its rows.
             // An edit that moves a sale out of scope therefore also clears it.
-            if (tx is null || tx.Kind != MoneyKind.Sale || tx.Date.Date < Since(db).Date)
+            if (tx is null || tx.Kind != TransactionKind.Sale || tx.Date.Date < Since(db).Date)
             {
                 db.ReplaceFishReports(transactionId, []);
                 return;

@@ -133,7 +133,7 @@ namespace JalvaTec {
                 var r = p.Source;
                 // Cash receipts have no card, so a fixed label is shown. A card with company X and
                 // tail 1234 shows as "X *1234".
-                var card = _plan.File.Kind == HometaxCardKind.Card
+                var card = _plan.File.Kind == HometaxCardFile.FileKind.Card
                     ? (r.CardCompany + (r.CardTail.Length > 0 ? " *" + r.CardTail : "")).Trim()
                     : "현금영수증";
                 var index = _grid.Rows.Add(p.Selected, p.StateText, r.Date.ToString("yyyy-MM-dd"), card,

@@ -55,7 +55,7 @@ namespace JalvaTec {
                 if (cards is null || cards.Rows.Count == 0) {
                     return null;
                 }
-                var cardKind = cards.Kind == HometaxCardKind.Card ? "사업용 카드" : "현금영수증";
+                var cardKind = cards.Kind == HometaxCardFile.FileKind.Card ? "사업용 카드" : "현금영수증";
                 // Card and cash receipt files are always purchases, and IsCard marks them.
                 return new Found(path, "매입", cardKind, cards.Rows.Count,
                                  cards.Rows.Min(x => x.Date), cards.Rows.Max(x => x.Date), true);

@@ -68,5 +68,5 @@ internal static class ItemSuggest
         decimal SalePrice, decimal PurchasePrice, int Freq, string Grade = "",
         DateTime? LastPurchaseDate = null, DateTime? GroupPurchaseDate = null,
         DateTime? PartnerLastDate = null, decimal PartnerLastPrice = 0m,
-        ProductGroupRole GroupRole = ProductGroupRole.Single);
+        ProductGroupRole GroupRole = ProductGroupRole.None);
 }

@@ -65,22 +65,22 @@ internal static class LabelOnlineOrders
         {
             // Only order-link messages count, and a message marked as replaced by a revised order
             // is skipped.
-            if (r.Kind != "📝 주문 링크" || r.Change == "바뀜(고친 주문 있음)")
+            if (r.ContactName != "📝 주문 링크" || r.Status == "바뀜(고친 주문 있음)")
                 continue;
             // A message with no "※ 주문 번호" marker followed by 8 to 32 hex digits is ignored.
-            var f = NoRe.Match(r.Raw);
+            var f = NoRe.Match(r.RawText);
             if (!f.Success) continue;
             var no = f.Groups[1].Value.ToLowerInvariant();
             if (!shown.Add(no)) continue;
             // Here every non-blank line not starting with ※ counts, unlike server rows, which
             // count only positive, non-return lines.
-            var deliver = r.Raw.Replace("\r", "").Split('\n')
+            var deliver = r.RawText.Replace("\r", "").Split('\n')
                 .Count(l => l.Trim().Length > 0 && !l.TrimStart().StartsWith('※'));
-            var tag = r.Raw.Contains("➕ 추가 주문", StringComparison.Ordinal) ? " · ➕ 추가"
-                : r.Raw.Contains("✏ 고친 주문", StringComparison.Ordinal) ? " · ✏ 고친 주문" : "";
+            var tag = r.RawText.Contains("➕ 추가 주문", StringComparison.Ordinal) ? " · ➕ 추가"
+                : r.RawText.Contains("✏ 고친 주문", StringComparison.Ordinal) ? " · ✏ 고친 주문" : "";
             // If At cannot be parsed, the received text stays empty.
-            var at = DateTime.TryParse(r.At, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString("HH:mm 받음", CultureInfo.InvariantCulture) : "";
-            rows.Add(new Order(no, r.Name, deliver, at, tag, r.Raw, AppliedText(db, no).Length > 0));
+            var at = DateTime.TryParse(r.CreatedAt, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString("HH:mm 받음", CultureInfo.InvariantCulture) : "";
+            rows.Add(new Order(no, r.StoreName, deliver, at, tag, r.RawText, AppliedText(db, no).Length > 0));
         }
         return rows;
     }

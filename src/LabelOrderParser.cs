@@ -440,7 +440,7 @@ internal static class LabelOrderParser
                     ambMap[key] = ambMap.TryGetValue(key, out var prev)
                         ? prev with { Qty = prev.Qty + q }
                         : new LabelAmbiguous(key, rawName, q, matches,
-                                             maybeWrong: kind == LabelMatchKind.Fuzzy);
+                                             Fuzzy: kind == LabelMatchKind.Fuzzy);
                 }
             }
         }

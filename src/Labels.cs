@@ -3,9 +3,6 @@ using System.Linq;
 
 namespace JalvaTec;
 
-// 전역 섀도잉 주의: 이 파일의 부모는 `JalvaTec` (루트) — `db.` 는 반드시
-// `global::db.` 로 한정해야 한다 (아니면 `JalvaTec.db.xxx` 로 붙어버림).
-
 /// <summary>
 /// 라벨에 인쇄되는 문구 5줄 + 영업사원 전화 — 설정에 저장돼 있다.
 /// 판매처/전화가 비어 있으면 회사 기본정보에서 채워준다.
@@ -30,7 +27,7 @@ internal sealed record LabelTexts(
     // 레코드의 일부로 두므로 Equals/with/복사가 모두 함께 옮긴다.
     public LabelLayout Layout { get; init; } = LabelLayout.Default;
 
-    public static LabelTexts Load(global::db.AppDb db)
+    public static LabelTexts Load(AppDb db)
     {
         string sellerLine = db.GetSetting(KeySeller);
         if (sellerLine.Trim().Length == 0) sellerLine = DefaultSeller(db);
@@ -45,7 +42,7 @@ internal sealed record LabelTexts(
         { Layout = LabelLayout.Load(db) };
     }
 
-    internal static string DefaultSeller(global::db.AppDb db)
+    internal static string DefaultSeller(AppDb db)
     {
         string name = db.GetSetting("company.name").Trim();
         string addr = db.GetSetting("company.address").Trim();
@@ -61,7 +58,7 @@ internal sealed record LabelTexts(
     /// 사용자가 라벨 프린터를 골라 저장했는가 — 저장된 값이 있고
     /// 설치된 프린터 목록에 그 이름이 있을 때만 참.
     /// </summary>
-    public static bool PrinterChosen(global::db.AppDb db,
+    public static bool PrinterChosen(AppDb db,
                                      System.Collections.Generic.IReadOnlyCollection<string> installed)
     {
         string saved = db.GetSetting(PrinterKey).Trim();
@@ -85,7 +82,7 @@ internal sealed record LabelTexts(
     /// 프린터가 인쇄물을 종이 안에서 밀어 놓는 오차 보정값(mm) — 한쪽에
     /// 치우친 프린터를 한 번 맞추면 끝. 값은 설정에 저장한다.
     /// </summary>
-    public static float OffsetMm(global::db.AppDb db, string key)
+    public static float OffsetMm(AppDb db, string key)
     {
         string s = db.GetSetting(key);
         // Invariant culture, so "1.5" reads the same on every locale. Unparsable, NaN or infinite
@@ -184,9 +181,9 @@ internal sealed record LabelLayout(
         return new LabelLayout(top, left, right, bottom, rows, split, textPct, storePct).Clamp();
     }
 
-    public static LabelLayout Load(global::db.AppDb db) => Parse(db.GetSetting(Key));
+    public static LabelLayout Load(AppDb db) => Parse(db.GetSetting(Key));
 
-    public void Save(global::db.AppDb db) =>
+    public void Save(AppDb db) =>
         db.SaveSetting(Key, IsDefault ? "" : Clamp().ToSetting());
 
     public static readonly string[] RowNames =

@@ -65,16 +65,16 @@ sealed partial class LedgerPage : UserControl, IPageActivated
         _bar = bar;
         _add = UiHelpers.ToolbarPrimaryButton(_kind == TransactionKind.Sale ? "+ 매출등록 (Ins)" : "+ 매입등록 (Ins)");
         _add.Click += (_, _) => AddTransaction();
-        // The grid's date filter is updated before reloading so the new rows are shown under the
-        // new range.
-        _from.ValueChanged += (_, _) => { _grid.SetFilterDate("Date", _from.Value.Date, _to.Value.Date); LoadRows(); };
-        _to.ValueChanged += (_, _) => { _grid.SetFilterDate("Date", _from.Value.Date, _to.Value.Date); LoadRows(); };
+        // SetDateRange raises _suspendReload while it moves both pickers, so the list is reloaded
+        // once, by SetDateRange itself.
+        _from.ValueChanged += (_, _) => { if (!_suspendReload) LoadRows(); };
+        _to.ValueChanged += (_, _) => { if (!_suspendReload) LoadRows(); };
         var partner = UiHelpers.ToolbarButton(_kind == TransactionKind.Sale ? "매출처 (F3)" : "공급사 (F3)");
         partner.Margin = new Padding(4, 1, 0, 1);
-        partner.Click += (_, _) => OpenPartnerLooseLookup();
-        _partnerLabel.Click += (_, _) => OpenPartnerLooseLookup();
+        partner.Click += (_, _) => OpenPartnerSearch();
+        _partnerLabel.Click += (_, _) => OpenPartnerSearch();
         _clearPartner.Margin = new Padding(2, 1, 2, 1);
-        _clearPartner.Click += (_, _) => ClearPartnerFilter();
+        _clearPartner.Click += (_, _) => ShowAllPartners();
         _clearPartner.Visible = false;
         new HelpTip().SetToolTip(_clearPartner, "거래처 필터를 해제하고 전체 거래를 봅니다.");
         bar.Controls.Add(title);
@@ -123,10 +123,9 @@ sealed partial class LedgerPage : UserControl, IPageActivated
         _itemNames.Checked = _db.GetSetting(ItemNamesKey, "") == "1";
         _itemNames.CheckedChanged += (_, _) =>
         {
-            SaleLabelsPage.CopyItemNamesConfig(_db);
-            // Only switching this on triggers NotifyInventoryChanged; switching it off just copies
-            // the setting.
-            if (_itemNames.Checked) NotifyInventoryChanged();
+            // The choice is kept per ledger kind, and the rows are rebuilt to show it.
+            _db.SaveSetting(ItemNamesKey, _itemNames.Checked ? "1" : "");
+            LoadRows();
         };
         new HelpTip().SetToolTip(_itemNames, "품목요약 칸에 '외 2건' 대신 품목과 수량을 모두 표시합니다.");
         bar.Controls.Add(_itemNames);
@@ -185,6 +184,42 @@ sealed partial class LedgerPage : UserControl, IPageActivated
         var signCol = new DataGridViewTextBoxColumn { Name = "Sign", HeaderText = "서명", FillWeight = 22, MinimumWidth = 46, SortMode = DataGridViewColumnSortMode.NotSortable, Visible = _kind == TransactionKind.Sale };
         _grid.Columns.Add(signCol);
         signCol.DisplayIndex = einv.DisplayIndex + 1;
+        _grid.CellPainting += (_, e) =>
+        {
+            if (e.ColumnIndex == einv.Index)
+                IssuedBadge.Paint(_grid, e);
+        };
+        _grid.CellPainting += (_, e) =>
+        {
+            if (e.RowIndex < 0 || e.ColumnIndex != signCol.Index || e.Graphics is null) return;
+            if ((Convert.ToString(e.Value) ?? "").Length == 0) return;
+            // Background and border are drawn, but not the cell text, which the badge replaces.
+            e.Paint(e.CellBounds, DataGridViewPaintParts.All & ~DataGridViewPaintParts.ContentForeground);
+            var g = e.Graphics;
+            var font = e.CellStyle?.Font ?? _grid.Font;
+            // Never below 8pt: a 9pt cell font gives 8.5pt, an 8pt one gives 8pt.
+            using var fw = new Font(font.FontFamily, Math.Max(8f, font.Size - 0.5f), FontStyle.Bold);
+            var tsize = TextRenderer.MeasureText(g, "서명", fw, Size.Empty, TextFormatFlags.NoPadding);
+            // Height is capped so the badge keeps 2 px above and below inside the cell.
+            int bw = tsize.Width + 8, bh = Math.Min(tsize.Height + 4, e.CellBounds.Height - 4);
+            var badge = new Rectangle(e.CellBounds.X + (e.CellBounds.Width - bw) / 2,
+                e.CellBounds.Y + (e.CellBounds.Height - bh) / 2, bw, bh);
+            var red = Color.FromArgb(211, 47, 47);
+            using (var pen = new Pen(red, 1.6f))
+            {
+                // The grid reuses this Graphics for other cells, so the smoothing mode is put
+                // back.
+                var smooth = g.SmoothingMode;
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                g.DrawRectangle(pen, badge);
+                g.SmoothingMode = smooth;
+            }
+
+            TextRenderer.DrawText(g, "서명", fw, badge, red,
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            // Without this the grid paints its default content over the badge.
+            e.Handled = true;
+        };
         // 부가세 0은 빈칸으로(면세).
         _grid.CellFormatting += BlankZeroTax;
         _grid.CellPainting += (_, e) =>
@@ -232,15 +267,15 @@ sealed partial class LedgerPage : UserControl, IPageActivated
         _grid.CellClick += (_, e) =>
         {
             if (e.RowIndex >= 0 && _grid.Columns[e.ColumnIndex].Name == "Sel" && _grid.Rows[e.RowIndex].Cells["Id"].Value is long tid)
-                ToggleRowCheck(tid);
+                OnSelCellClick(e.RowIndex);
         };
         UiHelpers.RightAlign(_grid, "Qty", "Supply", "Tax", "Total", "Balance");
         _grid.Columns["Id"].Visible = false;
         // 번호는 13자리 거래번호 대신 1부터 흐름 순서로 보이고, 명령은 실제 거래번호로만 연결합니다.
         _grid.Columns["No"].FillWeight = 18;
-        _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) EditRow(e.RowIndex); };
+        _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) EditSelected(); };
         // 선택 바뀜 → 아래 상세(품목·금액 칸)에 그 거래를 그려 줌.
-        _grid.SelectionChanged += (_, _) => ShowDetail();
+        _grid.SelectionChanged += (_, _) => LoadDetail();
 
         // 우클릭 메뉴: 삭제·수정·체크.
         SetupContextMenu();
@@ -256,13 +291,12 @@ sealed partial class LedgerPage : UserControl, IPageActivated
         // This runs after every column, including Sel, Einv and Sign, has been added, because the
         // names listed here must match existing columns.
         GridLayoutKit.Apply(_grid, isSale ? "Ledger.sale" : "Ledger.purchase",
-            fixedVisible: ["Date", "Total"], protectedVisible: ["Sel"], extraToggleable: ["No", "Sel", "Partner", "Kind", "Summary", "Balance", "Memo", "Einv", "Sign"]);
+            required: ["Date", "Total"]);
 
         // 상세 표도 개별설정을 갖습니다. 품목명·수량·단가·금액은 늘 보이고
         // 나머지 칸(No·원산지·규격·단위·출하주·곳·비고)은 토글입니다.
         GridLayoutKit.Apply(_detail, isSale ? "Ledger.detail.sale" : "Ledger.detail.purchase",
-            fixedVisible: ["Name", "Qty", "Price", "Amount"], lockedWidths: new Dictionary<string, int> { ["Shipper"] = DetailShipperWidth, ["Corner"] = DetailCornerWidth },
-            extraToggleable: ["No", "Origin", "Spec", "Unit", "Shipper", "Corner", "Memo"]);
+            required: ["Name", "Qty", "Price", "Amount"], widths: new Dictionary<string, int> { ["Shipper"] = DetailShipperWidth, ["Corner"] = DetailCornerWidth });
         _root.Controls.Add(_detail, 0, 4);
 
         BuildDetailMenu();

@@ -403,7 +403,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         var menu = new ContextMenuStrip { Font = UiHelpers.BaseFont };
         _gridMenu = menu;
         menu.Items.Add("✏ 수정", null, (_, _) => EditSelected());
-        _payEditMenuItem = menu.Items.Add($"💰 {currencyLabel} 수정", null, (_, _) => EditPaymentMenu());
+        _payEditMenuItem = menu.Items.Add($"💰 {currencyLabel} 수정", null, (_, _) => { if (CurrentPayment() is { } pay) EditPayment(pay); });
         _payEditMenuItem.Available = false; // 수금/지급 행을 우클릭했을 때만 켠다
         var copyMenu = SubMenu("전표 복사");
         _copySlipMenuItem = AddItem(copyMenu, "이 건…", (_, _) => CopySelectedSlip());
@@ -423,18 +423,22 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
             var stmtMenu = SubMenu("거래명세서");
             AddItem(stmtMenu, "이 건 인쇄", (_, _) => OpenStatement());
             _batchPrintMenuItem = AddItem(stmtMenu, "선택 건 일괄 인쇄",
-                (_, _) => PrintBatchFromMenu());
+                (_, _) => PrintStatementBatch(BatchTargetIds(), false));
             _batchPreviewMenuItem = AddItem(stmtMenu, "선택 건 미리보기",
-                (_, _) => PreviewBatchFromMenu());
+                (_, _) => PrintStatementBatch(BatchTargetIds(), true));
             _dayPrintMenuItem = AddItem(stmtMenu, "이 날짜 전체 인쇄",
-                (_, _) => PrintDayStatementFromMenu());
+                (_, _) => PrintStatementBatch(SameDayTargetIds(out _), false));
             _sendDocMenuItem = AddItem(stmtMenu, "거래처로 보내기",
                 (_, _) => SendTradeDoc());
             // Availability is read once, when the menu is built, not each time it opens.
             _sendDocMenuItem.Available = TradeLink.SendAvailable(_db);
             AddItem(stmtMenu, "무료 수신함으로 보내기",
-                (_, _) => PrintMenu.SendDeliveryOrder(FindForm() ?? (IWin32Window)this, _db,
-                    "무료 수신함으로 보내기"))
+                (_, _) =>
+                {
+                    if (CurrentTransactionId() is { } tid)
+                        using (var rcv = new ReceiptNetworkForm(_db, sender: true, transactionId: tid))
+                            rcv.ShowDialog(FindForm());
+                })
                 .Available = ReceiptNetwork.Released; // 가동 전은 숨긴다
             menu.Items.Add("주문장 전송", null, (_, _) => SendToDeliveryOrder());
             _doorSignMenuItem = menu.Items.Add("받는 분 서명 보기", null, (_, _) => OpenDoorSign());
@@ -456,11 +460,11 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         }
         var labelMenu = SubMenu("라벨 출력");
         AddItem(labelMenu, _kind == TransactionKind.Sale ? "매출 수량만큼" : "매입 수량만큼",
-            (_, _) => Tag());
-        AddItem(labelMenu, "품목마다 한장", (_, _) => TagOnePerItem());
+            (_, _) => PrintPurchaseLabels(true));
+        AddItem(labelMenu, "품목마다 한장", (_, _) => PrintPurchaseLabels(false));
         var checkMenu = SubMenu("현재창 전체");
-        AddItem(checkMenu, "체크", (_, _) => SetAllChecked(true));
-        AddItem(checkMenu, "해제", (_, _) => SetAllChecked(false));
+        AddItem(checkMenu, "체크", (_, _) => CheckAllVisible(true));
+        AddItem(checkMenu, "해제", (_, _) => CheckAllVisible(false));
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add($"📨 {PartnerStatementRenderer.DocName(_kind)}", null,
             (_, _) => OpenPartnerStatement());
@@ -470,16 +474,8 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         menu.Items.Add("🔍 이 거래처만 보기", null, (_, _) => FilterToRowPartner());
         menu.Items.Add("📋 셀 복사", null, (_, _) => CopyCurrentCell());
         _grid.ContextMenuStrip = menu;
-        menu.Opening += OnGridMenuOpening;
-        // Selection is cleared only for a menu opened from a right-clicked cell, and only when it
-        // is not marked to be kept.
-        menu.Closed += (_, _) => {
-                           if (_menuCell.HasValue && !_menuKeepSelection)
-                           {
-                               YardRunling.ClearDragOriginal(_grid);
-                               _grid.ClearSelection();
-                           }
-                       };
+        menu.Opening += (_, _) => OnGridMenuOpening();
+        menu.Closed += (_, e) => OnGridMenuClosed(e.CloseReason);
         // 우클릭해도 복합 선택(Q&A #254)은 유지한다. 아직 안 고른 셀을
         // 우클릭하면 대상 행으로 커서만 옮긴다.
         _grid.CellMouseDown += (_, e) =>

@@ -79,7 +79,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
     private void ResetInvoiceHistory()
     {
         // Issued-invoice history exists only in the sales ledger.
-        if (_kind != LedgerKind.Sale)
+        if (_kind != TransactionKind.Sale)
             return;
         // 선택(없으면 커서 행)한 거래가 묶인 계산서를 찾아 연결을 끊는다.
         // 이 거래와 함께 묶인 다른 거래의 연결도 같이 풀린다 — 다시 발행하려면 어차피 한 표로 묶어야 하므로.
@@ -264,7 +264,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         if (txs.Count + payQueue.Count + draftQueue.Count == 0)
             return;
 
-        var kindName = _kind == LedgerKind.Sale ? "수금" : "지급";
+        var kindName = _kind == TransactionKind.Sale ? "수금" : "지급";
         var parts = new List<string>();
         var txTotal = txs.Sum(t => t.Lines.Sum(l => l.Amount));
         if (txs.Count > 0)
@@ -299,7 +299,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         foreach (var tx in txs)
             linkedLeft += _db.GetPaymentsByTransaction(tx.Id).Where(p => !selectedPayIds.Contains(p.Id)).Sum(p => p.Amount);
         // Invoice marks are counted only in the sales ledger.
-        var invoiceMarks = _kind == LedgerKind.Sale && txs.Count > 0 ? _db.GetTaxInvoiceMarks(txs.Select(t => t.Id).ToHashSet()).Count : 0;
+        var invoiceMarks = _kind == TransactionKind.Sale && txs.Count > 0 ? _db.GetTaxInvoiceMarks(txs.Select(t => t.Id).ToHashSet()).Count : 0;
         var message = $"선택한 {string.Join(" + ", parts)} (총 {totalCount}건)을 삭제할까요?\n"
             + (previews.Count > 0 ? string.Join("\n", previews) + "\n" : "")
             + "삭제한 기록은 되돌릴 수 없습니다."
@@ -367,7 +367,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         var paidOf = _db.GetPaymentsByTransaction(id.Value).Sum(p => p.Amount);
         var message = $"{t.Date:yyyy-MM-dd} {t.PartnerName} — {UiHelpers.Money(total)}원 ({t.Lines.Count}품목)\n"
             + "이 거래를 삭제할까요? 되돌릴 수 없습니다."
-            + (paidOf != 0 ? $"\n⚠ 연결된 {(_kind == LedgerKind.Sale ? "수금" : "지급")} {UiHelpers.Money(paidOf)}원은 남습니다." : "");
+            + (paidOf != 0 ? $"\n⚠ 연결된 {(_kind == TransactionKind.Sale ? "수금" : "지급")} {UiHelpers.Money(paidOf)}원은 남습니다." : "");
         // 기본이 '아니오' — Enter만 눌러도 안 지워진다(금액이 적힌 거래를 실수로 날리지 않게)
         if (!(ConfirmDeleteForTest?.Invoke(message) ?? MessageBox.Show(this, message, "거래 삭제", MessageBoxButtons.YesNo,
                 MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes))

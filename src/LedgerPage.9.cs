@@ -5,11 +5,6 @@ namespace JalvaTec;
 /// </summary>
 internal sealed partial class LedgerPage : UserControl, IPageActivated
 {
-    /// <summary>
-    /// Keyed by kind, so the sales and purchase screens keep separate entries. Being static, the
-    /// dictionary is shared by every instance.
-    /// </summary>
-    private static readonly Dictionary<TransactionKind, long> PendingPartner = new();
     private static readonly System.Drawing.Font BoldCell = new("맑은 고딕", 9f, System.Drawing.FontStyle.Bold);
     private static readonly System.Drawing.Color EinvIssuedColor = IssuedBadge.Color;
 

@@ -15,13 +15,13 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
     private readonly TransactionKind _kind;
     private readonly bool _statementMode;
     private readonly Action<string> _openPage;
-    private readonly DataGridView _grid;
+    private readonly DataGridView _grid = UiHelpers.Grid();
     private Partner? _selectedPartner;
-    private readonly Label _partnerLabel;
-    private readonly DateTimePicker _from;
-    private readonly DateTimePicker _to;
-    private readonly Label _balance;
-    private readonly DataGridView _detail;
+    private readonly Label _partnerLabel = new StandardIconLabel { Text = "전체 (최근)", AutoSize = true, Font = UiHelpers.HeaderFont, Cursor = Cursors.Hand, Margin = new Padding(4, 1, 0, 1) };
+    private readonly DateTimePicker _from = new() { Width = 110, Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd" };
+    private readonly DateTimePicker _to = new() { Width = 110, Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd" };
+    private readonly Label _balance = new StandardIconLabel { AutoSize = true, Font = UiHelpers.HeaderFont, ForeColor = UiTheme.DangerDark };
+    private readonly DataGridView _detail = UiHelpers.Grid();
     private List<Partner> _partners = [];
     private bool _loadingRows;
     private readonly HashSet<long> _checked = [];
@@ -30,8 +30,8 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
     private bool _multiActive;
     private HashSet<long>? _multiSnapshot;
     private bool _selColumnPending;
-    private readonly CheckBox _itemNames;
-    private readonly Label _checkedLabel;
+    private readonly CheckBox _itemNames = new() { Text = "품목 모두 보기", AutoSize = true, Margin = new Padding(6, 1, 2, 1) };
+    private readonly Label _checkedLabel = new StandardIconLabel { AutoSize = true, Font = UiHelpers.SummaryFont };
     internal const string EinvIssued = "e발행";
     private Dictionary<long, LedgerSameDay.Mark> _sameDay = [];
     private System.Windows.Forms.ToolStripItem? _sameDayOkMenuItem;
@@ -44,12 +44,12 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
     private readonly TableLayoutPanel _root;
     private readonly Control _addHost;
     private bool _toolbarLayoutQueued;
-    private readonly Button _clearPartner;
-    private readonly Label _detailSummary;
-    private readonly Label _countLabel;
-    private readonly Label _totalLabel;
-    private readonly Label _paidLabel;
-    private readonly Label _outstandingLabel;
+    private readonly Button _clearPartner = UiHelpers.QuickRangeButton("✕");
+    private readonly Label _detailSummary = new StandardIconLabel { Dock = DockStyle.Fill, Font = UiHelpers.SummaryFont, ForeColor = UiTheme.TextSecondary };
+    private readonly Label _countLabel = new StandardIconLabel { AutoSize = true, Font = UiHelpers.SummaryFont };
+    private readonly Label _totalLabel = new StandardIconLabel { AutoSize = true, Font = UiHelpers.SummaryFont };
+    private readonly Label _paidLabel = new StandardIconLabel { AutoSize = true, Font = UiHelpers.SummaryFont };
+    private readonly Label _outstandingLabel = new StandardIconLabel { AutoSize = true, Font = UiHelpers.SummaryFont };
     // The two transaction kinds lay out differently, so each stores its own gridline split.
     internal const string SplitKeySale = "ledger.split.sale";
     internal const string SplitKeyPurchase = "ledger.split.purchase";
@@ -64,9 +64,9 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
     private const int DetailShipperWidth = 90;
     private const string CornerSubtotalTag = "corner-subtotal";
     private HashSet<long>? _usedPartnerIds;
-    private readonly System.Windows.Forms.ListBox _partnerList;
-    private readonly System.Windows.Forms.TextBox _partnerListSearch;
-    private readonly Label _partnerListCount;
+    private readonly System.Windows.Forms.ListBox _partnerList = new() { Dock = DockStyle.Fill, IntegralHeight = false, BorderStyle = BorderStyle.None, ItemHeight = 22 };
+    private readonly System.Windows.Forms.TextBox _partnerListSearch = new() { BorderStyle = BorderStyle.None };
+    private readonly Label _partnerListCount = new StandardIconLabel { Dock = DockStyle.Bottom, Height = 22, ForeColor = UiTheme.TextMuted, TextAlign = ContentAlignment.MiddleLeft };
     // Sentinel first row of the partner pick list.
     private const string AllPartnersRowText = "◀ 전체 거래처 (최근 거래)";
     private Panel _partnerSearchFrame = null!;

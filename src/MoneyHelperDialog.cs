@@ -32,6 +32,9 @@ internal sealed class MoneyHelperRow
     public string FilePath = "";
     public string BankFile = "";
     public string Fingerprint = "";
+    /// <summary>지출 줄의 분류와 사용처(비용 관리에 적을 값).</summary>
+    public string ExpenseCategory = "";
+    public string ExpenseWhere = "";
     /// <summary>실제 확인한 날짜를 손댔으면 true — 재분석에서 OCR 값으로 안 덮어쓴다(1.35.25).</summary>
     public bool DateTouched;
     /// <summary>컬럼D는 AI가 요약한 후보다. 후보 2순위라 이력이 이겨도 여기로 덮이면 안 된다(1.35.27).</summary>

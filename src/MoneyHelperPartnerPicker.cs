@@ -26,7 +26,7 @@ internal static class MoneyHelperPartnerPicker
     {
         // Only "지급" means a payment to a supplier; any other kind is treated as a customer
         // deposit.
-        var kind = row.Kind == "지급" ? PartnerKind.Supplier : PartnerKind.Customer;
+        var kind = row.Kind == "지급" ? PartnerKind.Supplier : PartnerKind.Store;
         var asked = MoneyHelper.AliasKey(row.Who);
         // The alias map runs from payer name to partner id. Inverting it gives each partner all
         // its remembered names, sorted for display and search.

@@ -13,3 +13,6 @@ internal sealed record MoneyPickCandidate(Partner Partner, decimal Balance, stri
 /// 거래처 선택 모달 결과. Who = 입력칸에 채울 표시 거래처명, Remember = 명시 기억 체크 여부.
 /// </summary>
 internal sealed record MoneyPickResult(Partner Partner, string Who, bool Remember);
+
+/// <summary>[지출로] 고른 값 — 분류, 사용처, 결제수단.</summary>
+internal sealed record MoneyExpensePick(string Category, string Where, string Method);

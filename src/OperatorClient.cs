@@ -25,46 +25,6 @@ namespace JalvaTec;
 // Every user-facing string is Korean.
 // ===================================================================================
 
-/// <summary>One plan line: a code the operator PC may record, its Korean name and
-/// the standard monthly amount.</summary>
-internal sealed record OperatorPlan(string code, string name, decimal price);
-
-/// <summary>A customer list row.</summary>
-internal sealed record OperatorCustomer(
-    string cid, string store, string bizNo, string owner, string phone, string address,
-    string status, string statusKo, string expires, int? daysLeft,
-    int seats, int seatsUsed, string lastSeen, string version,
-    string plan, decimal price, string lastPaid, decimal lastAmount, bool self);
-
-/// <summary>One registered PC under a customer.</summary>
-internal sealed record OperatorPc(string pcName, string lastSeen, string version, bool released);
-
-/// <summary>One payment row. `at` stays the raw central string.</summary>
-internal sealed record OperatorPayment(string at, decimal amount, int months, string memo, bool cancelled);
-
-/// <summary>One contract/payment timeline line (already laid out by the server in
-/// timeline order).</summary>
-internal sealed record OperatorTimelineItem(string at, string kind, string content, decimal? amount);
-
-/// <summary>Whoami: who this PC is and the plan list the central DB currently
-/// serves (for the payment dropdown).</summary>
-internal sealed record OperatorInfo(string pcName, string store, IReadOnlyList<string> Features, IReadOnlyList<OperatorPlan> Plans);
-
-internal sealed record OperatorCustomerList(IReadOnlyList<OperatorCustomer> Customers, int total);
-
-internal sealed record OperatorCustomerDetail(
-    OperatorCustomer Customer, IReadOnlyList<OperatorPc> Pcs,
-    IReadOnlyList<OperatorPayment> Payments, IReadOnlyList<OperatorTimelineItem> Timeline);
-
-/// <summary>An active remote-support session.</summary>
-internal sealed record OperatorRsActive(
-    string id, string store, string pcName, string version, string agent,
-    string requested, int? minutesLeft, string state, string stateKo);
-
-internal sealed record OperatorRsRecent(
-    string store, string pcName, string agent, string requested,
-    string state, string stateKo, string reason, int? minutes);
-
 internal sealed record OperatorRsList(IReadOnlyList<OperatorRsActive> Active, IReadOnlyList<OperatorRsRecent> Recent);
 
 /// <summary>

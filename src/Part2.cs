@@ -190,6 +190,7 @@ internal enum ImportBatchStatus
     Applied = 2,
     Reverted = 3,
     Failed = 4,
+    Normalized = 5, // 은행 내역을 원장 줄로 옮겨 둔 상태(검토 전)
 }
 
 /// <summary>
@@ -245,6 +246,7 @@ internal enum LabelMatchKind
     Exact = 1,
     Partial = 2,
     Fuzzy = 3,
+    FuzzyClose = 4,
 }
 
 internal enum LanPairOutcome
@@ -368,6 +370,7 @@ internal enum PartnerKind
 {
     Store = 0,
     Supplier = 1,
+    Sales = Store, 거래처 = Store, Normal = Store, Both = Supplier, // 세금계산서 쪽 이름: 매출처, 그리고 계산서를 주고받는 모든 카드
 }
 
 internal enum PasswordDialogMode
@@ -433,17 +436,6 @@ internal enum PosSendKind
     All = 0,
     Purchase = 1,
     Return = 2,
-}
-
-/// <summary>
-/// Single is 0, so a product with no group role set counts as Single.
-/// </summary>
-internal enum ProductGroupRole
-{
-    Single = 0,
-    Parent = 1,
-    ChildSubdivided = 2,
-    ChildVariant = 3,
 }
 
 /// <summary>

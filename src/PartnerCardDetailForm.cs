@@ -22,8 +22,8 @@ internal sealed class PartnerCardDetailForm : FitDialogForm
     {
         _db = db;
         _partner = partner;
-        // Only Buyer partners load Buy transactions; every other kind, Store included, loads Sell.
-        _kind = partner.Kind == PartnerKind.Buyer ? TransactionKind.Buy : TransactionKind.Sell;
+        // Only suppliers load purchases; every other kind, Store included, loads sales.
+        _kind = partner.Kind == PartnerKind.Supplier ? TransactionKind.Purchase : TransactionKind.Sale;
         bool store = partner.Kind == PartnerKind.Store;
         Text = partner.Name + " — 월별·일별 거래";
         Size = new Size(1040, 720);

@@ -119,7 +119,7 @@ internal sealed class PartnerEditForm : FitDialogForm
     {
         // Shown only for customers, with a database, when CreditRules is on. Otherwise
         // _creditShown stays false and nothing is saved.
-        if (_db == null || _kind != PartnerKind.Customer || !CreditRules.On(_db)) return;
+        if (_db == null || _kind != PartnerKind.Store || !CreditRules.On(_db)) return;
         // A new partner starts with credit off and no limit.
         _creditLoaded = _id > 0 ? CreditRules.Get(_db, _id) : new CreditRules.Rule(false, 0);
         _creditAllow.Checked = _creditLoaded.Allowed;
@@ -214,11 +214,11 @@ internal sealed class PartnerEditForm : FitDialogForm
         Value = partner ?? new Partner(0, kind, "", "", "", "", "", "", true);
         _licenseImage = Value.LicenseImage;
 
-        Text = (kind == PartnerKind.Customer ? "매출처" : "매입처") + (_id == 0 ? " 등록" : " 수정");
+        Text = (kind == PartnerKind.Store ? "매출처" : "매입처") + (_id == 0 ? " 등록" : " 수정");
         // Customers have more rows, so they start taller. The height is clamped to the work area
         // minus 60, but never below 700. For example, an 840-high work area gives min(880, 780) =
         // 780. If the screen lookup throws, the default height is used.
-        var height = kind == PartnerKind.Customer ? 880 : 700;
+        var height = kind == PartnerKind.Store ? 880 : 700;
         try
         {
             height = Math.Max(700, Math.Min(height, Screen.FromPoint(Cursor.Position).WorkingArea.Height - 60));
@@ -305,7 +305,7 @@ internal sealed class PartnerEditForm : FitDialogForm
         AddZipRow(root, ref r);
         Full(root, ref r, "주소", _address);
         Full(root, ref r, "상세주소", _addressDetail);
-        if (_kind == PartnerKind.Customer)
+        if (_kind == PartnerKind.Store)
         {
             Section(root, ref r, "코너(세부 부서)");
             FullTall(root, ref r, "코너", _corners, 64);
@@ -449,7 +449,7 @@ internal sealed class PartnerEditForm : FitDialogForm
             {
                 // 테스트용 대답이 있으면 창을 띄우지 않고 그 답을 쓴다.
                 var answer = SameBizAnswerForTest ?? MessageBox.Show(this,
-                    $"같은 사업자번호의 {(_kind == PartnerKind.Customer ? "매출처" : "매입처")}가 이미 있습니다:\n"
+                    $"같은 사업자번호의 {(_kind == PartnerKind.Store ? "매출처" : "매입처")}가 이미 있습니다:\n"
                     + $"{string.Join("\n", twins.Select(t => "· " + t.Name))}\n\n"
                     + "있는 거래처를 쓰시면 두 줄로 나뉘지 않습니다.\n"
                     + "그래도 새로 만들까요?\n"
@@ -484,7 +484,7 @@ internal sealed class PartnerEditForm : FitDialogForm
             addressDetail: _addressDetail.Text.Trim(),
             licenseImage: _licenseImage,
             subBusinessNo: Value.SubBusinessNo,
-            corners: _kind == PartnerKind.Customer
+            corners: _kind == PartnerKind.Store
                 ? Partner.CornerText([_corners.Text])
                 : Value.Corners,
             email2: _email2.Text.Trim());
@@ -851,7 +851,7 @@ internal sealed class PartnerEditForm : FitDialogForm
     private void AddIssuerBlock(TableLayoutPanel root, ref int row)
     {
         // Shown only for customers when more than one issuing business exists.
-        if (_db == null || _kind != PartnerKind.Customer || !IssuerProfiles.HasSubs(_db)) return;
+        if (_db == null || _kind != PartnerKind.Store || !IssuerProfiles.HasSubs(_db)) return;
         _issuerChoices = IssuerProfiles.IssueChoices(_db);
         _issuerLoaded = _id > 0 ? PartnerIssuers.KeyOf(_db, _id) : "";
         foreach (var profile in _issuerChoices) _issuer.Items.Add(profile.DisplayName);
@@ -938,7 +938,7 @@ internal sealed class PartnerEditForm : FitDialogForm
         // 30 for the section title row plus 36 for the 전잔액 row. Customers add 36 more for the
         // deposit row.
         var height = 66;   // 제목 줄(30)과 전잔액 줄(36)
-        if (_kind == PartnerKind.Customer)
+        if (_kind == PartnerKind.Store)
         {
             _depositLine.Checked = StatementBalanceSettings.ShowDeposits(_db, _id);
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 36));
@@ -978,7 +978,7 @@ internal sealed class PartnerEditForm : FitDialogForm
     private void AddTradeDocBlock(TableLayoutPanel root, ref int row)
     {
         // Only for existing customers.
-        if (_db == null || _id <= 0 || _kind != PartnerKind.Customer) return;
+        if (_db == null || _id <= 0 || _kind != PartnerKind.Store) return;
         var extra = 0;
         _sameDayAskLoaded = SameDaySaleGuard.IsAskEnabled(_db, _id);
         _sameDaySaleAsk.Checked = _sameDayAskLoaded;
@@ -1045,7 +1045,7 @@ internal sealed class PartnerEditForm : FitDialogForm
 
     private void AddPriceTierBlock(TableLayoutPanel root, ref int row)
     {
-        if (_db == null || _id <= 0 || _kind != PartnerKind.Customer) return;   // 등록은 옵션을 못 고친다
+        if (_db == null || _id <= 0 || _kind != PartnerKind.Store) return;   // 등록은 옵션을 못 고친다
         _priceTier.Items.AddRange(TierItems.Cast<object>().ToArray());
         _priceTierLoaded = PriceTiers.PartnerTier(_db, _id);
         // The index is the tier number: 0 means no tier, 1 to 3 are the ranks in TierItems.

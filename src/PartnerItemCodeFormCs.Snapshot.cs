@@ -95,7 +95,7 @@ internal sealed class PartnerItemCodeForm : FitDialogForm
     // 이 거래처에 거래가 있었던 품목 + 이미 코드를 적어 둔 품목.
     internal static List<Product> LoadProducts(AppDb db, Partner partner, IReadOnlyDictionary<long, string> codes)
     {
-        var kind = partner.Kind == PartnerKind.Customer ? TransactionKind.Sale : TransactionKind.Purchase;
+        var kind = partner.Kind == PartnerKind.Store ? TransactionKind.Sale : TransactionKind.Purchase;
         // Recently traded products come first, then coded products with no recent trade. Ids with
         // no product row are dropped.
         var ids = db.GetPartnerRecentProductPrices(partner.Id, kind).Where(r => r.ProductId > 0).Select(r => r.ProductId).ToList();

@@ -20,8 +20,8 @@ internal sealed class PartnerPriceForm : FitDialogForm
         _db = db;
         _partner = partner;
         // Every partner kind other than 매출처 uses the 매입 price list.
-        _kind = partner.Kind == PartnerKind.매출처 ? TransactionKind.매출 : TransactionKind.매입;
-        var kindKo = partner.Kind == PartnerKind.매출처 ? "매출처" : "매입처";
+        _kind = partner.Kind == PartnerKind.Store ? TransactionKind.Sale : TransactionKind.Purchase;
+        var kindKo = partner.Kind == PartnerKind.Store ? "매출처" : "매입처";
         Text = $"{partner.Name} 가격표 ({kindKo})";
         Size = new Size(820, 560);
         StartPosition = FormStartPosition.CenterParent;
@@ -43,7 +43,7 @@ internal sealed class PartnerPriceForm : FitDialogForm
         };
         var help = new StandardIconLabel
         {
-            Text = $"여기에 등록한 단가는 {(partner.Kind == PartnerKind.매출처 ? "매출" : "매입")} 입력(자동)에서 이 거래처를 선택하면 단가에 가장 먼저 채워집니다.",
+            Text = $"여기에 등록한 단가는 {(partner.Kind == PartnerKind.Store ? "매출" : "매입")} 입력(자동)에서 이 거래처를 선택하면 단가에 가장 먼저 채워집니다.",
             AutoSize = true,
             Font = new Font("맑은 고딕", 9f),
             ForeColor = UiTheme.TextMuted,

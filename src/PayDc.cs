@@ -6,7 +6,7 @@ namespace JalvaTec;
 // 선택한 기간의 수금·지급 내역서에 DC(결제 할인)를 붙인다.
 internal static class PayDc
 {
-    public static string KindWord(TransactionKind kind) => kind == TransactionKind.Receipt ? "수금" : "지급";
+    public static string KindWord(TransactionKind kind) => kind == TransactionKind.Sale ? "수금" : "지급";
 
     // DC 절사. 0 이하 금액은 0으로 둔다.
     public static decimal Round(decimal value, int mode)
@@ -228,7 +228,7 @@ internal static class PayDc
         Sum(terms.Name + " (기록한 DC 포함)", -(plan.DcDone + plan.DcDue), body);
         Sum("DC 제외(별도) 금액", plan.Exempt, body);
         if (plan.Paid != 0m) Sum("이미 " + KindWord(kind), -plan.Paid, body);
-        Sum((kind == TransactionKind.Receipt ? "받을" : "낼") + " 금액", plan.ToPay, bold);
+        Sum((kind == TransactionKind.Sale ? "받을" : "낼") + " 금액", plan.ToPay, bold);
         return bmp;
     }
 }

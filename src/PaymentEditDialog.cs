@@ -61,9 +61,9 @@ internal sealed class PaymentEditDialog : FitDialogForm
         _dcRow = dcRow;
         _kind = kind;
         // The DC field and the statement flag exist only for receipts.
-        _showDc = kind == TransactionKind.Receipt;
-        _kindLabel = kind == TransactionKind.Receipt ? "수금" : "지급";
-        _askStatement = kind == TransactionKind.Receipt;
+        _showDc = kind == TransactionKind.Sale;
+        _kindLabel = kind == TransactionKind.Sale ? "수금" : "지급";
+        _askStatement = kind == TransactionKind.Sale;
         // The starting state is kept so that only a real toggle is written on save.
         _onStatementBefore = _onStatement.Checked = OnStatement.IsOnStatement(payment.Source);
         Text = _kindLabel + " 수정";
@@ -350,7 +350,7 @@ internal sealed class PaymentEditDialog : FitDialogForm
     internal static bool ConfirmAndDelete(IWin32Window owner, AppDb db, TransactionKind kind, PaymentRecord payment, bool confirm, Action<string>? warn = null)
     {
         // The record's own Kind text is preferred over the label derived from the dialog kind.
-        var kindLabel = payment.Kind.Length > 0 ? payment.Kind : (kind == TransactionKind.Receipt ? "수금" : "지급");
+        var kindLabel = payment.Kind.Length > 0 ? payment.Kind : (kind == TransactionKind.Sale ? "수금" : "지급");
         void Say(string text)
         {
             // When warn is given, messages go to it instead of a message box.
@@ -370,7 +370,7 @@ internal sealed class PaymentEditDialog : FitDialogForm
         var dc = parts.Count > 1 ? parts.Where(x => PaymentKinds.IsDiscount(x.Memo)).Sum(x => x.Amount) : 0m;
         var extra = dc > 0 ? $" (받은 돈 {UiHelpers.Money(total - dc)}원 + DC {UiHelpers.Money(dc)}원)" : "";
         // No is the default button, so pressing Enter does not delete.
-        if (confirm && MessageBox.Show(owner, $"{payment.Date:yyyy-MM-dd} {kindLabel} {UiHelpers.Money(total)}원{extra} 기록을 삭제할까요?\n\n" + (kind == TransactionKind.Receipt ? "삭제하면 그만큼 미수금이 다시 늘어납니다." : "삭제하면 그만큼 미지급이 다시 늘어납니다.") + (payment.TransactionId != 0 ? "\n(전표는 그대로 두고 " + kindLabel + " 기록만 삭제합니다.)" : ""), kindLabel + " 삭제", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+        if (confirm && MessageBox.Show(owner, $"{payment.Date:yyyy-MM-dd} {kindLabel} {UiHelpers.Money(total)}원{extra} 기록을 삭제할까요?\n\n" + (kind == TransactionKind.Sale ? "삭제하면 그만큼 미수금이 다시 늘어납니다." : "삭제하면 그만큼 미지급이 다시 늘어납니다.") + (payment.TransactionId != 0 ? "\n(전표는 그대로 두고 " + kindLabel + " 기록만 삭제합니다.)" : ""), kindLabel + " 삭제", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
         {
             return false;
         }

@@ -55,7 +55,7 @@ internal static class PcScanDocument
                 Dpi: 300,
                 Width: Math.Max(1, (int)(size.Width * scale)),
                 Height: Math.Max(1, (int)(size.Height * scale)),
-                Antialiasing: PdfAntiAliasing.All));
+                AntiAliasing: PdfAntiAliasing.All));
             using var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 92);
             var dir = Path.Combine(AppPaths.ReceiptDir, "PC문서");
             Directory.CreateDirectory(dir);

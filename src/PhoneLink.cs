@@ -1137,7 +1137,7 @@ internal static class PhoneLink
         // partner must exist, be active and be of the kind that matches sale or purchase.
         if (long.TryParse(Str(result, "partnerId"), NumberStyles.None, CultureInfo.InvariantCulture, out var partnerId)
             && db.GetPartner(partnerId) is { IsActive: true } p
-            && p.Kind == (sale ? PartnerKind.Customer : PartnerKind.Supplier))
+            && p.Kind == (sale ? PartnerKind.Store : PartnerKind.Supplier))
         {
             var written = Str(result, key);
             if (written != p.Name)

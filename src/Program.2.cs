@@ -50,8 +50,6 @@ internal sealed partial class AppDb
         public decimal CollectedOther { get; set; }
     }
 
-    private sealed partial record RecentPurchaseMemo;
-
     /// <summary>
     /// Inbox is nullable, so a trashed payload can carry scans without any inbox item.
     /// </summary>
@@ -66,8 +64,6 @@ internal sealed partial class AppDb
     /// One transaction's share of a day, with the same payment breakdown as DailySalesRow.
     /// </summary>
     internal sealed record DailySalesSlip(long TransactionId, DateTime Day, long PartnerId, string PartnerName, bool WalkIn, decimal Amount, decimal Cash, decimal Card, decimal Transfer, decimal OtherPaid, decimal Discount, decimal Credit, string Memo);
-
-    internal sealed record GradeShipperRow(string Value, int Lines, int Products, string FirstDate, string LastDate);
 
     internal sealed record HometaxCardImported(long Id, string PaymentMethod, string VatClass);
 

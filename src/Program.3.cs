@@ -1156,11 +1156,11 @@ internal static partial class DoorQrLink
         return made;
     }
 
-    [GeneratedRegex("^[0-9a-f]{16}$")]
-    private static partial Regex RidPattern();
+    private static readonly Regex RidPatternRegex = new("^[0-9a-f]{16}$");
+    private static Regex RidPattern() => RidPatternRegex;
 
-    [GeneratedRegex(@"#([0-9a-f]{16})\s*$")]
-    private static partial Regex MemoRidPattern();
+    private static readonly Regex MemoRidPatternRegex = new(@"#([0-9a-f]{16})\s*$");
+    private static Regex MemoRidPattern() => MemoRidPatternRegex;
 
     internal static string RidOfMemo(string? memo)
     {

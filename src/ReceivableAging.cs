@@ -58,7 +58,7 @@ internal static class ReceivableAging
     /// <summary>All counterparties' remaining-debt aging in two bulk queries (matches Compute semantics).</summary>
     internal static Dictionary<long, Aging> ComputeAll(AppDb db, bool receivable, DateTime today)
     {
-        var txs = db.GetAgingTransactions(receivable ? TransactionKind.Out : TransactionKind.In, today);
+        var txs = db.GetAgingTransactions(receivable ? TransactionKind.Sale : TransactionKind.Purchase, today);
         var pays = db.GetAgingPayments(receivable ? "수금" : "지급", today);
         var result = new Dictionary<long, Aging>();
         // Partners with only payments also get an entry, with empty charge lists where needed.

@@ -36,9 +36,6 @@ internal sealed record StampConfig
     };
 }
 
-/// <summary>도장 적용 대상 문서.</summary>
-internal enum StampDoc { Statement, Quotation, TaxInvoice, Thermal }
-
 /// <summary>
 /// 도장 설정과 도장 이미지의 저장·전역 읽기. 설정은 DB 설정 키 <see cref="KeyPrefix"/>,
 /// 이미지는 폴더 <see cref="FolderName"/>(원장 옆 <c>receipts/</c> 안).
@@ -128,6 +125,30 @@ internal static partial class StampSettings
     }
 
     private static readonly Dictionary<string, (DateTime at, Bitmap img)> Cache = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// 도장 이미지 파일을 읽는다. 파일이 바뀌지 않았으면 읽어 둔 것을 돌려주므로 받은 쪽은 Dispose 하지 않는다
+    /// (오래 쓰려면 복사본을 만든다). 파일이 없거나 그림이 아니면 null.
+    /// </summary>
+    public static Bitmap LoadImage(string path)
+    {
+        if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path)) return null;
+        lock (Cache)
+        {
+            try
+            {
+                var at = System.IO.File.GetLastWriteTimeUtc(path);
+                if (Cache.TryGetValue(path, out var hit) && hit.at == at) return hit.img;
+                // The bytes are copied into a new bitmap so the file is not held open while cached.
+                using var ms = new MemoryStream(System.IO.File.ReadAllBytes(path));
+                using var read = Image.FromStream(ms);
+                var img = new Bitmap(read);
+                Cache[path] = (at, img);
+                return img;
+            }
+            catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException or OutOfMemoryException) { return null; }
+        }
+    }
 
     /// <summary>인쇄에 쓸 그리기 묶음. 설정이 없거나 이 문서에 안 쓰이거나 이미지를 못 읽으면 null.</summary>
     public static StampDraw For(AppDb db, StampDoc doc, string issuerKey = "")

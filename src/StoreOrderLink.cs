@@ -104,6 +104,7 @@ internal static class StoreOrderLink
         && DateTime.TryParseExact(Str(r, "from"), "yyyy-MM-dd", CultureInfo.InvariantCulture,
             DateTimeStyles.None, out var d)
             ? d : null;
+    internal static bool IsReturnLine(JsonElement l) => ReturnFrom(l) is not null;
 
     public static List<CoReturn> ReturnsFromText(string text)
     {

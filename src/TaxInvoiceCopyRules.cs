@@ -132,7 +132,7 @@ internal static class TaxInvoiceCopyRules
         if (org.PartnerId > 0L && db.GetPartner(org.PartnerId) is { } card) return card;
         string digits = TaxInvoiceRules.Digits(org.BusinessNumber);
         if (digits.Length != 10) return null;
-        return db.FindPartnerByBizNo(org.Direction == "매입" ? PartnerKind.Supplier : PartnerKind.Customer, digits);
+        return db.FindPartnerByBizNo(org.Direction == "매입" ? PartnerKind.Supplier : PartnerKind.Store, digits);
     }
 
     /// <summary>거래처 카드를 한 번만 읽어 두고 찾는 함수 — 연결 카드의 사업자번호가 다르거나, 번호로 찾은 사용 중 카드가 하나가 아니면 null.</summary>
@@ -148,7 +148,7 @@ internal static class TaxInvoiceCopyRules
             if (r.PartnerId > 0L && byId.TryGetValue(r.PartnerId, out var card))
                 return digits.Length != 0 && TaxInvoiceRules.Digits(card.BusinessNumber) != digits ? null : card;
             if (digits.Length != 10) return null;
-            var kind = r.Direction == "매입" ? PartnerKind.Supplier : PartnerKind.Customer;
+            var kind = r.Direction == "매입" ? PartnerKind.Supplier : PartnerKind.Store;
             var hits = all.Where(p => p.Kind == kind && p.IsActive && TaxInvoiceRules.Digits(p.BusinessNumber) == digits)
                 .Take(2).ToList();
             return hits.Count == 1 ? hits[0] : null;

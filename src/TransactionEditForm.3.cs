@@ -131,7 +131,7 @@ internal sealed partial class TransactionEditForm : FitDialogForm
     {
         // 목록을 다시 채워도 입력해 둔 거래처 이름은 유지한다.
         string typedPartner = _partner.Text;
-        _partnersAll = _db.GetPartners(_kind == TransactionKind.Sale ? PartnerKind.Customer : PartnerKind.Supplier);
+        _partnersAll = _db.GetPartners(_kind == TransactionKind.Sale ? PartnerKind.Store : PartnerKind.Supplier);
         _partners = _partnersAll.Where(x => x.IsActive).ToList();   // 새 전표 선택 목록은 사용 중인 거래처만
         _products = _db.GetProducts();
         _groupBadges = ProductGroupHierarchy.Analyze(_products);    // 묶음/참조 배지
@@ -366,7 +366,7 @@ internal sealed partial class TransactionEditForm : FitDialogForm
     /// <summary>거래처 검색 창을 열어 고른 거래처를 선택한다.</summary>
     private void OpenPartnerSearch()
     {
-        using var search = new PartnerSearchDialog(_db, _kind == TransactionKind.Purchase ? PartnerKind.Supplier : PartnerKind.Customer, null);
+        using var search = new PartnerSearchDialog(_db, _kind == TransactionKind.Purchase ? PartnerKind.Supplier : PartnerKind.Store, null);
         if (search.ShowDialog(this) != DialogResult.OK) return;
         var picked = search.Selected;
         if (picked == null) return;

@@ -354,7 +354,7 @@ internal sealed partial class TransactionEditForm : FitDialogForm
 
     private void AddPartner()
     {
-        PartnerKind partnerKind = _kind == TransactionKind.Sale ? PartnerKind.Customer : PartnerKind.Supplier;
+        PartnerKind partnerKind = _kind == TransactionKind.Sale ? PartnerKind.Store : PartnerKind.Supplier;
         using var form = new PartnerEditForm(partnerKind, null, _db);
         if (form.ShowDialog(this) != DialogResult.OK) return;
 
