@@ -167,9 +167,9 @@ sealed internal partial class AppDb
     }
 
     private static HhtDevice ReadHhtDevice(SqliteDataReader r) => new(
-        id: r.GetInt64(0), deviceId: r.GetString(1), name: r.GetString(2), tokenHash: r.GetString(3),
-        createdAt: HhtParse(r.GetString(4)), lastSeen: HhtParse(r.GetString(5)), lastIp: r.GetString(6),
-        revoked: r.GetInt64(7) != 0);
+        Id: r.GetInt64(0), DeviceId: r.GetString(1), Name: r.GetString(2), TokenHash: r.GetString(3),
+        CreatedAt: HhtParse(r.GetString(4)), LastSeen: HhtParse(r.GetString(5)), LastIp: r.GetString(6),
+        Revoked: r.GetInt64(7) != 0);
 
     public HhtDevice? FindHhtDeviceByTokenHash(string tokenHash)
     {

@@ -458,7 +458,7 @@ internal sealed partial class AppDb
     private static string InvoiceText(TaxInvoiceRecord r) =>
         $"{r.Direction} {InvoiceWord(r)} {DateText(r.IssueDate)} · {r.PartnerName.Trim()} · 공급가 {UiHelpers.Money(r.SupplyAmount)} · 세액 {UiHelpers.Money(r.TaxAmount)}원";
 
-    private static void LogTaxInvoiceSaved(SqliteConnection db, long id, TaxInvoiceRecord now, TaxInvoiceRecord? old)
+    private static void LogTaxInvoiceSaved(SqliteConnection db, long id, TaxInvoiceRecord now, TaxInvoiceRecord? old = null)
     {
         if (ActivityQuiet) return;
         try

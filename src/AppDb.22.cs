@@ -85,10 +85,10 @@ where m.move_date between @f and @t order by m.move_date, m.id";
         GetPalletMoves()
             .GroupBy(m => (m.PartnerId, m.Company))
             .Select(g => new PalletBalance(g.Key.PartnerId, g.First().PartnerName, g.Key.Company,
-                g.Where(m => m.Direction == "in").Sum(m => m.Quantity),
-                g.Where(m => m.Direction == "out").Sum(m => m.Quantity),
-                g.Where(m => m.Direction == "ship").Sum(m => m.Quantity),
-                g.Where(m => m.Direction == "collect").Sum(m => m.Quantity)))
+                g.Where(m => m.Kind == "in").Sum(m => m.Quantity),
+                g.Where(m => m.Kind == "out").Sum(m => m.Quantity),
+                g.Where(m => m.Kind == "ship").Sum(m => m.Quantity),
+                g.Where(m => m.Kind == "collect").Sum(m => m.Quantity)))
             .OrderByDescending(b => b.Left + b.Uncollected).ThenBy(b => b.PartnerName, StringComparer.CurrentCulture).ThenBy(b => b.Company)
             .ToList();
 

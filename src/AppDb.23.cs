@@ -26,7 +26,7 @@ internal sealed partial class AppDb
         if (GetPartner(oldId) is not null)
         {
             // 같은 거래처 번호가 이미 있으면 새 번호를 받는다.
-            row = new Dictionary<string, System.Text.Json.JsonElement>(row.Where(kv => kv.Key != "id"), StringComparer.Ordinal);
+            row = row.Where(kv => kv.Key != "id").ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal);
             // With oldId 0 SQLite assigns the id. newId then differs from payload.PartnerId, which
             // makes every child row below get repointed.
             oldId = 0;

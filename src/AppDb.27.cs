@@ -13,8 +13,8 @@ internal sealed partial class AppDb
         // A SqliteException while reconciling does not stop the summary. Any other exception still
         // propagates.
         try { ReconcileOnlineOrders(); } catch (SqliteException) { }
-        var q = GetCustomerOrdersForList(today).Where(o => IsPendingOnlineOrder(o.Status, o.NtsState))
-            .OrderBy(o => o.OrderDateTime).Select(o => (o.CustomerName, o.OrderDateTime)).ToList();
+        var q = GetCustomerOrdersForList(today).Where(o => IsPendingOnlineOrder(o.Item5, o.Item8))
+            .OrderBy(o => o.Item4).Select(o => (o.Item3, o.Item4)).ToList();
         var p = GetAutoScanItemsForList("purchase", today).Where(s => (s.ImageHash ?? "").StartsWith("po:", StringComparison.Ordinal) && s.Status == "스캔완료")
             .Select(s => s.PartnerName).ToList();
         var lines = GetPoLines(today).Where(l => l.ProductId != 0 && PurchaseOrders.IsOrdered(l.Qty)).ToList();
@@ -235,7 +235,7 @@ order by times desc, last_date desc";
         foreach (var group in ReadTaxBatchTransactions(c, tx, from.Date, to.Date).GroupBy(r => r.PartnerId))
         {
             var ledger = ReadTaxBatchLedger(c, tx, group.Key, from.Date, to.Date, today.Date,
-                group.Select(r => r.TransactionId), taxRate);
+                group.Select(r => r.Id), taxRate);
             if (ledger != null)
             {
                 result.Add(ledger);

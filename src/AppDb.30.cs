@@ -384,7 +384,7 @@ internal sealed partial class AppDb
                 : null;
             return new TaxLedgerHistory(
                 link.SaleId, link.Current,
-                Missing: !link.Exists,
+                IsDeleted: !link.Exists,
                 Changed: current is not null && current.Digest != link.SavedDigest,
                 link.Total,
                 link.Tax,

@@ -270,7 +270,7 @@ where ti.id in ({string.Join(",", taken.Select(x => x.Id))})
         return taken.Select(x =>
         {
             // Defaults are an empty client and spec, the unit 개, and an original quantity of 0.
-            var info = detail.TryGetValue(x.Id, out var found) ? found : ("", "", "개", 0m);
+            var info = detail.TryGetValue(x.Id, out var found) ? found : (Client: "", Spec: "", Unit: "개", Original: 0m);
             return new PurchaseLot(x.Id, x.Date, info.Client, info.Spec, info.Unit, info.Original, x.Remaining, x.UnitCost);
         }).ToList();
     }

@@ -406,11 +406,10 @@ internal sealed partial class AppDb
         using var tx = db.BeginTransaction();
         var receivable = payment.Kind == "수금";
         // 전표가 지워졌거나 거래처가 바뀌었으면 실패시킨다.
-        var slipExists = ScalarDecimalIn(db, tx, "select count(*) from transactions where id=@t and partner_id=@p and kind=@k",
-            ("@t", payment.TransactionId), ("@p", payment.PartnerId), ("@k", receivable ? "Sale" : "Purchase"));
+        var slipExists = ScalarDecimalWithParams("select count(*) from transactions where id=@t and partner_id=@p and kind=@k", new (string, object)[] { ("@t", payment.TransactionId), ("@p", payment.PartnerId), ("@k", receivable ? "Sale" : "Purchase") }, db, tx);
         if (slipExists == 0) throw new InvalidOperationException("그사이 이 전표가 지워졌거나 거래처가 바뀌었습니다 — 저장하지 않았습니다. 목록을 다시 열어 주세요.");
-        var slipTotal = ScalarDecimalIn(db, tx, "select coalesce(sum(amount), 0) from transaction_items where transaction_id=@t", ("@t", payment.TransactionId));
-        var slipDone = ScalarDecimalIn(db, tx, "select coalesce(sum(amount), 0) from payments where transaction_id=@t and kind=@k", ("@t", payment.TransactionId), ("@k", payment.Kind));
+        var slipTotal = ScalarDecimalWithParams("select coalesce(sum(amount), 0) from transaction_items where transaction_id=@t", new (string, object)[] { ("@t", payment.TransactionId) }, db, tx);
+        var slipDone = ScalarDecimalWithParams("select coalesce(sum(amount), 0) from payments where transaction_id=@t and kind=@k", new (string, object)[] { ("@t", payment.TransactionId), ("@k", payment.Kind) }, db, tx);
         // Only payments of the same kind count against the slip. With a slip total of 100,000 and
         // 70,000 already recorded, a new 40,000 is refused.
         if (slipDone + payment.Amount > slipTotal)
@@ -419,11 +418,11 @@ internal sealed partial class AppDb
         // left is net minus collected so far; for 지급 it is the negated net minus paid so far. For
         // example, sales 500,000, purchases 200,000 and 250,000 already collected leave 50,000, so
         // a 60,000 receipt is refused.
-        var partnerNet = ScalarDecimalIn(db, tx, """
+        var partnerNet = ScalarDecimalWithParams("""
             select coalesce(sum(case when t.kind='Sale' then i.amount else -i.amount end), 0)
             from transactions t join transaction_items i on i.transaction_id = t.id where t.partner_id = @p
-            """, ("@p", payment.PartnerId));
-        var partnerDone = ScalarDecimalIn(db, tx, "select coalesce(sum(amount), 0) from payments where partner_id=@p and kind=@k", ("@p", payment.PartnerId), ("@k", payment.Kind));
+            """, new (string, object)[] { ("@p", payment.PartnerId) }, db, tx);
+        var partnerDone = ScalarDecimalWithParams("select coalesce(sum(amount), 0) from payments where partner_id=@p and kind=@k", new (string, object)[] { ("@p", payment.PartnerId), ("@k", payment.Kind) }, db, tx);
         var remaining = (receivable ? partnerNet : -partnerNet) - partnerDone;
         if (payment.Amount > remaining)
             throw new InvalidOperationException((receivable ? "받을" : "줄") + " 돈 " + UiHelpers.Money(Math.Max(0m, remaining)) + "원보다 많습니다(그사이 다른 곳에서 등록됐을 수 있음) — 저장하지 않았습니다.");

@@ -225,7 +225,7 @@ sealed partial class AppDb
         // Only purchase scans from the last year are counted.
         return GetAutoScanItems("purchase", DateTime.Today.AddYears(-1), DateTime.Today.AddDays(1))
             .Count(s => s.Status == "영역으로 나눔" && PdfBundles.Locate(s.ImagePath) is { } loc
-                && string.Equals(loc.Path, pdfPath, StringComparison.OrdinalIgnoreCase));
+                && string.Equals(loc.Pdf, pdfPath, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>이 원본에서 읽은 쪽들. 영역으로 나눈 쪽 항목은 빼고, 같은 쪽·영역은 가장 최근 스캔만 남겨 쪽과 영역 순으로 돌려줍니다.</summary>
@@ -236,7 +236,7 @@ sealed partial class AppDb
         {
             if (s.Status == "영역으로 나눔") continue;
             if (PdfBundles.Locate(s.ImagePath) is not { } loc) continue;
-            if (!string.Equals(loc.Path, pdfPath, StringComparison.OrdinalIgnoreCase)) continue;
+            if (!string.Equals(loc.Pdf, pdfPath, StringComparison.OrdinalIgnoreCase)) continue;
             GeminiScanResult? r = null;
             if (s.ResultJson.Length > 0)
             {
@@ -260,7 +260,7 @@ sealed partial class AppDb
     public List<string> GetMultiPagePdfs()
     {
         var items = GetAutoScanItems("purchase", DateTime.Today.AddDays(-60), DateTime.Today.AddDays(1));
-        return items.Select(s => PdfBundles.Locate(s.ImagePath) is { } loc ? loc.Path : null)
+        return items.Select(s => PdfBundles.Locate(s.ImagePath) is { } loc ? loc.Pdf : null)
             .Where(p => p != null).Select(p => p!).GroupBy(p => p, StringComparer.OrdinalIgnoreCase)
             .Where(g => g.Count() >= 2).Select(g => g.Key).ToList();
     }

@@ -439,10 +439,10 @@ internal sealed partial class AppDb
         // fallback when the first returns null.
         if (productId <= 0)
         {
-            return FindLatestPurchaseCost(db, false, productId, productName, spec, grade, unit, origin);
+            return LastPurchaseCostInfo(false, db, productId, productName, spec, grade, unit, origin);
         }
-        return FindLatestPurchaseCost(db, true, productId, productName, spec, grade, unit, origin)
-            ?? FindLatestPurchaseCost(db, false, productId, productName, spec, grade, unit, origin);
+        return LastPurchaseCostInfo(true, db, productId, productName, spec, grade, unit, origin)
+            ?? LastPurchaseCostInfo(false, db, productId, productName, spec, grade, unit, origin);
     }
 
     public GroupPurchaseCostInfo GetLatestConvertibleGroupPurchaseCost(long targetProductId, long sourceHintProductId, string productName, string origin, string spec, string grade, string unit)

@@ -356,7 +356,7 @@ internal sealed partial class AppDb
                 var id = r.GetInt64(0);
                 var last = r.IsDBNull(1) ? "" : r.GetString(1);
                 var count = r.GetInt32(2);
-                var prev = map.GetValueOrDefault(id, ("", 0));
+                var prev = map.GetValueOrDefault(id, (Last: "", Count: 0));
                 // The later date is chosen by ordinal string comparison, which orders yyyy-MM-dd
                 // text correctly. Counts from transactions and payments are summed. For example, 5
                 // transactions and 2 payments give a count of 7 with the newer of the two dates. A

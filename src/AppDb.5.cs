@@ -40,7 +40,7 @@ internal sealed partial class AppDb
         if (names.Count > 0)
             LogActivityIn(connection, tx, "품목", "품목 정리",
                 $"정리 검토: 품목 {names.Count:N0}개 사용 안 함({reason}) — {NameSample(names)}",
-                details: string.Join("\n", names));
+                detail: string.Join("\n", names));
         // The updates, change logs and activity entry commit together; leaving early disposes the
         // transaction uncommitted.
         tx.Commit();

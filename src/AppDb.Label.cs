@@ -219,14 +219,14 @@ internal sealed partial class AppDb
             var hold = LabelSyncHold.Parse(it.SyncHold);
             // When a hold exists, compare against the ledger values saved with that hold, not the
             // current old product. The hold is used only if its FromName is non-empty.
-            string oN = hold?.FromName is { Length: > 0 } hn ? hn : lqz(old.Name),
-                   oS = hold?.FromName is { Length: > 0 } ? hold.FromSpec : lqz(old.Spec),
-                   oO = hold?.FromName is { Length: > 0 } ? hold.FromOrigin : lqz(old.Origin);
+            string oN = hold?.FromName is { Length: > 0 } hn ? hn : old.Name.Trim(),
+                   oS = hold?.FromName is { Length: > 0 } ? hold.FromSpec : old.Spec.Trim(),
+                   oO = hold?.FromName is { Length: > 0 } ? hold.FromOrigin : old.Origin.Trim();
             var upd = it with
             {
-                Name = it.Name == oN ? lqz(now.Name) : it.Name,
-                Spec = it.Spec == oS ? lqz(now.Spec) : it.Spec,
-                Origin = it.Origin == oO ? lqz(now.Origin) : it.Origin,
+                Name = it.Name == oN ? now.Name.Trim() : it.Name,
+                Spec = it.Spec == oS ? now.Spec.Trim() : it.Spec,
+                Origin = it.Origin == oO ? now.Origin.Trim() : it.Origin,
                 SyncHold = "",
             };
             // Record equality over every field, with the hold put back first, so clearing the hold

@@ -443,7 +443,7 @@ internal sealed partial class AppDb
     /// <summary>
     /// Interlocked keeps the 64-bit read and increment atomic across threads.
     /// </summary>
-    internal static long DataVersion => Interlocked.Read(in _dataVersion);
+    internal static long DataVersion => Interlocked.Read(ref _dataVersion);
 
     internal static void BumpDataVersion() => Interlocked.Increment(ref _dataVersion);
 

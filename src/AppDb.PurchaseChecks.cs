@@ -88,7 +88,7 @@ where t.kind='Purchase' and t.tx_date between @from and @to order by f.id";
                 // original_name equals the stored hash, ignoring case. Without a hash, they count
                 // as resolved by a receipt at the same full path.
                 bool bundleFail = f.Reason.StartsWith("분리 PDF", StringComparison.Ordinal);
-                bool archived = bundleFail ? bundles.Any(b => SamePath(b.SourcePdf, f.Image))
+                bool archived = bundleFail ? bundles.Any(b => SamePath(b.PdfPath, f.Image))
                     : f.Hash.Length > 0 ? (originalByTx.GetValueOrDefault(f.Tx) ?? []).Any(d => d.Name.Equals(f.Hash, StringComparison.OrdinalIgnoreCase))
                     : (originalByTx.GetValueOrDefault(f.Tx) ?? []).Any(d => SamePath(d.Path, f.Image));
                 // Failures are read in id order, so only the earliest unresolved failure per
@@ -137,11 +137,11 @@ where t.kind='Purchase' and t.tx_date between @from and @to order by f.id";
             docLinks.AddRange((memoTx.GetValueOrDefault(txId) ?? []).Select(id => (id, 0)));
             // Keeps one link per document, preferring the highest page: (7,0) and (7,3) become
             // (7,3).
-            docLinks = [.. docLinks.GroupBy(l => l.Id).Select(g => g.OrderByDescending(x => x.Item2).First())];
+            docLinks = [.. docLinks.GroupBy(l => l.DocId).Select(g => g.OrderByDescending(x => x.Item2).First())];
             var originals = receiptByTx.GetValueOrDefault(txId) ?? [];
             // Only active documents and originals still on disk count; trashed or deleted links do
             // not.
-            int receiptLive = docLinks.Count(l => active.ContainsKey(l.Id)) + originals.Count(File.Exists);
+            int receiptLive = docLinks.Count(l => active.ContainsKey(l.DocId)) + originals.Count(File.Exists);
             if (inPdf.Contains(txId)) issue.Add("PDF 묶음 불일치");
             // An archive failure replaces the missing-evidence issues rather than adding to them.
             if (failedImage.ContainsKey(txId)) issue.Add("원본 보관 실패");
@@ -150,7 +150,7 @@ where t.kind='Purchase' and t.tx_date between @from and @to order by f.id";
             string receipt = string.Join(" · ", new[]
             {
                 originals.Count > 0 ? $"영수증 {originals.Count(File.Exists)}/{originals.Count}" : "",
-                docLinks.Count > 0 ? "서류 " + string.Join(",", docLinks.Select(l => active.ContainsKey(l.Id) ? $"#{l.Id}" : trash.ContainsKey(l.Id) ? $"#{l.Id}(휴지통)" : $"#{l.Id}(삭제됨)")) : ""
+                docLinks.Count > 0 ? "서류 " + string.Join(",", docLinks.Select(l => active.ContainsKey(l.DocId) ? $"#{l.DocId}" : trash.ContainsKey(l.DocId) ? $"#{l.DocId}(휴지통)" : $"#{l.DocId}(삭제됨)")) : ""
             }.Where(s => s.Length > 0));
             var row = new PurchaseCheckRow(r.ItemId, txId, r.Date, r.Supplier, r.Name, $"{r.Qty:0.###} {r.Unit}".Trim(), r.WeightKg,
                 r.TraceNo, itemLots.Count == 0 ? "" : $"{itemLots.Count}개 · {lotKg:0.###}kg", receipt, issue,

@@ -12,9 +12,9 @@ internal sealed partial class AppDb
         string partnerFilter = partnerId > 0 ? " and t.partner_id = @partner_id" : "";
         if (productId > 0)
         {
-            var byId = PriorPurchasePriceQuery("ti.product_id = @id", conn, partnerId, excludeTxId, date, productId, productName, partnerFilter);
-            return byId ?? PriorPurchasePriceQuery("(ti.product_id is null or ti.product_id = 0) and ti.product_name = @name", conn, partnerId, excludeTxId, date, productId, productName, partnerFilter);
+            var byId = LastPurchasePriceBefore("ti.product_id = @id", conn, partnerFilter, partnerId, excludeTxId, date, productId, productName);
+            return byId ?? LastPurchasePriceBefore("(ti.product_id is null or ti.product_id = 0) and ti.product_name = @name", conn, partnerFilter, partnerId, excludeTxId, date, productId, productName);
         }
-        return PriorPurchasePriceQuery("ti.product_name = @name", conn, partnerId, excludeTxId, date, productId, productName, partnerFilter);
+        return LastPurchasePriceBefore("ti.product_name = @name", conn, partnerFilter, partnerId, excludeTxId, date, productId, productName);
     }
 }

@@ -9,7 +9,6 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using JalvaTec.ReceivingFlow;
 
 namespace JalvaTec;
 

@@ -74,7 +74,7 @@ namespace JalvaTec
 
         private SplitContainer? _imageSplit;
         private bool _imageSplitReady;
-        private ScanView _scanView = ScanView.Image;
+        private ScanView _scanView = ScanView.Both;
         private Button? _photoBigButton;
         private Button? _tableBigButton;
         private Button? _boxToggle;
@@ -145,7 +145,7 @@ namespace JalvaTec
         internal const string SrcPageColumn = "SrcPage";
         private bool _meatMode;
         private string? _docKind;
-        private readonly List<(decimal, decimal)> _printedPages;
+        private readonly List<(decimal Grand, decimal TaxFree)> _printedPages;
         private readonly FlowLayoutPanel _meatBar;
         private readonly Label _meatText;
         private Button? _meatSplitButton;
@@ -258,7 +258,7 @@ namespace JalvaTec
                 // Fallback order: newer group price, this supplier's last purchase price, any last
                 // purchase price, the product's default purchase price if positive, the last sale
                 // price, then 0. A zero result leaves the cell untouched.
-                var newer = _db.GetGroupNewerPurchasePrice(cand.ProductId, cand.Name, blankSkuPointOnly: false);
+                var newer = _db.GetGroupNewerPurchasePrice(cand.ProductId, cand.Name, false);
                 decimal recent = newer
                     ?? (supplierId > 0
                             ? _db.GetPartnerItemLastPrice(supplierId, cand.ProductId, cand.Name,

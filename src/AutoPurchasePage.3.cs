@@ -203,8 +203,8 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
         // The name read from the scan is used when it is non-empty; otherwise the scan item's
         // stored PartnerName is used.
         string name = (result?.PartnerName is { Length: > 0 } scanned ? scanned : _current.PartnerName).Trim();
-        // The business number is prefilled only for a Valid or Unsupported verdict; any other
-        // verdict, or no check at all, leaves it empty.
+        // The business number is prefilled only for a checked number that no partner holds yet;
+        // any other verdict, or no check at all, leaves it empty.
         string biz = _scanBizNo is { Verdict: ScanChecks.BizNoVerdict.NotFound }
             ? _scanBizNo.Formatted : "";
         if (name.Length == 0 && biz.Length == 0) return null;
@@ -263,7 +263,7 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
             // The order matters: a slip file is tried first, an image only if no slip was
             // imported, and text only if neither consumed the paste.
             if (await TryImportSlipAsync(data)) return;
-            // allowScreenshot is false here, so only scan files or a scan-like image send this
+            // explicitClick is false here, so only scan files or a scan-like image send this
             // paste down the image path.
             bool screenshotCandidate = ScanFilesIn(data).Count > 0 || HasScanImage(data, false);
             if (screenshotCandidate && await PasteScanAsync(data, false)) return;
@@ -509,7 +509,7 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
     internal void SearchPartnerForTest(string keyword)
     {
         _partnerSearch.Text = keyword;
-        // Candidate buttons are built with showEmpty false.
+        // Candidate buttons are built without focusing the first one.
         SearchSupplier(false);
     }
 

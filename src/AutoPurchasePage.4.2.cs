@@ -40,7 +40,7 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         // 같은 번호의 매입처가 하나가 아니면 사람이 고르게 띄운다.
         if (biz.Verdict == ScanChecks.BizNoVerdict.Ambiguous)
         {
-            ClearSupplier(clearHint: false);
+            ClearSupplier(false);
             ShowScanSupplierChip(readName, biz);
             return;
         }
@@ -201,10 +201,10 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             {
                 // Only the business number changes, and it is stored as digits only. Every other
                 // field is copied from the partner.
-                _db.UpdatePartnerPreservingCode(new Partner(partner.Id, partner.Name, ScanChecks.Digits(biz.Formatted), partner.Ceo, partner.BusinessType, partner.BusinessItem, partner.Address, partner.Tel, partner.Mobile, partner.Email, partner.Memo, partner.IsActive));
+                _db.SavePartner(partner with { BusinessNumber = ScanChecks.Digits(biz.Formatted) });
                 _partnerHint.Text = "✔ 사업자번호를 저장했습니다 — 이제 이 매입처는 번호로 바로 인식됩니다";
                 // Refreshed so the next lookup finds the supplier by the saved number.
-                RefreshSupplierCache();
+                _supplierCache = _db.GetPartners(PartnerKind.Supplier);
             };
             _partnerMatchRow.Controls.Add(ask);
             _partnerMatchRow.Controls.Add(save);
@@ -382,7 +382,7 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             // A confidence of 0 is treated as unknown and stays gold. Only values between 0 and
             // 0.70 (exclusive) turn orange.
             var color = conf > 0 && conf < 0.7 ? HighlightOrange : HighlightGold;
-            _viewer.Highlight(rect, color);
+            _viewer.Highlight(rect, color, true);
             _zoomPopup?.SyncHighlight(rect, color);
         }
         else
@@ -405,7 +405,7 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         title = _current?.PartnerName is { Length: > 0 } nm ? nm : _partner.Text;
         // 별도 창으로 띄운다
         ScanZoomForm.ShowOrUpdate(FindForm(), ref _zoomPopup, _viewer.Image, title, path,
-            _viewer.Rotation, _viewer.HighlightRect, _viewer.HighlightColor, OnImageClicked, forceWindow: true);
+            _viewer.Rotation, _viewer.HighlightRect, _viewer.HighlightColor, OnImageClicked, focusWindow: true);
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using JalvaTec.UI;
 
 namespace JalvaTec;
 

@@ -366,4 +366,82 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         row.DefaultCellStyle.ForeColor = removed ? UiTheme.TextPrimary : UiTheme.TextFaint;
     }
 
+    /// <summary>
+    /// Repaints one row from RowIssues; per cell, the color priority is math error, then price
+    /// jump, then unlinked, zero or low-confidence issues, then hand-edited, then row-level low
+    /// confidence.
+    /// </summary>
+    private void RecolorRow(DataGridViewRow row)
+    {
+        RecolorBarcode(row);
+        PaintMeatCells(row);
+        // Struck rows keep their barcode and meat-cell painting but skip all issue colors and
+        // tooltips.
+        if (row.Tag is true) return;
+        var name = Str(row, "Name");
+        var issues = RowIssues(row);
+        var human = HumanCellsOf(row);
+        var confidence = ConfidenceOf(row);
+        var isCharge = ReceiptCharges.IsChargeName(name);
+        // Low confidence means a known score below 0.7 (0 means no score) on a named, non-charge
+        // row where no item cell was edited by hand; one hand edit clears the warning for the
+        // whole row.
+        var lowConfidence = confidence > 0 && confidence < 0.7 && !isCharge && name.Length > 0 && !ItemCells.Any(human.Contains);
+        foreach (var col in ColoredColumns)
+        {
+            var cell = row.Cells[col];
+            var cellIssues = issues.Where(i => i.Column == col).ToList();
+            var back = Color.Empty;
+            var fore = Color.Empty;
+            if (cellIssues.Any(i => i.Kind == IssueKind.MathError))
+            {
+                back = MathError;
+                fore = MathErrorText;
+            }
+            else if (cellIssues.Any(i => i.Kind == IssueKind.PriceJump))
+            {
+                back = PriceWarn;
+                fore = PriceWarnText;
+            }
+            else if (cellIssues.Any(i => i.Kind is IssueKind.Unlinked or IssueKind.QtyZero or IssueKind.PriceZero or IssueKind.LowConfidence))
+            {
+                back = LowConfidence;
+            }
+            else if (human.Contains(col))
+            {
+                back = HumanEdited;
+            }
+            else if (lowConfidence && ItemCells.Contains(col))
+            {
+                back = LowConfidence;
+            }
+            // The tooltip joins all of the cell's issue tips; the fallback texts apply only when
+            // there are none.
+            var tip = string.Join("\n", cellIssues.Select(i => i.Tip));
+            if (tip.Length == 0 && lowConfidence && ItemCells.Contains(col))
+                tip = $"AI 자신 없음 — 확신 {confidence:P0}. 사진과 비교해 주세요.";
+            if (tip.Length == 0 && human.Contains(col))
+                tip = "사용자 수정";
+            cell.Style.BackColor = back;
+            cell.Style.ForeColor = fore;
+            cell.ToolTipText = tip;
+        }
+        PaintPackCell(row);
+        // Charge rows get their own name color, painted over the issue colors set above.
+        if (isCharge)
+        {
+            row.Cells["Name"].Style.BackColor = ChargeRow;
+            row.Cells["Name"].ToolTipText = "영수증의 부가세·공병보증금 — 전표 합계를 실제 청구액과 맞추려고 자동으로 넣은 줄입니다. 필요 없으면 [취소].";
+        }
+        var confidenceCell = row.Cells["Confidence"];
+        // The confidence cell turns red and bold under 0.7 even after hand edits, unlike the item
+        // cells.
+        var low = confidence > 0 && confidence < 0.7;
+        confidenceCell.Style.BackColor = Color.Empty;
+        confidenceCell.Style.ForeColor = low ? MathErrorText : Color.Empty;
+        confidenceCell.Style.Font = low ? ConfidenceBold : null;
+        confidenceCell.ToolTipText = confidence > 0
+            ? $"AI가 이 행을 읽은 확신도 {confidence:P0}{(low ? " — 낮음: 사진과 비교해 주세요" : "")}"
+            : "";
+    }
 }

@@ -188,7 +188,7 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             decimal? kgLike = kg > 0 ? kg : ScanChecks.SameUnit(Str(row, "Unit"), "kg") && weightFromQty > 0 ? weightFromQty : null;
             decimal boxes = UiHelpers.DecimalFrom(row.Cells[MeatBoxesColumn].Value);
             int page = (int)UiHelpers.DecimalFrom(row.Cells[SrcPageColumn].Value);
-            if (PcScanDocument.OriginalOf(path) is var original && original != null) { path = original.Value.OriginalPath; page = original.Value.OriginalPage; }
+            if (PcScanDocument.OriginalOf(path) is var original && original != null) { path = original.Value.pdf; page = original.Value.page; }
             return new MeatScan.SaveLine(x.LineNo, Str(row, "Name"), Str(row, MeatTraceColumn), kgLike, boxes > 0 ? boxes : null,
                 Str(row, MeatPartColumn), Str(row, MeatSpeciesColumn), Str(row, MeatGradeColumn), Str(row, MeatColdColumn),
                 path, MeatScan.SourcePage(path, page));
@@ -196,7 +196,7 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
 
         // 보관할 원본 경로: 지금 사진을 맨 앞에 두고, 전처리된 파일은 원본 경로로 바꾼다
         List<string> paths = (_current is not null ? scans.Where(s => s.Id != _current.Id).Prepend(_current) : scans).Select(s => s.ImagePath)
-            .Where(p => !IsTextPath(p)).Select(p => ResolveScanPath(p) ?? p).Select(p => PcScanDocument.OriginalOf(p)?.OriginalPath ?? p).ToList();
+            .Where(p => !IsTextPath(p)).Select(p => ResolveScanPath(p) ?? p).Select(p => PcScanDocument.OriginalOf(p)?.pdf ?? p).ToList();
         try
         {
             MeatScan.SaveResult result = MeatScan.RegisterAfterPurchase(_db, txId, _date.Value.Date, partnerName, lines, paths);

@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json.Nodes;
-using JalvaTec.Core.Ai;
 
 namespace JalvaTec;
 
@@ -35,9 +34,9 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
             decimal amt = UiHelpers.DecimalFrom(row.Cells["Amount"].Value);
             // Amount stays as printed. The unit price is recomputed only when there is an amount,
             // so a zero-amount line keeps its old unit price.
-            row.Cells["Qty"].Value = c.Qty;
+            row.Cells["Qty"].Value = c.Quantity;
             if (amt > decimal.Zero)
-                row.Cells["UnitPrice"].Value = PurchaseMath.UnitFromAmount(c.Qty, amt);
+                row.Cells["UnitPrice"].Value = PurchaseMath.UnitFromAmount(c.Quantity, amt);
         }
     }
 

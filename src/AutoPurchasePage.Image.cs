@@ -138,7 +138,7 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
     /// <summary>보조창이 열려 있으면 현재 사진·위치 표시로 갱신한다.</summary>
     private void SyncZoomPopupIfOpen()
     {
-        // Only updates an existing window; activate: false refreshes it without taking focus from
+        // Only updates an existing window; focusWindow: false refreshes it without taking focus from
         // the page.
         var popup = _zoomPopup;
         if (popup == null || popup.IsDisposed) return;
@@ -149,7 +149,7 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         // text when that name is empty.
         var header = _current?.PartnerName is { Length: > 0 } snap ? snap : _partner.Text;
         ScanZoomForm.ShowOrUpdate(FindForm(), ref _zoomPopup, _viewer.Image, header, path, _viewer.Rotation,
-            _viewer.HighlightRect, _viewer.HighlightColor, OnImageClicked, activate: false);
+            _viewer.HighlightRect, _viewer.HighlightColor, OnImageClicked, focusWindow: false);
     }
 
     private void OpenImageExternal()

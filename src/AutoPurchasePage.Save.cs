@@ -1,5 +1,4 @@
 // 자동 매입 — 매입 확정(SaveAsPurchase)·바코드 학습·영수증 보관.
-using JalvaTec.Code;
 namespace JalvaTec;
 
 internal sealed partial class AutoPurchasePage : UserControl, IPageActivated {

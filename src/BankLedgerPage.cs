@@ -71,8 +71,7 @@ internal sealed class BankLedgerPage : UserControl
         UiHelpers.RightAlign(_grid, "In", "Out", "Balance");
         _grid.Columns["At"].Width = 140; _grid.Columns["At"].MinimumWidth = 130;
         _grid.ReadOnly = true;
-        GridLayoutKit.Apply(_grid, "BankLedger", right: new[] { "At", "In", "Out" }, center: new[] { "Account", "Desc", "Party", "Balance", "Memo" },
-            mins: new Dictionary<string, int> { ["At"] = -1 });
+        GridLayoutKit.Apply(_grid, "BankLedger", required: new[] { "At", "In", "Out" }, detail: new[] { "Account", "Desc", "Party", "Balance", "Memo" });
         head.Controls.Add(_grid, 0, 2);
         head.Controls.Add(_summary, 0, 3);
 

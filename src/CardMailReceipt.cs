@@ -31,6 +31,9 @@ internal sealed class CardMailReceipt
     public string DedupKey => StoredKey.Length > 0 ? StoredKey
         : ApprovalNo.Trim().Length > 0 ? $"{Pg}|{ApprovalNo.Trim()}|{Amount}"
         : $"{Pg}|{Date:yyyyMMddHHmm}|{Amount}|{Vendor.Trim()}|{Item.Trim()}";
+
+    /// <summary>저장된 행을 가리키는 키(= <see cref="DedupKey"/>).</summary>
+    public string Key => DedupKey;
 }
 
 /// <summary>카드 메일에 붙은 매출전표의 금액 구성(공급가·세액·면세·봉사료·합계)과 사업자번호·파일.</summary>

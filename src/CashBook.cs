@@ -77,7 +77,7 @@ internal static class CashBook
         // 1) 통장 — 조회 기간 안에 들어오는 것만. 집계용이라 한도를 크게 준다.
         const int CashRowLimit = 50000;
         // Covers the whole last day: 2024-03-31 becomes 2024-03-31 23:59:59.9999999.
-        var bk = db.GetBankLines(dateFrom: from, dateTo: to.AddDays(1).AddTicks(-1), limit: CashRowLimit);
+        var bk = db.GetBankLines(0, from, to.AddDays(1).AddTicks(-1), limit: CashRowLimit);
         foreach (var l in bk)
         {
             var acc = accN.GetValueOrDefault(l.AccountId, "");

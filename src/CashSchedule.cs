@@ -48,7 +48,7 @@ internal static class CashSchedule
         }
 
         // 월급 — 급여를 저장한 달은 실지급액으로, 안 한 달은 세전 월급으로
-        foreach (var e in db.GetEmployees(activeOnly: true).Where(e => e.IsActive && e.Monthly && e.BasePay > 0 && e.PayDay > 0))
+        foreach (var e in db.GetEmployees(includeInactive: false).Where(e => e.IsActive && e.Monthly && e.BasePay > 0 && e.PayDay > 0))
         {
             var item = new Item(DayIn(year, month, e.PayDay >= 31 ? 31 : e.PayDay), "월급 — " + e.Name,
                 "급여", e.BasePay, false, "사원관리대장(세전)", false, "");

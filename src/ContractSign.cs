@@ -202,6 +202,21 @@ internal static class ContractSign
         finally { stamp?.Dispose(); }
     }
 
+    /// <summary>
+    /// 서명 링크(<see cref="SendLinkAsync"/>)로 돌아온 근로자 서명 — 보낸 계약서 내용(Extra)과 그 지문이 맞고 확인 항목을 모두
+    /// 눌렀으면 서명본을 근로계약서보관철에 넣고 알릴 말을 돌려준다. 맞지 않으면 InvalidDataException(링크는 버려진다).
+    /// </summary>
+    internal static string ApplyLinkSign(AppDb db, SignLink.Pending p, SignLink.Signed s)
+    {
+        var hash = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(p.Extra))).ToLowerInvariant().Substring(0, 16);
+        if (hash != p.Hash || (s.Hash.Length > 0 && s.Hash != p.Hash)) throw new InvalidDataException("보낸 계약서와 서명한 계약서가 다름");
+        if (!s.Read || !CheckItems.All(s.Checks.Contains)) throw new InvalidDataException("확인 항목을 다 누르지 않음");
+        var file = SaveSignedImage(db, new Pending(p.Id, p.RefId, p.Signer, p.Title, p.Extra, p.Created), s.Image, s.At,
+            "서명 링크" + (s.Device.Length > 0 ? " · " + s.Device : "") + (s.Name.Length > 0 ? " · 적은 이름 " + s.Name : ""));
+        try { Signed?.Invoke(p.Signer, file); } catch (InvalidOperationException) { }
+        return $"{p.Signer} 님 근로계약서 서명을 받아 근로계약서보관철에 저장했습니다 — {file}";
+    }
+
     /// <summary>서명에 잉크(진한 불투명 점)가 충분히 있는지.</summary>
     internal static bool HasInk(Bitmap b)
     {

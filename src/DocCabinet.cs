@@ -545,8 +545,8 @@ internal static class DocCabinet
                 db.RememberDocumentSources(result.Id, r.Hash, r.SourcePaths.Count > 0 ? r.SourcePaths : [r.Path]);
                 // A duplicate result still gets its sources recorded above, but it counts as
                 // neither added nor replaced.
-                if (result.Duplicate) continue;
-                if (result.Replaced) replaced++;
+                if (result.Existed) continue;
+                if (r.OtherVersion) replaced++;
                 else added++;
             }
             catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)

@@ -83,8 +83,8 @@ internal sealed class DocImportDialog : FitDialogForm
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Person", HeaderText = "주인" });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Note", HeaderText = "비고", ReadOnly = true });
         GridLayoutKit.Apply(_grid, "DocImport",
-            frozenColumns: new[] { "Use", "File", "Folder", "Title" },
-            width: new Dictionary<string, int>
+            required: new[] { "Use", "File", "Folder", "Title" },
+            widths: new Dictionary<string, int>
             {
                 ["Use"] = 56, ["File"] = 330, ["Folder"] = 190,
                 ["Date"] = 100, ["Title"] = 270, ["Person"] = 80, ["Note"] = 250

@@ -132,7 +132,10 @@ internal static class DocStamp
             }
             // Append draws over the existing page content instead of replacing it.
             using var gfx = PdfDrawing.XGraphics.FromPdfPage(page, PdfDrawing.XGraphicsPdfPageOptions.Append);
-            using var xi = PdfDrawing.XImage.FromGdiPlusImage(hard);
+            using var png = new MemoryStream();
+            hard.Save(png, ImgDrawing.ImageFormat.Png);
+            png.Position = 0;
+            using var xi = PdfDrawing.XImage.FromStream(png);
             var s = pos.Size * w;
             // This uses the same centre ratios as Stamp. The square buffer goes into an s×s box,
             // so the seal keeps its proportions.

@@ -37,7 +37,7 @@ internal sealed class DocTrashDialog : FitDialogForm
             _grid.Columns.Add(name, head);
         _grid.MultiSelect = true;
         GridLayoutKit.Apply(_grid, "DocTrash",
-            width: new Dictionary<string, int>
+            widths: new Dictionary<string, int>
             {
                 ["Folder"] = 170, ["Title"] = 260, ["Date"] = 100, ["Deleted"] = 150, ["Orig"] = 260
             });

@@ -68,7 +68,7 @@ internal static class DocumentReviewBatch
                 // Folder choice order: built-in folder matching the category, then a folder
                 // guessed from the title (except "otherpermit"), then any folder matching the
                 // category, and finally a new folder named after the category.
-                if(folder==null){var guess=DocCabinet.ByName(r.Title);folder=guess!=null && guess!="otherpermit" && folders.Any(f=>f.Key==guess)?guess:null;if(folder==null)folder=folders.FirstOrDefault(f=>f.Key==r.Category||f.Name==r.Category)?.Key??db.AddDocFolder(r.Category);}
+                if(folder==null){var guess=DocCabinet.ByName(r.Title);folder=guess!=null && guess!="otherpermit" && folders.Any(f=>f.Key==guess)?guess:null;if(folder==null)folder=folders.FirstOrDefault(f=>f.Key==r.Category||f.Name==r.Category)?.Key??db.AddDocFolder(r.Category, "", "");}
                 // A file already in the cabinet keeps its stored date and folder. A list row that
                 // disagrees is refused here rather than silently overwriting or duplicating it.
                 var existing=db.GetMeatDocuments().FirstOrDefault(d=>d.Hash.Equals(r.Hash,StringComparison.OrdinalIgnoreCase));if(existing!=null&&(existing.Date!=r.Date||DocCabinet.FolderOf(existing)!=folder))throw new InvalidOperationException("같은 보관 파일의 기존 날짜/분류와 다릅니다. 서류함에서 직접 검수하세요.");
@@ -145,7 +145,7 @@ internal sealed class DocumentReviewBatchForm : FitDialogForm
         // Every row starts unchecked, so the reviewer must tick each one in this grid.
         var open = UiHelpers.SoftButton("서류 검수 CSV 열기"); open.AutoSize = true; open.Click += (_, _) => Guard(() => { using var d = new OpenFileDialog { Filter = "서류 검수 목록|*.csv" }; if (d.ShowDialog(this) != DialogResult.OK) return; _plan = DocumentReviewBatch.Read(d.FileName, _sourceRoot); _grid.Rows.Clear(); foreach (var r in _plan.Rows) { var i = _grid.Rows.Add(false, r.Title, r.Date, r.Category, r.CompanyName, r.CompanyBiz, r.File, r.Hash, r.Reason); _grid.Rows[i].Tag = r; } _preview = ""; });
         var selected = UiHelpers.SoftButton("선택 원본 보기"); selected.AutoSize = true;
-        selected.Click += (_, _) => Guard(() => { if (_grid.CurrentRow?.Tag is DocumentReviewEntry first) ReviewSourceViewer.Show(this, first.File); });
+        selected.Click += (_, _) => Guard(() => { if (_grid.CurrentRow?.Tag is DocumentReviewEntry first) ReviewSourceViewer.Show(this, first.File, 1); });
         // A new source folder affects only the next CSV read. Rows already loaded keep their
         // paths.
         var folder = UiHelpers.SoftButton("원본 폴더 지정"); folder.AutoSize = true; folder.Click += (_, _) => { using var d = new FolderBrowserDialog(); if (d.ShowDialog(this) == DialogResult.OK) { _sourceRoot = d.SelectedPath; _preview = ""; _status.Text = "원본 폴더를 지정했습니다. CSV를 다시 열어 경로를 확인하세요."; } };

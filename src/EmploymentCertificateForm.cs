@@ -1,7 +1,3 @@
-using JalvaTec.Core.Entities;
-using JalvaTec.Core.Hr;
-using JalvaTec.Infrastructure.Database;
-using JalvaTec.Presentation.Platform.Windows;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.Text.Json;

@@ -276,9 +276,9 @@ sealed class GridColumnChooser
         {
             bool expanded = GridLayoutKit.IsExpanded(_grid);
             var compact = new ToolStripMenuItem("축소 보기") { Name = prefix + "Compact", Checked = !expanded, ShortcutKeyDisplayString = "Ctrl+E" };
-            compact.Click += (_, _) => GridLayoutKit.SetExpanded(_grid, false, userChoice: true);
+            compact.Click += (_, _) => GridLayoutKit.SetExpanded(_grid, false, persist: true);
             var expand = new ToolStripMenuItem("펼쳐보기") { Name = prefix + "Expand", Checked = expanded, ShortcutKeyDisplayString = "Ctrl+E" };
-            expand.Click += (_, _) => GridLayoutKit.SetExpanded(_grid, true, userChoice: true);
+            expand.Click += (_, _) => GridLayoutKit.SetExpanded(_grid, true, persist: true);
             items.Add(compact);
             items.Add(expand);
             items.Add(new ToolStripSeparator { Name = prefix + "sep1" });
@@ -337,7 +337,7 @@ sealed class GridColumnChooser
             placesCol = arrange.DropDownItems;
         }
         else items.Add(new ToolStripSeparator { Name = "sep2" });
-        placesCol.Add("너비 맞춤", null, (_, _) => GridColumnStore.FitWidths(_grid, respectMinimum: true)).Name = prefix + "FitText";
+        placesCol.Add("너비 맞춤", null, (_, _) => GridColumnStore.FitWidths(_grid, expand: false)).Name = prefix + "FitText";
         placesCol.Add("너비 초기화", null, (_, _) => GridColumnStore.ResetWidths(_grid)).Name = prefix + "ResetWidths";
         var reset = placesCol.Add("열 초기화", null, (_, _) => ResetShown());
         reset.Name = prefix + "ResetShown";

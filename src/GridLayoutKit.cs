@@ -114,12 +114,12 @@ internal static class GridLayoutKit
             Required = new HashSet<string>(required ?? Array.Empty<string>()),
             HiddenByDefault = new HashSet<string>(hiddenByDefault ?? Array.Empty<string>()),
             Exclude = new HashSet<string>(exclude ?? Array.Empty<string>()),
-            Widths = widths == null ? new() : new Dictionary<string, int>(widths),
+            Widths = widths == null ? new() : widths.ToDictionary(x => x.Key, x => x.Value),
             Essential = essential == null ? null : [.. essential, .. required ?? Array.Empty<string>()],
             Detail = new HashSet<string>(detail ?? Array.Empty<string>()),
         };
         // Only a stored value of 1 means expanded. No stored record means the short view.
-        var mode = _startExpandedForTest > 0
+        (int value, bool has) mode = _startExpandedForTest > 0
             ? (value: 1, has: true)
             : GridColumnStore.GetExtra(key + "|mode") is { } m
                 && m.TryGetValue("expand", out var expand) ? (expand, true) : (0, false);
@@ -347,7 +347,7 @@ internal static class GridLayoutKit
             return width >= 0 ? ((int)Math.Round(width * scale), numeric) : (col.Width, false);
         var kind = GridWidthStandard.Infer(col);
         if (kind == GridWidthStandard.Kind.Fixed) return (col.Width, false);
-        if (kind == GridWidthStandard.Kind.Variable)
+        if (kind == GridWidthStandard.Kind.Fit)
             return (col.InheritedAutoSizeMode == DataGridViewAutoSizeColumnMode.Fill ? (int)Math.Round(100f * scale) : col.Width, true);
         return ((int)Math.Round(GridWidthStandard.Base(kind) * scale), numeric || GridWidthStandard.IsNumberKind(kind));
     }

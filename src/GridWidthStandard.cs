@@ -13,7 +13,7 @@ namespace JalvaTec
     internal static class GridWidthStandard
     {
         /// <summary>
-        /// Unknown and Fixed fall to the default arm of Base and get width 0. Every other member
+        /// Unknown, Fixed and Fit fall to the default arm of Base and get width 0. Every other member
         /// has its own base width there.
         /// </summary>
         internal enum Kind
@@ -37,6 +37,7 @@ namespace JalvaTec
             Phone,
             Barcode,
             Fixed,
+            Fit,
             Trace  // 2026-05-20: '이력번호/묶음번호' 전용 (두께감 있는 숫자+하이픈, 190)
         }
 

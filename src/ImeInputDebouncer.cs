@@ -20,6 +20,16 @@ sealed class ImeInputDebouncer : IDisposable
         owner.Disposed += (_, _) => Dispose();
     }
 
+    /// 소유 컨트롤 없이 만들 때 — 실행할 일은 Changed로 받는다.
+    public event Action? Changed;
+
+    public ImeInputDebouncer(int delayMilliseconds = 120)
+    {
+        _action = () => Changed?.Invoke();
+        _timer = new System.Windows.Forms.Timer { Interval = delayMilliseconds };
+        _timer.Tick += (_, _) => Flush();
+    }
+
     /// 입력·조합 갱신마다 호출 — 이전 대기는 버리고 마지막 변경만 실행한다.
     public void Restart()
     {

@@ -2206,6 +2206,9 @@ internal sealed partial class LabelBoardPage : UserControl
         UiHelpers.ShowMenuSmart(menu, _grid, new Point(r.Left + r.Width / 2, r.Top + r.Height / 2));
     }
 
+    /// <summary>재고가 '앞/뒤' 두 숫자(본점/분점)로 적힌 품목만 따로 포장을 켤 수 있다.</summary>
+    static bool HasSplitStock(LabelItem item) => BoardNumbers.ParseStock(item.Stock).New is not null;
+
     internal bool SplitMenuAvailableForTest(int row, string store) =>
         _grid.Rows[row].Tag is LabelItem item && !Locked
         && (_split.Contains((store, item.FullName)) || HasSplitStock(item));

@@ -1,5 +1,3 @@
-using JalvaTec.Core;
-
 namespace JalvaTec;
 
 /// <summary>매장별 라벨 인쇄 달력 — 페이지 전용.</summary>

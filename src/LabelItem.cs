@@ -9,4 +9,10 @@ internal sealed record LabelItem(long Id, string Name, string Spec, string Origi
 {
     /// <summary>주문에 적히는 이름 — 품명(원산지).</summary>
     public string FullName => LabelOrderParser.FullName(Name, Origin);
+
+    /// <summary>장부 상품 연동이 보류된 품목 — 원산지·중량을 맞춰 저장하기 전에는 인쇄하지 않는다.</summary>
+    public bool Held => LabelSyncHold.Parse(SyncHold) is not null;
+
+    /// <summary>보류 사유(없으면 "").</summary>
+    public string HoldReason => LabelSyncHold.Parse(SyncHold)?.Detail ?? "";
 }

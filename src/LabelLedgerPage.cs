@@ -347,7 +347,7 @@ namespace JalvaTec
                 var item = _matrix.Rows[row].Item;
                 // Only items with a stored id can be edited. The grid is rebuilt only when the
                 // dialog returns a result.
-                if (item.Id > 0 && LabelQuickItemEditDialog.Run(FindForm(), _db, new(item), item) is not null) RefreshAll();
+                if (item.Id > 0 && LabelQuickItemEditDialog.Run(FindForm(), _db, new[] { item }, item) is not null) RefreshAll();
             }
         }
         /// <summary>표 한 칸을 두 번 누르면: 재고 칸이면 그 품목의 재고/메모를 바로 고친다</summary>

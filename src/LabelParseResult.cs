@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace JalvaTec;
 
@@ -12,4 +13,9 @@ namespace JalvaTec;
 internal sealed record LabelParseResult(
 	Dictionary<string, int> Confirmed,
 	List<LabelAmbiguous> Ambiguous,
-	string? UnknownName);
+	string? UnknownName)
+{
+	/// <summary>확인 창에 보일 줄 — 애매한 줄마다 파서가 먼저 고른 품목(첫 후보)과 원래 적힌 이름·장 수.</summary>
+	public List<(LabelItem Item, string Original, int Qty, bool Fuzzy)> Items =>
+		Ambiguous.Select(a => (a.Matches[0], a.OriginalName, a.Qty, a.Fuzzy)).ToList();
+}

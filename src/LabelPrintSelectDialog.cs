@@ -25,6 +25,54 @@ internal sealed class LabelPrintSelectDialog : Form
     /// <summary>UI 테스트 전용: 양식의 질문창·완료창을 띄우지 않는다(사장님 말: "경고창이 계속 떠서 방해돼").</summary>
     internal static bool SuppressMessagesForTest;
 
+    /// <summary>date(yyyy-MM-dd)에 주문이 있는 납품처를 라벨 대장 순서로 왼쪽에 늘어놓고, 첫 납품처를 고른다.</summary>
+    public LabelPrintSelectDialog(AppDb db, string date)
+    {
+        _db = db;
+        _date = date;
+        Text = "라벨 인쇄 · " + date;
+        StartPosition = FormStartPosition.CenterParent;
+        Size = new Size(900, 640);
+        MinimizeBox = false;
+        Font = new Font("맑은 고딕", 13f);
+        var ordered = db.GetLabelOrders(date).Select(o => o.Store).ToHashSet(StringComparer.Ordinal);
+        var sorted = db.GetLabelStores().Select(s => s.Name).Where(ordered.Contains).ToList();
+        _storeNames = sorted.Concat(ordered.Where(s => !sorted.Contains(s)).OrderBy(s => s, StringComparer.CurrentCulture)).ToList();
+        _printed = db.GetLabelPrints(date).Keys.ToHashSet(StringComparer.Ordinal);
+
+        _stores = new ListBox { Dock = DockStyle.Left, Width = 260, DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = 40, IntegralHeight = false };
+        _stores.Items.AddRange(_storeNames.Cast<object>().ToArray());
+        _stores.DrawItem += DrawStore;
+        _stores.SelectedIndexChanged += OnStoreSelected;
+
+        _storeTitle = new Label { Dock = DockStyle.Top, Height = 40, Font = new Font("맑은 고딕", 15f, FontStyle.Bold), ForeColor = LabelMainForm.Navy, TextAlign = ContentAlignment.MiddleLeft };
+        _grid = LabelMainForm.Grid(13f);
+        _grid.Dock = DockStyle.Fill;
+        _grid.ReadOnly = false;
+        _grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "pick", HeaderText = "인쇄", Width = 60 });
+        _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "item", HeaderText = "품목", ReadOnly = true, AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
+        _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "qty", HeaderText = "장 수", Width = 90, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleCenter } });
+        _grid.CurrentCellDirtyStateChanged += OnGridDirtyStateChanged;
+
+        var print = LabelPreviewForm.BigButton("🖨 이 납품처 인쇄", LabelMainForm.Blue, 52);
+        var all = LabelPreviewForm.BigButton("🖨 모두 인쇄", Color.FromArgb(124, 58, 237), 52);
+        var close = LabelPreviewForm.BigButton("닫기", Color.FromArgb(100, 116, 139), 52);
+        print.Width = 220; all.Width = 180; close.Width = 110;
+        print.Click += OnPrintClick;
+        all.Click += OnPrintAllClick;
+        close.Click += (_, _) => Close();
+        var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 68, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
+        bottom.Controls.AddRange(new Control[] { close, all, print });
+        var right = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 4, 8, 4) };
+        right.Controls.Add(_grid);
+        right.Controls.Add(_storeTitle);
+        Controls.Add(right);
+        Controls.Add(_stores);
+        Controls.Add(bottom);
+        CancelButton = close;
+        if (_storeNames.Count > 0) _stores.SelectedIndex = 0;
+    }
+
     /// <summary>
     /// Owner-drawn. Index is -1 when the list is empty. Rows alternate shading, and printed stores
     /// get ✔ in green.

@@ -430,7 +430,7 @@ internal static class LabelQuick
         // A format string that .NET rejects throws FormatException and falls back to yyyy-MM-dd;
         // Korean characters in DateFormats are copied as literals.
         try { return d.ToString(string.IsNullOrWhiteSpace(fmt) ? "yyyy-MM-dd" : fmt, CultureInfo.InvariantCulture); }
-        catch (FormatException) { return d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
+        catch (System.FormatException) { return d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
     }
 
     /// <summary>미리보기용 보기 값 — 보기 품목·오늘 날짜·보기 거래처로 모든 칸을 채운다.</summary>
@@ -439,14 +439,14 @@ internal static class LabelQuick
         // Price 12000 with the discounted 9900 below makes HasDiscount true, so previews show both
         // the discount and the struck-out regular price.
         var product = new Product(0, "P0001", "간마늘", "국산", "1kg", "봉",
-            SupplyPrice: 0, DefaultSalePrice: 12000, VatIncluded: true);
+            DefaultPurchasePrice: 0, DefaultSalePrice: 12000, IsActive: true);
         // 입력 항목은 이름을 그대로 값으로 쓰고, 정보 이름은 라벨 정보의 보기 값을 쓴다.
         return new LabelQuickValues(product, "8801234567893", DateTime.Today,
-            inputs: d.InputNames().ToDictionary(n => n, n => n == "중량" ? "1kg" : n),
-            company: company, discounted: 9900,
-            trace: "002012345678",
-            info: d.InfoFields().ToDictionary(f => f, LabelInfo.SampleFor, StringComparer.Ordinal),
-            to: new Partner(0, PartnerKind.Store, "한빛상회", "", "홍길동", "041-555-1234",
+            Inputs: d.InputNames().ToDictionary(n => n, n => n == "중량" ? "1kg" : n),
+            Company: company, Discounted: 9900,
+            Trace: "002012345678",
+            Info: d.InfoFields().ToDictionary(f => f, LabelInfo.SampleFor, StringComparer.Ordinal),
+            To: new Partner(0, PartnerKind.Store, "한빛상회", "", "홍길동", "041-555-1234",
                 "충청남도 천안시 동남구 만남로 00", "", true, "", "", "", "", "", "", "",
                 "31100", "1층", "", "", "", ""));
     }

@@ -507,7 +507,7 @@ internal sealed class LabelQuickDesignForm : Form
         // is disabled so they cannot be edited.
         var e = _sel ?? new LabelQuickElement();
         // An unknown kind falls back to the first entry in Kinds.
-        _kind.SelectedIndex = Math.Max(0, Array.FindIndex(LabelQuick.Kinds, k => k.Kind == e.Kind));
+        _kind.SelectedIndex = Math.Max(0, Array.FindIndex(LabelQuick.Kinds, k => k.Key == e.Kind));
         // A multi-line TextBox needs CRLF, so line breaks are normalised to CRLF here.
         // ElementChanged converts them back to LF.
         _text.Text = e.Text.Replace("\r\n", "\n").Replace("\n", "\r\n");
@@ -546,7 +546,7 @@ internal sealed class LabelQuickDesignForm : Form
         var e = _sel;
         // Items in _kind were added in the same order as LabelQuick.Kinds, so the index maps
         // directly. An index of -1 maps to the first kind.
-        e.Kind = LabelQuick.Kinds[Math.Max(0, _kind.SelectedIndex)].Kind;
+        e.Kind = LabelQuick.Kinds[Math.Max(0, _kind.SelectedIndex)].Key;
         e.Text = e.Kind == "info" ? InfoField.Text.Trim() : _text.Text.Replace("\r\n", "\n");
         e.Prefix = _prefix.Text; e.Suffix = _suffix.Text;
         e.X = (float)_x.Value; e.Y = (float)_y.Value;

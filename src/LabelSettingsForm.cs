@@ -44,6 +44,91 @@ namespace JalvaTec
         internal string? LastNotice { get; private set; }
         internal static Action<string>? NoticeForTest;
 
+        /// <summary>라벨 프린터, 메인 PC·작업장 주고받기, 재고주문판 공유, 화면 설정 보내기·적용을 한 창에.</summary>
+        public LabelSettingsForm(AppDb db)
+        {
+            _db = db;
+            Text = "⚙ 라벨 설정";
+            StartPosition = FormStartPosition.CenterParent;
+            FormBorderStyle = FormBorderStyle.Sizable;
+            MinimizeBox = false;
+            Size = new Size(660, 760);
+            Font = new Font("맑은 고딕", 11f);
+            _tip = new ToolTip();
+
+            _head = new Label
+            {
+                Dock = DockStyle.Top, Height = 44, Text = "⚙ 라벨 설정", ForeColor = LabelMainForm.Navy,
+                Font = new Font("맑은 고딕", 16f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft
+            };
+            _list = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+            _body = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(20, 8, 12, 8) };
+            _body.Controls.Add(_list);
+            _body.Controls.Add(_head);
+
+            // 라벨 프린터 — 0번은 '윈도우 기본 프린터'(빈 값으로 저장).
+            _labelPrinter = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 420, Font = new Font("맑은 고딕", 12f) };
+            _labelPrinter.Items.Add("(기본 프린터)");
+            try { foreach (string p in System.Drawing.Printing.PrinterSettings.InstalledPrinters) _labelPrinter.Items.Add(p); }
+            catch (Exception) { /* 프린터 목록을 못 읽으면 기본 프린터만 */ }
+            string chosen = _db.GetSetting("printer_라벨", "");
+            int at = chosen.Length == 0 ? 0 : _labelPrinter.Items.IndexOf(chosen);
+            if (at < 0) { _labelPrinter.Items.Add(chosen); at = _labelPrinter.Items.Count - 1; }
+            _labelPrinter.SelectedIndex = at;
+            var printerBox = new GroupBox { Text = "라벨 프린터", Width = 580, Height = 70, Font = new Font("맑은 고딕", 10.5f), ForeColor = Color.FromArgb(71, 85, 105), Margin = new Padding(0, 4, 0, 6) };
+            _labelPrinter.Location = new Point(14, 28);
+            printerBox.Controls.Add(_labelPrinter);
+            _list.Controls.Add(printerBox);
+
+            _send = Box("메인 PC 주문을 작업장으로 보내기", "메인 PC에서 적은 납품 주문이 작업장 라벨출력기에 저절로 들어갑니다.");
+            _receive = Box("메인 PC 주문 받기", "작업장: 메인 PC가 보낸 주문을 받아 주문 목록에 넣습니다. 끄면 받은 주문은 보류로 남습니다.");
+            _shipCheck = Box("출고 전 확인", "라벨을 찍은 납품처와 거래명세서가 맞는지 인쇄 전에 확인합니다.");
+            _close = Box("작업장 마감 보내기", "작업장: 그날 일을 마치면 [마감]으로 메인 PC에 알립니다.");
+            _share = Box("재고주문판 폰으로 공유", "재고주문판이 바뀌면 연결한 폰·태블릿에 저절로 보입니다.");
+            _send.Checked = SiblingSync.On(_db, "label.send_enabled");
+            _receive.Checked = SiblingSync.On(_db, "label.receive_hq");
+            _shipCheck.Checked = _db.GetSetting("label.ship_check", "") != "0";
+            _close.Checked = SiblingSync.On(_db, "label.close_enabled");
+            _share.Checked = BoardShare.Enabled(_db);
+            _list.Controls.Add(Group("메인 PC ↔ 작업장", _send, _receive, _close));
+            _list.Controls.Add(Group("인쇄·공유", _shipCheck, _share));
+
+            _sharePhones = new Button { Text = "📶 폰·태블릿 연결", AutoSize = true, Height = 40, FlatStyle = FlatStyle.Flat, Font = new Font("맑은 고딕", 11f, FontStyle.Bold), Cursor = Cursors.Hand, Margin = new Padding(0, 0, 0, 8) };
+            _sharePhones.Click += (_, _) => { using var f = new MobileLinksForm(_db, _ => { }); f.ShowDialog(this); };
+            _list.Controls.Add(_sharePhones);
+
+            // 화면 설정(재고주문판 배치) 주고받기.
+            var layoutRow = new FlowLayoutPanel { AutoSize = true, WrapContents = true, Width = 580, Margin = new Padding(0, 4, 0, 6) };
+            _sendLayout = new Button { Text = IsBranch ? "📤 메인 PC로 화면 설정 보내기" : "📤 작업장으로 화면 설정 보내기", AutoSize = true, Height = 40, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
+            bool pending = SiblingSync.HasPendingLayout(_db);
+            _applyLayout = new Button { Text = ApplyLayoutTitle + (pending ? "" : " (받은 것 없음)"), AutoSize = true, Height = 40, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, Enabled = pending };
+            _undoLayout = new Button { Text = "↩ 실행 취소", AutoSize = true, Height = 40, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, Enabled = SiblingSync.CanUndoLayout(_db) };
+            _sendLayout.Click += async (_, _) => await SendLayoutAsync();
+            _applyLayout.Click += (_, _) => ApplyLayout();
+            _undoLayout.Click += (_, _) => UndoLayout();
+            _sendLayout.Visible = _db.GetSetting("sync.role", "") is "hq" or "branch";
+            layoutRow.Controls.AddRange(new Control[] { _sendLayout, _applyLayout, _undoLayout });
+            _list.Controls.Add(layoutRow);
+            _tip.SetToolTip(_sendLayout, "재고주문판의 품목·납품처 배치와 글자 크기를 상대 PC로 보냅니다.");
+
+            _foot = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 64, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(12, 10, 12, 8) };
+            _ok = new Button { Text = "저장", Width = 120, Height = 44, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(37, 99, 235), ForeColor = Color.White, Font = new Font("맑은 고딕", 12f, FontStyle.Bold) };
+            _cancel = new Button { Text = "취소", Width = 100, Height = 44, FlatStyle = FlatStyle.Flat, Font = new Font("맑은 고딕", 12f) };
+            _ok.Click += (_, _) =>
+            {
+                int replayed = Save();
+                if (replayed > 0) Notice($"보류해 둔 메인 PC 주문 {replayed}건을 넣었습니다.", "메인 PC 주문 받기");
+                DialogResult = DialogResult.OK;
+                Close();
+            };
+            _cancel.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
+            _foot.Controls.Add(_ok);
+            _foot.Controls.Add(_cancel);
+            CancelButton = _cancel;
+            Controls.Add(_body);
+            Controls.Add(_foot);
+        }
+
         void Notice(string text, string title)
         {
             LastNotice = text;

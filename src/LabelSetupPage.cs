@@ -201,7 +201,7 @@ sealed class LabelSetupPage : UserControl
             _origin.Clear();
             _origin.Focus();
             DrawPreview();
-        }, fontSize: 12, buttonHeight: 38);
+        }, fontPt: 12, buttonHeight: 38);
 
     /// <summary>미리보기에 쓸 라벨 문구와 납품처 이름을 다시 읽는다.</summary>
     void RefreshPreviewCache()
@@ -427,7 +427,7 @@ sealed class LabelSetupPage : UserControl
         // A failed pull still opens HqPick, which works with the catalog already stored locally.
         if (!LabelMainForm.SuppressSyncForTest)
             try { await SiblingSync.PullCatalogAsync(_db); } catch (Exception) { /* HqPick이 오류를 안내한다 */ }
-        var n = HqPick.Run(FindForm(), _db, allowFile: false);
+        var n = HqPick.Run(FindForm(), _db, stores: false);
         if (n > 0) Tell($"✔ 메인 PC 품목 {n}개를 넣었습니다. 원산지를 확인해 주세요.", bad: false);
         LoadGrid();
     }

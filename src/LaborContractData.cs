@@ -8,7 +8,7 @@ internal sealed record LaborContractData
     /// Record with init-only members, so edits produce a copy via `with`, and any value not set
     /// keeps the default shown here.
     /// </summary>
-    public string Kind { get; init; } = "정규직(기간의 정함이 없는 경우)";
+    public string Kind { get; set; } = "정규직(기간의 정함이 없는 경우)";
 
     // 사업주 / 근로자
     public string Employer { get; init; } = "";

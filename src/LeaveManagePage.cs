@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using JalvaTec.Core;
 
 namespace JalvaTec;
 
@@ -152,8 +151,8 @@ sealed class LeaveManagePage : UserControl, IPageActivated
         }
         _grid.Columns["Left"].DefaultCellStyle.Font = UiHelpers.HeaderFont;
         GridLayoutKit.Apply(_grid, "LeaveManage2",
-            visibleColumns: new[] { "Name", "Left" },
-            compactColumns: new[] { "Years", "Manual", "Granted", "Used", "Next" });
+            required: new[] { "Name", "Left" },
+            essential: new[] { "Years", "Manual", "Granted", "Used", "Next" });
         _grid.CellEndEdit += (_, e) => OnCellEdited(e.RowIndex);
         outer.Controls.Add(_grid, 0, 2);
         LoadRows();

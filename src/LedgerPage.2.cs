@@ -91,11 +91,11 @@ sealed partial class LedgerPage : UserControl, IPageActivated
         bar.Controls.Add(period);
 
         var today = UiHelpers.QuickRangeButton("오늘");
-        today.Click += (_, _) => KindPage.SetRange(_from, _to, DateTime.Today, DateTime.Today);
+        today.Click += (_, _) => SetDateRange(DateTime.Today, DateTime.Today);
         var month = UiHelpers.QuickRangeButton("이번 달");
-        month.Click += (_, _) => KindPage.SetRange(_from, _to, KindPage.MonthStart(DateTime.Today), DateTime.Today);
+        month.Click += (_, _) => SetDateRange(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), DateTime.Today);
         var quarter = UiHelpers.QuickRangeButton("3개월");
-        quarter.Click += (_, _) => KindPage.SetRange(_from, _to, DateTime.Today.AddMonths(-3), DateTime.Today);
+        quarter.Click += (_, _) => SetDateRange(DateTime.Today.AddMonths(-3), DateTime.Today);
         today.Margin = new Padding(4, 1, 2, 1);
         month.Margin = new Padding(2, 1, 2, 1);
         quarter.Margin = new Padding(2, 1, 2, 1);
@@ -105,7 +105,7 @@ sealed partial class LedgerPage : UserControl, IPageActivated
 
         var search = UiHelpers.ToolbarButton("🔍 검색 (F5)");
         search.Margin = new Padding(6, 1, 2, 1);
-        search.Click += (_, _) => OpenSearch();
+        search.Click += (_, _) => LoadRows();   // F5와 같다
         bar.Controls.Add(search);
 
         Button? dailyClosing = null;

@@ -1,3 +1,5 @@
+using Ui = JalvaTec.UiHelpers;
+
 namespace JalvaTec;
 
 internal sealed partial class LedgerPage : UserControl, IPageActivated

@@ -83,11 +83,11 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         GridLayoutKit.SetProgramVisible(_grid.Columns["Supply"], !exemptSale);
         GridLayoutKit.SetProgramVisible(_grid.Columns["Tax"], !exemptSale);
         var converted = new List<DataGridViewRow>(rows.Count);
-        var sameOk = LedgerSameDay.LoadOk(_db);
+        var sameOk = _sameDayOk = LedgerSameDay.LoadOk(_db);
         // Suspects are found across every row, including confirmed ones. Only the count and the
         // filter use the unconfirmed subset.
         _sameDay = LedgerSameDay.Find(rows);   // 모아보기 표시·건수는 확인된 건을 뺀 뒤 나온다
-        var unconfirmedRows = rows.Where(r => !sameOk.Contains(AppDb.SameDayBaseKey(r.Id))).ToList();
+        var unconfirmedRows = rows.Where(r => _sameDay.TryGetValue(r.Id, out var m) && !sameOk.Contains(m.Key)).ToList();
         if (_sameDayFilterOn && unconfirmedRows.Count == 0)
             _sameDayFilterOn = false;   // 모두 확인되면 건수 0짜리 필터가 남는 사고가 없게 한다.
         UpdateSameDayBar(unconfirmedRows);
@@ -127,7 +127,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
                     gCum += r.TotalAmount;
                     bool wasImported = imported != null && imported.Contains(r.Id);
                     gRow.CreateCells(_grid, r.Id, 0, r.Date.ToString("yyyy-MM-dd"), r.PartnerName,
-                        (wasImported ? "🔄" : "") + KindLabel(r.Kind, r.TotalAmount), LedgerPage.LineSummary(r), r.Quantity.ToString("#,0.##"),
+                        (wasImported ? "🔄" : "") + KindLabel(r.Kind, r.TotalAmount), LineSummary(r, itemNames), r.Quantity.ToString("#,0.##"),
                         UiHelpers.Money(r.SupplyAmount), UiHelpers.Money(r.TaxAmount), UiHelpers.Money(r.TotalAmount),
                         UiHelpers.Money(gCum), r.Memo);
                     gRow.Cells[4].Style.ForeColor = UiHelpers.KindColor(r.Kind == TransactionKind.Sale);
@@ -190,7 +190,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
                 var row = new DataGridViewRow();
                 row.CreateCells(_grid, r.Id, ++i, r.Date.ToString("yyyy-MM-dd"), r.PartnerName,
                     (imported != null && imported.Contains(r.Id) ? "🔄" : "") + KindLabel(r.Kind, r.TotalAmount),
-                    LedgerPage.LineSummary(r), r.Quantity.ToString("#,0.##"),
+                    LineSummary(r, itemNames), r.Quantity.ToString("#,0.##"),
                     UiHelpers.Money(r.SupplyAmount), UiHelpers.Money(r.TaxAmount), UiHelpers.Money(r.TotalAmount), "", r.Memo);
                 row.Cells[4].Style.ForeColor = UiHelpers.KindColor(r.Kind == TransactionKind.Sale);
                 row.Cells[4].Style.Font = BoldCell;

@@ -110,7 +110,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
 
     private void DeletePaymentRow(PaymentRecord payment)
     {
-        if (PaymentEditDialog.ConfirmAndDelete(this, _db, _kind, payment))
+        if (PaymentEditDialog.ConfirmAndDelete(this, _db, _kind, payment, true))
             RefreshBalance();
     }
 

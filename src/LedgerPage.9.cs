@@ -327,7 +327,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
                 if (choice == StatementPrintForm.QrMissingChoice.WithoutQr)
                 {
                     // QR 없이 인쇄한 건수도 로그에 남긴다.
-                    StatementQr.Log("일괄 인쇄", $"QR없이 {batch.Unpublished}건");
+                    StatementQr.Log("일괄 인쇄", $"QR없이 {batch.Unpublished}건", 0);
                     break;
                 }
                 Cursor.Current = Cursors.WaitCursor;

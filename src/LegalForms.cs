@@ -43,7 +43,7 @@ internal static class LegalForms
     /// Replace. Rewording it here silently leaves the car contract mentioning a middle payment it
     /// does not have.
     /// </summary>
-    private static (string, string) Cancel(string seller, string buyer) =>
+    private static (string Head, string Body) Cancel(string seller, string buyer) =>
         ("계약의 해제",
          $"{buyer}이 {seller}에게 중도금(중도금이 없으면 잔금)을 지급하기 전까지 {seller}은 " +
          $"계약금의 배액을 상환하고, {buyer}은 계약금을 포기하고 이 계약을 해제할 수 있다.");

@@ -34,7 +34,10 @@ internal static class ModalWindowGuard
         {
             // ShowDialog는 활성 창을 네이티브 소유자로 둔다. 창을 짓는 동안이 아니라
             // 실제로 열린 순간에 소유자를 찾아 필터를 설치한다.
-            var ownerHandle = GetWindow(dialog.Handle, GwOwner);
+            nint ownerHandle;
+            // Without user32 (Mono off Windows) only an explicit Owner is used.
+            try { ownerHandle = GetWindow(dialog.Handle, GwOwner); }
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { ownerHandle = 0; }
             var windowFromHandle = ownerHandle == IntPtr.Zero ? null : Control.FromHandle(ownerHandle);
             // An explicit Owner wins. Otherwise the native owner is used, and FindForm covers a
             // handle that belongs to a child control. With no owner found, no filter is installed.

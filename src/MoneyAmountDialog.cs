@@ -91,7 +91,7 @@ internal static class MoneyAmountDialog
         grid.BackgroundColor = Color.White;
         grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Name", HeaderText = "거래처", Width = 220 });
         grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Why", HeaderText = "일치 사유", Width = 240 });
-        GridLayoutKit.Apply(grid, "MoneyAmountAsk", n: "Name", why: "Why");
+        GridLayoutKit.Apply(grid, "MoneyAmountAsk", required: new[] { "Name", "Why" });
         grid.BackgroundColor = Color.White;
         grid.BorderStyle = BorderStyle.None;
         var empty = new Label { Dock = DockStyle.Fill, ForeColor = UiTheme.TextMuted, Padding = new Padding(0, 10, 0, 0), Visible = false, Text = "금액이 딱 맞는 곳이 없습니다. [거래처 찾기]로 선택해 주세요." };

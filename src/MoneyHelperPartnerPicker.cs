@@ -215,12 +215,11 @@ internal static class MoneyHelperPartnerPicker
             nameColumn, TextColumn("Balance", isWithdrawal ? "미지급 잔액" : "미수금 잔액", 112, right: true), TextColumn("Last", "최근 거래", 100),
             TextColumn("Rep", "대표자", 80), TextColumn("Phone", "전화", 120), hintColumn,
             TextColumn("Alias", "기억한 입금자", 112), TextColumn("Kind", "구분", 66));
-        // These columns are passed to the layout kit as hidden; only Name and Balance are passed
-        // as wide.
+        // These columns are hidden by default; Name and Balance always stay.
         var order = new[] { "Last", "Rep", "Phone", "Hint", "Alias", "Kind" };
         GridLayoutKit.Apply(grid, "MoneyHelperPicker",
-            wide: new[] { "Name", "Balance" },
-            hidden: order);
+            required: new[] { "Name", "Balance" },
+            hiddenByDefault: order);
         gridFrame.Controls.Add(grid);
 
         var footer = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 66, ColumnCount = 4, BackColor = Foot, Padding = new(20, 14, 20, 10) };

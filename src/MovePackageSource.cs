@@ -227,6 +227,33 @@ internal static class MoveImport
     _ => [],
   };
 
+  /// 이 파일에 든 묶음(화면 순서) — 사업자 정보는 company.json 이 있을 때만
+  public static List<MoveSection> SectionsIn(MovePackageSource package) =>
+    AllSections.Where(s => s == MoveSection.Company
+        ? package.Manifest.Entries.ContainsKey("company.json")
+        : Entities(s).Any(package.Available.Contains)).ToList();
+
+  /// 고른 묶음으로 가져오기 선택값을 만든다 — 기준일이 있으면 그 전은 이월 잔액 한 줄로, 없으면 잔액 검산만
+  public static LegacyImportOptions BuildOptions(MovePackageSource package, IEnumerable<MoveSection> chosen)
+  {
+    var sections = chosen.ToList();
+    var manifest = package.Manifest;
+    var options = new LegacyImportOptions
+    {
+      ProductsAsReference = manifest.Options.ProductsAsReference,
+      FillCompanyInfo = sections.Contains(MoveSection.Company),
+      VerifyBalances = true,
+    };
+    foreach (var e in sections.SelectMany(Entities).Where(package.Available.Contains)) options.Selected.Add(e);
+    if (manifest.Cutoff is { } cutoff && (sections.Contains(MoveSection.Trades) || sections.Contains(MoveSection.Money)))
+    {
+      options.From = cutoff;
+      options.OpeningBalance = true;
+    }
+    foreach (var name in manifest.Options.CornerPartners) options.CornerPartners.Add(name);
+    return options;
+  }
+
   /// 체크상자 문구
   public static string Label(MoveSection s) => s switch
   {

@@ -20,14 +20,14 @@ internal static class NativeMouse
     {
         SendMessage(target.Handle, WM_MOUSEMOVE, IntPtr.Zero, Lp(x, y));
         Application.DoEvents();
-        SendMessage(target.Handle, WM_LBUTTONDOWN, MK_LBUTTON, Lp(x, y));
+        SendMessage(target.Handle, WM_LBUTTONDOWN, (IntPtr)MK_LBUTTON, Lp(x, y));
         Application.DoEvents();
         var steps = 6;
         for (var i = 1; i <= steps; i++)
         {
             // The button flag marks these as drag moves; deltaX * i / steps lands exactly on
             // deltaX at the last step.
-            SendMessage(target.Handle, WM_MOUSEMOVE, MK_LBUTTON, Lp(x + deltaX * i / steps, y));
+            SendMessage(target.Handle, WM_MOUSEMOVE, (IntPtr)MK_LBUTTON, Lp(x + deltaX * i / steps, y));
             Application.DoEvents();
         }
         SendMessage(target.Handle, WM_LBUTTONUP, IntPtr.Zero, Lp(x + deltaX, y));

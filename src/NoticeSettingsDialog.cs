@@ -36,7 +36,7 @@ internal static class NoticeSettingsDialog
                 Name = "Color", HeaderText = "바탕색", Width = 170,
                 FlatStyle = FlatStyle.Flat
             };
-            colorCol.Items.AddRange(DashboardNoticeRow.Colors.Select(c => (object)c.label).ToArray());
+            colorCol.Items.AddRange(DashboardNoticeRow.Colors.Select(c => (object)c.Label).ToArray());
             grid.Columns.Add(colorCol);
             // Rows must stay in list order, because SyncBack and MoveRow pair grid row i with
             // list[i].
@@ -50,9 +50,9 @@ internal static class NoticeSettingsDialog
                     int gi = grid.Rows.Add(s.Visible, s.Title, rsr(s.Color));
                     // No match gives a default entry with a null key. Either that or an empty key
                     // leaves the cell uncoloured.
-                    var shade = DashboardNoticeRow.Colors.FirstOrDefault(c => c.key == s.Color);
-                    if (!string.IsNullOrEmpty(shade.key))
-                        grid.Rows[gi].Cells["Color"].Style.BackColor = shade.color;
+                    var shade = DashboardNoticeRow.Colors.FirstOrDefault(c => c.Value == s.Color);
+                    if (!string.IsNullOrEmpty(shade.Value))
+                        grid.Rows[gi].Cells["Color"].Style.BackColor = shade.Color;
                 }
                 if (select >= 0 && select < grid.Rows.Count)
                     grid.CurrentCell = grid.Rows[select].Cells["Title"];
@@ -78,9 +78,9 @@ internal static class NoticeSettingsDialog
             {
                 if (e.RowIndex < 0 || grid.Columns[e.ColumnIndex].Name != "Color") return;
                 var sh = DashboardNoticeRow.Colors.FirstOrDefault(
-                    c => c.label == Convert.ToString(grid.Rows[e.RowIndex].Cells["Color"].Value));
+                    c => c.Label == Convert.ToString(grid.Rows[e.RowIndex].Cells["Color"].Value));
                 grid.Rows[e.RowIndex].Cells["Color"].Style.BackColor =
-                    string.IsNullOrEmpty(sh.key) ? Color.Empty : sh.color;
+                    string.IsNullOrEmpty(sh.Value) ? Color.Empty : sh.Color;
             };
             grid.DataError += (_, e) => e.ThrowException = false;
             void MoveRow(int dir)
@@ -154,11 +154,11 @@ internal static class NoticeSettingsDialog
     /// A key not in Colors shows the first entry's label, so the cell always holds a combo item.
     /// </summary>
     internal static string rsr(string key) =>
-        DashboardNoticeRow.Colors.FirstOrDefault(c => c.key == key).label ?? DashboardNoticeRow.Colors[0].label;
+        DashboardNoticeRow.Colors.FirstOrDefault(c => c.Value == key).Label ?? DashboardNoticeRow.Colors[0].Label;
 
     /// <summary>
     /// An unknown or null label is stored as an empty key.
     /// </summary>
     internal static string rss(object? label) =>
-        DashboardNoticeRow.Colors.FirstOrDefault(c => c.label == Convert.ToString(label)).key ?? "";
+        DashboardNoticeRow.Colors.FirstOrDefault(c => c.Label == Convert.ToString(label)).Value ?? "";
 }

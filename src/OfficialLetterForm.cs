@@ -313,7 +313,7 @@ internal sealed class OfficialLetterForm : FitDialogForm
         var d = Data();
         var old = _preview.Image;
         // 미리보기는 받는 곳이 여럿이면 첫 번째 곳 것(인쇄는 곳마다 따로 나간다).
-        _preview.Image = OfficialLetter.Render(d, OfficialLetter.PageRecipients(d)[0], _stamp, zoom: 1.2f);
+        _preview.Image = OfficialLetter.Render(d, OfficialLetter.PageRecipients(d)[0], _stamp, scale: 1.2f);
         // The old bitmap is disposed only after the new one is assigned, so the box never shows a
         // disposed image.
         old?.Dispose();
@@ -525,7 +525,7 @@ internal sealed class OfficialLetterForm : FitDialogForm
     void CopyImage(Button source)
     {
         var d = Data();
-        using var bmp = OfficialLetter.Render(d, OfficialLetter.PageRecipients(d)[0], _stamp, zoom: 1.6f);
+        using var bmp = OfficialLetter.Render(d, OfficialLetter.PageRecipients(d)[0], _stamp, scale: 1.6f);
         // Saves as 발송 only when the copy succeeds. Only the first recipient's page is copied, at a
         // larger zoom than the preview.
         if (ShareSupport.CopyImage(this, bmp, "공문", source))

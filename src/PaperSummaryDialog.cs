@@ -71,8 +71,8 @@ internal sealed class PaperSummaryDialog : FitDialogForm
                 // Uses the year currently in the start picker. Setting _from and then _to fires
                 // LoadRows twice, and the first query can run with the old end date.
                 var halfRange = VatAggregate.HalfPeriod(_from.Value.Year, half);
-                _from.Value = halfRange.From;
-                _to.Value = halfRange.To;
+                _from.Value = halfRange.Start;
+                _to.Value = halfRange.End;
             };
             toolbar.Controls.Add(quickRange);
         }

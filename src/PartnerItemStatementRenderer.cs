@@ -40,7 +40,7 @@ sealed class PartnerItemStatementRenderer : IStatementRenderer
 
     /// <summary>기간에 거래처와 거래한 품목 이름(품명/규격)을 가나다순으로(도움창 목록용).</summary>
     public static List<string> PeriodItemNames(AppDb db, TransactionKind kind, long partnerId, DateTime from, DateTime to) =>
-        db.AggPartnerPeriodItems(kind, partnerId, from.Date, to.Date).Select(x => x.line)
+        db.AggPartnerPeriodItems(kind, partnerId, from.Date, to.Date).Select(x => x.Item2)
             .Where(l => l.ProductName.Trim().Length > 0)
             .Select(l => l.Spec.Trim().Length > 0 ? l.ProductName.Trim() + "/" + l.Spec.Trim() : l.ProductName.Trim())
             .Distinct().OrderBy(n => n, StringComparer.CurrentCulture).ToList();
@@ -48,8 +48,8 @@ sealed class PartnerItemStatementRenderer : IStatementRenderer
     public List<Row> Rows { get; } = new();
     public List<List<Row>> Pages { get; } = new();
 
-    private string AmountHeader => Kind == TransactionKind.Sales ? "판매액" : "매입액";
-    public string Title => Kind == TransactionKind.Sales ? "기간 고객 품목집계" : "기간 매입 품목집계";
+    private string AmountHeader => Kind == TransactionKind.Sale ? "판매액" : "매입액";
+    public string Title => Kind == TransactionKind.Sale ? "기간 고객 품목집계" : "기간 매입 품목집계";
 
     /// <summary>일자는 묶기에 영향 없이 줄마다 남습니다(원장이라서). 비고도 줄마다 붙습니다.</summary>
     private void Build()
@@ -264,7 +264,7 @@ sealed class PartnerItemStatementRenderer : IStatementRenderer
     /// <summary>클라우드 주소 → 폰 주소 → 요약 순으로.</summary>
     internal string QrPayload() =>
         CloudUrl
-        ?? (Kind == TransactionKind.Sales && WebShareService.PhoneReachable
+        ?? (Kind == TransactionKind.Sale && WebShareService.PhoneReachable
             ? WebShareService.GetOrCreateReceivablePortalUrl(_db, Partner.Id) : null)
         ?? $"{Title} {Partner.Name} {From:yyyy-MM-dd}~{To:yyyy-MM-dd} {AmountHeader} {UiHelpers.Money(TotalAmount)}원 {ItemGroups}품목";
 

@@ -63,7 +63,7 @@ internal sealed class PartnerPage : UserControl
         if (ids.Count == 0) { Say("매출처를 먼저 선택하세요(Ctrl·Shift로 여러 곳).", "외상"); return; }
         if (!Ask($"선택한 매출처 {ids.Count}곳을 외상 {(allow ? "허용" : "막기")}으로 할까요?", "외상")) return;
 
-        CreditRules.SetMany(_db, ids, allow);
+        CreditRules.SetMany(_db, ids, allow, null);
         // Saving the allow flag has no effect while the rule switch is off, so the user is told
         // that anyone can still buy on credit.
         if (allow && !CreditRules.On(_db))
@@ -100,6 +100,8 @@ internal sealed class PartnerPage : UserControl
     {
         _db = db;
         _fixedKind = fixedKind;
+        _board.Db = db;
+        _board.CardOpened += OpenCard;
         // With a fixed kind the combo is ignored by every kind lookup, so it is hidden.
         if (fixedKind != null) _kind.Visible = false;
         UiHelpers.ApplyDisplayPreferences(_grid, db);

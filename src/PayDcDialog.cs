@@ -146,8 +146,8 @@ sealed class PayDcDialog : Form
         };
         _grid.DataError += (_, e) => e.ThrowException = false;
         GridLayoutKit.Apply(_grid, "PayDcSlips",
-            new(["Exempt", "Date", "Amount"]), null, null, null, null,
-            new(["No", "What", "Free", "Memo"]));
+            ["Exempt", "Date", "Amount"], null, null, null, null,
+            ["No", "What", "Free", "Memo"]);
 
         _itemGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
         _itemGrid.AllowUserToAddRows = false;
@@ -177,8 +177,8 @@ sealed class PayDcDialog : Form
         };
         _itemGrid.DataError += (_, e) => e.ThrowException = false;
         GridLayoutKit.Apply(_itemGrid, "PayDcItems",
-            new(["Fixed", "Name", "Amount"]), null, null, null, null,
-            new(["Qty", "Reason"]));
+            ["Fixed", "Name", "Amount"], null, null, null, null,
+            ["Qty", "Reason"]);
 
         var tables = new TableLayoutPanel
         {

@@ -112,7 +112,7 @@ internal sealed class PayStatementPage : UserControl
                 }
             });
         }
-        GridLayoutKit.Apply(_grid, "PayStatement", hidden: new[] { "Name", "Taxable" });
+        GridLayoutKit.Apply(_grid, "PayStatement", required: new[] { "Name", "Taxable" });
         main.Controls.Add(_grid, 0, 2);
 
         _status = new Label
@@ -230,7 +230,7 @@ internal sealed class PayStatementPage : UserControl
                 "· 퇴직금은 6-10 퇴직금 계산에서 [지급 기록]한 것만 나옵니다.",
         };
         // Passes the whole guide text together with a 44-character head.
-        _guideShort.SetText(_guide.Text, HrCompactNote.HeadOf(_guide.Text, 44, preferWord: true));
+        _guideShort.SetText(_guide.Text, HrCompactNote.HeadOf(_guide.Text, 44, cut: true));
 
         decimal sum = _lines.Sum(l => l.Taxable);
         Say(_lines.Count == 0

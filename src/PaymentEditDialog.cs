@@ -34,9 +34,9 @@ internal sealed class PaymentEditDialog : FitDialogForm
     public PaymentRecord? Saved { get; private set; }
 
     /// <summary>
-    /// Stays Cancelled unless a save or a delete succeeds.
+    /// Stays None unless a save or a delete succeeds.
     /// </summary>
-    public PaymentEditOutcome Outcome { get; private set; } = PaymentEditOutcome.Cancelled;
+    public PaymentEditOutcome Outcome { get; private set; } = PaymentEditOutcome.None;
 
     internal static string? LockReason(AppDb db, PaymentRecord payment)
     {
@@ -54,6 +54,15 @@ internal sealed class PaymentEditDialog : FitDialogForm
         return null;
     }
 
+    /// <summary>원장·작업 기록의 한 줄에서 연다 — 묶인 본건과 DC 줄을 나눠 받는다.</summary>
+    public PaymentEditDialog(AppDb database, TransactionKind kind, string partnerName, PaymentRecord payment)
+        : this(database, MainPart(database, payment), PaymentGroups.Split(PaymentGroups.Parts(database, payment)).Dc, kind)
+    {
+    }
+
+    private static PaymentRecord MainPart(AppDb database, PaymentRecord payment)
+        => PaymentGroups.Split(PaymentGroups.Parts(database, payment)).Main ?? payment;
+
     public PaymentEditDialog(AppDb database, PaymentRecord payment, PaymentRecord? dcRow, TransactionKind kind)
     {
         _db = database;
@@ -65,12 +74,11 @@ internal sealed class PaymentEditDialog : FitDialogForm
         _kindLabel = kind == TransactionKind.Sale ? "수금" : "지급";
         _askStatement = kind == TransactionKind.Sale;
         // The starting state is kept so that only a real toggle is written on save.
-        _onStatementBefore = _onStatement.Checked = OnStatement.IsOnStatement(payment.Source);
+        _onStatementBefore = _onStatement.Checked = database.IsPaymentOnStatement(payment.Id);
         Text = _kindLabel + " 수정";
-        FitScale = 1.25f;
-        SetFitSize(500, _askStatement ? 410 : 370);
+        Size = new System.Drawing.Size(500, _askStatement ? 410 : 370);
 
-        var source = MoneyHelperPage.SourceOf(payment);
+        var source = MoneyHelperPage.SourceOf(database, payment);
         // Each row advances y, and the buttons and client height follow the final y.
         var y = 18;
         void Row(string label, string value, Color? color = null)
@@ -79,17 +87,17 @@ internal sealed class PaymentEditDialog : FitDialogForm
             Controls.Add(new StandardIconLabel { Text = value, Location = new System.Drawing.Point(110, y), AutoSize = true, ForeColor = color ?? UiTheme.TextPrimary, Font = new System.Drawing.Font("맑은 고딕", 9.5f, System.Drawing.FontStyle.Bold) });
             y += 26;
         }
-        Row("거래처", database.PartnerById(payment.PartnerId)?.Name ?? "?");
+        Row("거래처", database.GetPartner(payment.PartnerId)?.Name ?? "?");
         if (source != null)
         {
-            var link = new LinkButton { Text = MoneyHelperPage.SourceLabel(source), Location = new System.Drawing.Point(110, y), AutoSize = true };
+            var link = new LinkLabel { Text = MoneyHelperPage.SourceLabel(source), Location = new System.Drawing.Point(110, y), AutoSize = true };
             link.Click += (_, _) => MoneyHelperPage.ShowSource(this, source);
             Controls.Add(link);
             y += 26;
         }
         if (payment.TransactionId != 0)
         {
-            Row("연결 전표", $"{payment.Date:yyyy-MM-dd} {database.PartnerById(payment.PartnerId)?.Name ?? ""}");
+            Row("연결 전표", $"{payment.Date:yyyy-MM-dd} {database.GetPartner(payment.PartnerId)?.Name ?? ""}");
         }
         void Field(string label, Control input)
         {
@@ -314,7 +322,7 @@ internal sealed class PaymentEditDialog : FitDialogForm
             _db.DeletePayment(_payment.Id);
             if (_dcRow != null)
             {
-                _db.UpdatePayment(_dcRow with { Date = updated.Date, Amount = dcValue }, refreshPartnerTotal: false);
+                _db.UpdatePayment(_dcRow with { Date = updated.Date, Amount = dcValue });
                 _db.SetPaymentGroup(_dcRow.Id, 0);
                 return _dcRow with { Date = updated.Date, Amount = dcValue, GroupId = 0 };
             }
@@ -323,12 +331,12 @@ internal sealed class PaymentEditDialog : FitDialogForm
             var x = new PaymentRecord(0, _payment.PartnerId, _payment.Kind, updated.Date, dcValue, "에누리", _payment.TransactionId, 0);
             return x with { Id = _db.SavePayment(x) };
         }
-        _db.UpdatePayment(updated, refreshPartnerTotal: false);
+        _db.UpdatePayment(updated);
         if (_dcRow != null)
         {
             if (dcValue > 0)
             {
-                _db.UpdatePayment(_dcRow with { Date = updated.Date, Amount = dcValue }, refreshPartnerTotal: false);
+                _db.UpdatePayment(_dcRow with { Date = updated.Date, Amount = dcValue });
             }
             else
             {

@@ -166,9 +166,9 @@ internal sealed class PayrollPage : UserControl
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Attend", HeaderText = "근태·휴일(공휴일 반영)", Width = 260, ReadOnly = true });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Detail", HeaderText = "공제 내역(자동 계산)", Width = 280, ReadOnly = true, AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, MinimumWidth = 200 });
         GridLayoutKit.Apply(_grid, "Payroll",
-            hidden: new[] { "Type", "Base", "Allowance", "NonTax", "Deduction", "Net", "Extra", "PayDate", "State" },
-            fillWidths: new Dictionary<string, int> { ["Attend"] = -1, ["Detail"] = 280 },
-            frozen: new[] { "Name", "Paid" });
+            required: new[] { "Type", "Base", "Allowance", "NonTax", "Deduction", "Net", "Extra", "PayDate", "State" },
+            widths: new Dictionary<string, int> { ["Attend"] = -1, ["Detail"] = 280 },
+            essential: new[] { "Name", "Paid" });
         // 지급일: 편집 전 값을 기억해 두었다가, 읽지 못한 글씨는 편집이 끝날 때 되돌린다.
         _grid.CellBeginEdit += (_, e) => { if (e.RowIndex >= 0 && _grid.Columns[e.ColumnIndex].Name == "PayDate") _payDateBefore = Convert.ToString(_grid.Rows[e.RowIndex].Cells["PayDate"].Value) ?? ""; };
         _grid.CellEndEdit += (_, e) =>
@@ -627,7 +627,7 @@ internal sealed class PayrollPage : UserControl
             if (detail is not null && deduction > detail.Total)   // 공제 자동 계산 뒤 추가 공제가 있는 줄만
                 if (detail.IncomeTax is null or 0 && detail.LocalTax is null or 0
                     && PayrollCalc.SplitIncomeTax(deduction - detail.Total) is var split && split.HasValue)
-                    detail = detail with { IncomeTax = split.Value.Income, LocalTax = split.Value.Local };
+                    detail = detail with { IncomeTax = split.Value.IncomeTax, LocalTax = split.Value.LocalTax };
             // A breakdown is stored only when its total equals the grid deduction and the
             // deduction is nonzero. In every other case null is passed, so a hand-edited deduction
             // never keeps a breakdown that disagrees with it.
@@ -635,7 +635,7 @@ internal sealed class PayrollPage : UserControl
             // Deduction items are re-saved only when the breakdown was stored and items already
             // exist for this month and employee.
             if (detail is not null && deduction != 0 && detail.Total == deduction && _db.GetDeductionItems(payDate, empId).Count > 0)
-                _db.SaveDeductionItems(payDate, empId);
+                _db.SaveDeductionItems(payDate, empId, new (string Name, decimal Amount)[] { ("국민연금", detail.Pension), ("건강보험", detail.Health), ("장기요양보험", detail.Ltc), ("고용보험", detail.Employment), ("소득세", detail.IncomeTax ?? 0), ("지방소득세", detail.LocalTax ?? 0) }.Where(x => x.Amount != 0).ToList());
         }
         // Reloading from the database turns saved rows to "✔" and rebuilds _detail from what was
         // stored.

@@ -12,7 +12,7 @@ internal sealed record PayslipData(
     string Position,
     string Department,
     List<(string Code, decimal Amount)> Earnings,
-    List<(string Code, decimal Amount)> Deductions,
+    List<(string Name, decimal Amount)> Deductions,
     string Memo)
 {
     /// <summary>지급액 합계</summary>

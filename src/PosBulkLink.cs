@@ -86,10 +86,10 @@ internal static class PosBulkLink
             long pid;
             if (pick == null)
             {
-                pid = db.SavePartner(new Partner(0, PartnerKind.Supplier, sup.Name.Trim(), sup.BizNo, "", "", "", "포스 공급사 가져오기"));
+                pid = db.SavePartner(new Partner(0, PartnerKind.Supplier, sup.Name.Trim(), sup.BizNo, "", "", "", "포스 공급사 가져오기", true));
                 // Add the new partner to the local list so a later POS supplier with the same name
                 // or number matches it instead of creating a duplicate.
-                suppliers.Add(new Partner(pid, PartnerKind.Supplier, sup.Name.Trim(), sup.BizNo, "", "", "", ""));
+                suppliers.Add(new Partner(pid, PartnerKind.Supplier, sup.Name.Trim(), sup.BizNo, "", "", "", "", true));
                 newly++;
             }
             else if (map.ContainsKey(pick.Id)) { SupplierImportNeedsChoice++; continue; }  // 다른 공급사 코드에 이미 연결됨

@@ -195,8 +195,8 @@ internal sealed class PosLinkPage : UserControl
         _products.Columns["Barcode"]!.Width = 110;
         // The key must match the one given to UiHelpers.Grid above.
         GridLayoutKit.Apply(_products, "PosLink.products.v2",
-            new[] { "Name", "PosName" }, extraSortable: new[] { "Id" },
-            defaultWidths: new Dictionary<string, int>
+            new[] { "Name", "PosName" }, exclude: new[] { "Id" },
+            widths: new Dictionary<string, int>
             {
                 ["Name"] = 220, ["PosName"] = 300, ["Spec"] = 64, ["Unit"] = 46,
                 ["Price"] = 84, ["PosPrice"] = 84, ["Barcode"] = 110

@@ -153,6 +153,39 @@ internal sealed class PosProductImportDialog : FitDialogForm
     /// <summary>만든 뒤 호출자가 보여 줄 결과 문구.</summary>
     public string ResultText { get; private set; } = "";
 
+    /// <summary>기간(기본 최근 1년)을 고르면 만들 품목·이을 품목 수를 바로 다시 잰다.</summary>
+    public PosProductImportDialog(AppDb db)
+    {
+        _db = db;
+        Text = PosProductImport.Source;
+        StartPosition = FormStartPosition.CenterParent;
+        ClientSize = new Size(680, 342);
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        MinimizeBox = MaximizeBox = false;
+        ShowInTaskbar = false;
+        Font = UiHelpers.BaseFont;
+        var intro = new Label
+        {
+            Top = 10, Left = 10, Width = 650, Height = 112,
+            Text = "포스에 등록된 상품을 바로장부 품목으로 만듭니다.\n"
+                + "· 바코드가 같은 품목이 이미 있으면 새로 만들지 않고 포스 코드만 잇습니다.\n"
+                + "· 고른 기간 안에 포스에서 매입한 상품만 가져옵니다(저울 상품은 빼고).\n"
+                + "· 만들기 전에 장부를 통째로 백업합니다.",
+        };
+        _period.DropDownStyle = ComboBoxStyle.DropDownList;
+        _period.Items.AddRange(new object[] { "최근 1개월", "최근 3개월", "최근 1년", "최근 2년" });
+        var finder = new Button { Text = "다시 보기", Top = 131, Left = 200, Width = 96, Height = 28 };
+        var cancel = new Button { Text = "닫기", Top = 300, Left = 508, Width = 78, Height = 30, DialogResult = DialogResult.Cancel };
+        _period.SelectedIndex = 2;
+        _period.SelectedIndexChanged += _period_SelectedIndexChanged;
+        finder.Click += _finder_Click;
+        _run.Click += _run_Click;
+        cancel.Click += _cancel_Click;
+        Controls.AddRange(new Control[] { intro, _period, finder, _preview, _status, _run, cancel });
+        CancelButton = cancel;
+        Recalc();
+    }
+
     /// <summary>
     /// Index 2, and no selection (-1), both fall to one year.
     /// </summary>

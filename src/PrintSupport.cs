@@ -161,8 +161,8 @@ namespace JalvaTec
             var height = printable.Height > 10 ? Math.Min(marginBounds.Height, printable.Height - y) : marginBounds.Height;
             // Width and height are never below 10, even when the clipped size would be smaller or
             // negative.
-            return new Rectangle((int)MathF.Round(x), (int)MathF.Round(y),
-                (int)MathF.Round(Math.Max(10, width)), (int)MathF.Round(Math.Max(10, height)));
+            return new Rectangle((int)Math.Round(x), (int)Math.Round(y),
+                (int)Math.Round(Math.Max(10, width)), (int)Math.Round(Math.Max(10, height)));
         }
 
         /// <summary>인쇄 한 페이지에서만 계산하고 재사용하는 용지·인쇄 영역.</summary>

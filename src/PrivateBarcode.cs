@@ -41,7 +41,7 @@ namespace JalvaTec
             // here, so numbering continues past them. Digits 3–12 are read as the sequence.
             var seqs = db.GetBarcodesStartingWith(prefix)
                 .Where(b => b.Length == 13 && b.All(char.IsAsciiDigit))
-                .Select(b => long.Parse(b.AsSpan(2, 10), CultureInfo.InvariantCulture));
+                .Select(b => long.Parse(b.Substring(2, 10), CultureInfo.InvariantCulture));
             // With no matching code the maximum is 0, so the first sequence is 1.
             return seqs.DefaultIfEmpty(0L).Max();
         }

@@ -46,6 +46,112 @@ internal sealed class ProductEditForm : FitDialogForm
     internal static Func<string, bool>? ShareBarcodeForTest;
     public Product Value { get; private set; } = null!;
     public ProductPricingChoice Pricing { get; private set; } = null!;
+
+    /// <summary>
+    /// product: 고칠 품목(Id 0이면 새 품목, 넘겨준 값으로 칸을 채운다). db가 없으면 목록·바코드·최근 단가 없이 값만 고친다.
+    /// groups: 품목그룹 추천에 쓸 그룹 이름(null이면 장부의 품목그룹).
+    /// </summary>
+    public ProductEditForm(Product product, AppDb? db, IReadOnlyList<string>? groups = null)
+    {
+        _db = db;
+        _id = product.Id;
+        Text = product.Id > 0 ? "품목 수정 — " + product.Name : "품목 등록";
+        StartPosition = FormStartPosition.CenterParent;
+        ClientSize = new Size(760, 700);
+        MinimizeBox = false;
+        ShowInTaskbar = false;
+        Font = UiHelpers.BaseFont;
+        KeyPreview = true;
+        var all = db?.GetProducts("") ?? new List<Product>();
+        groups ??= all.Select(p => p.StandardName.Trim()).Where(g => g.Length > 0).Distinct(StringComparer.Ordinal).ToList();
+
+        _code = new TextBox { Text = product.Code };
+        _name = new TextBox { Text = product.Name };
+        _category = new ComboBox { Text = product.Category };
+        _category.Items.AddRange(all.Select(p => p.Category.Trim()).Where(c => c.Length > 0).Distinct(StringComparer.Ordinal).OrderBy(c => c, StringComparer.CurrentCulture).Cast<object>().ToArray());
+        _standard = new ComboBox { Text = product.StandardName };
+        _standard.Items.AddRange(groups.OrderBy(g => g, StringComparer.CurrentCulture).Cast<object>().ToArray());
+        _origin = new ComboBox { Text = product.Origin };
+        _origin.Items.AddRange(OptionList(db, OriginListKey, DefaultOrigins));
+        _spec = new TextBox { Text = product.Spec };
+        _grade = new TextBox { Text = product.Grade };
+        _unit = new ComboBox { Text = product.Unit };
+        _unit.Items.AddRange(OptionList(db, UnitListKey, DefaultUnits));
+        _nominalQuantity = new NumericUpDown { Maximum = 1_000_000m, DecimalPlaces = 3, Value = Math.Max(0m, Math.Min(1_000_000m, product.NominalQuantityInBase)) };
+        _baseUnit = new ComboBox { Text = product.BaseUnit };
+        _baseUnit.Items.AddRange(new object[] { "kg", "개", "L" });
+        _taxable = new CheckBox { Text = "과세 품목(부가세 10%)", Checked = product.IsTaxable, AutoSize = true };
+        _purchase = new NumericUpDown { Maximum = 999_999_999m, DecimalPlaces = 2, Width = 140, ThousandsSeparator = true, Value = Math.Max(0m, product.DefaultPurchasePrice) };
+        _sale = new NumericUpDown { Maximum = 999_999_999m, DecimalPlaces = 2, Width = 140, ThousandsSeparator = true, Value = Math.Max(0m, product.DefaultSalePrice) };
+        _fixPurchase = new CheckBox { Text = "매입가 고정", AutoSize = true, Margin = new Padding(10, 6, 0, 0) };
+        _fixSale = new CheckBox { Text = "판매가 고정", AutoSize = true, Margin = new Padding(10, 6, 0, 0) };
+        _recentPurchase = new Label { AutoSize = true, Margin = new Padding(10, 8, 0, 0), ForeColor = UiTheme.TextMuted };
+        _recentSale = new Label { AutoSize = true, Margin = new Padding(10, 8, 0, 0), ForeColor = UiTheme.TextMuted };
+        _targetRate = new TextBox();
+        _minimumRate = new TextBox();
+        _splitSpec = new TextBox { Width = 100 };
+        _splitUnit = new ComboBox { Width = 90 };
+        _tiers = Enumerable.Range(0, PriceTiers.Count).Select(_ => new NumericUpDown { Maximum = 999_999_999m, Width = 110, ThousandsSeparator = true }).ToArray();
+        _tierValues = new decimal[PriceTiers.Count];
+        _comboOpened = new HashSet<ComboBox>();
+        _comboTyped = new HashSet<ComboBox>();
+        _barcodeIn = new TextBox { Width = 150 };
+        _barcodePack = new NumericUpDown { Minimum = 1, Maximum = 9999, Value = 1, Width = 60 };
+        _barcodeList = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 170 };
+        foreach (var combo in new[] { _category, _origin, _unit }) combo.TextUpdate += (_, _) => _comboTyped.Add(combo);
+
+        if (db is not null && product.Id > 0)
+        {
+            var pricing = ProductPricing.Load(db, product.Id);
+            _fixPurchase.Checked = pricing.FixPurchase;
+            _fixSale.Checked = pricing.FixSale;
+            _targetRate.Text = pricing.TargetRate?.ToString("0.##", CultureInfo.InvariantCulture) ?? "";
+            _minimumRate.Text = pricing.MinimumRate?.ToString("0.##", CultureInfo.InvariantCulture) ?? "";
+        }
+        _recentPurchase.Text = RecentText(db is null ? null : db.GetItemLastPriceWithDate(product.Id, product.Name, TransactionKind.Purchase), "최근 매입");
+        _recentSale.Text = RecentText(db is null ? null : db.GetItemLastPriceWithDate(product.Id, product.Name, TransactionKind.Sale), "최근 매출");
+        // 품목그룹이 비어 있으면 품목명을 칠 때 비슷한 그룹을 옅게 권한다.
+        _name.Leave += (_, _) =>
+        {
+            if (_standard.Text.Trim().Length == 0 && SuggestGroup(_name.Text, groups) is { } g) _standard.Text = g;
+        };
+        _targetRate.PlaceholderText = "비우면 전체 설정";
+        _minimumRate.PlaceholderText = "비우면 전체 설정";
+
+        var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, AutoScroll = true, Padding = new Padding(14, 10, 14, 6) };
+        root.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 100));
+        root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+        root.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110));
+        root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+        int row = 0;
+        AddPairRow(root, ref row, "품목명", _name, "코드", _code);
+        AddPairRow(root, ref row, "품목그룹", _standard, "분류", _category);
+        AddPairRow(root, ref row, "원산지", _origin, "규격", _spec);
+        AddPairRow(root, ref row, "단위", _unit, "등급", _grade);
+        AddPairRow(root, ref row, "그룹환산 수량", _nominalQuantity, "기준단위", _baseUnit);
+        AddSpanRow(root, ref row, "과세", _taxable);
+        AddSpanRow(root, ref row, "매입단가", PriceRow(_purchase, _fixPurchase, _recentPurchase));
+        AddSpanRow(root, ref row, "판매단가", PriceRow(_sale, _fixSale, _recentSale));
+        AddPairRow(root, ref row, "목표 이익률 %", _targetRate, "최소 이익률 %", _minimumRate);
+        AddSpanRow(root, ref row, "단가 등급", TierRow());
+        AddSpanRow(root, ref row, "바코드", BarcodeRow());
+        if (_id > 0) AddSpanRow(root, ref row, "소분", SplitRow());
+        root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+
+        var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 52, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(10, 8, 10, 6) };
+        var cancel = UiHelpers.OutlineButton("취소");
+        var save = UiHelpers.PrimaryButton("저장 (F5)");
+        cancel.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
+        save.Click += (_, _) => Save();
+        bottom.Controls.Add(cancel);
+        bottom.Controls.Add(save);
+        Controls.Add(root);
+        Controls.Add(bottom);
+        CancelButton = cancel;
+        _enterOrder = new Control[] { _name, _code, _standard, _category, _origin, _spec, _unit, _grade, _nominalQuantity, _baseUnit, _taxable,
+            _purchase, _sale, _targetRate, _minimumRate };
+        ActiveControl = _name;
+    }
     /// <summary>
     /// Call this after the product row is stored and has an id. DialogResult is OK only after Save,
     /// which also fills _tierValues. Tier index 0 is stored as tier 1.
@@ -297,7 +403,7 @@ internal sealed class ProductEditForm : FitDialogForm
             MessageBox.Show(this, "이 품목은 바코드가 이미 있습니다. 새로 만들려면 있는 바코드를 먼저 삭제해 주세요.", "바코드 만들기");
             return;
         }
-        PrivateBarcode.Assign(_db, new(_id));
+        PrivateBarcode.Assign(_db, new[] { _id });
         ReloadBarcodes();
     }
     private void RemoveBarcode()

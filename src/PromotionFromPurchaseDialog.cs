@@ -144,7 +144,7 @@ sealed class PromotionFromPurchaseDialog : Form
                 Guid.NewGuid().ToString("N")[..12],
                 groups.Count > 1 ? title + " " + PriceCenter.Money(group.Key) + "원" : title,
                 _from.Value.Date, _to.Value.Date,
-                _allPartners.Checked ? PriceDiscounts.Scope.All : PriceDiscounts.Scope.Selected,
+                _allPartners.Checked ? PriceDiscounts.Scope.All : PriceDiscounts.Scope.Picked,
                 new List<int>(),
                 _allPartners.Checked ? new List<long>() : _partnerIds.ToList(),
                 PriceDiscounts.ItemScope.Picked,

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Globalization;
 using System.Text.RegularExpressions;
 
-using JalvaTec.Taxinvoice;
 
 namespace JalvaTec;
 

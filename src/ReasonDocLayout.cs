@@ -24,9 +24,9 @@ internal static class ReasonDocLayout
         return items[0].Name + (items.Count > 1 ? $" 외 {items.Count - 1}건" : "");
     }
 
-    static RCell L(string t, int span = 1) => new(t, lbl: true, span: span, al: StringAlignment.Center, bold: true);
+    static RCell L(string t, int span = 1) => new(t, Label: true, Span: span, Align: StringAlignment.Center, Bold: true);
     static RCell V(string t, int span = 1, StringAlignment al = StringAlignment.Near, bool bold = false)
-        => new(t, lbl: false, span: span, al: al, bold: bold);
+        => new(t, Label: false, Span: span, Align: al, Bold: bold);
     // 4열: [라벨][값][라벨][값].
     static RCell[] Kv(string l1, string v1, string l2, string v2)
         => new[] { L(l1), V(v1), L(l2), V(v2) };
@@ -45,7 +45,7 @@ internal static class ReasonDocLayout
         var rows = new List<RCell[]> { new[] { L(""), L(""), L(""), L("") } };
         if (supplierFirst) { rows.Add(Row(supplierRole, supplier)); rows.Add(Row(buyerRole, buyer)); }
         else { rows.Add(Row(buyerRole, buyer)); rows.Add(Row(supplierRole, supplier)); }
-        return new RTable(PartyCols, rows, header: true);
+        return new RTable(PartyCols, rows, HeaderRow: true);
     }
     static readonly float[] PartyCols = [0.20f, 0.34f, 0.25f, 0.21f];
 
@@ -145,15 +145,15 @@ internal static class ReasonDocLayout
                 Kv("지연 기간", late > 0 ? $"{late}일" : "기한 안"),
             ]),
             new RHeading("3. 지연 사유"),
-            new RPara(Or(d.LateReason, "(사유를 입력해 주세요)"), keepLines: true),
+            new RPara(Or(d.LateReason, "(사유를 입력해 주세요)"), Boxed: true),
             new RHeading("4. 가산세 안내"),
             new RPara(PenaltyNotice(a)),
             new RHeading("5. 사과와 재발 방지"),
             new RPara("발급이 늦어져 업무에 불편을 드린 점 진심으로 사과드립니다. 앞으로는 공급한 달의 다음 달 10일 발급기한 안에 발급하도록 월말 정산과 발급 일정을 미리 점검하고, 담당자 이중 확인 절차를 두어 같은 일이 다시 생기지 않도록 하겠습니다."),
             new RSpace(30),
-            new RPara(KDate(d.CreatedAt), center: true),
+            new RPara(KDate(d.CreatedAt), Center: true),
             new RSpace(6),
-            new RPara($"발신  {Or(d.Supplier.Name, "(상호)")}      대표  {Or(d.Supplier.Rep, "(대표자)")}   (인)", bold: true, center: true),
+            new RPara($"발신  {Or(d.Supplier.Name, "(상호)")}      대표  {Or(d.Supplier.Rep, "(대표자)")}   (인)", Bold: true, Center: true),
         ];
     }
 
@@ -173,7 +173,7 @@ internal static class ReasonDocLayout
             var rest = items.Skip(7).ToList();
             rows.Add(new RCell[] { V($"외 {rest.Count}건"), V(""), V(""), V(UiHelpers.Money(rest.Sum(i => i.Supply)), al: StringAlignment.Far), V(UiHelpers.Money(rest.Sum(i => i.Tax)), al: StringAlignment.Far) });
         }
-        return [new RSpace(8), new RTable([0.36f, 0.14f, 0.14f, 0.19f, 0.17f], rows, header: true)];
+        return [new RSpace(8), new RTable([0.36f, 0.14f, 0.14f, 0.19f, 0.17f], rows, HeaderRow: true)];
     }
 
     // 수정 발급의 비고 기재 안내 문구.
@@ -214,9 +214,9 @@ internal static class ReasonDocLayout
             new RHeading("5. 수정신고 대상 여부"),
             new RPara(TaxInvoiceModifyAdvisor.AmendText(d.ModifyCode, d.Original.IssueDate, d.NewWriteDate, d.Today, d.Taxable)),
             new RHeading("6. 상세 사유"),
-            new RPara(Or(d.DetailReason, "(적지 않음)"), keepLines: true),
+            new RPara(Or(d.DetailReason, "(적지 않음)"), Boxed: true),
             new RSpace(24),
-            new RPara("위 내용을 확인합니다.   " + KDate(d.CreatedAt), center: true),
+            new RPara("위 내용을 확인합니다.   " + KDate(d.CreatedAt), Center: true),
             new RSpace(8),
             new RSign(
             [
@@ -265,14 +265,14 @@ internal static class ReasonDocLayout
             new RHeading("2. 반품 내역"),
             new RTable(Kv4, [Kv("반품일", Day(d.NewWriteDate) + " (수정 작성일자)")]),
             new RSpace(8),
-            new RTable([0.34f, 0.15f, 0.16f, 0.15f, 0.20f], rows, header: true),
+            new RTable([0.34f, 0.15f, 0.16f, 0.15f, 0.20f], rows, HeaderRow: true),
             new RHeading("3. 반품 사유"),
-            new RPara(reasonLine, bold: true),
+            new RPara(reasonLine, Bold: true),
             new RPara("상세: " + Or(d.ReturnReasonDetail, "-")),
             new RSpace(10),
             new RPara("위 물품이 반품(환입)되어 공급받는자가 공급자에게 돌려주고, 공급자가 이를 인수하였음을 확인합니다."),
             new RSpace(18),
-            new RPara(KDate(d.CreatedAt), center: true),
+            new RPara(KDate(d.CreatedAt), Center: true),
             new RSpace(8),
             new RSign(
             [
@@ -295,7 +295,7 @@ internal static class ReasonDocLayout
             new RHeading("2. 계약 해제"),
             new RTable(Kv4, [Kv("해제일", Day(d.NewWriteDate), "해제 범위", "계약 전부"), Kv("해제 사유", Or(d.DetailReason, "-"))]),
             new RSpace(6),
-            new RPara("■ 갑과 을은 위 계약에 따른 물건(재화)이 을에게 인도되기 전에 계약 전부를 해제하였음을 확인합니다.", bold: true),
+            new RPara("■ 갑과 을은 위 계약에 따른 물건(재화)이 을에게 인도되기 전에 계약 전부를 해제하였음을 확인합니다.", Bold: true),
             new RHeading("3. 당초 문서와 수정 발급"),
             new RTable(Kv4, [Kv("당초 문서", $"{d.DocWord} {r.IssueDate:yyyy-MM-dd} 작성 · 승인번호 {Or(r.ApprovalNo, "-")} · 합계 {W(total)}")]),
             new RPara($"해제일({d.NewWriteDate:yyyy-MM-dd})을 작성일자로 하여 당초 금액 전액(-{W(total)})을 마이너스로 수정{d.DocWord}를 발급합니다."),
@@ -304,7 +304,7 @@ internal static class ReasonDocLayout
             new RSpace(10),
             new RPara("위 합의를 증명하기 위하여 합의서 2부를 작성하고 서명(날인)한 뒤 각 1부씩 보관합니다."),
             new RSpace(18),
-            new RPara(KDate(d.CreatedAt), center: true),
+            new RPara(KDate(d.CreatedAt), Center: true),
             new RSpace(8),
             new RSign(
             [
@@ -334,11 +334,11 @@ internal static class ReasonDocLayout
             new RHeading("2. 변동 내용"),
             new RTable(Kv4, [Kv("", reason), Kv("변동일", Day(d.NewWriteDate) + " (수정 작성일자)")]),
             new RSpace(8),
-            new RTable([0.22f, 0.22f, 0.30f, 0.26f], rows, header: true),
+            new RTable([0.22f, 0.22f, 0.30f, 0.26f], rows, HeaderRow: true),
             new RSpace(10),
             new RPara($"갑과 을은 위와 같이 공급가액을 변경하기로 합의하고, 변동일을 작성일자로 하여 늘거나 준 금액만큼 수정{d.DocWord}(공급가액 변동)를 발급합니다."),
             new RSpace(18),
-            new RPara(KDate(d.CreatedAt), center: true),
+            new RPara(KDate(d.CreatedAt), Center: true),
             new RSpace(8),
             new RSign(
             [
@@ -366,7 +366,7 @@ internal static class ReasonDocLayout
             [
                 new[] { L(""), L(""), L("") },
                 new RCell[] { V(Or(d.WrongItem, "-"), al: StringAlignment.Center), V(Or(d.WrongValue, "-")), V(Or(d.RightValue, "-")) },
-            ], header: true),
+            ], HeaderRow: true),
             new RHeading("3. 근거와 인식"),
             new RTable(Kv4, [Kv("근거 서류", Or(d.Evidence, "-")), Kv("인식일", Day(d.RecognizedDate), "구분", Box(d.SimpleError) + " 착오   " + Box(!d.SimpleError) + " 착오 외")]),
             new RHeading("4. 조사 통지 확인"),
@@ -375,9 +375,9 @@ internal static class ReasonDocLayout
             new RTable(Kv4, [Kv("수정 사유", $"{ReasonName(d.ModifyCode)} (코드 {d.ModifyCode})", "수정 작성일자", Day(d.NewWriteDate))]),
             new RPara(TaxInvoiceModifyAdvisor.AmendText(d.ModifyCode, r.IssueDate, d.NewWriteDate, d.Today, d.Taxable)),
             new RHeading("6. 상세 경위"),
-            new RPara(Or(d.DetailReason, "(적지 않음)"), keepLines: true),
+            new RPara(Or(d.DetailReason, "(적지 않음)"), Boxed: true),
             new RSpace(18),
-            new RPara(KDate(d.CreatedAt), center: true),
+            new RPara(KDate(d.CreatedAt), Center: true),
             new RSpace(8),
             new RSign(
             [

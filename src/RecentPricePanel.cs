@@ -477,7 +477,7 @@ namespace JalvaTec
             // All rows are added in a single call inside the suspended layout, so the grid lays
             // out once per refresh.
             _grid.Rows.AddRange(rowsToAdd.ToArray());
-            GridColumnStore.SetColumnVisible(_grid, _grid.Columns["RealCost"], anyRealCost, hiddenFloor: 60);
+            GridColumnStore.SetColumnVisible(_grid, _grid.Columns["RealCost"], anyRealCost, width: 60);
             _grid.ResumeLayout();
             // There are three titles. Without a filter it shows the generic title. With a filter
             // and no rows it shows "X — 이력 없음", and otherwise "최근단가: X".

@@ -6,7 +6,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Ui = UiHelpers;
+using Ui = JalvaTec.UiHelpers;
 
 namespace JalvaTec
 {

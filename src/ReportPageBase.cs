@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Ui = UiHelpers;
+using Ui = JalvaTec.UiHelpers;
 
 namespace JalvaTec
 {

@@ -88,7 +88,7 @@ internal sealed class ScaleCatalogPage : UserControl, IPageActivated
         Col("Price", "판매가", 80, right: true); Col("Barcode", "바코드", 130);
         Col("State", "상태", 70); Col("Imported", "가져온 일자", 130);
         _grid.Columns["Plu"].DefaultCellStyle.Font = new Font("맑은 고딕", 12f, FontStyle.Bold);
-        GridLayoutKit.Apply(_grid, "ScaleCatalog", new[] { "Plu", "Name" }, narrow: new[] { "Device", "Section", "State" });
+        GridLayoutKit.Apply(_grid, "ScaleCatalog", new[] { "Plu", "Name" }, detail: new[] { "Device", "Section", "State" });
 
         var body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = new Padding(0, 2, 0, 0) };
         body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));

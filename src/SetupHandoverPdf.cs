@@ -32,7 +32,7 @@ internal static class SetupHandoverPdf
         };
         // Printer findings are always listed, even when they are Ok. The other areas appear only
         // when they have a problem. At most 14 lines are shown.
-        seen.AddRange(findings.Where(f => (f.Area is "프린터" or "모니터" or "전원" or "디스크" or "백업") && f.Severity != SetupFindingSeverity.Ok
+        seen.AddRange(findings.Where(f => (f.Area is "프린터" or "모니터" or "전원" or "디스크" or "백업") && f.Severity != SetupFinding.Level.Ok
                                           || f.Area == "프린터")
             .Select(f => $"{f.Mark} {f.Area}: {f.Text}").Take(14));
         doc.Sections.Add(new("1. 이 PC 점검 결과", seen));

@@ -211,7 +211,7 @@ internal static class SetupProbe
     }
 
     /// <summary>프린터 목록에서 추천을 고른다: (거래명세서, 용지 묶음, 보고서용, 라벨용). 없으면 빈 문자열.</summary>
-    internal static (string Tx, string Size, string Report, string Label) RecommendPrinters(SetupProbeReport probe)
+    internal static (string statement, string paper, string a4, string label) RecommendPrinters(SetupProbeReport probe)
     {
         // Virtual printers are dropped before any choice is made. Sheet printers are ordered with
         // the default printer first, because OrderByDescending puts true before false, so ties go

@@ -496,7 +496,7 @@ namespace JalvaTec
                 }
                 using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(15) };
                 var result = await UpdateService.DownloadVerifiedAsync(
-                    http, info, dest, (_, _) => { }, _ => { }, pingSeconds: 60).ConfigureAwait(false);
+                    http, info, dest, (_, _) => { }, _ => { }, stallSeconds: 60, CancellationToken.None).ConfigureAwait(false);
                 // A download that fails verification yields no installer.
                 return result.Ok ? dest : null;
             }

@@ -413,7 +413,7 @@ internal sealed class SetupWorkspace
         // The kit always carries an empty license key (see 411), so entering it is always left to
         // the customer PC.
         h.Remaining.Add("라이선스 인증키: 꾸러미 적용 화면(고객 PC)에서 입력");
-        foreach (var f in findings.Where(f => f.Severity != SetupSeverity.Ok
+        foreach (var f in findings.Where(f => f.Severity != SetupFinding.Level.Ok
             && f.Area is "전원" or "프린터" or "디스크" or "윈도우"))
             h.Remaining.Add(f.Area + ": " + Short(f.Text));
         return h;

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using static JalvaTec.Db;
 
 namespace JalvaTec;
 

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Drawing.Text;
-using JalvaTec.Services;
 
 namespace JalvaTec;
 
@@ -22,14 +21,14 @@ internal static class StampPreview
                 D("company.phone", ""), D("company.fax", ""), D("company.address", "주소"), D("company.business_type", "도소매"), D("company.business_category", "식품")),
             Customer = new StatementParty("보기 거래처", "", "김보기", "", "", "", "", ""),
             IssueDate = new DateTime(2026, 10, 10), PrintTime = new DateTime(2026, 10, 10, 9, 0, 0),
+            Items =
+            [
+                new TransactionLine(0L, "", "보기 품목 1", "국산", "", "박스", 2m, 15000m, 30000m, "", "", 0L, 0m, 0m, "", 0L, "", "", null),
+                new TransactionLine(0L, "", "보기 품목 2", "국산", "", "kg", 5m, 4000m, 20000m, "", "", 0L, 0m, 0m, "", 0L, "", "", null),
+            ],
+            ShowBalance = false,
+            Stamp = stamp,
         };
-        data.Items =
-        [
-            new TransactionLine(0L, "", "보기 품목 1", "국산", "", "박스", 2m, 15000m, 30000m, "", "", 0L, 0m, 0m, "", 0L, "", "", null),
-            new TransactionLine(0L, "", "보기 품목 2", "국산", "", "kg", 5m, 4000m, 20000m, "", "", 0L, 0m, 0m, "", 0L, "", "", null),
-        ];
-        data.ShowBalance = false;
-        data.Stamp = stamp;
         return data;
     }
 

@@ -7,6 +7,24 @@ internal static class StockAreaSync
     private static readonly SemaphoreSlim Gate = new(1, 1);
 
     /// <summary>
+    /// 창고별 재고를 폰 발주판과 맞춘다 — 위치·품목·PC 수정분을 올리고, 폰에서 센 수량을 받아 합친다.
+    /// 폰 발주판이 꺼져 있으면 하지 않는다. 한 번에 하나만 돈다.
+    /// </summary>
+    internal static async Task SyncAsync(AppDb db)
+    {
+        if (!PoMobile.Enabled(db)) return;
+        await Gate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            using var r = await PoMobile.PostStockAsync(db, Payload(db)).ConfigureAwait(false);
+            db.MergeStockAreaCounts(r.RootElement);
+            if (r.RootElement.TryGetProperty("hash", out var h) && h.ValueKind == System.Text.Json.JsonValueKind.String)
+                db.SaveSetting("stock.areas.remote_hash", h.GetString() ?? "");
+        }
+        finally { Gate.Release(); }
+    }
+
+    /// <summary>
     /// Builds the sync body as an anonymous object. Product keys go out as invariant-culture
     /// strings. The ledger is capped at the first 6000 stock rows.
     /// </summary>

@@ -16,6 +16,43 @@ internal sealed class StockZeroDialog : FitDialogForm
     private readonly Label _summary;
     public List<Candidate> Chosen { get; private set; } = new();
 
+    /// <summary>rows: 지금 화면에 보이는 품목(고른 줄은 Selected). 기본은 마이너스 재고만 고른다.</summary>
+    public StockZeroDialog(List<Candidate> rows)
+    {
+        _all = rows;
+        Text = "재고 0으로 정리";
+        StartPosition = FormStartPosition.CenterParent;
+        ClientSize = new Size(560, 520);
+        MinimizeBox = false;
+        ShowInTaskbar = false;
+        Font = UiHelpers.BaseFont;
+
+        int minus = rows.Count(x => x.OnHand < 0), picked = rows.Count(x => x.Selected);
+        _minusOnly = new RadioButton { Text = $"마이너스 재고만 ({minus:#,0}개)", AutoSize = true, Checked = true };
+        _pickedOnly = new RadioButton { Text = $"고른 품목만 ({picked:#,0}개)", AutoSize = true, Enabled = picked > 0 };
+        _allVisible = new RadioButton { Text = $"지금 보이는 품목 전부 ({rows.Count:#,0}개)", AutoSize = true };
+        foreach (var r in new[] { _minusOnly, _pickedOnly, _allVisible }) r.CheckedChanged += OnOptionChanged;
+        var options = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, Padding = new Padding(12, 10, 12, 4) };
+        options.Controls.AddRange(new Control[] { _minusOnly, _pickedOnly, _allVisible });
+        _summary = new Label { Dock = DockStyle.Top, Height = 30, Padding = new Padding(14, 6, 12, 0), Font = new Font(UiHelpers.BaseFont, FontStyle.Bold) };
+        _preview = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
+        var previewWrap = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 4, 12, 4) };
+        previewWrap.Controls.Add(_preview);
+        var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 52, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8, 8, 8, 6) };
+        var cancel = UiHelpers.OutlineButton("취소");
+        var apply = UiHelpers.PrimaryButton("0으로 정리");
+        cancel.Click += OnCancelClick;
+        apply.Click += OnApplyClick;
+        bottom.Controls.Add(cancel);
+        bottom.Controls.Add(apply);
+        Controls.Add(previewWrap);
+        Controls.Add(_summary);
+        Controls.Add(options);
+        Controls.Add(bottom);
+        CancelButton = cancel;
+        UpdatePreview();
+    }
+
     /// <summary>
     /// Picked wins over all-visible. When neither is checked, only negative stock is targeted.
     /// </summary>

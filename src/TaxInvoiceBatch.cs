@@ -182,7 +182,7 @@ internal static class TaxInvoiceBatch
         => TaxInvoiceRules.BuildMonthly(
             sales,
             id => source.Products.GetValueOrDefault(id),
-            taxable: true,
+            includesVat: true,
             writeDate,
             today,
             new HashSet<long>(),

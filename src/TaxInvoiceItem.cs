@@ -12,7 +12,7 @@ internal sealed record TaxInvoiceItem(
     decimal Price,
     decimal Supply,
     decimal Tax,
-    string Note,
+    string Note = "",
     // 출고창(생산품)에서 가져온 줄의 원본 줄 번호 — 비교 테이블에 출고 줄을 짝짓는 표시용.
     // UI 에서만 쓰므로 12칸 표시 데이터에 합치지 않고 0 이면 저장에서도 빠진다.
     [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)]

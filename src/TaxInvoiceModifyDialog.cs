@@ -177,7 +177,7 @@ internal sealed class TaxInvoiceModifyDialog : FitDialogForm
     // The memo uses the first word of the reason name, so "A B" becomes "[수정-A]". A remark line is
     // sent only when the late panel supplies one.
     return TaxInvoiceIssuer.Payload(_db, doc, _buyer, _org.ClaimType, mgtKey, _code, _org.MgtKey, _late.Payload(), _late.RemarkLine != null ? new[] { _late.RemarkLine } : null,
-      memo: $"[수정-{reason.Name.Split(' ')[0]}] {_issuer.CorpName.Trim()} {doc.WriteDate:yyyy-MM-dd} 수정{(_org.TaxType == "면세" ? "계산서" : "세금계산서")}", issuer: _issuer);
+      emailSubject: $"[수정-{reason.Name.Split(' ')[0]}] {_issuer.CorpName.Trim()} {doc.WriteDate:yyyy-MM-dd} 수정{(_org.TaxType == "면세" ? "계산서" : "세금계산서")}", issuer: _issuer);
   }
 
   private void OpenAdvisor()
@@ -287,7 +287,7 @@ internal sealed class TaxInvoiceModifyDialog : FitDialogForm
       ? new[] { (WriteDate: md.WriteDate, Taxable: md.Taxable, Supply: md.Supply) }
       : Array.Empty<(DateTime WriteDate, bool Taxable, decimal Supply)>();
     // Evaluate must run before UpdateIssue, because the panel's Ready state feeds the button.
-    _late.Evaluate(_db, taxList, DateTime.Today, todayIssue: true);
+    _late.Evaluate(_db, taxList, DateTime.Today, modify: true);
     UpdateIssue();
   }
 
@@ -327,8 +327,8 @@ internal sealed class TaxInvoiceModifyDialog : FitDialogForm
     long id = _db.SaveTaxInvoice(new TaxInvoiceRecord(
       0, _doc.WriteDate, "매출", _org.PartnerName, _org.BusinessNumber, _doc.Supply, _doc.Tax, "작성",
       $"수정({reason.Name}) · 당초 {_org.IssueDate:yyyy-MM-dd} 승인번호 {_org.ApprovalNo} (발행 중)", "", false, false,
-      JsonSerializer.Serialize(_doc.Items), Public: _org.ClaimType, TaxType: _org.TaxType,
-      PartnerId: _org.PartnerId, ModifyCode: _code, OrgApproval: _org.ApprovalNo, OwnCorp: _org.OwnCorp), false);
+      JsonSerializer.Serialize(_doc.Items), ClaimType: _org.ClaimType, TaxType: _org.TaxType,
+      PartnerId: _org.PartnerId, ModifyCode: _code, OrgApprovalNo: _org.ApprovalNo, OwnCorp: _org.OwnCorp), false);
     // The document key needs the row id, so the local save must come first. Id 57 gives "BJM", the
     // write date as yyyyMMdd, then "-57". A retry after a deleted row gets a new id and so a new
     // key.
@@ -344,9 +344,9 @@ internal sealed class TaxInvoiceModifyDialog : FitDialogForm
         Memo = $"수정({reason.Name}) · 당초 {_org.IssueDate:yyyy-MM-dd} 승인번호 {_org.ApprovalNo}"
       };
       // The first record still carries the "(발행 중)" memo, and the second carries the key and the
-      // final memo. consumeIssueOf is set only for reasons that unlink the original.
+      // final memo. unlinkInvoiceId is set only for reasons that unlink the original.
       string appr = await TaxInvoiceIssuer.IssuePreparedAsync(_db, stored, saved, BuildPayload(_doc, mgtKey),
-        orgMgtKey: _org.Id, consumeIssueOf: reason.Unlink ? _org.Id : 0);
+        sourceInvoiceId: _org.Id, unlinkInvoiceId: reason.Unlink ? _org.Id : 0);
       Issued = true;
       MessageBox.Show(this, $"수정{(_org.TaxType == "면세" ? "계산서" : "세금계산서")}를 발행했습니다.\n승인번호 {appr}", "발행 완료", MessageBoxButtons.OK, MessageBoxIcon.Information);
       DialogResult = DialogResult.OK;

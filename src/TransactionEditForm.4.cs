@@ -468,6 +468,8 @@ internal sealed partial class TransactionEditForm : FitDialogForm
         UpdateTotalLabel();
     }
 
+    private static bool SameText(string? a, string? b) => string.Equals((a ?? "").Trim(), (b ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
+
     private bool SwitchToSameNameVariant(DataGridViewRow row)
     {
         long pickedId = Convert.ToInt64(UiHelpers.DecimalFrom(row.Cells["ProductId"].Value));

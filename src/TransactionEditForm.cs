@@ -53,7 +53,7 @@ namespace JalvaTec
         private System.Windows.Forms.Label _gridHint;
         private DateTime? _originalDate;
         private DateTime? _dateConfirmedFor;
-        private (long, DateTime, decimal)? _loadedSlip;
+        private (long Partner, DateTime Date, decimal Total)? _loadedSlip;
         private readonly System.Windows.Forms.Timer _infoDateTimer;
         private List<System.Windows.Forms.DataGridViewRow> _contextRows;
         private List<ItemSuggest.Cand> _cands;

@@ -479,8 +479,13 @@ internal sealed class TreeSidebar : UserControl
     // 키 입력이나 마우스 버튼 입력이 큐에 남아 있으면 참.
     private static bool InputWaiting()
     {
-        uint status = GetQueueStatus(QS_KEY | QS_MOUSEBUTTON);
-        return (status >> 16 & (QS_KEY | QS_MOUSEBUTTON)) != 0;
+        // Without user32 (Mono off Windows) the queue can't be read and nothing counts as waiting.
+        try
+        {
+            uint status = GetQueueStatus(QS_KEY | QS_MOUSEBUTTON);
+            return (status >> 16 & (QS_KEY | QS_MOUSEBUTTON)) != 0;
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { return false; }
     }
 
     /// <summary>

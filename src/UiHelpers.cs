@@ -40,7 +40,12 @@ internal static class UiHelpers
     /// <summary>
     /// 천 단위 쉼표, 소수는 둘째 자리까지(끝의 0은 빼고): 1234567 → "1,234,567", 1234.5 → "1,234.5".
     /// </summary>
-    public static string Money(decimal value) => value.ToString("#,0.##", Inv);
+    public static string Money(decimal value)
+    {
+        // A value that rounds to zero prints "0", never "-0".
+        var shown = decimal.Round(value, 2, MidpointRounding.AwayFromZero);
+        return (shown == 0m ? 0m : shown).ToString("#,0.##", Inv);
+    }
 
     /// <summary>전각·아라비아 외 숫자를 ASCII 숫자로, 나머지 글자는 그대로.</summary>
     public static char ToAsciiDigit(char c)
@@ -466,7 +471,7 @@ internal static class UiHelpers
     // ── 표 ──
     /// <summary>
     /// 바로장부 표준 표. key를 주면 열 폭을 그 이름으로 기억한다(<see cref="GridColumnStore"/>).
-    /// 읽기 전용·행 단위 선택·행 추가 없음이 기본이다.
+    /// 행 단위 선택·행 추가 없음이 기본이고, 읽기 전용은 쓰는 쪽이 정한다(칸별 ReadOnly로 고치는 표가 있다).
     /// </summary>
     public static DataGridView Grid(string? key = null)
     {
@@ -477,7 +482,6 @@ internal static class UiHelpers
             BorderStyle = BorderStyle.None,
             GridColor = UiTheme.GridLine,
             Font = BaseFont,
-            ReadOnly = true,
             AllowUserToAddRows = false,
             AllowUserToDeleteRows = false,
             AllowUserToResizeRows = false,
@@ -512,6 +516,7 @@ internal static class UiHelpers
         var grid = Grid();
         grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
         grid.MultiSelect = true;
+        grid.ReadOnly = true;
         foreach (var (name, header, width, align) in columns)
         {
             var i = grid.Columns.Add(name, header);
@@ -694,6 +699,14 @@ internal static class UiHelpers
     public static void ShowMenuAtCursorSmart(ContextMenuStrip menu) => ShowMenuSmart(menu, Cursor.Position);
 
     // ── 알림 ──
+    /// <summary>안내 창(확인 단추 하나). 지금 활성인 창 위에 뜬다.</summary>
+    public static void Info(string text, string title = "바로장부") =>
+        MessageBox.Show(Form.ActiveForm, text, title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+    /// <summary>예/아니오 질문. 기본은 [아니오]이고 [예]일 때만 true.</summary>
+    public static bool Confirm(string text, string title = "확인") =>
+        MessageBox.Show(Form.ActiveForm, text, title, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+
     /// <summary>글 길이에 맞춘 표시 시간: 글자당 70ms, minimum 이상 20초 이하.</summary>
     public static int ReadableNoticeMilliseconds(string text, int minimum) =>
         Math.Max(minimum, Math.Min(20000, (text ?? "").Length * 70));

@@ -37,6 +37,11 @@ internal static class UiTheme
     public static readonly Color Danger = Color.FromArgb(220, 38, 38);
     public static readonly Color DangerDark = Color.FromArgb(185, 28, 28);
     public static readonly Color WarningDark = Color.FromArgb(180, 83, 9);
+    public static Font F(float pt, FontStyle style = FontStyle.Regular) => LabelFonts.Get(pt, style);   // 공유 글꼴 — Dispose 하지 않는다
+    public static readonly Color DiffAccent = Color.FromArgb(237, 233, 254);   // 원장에서 따로 짚는 칸의 바탕
+    public static readonly Color BackgroundDeep = Color.FromArgb(241, 245, 249);   // 명단 화면처럼 한 겹 깊은 바탕
+    public static readonly Color SidebarBg = Color.FromArgb(241, 245, 249);
+    public static readonly Color FrameLine = Border;
 
     public static ThemePreset Current { get; private set; } = Presets[0];
     public static Color Accent => Current.Accent;

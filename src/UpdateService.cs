@@ -56,7 +56,7 @@ static class UpdateService
         return best;
     }
 
-    static string ResolveUrl(AppDb db)
+    static string ResolveUrl(AppDb? db)
     {
         var v = ReadUpdateSetting(db);
         if (string.Equals(v, "off", StringComparison.OrdinalIgnoreCase)) return "";
@@ -77,7 +77,7 @@ static class UpdateService
         return info.Version.Length == 0 || info.Url.Length == 0 ? null : info;
     }
 
-    public static async Task CheckAsync(Form? owner, AppDb db, bool silentWhenUpToDate = true)
+    public static async Task CheckAsync(Form? owner, AppDb? db = null, bool silentWhenUpToDate = true)
     {
         if (IsDevBuild && silentWhenUpToDate) return; // 자동 점검만 끔 — '업데이트 확인'(silent=false)은 그대로 동작
         var url = ResolveUrl(db);

@@ -105,8 +105,8 @@ internal sealed class WithholdingPage : UserControl
         _boxes.Columns.Add(new DataGridViewTextBoxColumn { Name = "NonTax", HeaderText = "뺀 비과세(확인)", Width = 120, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight, Format = "#,0" } });
         _boxes.Columns.Add(new DataGridViewTextBoxColumn { Name = "Tax", HeaderText = "소득세", Width = 120, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight, Format = "#,0" } });
         _boxes.Columns.Add(new DataGridViewTextBoxColumn { Name = "Local", HeaderText = "지방소득세(위택스)", Width = 140, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight, Format = "#,0" } });
-        GridLayoutKit.Apply(_boxes, "WithholdingBoxes", protectedColumns: ["Code", "Tax"],
-            defaultWidths: new() { ["Code"] = 60, ["Label"] = 170, ["People"] = 60, ["Paid"] = 130, ["NonTax"] = 120, ["Tax"] = 120, ["Local"] = 140 });
+        GridLayoutKit.Apply(_boxes, "WithholdingBoxes", required: ["Code", "Tax"],
+            widths: new Dictionary<string, int> { ["Code"] = 60, ["Label"] = 170, ["People"] = 60, ["Paid"] = 130, ["NonTax"] = 120, ["Tax"] = 120, ["Local"] = 140 });
 
         var middle = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
         if (compact)
@@ -143,8 +143,8 @@ internal sealed class WithholdingPage : UserControl
             });
         _rows.Columns.Add(new DataGridViewTextBoxColumn { Name = "Note", HeaderText = "메모", Width = 320, ReadOnly = true,
             DefaultCellStyle = { ForeColor = UiTheme.TextMuted } });
-        GridLayoutKit.Apply(_rows, "WithholdingRows", protectedColumns: ["Name", "Tax"], hiddenColumns: new[] { "Eid" },
-            defaultWidths: new() { ["Code"] = 56, ["Name"] = 90, ["Ym"] = 76, ["PayDate"] = 96,
+        GridLayoutKit.Apply(_rows, "WithholdingRows", required: ["Name", "Tax"], hiddenByDefault: new[] { "Eid" },
+            widths: new Dictionary<string, int> { ["Code"] = 56, ["Name"] = 90, ["Ym"] = 76, ["PayDate"] = 96,
                 ["Taxable"] = 104, ["NonTax"] = 104, ["Tax"] = 104, ["Local"] = 104, ["Note"] = 320 });
         // 체크를 누르자마자 확정해 CellValueChanged가 바로 일어나게 합니다.
         _rows.CurrentCellDirtyStateChanged += (_, _) => { if (_rows.CurrentCell is DataGridViewCheckBoxCell) _rows.CommitEdit(DataGridViewDataErrorContexts.Commit); };
