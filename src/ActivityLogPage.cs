@@ -364,8 +364,8 @@ internal sealed class ActivityLogPage : UserControl, IPageActivated
                 var partnerName = _db.GetPartner(payment.PartnerId)?.Name ?? "";
                 // A payment of kind "지급" opens on the purchase side; any other kind opens as a
                 // sale.
-                using (var edit = new PaymentEditDialog(_db, payment.Kind == "지급" ? TransactionKind.PURCHASE : TransactionKind.SALE, partnerName, payment))
-                    changed = edit.ShowDialog(this) == DialogResult.OK && edit.Outcome != PaymentEditDialog.PaymentOutcome.None;
+                using (var edit = new PaymentEditDialog(_db, payment.Kind == "지급" ? TransactionKind.Purchase : TransactionKind.Sale, partnerName, payment))
+                    changed = edit.ShowDialog(this) == DialogResult.OK && edit.Outcome != PaymentEditOutcome.None;
                 break;
             case OpenKind.Partner when target is Partner partner:
                 using (var edit = new PartnerEditForm(partner.Kind, partner, _db))

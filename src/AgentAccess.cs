@@ -130,7 +130,7 @@ internal static partial class AgentAccess
         var s = db.GetLedgerRows(TransactionKind.Sale, null, today, today);
         var p = db.GetLedgerRows(TransactionKind.Purchase, null, today, today);
         return new { date = Day(today), today_sale = Won(s.Sum(r => r.TotalAmount)), today_sale_count = s.Count, today_purchase = Won(p.Sum(r => r.TotalAmount)), today_purchase_count = p.Count, // 오늘 수금에 할인은 돈이 들어온 것이 아니에요
-            today_collected = Won(db.GetPayments(kind: "수금", from: today, to: today).Where(p => !PaymentKinds.IsDiscount(p.Memo)).Sum(p => p.Amount)),
+            today_collected = Won(db.GetPayments(partnerId: null, kind: "수금", from: today, to: today).Where(p => !PaymentKinds.IsDiscount(p.Memo)).Sum(p => p.Amount)),
             month_sale = Won(db.GetLedgerRows(TransactionKind.Sale, null, new DateTime(today.Year, today.Month, 1), today).Sum(r => r.TotalAmount)) };
     }
 
@@ -190,7 +190,7 @@ internal static partial class AgentAccess
     /// <para>로컬 허용 블록(`/m/pc/agent`)에 묻고, 켜짐 여부가 바뀌었거나 새 키가 나오면 설정을 저장한 뒤 중계 연결을 다시 맞춘다.</para></summary>
     public static async Task<AgentState> CallAsync(AppDb db, string action, long id = 0, string name = "") // localonly-ok: 로컬 허용 블록(`/m/pc/agent`)으로 간다
     {
-        using var doc = await PhoneLink.PostAsync(db, "/m/pc/agent", new { action, id, name }, timeout: 20);
+        using var doc = await PhoneLink.PostAsync(db, "/m/pc/agent", new { action, id, name }, timeoutSec: 20);
         var state = AgentState.From(doc.RootElement);
         // 서버가 정본이다: 허용되지 않았으면 꺼진 것으로 본다
         bool on = state.Allowed && (state.Keys.Count > 0 || state.Linking);

@@ -7,7 +7,7 @@ namespace JalvaTec;
 /// 이 PC에서 직접 호출)·central(중앙 서버가 대신 호출)·offline·auto(자체 API 키가
 /// 있으면 gemini, 없는데 중앙 서버가 연결돼 있거나 라이선스 키가 있으면 central, 아니면 offline).
 /// </summary>
-internal static class AiVisionService
+internal static partial class AiVisionService
 {
     /// <summary>
     /// Shown for AiServiceErrorKind.Credits failures. It tells the user that waiting will not help,

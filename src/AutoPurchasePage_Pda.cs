@@ -15,13 +15,6 @@ namespace JalvaTec;
 
 internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
 {
-    // 비교 값이 양수(많음)·음수(적음)인지 가르는 판정 묶음.
-    private sealed partial class amc
-    {
-        internal bool IsOver((int, int, string) c) => aabc(c) > 0;
-        internal bool IsUnder((int, int, string) c) => aabc(c) < 0;
-    }
-
     private enum IssueKind
     {
         Unlinked,

@@ -222,7 +222,7 @@ internal static class BackupUi
         BackupRunResult result;
         try
         {
-            result = await Task.Run(() => BackupService.RunDailySnapshot(db, force: true));
+            result = await Task.Run(() => BackupService.RunDailySnapshot(db));
         }
         finally
         {
@@ -237,6 +237,13 @@ internal static class BackupUi
         else
             MessageBox.Show(owner, "외부 백업 위치를 정했지만, 지금은 복사하지 못했습니다.\n" + dir + "\n\n" + result.Error,
                 "외부 백업 위치", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+    }
+
+    /// <summary>클라우드 백업(보조) 창을 연다.</summary>
+    public static void ShowCloudDialog(IWin32Window owner, AppDb db)
+    {
+        using var form = new RemoteBackupForm(db);
+        form.ShowDialog(owner);
     }
 
     /// <summary>다른 백업 파일(USB·NAS에 둔, 다른 PC에서 가져온 파일 등)을 고른다.</summary>
@@ -334,6 +341,9 @@ internal static class BackupUi
         => bytes >= 1L << 20
             ? (bytes / 1024.0 / 1024).ToString("0.0", CultureInfo.InvariantCulture) + " MB"
             : Math.Max(0.1, bytes / 1024.0).ToString("0.0", CultureInfo.InvariantCulture) + " KB";
+
+    /// <summary>목록에 보일 때 — "2025-03-14 (금) 09:30".</summary>
+    public static string FormatWhen(DateTime when) => when.ToString("yyyy-MM-dd (ddd) HH:mm", Korean);
 
     private static readonly CultureInfo Korean = CultureInfo.GetCultureInfo("ko-KR");
 

@@ -974,7 +974,7 @@ internal static class BackupService
         // The extra suffix check keeps only names that really end in .db.
         return Directory.EnumerateFiles(dir, "barojangbu_cs_*.db")
             .Where(p => p.EndsWith(Ext, StringComparison.OrdinalIgnoreCase))
-            .Select(p => new BackupEntry(p, NameStamp(Path.GetFileName(p)) ?? new FileInfo(p).LastWriteTime))
+            .Select(p => new BackupEntry(p, NameStamp(Path.GetFileName(p)) ?? new FileInfo(p).LastWriteTime, new FileInfo(p).Length, AutoDate(Path.GetFileName(p)) != null))
             .OrderByDescending(x => x.CreatedAt)
             .ToList();
     }

@@ -23,7 +23,6 @@ using Microsoft.Web.WebView2.Core;
 using QRCoder;
 using SkiaSharp;
 using UglyToad.PdfPig.Content;
-using static JalvaTec.Native;
 namespace JalvaTec
 {
 /// <summary>

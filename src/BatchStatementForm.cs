@@ -14,6 +14,7 @@ internal sealed class BatchStatementForm : FitDialogForm
     private readonly DataGridView _grid = UiHelpers.Grid();
     private readonly Label _summary = new StandardIconLabel { AutoSize = true, Font = UiHelpers.SummaryFont, Padding = new Padding(4, 8, 4, 0) };
     private Dictionary<long, Partner> _partners = [];
+    private Dictionary<long, PartnerStatementRenderer.Totals> _totals = [];
 
     public BatchStatementForm(AppDb db, TransactionKind kind)
     {
@@ -62,7 +63,9 @@ internal sealed class BatchStatementForm : FitDialogForm
         print.Click += (_, _) => PrintChecked();
         var pdf = UiHelpers.OutlineButton("PDF로 폴더에 저장");
         pdf.Click += (_, _) => SavePdfs();
-        buttons.Controls.AddRange([close, print, pdf]);
+        var summary = UiHelpers.OutlineButton("🖨 기간 합계표");
+        summary.Click += (_, _) => SummaryPrint().ShowPreview(this, _db);
+        buttons.Controls.AddRange([close, print, pdf, summary]);
 
         Controls.Add(_grid);
         Controls.Add(_summary);
@@ -81,7 +84,7 @@ internal sealed class BatchStatementForm : FitDialogForm
     internal void LoadRows()
     {
         _partners = _db.GetPartners().ToDictionary(p => p.Id);
-        var totals = PartnerStatementRenderer.BulkTotals(_db, _kind, _from.Value.Date, _to.Value.Date);
+        var totals = _totals = PartnerStatementRenderer.BulkTotals(_db, _kind, _from.Value.Date, _to.Value.Date);
         _grid.Rows.Clear();
         decimal sum = 0;
         foreach (var (id, t) in totals.Where(x => _partners.ContainsKey(x.Key)).OrderBy(x => _partners[x.Key].Name, StringComparer.CurrentCulture))
@@ -107,6 +110,13 @@ internal sealed class BatchStatementForm : FitDialogForm
             .Where(r => r.Cells["Sel"].Value is true)
             .Select(r => _partners[Convert.ToInt64(r.Cells["Id"].Value)]).ToList();
     }
+
+    /// <summary>체크한 거래처마다 한 줄: 이월·기간 거래·입금(지급)·잔액을 A4 합계표로.</summary>
+    internal PeriodSummaryPrint SummaryPrint() =>
+        new(_kind, _from.Value.Date, _to.Value.Date, _db.GetSetting("company.name", "").Trim(),
+            CheckedPartners().Select(p => _totals.TryGetValue(p.Id, out var t)
+                ? new PeriodSummaryPrint.Line(p.Name, t.OpeningBalance, t.TotalCharges, t.TotalPaid, t.FinalBalance)
+                : new PeriodSummaryPrint.Line(p.Name, 0, 0, 0, 0)).ToList());
 
     internal PartnerStatementRenderer RendererFor(Partner partner) =>
         new(_db, _kind, partner, _from.Value.Date, _to.Value.Date);

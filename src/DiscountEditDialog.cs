@@ -159,9 +159,9 @@ internal sealed class DiscountEditDialog : Form
 
     private void SyncVisible()
     {
-        _tierRow.Visible = _pScope.SelectedIndex == (int)PriceDiscounts.Scope.ByTier;
+        _tierRow.Visible = _pScope.SelectedIndex == (int)PriceDiscounts.Scope.Grade;
         _partners.Visible = _pScope.SelectedIndex == (int)PriceDiscounts.Scope.Picked;
-        _categories.Visible = _iScope.SelectedIndex == (int)PriceDiscounts.ItemScope.ByCategory;
+        _categories.Visible = _iScope.SelectedIndex == (int)PriceDiscounts.ItemScope.Category;
         _products.Visible = _iScope.SelectedIndex == (int)PriceDiscounts.ItemScope.Picked;
     }
 
@@ -177,9 +177,9 @@ internal sealed class DiscountEditDialog : Form
         // Only the first failing rule is reported.
         string? err = _name.Text.Trim().Length == 0 ? "할인 이름을 입력해 주세요(예: 김장철 배추 할인)."
             : _to.Value.Date < _from.Value.Date ? "종료일이 시작일보다 빠릅니다."
-            : _pScope.SelectedIndex == (int)PriceDiscounts.Scope.ByTier && tiers.Count == 0 ? "할인할 등급(A·B·C)을 하나 이상 고르세요."
+            : _pScope.SelectedIndex == (int)PriceDiscounts.Scope.Grade && tiers.Count == 0 ? "할인할 등급(A·B·C)을 하나 이상 고르세요."
             : _pScope.SelectedIndex == (int)PriceDiscounts.Scope.Picked && partnerIds.Count == 0 ? "할인할 거래처를 하나 이상 체크하세요."
-            : _iScope.SelectedIndex == (int)PriceDiscounts.ItemScope.ByCategory && _categories.Checked.Count == 0 ? "할인할 분류를 하나 이상 체크하세요."
+            : _iScope.SelectedIndex == (int)PriceDiscounts.ItemScope.Category && _categories.Checked.Count == 0 ? "할인할 분류를 하나 이상 체크하세요."
             : _iScope.SelectedIndex == (int)PriceDiscounts.ItemScope.Picked && productIds.Count == 0 ? "할인할 품목을 하나 이상 체크하세요."
             : _how.SelectedIndex == 0 && (val is <= 0 or >= 100) ? "할인율은 0보다 크고 100보다 작게 입력해 주세요(예: 10)."
             : _how.SelectedIndex != 0 && val is <= 0 or > 999999999 ? "금액을 입력해 주세요." : null;

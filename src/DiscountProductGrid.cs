@@ -211,6 +211,41 @@ internal sealed partial class DiscountProductGrid : UserControl
         Reload();
     }
 
+    /// <summary>
+    /// 체크 칸은 체크 목록에, 매입·판매 기본가 칸은 그 품목에 바로 저장한다. 숫자가 아니거나 음수면 원래 값으로 되돌린다.
+    /// </summary>
+    private void OnCellValueChanged(object? sender, DataGridViewCellEventArgs e)
+    {
+        if (_filling || e.RowIndex < 0 || e.ColumnIndex < 0) return;
+        var row = _grid.Rows[e.RowIndex];
+        if (row.Cells["Id"].Value is not long id) return;
+        var column = _grid.Columns[e.ColumnIndex].Name;
+        if (column == "On")
+        {
+            if (row.Cells["On"].Value is true) _checked.Add(id); else _checked.Remove(id);
+            UpdateCount();
+            return;
+        }
+        if (column is not ("Buy" or "Sale")) return;
+        int index = _products.FindIndex(p => p.Id == id);
+        if (index < 0) return;
+        var product = _products[index];
+        var old = column == "Buy" ? product.DefaultPurchasePrice : product.DefaultSalePrice;
+        var value = UiHelpers.DecimalFrom(row.Cells[column].Value);
+        if (value < 0 || (Convert.ToString(row.Cells[column].Value) ?? "").Trim().Length == 0)
+        {
+            _filling = true;
+            row.Cells[column].Value = old;
+            _filling = false;
+            return;
+        }
+        if (value == old) return;
+        product = column == "Buy" ? product with { DefaultPurchasePrice = value } : product with { DefaultSalePrice = value };
+        _db.SaveProduct(product);
+        _products[index] = product;
+        AppDb.BumpDataVersion();
+    }
+
     internal int RowCountForTest => _grid.Rows.Count;
 
     internal string CellForTest(int row, string col) =>

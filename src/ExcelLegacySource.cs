@@ -93,7 +93,7 @@ internal sealed class ExcelLegacySource : ILegacySource
         DisplayName = "엑셀 · " + LegacyEntityInfo.Label(entity) + " · " + Path.GetFileName(filePath);
 
         var fields = FieldsFor(entity);
-                _rows = BulkImportDialog.MapFile(filePath, fields).ToList();
+                _rows = BulkImportDialog.MapFile(filePath, fields).ToList<IReadOnlyDictionary<string, string>>();
     }
 
     /// <summary>

@@ -19,7 +19,7 @@ static class HygieneTemplates
     /// Saved items are stored as JSON with these property names, so renaming them changes how
     /// stored items load.
     /// </summary>
-    internal sealed record Item(string Name, string Standard, decimal? Max = null);
+    internal sealed record Item(string Name, string Standard, decimal? Max = null) { public bool IsNumber => Max != null; }
 
     /// <summary>
     /// Any name other than Restaurant or Factory gets the butcher list.

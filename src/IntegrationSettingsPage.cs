@@ -239,25 +239,9 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
         form.Controls.Add(_backupStatus, 1, 6);
         var actionRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
         var backupNow = UiHelpers.PrimaryButton("💾 지금 백업");
-        backupNow.Click += (_, _) =>
-        {
-            // The list and status are refreshed before the result is checked, so they match the
-            // disk whether the backup succeeded or failed.
-            BackupService.SaveResult saved = BackupService.Save(_db);
-            RefreshBackupList();
-            RefreshBackupStatus();
-            if (saved.Error is null)
-            {
-                // Error being null means the local copy was written, so Entry is read without a
-                // check. ExternalError alone still counts as a success, but the toast asks the
-                // user to check the external path instead of naming the file.
-                ToastHelper.ShowSuccess(this, saved.ExternalError is null
-                    ? $"💾 백업했습니다 — {Path.GetFileName(saved.Entry!.Path)}"
-                    : "💾 이 PC 백업은 했습니다. 외부 백업 저장 경로를 확인해 주세요.");
-                return;
-            }
-            BackupUi.Notify(this, BackupUi.FailureMessage(saved.Error), darkError: true);
-        };
+        // The list and status are refreshed after the run, so they match the disk whether the
+        // backup succeeded or failed.
+        backupNow.Click += async (_, _) => await BackupUi.BackupNowAsync(this, _db, backupNow, () => { RefreshBackupList(); RefreshBackupStatus(); });
         var openFolder = UiHelpers.SoftButton("📂 백업 폴더 열기");
         openFolder.Click += (_, _) => OpenBackupFolder(BackupService.BackupDir);
         var openExtFolder = UiHelpers.SoftButton("📂 외부 폴더 열기");
@@ -280,7 +264,7 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
         var restoreBtn = UiHelpers.SoftButton("↩ 목록에서 선택한 백업으로 복원");
         restoreBtn.Click += (_, _) => DoRestore();
         var restoreFileBtn = UiHelpers.SoftButton("📥 다른 위치의 백업 파일로 복원 (새 PC로 옮기기)");
-        restoreFileBtn.Click += (_, _) => BackupUi.ImportAndRestore(this, _db);
+        restoreFileBtn.Click += (_, _) => BackupUi.RestoreFromOtherFile(this, _db);
         restoreRow.Controls.AddRange(new Control[] { restoreBtn, restoreFileBtn });
         AddRow(form, 9, "복원", restoreRow);
         var cloudRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
@@ -313,6 +297,13 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
         RefreshBackupList();
         RefreshBackupStatus();
         return page;
+    }
+
+    /// <summary>외부 백업 폴더를 바로 저장한다(지우면 외부 백업 중지) — 보관 일수·영수증은 [설정 저장] 때.</summary>
+    private void SaveBackupExternalSettings()
+    {
+        BackupService.SetExternalDir(_db, _backupExternalDir.Text);
+        RefreshBackupStatus();
     }
 
     private void RefreshBackupStatus()

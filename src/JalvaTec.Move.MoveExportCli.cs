@@ -97,7 +97,8 @@ static class MoveExportCli
         if (type.Length == 0) { Console.WriteLine("cannot guess --type from extension (use --type mdb|iquest|itopseed|excel)"); return 1; }
 
         // The source is disposed when RunCore returns, before the pools are cleared in Run.
-        using var src = OpenSource(type, source, entity);
+        var src = OpenSource(type, source, entity);
+        using var owned = src as IDisposable;
         var manifest = MovePackage.Export(src, dest, options);
         // The size is read back from the written file; N0 prints 12345 as "12,345".
         Console.WriteLine("OK: wrote " + new FileInfo(dest).Length.ToString("N0", CultureInfo.InvariantCulture) + " bytes");

@@ -15,7 +15,7 @@ static class LabelMode
     public const string FullArg = "--full";
 
     /// <summary>표시 버전 Ver 1.n — 웹사이트 버전 페이지와 맞춤.</summary>
-    public static string Version => VersionFor(AppInfo.Version);
+    public static string Version => VersionFor(AppPaths.Version);
 
     /// <summary>appVersion 의 부 번호가 310 미만이면 1.0, 이상이면 1.(부 번호 − 310).</summary>
     internal static string VersionFor(string appVersion)
@@ -90,7 +90,7 @@ static class LabelMode
             MessageBox.Show("처리 중 문제가 생겼습니다.\n\n" + ev.Exception.Message,
                             "바로장부 라벨출력기", MessageBoxButtons.OK, MessageBoxIcon.Error);
         };
-        db.LogActivity("시스템", "라벨출력기 시작", "라벨출력기 시작 Ver " + AppInfo.Version);
+        db.LogActivity("시스템", "라벨출력기 시작", "라벨출력기 시작 Ver " + AppPaths.Version);
         LabelMainForm mainForm;
         try
         {

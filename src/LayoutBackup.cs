@@ -8,7 +8,7 @@ internal static class LayoutBackup
     internal const string Table = "bj_local_layout";
 
     /// <summary>보관 대상 — 표 안의 이름, 파일 경로, 받은 뒤 다시 읽어 들이는 동작.</summary>
-    private static IEnumerable<(string Name, string Path, Action Reload)> Files() => new[]
+    private static IEnumerable<(string Name, string Path, Action Reload)> Files() => new (string Name, string Path, Action Reload)[]
     {
         ("grid_columns.json", GridColumnStore.FilePath, GridColumnStore.ReloadFromDisk),
         ("window_sizes.json", WindowSizeStore.FilePath, WindowSizeStore.ReloadFromDisk),

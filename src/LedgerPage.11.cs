@@ -26,7 +26,8 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         var text = mark.SameAmount ? SameDayDupText : SameDayText;
         row.DefaultCellStyle.BackColor = back;
         row.DefaultCellStyle.ForeColor = text;
-        var memo = row.Cells["Memo"];
+        // The row is not in the grid yet, so the memo cell is found by position (the 12th value).
+        var memo = row.Cells[11];
         var note = Convert.ToString(memo.Value) ?? "";
         memo.Value = LedgerSameDay.Text(mark) + (note.Length > 0 ? " · " + note : "");
         memo.ToolTipText = LedgerSameDay.Tip(mark, _kind);

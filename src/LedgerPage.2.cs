@@ -160,6 +160,7 @@ sealed partial class LedgerPage : UserControl, IPageActivated
         bar.VisibleChanged += (_, _) => QueueToolbarLayout();
 
         _grid.MultiSelect = true;
+        _grid.ReadOnly = _detail.ReadOnly = true;   // 고치기는 두 번 눌러 여는 창에서
         _grid.Columns.Add("Id", "ID");
         _grid.Columns.Add("No", "No");
         _grid.Columns.Add("Date", "날짜");

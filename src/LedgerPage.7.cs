@@ -33,7 +33,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         var choice = TradeIssue.Ask(FindForm(), _db, txId);
         // Null means the dialog was cancelled.
         if (choice is null) return;
-        var res = TradeLink.QueueStatement(_db, txId, withTax: true, destination: null, store: choice.Value);
+        var res = TradeLink.QueueStatement(_db, txId, true, null, choice.Value);
         MessageBox.Show(this, res.Message, "거래처 명세서 보내기",
             MessageBoxButtons.OK, res.Ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
     }

@@ -65,8 +65,8 @@ internal static class LegacyFixEngine
                 bySlip.TryAdd(src + "\u001F" + key, slip.Where(x => !string.IsNullOrWhiteSpace(x.ProductName)).ToList());
             }
         }
-        AddRows(saleSrc, source.GetSales());
-        AddRows(purSrc, source.GetPurchases());
+        AddRows(saleSrc, source.GetSales(null, null));
+        AddRows(purSrc, source.GetPurchases(null, null));
 
         var slips = db.LoadLegacyFixSlips(new[] { saleSrc, purSrc });
         var lines = db.LoadLegacyFixLines(new[] { saleSrc, purSrc });

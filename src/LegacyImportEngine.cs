@@ -369,7 +369,7 @@ internal static class LegacyImportEngine
         }
         var refs = db.GetMasterRefs(baseTag, label);
         var validIds = existing.Select(p => p.Id).ToHashSet();
-        var processed = 0, total = rows.Count;
+        int processed = 0, total = rows.Count;
         foreach (var row in rows)
         {
             ct.ThrowIfCancellationRequested();
@@ -634,7 +634,7 @@ internal static class LegacyImportEngine
             var fc = (first.PartnerCode ?? "").Trim();
             // The partner is found by valid code ref first, then by name. If neither finds one, a
             // bare partner is created and linked to the code for later runs.
-            long did; bool dok = fc.Length > 0 && partnerRefs.TryGetValue(fc, out var dr) && validPartnerIds.Contains(dr); if (dok) did = dr; else if (!partnerIds.TryGetValue(partnerName, out did)) { did = db.SavePartner(new Partner(0, partnerKind, partnerName, "", "", "", "", "타사 데이터 가져오기(거래에서 자동 생성)", true)); partnerIds[partnerName] = did; validPartnerIds.Add(did); if (fc.Length > 0) { db.SaveMasterRef(baseTag, partnerKind == PartnerKind.Store ? "store" : "supplier", fc, did); partnerRefs[fc] = did; } }
+            long did, dr = 0; bool dok = fc.Length > 0 && partnerRefs.TryGetValue(fc, out dr) && validPartnerIds.Contains(dr); if (dok) did = dr; else if (!partnerIds.TryGetValue(partnerName, out did)) { did = db.SavePartner(new Partner(0, partnerKind, partnerName, "", "", "", "", "타사 데이터 가져오기(거래에서 자동 생성)", true)); partnerIds[partnerName] = did; validPartnerIds.Add(did); if (fc.Length > 0) { db.SaveMasterRef(baseTag, partnerKind == PartnerKind.Store ? "store" : "supplier", fc, did); partnerRefs[fc] = did; } }
             var slips = new List<(string Key, List<TransactionLine> Lines)>();
             foreach (var (g, key) in fresh)
             {

@@ -572,9 +572,10 @@ internal sealed class LegacyImportPage : UserControl
         {
             Ui(() =>
             {
-                // The backup notice is not a record, so it does not advance the count; overallDone
-                // is only touched inside Ui callbacks, so it is changed on one thread only.
-                if (p.Kind != ProgressKind.BackupDone)
+                // Info lines (section headers and notes) are not records, so they do not advance the
+                // count; overallDone is only touched inside Ui callbacks, so it is changed on one
+                // thread only.
+                if (p.Kind != LegacyLogKind.Info)
                 {
                     overallDone++;
                     if (_bar != null && totalUnits > 0)

@@ -42,6 +42,18 @@ internal static partial class LegacyXlsReader
         return ParseBiff(workbook);
     }
 
+    /// <summary>OLE2 컨테이너 없이 BIFF2 BOF 레코드(종류 0x0009, 길이 4)로 시작하는 파일인지.</summary>
+    private static bool IsRawBiff2(string path)
+    {
+        try
+        {
+            using var fs = File.OpenRead(path);
+            var head = new byte[4];
+            return fs.Read(head, 0, 4) == 4 && head[0] == 0x09 && head[1] == 0x00 && head[2] == 0x04 && head[3] == 0x00;
+        }
+        catch (IOException) { return false; }
+    }
+
     // ── BIFF2 해석 — RAW .xls(OLE2 없이 BIFF2 레코드 흐름).
     //    레코드: [종류2][길이2][본문]. 셀은 INTEGER(0x0002)·NUMBER(0x0003)·LABEL(0x0004)만 읽는다.
     //    셀 본문: 행2·열2·속성3 뒤에 값이 온다.

@@ -200,6 +200,7 @@ internal sealed class MainForm : Form
             rentTimer.Tick += (_, _) => RecurringTaxInvoices.RunDueQuietly(_db);
             PriceCenter.ApplyDueQuietly(_db);
             rentTimer.Tick += (_, _) => PriceCenter.ApplyDueQuietly(_db);
+            rentTimer.Tick += (_, _) => Task.Run(() => CardMailMatcher.RunDailyIfDue(_db));
             rentTimer.Start();
             Disposed += (_, _) => rentTimer.Dispose();
         }

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace JalvaTec;
 
 /// <summary>Field rules for a scanned sheet — the safety net in front of auto-save.</summary>
-internal static class MeatScan
+internal static partial class MeatScan
 {
     /// <summary>The source kinds Gemini reports for one page.</summary>
     public const string MeatInvoice = "meat_invoice";

@@ -155,7 +155,7 @@ internal static class MigrationCli
         PartnerSummary("매출처", stores);
         PartnerSummary("매입처", suppliers);
 
-        IReadOnlyList<LegacyTaxInvoiceRow> taxes = src.GetTaxInvoices();
+        IReadOnlyList<LegacyTaxInvoiceRow> taxes = src.GetTaxInvoices(null, null);
         Out($"[세금계산서] {taxes.Count}장 · 승인번호 {taxes.Count(t => t.ApprovalNo.Length > 0)} · 품목 줄 있음 {taxes.Count(t => t.ItemsJson.Length > 0)} · 면세(계산서) {taxes.Count(t => t.TaxType == "면세")} · 거래처 장부에 연결 {taxes.Count(t => !t.PartnerCode.StartsWith("tb-", StringComparison.Ordinal))}");
         Out("  연도 | 매출 장수 | 매출 공급가 | 매출 세액 | 매입 장수 | 매입 공급가 | 매입 세액");
         foreach (IGrouping<int, LegacyTaxInvoiceRow> group in taxes.GroupBy(t => t.Date.Year).OrderBy(g => g.Key))
@@ -165,13 +165,13 @@ internal static class MigrationCli
             Out($"  {group.Key} | {sale.Count} | {Won(sale.Sum(t => t.SupplyAmount))} | {Won(sale.Sum(t => t.TaxAmount))} | {buy.Count} | {Won(buy.Sum(t => t.SupplyAmount))} | {Won(buy.Sum(t => t.TaxAmount))}");
         }
 
-        IReadOnlyList<LegacyTxRow> sales = src.GetSales();
-        IReadOnlyList<LegacyTxRow> purchases = src.GetPurchases();
+        IReadOnlyList<LegacyTxRow> sales = src.GetSales(null, null);
+        IReadOnlyList<LegacyTxRow> purchases = src.GetPurchases(null, null);
         TxSummary("매출", sales);
         TxSummary("매입", purchases);
 
-        IReadOnlyList<LegacyPaymentRow> collections = src.GetCollections();
-        IReadOnlyList<LegacyPaymentRow> payments = src.GetPayments();
+        IReadOnlyList<LegacyPaymentRow> collections = src.GetCollections(null, null);
+        IReadOnlyList<LegacyPaymentRow> payments = src.GetPayments(null, null);
         PaymentSummary("수금", collections);
         PaymentSummary("지급", payments);
 

@@ -128,7 +128,7 @@ internal static class MovePackage
         // ActiveMastersOnly, so the manifest records only what was actually applied.
         IReadOnlySet<string>? ActiveOf(LegacyEntity master) =>
             options.ActiveMastersOnly && source.SupportsActivityFilter
-                ? source.GetActiveCodes(master, options.Cutoff) : null;
+                ? source.GetActiveCodes(master, options.Cutoff, null) : null;
 
         var path = Path.GetFullPath(outPath);
         var tmp  = path + ".part";
@@ -162,16 +162,16 @@ internal static class MovePackage
                     : FilterProducts(source.GetProducts(), ActiveOf(LegacyEntity.Product)));
 
                 IReadOnlyList<LegacyTxRow> sales = Array.Empty<LegacyTxRow>(), purchases = Array.Empty<LegacyTxRow>();
-                Write(ESales, "sales", "매출 거래", () => sales = source.GetSales());
-                Write(EPurchases, "purchases", "매입 거래", () => purchases = source.GetPurchases());
+                Write(ESales, "sales", "매출 거래", () => sales = source.GetSales(null, null));
+                Write(EPurchases, "purchases", "매입 거래", () => purchases = source.GetPurchases(null, null));
                 // This must come after the two Write calls above, because their read lambdas are
                 // what assign sales and purchases. A slip is one distinct TxGroupKey, so 5 rows in
                 // 2 groups counts as 2.
                 manifest.Counts["sale_slips"] = sales.Select(LegacyImportEngine.TxGroupKey).Distinct(StringComparer.Ordinal).Count();
                 manifest.Counts["purchase_slips"] = purchases.Select(LegacyImportEngine.TxGroupKey).Distinct(StringComparer.Ordinal).Count();
-                Write(ETaxInvoices, "tax_invoices", "세금계산서", () => source.GetTaxInvoices());
-                Write(ECollections, "collections", "수금", () => source.GetCollections());
-                Write(EPayments, "payments", "지급", () => source.GetPayments());
+                Write(ETaxInvoices, "tax_invoices", "세금계산서", () => source.GetTaxInvoices(null, null));
+                Write(ECollections, "collections", "수금", () => source.GetCollections(null, null));
+                Write(EPayments, "payments", "지급", () => source.GetPayments(null, null));
 
                 // The company entry is optional. A read failure is reported and skipped, but
                 // cancellation still propagates.
@@ -249,9 +249,9 @@ internal static class MovePackage
             Written += count;
             _inner.Write(buffer, offset, count);
         }
-        public override void Write(ReadOnlySpan<byte> buffer)
+        public void Write(ReadOnlySpan<byte> buffer)
         {
-            _hash.AppendData(buffer);
+            _hash.AppendData(buffer.ToArray());
             Written += buffer.Length;
             _inner.Write(buffer);
         }

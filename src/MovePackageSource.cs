@@ -304,7 +304,7 @@ internal static class MoveImport
       // The import runs against a backup copy, so the live database is never written during a
       // rehearsal.
       db.BackupTo(path);
-      return LegacyImportEngine.Run(new AppDb(path), source, options, ct: ct);
+      return LegacyImportEngine.Run(new AppDb(path), source, options, null, ct);
     }
     finally
     {

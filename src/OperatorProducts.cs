@@ -75,10 +75,9 @@ internal static class OperatorProducts
                     try
                     {
                         db.SaveProduct(new Product(
-                            Id: 0, Barcode: "", Name: name, Spec: "", InUnit: "1개월", OutUnit: "개월",
-                            DefaultCostPrice: 0m, DefaultSalePrice: price,
-                            IsTaxable: true, Category: Category, Supplier: StandardName, Memo: "", IsActive: true,
-                            0m, ""),
+                            Id: 0, Code: "", Name: name, Origin: "", Spec: "", Unit: "개월",
+                            DefaultPurchasePrice: 0m, DefaultSalePrice: price, IsActive: true,
+                            Category: Category, StandardName: StandardName, IsTaxable: true),
                             Source, "구독료 품목 자동 생성");
                     }
                     catch (ReadOnlyModeException) { return made; }  // 조회 전용 — 다음에 다시 시도한다

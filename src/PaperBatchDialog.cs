@@ -31,6 +31,82 @@ internal sealed class PaperBatchDialog : FitDialogForm
     /// </summary>
     private string Corp => _issuers[Math.Max(0, _corp.SelectedIndex)].Key;
 
+    public PaperBatchDialog(AppDb db, RecurringTaxRule seed)
+    {
+        _db = db;
+        _issuers = IssuerProfiles.IssueChoices(db);
+        Text = "📅 여러 달 일괄 발급";
+        StartPosition = FormStartPosition.CenterParent;
+        Font = UiHelpers.BaseFont;
+        BackColor = Color.White;
+        ClientSize = new Size(820, 600);
+
+        _corp = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220 };
+        foreach (var p in _issuers) _corp.Items.Add(p.DisplayName);
+        _corp.SelectedIndex = Math.Max(0, _issuers.FindIndex(p => p.Key == IssuerProfiles.NormalizeKey(db, seed.OwnCorp)));
+        _buyer = new TextBox { Width = 220, Text = seed.BuyerName };
+        _bizNo = new TextBox { Width = 130, Text = seed.BuyerBizNo, PlaceholderText = "000-00-00000" };
+        _start = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy년 M월", ShowUpDown = true, Width = 110, Value = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1) };
+        _months = new NumericUpDown { Minimum = 1, Maximum = 24, Value = 3, Width = 60 };
+        _day = new NumericUpDown { Minimum = 1, Maximum = 31, Value = Math.Clamp(seed.Day > 0 ? seed.Day : 31, 1, 31), Width = 60 };
+        _item = new TextBox { Width = 220, Text = seed.ItemText };
+        _supply = new NumericUpDown { Maximum = 100_000_000_000m, ThousandsSeparator = true, Width = 140, Value = Math.Max(0, seed.Supply) };
+        _kind = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 90 };
+        _kind.Items.AddRange(["과세", "면세"]);
+        _kind.SelectedItem = seed.TaxType == "면세" ? "면세" : "과세";
+        _grid = UiHelpers.Grid("PaperBatch");
+        _grid.ReadOnly = true;
+        _grid.AllowUserToAddRows = false;
+        foreach (var (n, h, w) in new[] { ("Date", "작성일", 100), ("Item", "품목", 200), ("Supply", "공급가액", 110), ("Tax", "세액", 90), ("No", "종이 번호", 130), ("State", "발급", 160) })
+            _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w });
+        _note = new Label { AutoSize = true, MaximumSize = new Size(780, 0), Padding = new Padding(0, 6, 0, 6) };
+        _paperAll = UiHelpers.PrimaryButton("📄 종이로 모두 발급");
+        _paperAll.AutoSize = true;
+        _paperAll.Click += (_, _) => IssueAll(true);
+        _saveAll = UiHelpers.SoftButton("💾 전자 임시보관함에 저장");
+        _saveAll.AutoSize = true;
+        _saveAll.Click += (_, _) => IssueAll(false);
+        _after = new FlowLayoutPanel { AutoSize = true, Visible = false };
+        _after.Controls.Add(PaperSend.Button(this, db, () => Issued));
+        var keep = UiHelpers.SoftButton("🖨 가게 보관용 PDF");
+        keep.AutoSize = true;
+        keep.Click += (_, _) =>
+        {
+            if (Issued.Count == 0) return;
+            using var dlg = new SaveFileDialog { Filter = "PDF|*.pdf", FileName = PaperSend.FileBase(Issued) + "_보관용.pdf" };
+            if (dlg.ShowDialog(this) == DialogResult.OK) File.WriteAllBytes(dlg.FileName, PaperSend.Pdf(_db, Issued, PaperPages.SupplierCopies));
+        };
+        _after.Controls.Add(keep);
+
+        var form = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 4, Padding = new Padding(10) };
+        void Pair(string label, Control c) { form.Controls.Add(new Label { Text = label, AutoSize = true, Padding = new Padding(0, 6, 6, 0) }); form.Controls.Add(c); }
+        Pair("발행 사업자", _corp); Pair("받는 곳", _buyer);
+        Pair("사업자번호", _bizNo); Pair("품목", _item);
+        Pair("첫 달", _start); Pair("달 수", _months);
+        Pair("작성일(매달)", _day); Pair("공급가액", _supply);
+        Pair("구분", _kind);
+        var preview = UiHelpers.SoftButton("미리 보기");
+        preview.Click += (_, _) => Preview();
+        form.Controls.Add(preview);
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(8) };
+        var close = UiHelpers.SoftButton("닫기");
+        close.Click += (_, _) => Close();
+        buttons.Controls.AddRange([_paperAll, _saveAll, _after, close]);
+        var noteRow = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(10, 0, 10, 0) };
+        noteRow.Controls.Add(_note);
+        Controls.Add(_grid);
+        _grid.Dock = DockStyle.Fill;
+        Controls.Add(form);
+        Controls.Add(noteRow);
+        Controls.Add(buttons);
+        CancelButton = close;
+
+        _corp.SelectedIndexChanged += (_, _) => ApplyMode();
+        foreach (var c in new Control[] { _start, _months, _day, _supply }) c.Leave += (_, _) => { if (_buyer.Text.Trim().Length > 0) Preview(); };
+        ApplyMode();
+        if (_buyer.Text.Trim().Length > 0 && _supply.Value > 0) Preview();
+    }
+
     private void ApplyMode()
     {
         var mode = IssueModes.Mode(_db, Corp);

@@ -464,30 +464,30 @@ internal sealed class PartnerEditForm : FitDialogForm
         // SubBusinessNo is carried over unchanged. Suppliers have no corner box, so their corners
         // are kept as loaded.
         Value = new Partner(
-            id: _id,
-            kind: _kind,
-            name: _name.Text.Trim(),
-            businessNumber: _bizNo.Text.Trim(),
-            representative: _rep.Text.Trim(),
-            phone: _phone.Text.Trim(),
-            address: _address.Text.Trim(),
-            notes: _notes.Text.Trim(),
-            isActive: _wasActive,
-            mobile: _mobile.Text.Trim(),
-            fax: _fax.Text.Trim(),
-            email: _email.Text.Trim(),
-            managerName: _manager.Text.Trim(),
-            managerPhone: _managerPhone.Text.Trim(),
-            businessType: _bizType.Text.Trim(),
-            businessItem: _bizItem.Text.Trim(),
-            zipCode: _zip.Text.Trim(),
-            addressDetail: _addressDetail.Text.Trim(),
-            licenseImage: _licenseImage,
-            subBusinessNo: Value.SubBusinessNo,
-            corners: _kind == PartnerKind.Store
+            Id: _id,
+            Kind: _kind,
+            Name: _name.Text.Trim(),
+            BusinessNumber: _bizNo.Text.Trim(),
+            Representative: _rep.Text.Trim(),
+            Phone: _phone.Text.Trim(),
+            Address: _address.Text.Trim(),
+            Notes: _notes.Text.Trim(),
+            IsActive: _wasActive,
+            Mobile: _mobile.Text.Trim(),
+            Fax: _fax.Text.Trim(),
+            Email: _email.Text.Trim(),
+            ManagerName: _manager.Text.Trim(),
+            ManagerPhone: _managerPhone.Text.Trim(),
+            BusinessType: _bizType.Text.Trim(),
+            BusinessItem: _bizItem.Text.Trim(),
+            ZipCode: _zip.Text.Trim(),
+            AddressDetail: _addressDetail.Text.Trim(),
+            LicenseImage: _licenseImage,
+            SubBusinessNo: Value.SubBusinessNo,
+            Corners: _kind == PartnerKind.Store
                 ? Partner.CornerText([_corners.Text])
                 : Value.Corners,
-            email2: _email2.Text.Trim());
+            Email2: _email2.Text.Trim());
         // For customers the combo box is empty (SelectedIndex -1), so CommissionVendorId gives 0
         // and 0 is written.
         if (_db != null && _id > 0)

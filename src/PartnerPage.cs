@@ -634,7 +634,7 @@ internal sealed class PartnerPage : UserControl
                 _db.SavePartner(new Partner(
                     0, kind, name,
                     row["biz"], row["rep"], row["phone"], row["address"],
-                    string.IsNullOrWhiteSpace(row["notes"]) ? "엑셀 일괄등록" : row["notes"]));
+                    string.IsNullOrWhiteSpace(row["notes"]) ? "엑셀 일괄등록" : row["notes"], true));
                 added++;
             }
             return added;

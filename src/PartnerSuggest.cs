@@ -56,6 +56,8 @@ internal sealed class PartnerSuggest
     private void Refresh()
     {
         if (_picking) return;
+        // Only typing into the box opens the list; text set by the program (loading a slip) does not.
+        if (!_box.ContainsFocus) { Close(); return; }
         var text = _box.Text.Trim();
         var matches = text.Length == 0 ? new List<string>() : PartnerMatch.Filter(_names().Distinct().ToList(), x => x, text, MaxShown).ToList();
         // 이미 그 이름 그대로면 목록을 띄울 까닭이 없다.

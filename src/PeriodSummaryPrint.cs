@@ -1,3 +1,5 @@
+using System.Drawing.Printing;
+
 namespace JalvaTec;
 
 /// <summary>

@@ -95,7 +95,7 @@ internal static class PhoneCatalog
         // Sends when the hash differs or the last send is 7 days old or more. A missing or
         // unparseable timestamp becomes MinValue, which forces a send.
         if (hash == db.GetSetting(HashKey, "") && now - last < TimeSpan.FromDays(7)) return false;
-        using HttpResponseMessage response = await PhoneLink.PostAsync(db, "/m/pc/catalog",
+        using System.Text.Json.JsonDocument response = await PhoneLink.PostAsync(db, "/m/pc/catalog",
             new { items, stores, store_phones = phones, suppliers, supplier_phones = supplierPhones }, 30);
         // Both settings are written only after the post call returns, so if it throws, the next
         // check tries again.

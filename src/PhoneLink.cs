@@ -1021,6 +1021,7 @@ internal static class PhoneLink
 
     /// <summary>폰에서 받은 "폰 …"로 시작하는 메모인지.</summary>
     internal static bool IsPhoneMemo(string memo) => (memo ?? "").StartsWith(MemoPrefix, StringComparison.Ordinal);
+    internal static bool IsPhoneScan(AutoScanItem item) => IsPhoneMemo(item.Memo);
     /// <summary>메일로 받은 건의 메모인지.</summary>
     internal static bool IsMailMemo(string memo) => MailRe.IsMatch(memo ?? "");
 

@@ -133,7 +133,7 @@ internal sealed class PosLinkPage : UserControl
         };
 
         var storeCode = new ToolStripMenuItem("🏷 매장 전용 코드");
-        storeCode.Click += (_, _) => { using var dialog = new PosStoreCodeDialog(_db); dialog.ShowDialog(this); };
+        storeCode.Click += (_, _) => { using var dialog = new PrivateBarcodeSettingsForm(_db); dialog.ShowDialog(this); };
 
         var moreButton = UiHelpers.ToolbarMoreButton("more.poslink",
             new MoreItem("중복 상품 정리", () => duplicates.PerformClick()),

@@ -420,6 +420,15 @@ internal static class RelayLink
         return doc.RootElement.TryGetProperty("ok", out var p) && p.ValueKind == JsonValueKind.True;
     }
 
+    /// <summary>지금 설정(relay.enabled)에 맞춰 중계 연결을 다시 맞춘다 — 등록을 새로 하고 고리를 다시 띄운다.</summary>
+    public static async Task ApplyAsync(AppDb db)
+    {
+        var on = db.GetSetting(EnabledKey, "") == "1";
+        Stop();
+        var status = await RegisterAsync(db, on);
+        if (on && status.Pilot) StartIfEnabled(db);
+    }
+
     public static async Task<RelayServerStatus> SetEnabledAsync(AppDb db, bool on)
     {
         // The setting is saved and the old loop stopped before registering. If registration

@@ -301,7 +301,7 @@ internal static class RemoteBackupService
 
         public override void Write(byte[] buffer, int offset, int count) => Write(buffer.AsSpan(offset, count));
 
-        public override void Write(ReadOnlySpan<byte> data)
+        public void Write(ReadOnlySpan<byte> data)
         {
             while (data.Length > 0)
             {
@@ -395,7 +395,7 @@ internal static class RemoteBackupService
 
         public override int Read(byte[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
 
-        public override int Read(Span<byte> buffer)
+        public int Read(Span<byte> buffer)
         {
             // This loops because a chunk can decrypt to zero bytes. It returns 0 only once the
             // final chunk is used up.
@@ -526,8 +526,8 @@ internal static class RemoteBackupService
         // shared test handler.
         var http = HandlerForTest is null ? new HttpClient() : new HttpClient(HandlerForTest, disposeHandler: false);
         http.Timeout = TimeSpan.FromSeconds(timeoutSec);
-        http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", $"barojangbu/{AppInfo.Version}");
-        http.DefaultRequestHeaders.TryAddWithoutValidation("X-App-Version", AppInfo.Version);
+        http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", $"barojangbu/{AppPaths.Version}");
+        http.DefaultRequestHeaders.TryAddWithoutValidation("X-App-Version", AppPaths.Version);
         return http;
     }
 
@@ -1008,8 +1008,8 @@ internal static class RemoteBackupService
                     throw new InvalidOperationException(ServerMessage(status, text));
                 }
 
-                await using var src = await resp.Content.ReadAsStreamAsync();
-                await using var dst = System.IO.File.Create(temp);
+                using var src = await resp.Content.ReadAsStreamAsync();
+                using var dst = System.IO.File.Create(temp);
                 var buf = new byte[1024 * 1024];
                 long total = 0;
                 int n;

@@ -91,7 +91,7 @@ internal sealed class RemoteRestoreForm : FitDialogForm
                 _list.Items.Clear();
                 foreach (var f in _remote.Files)
                 {
-                    _list.Items.Add($"{f.Kind} · {BackupUi.FormatWhen(f.At)} · {BackupUi.FormatSize(f.Size)}");
+                    _list.Items.Add($"{BackupUi.FormatWhen(f.MadeAt)} · {BackupUi.FormatSize(f.Size)}");
                 }
                 // The first backup is preselected so the main button works without a click.
                 if (_list.Items.Count > 0)

@@ -96,7 +96,7 @@ namespace JalvaTec
         /// <summary>기간이 바뀔 때 표를 다시 그린다(서브클래스에서 구현).</summary>
         protected abstract void Reload();
 
-        protected void AddCol(string name, string head, int width, bool right)
+        protected void AddCol(string name, string head, int width, bool right = true)
         {
             var col = new DataGridViewTextBoxColumn { Name = name, HeaderText = head, Width = width };
             if (right) col.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
@@ -185,8 +185,8 @@ namespace JalvaTec
                 // Rank is the 1-based position in the returned order, so equal amounts still get
                 // different ranks.
                 rank++;
-                // Only TxKind.Sale shows 매출처; every other kind shows 매입처.
-                Grid.Rows.Add(rank.ToString(), r.Name, r.Kind == TxKind.Sale ? "매출처" : "매입처", Money(r.Sale), Money(r.Purchase), r.TxCount.ToString("#,##0"));
+                // Only a store partner shows 매출처; every other kind shows 매입처.
+                Grid.Rows.Add(rank.ToString(), r.Name, r.Kind == PartnerKind.Store ? "매출처" : "매입처", Money(r.Sale), Money(r.Purchase), r.TxCount.ToString("#,##0"));
                 sale += r.Sale; purchase += r.Purchase;
             }
             if (rows.Count > 0)

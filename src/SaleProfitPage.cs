@@ -30,8 +30,8 @@ internal sealed class SaleProfitPage : ReportPageBase
         Grid.Columns.Clear();
         // Index 1 is the per-slip view.
         bool byTransaction = _view.SelectedIndex == 1;
-        AddCol("Date", byTransaction ? "거래일" : "최근 거래일", 100, isCentered: false);
-        AddCol("Partner", "매출처", 180, isCentered: false);
+        AddCol("Date", byTransaction ? "거래일" : "최근 거래일", 100, right: false);
+        AddCol("Partner", "매출처", 180, right: false);
         AddCol("Count", byTransaction ? "품목수" : "전표수", 70);
         AddCol("Sale", "매출액", 120);
         AddCol("Cost", "매입원가", 120);

@@ -10,6 +10,40 @@ internal sealed class ScanMergeDialog : FitDialogForm
     private readonly List<AutoScanItem> _items;
     public List<AutoScanItem> Selected { get; private set; } = new();
 
+    /// <summary>합칠 후보(같은 매입처가 위로)를 체크 목록으로 — 체크한 것을 [합치기]로 돌려준다.</summary>
+    public ScanMergeDialog(List<AutoScanItem> items, string partnerName)
+    {
+        _items = items;
+        Text = "다른 건 합치기" + (partnerName.Length > 0 ? " — " + partnerName : "");
+        StartPosition = FormStartPosition.CenterParent;
+        Size = new Size(620, 440);
+        MinimumSize = new Size(480, 320);
+        Font = UiHelpers.BaseFont;
+        BackColor = UiTheme.PanelBg;
+        var head = new WinForms.Label
+        {
+            Text = "지금 표에 이어 붙일 건을 체크하세요. 저장하면 체크한 건도 함께 처리완료가 됩니다.",
+            Dock = WinForms.DockStyle.Top, Height = 36, Padding = new WinForms.Padding(12, 10, 12, 0),
+        };
+        _list = new WinForms.CheckedListBox { Dock = WinForms.DockStyle.Fill, CheckOnClick = true, IntegralHeight = false };
+        foreach (var item in items)
+        {
+            string who = item.PartnerName.Trim().Length > 0 ? item.PartnerName.Trim() : "(상호 못 읽음)";
+            _list.Items.Add($"{item.ScanDate:MM-dd} {who} · {UiHelpers.Money(item.TotalAmount)}원 · {ItemSummary(item)}");
+        }
+        var bottom = new WinForms.FlowLayoutPanel { Dock = WinForms.DockStyle.Bottom, AutoSize = true, FlowDirection = WinForms.FlowDirection.RightToLeft, Padding = new WinForms.Padding(12, 8, 12, 10) };
+        var ok = UiHelpers.PrimaryButton("합치기");
+        var cancel = UiHelpers.OutlineButton("취소");
+        ok.Click += Accept;
+        cancel.Click += Cancel;
+        bottom.Controls.Add(ok);
+        bottom.Controls.Add(cancel);
+        CancelButton = cancel;
+        Controls.Add(_list);
+        Controls.Add(head);
+        Controls.Add(bottom);
+    }
+
     /// <summary>항목 한 줄의 요약: "품목 N개 (이름1, 이름2, 이름3 외)".
     /// 파일명만으로는 어떤 영수증인지 알 수 없어 합칠 때 고르기 어려웠다.</summary>
     private static string ItemSummary(AutoScanItem item)

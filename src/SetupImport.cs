@@ -77,8 +77,8 @@ internal static class SetupReconcile
             // Otherwise it adds no balance rows, which Summary reports as no balance check.
             if (!hasTrade || !hasFunds) continue;
 
-            IReadOnlyList<LegacyTxRow> trades = isStore ? source.GetSales() : source.GetPurchases();
-            IReadOnlyList<LegacyPaymentRow> funds = isStore ? source.GetCollections() : source.GetPayments();
+            IReadOnlyList<LegacyTxRow> trades = isStore ? source.GetSales(null, null) : source.GetPurchases(null, null);
+            IReadOnlyList<LegacyPaymentRow> funds = isStore ? source.GetCollections(null, null) : source.GetPayments(null, null);
             IReadOnlyList<LegacyPartnerRow> partnerRows = isStore ? source.GetStores() : source.GetSuppliers();
 
             // 원본 거래처 코드 → 사업자번호 — 사업자번호가 다른 코드가 한 거래처로 합쳐졌는지 본다.
@@ -155,7 +155,7 @@ internal static class SetupReconcile
         // 세금계산서 — 건수·공급가+세액 합계를 바로장부에서 세서 맞춘다
         if (available.Contains(LegacyEntity.TaxInvoice))
         {
-            IReadOnlyList<LegacyTaxInvoiceRow> rows = source.GetTaxInvoices();
+            IReadOnlyList<LegacyTaxInvoiceRow> rows = source.GetTaxInvoices(null, null);
             if (rows.Count > 0)
             {
                 // Only app invoices within the source's first-to-last invoice date, by day, are

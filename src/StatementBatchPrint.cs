@@ -140,7 +140,7 @@ internal sealed class StatementBatchPrint : IDisposable
         catch (AggregateException) { }
         // Only calls that finished in time and succeeded are stored. Results arriving after the
         // deadline are never picked up.
-        foreach (var t in tasks.Where(t => t.IsCompletedSuccessfully && t.Result.Ok)) _cloud[t.Result.Id] = t.Result.V;
+        foreach (var t in tasks.Where(t => t.Status == TaskStatus.RanToCompletion && t.Result.Ok)) _cloud[t.Result.Id] = t.Result.V;
 
         // 끝나지 않은 건 QR 없이 나간다.
         var open = tasks.Count(t => !t.IsCompleted);

@@ -35,7 +35,7 @@ internal static class StatementQr
         if (System.Net.IPAddress.IsLoopback(ip))
             return true;
         if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
-            return ip.IsIPv6LinkLocal || ip.IsIPv6SiteLocal || ip.IsIPv6UniqueLocal ||
+            return ip.IsIPv6LinkLocal || ip.IsIPv6SiteLocal || (ip.GetAddressBytes()[0] & 0xFE) == 0xFC ||   // fc00::/7 고유 로컬
                 (ip.IsIPv4MappedToIPv6 && IsPrivate(ip.MapToIPv4()));
 
         // Only IPv4 reaches here, so there are four bytes. 172.16 to 172.31 is private, while
@@ -99,10 +99,7 @@ internal static class StatementQr
             // Invariant culture keeps the timestamp and number formats the same on every machine
             // locale.
             var line = string.Create(System.Globalization.CultureInfo.InvariantCulture,
-                $"{now:yyyy-MM-dd HH:mm:ss} v{AppVersion.Current} 경로={path} 결과={result} " +
-                $"걸린시간={elapsedMs}ms 시간초과={(timedOut ? "예" : "아니오")} " +
-                $"HTTP={status?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "-"} " +
-                $"오류={(kind.Length == 0 ? "-" : kind)}");
+                $"{now:yyyy-MM-dd HH:mm:ss} v{AppPaths.Version} 경로={path} 결과={result} 걸린시간={elapsedMs}ms 시간초과={(timedOut ? "예" : "아니오")} HTTP={status?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "-"} 오류={(kind.Length == 0 ? "-" : kind)}");
             var current = LogPath(now);
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(current)!);
             // The lock serializes appends from concurrent calls within this process.

@@ -324,7 +324,7 @@ internal static class StatementTemplates
     /// k 1 gives 10pt, or 9.5pt when TdMaxPt is 9.5.
     /// </summary>
     private static float TdPtFor(PortraitFonts f, float rowH, float k) =>
-        Math.Clamp(MathF.Floor(rowH / k / 1.4f * 2f + 0.001f) / 2f, MinItemPt, Math.Max(MinItemPt, f.TdMaxPt));
+        Math.Clamp((float)Math.Floor(rowH / k / 1.4f * 2f + 0.001f) / 2f, MinItemPt, Math.Max(MinItemPt, f.TdMaxPt));
 
     private static float TitleBlockHeight(PortraitFonts f) => f.AddonTopH + f.TitlePad + f.TitleH + f.TitlePad;
 

@@ -9,43 +9,43 @@ internal sealed record StatementParty(
 
 internal sealed class StatementRenderData
 {
-    public StatementParty Supplier { get; init; } = new();
-    public StatementParty Customer { get; init; } = new();
-    public DateTime IssueDate { get; init; } = DateTime.Today;
-    public DateTime PrintTime { get; init; } = DateTime.Now;
-    public List<TransactionLine> Items { get; init; } = new();
+    public StatementParty Supplier { get; set; } = new();
+    public StatementParty Customer { get; set; } = new();
+    public DateTime IssueDate { get; set; } = DateTime.Today;
+    public DateTime PrintTime { get; set; } = DateTime.Now;
+    public List<TransactionLine> Items { get; set; } = new();
 
-    public string PaidNote { get; init; } = "";
-    public bool ShowBalance { get; init; } = true;
-    public string PayMethod { get; init; } = "현금";
-    public string BankName { get; init; } = "";
-    public string AccountNumber { get; init; } = "";
-    public string AccountHolder { get; init; } = "";
+    public string PaidNote { get; set; } = "";
+    public bool ShowBalance { get; set; } = true;
+    public string PayMethod { get; set; } = "현금";
+    public string BankName { get; set; } = "";
+    public string AccountNumber { get; set; } = "";
+    public string AccountHolder { get; set; } = "";
 
-    public decimal PrevBalance { get; init; }
-    public decimal Paid { get; init; }
-    public decimal Discount { get; init; }
-    public string CustomNotes { get; init; } = "";
-    public string AddonTopLine { get; init; } = "";
-    public string DayCombinedQtyLine { get; init; } = "";
-    public Func<Graphics, Rectangle, bool>? DrawQr { get; init; }
-    public string QrLabel { get; init; } = "";
-    public string QrCaption { get; init; } = "QR 스캔 → 모바일에서 품목 확인";
+    public decimal PrevBalance { get; set; }
+    public decimal Paid { get; set; }
+    public decimal Discount { get; set; }
+    public string CustomNotes { get; set; } = "";
+    public string AddonTopLine { get; set; } = "";
+    public string DayCombinedQtyLine { get; set; } = "";
+    public Func<Graphics, Rectangle, bool>? DrawQr { get; set; }
+    public string QrLabel { get; set; } = "";
+    public string QrCaption { get; set; } = "QR 스캔 → 모바일에서 품목 확인";
 
-    public StampDraw? Stamp { get; init; }
-    public StampDraw? ThermalStamp { get; init; }
-    public ReceiverSignDraw? ReceiverSign { get; init; }
-    public string ProofCode { get; init; } = "";        // 증명코드(있을 때만)
-    public string ValidUntil { get; init; } = "";       // 유효기간(있을 때만)
+    public StampDraw? Stamp { get; set; }
+    public StampDraw? ThermalStamp { get; set; }
+    public ReceiverSignDraw? ReceiverSign { get; set; }
+    public string ProofCode { get; set; } = "";        // 증명코드(있을 때만)
+    public string ValidUntil { get; set; } = "";       // 유효기간(있을 때만)
 
     /// <summary>
     /// Totals are re-summed from Items on each access, and an empty list gives 0.
     /// </summary>
     public decimal GrandTotal => Items.Sum(x => x.Amount);
 
-    public IReadOnlyDictionary<(long, string, decimal, decimal), LineVat>? LineVats { get; init; }
+    public IReadOnlyDictionary<(long, string, decimal, decimal), LineVat>? LineVats { get; set; }
     /// 없으면(실행 취소본 등) LineVats로 돌아간다.
-    public IReadOnlyDictionary<TransactionLine, LineVat>? ItemVats { get; init; }
+    public IReadOnlyDictionary<TransactionLine, LineVat>? ItemVats { get; set; }
 
     /// <summary>
     /// When ItemVats is set, LineVats is never consulted, even for a line missing from ItemVats.

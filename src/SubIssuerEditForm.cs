@@ -267,9 +267,16 @@ internal sealed class SubIssuerEditForm : FitDialogForm
         }
     }
 
+    /// <summary>창을 그 크기로 두되 화면(작업 영역)을 넘지 않게 줄인다.</summary>
+    private void SizeToSlot(Size size)
+    {
+        var area = Screen.FromPoint(Cursor.Position).WorkingArea;
+        Size = new Size(Math.Min(size.Width, area.Width), Math.Min(size.Height, area.Height));
+    }
+
     internal IssuerProfile BuildProfile()
     {
-        var o = _origin ?? new IssuerProfile();
+        var o = _origin ?? new IssuerProfile("", "", "");
         // Only digits are kept, so a number typed with hyphens is accepted.
         var digits = TaxInvoiceRules.Digits(_bizNo.Text);
         var autoCorp = IssuerProfiles.LooksCorporation(digits);

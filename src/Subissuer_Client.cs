@@ -19,13 +19,13 @@ internal static class SubIssuerClient
 
 	public static async Task<CorpList> ListAsync(AppDb db)
 	{
-		using var doc = await PhoneLink.PostAsync(db, "/pb/corps", new { }, timeout: 15);
+		using var doc = await PhoneLink.PostAsync(db, "/pb/corps", new { }, timeoutSec: 15);
 		return ParseList(doc.RootElement);
 	}
 
 	public static async Task<AddResult> AddAsync(AppDb db, IssuerProfile p)
 	{
-		using var doc = await PhoneLink.PostAsync(db, "/pb/corps/add", AddBody(p), timeout: 20);
+		using var doc = await PhoneLink.PostAsync(db, "/pb/corps/add", AddBody(p), timeoutSec: 20);
 		var r = doc.RootElement;
 		return new AddResult(
 			r.TryGetProperty("ok", out var o) && o.ValueKind == JsonValueKind.True,
@@ -35,7 +35,7 @@ internal static class SubIssuerClient
 	public static async Task<CorpList> RemoveAsync(AppDb db, string corp)
 	{
 		using var doc = await PhoneLink.PostAsync(db, "/pb/corps/remove",
-			new { corp = TaxInvoiceRules.Digits(corp) }, timeout: 20);
+			new { corp = TaxInvoiceRules.Digits(corp) }, timeoutSec: 20);
 		return ParseList(doc.RootElement);
 	}
 

@@ -13,6 +13,11 @@ internal sealed class TaxInvoicePage : UserControl
     private readonly DataGridView _grid = UiHelpers.Grid("TaxInvoice");
     private readonly Label _detail = new StandardIconLabel { Dock = DockStyle.Fill, AutoSize = false, Padding = new Padding(8, 6, 8, 6), BackColor = Color.White };
     private readonly Label _summary = new StandardIconLabel { Dock = DockStyle.Bottom, Height = 26, Font = UiHelpers.SummaryFont };
+    private readonly DataGridView _partners = UiHelpers.Grid("TaxInvoicePartners");
+    private readonly TextBox _partnerFind = new() { Dock = DockStyle.Top, PlaceholderText = "거래처 찾기(이름·초성·번호)" };
+    private readonly CheckBox _bothSides = new() { Dock = DockStyle.Top, Text = "매출·매입 모두", AutoSize = true };
+    private List<TaxPartnerIndex.Entry> _entries = new();
+    private string _partnerKey = "";
     private List<TaxInvoiceRecord> _rows = new();
     private Func<TaxInvoiceRecord, Partner?> _cards = _ => null;
 
@@ -87,7 +92,26 @@ internal sealed class TaxInvoicePage : UserControl
         GridLayoutKit.Apply(_grid, "TaxInvoice", required: new[] { "Date", "Partner", "Total" }, detail: new[] { "Approval", "Memo" });
         _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Edit(Current); };
         _grid.SelectionChanged += (_, _) => ShowDetail();
-        layout.Controls.Add(_grid, 0, 2);
+        // 왼쪽: 거래처별 보기 — 고르면 그 거래처 문서만, 다시 누르면 풀린다.
+        foreach (var (k, t) in new[] { ("Name", "거래처"), ("Count", "매출/매입"), ("Mark", "") }) _partners.Columns.Add(k, t);
+        _partners.ReadOnly = true;
+        _partners.MultiSelect = false;
+        _partners.Dock = DockStyle.Fill;
+        _partners.CellClick += (_, e) =>
+        {
+            if (e.RowIndex < 0 || _partners.Rows[e.RowIndex].Tag is not TaxPartnerIndex.Entry en) return;
+            _partnerKey = _partnerKey == en.Key ? "" : en.Key;
+            LoadRows();
+        };
+        _partnerFind.TextChanged += (_, _) => FillPartners();
+        _bothSides.CheckedChanged += (_, _) => { if (_partnerKey.Length > 0) LoadRows(); };
+        var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 260, FixedPanel = FixedPanel.Panel1 };
+        split.Panel1.Controls.Add(_partners);
+        split.Panel1.Controls.Add(_bothSides);
+        split.Panel1.Controls.Add(_partnerFind);
+        _grid.Dock = DockStyle.Fill;
+        split.Panel2.Controls.Add(_grid);
+        layout.Controls.Add(split, 0, 2);
         layout.Controls.Add(_detail, 0, 3);
         layout.Controls.Add(_summary, 0, 4);
 
@@ -103,10 +127,16 @@ internal sealed class TaxInvoicePage : UserControl
     internal void LoadRows()
     {
         _cards = TaxInvoiceCopyRules.CardFinder(_db);
-        var pick = new TaxInvoiceNav.Pick(Sales, Views[Math.Max(0, _view.SelectedIndex)].View);
+        var period = _db.GetTaxInvoices(_period.From, _period.To);
+        _entries = TaxPartnerIndex.Build(period, _db.GetPartners(null, ""), _cards,
+            biz => TaxPartnerIndex.MarkFromSaved(_db.GetSetting("bizcheck." + biz, "")), false);
+        FillPartners();
+        var pick = _partnerKey.Length > 0
+            ? new TaxInvoiceNav.Pick(Sales, _bothSides.Checked ? TaxInvoiceNav.ViewPartnerAll : TaxInvoiceNav.ViewPartner, _partnerKey)
+            : new TaxInvoiceNav.Pick(Sales, Views[Math.Max(0, _view.SelectedIndex)].View);
         var q = _search.Text.Trim();
         var digits = TaxInvoiceRules.Digits(q);
-        _rows = _db.GetTaxInvoices(_period.From, _period.To)
+        _rows = period
             .Where(r => TaxInvoiceNav.Matches(r, pick))
             .Where(r => q.Length == 0 || r.PartnerName.Contains(q, StringComparison.CurrentCultureIgnoreCase)
                         || digits.Length >= 3 && TaxInvoiceRules.Digits(r.BusinessNumber).Contains(digits, StringComparison.Ordinal))
@@ -129,6 +159,19 @@ internal sealed class TaxInvoicePage : UserControl
             + $" · 합계 {UiHelpers.Money(live.Sum(r => r.SupplyAmount + r.TaxAmount))}원"
             + (_rows.Count(TaxInvoiceNav.NeedsNtsCheck) is var n && n > 0 ? $"   · 국세청 전송 확인 필요 {n}건" : "");
         ShowDetail();
+    }
+
+    private void FillPartners()
+    {
+        _partners.Rows.Clear();
+        foreach (var e in _entries.Where(e => TaxPartnerIndex.Matches(e, _partnerFind.Text)))
+        {
+            int i = _partners.Rows.Add(e.Name, $"{e.Sales}/{e.Purchase}", e.Mark);
+            _partners.Rows[i].Tag = e;
+            _partners.Rows[i].Cells["Name"].ToolTipText = (e.BizNo.Length > 0 ? e.BizNo + "\n" : "") + e.Detail;
+            if (e.Key == _partnerKey) _partners.Rows[i].DefaultCellStyle.BackColor = UiTheme.AccentTint;
+            if (e.Mark.Length > 0) _partners.Rows[i].Cells["Mark"].Style.ForeColor = UiTheme.DangerDark;
+        }
     }
 
     private TaxInvoiceRecord? Current => _grid.CurrentRow?.Tag as TaxInvoiceRecord;

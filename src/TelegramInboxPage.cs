@@ -511,13 +511,13 @@ sealed class TelegramInboxPage : UserControl, IPageActivated
         }
         // The status changes only from 대기, so reopening an order does not overwrite a later
         // status.
-        if (order.Value.Status == "대기") _db.UpdateCustomerOrderStatus(order.Value.Id, "매출입력으로 보냄");
+        if (order.Value.status == "대기") _db.UpdateCustomerOrderStatus(order.Value.id, "매출입력으로 보냄");
         // Clearing the scan handoff makes the sale page use this order's text and not a scan left
         // from an earlier item.
         AiInboxHandoff.PendingSale = null;
-        AiInboxHandoff.PendingSaleText = order.Value.Body;
-        AiInboxHandoff.PendingSaleStoreId = order.Value.StoreId;
-        AiInboxHandoff.PendingSaleDate = order.Value.SaleDate;
+        AiInboxHandoff.PendingSaleText = order.Value.rawText;
+        AiInboxHandoff.PendingSaleStoreId = order.Value.storeId;
+        AiInboxHandoff.PendingSaleDate = order.Value.orderDate;
         _openPage?.Invoke("order_input");
         return true;
     }

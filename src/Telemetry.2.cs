@@ -41,7 +41,7 @@ internal static class Telemetry
                 screen = "1400x900",
                 url = "/" + pageKey,
                 referrer = "",
-                title = "v" + AppVersion.Current
+                title = "v" + AppPaths.Version
             }
         });
         // Not awaited, so page changes never wait on the network.
@@ -55,7 +55,7 @@ internal static class Telemetry
         {
             using var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
             using var request = new HttpRequestMessage(HttpMethod.Post, _endpoint) { Content = content };
-            request.Headers.TryAddWithoutValidation("User-Agent", "BaroJangbu/" + AppVersion.Current + " (Windows)");
+            request.Headers.TryAddWithoutValidation("User-Agent", "BaroJangbu/" + AppPaths.Version + " (Windows)");
             using var resp = await Http.SendAsync(request);
             _ = resp.StatusCode;
         }

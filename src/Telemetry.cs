@@ -85,7 +85,7 @@ namespace JalvaTec
                     screen = "1400x900",
                     url = "/" + pageKey,
                     referrer = "",
-                    title = "v" + AppVersion.Version
+                    title = "v" + AppPaths.Version
                 }
             });
 
@@ -104,7 +104,7 @@ namespace JalvaTec
 
                 // 모두 "QuaneLin/버전 (OS)" 로 통일한다.
                 request.Headers.TryAddWithoutValidation(
-                    "User-Agent", "QuaneLin/" + AppVersion.Version + " (Windows)");
+                    "User-Agent", "QuaneLin/" + AppPaths.Version + " (Windows)");
 
                 using HttpResponseMessage _ = await Http.SendAsync(request);
             }

@@ -28,7 +28,7 @@ internal sealed record TransactionLine(
     decimal Quantity,
     decimal UnitPrice,
     decimal Amount,
-    string Memo,
+    string Memo = "",
     string Grade = "",
     long CommissionVendorId = 0,
     decimal CommissionRate = 0m,

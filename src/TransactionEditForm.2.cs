@@ -258,7 +258,7 @@ internal sealed partial class TransactionEditForm : FitDialogForm
         // A cell that is not displayed gives an empty rectangle, so the position is clamped to
         // zero.
         var cell = _items.GetCellDisplayRectangle(_items.Columns["Commission"].Index, rowIndex, true);
-        try { UiHelpers.ShowMenuSmart(menu, _items, new(Math.Max(0, cell.Left), Math.Max(0, cell.Bottom))); }
+        try { UiHelpers.ShowMenuSmart(menu, _items, new Point(Math.Max(0, cell.Left), Math.Max(0, cell.Bottom))); }
         catch (ObjectDisposedException) { }
         catch (InvalidOperationException) { }
     }

@@ -67,7 +67,7 @@ internal sealed partial class TransactionEditForm : FitDialogForm
         using var dialog = new PaymentQuickDialog(
             _kind, p.Name, combined, baseBalance, payExi,
             editedId != 0 ? SlipPayments.DiscountPayment(_db, editedId) : null,
-            mergePending: true, mixField: mixField);
+            discountEnabled: true, startAmount: mixField);
         if (ShowPaymentDialog(dialog) != DialogResult.OK) return;
 
         // The chosen append target holds only while Save runs, so Save follows the decision made
@@ -137,7 +137,7 @@ internal sealed partial class TransactionEditForm : FitDialogForm
         if (pid > 0 && byId.TryGetValue(pid, out var prod) && prod.IsTaxable)
         {
             // Line amounts are VAT-inclusive, and the split rounds half up.
-            decimal vat = TaxInvoiceRules.Split(amount, vatIncluded: true, roundHalfUp: true).vat;
+            decimal vat = TaxInvoiceRules.Split(amount, taxable: true, includesVat: true).Tax;
             return ("과세", vat, false);
         }
         // A row with no product and no name shows a blank, muted cell with zero VAT.

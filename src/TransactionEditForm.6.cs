@@ -475,7 +475,7 @@ internal sealed partial class TransactionEditForm : FitDialogForm
             var src = _date.Value.Date;
             // The draft's date is taken as the original only when it needs no confirmation against
             // today, so saving it unchanged won't ask again.
-            if (!EntryDateGuard.NeedsConfirm(src, today))
+            if (!EntryDateGuard.NeedsConfirm(src, today, null))
                 _originalDate = src;
         }
     }

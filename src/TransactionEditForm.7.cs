@@ -31,7 +31,7 @@ internal sealed partial class TransactionEditForm : FitDialogForm {
             + "\n아래에서 바뀐 곳을 보고 [✔ 수정한 명세서대로 바꾸기]를 누른 뒤 [저장]하세요. 누르기 전에는 아무것도 바뀌지 않습니다.";
         // This assumes the banner's first child is the FlowLayoutPanel that holds the message.
         var body = (FlowLayoutPanel)MakeTradeBanner(Color.FromArgb(255, 251, 235), UiTheme.WarningDark, message).Controls[0];
-        var changed = plan.Rows.Where(r => r.Change != TradeLink.RevisionChange.Unchanged).ToList();
+        var changed = plan.Rows.Where(r => r.Change != TradeLink.RevisionChange.Same).ToList();
         // The height fits between 1 and 6 rows, and more rows scroll. For example, 10 changes give
         // 30 + 26 × 6 = 186 pixels.
         var diff = new DataGridView {
@@ -88,7 +88,7 @@ internal sealed partial class TransactionEditForm : FitDialogForm {
             // Added lines have no saved row, and an index may fall outside the grid. Those, like
             // unchanged rows, get no marking. Removed rows are struck through in place rather than
             // deleted until the user applies.
-            if (r.SavedIndex < 0 || r.SavedIndex >= _items.Rows.Count || r.Change == TradeLink.RevisionChange.Unchanged) continue;
+            if (r.SavedIndex < 0 || r.SavedIndex >= _items.Rows.Count || r.Change == TradeLink.RevisionChange.Same) continue;
             var row = _items.Rows[r.SavedIndex];
             if (r.Change == TradeLink.RevisionChange.Removed) {
                 row.DefaultCellStyle.BackColor = RevisionRemovedBack;

@@ -42,6 +42,19 @@ internal static class UiTheme
     public static readonly Color BackgroundDeep = Color.FromArgb(241, 245, 249);   // 명단 화면처럼 한 겹 깊은 바탕
     public static readonly Color SidebarBg = Color.FromArgb(241, 245, 249);
     public static readonly Color FrameLine = Border;
+    /// <summary>설정 묶음(섹션) 머리의 테두리.</summary>
+    public static readonly Color SectionBorder = BorderLight;
+
+    /// <summary>이미 만든 단추에 바로장부 단추 모양을 입힌다(accent 면 강조색).</summary>
+    public static void StyleButton(ButtonBase b, bool accent = false)
+    {
+        b.FlatStyle = FlatStyle.Flat;
+        b.UseVisualStyleBackColor = false;
+        b.BackColor = accent ? Accent : Color.White;
+        b.ForeColor = accent ? Color.White : TextStrong;
+        b.FlatAppearance.BorderColor = accent ? AccentDark : BorderLight;
+        b.Cursor = Cursors.Hand;
+    }
 
     public static ThemePreset Current { get; private set; } = Presets[0];
     public static Color Accent => Current.Accent;

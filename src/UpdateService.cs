@@ -19,7 +19,7 @@ static class UpdateService
         var http = new HttpClient { Timeout = timeout };
         try
         {
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("JalvaTec/" + AppVersion.Current);
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("JalvaTec/" + AppPaths.Version);
         }
         catch (FormatException)
         {
@@ -90,15 +90,15 @@ static class UpdateService
         {
             LatestInfo? info = await FetchLatestAsync(CandidateUrls(db, url)).ConfigureAwait(false);
             if (info is null) throw new InvalidOperationException("latest.json 을 받지 못했습니다.");
-            if (!IsNewer(info.Version, AppVersion.Current))
+            if (!IsNewer(info.Version, AppPaths.Version))
             {
-                if (!silentWhenUpToDate) TryUi(owner, () => MessageBox.Show(owner, $"최신 버전입니다.\n현재 버전: {AppVersion.Current}", "업데이트"));
+                if (!silentWhenUpToDate) TryUi(owner, () => MessageBox.Show(owner, $"최신 버전입니다.\n현재 버전: {AppPaths.Version}", "업데이트"));
                 return;
             }
             if (owner == null || owner.IsDisposed) return;
             TryUi(owner, () =>
             {
-                string msg = $"새 버전이 있습니다.\r\n\r\n현재 버전: {AppVersion.Current}\r\n최신 버전: {info.Version}";
+                string msg = $"새 버전이 있습니다.\r\n\r\n현재 버전: {AppPaths.Version}\r\n최신 버전: {info.Version}";
                 if (!string.IsNullOrWhiteSpace(info.Notes)) msg += "\r\n\r\n[변경 사항]\r\n" + info.Notes;
                 if (IsDevBuild)
                     msg += "\r\n\r\n※ 현재 실행 중인 창은 개발용 빌드([개발용 장부])입니다.\r\n업데이트 설치는 정식 설치본(Programs\\바로장부)에만 적용되므로, 개발용 바로가기는 최신 빌드 폴더(net10.0-windows)를 가리키는지 확인해 주세요.";
@@ -147,7 +147,7 @@ static class UpdateService
             string url = ResolveUrl(db);
             if (url.Length == 0) return null;
             LatestInfo? info = await FetchLatestAsync(CandidateUrls(db, url)).ConfigureAwait(false);
-            if (info is null || !IsNewer(info.Version, AppVersion.Current)) return null;
+            if (info is null || !IsNewer(info.Version, AppPaths.Version)) return null;
             string dest = Path.Combine(Path.GetTempPath(), "barojangbu-setup-" + info.Version + ".exe");
             DownloadResult r = await DownloadVerifiedAsync(DownloadHttp, info, dest, (_, _) => { }, _ => { }, StallSeconds, CancellationToken.None).ConfigureAwait(false);
             return r.Ok ? (dest, info.Version) : null;

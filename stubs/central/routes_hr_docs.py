@@ -5,7 +5,15 @@ POST /pt/payroll-tables  {"years": [...]}  ->  the payroll reference tables Payr
   simplified monthly income-tax table (간이세액표), which this stand-in computes from the income-tax
   rules (earned-income deduction, personal and pension deductions, the simplified special deduction,
   progressive rates and the earned-income tax credit), one row per wage bracket and 1..11 dependants.
+
+Sign links (SignLink): the PC posts a document sealed with a key only the link holder knows; the
+phone page reads it, signs, and posts the sealed signature back; the PC pulls it and clears it.
+  POST /sg/pc/create {id, doc, days}   POST /sg/pc/pull {ids}   POST /sg/pc/done {id}
+  GET  /sg/doc?id=ID  (phone: the sealed document; marks it opened)
+  POST /sg/sign {id, sig}  (phone: the sealed signature)
+POST /pt/legal-ack {version, agreed_at}: records a terms agreement.
 """
+import time
 
 # Published yearly rates (percent) and pension bounds (won); H2 bounds apply from July.
 INSURANCE = {
@@ -93,4 +101,82 @@ def payroll_tables(req):
                  "tax": [{"effective": TAX_EFFECTIVE, "rows": _TAX}], "notices": []}
 
 
-ROUTES = {("POST", "/pt/payroll-tables"): payroll_tables}
+def _links():
+    """The live links; callers hold LOCK."""
+    links = STATE.setdefault("sign_links", {})
+    now = time.time()
+    for k in [k for k, v in links.items() if v["expires"] < now]:
+        del links[k]
+    return links
+
+
+def sg_create(req):
+    b = req.json()
+    if not isinstance(b.get("id"), str) or not isinstance(b.get("doc"), str) or not b["doc"]:
+        return 400, {"ok": False, "error": "bad_request"}
+    days = b.get("days") if isinstance(b.get("days"), int) else 7
+    with LOCK:
+        _links()[b["id"]] = {"doc": b["doc"], "state": "wait", "sig": None, "expires": time.time() + days * 86400}
+    return 200, {"ok": True}
+
+
+def sg_pull(req):
+    ids = [i for i in (req.json().get("ids") or []) if isinstance(i, str)]
+    items = []
+    with LOCK:
+        links = _links()
+        for i in ids:
+            link = links.get(i)
+            if link is None:
+                items.append({"id": i, "state": "gone"})
+            elif link["state"] == "signed":
+                items.append({"id": i, "state": "signed", "sig": link["sig"]})
+            else:
+                items.append({"id": i, "state": link["state"]})
+    return 200, {"ok": True, "items": items}
+
+
+def sg_done(req):
+    with LOCK:
+        _links().pop(req.json().get("id"), None)
+    return 200, {"ok": True}
+
+
+def sg_doc(req):
+    with LOCK:
+        link = _links().get(req.query.get("id", ""))
+        if link is None:
+            return 404, {"ok": False, "error": "gone"}
+        if link["state"] == "wait":
+            link["state"] = "opened"
+        return 200, {"ok": True, "doc": link["doc"]}
+
+
+def sg_sign(req):
+    b = req.json()
+    with LOCK:
+        link = _links().get(b.get("id"))
+        if link is None:
+            return 404, {"ok": False, "error": "gone"}
+        if not isinstance(b.get("sig"), str) or not b["sig"]:
+            return 400, {"ok": False, "error": "bad_sign"}
+        link["state"], link["sig"] = "signed", b["sig"]
+    return 200, {"ok": True}
+
+
+def legal_ack(req):
+    b = req.json()
+    with LOCK:
+        STATE.setdefault("legal_acks", []).append({"version": b.get("version", ""), "agreed_at": b.get("agreed_at", "")})
+    return 200, {"ok": True}
+
+
+ROUTES = {
+    ("POST", "/pt/payroll-tables"): payroll_tables,
+    ("POST", "/sg/pc/create"): sg_create,
+    ("POST", "/sg/pc/pull"): sg_pull,
+    ("POST", "/sg/pc/done"): sg_done,
+    ("GET", "/sg/doc"): sg_doc,
+    ("POST", "/sg/sign"): sg_sign,
+    ("POST", "/pt/legal-ack"): legal_ack,
+}

@@ -1,4 +1,5 @@
-"""Routes of part tax_money on the central stand-in: the tax-invoice service (Popbill) behind /pb/*.
+"""Routes of part tax_money on the central stand-in: the tax-invoice service (Popbill) behind /pb/*,
+and the receipt network (statements between a supplier and its buyers) behind /receipt/*.
 
 Not Popbill and not the vendor's server: a small local replacement that issues and answers for real,
 in memory. Each install (header X-Install-Id) and business (body "corp", "" for the main business)
@@ -239,3 +240,141 @@ ROUTES = {
     ("POST", "/pb/cancel"): _cancel,
     ("POST", "/pb/_test/plan"): _test_plan,
 }
+
+
+# ---- The receipt network (거래 연결) behind /receipt/*: a supplier's PC (/receipt/pc, by install)
+# invites buyers, sends statements and sees their inspection; a buyer's receiving box (/receipt/join
+# gives it a token, then /receipt/receiver with X-Receipt-Token) lists what was sent to it, proposes
+# the received quantities and reports the purchase as applied. State lives in memory.
+
+import secrets
+import time
+
+
+def _rn():
+    return STATE.setdefault("receipt", {"connections": {}, "documents": {}, "notices": [], "tokens": {}, "seq": 0})
+
+
+def _rn_id(prefix):
+    _rn()["seq"] += 1
+    return f"{prefix}{_rn()['seq']}"
+
+
+def _rn_list(conns, docs, notices):
+    return 200, {"connections": conns, "documents": docs, "notices": notices, "more": False, "cursor": None}
+
+
+def _receipt_pc(req):
+    body = req.json()
+    action = body.get("action")
+    me = _install(req)
+    with LOCK:
+        rn = _rn()
+        mine = {k: c for k, c in rn["connections"].items() if c["supplier"] == me}
+        if action == "list":
+            docs = [d for d in rn["documents"].values() if d["connection_id"] in mine]
+            return _rn_list(list(mine.values()), docs, [n for n in rn["notices"] if n["supplier"] == me])
+        if action == "invite":
+            cid = _rn_id("c")
+            conn = {"id": cid, "supplier": me, "name": str(body.get("name") or ""), "biz": str(body.get("biz") or ""),
+                    "display_name": str(body.get("name") or ""), "state": "invited", "code": secrets.token_hex(4),
+                    "notices": False, "promotions": False}
+            rn["connections"][cid] = conn
+            return 200, {"ok": True, "connection": conn, "code": conn["code"]}
+        conn = mine.get(str(body.get("id") or body.get("connection") or ""))
+        if action in ("connect", "disconnect"):
+            if conn is None:
+                return 404, {"detail": "연결을 찾지 못했습니다."}
+            conn["state"] = "active" if action == "connect" else "blocked"
+            return 200, {"ok": True, "connection": conn}
+        if action == "send":
+            if conn is None or conn["state"] != "active":
+                return 409, {"detail": "연결된 거래처에만 보낼 수 있습니다."}
+            source = str(body.get("source") or "")
+            for d in rn["documents"].values():
+                if d["connection_id"] == conn["id"] and d["source_key"] == source and d["state"] not in ("complete", "superseded"):
+                    d["state"] = "superseded"
+            did = _rn_id("d")
+            payload = body.get("payload") or {}
+            rn["documents"][did] = {"id": did, "connection_id": conn["id"], "source_key": source,
+                                   "revision": body.get("revision"), "state": "sent", "payload": payload,
+                                   "buyer_name": conn["name"], "buyer_biz": conn["biz"], "updated": int(time.time())}
+            return 200, {"ok": True, "id": did}
+        doc = rn["documents"].get(str(body.get("id") or ""))
+        if action == "decide":
+            if doc is None or doc["connection_id"] not in mine or doc["state"] != "proposed":
+                return 409, {"detail": "승인할 검수 요청이 없습니다."}
+            doc["state"] = "approved" if body.get("decision") == "approve" else "rejected"
+            doc["decision"] = {"approver": body.get("approver"), "note": body.get("note")}
+            doc["updated"] = int(time.time())
+            return 200, {"ok": True}
+        if action == "applied":
+            if doc is None or doc["connection_id"] not in mine or doc["state"] != "approved":
+                return 409, {"detail": "매출에 반영할 승인 명세서가 없습니다."}
+            doc["state"] = "sender_applied"
+            doc["updated"] = int(time.time())
+            return 200, {"ok": True}
+        if action == "notify":
+            ids = [i for i in body.get("connections") or [] if i in mine]
+            rn["notices"].append({"id": _rn_id("n"), "supplier": me, "connections": ids, "kind": body.get("kind"),
+                                  "title": body.get("title"), "body": body.get("body"), "sent": int(time.time())})
+            return 200, {"ok": True, "sent": len(ids)}
+    return 400, {"detail": "알 수 없는 요청입니다."}
+
+
+def _receipt_join(req):
+    body = req.json()
+    with LOCK:
+        rn = _rn()
+        conn = next((c for c in rn["connections"].values() if c["code"] == str(body.get("code") or "")), None)
+        if conn is None:
+            return 404, {"detail": "초대 코드를 찾지 못했습니다."}
+        token = secrets.token_hex(16)
+        rn["tokens"][token] = conn["id"]
+        conn["state"] = "pending"
+        conn["display_name"] = str(body.get("name") or conn["display_name"])
+        return 200, {"ok": True, "token": token, "connection": conn}
+
+
+def _receipt_receiver(req):
+    body = req.json()
+    with LOCK:
+        rn = _rn()
+        cid = rn["tokens"].get(req.headers.get("X-Receipt-Token") or "")
+        if cid is None:
+            return 401, {"detail": "수신함을 먼저 등록해 주세요."}
+        conn = rn["connections"][cid]
+        docs = [d for d in rn["documents"].values() if d["connection_id"] == cid]
+        action = body.get("action")
+        if action == "list":
+            notices = [n for n in rn["notices"] if cid in n["connections"]
+                       and conn.get("promotions" if n["kind"] == "promotion" else "notices")]
+            return _rn_list([conn], docs, notices)
+        if action == "preferences":
+            conn["notices"], conn["promotions"] = bool(body.get("notices")), bool(body.get("promotions"))
+            return 200, {"ok": True}
+        doc = rn["documents"].get(str(body.get("id") or ""))
+        if doc is None or doc["connection_id"] != cid:
+            return 404, {"detail": "명세서를 찾지 못했습니다."}
+        if action == "propose" and doc["state"] in ("sent", "rejected"):
+            lines = (doc["payload"] or {}).get("lines") or []
+            qty = body.get("quantities") or []
+            doc["proposal"] = {"lines": [dict(l, qty=q, amount=round(float(q) * float(l.get("price") or 0)))
+                                         for l, q in zip(lines, qty)],
+                               "date": (doc["payload"] or {}).get("date"), "supplier": (doc["payload"] or {}).get("supplier"),
+                               "checker": body.get("checker"), "reason": body.get("reason")}
+            doc["state"] = "proposed"
+            doc["updated"] = int(time.time())
+            return 200, {"ok": True}
+        if action == "applied" and doc["state"] == "sender_applied":
+            doc["state"] = "complete"
+            doc["updated"] = int(time.time())
+            return 200, {"ok": True}
+    return 409, {"detail": "지금 할 수 없는 요청입니다."}
+
+
+ROUTES.update({
+    ("POST", "/receipt/pc"): _receipt_pc,
+    ("POST", "/receipt/join"): _receipt_join,
+    ("POST", "/receipt/receiver"): _receipt_receiver,
+})
