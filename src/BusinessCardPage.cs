@@ -165,4 +165,5 @@ internal sealed class BusinessCardPage : UserControl, IPageActivated
 
     internal int RowCountForTest => _grid.Rows.Count;
     internal void SearchForTest(string text) => _search.Text = text;
+    internal void SelectForTest(int row) => _grid.CurrentCell = _grid.Rows[row].Cells["Company"];
 }

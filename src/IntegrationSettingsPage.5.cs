@@ -164,7 +164,7 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
         if (decimal.TryParse(_db.GetSetting("ai.monthly_call_limit", "3000"), out var monthly) && monthly >= 0 && monthly <= _aiMonthlyLimit.Maximum)
             _aiMonthlyLimit.Value = monthly;
         var (usedDaily, usedMonthly) = _db.GetAiBudgetUnits();
-        var (calls, monthCalls) = _db.GetAiCallCounts();
+        var (calls, monthCalls) = _db.GetAiCallCounts(false);
         _aiUsage.Text = $"한도 사용: 오늘 {usedDaily:0.##}회분 · 이번 달 {usedMonthly:0.##}회분  (모의 포함 실제 호출: 오늘 {calls} · 월 {monthCalls})" +
             (AiUsagePolicy.IsTrial(_db)
                 ? $"\n무료 체험 중 — 적용 한도: 하루 {AiUsagePolicy.Limits(_db).Item1}회분 · 월 {AiUsagePolicy.Limits(_db).Item2}회분(설정의 1/3)"

@@ -230,6 +230,7 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
                 ShowPage(page);
                 description.Focus();
             };
+            button.Visible = !_hiddenSections.Contains(page.Text);
             nav.Controls.Add(button);
             }
         }
@@ -305,7 +306,7 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
         {
             string query = search.Text.Trim().ToLowerInvariant();
             foreach (var entry in entries)
-                entry.Button.Visible = FilterMatches(query, entry.Page.Text, entry.Section);
+                entry.Button.Visible = !_hiddenSections.Contains(entry.Page.Text) && FilterMatches(query, entry.Page.Text, entry.Section);
             foreach (var (name, header) in groups)
                 header.Visible = entries.Any(e => e.Section.Group == name && e.Button.Visible);
             // When the shown section is filtered out, the view jumps to the first match. When

@@ -177,7 +177,7 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
         // This works only while the items are listed in PetMode order, Off, Simple, Full, matching
         // index 0, 1 and 2.
         mode.SelectedIndex = (int)PetSettings.Mode;
-        mode.SelectedIndexChanged += (_, _) => PetSettings.Mode = (PetMode)mode.SelectedIndex; // 선택 즉시 저장·적용
+        mode.SelectedIndexChanged += (_, _) => PetSettings.SetMode((PetMode)mode.SelectedIndex, "설정 화면"); // 선택 즉시 저장·적용
         AddRow(panel, row, "수달", mode);
         var help = _petSummary = HelpLabel(PetHelpText());
         panel.Controls.Add(help, 0, row + 1);

@@ -6,67 +6,69 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
 {
     // 백업 탭
     private const string BackupAutoCaption = "자동 백업 (하루 1회 · 켜 둔 동안 1시간마다 확인)";
-    private readonly CheckBox _backupAuto;
-    private readonly NumericUpDown _backupRetention;
-    private readonly ListBox _backupList;
+    private readonly CheckBox _backupAuto = new() { AutoSize = true, Text = BackupAutoCaption };
+    private readonly NumericUpDown _backupRetention = new() { Minimum = 1, Maximum = 365, Value = 30, Width = 70 };
+    private readonly ListBox _backupList = new() { Dock = DockStyle.Fill, IntegralHeight = false };
     private List<BackupEntry> _backups = new();
     // 외부 백업 — USB·NAS·클라우드 동기화 폴더
-    private readonly TextBox _backupExternalDir;
-    private readonly NumericUpDown _backupExternalRetention;
-    private readonly CheckBox _backupExternalReceipts;
-    private readonly Label _backupLocationNote;
-    private readonly Label _backupStatus;
+    private readonly TextBox _backupExternalDir = new() { Width = 320, ReadOnly = true };
+    private readonly NumericUpDown _backupExternalRetention = new() { Minimum = 1, Maximum = 3650, Value = 90, Width = 70 };
+    private readonly CheckBox _backupExternalReceipts = new() { AutoSize = true, Text = "영수증 사진·세금계산서 사유서도 외부 위치에 복사" };
+    private readonly Label _backupLocationNote = new StandardIconLabel { AutoSize = true, MaximumSize = new Size(640, 0), ForeColor = UiTheme.TextSecondary };
+    private readonly Label _backupStatus = new StandardIconLabel { AutoSize = true, MaximumSize = new Size(640, 0), ForeColor = UiTheme.TextSecondary };
 
     // 회사 정보 탭
-    private readonly TextBox _companyZipCode;
-    private readonly TextBox _companyAddressDetail;
+    private readonly TextBox _companyZipCode = new() { Width = 120, MaxLength = 5 };
+    private readonly TextBox _companyAddressDetail = new() { Width = 320 };
     private readonly List<(TextBox Input, Label Message, Func<string, string> Validate)> _companyContactChecks = [];
     private Dictionary<string, string> _companySnapshot = [];
 
     private readonly AppDb _db;
-    private readonly TextBox _geminiKey;
-    private readonly ComboBox _ocrEngine;
-    private readonly TextBox _openAiKey;
-    private readonly ComboBox _aiProvider;
-    private readonly NumericUpDown _aiDailyLimit;
-    private readonly NumericUpDown _aiMonthlyLimit;
-    private readonly Label _aiUsage;
-    private readonly TextBox _telegramToken;
-    private readonly CheckBox _telegramShowToken;
-    private readonly Label _telegramStatus;
-    private readonly TextBox _telegramChatId;
-    private readonly Label _telegramChatStatus;
-    private readonly CheckBox _telegramEnabled;
-    private readonly Label _telegramRunState;
-    private readonly NumericUpDown _apiPort;
-    private readonly CheckBox _apiEnabled;
-    private readonly TextBox _ntsKey;                    // 국세청 사업자등록 상태조회 키
-    private readonly Label _serverState;
-    private readonly TextBox _updateUrl;
-    private readonly ComboBox _theme;
-    private readonly Panel _themePreview;
-    private readonly TextBox _companyName, _companyBizNo, _companyRep, _companyPhone, _companyFax,
-        _companyEmail, _companyEmail2, _companyAddress, _companyBizType, _companyBizCategory,
-        _companyBankName, _companyAccountNo, _companyAccountHolder, _companyNotes;
-    private readonly TextBox _webOwnerPin;
+    private readonly TextBox _geminiKey = new() { Width = 360, UseSystemPasswordChar = true };
+    private readonly ComboBox _ocrEngine = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
+    private readonly TextBox _openAiKey = new() { Width = 360, UseSystemPasswordChar = true };
+    private readonly ComboBox _aiProvider = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
+    private readonly NumericUpDown _aiDailyLimit = new() { Minimum = 0, Maximum = 100000, Value = 200, Width = 90 };
+    private readonly NumericUpDown _aiMonthlyLimit = new() { Minimum = 0, Maximum = 1000000, Value = 3000, Width = 90 };
+    private readonly Label _aiUsage = new StandardIconLabel { AutoSize = true, MaximumSize = new Size(640, 0), ForeColor = UiTheme.TextSecondary };
+    private readonly TextBox _telegramToken = new() { Width = 360, UseSystemPasswordChar = true };
+    private readonly CheckBox _telegramShowToken = new() { AutoSize = true, Text = "보기" };
+    private readonly Label _telegramStatus = new StandardIconLabel { AutoSize = true, MaximumSize = new Size(640, 0), ForeColor = UiTheme.TextSecondary };
+    private readonly TextBox _telegramChatId = new() { Width = 200 };
+    private readonly Label _telegramChatStatus = new StandardIconLabel { AutoSize = true, MaximumSize = new Size(640, 0), ForeColor = UiTheme.TextSecondary };
+    private readonly CheckBox _telegramEnabled = new() { AutoSize = true, Text = "텔레그램 봇으로 사진·문서 받기" };
+    private readonly Label _telegramRunState = new StandardIconLabel { AutoSize = true, MaximumSize = new Size(640, 0), ForeColor = UiTheme.TextSecondary };
+    private readonly NumericUpDown _apiPort = new() { Minimum = 1, Maximum = 65535, Value = 8077, Width = 90 };
+    private readonly CheckBox _apiEnabled = new() { AutoSize = true, Text = "폰에서 이 PC 장부 보기(웹 공유) 켜기" };
+    private readonly TextBox _ntsKey = new() { Width = 360, UseSystemPasswordChar = true };                    // 국세청 사업자등록 상태조회 키
+    private readonly Label _serverState = new StandardIconLabel { AutoSize = true, MaximumSize = new Size(640, 0), ForeColor = UiTheme.TextSecondary };
+    private readonly TextBox _updateUrl = new() { Width = 420 };
+    private readonly ComboBox _theme = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
+    private readonly Panel _themePreview = new() { Size = new Size(260, 56) };
+    private readonly TextBox _companyName = new(), _companyBizNo = new(), _companyRep = new(), _companyPhone = new(), _companyFax = new(),
+        _companyEmail = new(), _companyEmail2 = new(), _companyAddress = new(), _companyBizType = new(), _companyBizCategory = new(),
+        _companyBankName = new(), _companyAccountNo = new(), _companyAccountHolder = new(), _companyNotes = new() { Multiline = true, Height = 60 };
+    private readonly TextBox _webOwnerPin = new() { Width = 120, UseSystemPasswordChar = true, MaxLength = 8 };
     // 중앙 서버
-    private readonly CheckBox _centralEnabled;
-    private readonly TextBox _centralBase;
-    private readonly TextBox _centralSecret;
-    private readonly Label _centralKeyState;
+    private readonly CheckBox _centralEnabled = new() { AutoSize = true, Text = "중앙 서버로 명세서·사진 보내기" };
+    private readonly TextBox _centralBase = new() { Width = 360 };
+    private readonly TextBox _centralSecret = new() { Width = 360, UseSystemPasswordChar = true };
+    private readonly Label _centralKeyState = new StandardIconLabel { AutoSize = true, MaximumSize = new Size(640, 0), ForeColor = UiTheme.TextSecondary };
     // 사용 분석
-    private readonly CheckBox _telemetryEnabled;
-    private readonly TextBox _telemetryWebsiteId;
-    private readonly TextBox _telemetryUrl;
-    private readonly TextBox _publicDataKey;
-    private readonly CheckBox _publicDataShow;
-    private readonly Label _publicDataStatus;
-    private readonly TextBox _publicDataTestBizNo;
+    private readonly CheckBox _telemetryEnabled = new() { AutoSize = true, Text = "사용 통계 공유(프로그램 개선 참여)" };
+    private readonly TextBox _telemetryWebsiteId = new() { Width = 320 };
+    private readonly TextBox _telemetryUrl = new() { Width = 360 };
+    private readonly TextBox _publicDataKey = new() { Width = 360, UseSystemPasswordChar = true };
+    private readonly CheckBox _publicDataShow = new() { AutoSize = true, Text = "보기" };
+    private readonly Label _publicDataStatus = new StandardIconLabel { AutoSize = true, MaximumSize = new Size(640, 0), ForeColor = UiTheme.TextSecondary };
+    private readonly TextBox _publicDataTestBizNo = new() { Width = 140 };
     private TabControl _tabs = null!;
     private MarginSettingsControl _marginSettings = null!;
     private readonly Dictionary<string, ComboBox> _printerCombos = new();
-    private readonly NumericUpDown _marginX, _thermalWidthPct, _marginY;
-    private readonly ComboBox _testPrinter;
+    private readonly NumericUpDown _marginX = new() { Minimum = -50, Maximum = 50, DecimalPlaces = 1, Increment = 0.5m, Width = 70 },
+        _thermalWidthPct = new() { Minimum = 70, Maximum = 100, Value = 100, Width = 70 },
+        _marginY = new() { Minimum = -50, Maximum = 50, DecimalPlaces = 1, Increment = 0.5m, Width = 70 };
+    private readonly ComboBox _testPrinter = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
     private AiConsentSettingsBox _aiConsentBox = null!;
 
     internal const string PopbillNotice =
@@ -78,8 +80,8 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
     // 프린터 지정 — (미지정) 콤보 표시값
     private const string PrinterUnsetItem = "(미지정 — 인쇄 시 선택)";
 
-    private readonly Dictionary<string, string> _printerSnapshot;
-    private readonly Dictionary<string, string> _secretSnapshot;
+    private readonly Dictionary<string, string> _printerSnapshot = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, string> _secretSnapshot = new(StringComparer.Ordinal);
 
     // PDA 연결 탭 — 페어링 QR·연결 목록
     internal const string HhtTabTitle = "PDA 연결";
@@ -98,12 +100,12 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
     internal const string LanTabTitle = "PC 여러 대";
     private Action _showSettingsSelection = null!;
     private Action _applySectionFilter = null!;
-    private readonly HashSet<string> _hiddenSections;
+    private readonly HashSet<string> _hiddenSections = new(StringComparer.Ordinal);
     private const string SaveHint = "변경 후 우측 상단 [설정 저장]\n(즉시 적용 항목은 별도 표시)";
 
-    private readonly Label _companyNtsInfo;
+    private readonly Label _companyNtsInfo = new StandardIconLabel { AutoSize = true, MaximumSize = new Size(640, 0), ForeColor = UiTheme.TextSecondary };
     private StandardActionButton _companyNtsButton = null!;
-    private readonly CheckBox _companyExempt;
+    private readonly CheckBox _companyExempt = new() { AutoSize = true, Text = "면세사업자(매출에 부가세 없음)" };
     private bool _syncingExempt;
     internal static Func<string, DialogResult>? ExemptAskForTest;
 
@@ -113,12 +115,12 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
     internal const string PilotTabTitle = "시범 기능";
     internal static bool SuppressPilotPromptsForTest;
 
-    private readonly StandardIconLabel _pilotXdocState;
-    private readonly StandardIconLabel _pilotRelayState;
-    private readonly Button _pilotXdocStop;
-    private readonly Button _pilotRelayStop;
-    private readonly Button _pilotApply;
-    private readonly StandardIconLabel _pilotNote;
+    private readonly StandardIconLabel _pilotXdocState = new() { AutoSize = true, Padding = new Padding(0, 6, 8, 0) };
+    private readonly StandardIconLabel _pilotRelayState = new() { AutoSize = true, Padding = new Padding(0, 6, 8, 0) };
+    private readonly Button _pilotXdocStop = UiHelpers.SoftButton("사용 중지");
+    private readonly Button _pilotRelayStop = UiHelpers.SoftButton("사용 중지");
+    private readonly Button _pilotApply = UiHelpers.PrimaryButton("신청하기");
+    private readonly StandardIconLabel _pilotNote = new() { AutoSize = true, MaximumSize = new Size(640, 0) };
     private System.Windows.Forms.Timer _pilotTimer = null!;
     private bool _pilotBuilt;
     private bool _tradeBuilt;
@@ -136,28 +138,28 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
     internal const string TrayAutostartText = "윈도우를 켜면 바로장부를 숨겨서 켜 두기 (폰 사진·PDA 계속 받기)";
     private CheckBox _trayAutostart = null!;
     private CheckBox _labelPrinter = null!;
-    private readonly CheckBox _statementPrintBalance;
+    private readonly CheckBox _statementPrintBalance = new() { AutoSize = true, Text = "거래명세서에 전잔액·잔액 인쇄(거래처마다 따로 정할 수 있음)" };
     private bool? _statementPrintBalanceLoaded;
-    private readonly CheckBox _statementPrintShipper;
+    private readonly CheckBox _statementPrintShipper = new() { AutoSize = true, Text = "공급업자(출하자) 이름을 상호 옆에 인쇄" };
     private bool? _statementPrintShipperLoaded;
     internal const string TradeLinkTabTitle = "거래처 연결";
     internal const string TradeTurnOnText = "📨 거래처와 명세서 주고받기 사용";
     internal const string TradeShareTitle = "명세서를 주고받는 거래처";
-    private readonly StandardIconLabel _tradeStatus;
-    private readonly Button _tradeTurnOn;
-    private readonly StandardIconLabel _tradeOnLine;
-    private readonly Button _tradeRecvHere;
-    private readonly Button _tradeOff;
-    private readonly Button _tradeMore;
-    private readonly FlowLayoutPanel _tradeOnBar;
-    private readonly FlowLayoutPanel _tradePending;
-    private readonly FlowLayoutPanel _tradeMain;
-    private readonly ListView _tradeShare;
-    private readonly Button _tradeAdd, _tradeBlock,
-        _tradeRemove, _tradeRefresh;
+    private readonly StandardIconLabel _tradeStatus = new() { AutoSize = true, MaximumSize = new Size(640, 0) };
+    private readonly Button _tradeTurnOn = UiHelpers.PrimaryButton(TradeTurnOnText);
+    private readonly StandardIconLabel _tradeOnLine = new() { AutoSize = true, MaximumSize = new Size(640, 0) };
+    private readonly Button _tradeRecvHere = UiHelpers.SoftButton("이 PC에서 받기");
+    private readonly Button _tradeOff = UiHelpers.SoftButton("사용 끄기");
+    private readonly Button _tradeMore = UiHelpers.SoftButton("더 보기");
+    private readonly FlowLayoutPanel _tradeOnBar = new() { AutoSize = true, WrapContents = false };
+    private readonly FlowLayoutPanel _tradePending = new() { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+    private readonly FlowLayoutPanel _tradeMain = new() { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+    private readonly ListView _tradeShare = new() { View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false, Size = new Size(620, 200) };
+    private readonly Button _tradeAdd = UiHelpers.SoftButton("거래처 추가"), _tradeBlock = UiHelpers.SoftButton("받지 않기"),
+        _tradeRemove = UiHelpers.SoftButton("목록에서 빼기"), _tradeRefresh = UiHelpers.SoftButton("새로 고침");
     private TableLayoutPanel _tradeAdvanced = null!;
-    private readonly CheckBox _tradeReceive, _tradeSend;
-    private readonly ComboBox _tradeMode;
+    private readonly CheckBox _tradeReceive = new() { AutoSize = true, Text = "받기" }, _tradeSend = new() { AutoSize = true, Text = "보내기" };
+    private readonly ComboBox _tradeMode = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
     private FlowLayoutPanel _tradeExtraRows = null!;
     private bool _tradeLoading, _tradeShowMore;
     private string _tradeNote = "";

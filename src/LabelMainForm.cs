@@ -44,6 +44,7 @@ internal sealed class LabelMainForm : Form
     private List<LabelOnlineOrders.Order> _onlineRows = new();
     private string? _store;
     private string? _fromOnline;
+    private bool _coloring;
 
     public LabelMainForm(AppDb db)
     {
@@ -255,7 +256,7 @@ internal sealed class LabelMainForm : Form
         clear.Click += (_, _) => { _text.Clear(); _fromOnline = null; SelectStore(null); };
         buttons.Controls.Add(add);
         buttons.Controls.Add(clear);
-        _text.TextChanged += (_, _) => { _colorTimer.Stop(); _colorTimer.Start(); };
+        _text.TextChanged += (_, _) => { if (_coloring) return; _colorTimer.Stop(); _colorTimer.Start(); };
         _colorTimer.Tick += (_, _) => { _colorTimer.Stop(); ColorLines(); };
         var textWrap = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 6, 0, 0) };
         textWrap.Controls.Add(_text);
@@ -368,6 +369,7 @@ internal sealed class LabelMainForm : Form
         var stores = _db.GetLabelStores(true).Select(s => s.Name).ToList();
         var active = _db.GetLabelItems(true);
         int keep = _text.SelectionStart, keepLen = _text.SelectionLength;
+        _coloring = true;
         _text.SuspendLayout();
         int at = 0;
         foreach (var line in _text.Text.Split('\n'))
@@ -385,6 +387,7 @@ internal sealed class LabelMainForm : Form
         }
         _text.Select(keep, keepLen);
         _text.ResumeLayout();
+        _coloring = false;
     }
 
     /// <summary>

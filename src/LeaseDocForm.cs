@@ -42,6 +42,11 @@ internal sealed class LeaseDocForm : FitDialogForm
         _db = db;
         _lease = lease;
         _data = db.GetLeaseDoc(lease.Id) ?? LeaseDoc.FromLease(db, lease);
+        // A document saved before the number was split keeps one id field: split it into the two.
+        if (_data is { LessorBizNo: null, LessorBirth: null })
+        { var (biz, birth) = LeaseDoc.SplitId(_data.LessorId); _data = _data with { LessorBizNo = biz, LessorBirth = birth }; }
+        if (_data is { LesseeBizNo: null, LesseeBirth: null })
+        { var (biz, birth) = LeaseDoc.SplitId(_data.LesseeId); _data = _data with { LesseeBizNo = biz, LesseeBirth = birth }; }
         Text = "임대차 계약서 — " + lease.Party;
         StartPosition = FormStartPosition.CenterParent;
         Font = UiHelpers.BaseFont;

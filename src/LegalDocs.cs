@@ -13,7 +13,7 @@ internal static class LegalDocs
     /// <summary>전자(세금)계산서 발행 전 개인정보 제3자 제공 동의문.</summary>
     public static string PopbillConsent => Load("popbill_consent.txt");
 
-    public static string FileOf(LegalDoc doc) => doc == LegalDoc.Privacy ? "privacy.txt" : "terms.txt";
+    public static string FileOf(LegalDoc doc) => doc == LegalDoc.Privacy ? "privacy.md" : "terms.md";
 
     public static string Title(LegalDoc doc) => doc == LegalDoc.Privacy ? "개인정보 처리방침" : "이용약관";
 

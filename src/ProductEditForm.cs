@@ -366,7 +366,7 @@ internal sealed class ProductEditForm : FitDialogForm
         if (code.StartsWith("]C1", StringComparison.Ordinal)) code = code[3..];
         // Needs 4+ ASCII digits and must not be one of the scan command codes. On failure it beeps
         // and selects the text for retyping.
-        if (code.Length < 4 || !code.All(char.IsAsciiDigit) || ScanCommands.Of(code) != ScanCommand.None)
+        if (code.Length < 4 || !code.All(char.IsAsciiDigit) || ScanCommands.Of(code) != ScanCommands.Command.None)
         { System.Media.SystemSounds.Hand.Play(); _barcodeIn.SelectAll(); return; }
         /* 다른 품목에 이어져 있으면 묻는다 — 같은 낱병 바코드를 여러 묶음 품목에 함께 잇는 경우가 있다.
            [예]는 함께 이어 두기, [아니요]는 그대로 돌아간다. */

@@ -7,13 +7,13 @@ internal static class PurchaseInvoiceRequest
         var invoiced = db.GetPeriodLinesByPartner(TransactionKind.Purchase, from.Date, to.Date);
         // Thirteen months either side, so a card payment made far from the period it covers is
         // still fetched.
-        var payments = db.GetPayments(kind: "지급", wideFrom: from.Date.AddMonths(-13),
-            wideTo: to.Date.AddMonths(13)).Where(p => !PaymentKinds.IsDiscount(p.Memo)).ToList();
+        var payments = db.GetPayments(null, "지급", from.Date.AddMonths(-13),
+            to.Date.AddMonths(13)).Where(p => !PaymentKinds.IsDiscount(p.Memo)).ToList();
         var partners = db.GetPartners().ToDictionary(p => p.Id);
         var rows = new List<Row>();
         foreach (var (id, inv) in invoiced)
         {
-            if (!partners.TryGetValue(id, out var partner) || inv.Purchase == 0m) continue;
+            if (!partners.TryGetValue(id, out var partner) || inv.Total == 0m) continue;
             var theirs = payments.Where(p => p.PartnerId == id).ToList();
             var periods = db.GetPayDcPeriods(id, "지급");
             var counted = theirs.Where(p => Counts(db, p, periods, from.Date, to.Date)).ToList();
@@ -25,7 +25,7 @@ internal static class PurchaseInvoiceRequest
                             && PayDc.KnownPeriod(db, p, TransactionKind.Purchase, periods) == null)
                 .Sum(p => p.Amount);
             var other = counted.Sum(p => p.Amount) - noInv;
-            rows.Add(new Row(partner, inv.Purchase, noInv, other, carded));
+            rows.Add(new Row(partner, inv.Total, noInv, other, carded));
         }
         return rows.OrderByDescending(r => r.Target)
                    .ThenBy(r => r.Partner.Name, StringComparer.CurrentCulture).ToList();

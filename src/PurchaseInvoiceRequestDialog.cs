@@ -89,7 +89,7 @@ internal sealed class PurchaseInvoiceRequestDialog : Form
             _grid.SelectionChanged += (_, _) => ShowDetail();
             GridLayoutKit.Apply(_grid, "PurchaseInvoiceRequest",
                 new[] { "Name", "Purchases", "NoInvoice", "Target" },
-                left: new[] { "Biz", "Phone", "Note" });
+                essential: new[] { "Biz", "Phone", "Note" });
 
             _detail.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             _detail.AllowUserToAddRows = false;

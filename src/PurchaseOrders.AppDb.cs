@@ -232,6 +232,8 @@ internal sealed partial class AppDb
     }
 
 
+    private bool _poSchemaReady;
+
     private void EnsurePurchaseOrderSchema(SqliteConnection db)
     {
         // The schema is checked once per AppDb instance.

@@ -45,11 +45,11 @@ internal static class PurchaseRise
         if (partnerId > 0)
         {
             var own = db.GetPriorPurchasePrice(partnerId, productId, name, date, excludeTxId);
-            if (own != null) return new Basis(own.Value.price, own.Value.date, "이 매입처 직전 매입");
+            if (own != null) return new Basis(own.Value.Price, own.Value.Date, "이 매입처 직전 매입");
         }
         // Partner id 0 widens the lookup to any supplier for the same product.
         var any = db.GetPriorPurchasePrice(0, productId, name, date, excludeTxId);
-        if (any != null) return new Basis(any.Value.price, any.Value.date, "다른 매입처 포함 직전 매입");
+        if (any != null) return new Basis(any.Value.Price, any.Value.Date, "다른 매입처 포함 직전 매입");
         // 매입 기록이 없으면 품목 고정 원가를 쓴다. 기준일이 없는 출처다.
         var cost = productId > 0 ? ProductFixedCost.Load(db, productId) : 0m;
         // MinValue marks a source with no date, and Warning then leaves the date out.

@@ -268,7 +268,7 @@ sealed class ReceiveMainForm : Form
     {
         if (_doc == null) return;
         // Command barcodes for menus are refused here rather than treated as items.
-        if (ScanCommands.Of(code) != ScanCommand.None)
+        if (ScanCommands.Of(code) != ScanCommands.Command.None)
         {
             System.Media.SystemSounds.Hand.Play();
             _status.Text = "⚠ 메뉴용 명령 바코드는 매입받기에서 쓰지 않습니다.";

@@ -30,7 +30,7 @@ sealed class SlipBatchCopyDialog : Form
         _db = db;
         _ids = ids;
         _kind = kind;
-        var label = kind == TransactionKind.Sales ? "매출 전표(거래명세표)" : "매입 전표";
+        var label = kind == TransactionKind.Sale ? "매출 전표(거래명세표)" : "매입 전표";
         Text = $"일괄 복사 등록 — {label} {ids.Count}건, 날짜만 바꿔서";
         StartPosition = FormStartPosition.CenterParent;
         Size = new Size(900, 560);
@@ -139,7 +139,7 @@ sealed class SlipBatchCopyDialog : Form
         NewIds = ids;
         if (!Quiet)
         {
-            var hint = _kind == TransactionKind.Sales && ids.Count > 0
+            var hint = _kind == TransactionKind.Sale && ids.Count > 0
                 ? "\n\n새 전표는 체크해 두었습니다 — 거래명세표는 오른쪽 클릭 [선택한 거래명세서 일괄 인쇄]로 뽑을 수 있습니다.\n세금계산서는 원장에서 새 전표를 체크하고 오른쪽 클릭 [세금계산서·계산서 발행]으로 끊습니다(거래처별 한 장)."
                 : "";
             MessageBox.Show(this, $"{date:yyyy-MM-dd} 새 전표 {ids.Count}건을 등록했습니다." + (skipped.Count > 0 ? "\n\n" + string.Join("\n", skipped) : "") + hint, "일괄 복사 등록", MessageBoxButtons.OK, skipped.Count > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);

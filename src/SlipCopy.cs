@@ -25,7 +25,7 @@ static class SlipCopy
             // product id keep the stored price.
             if (l.ProductId > 0 && !cache.TryGetValue(l.ProductId, out product)) cache[l.ProductId] = product = db.GetProduct(l.ProductId);
             var now = product is null ? l.UnitPrice
-                : TransactionEditForm.AutoPriceOrNull(db, source.Kind, source.PartnerId, product with { Grade = l.Grade.Length > 0 ? l.Grade : product.Grade }, date, allowManualFallback: true) ?? l.UnitPrice;
+                : TransactionEditForm.AutoPriceOrNull(db, source.Kind, source.PartnerId, product with { Grade = l.Grade.Length > 0 ? l.Grade : product.Grade }, date) ?? l.UnitPrice;
             return new LinePreview(l, l.UnitPrice, now);
         }).ToList();
     }
@@ -61,7 +61,7 @@ static class SlipCopy
         if (dlg.ShowDialog(owner) != DialogResult.OK || dlg.Result is null) return false;
         using var f = new TransactionEditForm(db, source.Kind, dlg.Result);
         var saved = f.ShowDialog(owner) == DialogResult.OK;
-        if (saved) db.LogActivity(source.Kind == TransactionKind.Sales ? "매출" : "매입", "전표 복사",
+        if (saved) db.LogActivity(source.Kind == TransactionKind.Sale ? "매출" : "매입", "전표 복사",
             $"{source.PartnerName} {source.Date:yyyy-MM-dd} 전표(#{source.Id})를 {dlg.Result.Date:yyyy-MM-dd} 새 전표로 복사 · 단가 {(dlg.Basis == PriceBasis.Now ? "지금" : "이전")}",
             "transaction", source.Id);
         return saved;

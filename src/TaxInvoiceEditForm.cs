@@ -754,7 +754,7 @@ internal sealed class TaxInvoiceEditForm : FitDialogForm
         var monthStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
         using var dialog = new LedgerLoadDialog(monthStart.AddMonths(-1), monthStart.AddDays(-1));
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        var kind = Convert.ToString(_direction.SelectedItem) == "매입" ? TransactionKind.Purchase : TransactionKind.Sales;
+        var kind = Convert.ToString(_direction.SelectedItem) == "매입" ? TransactionKind.Purchase : TransactionKind.Sale;
         var rows = _db.GetLedgerRows(kind, partner.Id, dialog.From, dialog.To);
         if (rows.Count == 0) { MessageBox.Show(this, $"{partner.Name}의 {dialog.From:yyyy-MM-dd}~{dialog.To:yyyy-MM-dd} 거래가 없습니다.", "장부에서 불러오기"); return; }
 

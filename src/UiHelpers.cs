@@ -365,10 +365,10 @@ internal static class UiHelpers
         var combo = new ComboBox
         {
             DropDownStyle = ComboBoxStyle.DropDownList, Font = BaseFont, Width = 130,
-            Margin = new Padding(0, 4, 8, 0), DisplayMember = "Text", ValueMember = "Value",
+            Margin = new Padding(0, 4, 8, 0),
         };
-        combo.DataSource = items.Select(i => new ComboItem(i.Value, i.Text)).ToList();
-        combo.HandleCreated += (_, _) => { if (combo.SelectedIndex < 0 && combo.Items.Count > 0) combo.SelectedIndex = 0; };
+        combo.Items.AddRange(items.Select(i => (object)new ComboItem(i.Value, i.Text)).ToArray());
+        if (combo.Items.Count > 0) combo.SelectedIndex = 0;
         return combo;
     }
 
