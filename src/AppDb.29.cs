@@ -149,7 +149,7 @@ where m.invoice_id=@id";
                    JsonSerializer.SerializeToElement(TaxInvoiceIssuer.BuyerPayload(recipient))) &&
                !JsonElement.DeepEquals(payloadBuyer,
                    JsonSerializer.SerializeToElement(TaxInvoiceIssuer.BuyerPayload(recipient,
-                       sendToNts: true)))))
+                       stripParen: true)))))
             throw new TaxBatchSourceChangedException("받는 곳 정보가 바뀌었습니다. 목록에서 발행 창을 다시 열어 주세요.");
     }
 

@@ -99,7 +99,7 @@ internal sealed class DeliveryVisitPanel : UserControl
         _make.Click += async (_, _) => await MakeCheckedAsync();
         _discard.Margin = new Padding(0, 2, 12, 0);
         _discard.Click += async (_, _) => await DiscardCheckedAsync();
-        actions.Controls.AddRange(_make, _discard, _status);
+        actions.Controls.AddRange(new Control[] { _make, _discard, _status });
         layout.Controls.Add(actions, 0, 3);
     }
 

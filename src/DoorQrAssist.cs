@@ -161,7 +161,7 @@ internal static class DoorQrAssist
                 {
                     if (db.GetPartners(kind).FirstOrDefault(p => p.Name.Trim() == name) is not null)
                         return $"{KindName(kind)} {name} 이미 있음";
-                    db.SavePartner(new Partner(0, kind, name, Notes: "음성 비서가 만듦"));
+                    db.SavePartner(new Partner(0, kind, name, "", "", "", "", "음성 비서가 만듦", true));
                     return $"{KindName(kind)} {name} 만듦";
                 }
                 return FixKind(db, name, kind);
@@ -202,7 +202,7 @@ internal static class DoorQrAssist
         if (db.GetPartners(want).Any(p => p.Name.Trim() == name)) return name + "은 이미 " + KindName(want);
         var other = want == PartnerKind.Supplier ? PartnerKind.Store : PartnerKind.Supplier;
         var wrong = db.GetPartners(other).FirstOrDefault(p => p.Name.Trim() == name);
-        if (wrong is null) { db.SavePartner(new Partner(0, want, name, Notes: "음성 비서가 만듦")); return KindName(want) + " " + name + " 만듦"; }
+        if (wrong is null) { db.SavePartner(new Partner(0, want, name, "", "", "", "", "음성 비서가 만듦", true)); return KindName(want) + " " + name + " 만듦"; }
         // A partner with no transactions or payments is reclassified in place. Otherwise the old
         // one is left as is.
         if (db.CountPartnerTransactions(wrong.Id) == 0 && db.CountPartnerPayments(wrong.Id) == 0)
@@ -277,7 +277,7 @@ internal static class DoorQrAssist
             var prod = exist ?? products.FirstOrDefault(x => x.IsActive && x.Name == item && (unit.Length == 0 || x.Unit == unit));
             if (prod is null)
             {
-                long pid = db.SaveProduct(new Product(0, "", item, "", "", unit, tk == TransactionKind.Purchase ? price : 0, tk == TransactionKind.Sale ? price : 0), "음성 비서", "#a" + key);
+                long pid = db.SaveProduct(new Product(0, "", item, "", "", unit, tk == TransactionKind.Purchase ? price : 0, tk == TransactionKind.Sale ? price : 0, true), "음성 비서", "#a" + key);
                 products = db.GetProducts();
                 prod = products.First(x => x.Id == pid);
                 madeNames.Add(item);

@@ -358,7 +358,7 @@ internal static class GroupBuy
         // Columns follow sheet order, then item order within each sheet. With two sheets of 2 and
         // 3 items there are 5 columns, and a row from the second sheet can only fill columns 2 to
         // 4.
-        var cols = new List<(string, GbItem, string)>();
+        var cols = new List<(string CampaignId, GbItem Item, string Header)>();
         foreach (var s in sheets)
             foreach (var it in s.Items)
                 cols.Add((s.Campaign.Id, it, it.Name + "(" + it.Unit + ")"));

@@ -25,6 +25,72 @@ internal sealed class GroupBuyEditorDialog : FitDialogForm
 
     public string? CampaignId { get; private set; }
 
+    /// <summary>existing 이 있으면 고치기, 없으면 delivery 날짜로 새로 만들기.</summary>
+    public GroupBuyEditorDialog(AppDb db, GbSheet? existing, DateTime? delivery = null)
+    {
+        _db = db;
+        _existing = existing;
+        _alreadyInvited = new HashSet<long>();
+        Text = existing is null ? "🛒 공동구매 만들기" : "🛒 공동구매 편집";
+        StartPosition = FormStartPosition.CenterParent;
+        ClientSize = new Size(820, 640);
+        MinimumSize = new Size(680, 520);
+        FormBorderStyle = FormBorderStyle.Sizable;
+        MinimizeBox = false;
+        ShowInTaskbar = false;
+        BackColor = Color.White;
+        Font = new Font("맑은 고딕", 9.5f);
+
+        var head = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(14, 10, 14, 4) };
+        void Row(string label, Control c) { head.Controls.Add(GroupBuyUi.Label(label)); head.Controls.Add(c); }
+        Row("제목", _title);
+        Row("안내", _note);
+        Row("배달일", _delivery);
+        Row("마감", _deadline);
+        head.Controls.Add(new Label { AutoSize = true });
+        head.Controls.Add(_perInvitee);
+
+        _items.AllowUserToAddRows = true;
+        _items.Columns.Add("Icon", "아이콘"); _items.Columns.Add("Name", "품목"); _items.Columns.Add("Spec", "규격");
+        _items.Columns.Add("Unit", "단위"); _items.Columns.Add("Origin", "원산지"); _items.Columns.Add("Price", "단가");
+        _items.Columns.Add("Step", "주문 단위");
+        _items.Columns["Icon"]!.Width = 60; _items.Columns["Name"]!.Width = 200;
+        _items.Columns["Price"]!.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
+        _items.CellEndEdit += ItemCellEdited;
+        _partners.AllowUserToAddRows = false;
+        _partners.Columns.Add(new DataGridViewCheckBoxColumn { Name = "Pick", HeaderText = "초대", Width = 50 });
+        _partners.Columns.Add("Id", "Id"); _partners.Columns.Add("Name", "거래처"); _partners.Columns.Add("Biz", "사업자번호");
+        _partners.Columns.Add("Note", "");
+        _partners.Columns["Id"]!.Visible = false;
+        foreach (var c in new[] { "Name", "Biz", "Note" }) _partners.Columns[c]!.ReadOnly = true;
+        _partners.Columns["Name"]!.Width = 220;
+        _prices.AllowUserToAddRows = false;
+
+        var itemTab = new TabPage("품목");
+        itemTab.Controls.Add(_items);
+        var partnerTab = new TabPage("초대할 거래처");
+        partnerTab.Controls.Add(_partners);
+        _priceTab = new TabPage("거래처별 금액");
+        _priceTab.Controls.Add(_prices);
+        _tabs.TabPages.Add(itemTab);
+        _tabs.TabPages.Add(partnerTab);
+        _tabs.SelectedIndexChanged += TabsSelected;
+        _perInvitee.CheckedChanged += PerInviteeChanged;
+
+        var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 56, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(10, 6, 10, 6) };
+        var cancel = UiHelpers.SoftButton("닫기");
+        cancel.Click += CancelClicked;
+        _save.Click += SaveClicked;
+        bottom.Controls.Add(_save);
+        bottom.Controls.Add(cancel);
+        CancelButton = cancel;
+
+        Controls.Add(_tabs);
+        Controls.Add(head);
+        Controls.Add(bottom);
+        Fill(delivery);
+    }
+
     private void Fill(DateTime? delivery)
     {
         DateTime tomorrow = DateTime.Today.AddDays(1);

@@ -303,7 +303,7 @@ internal sealed class GroupBuySheetDialog : FitDialogForm
         // Tests suppress the toast.
         if (!GroupBuyUi.SuppressForTest)
         {
-            _ = UiHelpers.ShowToast(this, pin ? "확인번호를 복사했습니다 — 안내문과 따로 보내 주세요."
+            UiHelpers.ShowToast(this, pin ? "확인번호를 복사했습니다 — 안내문과 따로 보내 주세요."
                 : "안내문을 복사했습니다 — 카톡·문자에 붙여 넣으세요.", duration: 8000);
         }
         return Task.CompletedTask;

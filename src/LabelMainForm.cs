@@ -503,7 +503,7 @@ internal sealed class LabelMainForm : Form
     }
 
     /// <summary>한 줄 입력 창. [확인]이면 앞뒤 공백을 뗀 글, [취소]면 null.</summary>
-    public static string? Prompt(IWin32Window? owner, string title, string message, string value)
+    public static string? Prompt(IWin32Window? owner, string title, string message, string value = "")
     {
         if (PromptForTest is { } hook) return hook(title);
         using var form = new Form

@@ -47,7 +47,7 @@ internal static class OrderInbox {
             if (store.StoreId <= 0) flags.Add("새 매출처"); // 등록된 매출처와 맞춰지지 않은 건
             // 주문 원문 = 합쳐진 전체
             string raw = string.Join("\n\n", store.Orders.Select(o => o.RawText).Where(t => t.Length > 0));
-            rows.Add(new(allSeen ? OrderInboxView.Seen : OrderInboxView.Pending, store.Name, store.StoreId,
+            rows.Add(new(allSeen ? OrderInboxView.Seen : OrderInboxView.New, store.Name, store.StoreId,
                 string.Join(", ", store.Orders.Select(o => o.Source).Distinct()), store.Orders.Max(o => o.At),
                 Summarize(store.Lines), string.Join(" · ", flags), raw, store, null, 0, null, past));
         }

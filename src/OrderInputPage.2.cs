@@ -98,7 +98,7 @@ internal sealed partial class OrderInputPage : UserControl, IPageActivated
             // With a known store the text is parsed only. Without one it goes through
             // ApplyOrderTextOrSheets instead.
             if (target != null)
-                ApplyOrderText(pending, parseOnly: true);
+                ApplyOrderText(pending, skipPartnerMatch: true);
             else
                 ApplyOrderTextOrSheets(pending);
             // A backorder is remembered only when both an order id and a matching store exist.
@@ -176,7 +176,7 @@ internal sealed partial class OrderInputPage : UserControl, IPageActivated
             if (structured)
                 AppendInboxScan(scan);
             else
-                await AppendInboxPickAsync(scan, captureSelection: false);
+                await AppendInboxPickAsync(scan, false);
         }
         RefreshScanTree();
     }

@@ -21,26 +21,26 @@ sealed partial class OrderInputPage : UserControl, IPageActivated
         _parsed.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(229, 235, 231);
         _parsed.ColumnHeadersDefaultCellStyle.ForeColor = UiTheme.TextStrong;
 
-        AddCol("No", "No", 42, true);
-        AddCol("Code", "품목코드", 80, true);
+        AddTextColumn("No", "No", 42, true);
+        AddTextColumn("Code", "품목코드", 80, true);
         // ProductId 0 means no product is assigned. The code click and ResolveEditedProduct rely
         // on this.
-        AddCol("ProductId", "PID", 1, true);
+        AddTextColumn("ProductId", "PID", 1, true);
         _parsed.Columns["ProductId"].Visible = false;
         // Raw keeps the first text the row had and is only filled while empty.
-        AddCol("Raw", "RAW", 1, true);
+        AddTextColumn("Raw", "RAW", 1, true);
         _parsed.Columns["Raw"].Visible = false;
-        AddCol("Name", "품목명", 180, false);
-        AddCol("Origin", "원산지", 85, false);
-        AddCol("Grade", "등급", 75, false);
-        AddCol("Spec", "규격", 60, false);
-        AddCol("Unit", "단위", 52, false);
-        AddCol("Qty", "수량", 62, false);
-        AddCol("UnitPrice", "단가", 70, false);
-        AddCol("Amount", "금액", 80, false);
-        AddCol("RecommendedSalePrice", RecommendDisplay.Header(_recommendParts), 215, true);
+        AddTextColumn("Name", "품목명", 180, false);
+        AddTextColumn("Origin", "원산지", 85, false);
+        AddTextColumn("Grade", "등급", 75, false);
+        AddTextColumn("Spec", "규격", 60, false);
+        AddTextColumn("Unit", "단위", 52, false);
+        AddTextColumn("Qty", "수량", 62, false);
+        AddTextColumn("UnitPrice", "단가", 70, false);
+        AddTextColumn("Amount", "금액", 80, false);
+        AddTextColumn("RecommendedSalePrice", RecommendDisplay.Header(_recommendParts), 215, true);
         _parsed.Columns["RecommendedSalePrice"].Visible = _recommendParts != RecommendParts.None;
-        AddCol("Memo", "비고", 70, false);
+        AddTextColumn("Memo", "비고", 70, false);
         var del = new DataGridViewButtonColumn { Name = "Del", HeaderText = "삭제", Text = "✕", UseColumnTextForButtonValue = true, Width = 50 };
         _parsed.Columns.Add(del);
         var cornerNew = CornerColumn.CreateColumn();
@@ -89,9 +89,8 @@ sealed partial class OrderInputPage : UserControl, IPageActivated
         // because the layout refers to them by name.
         GridLayoutKit.Apply(_parsed, "OrderInput.parsed",
             new[] { "Name", "Qty", "UnitPrice", "Amount" },
-            extraFixedWidth: new Dictionary<string, int> { ["RecommendedSalePrice"] = -1, ["Corner"] = -1, ["ManualPurchaseCost"] = -1 },
-            fill: new[] { "RecommendedSalePrice" }, menuStrip: _parsedMenu,
-            essentialColumns: new[] { "No", "Corner", "Origin", "Spec", "Unit", "Del", "RecommendedSalePrice" });
+            rowMenu: _parsedMenu,
+            essential: new[] { "No", "Corner", "Origin", "Spec", "Unit", "Del", "RecommendedSalePrice" });
         // 품목명칸 — 상품그룹에 속한 품목의 배지.
         ProductGroupHierarchy.AttachGridBadges(_parsed, rowIndex =>
         {

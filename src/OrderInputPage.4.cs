@@ -1,5 +1,4 @@
 using System.Globalization;
-using JalvaTec.Data;
 
 namespace JalvaTec;
 

@@ -340,7 +340,7 @@ internal sealed partial class OrderInputPage : UserControl, IPageActivated
         itemLines = lines;
         if (storeMatches.Count > 0)
         {
-            ShowMatches(storeMatches);
+            ShowMatches(storeMatches, null);
             // The first line is treated as the store line only when some store matched. Otherwise
             // the whole text is parsed as items.
             itemLines = lines.Skip(1).ToList();
@@ -448,7 +448,7 @@ internal sealed partial class OrderInputPage : UserControl, IPageActivated
         int index = _stores.FindIndex(s => s.Id == updated.Id);
         if (index >= 0) _stores[index] = updated;
         _corner?.SetCorners(updated.CornerNames);
-        _cornerSelector.SetCorners(updated.CornerNames);
+        _cornerSelector.SetCorners(updated.CornerNames, _cornerSelector.Current);
         ApplyCornerHints();
         _unknownCornerNote = "";
         UiHelpers.ShowToast(this, $"✔ {updated.Name} 코너 목록에 {string.Join(", ", names)}을(를) 더했습니다", UiHelpers.SaleColor, 8000);

@@ -166,7 +166,7 @@ sealed partial class OrderInputPage : UserControl, IPageActivated
             // JSON carries it.
             var amount = g.Result.Items.Sum(x => x.Amount == 0 ? x.Quantity * x.UnitPrice : x.Amount);
             g.Result.TotalAmount = amount;
-            var date = ScanChecks.NormalizeScanDate(g.Result.Date, now, out var reason, markCorrectedIso: true);
+            var date = ScanChecks.NormalizeScanDate(g.Result.Date, now, out var reason);
             var memo = reason == null ? memoBase : ScanChecks.AppendCheckReasons(memoBase, [reason]);
             var scan = new AutoScanItem(0, "sale", date, g.Name, g.Page,
                 "스캔완료", amount, JsonSerializer.Serialize(g.Result), memo);
@@ -284,7 +284,7 @@ sealed partial class OrderInputPage : UserControl, IPageActivated
         // The sheet is read before removal. _sheetScans runs parallel to _pendingSheets but may be
         // shorter, hence the bound check.
         var sheet = _pendingSheets[index];
-        ApplyOrderText(sheet.Text, newSheet: true, append: true);
+        ApplyOrderText(sheet.Text, append: true);
         if (index < _sheetScans.Count)
         {
             var scan = _sheetScans[index];
@@ -331,7 +331,7 @@ sealed partial class OrderInputPage : UserControl, IPageActivated
             // an empty name, so the current customer is not replaced.
             text = result.RawText is { Length: > 0 } rawText ? rawText
                 : StoreColumnOrders.SheetsText([new StoreColumnOrders.ScanGroup("", result, scan.ImagePath)]);
-            ApplyOrderText(text, newSheet: true, append: true);
+            ApplyOrderText(text, append: true);
             // Added only after the text was applied. A JSON failure leaves the scan unmerged.
             _mergedScans.Add(scan);
         }
@@ -402,7 +402,7 @@ sealed partial class OrderInputPage : UserControl, IPageActivated
 
         if (!string.IsNullOrWhiteSpace(result.PartnerName))
         {
-            var exact = StoreColumnOrders.Match(_stores, result.PartnerName).Matches;
+            var exact = StoreColumnOrders.Match(_stores, result.PartnerName).Unique;
             // Only a single exact match is selected automatically. Otherwise candidates are shown:
             // exact matches first, then fuzzy ones at or above FuzzyCutoff by score, de-duplicated
             // by Id, at most 8.

@@ -304,7 +304,7 @@ internal sealed partial class OrderInputPage : UserControl, IPageActivated
         }
         // 저장한 매출 품목으로 납품 주문장을 만든다.
         var salePo = lines.Select(l => new DeliveryOrderRow(0, _selectedStore.Text, _date.Value.Date,
-            l.ProductName, l.Spec, l.Origin, l.Quantity, l.Unit, "매출입력(자동)", "")).ToList();
+            l.ProductName, l.Spec, l.Origin, l.Quantity, l.Unit, "매출입력(자동)", "", false, "")).ToList();
         // appendToSaleId is still positive here only if AppendLines succeeded.
         if (appendToSaleId > 0)
             _db.AppendDeliveryOrders(salePo, txId); // 덧붙인 전표엔 새 줄만 추가(기존 납품 기록 보존)

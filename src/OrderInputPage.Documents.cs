@@ -64,7 +64,7 @@ internal sealed partial class OrderInputPage : UserControl, IPageActivated
             if (result?.RawText is { Length: > 0 })
             {
                 _orderText.Text = result.RawText;
-                ApplyOrderText(result.RawText, interpret: false, preset: false);
+                ApplyOrderText(result.RawText);
                 _currentInboxScan = picked; return;
             }
             // 회신 건은 Gemini를 돌리지 않고 저장해 둔 초안을 그대로 씁니다.
@@ -184,16 +184,16 @@ internal sealed partial class OrderInputPage : UserControl, IPageActivated
         // height.
         for (int i = 0; i < 4; i++) tools.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
         tools.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        var zoomIn = WideTool("\uE8A3", "확대 (마우스 휠 올리기)", true); zoomIn.Click += (_, _) => _saleViewer.ZoomIn();
-        var zoomOut = WideTool("\uE71F", "축소 (마우스 휠 내리기)", true); zoomOut.Click += (_, _) => _saleViewer.ZoomOut();
-        var width = WideTool("↔", "가로맞춤 — 세로로 긴 발주서·주문서를 가로 폭에 맞춰 크게", false); width.Click += (_, _) => _saleViewer.FitToWidth();
-        var fit = WideTool("\uE9A6", "전체맞춤 — 한눈에 봅니다", true); fit.Click += (_, _) => _saleViewer.FitToWindow();
-        var pop = WideTool("\uE8A7", "크게 보기 — 따로 창으로 띄워 옆에 두고 봅니다", true);
+        var zoomIn = CreateIconButton("\uE8A3", "확대 (마우스 휠 올리기)", true); zoomIn.Click += (_, _) => _saleViewer.ZoomIn();
+        var zoomOut = CreateIconButton("\uE71F", "축소 (마우스 휠 내리기)", true); zoomOut.Click += (_, _) => _saleViewer.ZoomOut();
+        var width = CreateIconButton("↔", "가로맞춤 — 세로로 긴 발주서·주문서를 가로 폭에 맞춰 크게", false); width.Click += (_, _) => _saleViewer.FitToWidth();
+        var fit = CreateIconButton("\uE9A6", "전체맞춤 — 한눈에 봅니다", true); fit.Click += (_, _) => _saleViewer.FitToWindow();
+        var pop = CreateIconButton("\uE8A7", "크게 보기 — 따로 창으로 띄워 옆에 두고 봅니다", true);
         // The popup field is passed by ref so the window created here is remembered and reused.
         // Nothing opens while no image is loaded.
         pop.Click += (_, _) => { if (_saleViewer.Image != null) ScanZoomForm.ShowOrUpdate(FindForm(), ref _saleZoomPopup, _saleViewer.Image, _selectedStore.Text, _saleImagePath, _saleViewer.Rotation, null, null, null, true); };
-        var rot = WideTool("\uE7AD", "회전 — 오른쪽으로 90° 돌려 봅니다", true); rot.Click += (_, _) => { if (_saleViewer.Image != null) _saleViewer.Rotation += 90; };
-        var closeImage = WideTool("\uE70E", "사진 접기 — 품목 표를 크게 봅니다([표 크게]와 같음)", true); closeImage.Click += (_, _) => SetSaleTableBig(true);
+        var rot = CreateIconButton("\uE7AD", "회전 — 오른쪽으로 90° 돌려 봅니다", true); rot.Click += (_, _) => { if (_saleViewer.Image != null) _saleViewer.Rotation += 90; };
+        var closeImage = CreateIconButton("\uE70E", "사진 접기 — 품목 표를 크게 봅니다([표 크게]와 같음)", true); closeImage.Click += (_, _) => SetSaleTableBig(true);
         tools.Controls.Add(zoomIn, 0, 0); tools.Controls.Add(zoomOut, 1, 0); tools.Controls.Add(width, 0, 1); tools.Controls.Add(fit, 1, 1); tools.Controls.Add(pop, 0, 2); tools.Controls.Add(rot, 1, 2); tools.Controls.Add(closeImage, 0, 3);
         host.Controls.Add(tools, 1, 0);
         return host;

@@ -44,7 +44,7 @@ namespace JalvaTec
         private readonly Label _busyLabel;
         private FlowLayoutPanel? _actionButtons;
         private bool _scanBusy;
-        private (bool Title, bool Actions) _busyHidden;
+        private (bool Text, bool Grid) _busyHidden;
         private readonly ToolTip _warnTip;
         private int _sheetIndex;
         private readonly Label _sheetBanner;
@@ -60,7 +60,7 @@ namespace JalvaTec
         // 제품 그룹 배지.
         private Dictionary<long, ProductGroupBadgeInfo> _groupBadges = new();
         private readonly ToolTip _pricingToolTip;
-        private CornerColumn _corner = CornerColumn.B;
+        private CornerColumn? _corner;
         private readonly Dictionary<long, string> _lastCorner = new();
         private readonly CornerOrderSelector _cornerSelector = new();
         private readonly Dictionary<DataGridViewRow, string> _cornerHints = new();
@@ -219,7 +219,7 @@ namespace JalvaTec
             // The message lists at most 12 lines. For example, 15 remainders show 12 lines plus "외
             // 3품목". The spec is appended only when the name does not already contain it, using an
             // ordinal comparison.
-            var list = string.Join("\n", remainders.Take(12).Select(r => $" · {r.Name}{(r.Spec.Length > 0 && !r.Name.Contains(r.Spec, StringComparison.Ordinal) ? " " + r.Spec : "")}: 주문 {Qty(r.Ordered)} → 보냄 {Qty(r.Shipped)} (남음 {Qty(r.Left)}{r.Unit})"))
+            var list = string.Join("\n", remainders.Take(12).Select(r => $" · {r.Name}{(r.Spec.Length > 0 && !r.Name.Contains(r.Spec, StringComparison.Ordinal) ? " " + r.Spec : "")}: 주문 {FormatQty(r.Ordered)} → 보냄 {FormatQty(r.Shipped)} (남음 {FormatQty(r.Left)}{r.Unit})"))
                 + (remainders.Count > 12 ? $"\n · 외 {remainders.Count - 12}품목" : "");
             var message = $"{storeName} 주문보다 덜 보낸 품목이 있습니다.\n\n{list}\n\n남은 수량을 고객 주문함에 '📦 미출고' 주문(받을 날 {_date.Value.Date.AddDays(1):M/d})으로 남길까요?\n(다음에 더블클릭하면 그대로 매출 입력으로 넘어갑니다. [아니요] = 남기지 않음)";
             LastBackorderPromptForTest = message; // 시험 확인용
@@ -236,7 +236,7 @@ namespace JalvaTec
             foreach (var r in remainders)
             {
                 var title = r.Spec.Length > 0 && !r.Name.Contains(r.Spec, StringComparison.Ordinal) ? r.Name + " " + r.Spec : r.Name;
-                sb.Append(title).Append(" (").Append(Qty(r.Left)).Append(")").Append('\n');
+                sb.Append(title).Append(" (").Append(FormatQty(r.Left)).Append(")").Append('\n');
             }
             sb.Append($"※ 미출고 잔량 — {_date.Value.Date:M/d} 납품 때 못 보낸 것(고객 주문함 {state.OrderId}번 주문)");
             // The backorder is due the day after the entry date. For example, an entry on 3/14

@@ -205,7 +205,7 @@ internal static class PoSaleDraft
 
         var build = new StringBuilder().AppendLine($"발주 회신 매출 초안 · {partnerName} · {orderDate:yyyy-MM-dd}");
         // 단가 없이 온 반품 줄 → 원 거래일(약속 C8). 저장 단계에서 그날의 판매 단가를 찾는다.
-        var returnAsOf = new Dictionary<GeminiScanLine, DateTime>(ReferenceEqualityComparer.Instance);
+        var returnAsOf = new Dictionary<GeminiScanLine, DateTime>(System.Collections.Generic.ReferenceEqualityComparer.Instance);
         foreach (var i2 in reply.GetProperty("items").EnumerateArray())
         {
             var k = Str(i2, "k");

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using JalvaTec.Partners;
 
 namespace JalvaTec;
 
@@ -125,7 +124,7 @@ internal sealed class QuotationPage : UserControl, IPageActivated
         }
         _grid.Columns["Id"].Visible = false;
         _grid.Columns["Title"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
-        GridLayoutKit.Apply(_grid);
+        GridLayoutKit.Apply(_grid, "Quotation");
         _grid.Columns["Total"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
         _grid.Columns["Items"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
         _grid.Columns["Vat"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;

@@ -430,7 +430,7 @@ internal static class StoreOrderLink
                 var marks = new List<(long TxId, string Date, string Fp)>();
                 foreach (long id in ids)
                     if (DocPayload(db, link.LinkId, id) is var (x, fp, date))
-                        if (!sentFps.TryGetValue(id, out var prev) || prev.Fp != fp)
+                        if (!sentFps.TryGetValue(id, out var prev) || prev.hash != fp)
                         {
                             docs.Add(x);
                             marks.Add((id, date, fp));

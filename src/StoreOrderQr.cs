@@ -33,7 +33,7 @@ static class StoreOrderQr
     /// </summary>
     public static CoQrResult ImportImage(AppDb db, byte[] imageBytes) {
         // When an image holds several order QRs, only the first is imported.
-        var texts = MeatTraceScans.DecodeImage(imageBytes).Select(x => x.text).Where(t => t.StartsWith(Prefix, StringComparison.Ordinal)).ToList();
+        var texts = MeatTraceScans.DecodeImage(imageBytes).Select(x => x.Value).Where(t => t.StartsWith(Prefix, StringComparison.Ordinal)).ToList();
         if (texts.Count == 0)
             return new CoQrResult(false, "이미지에서 바로장부 주문 QR을 찾지 못했습니다 — 흐리거나 잘렸으면 원본 이미지를 다시 받아 주세요.", 0, "");
         return ImportText(db, texts[0]);

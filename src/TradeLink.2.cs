@@ -213,7 +213,7 @@ internal static partial class TradeLink
             var replaced = ReplacePrevious(db, peer, issue);
             if (replaced.Length > 0) memo = WithNotice(memo, replaced);
             // An invalid date does not block saving. The reason is appended to the memo instead.
-            var normalizedDate = ScanChecks.NormalizeScanDate(scanDate, now, out var dateReason, blockWhenInvalid: false);
+            var normalizedDate = ScanChecks.NormalizeScanDate(scanDate, now, out var dateReason);
             if (dateReason != null) memo = ScanChecks.AppendCheckReasons(memo, [dateReason]);
             var itemId = db.SaveAutoScanItem(new AutoScanItem(
                 0, "purchase", normalizedDate, senderName, img, "스캔완료", total,
@@ -248,7 +248,7 @@ internal static partial class TradeLink
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             var diff = Diff(prev.Payload, text);
             // Unlike a first receipt, a date problem here adds no check reason to the memo.
-            var rescan = ScanChecks.NormalizeScanDate(scanDate, now, out _, blockWhenInvalid: false);
+            var rescan = ScanChecks.NormalizeScanDate(scanDate, now, out _);
             var notice = $"보낸 곳이 명세서를 고쳐 다시 보냈습니다({rev}번째 판) · 수정 발행 — 새 내용으로 바꿨습니다" + (diff.Length > 0 ? ": " + diff : "");
             // Status is left as it was, so the item stays unfinished in the review queue.
             var updated = linked with
@@ -424,8 +424,8 @@ internal static partial class TradeLink
             // dropped.
             using var o = JsonDocument.Parse(string.IsNullOrWhiteSpace(oldJson) ? "{}" : oldJson);
             using var n = JsonDocument.Parse(string.IsNullOrWhiteSpace(newJson) ? "{}" : newJson);
-            var oldLines = Lines(o.RootElement);
-            var newLines = Lines(n.RootElement);
+            var oldLines = PayloadLines(o.RootElement);
+            var newLines = PayloadLines(n.RootElement);
             var changes = new List<string>();
             foreach (var nl in newLines)
             {

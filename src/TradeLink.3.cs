@@ -34,7 +34,7 @@ internal static partial class TradeLink
             {
                 vatByKey = new();
                 // Reference equality keeps separate entries for lines that compare equal by value.
-                vatByLine = new Dictionary<TransactionLine, LineVat>(ReferenceEqualityComparer.Instance);
+                vatByLine = new Dictionary<TransactionLine, LineVat>(System.Collections.Generic.ReferenceEqualityComparer.Instance);
                 for (var i = 0; i < lines.Count; i++)
                 {
                     // Name, quantity and amount are overwritten with the received line's values,
@@ -252,7 +252,7 @@ internal static partial class TradeLink
             return -1;
         }
         // Products are loaded only when a received line finds no original line.
-        var products = new Lazy<List<Product>>(() => db.GetProducts(true));
+        var products = new Lazy<List<Product>>(() => db.GetProducts());
         var rows = new List<RevisionRow>();
         foreach (var p in payLines)
         {

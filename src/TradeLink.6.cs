@@ -21,5 +21,7 @@ static partial class TradeLink
         Changed,
         Added,
         Removed,
+        Kept = Same,
+        None = Same,
     }
 }

@@ -12,7 +12,7 @@ internal static partial class TradeLink
     public static async Task RefreshStateAsync(AppDb db, TimeSpan? minGap = null)
     {
         if (minGap is { } gap && DateTime.Now - _lastStatusRefresh < gap) return;
-        var (status, text) = await Transport(db, "/x/pc/state", new { }).ConfigureAwait(false);
+        var (status, text) = await Transport(db, "/x/pc/state", new { biz = ScanChecks.Digits(Company(db, "business_number")) }).ConfigureAwait(false);
         if (status != 200) throw new InvalidOperationException(PhoneLink.ServerMessage(status, text));
         using var doc = JsonDocument.Parse(text);
         var r = doc.RootElement;

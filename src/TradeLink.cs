@@ -97,9 +97,6 @@ internal static partial class TradeLink
     internal static Func<AppDb, TransactionDraft, StatementPages>? PagesRendererForTest;
     public const string FixFilePrefix = "xdocfix:";
 
-    /// <summary>거래처별 명세서 보내기 방식 — DB에 값이 없으면 Auto</summary>
-    public enum PartnerSend { Auto, Button, Never }
-
     /// <summary>
     /// Builds the per-partner setting key; for example, partner 42 becomes "xdoc.partner.42".
     /// </summary>

@@ -87,6 +87,7 @@ def _pdf(req):
 
 def _show(req):
     token = req.path[len("/s/"):]
+    if token.endswith("/data") and token[:-5] in _core()["published"] and "slip_data" in STATE: return STATE["slip_data"](_core()["published"][token[:-5]])
     want_pdf = token.endswith(".pdf")
     item = _core()["published"].get(token[:-4] if want_pdf else token)
     if item is None:

@@ -8,6 +8,9 @@ Not the vendor's server: a small local replacement, state in memory.
 - /o/r/<order_id> is the supplier's side of the link: GET ?pin= shows the order, POST {pin, items:
   [{k, qty, price, soldout}], memo} sends a reply, which /o/pc/replies then hands to the PC until it
   is acknowledged.
+- /q/api/view (POST {k}) gives a shared slip by its view token, as /q/pc/view (signed {rid, slip})
+  kept it; GET /s/<token>/data gives a published statement (routes_core keeps those) in the shape the
+  buyer's slip import reads.
 - /recv/<code> (GET) gives the receiving document a phone kept under a 6-digit code (put there by
   POST /recv/<code> with the document JSON); /recv/log records a use; /recv/hello is the receiving
   trial, and this stand-in grants none: it always answers that the trial has ended.
@@ -147,6 +150,48 @@ def _supplier(req):
     return 200, {"ok": True, "rev": reply["rev"]}
 
 
+def _views():
+    return STATE.setdefault("q_views", {})
+
+
+def _view_put(req):
+    """Keeps a sale slip under a view token: 16 hex of the rid, then 12 URL-safe characters."""
+    iid = _install(req)
+    if iid is None:
+        return 401, {"ok": False, "detail": "bad_signature"}
+    body = req.json()
+    rid = str(body.get("rid") or "")
+    if len(rid) != 16 or any(c not in "0123456789abcdef" for c in rid):
+        rid = secrets.token_hex(8)
+    k = rid + secrets.token_urlsafe(9)[:12]
+    with LOCK:
+        for old in [key for key, v in _views().items() if v["rid"] == rid]:
+            del _views()[old]
+        _views()[k] = {"rid": rid, "slip": body.get("slip") or {}, "install": iid}
+    return 200, {"ok": True, "rid": rid, "view": "https://slipbook.example/q/v#" + k}
+
+
+def _view_get(req):
+    v = _views().get(str(req.json().get("k") or ""))
+    if v is None:
+        return 404, {"ok": False, "detail": "not_found"}
+    slip = v["slip"]
+    store = _installs().get(v["install"], {}).get("pc_name", "")
+    return 200, {"store": store, "no": slip.get("no", ""), "at": slip.get("at", ""), "total": slip.get("total", 0),
+                 "lines": slip.get("lines") or [], "to": slip.get("to", "")}
+
+
+def _slip_data(item):
+    """A statement kept by routes_core (/p/pc/publish), in the shape SlipImport reads for /s/ links."""
+    t = item["table"]
+    meta = t.get("meta") or {}
+    return 200, {"meta": meta, "store_name": meta.get("supplier", ""), "proof_code": item["proof"],
+                 "sale_date": t.get("date", ""), "total": t.get("total", 0), "items": t.get("rows") or []}
+
+
+STATE["slip_data"] = _slip_data
+
+
 def _recv(req):
     code = req.path[len("/recv/"):].strip("/")
     docs = STATE.setdefault("recv_docs", {})
@@ -180,8 +225,10 @@ ROUTES = {
     ("POST", "/o/pc/ack"): _ack,
     ("POST", "/recv/hello"): _hello,
     ("POST", "/recv/log"): _log,
+    ("POST", "/q/api/view"): _view_get,
 }
 PREFIX_ROUTES = [
+    ("POST", "/q/pc/view", _view_put),
     ("GET", "/o/r/", _supplier),
     ("POST", "/o/r/", _supplier),
     ("GET", "/recv/", _recv),
