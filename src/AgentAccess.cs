@@ -56,7 +56,7 @@ internal static partial class AgentAccess
                     // Any kind other than purchase, including none, selects sales receivables.
                     return Receivables(db, A("kind") != "purchase");
                 case "partners":
-                    return new { partners = WebShareService.PartnersFor(db, A("kind") == "purchase" ? PartnerKind.Supply : PartnerKind.Store, A("q")).Take(MaxPartners).Select(p => new { partner_id = Id(p.Id), partner_name = Mask(p.Name) }).ToList() };
+                    return new { partners = WebShareService.PartnersFor(db, A("kind") == "purchase" ? PartnerKind.Supplier : PartnerKind.Store, A("q")).Take(MaxPartners).Select(p => new { partner_id = Id(p.Id), partner_name = Mask(p.Name) }).ToList() };
                 case "entries":
                     {
                         var (from, to) = Days(A("from"), A("to"));
@@ -141,7 +141,7 @@ internal static partial class AgentAccess
         // Balance is the raw partner balance, sign-flipped for suppliers, minus payments of the
         // matching kind. A customer with raw 50000 and 20000 collected shows 30000; a supplier
         // with raw -80000 and 30000 paid shows 50000. Zero and negative balances are dropped.
-        var all = db.GetPartners(store ? PartnerKind.Store : PartnerKind.Supply)
+        var all = db.GetPartners(store ? PartnerKind.Store : PartnerKind.Supplier)
             .Select(p => (p.Id, p.Name, Balance: (store ? 1 : -1) * raw.GetValueOrDefault(p.Id) - paid.GetValueOrDefault(p.Id)))
             .Where(x => x.Balance > 0)
             .OrderByDescending(x => x.Balance).ThenBy(x => x.Name, StringComparer.CurrentCulture).ToList();

@@ -168,12 +168,12 @@ internal static class AiReviewShot
         db.SaveSetting("company.business_number", OurBizNo);
 
         long supplierId = db.SavePartner(new Partner(0, PartnerKind.Supplier, SupplierName, SupplierBizNo, "김가락", "", "서울 송파구 가락동", "", true));
-        db.SaveProduct(new Product(0, "", "대파", "국산", "1단", "단", 3000m));
-        db.SaveProduct(new Product(0, "", "꽈리고추4kg", "국산", "4kg", "박스", 0m));
-        long onionId = db.SaveProduct(new Product(0, "", "양파", "국산", "15kg", "망", 0m));
-        long hojakId = db.SaveProduct(new Product(0, "", "애호박", "국산", "", "박스", 0m));
-        db.SaveProduct(new Product(0, "", "깻잎", "국산", "", "kg", 0m));
-        db.SaveProduct(new Product(0, "", "깐마늘", "중국", "1kg", "kg", 0m));
+        db.SaveProduct(new Product(0, "", "대파", "국산", "1단", "단", 3000m, 0m, true));
+        db.SaveProduct(new Product(0, "", "꽈리고추4kg", "국산", "4kg", "박스", 0m, 0m, true));
+        long onionId = db.SaveProduct(new Product(0, "", "양파", "국산", "15kg", "망", 0m, 0m, true));
+        long hojakId = db.SaveProduct(new Product(0, "", "애호박", "국산", "", "박스", 0m, 0m, true));
+        db.SaveProduct(new Product(0, "", "깻잎", "국산", "", "kg", 0m, 0m, true));
+        db.SaveProduct(new Product(0, "", "깐마늘", "중국", "1kg", "kg", 0m, 0m, true));
         // The alias lets the sample row "양파(중)망" resolve to the onion product.
         db.LearnItemAlias(supplierId, "양파(중)망", onionId);
 

@@ -286,6 +286,8 @@ namespace JalvaTec
             return result;
         }
 
+        internal const string ScanTrashPrefix = "Scan";   // 휴지통 종류: ScanPurchase·ScanSale = 스캔 건
+
         internal static bool IsScanTrash(TrashTransaction trash)
         {
             return trash.Kind.StartsWith(ScanTrashPrefix, StringComparison.Ordinal);

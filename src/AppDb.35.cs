@@ -77,7 +77,16 @@ create table if not exists meat_docs (
         using (var reader = cmd.ExecuteReader())
             while (reader.Read()) lots.Add(new MeatLot(reader.GetInt64(0), reader.GetInt64(1), reader.GetString(2), reader.GetString(3), reader.GetString(4), reader.GetString(5), Dec(reader.GetValue(6)), Dec(reader.GetValue(7)), 0m, reader.GetString(8), reader.GetString(9)) { TxDeleted = reader.GetInt64(10) != 0 });
         var movements = ReadMeatMoves(db);
-        return lots.Select(new LotDetailFill { movements = movements, details = details, tradeDetails = tradeDetails }.FillLot).ToList();
+        // Out kg comes from the movement list. The lot's own detail wins; otherwise the purchase line's
+        // detail is inherited without its revision and verified weight.
+        return lots.Select(lot => lot with
+        {
+            OutKg = movements.Where(m => m.LotId == lot.Id).Sum(m => m.Kg),
+            Detail = details.GetValueOrDefault(lot.Id)
+                ?? (tradeDetails.GetValueOrDefault(lot.PurchaseItemId) is { } item
+                    ? item with { Revision = 0, VerifiedKg = null }
+                    : new MeatDetail("", "", "", "", "", "", null, "", "", false, 0)),
+        }).ToList();
     }
     public long AddMeatLot(long itemId, string traceNo, decimal kg, decimal boxes, string note)
     {

@@ -14,7 +14,7 @@ internal sealed partial class AppDb
     internal const string OrderStatusSkipped = "안 함";
 
     /// <summary>전 고객 합산 자주 파는 품목 수, 발주 메모 글자 수 상한.</summary>
-    internal const int StoreWideFavs = 30;
+    internal const int StoreWideFavs = 200;
 
     /// <summary>배송 반품 불량 재고조정 줄의 사유 머리글.</summary>
     internal const string ReturnHoldReasonPrefix = "배송 반품 불량";

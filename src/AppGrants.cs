@@ -7,7 +7,7 @@ namespace JalvaTec;
 /// <summary>
 /// 앱 권한 — 내 PC가 만든 링크 하나로 폰·태블릿을 켜고, 되돌릴 수 있게 한다.
 /// </summary>
-static class AppGrants
+static partial class AppGrants
 {
     public static bool IsExtra(string key) => key == "hyg" || key == "ledger" || key == "board" || key == "alert";
 

@@ -48,6 +48,8 @@ internal sealed class BatchStatementForm : FitDialogForm
         foreach (var (name, header, width) in new[] { ("Id", "Id", 0), ("Name", "거래처", 200), ("Opening", "이월 잔액", 110), ("Charges", "기간 거래", 110), ("Paid", _kind == TransactionKind.Sale ? "입금" : "지급", 110), ("Balance", "잔액", 110), ("Lines", "줄", 60) })
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = Math.Max(width, 5), ReadOnly = true, Visible = name != "Id" });
         UiHelpers.RightAlign(_grid, "Opening", "Charges", "Paid", "Balance", "Lines");
+        _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
+        _grid.Columns["Name"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
         _grid.Dock = DockStyle.Fill;
         _grid.ReadOnly = false;
         _grid.CellDoubleClick += (_, e) =>

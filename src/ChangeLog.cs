@@ -8,7 +8,7 @@ internal static partial class ChangeLog
     /// <summary>
     /// Newest first; the first entry is the current version.
     /// </summary>
-    public static readonly Entry[] Entries;
+    public static readonly Entry[] Entries = [];
 
     public static void ShowDialog(IWin32Window? owner)
     {

@@ -89,9 +89,9 @@ internal static class DeskAlarms
         a.Enabled && a.Hour == now.Hour && a.Minute == now.Minute
         && (a.Days == 0 || (a.Days & (1 << (int)now.DayOfWeek)) != 0);
 
-    internal static (DeskAlarm alarm, DateTime at)? Next(IEnumerable<DeskAlarm> alarms, DateTime now)
+    internal static (DeskAlarm Alarm, DateTime At)? Next(IEnumerable<DeskAlarm> alarms, DateTime now)
     {
-        (DeskAlarm alarm, DateTime at)? best = null;
+        (DeskAlarm Alarm, DateTime At)? best = null;
         // Eight days, today through the same weekday next week, are enough when only today's
         // weekday is set and its time has passed. The first matching day is the earliest for that
         // alarm, so the loop breaks.
@@ -100,7 +100,7 @@ internal static class DeskAlarms
             {
                 var at = now.Date.AddDays(d).AddHours(a.Hour).AddMinutes(a.Minute);
                 if (at <= now || (a.Days != 0 && (a.Days & (1 << (int)at.DayOfWeek)) == 0)) continue;
-                if (best == null || at < best.Value.at) best = (a, at);
+                if (best == null || at < best.Value.At) best = (a, at);
                 break;
             }
         return best;

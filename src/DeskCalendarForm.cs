@@ -528,7 +528,7 @@ internal sealed class DeskCalendarForm : Windows.Form
         bool tax = TaxCalendar.IsTax(entry);
         // Fonts use pixel units, so all sizes are scaled by hand. At 144 DPI the factor is 1.5,
         // giving 22.5 px text and a 15 px gap under each item.
-        float dpi = DeviceDpi / 96f;
+        float dpi = DashboardStyle.Dpi(this) / 96f;
         // The height is reduced to leave a gap between items. Taking 3 px off the width keeps a 2
         // px selection stroke inside the item bounds.
         var pill = new RectangleF(e.Bounds.X + 1, e.Bounds.Y + 1,

@@ -49,7 +49,7 @@ internal sealed class DeskPillButton : Button
         g.Clear(Parent?.BackColor is { A: 255 } pc ? pc : Color.White);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-        float z = DeviceDpi / 96f;
+        float z = DashboardStyle.Dpi(this) / 96f;
         // The half-pixel inset and the 1.5 shrink keep the antialiased edge inside the control.
         var body = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
         // The radius is capped at half the body height so short buttons become full pills. At 96

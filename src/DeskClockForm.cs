@@ -71,7 +71,7 @@ internal sealed class DeskClockForm : Form
     }
 
     /// 드로잉 단위 — 96dpi가 1.0, 시스템 배율이면 창도 그림도 함께 커진다.
-    private float F => DeviceDpi / 96f;
+    private float F => DashboardStyle.Dpi(this) / 96f;
     /// <summary>
     /// Layout numbers are 96-dpi pixels. At 144 dpi F is 1.5, so Px(520) gives 780.
     /// </summary>

@@ -126,7 +126,7 @@ static class DeskSlot
         // Partners missing from balances count as 0 and drop out, so balances[x.Id] below always
         // finds its key.
         var rows = db.GetPartners(null, "")
-            .Where(x => x.Kind == PartnerKind.Client && balances.GetValueOrDefault(x.Id) > 0)
+            .Where(x => x.Kind == PartnerKind.Store && balances.GetValueOrDefault(x.Id) > 0)
             .Select(x => (name: x.Name, amt: balances[x.Id]))
             .OrderByDescending(x => x.amt).ToList();
         var lines = rows.Take(5)

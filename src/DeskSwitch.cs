@@ -30,7 +30,7 @@ internal sealed class DeskSwitch : Control
     /// 글씨와 스위치가 함께 들어가게 크기를 맞춘다.
     internal void FitCaption()
     {
-        float z = DeviceDpi / 96f;
+        float z = DashboardStyle.Dpi(this) / 96f;
         // Width is caption + 8 gap + 40 switch + 4 slack, scaled, so a 60 px caption at 96 dpi
         // gives 112. Height is at least 26 scaled, or the font height + 6.
         Size = new Size(TextRenderer.MeasureText(Caption, Font).Width + (int)(8 * z) + (int)(40 * z) + 4, Math.Max((int)(26 * z), Font.Height + 6));
@@ -54,7 +54,7 @@ internal sealed class DeskSwitch : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
-        float z = DeviceDpi / 96f;
+        float z = DashboardStyle.Dpi(this) / 96f;
         if (Caption.Length > 0)
         {
             int textWidth = TextRenderer.MeasureText(Caption, Font).Width;

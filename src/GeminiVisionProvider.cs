@@ -15,6 +15,9 @@ internal sealed class GeminiVisionProvider : IAiVisionProvider
     /// </summary>
     internal const string DefaultModel = "gemini-3.5-flash-lite";
 
+    /// <summary>API 주소 — 설정 gemini.base_url이 비었으면 이 주소.</summary>
+    internal const string DefaultBaseUrl = "https://generativelanguage.googleapis.com";
+
     public string Name => "gemini";
     public bool IsPaid => true;
 
@@ -47,7 +50,8 @@ internal sealed class GeminiVisionProvider : IAiVisionProvider
         // The timeout applies to each POST, so a retried call can take about two minutes plus the
         // 2-second pause.
         using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
-        var (status, body, usedModel) = await SendWithModelFallbackAsync(client, key, model, BuildPayloadJson(parts));
+        var baseUrl = db.GetSetting("gemini.base_url", DefaultBaseUrl).Trim().TrimEnd('/');
+        var (status, body, usedModel) = await SendWithModelFallbackAsync(client, key, model, BuildPayloadJson(parts), baseUrl.Length > 0 ? baseUrl : DefaultBaseUrl);
 
         if (status is < 200 or > 299)
             throw new InvalidOperationException($"Gemini 호출 실패: {status}\r\n{body}");
@@ -79,20 +83,20 @@ internal sealed class GeminiVisionProvider : IAiVisionProvider
     /// 상태 코드·응답 본문과 사용된 모델을 함께 돌려준다 — 호출부의 가격표는 반드시 이 모델이어야 한다.
     /// </summary>
     internal static async Task<(int status, string body, string model)> SendWithModelFallbackAsync(
-        HttpClient client, string key, string model, string json)
+        HttpClient client, string key, string model, string json, string baseUrl = DefaultBaseUrl)
     {
-        var (status, body) = await PostOnceAsync(client, ApiUrl(model, key), LimitPayload(json, model));
+        var (status, body) = await PostOnceAsync(client, ApiUrl(baseUrl, model, key), LimitPayload(json, model));
         // Only this old model name falls back to the default on 404. Any other 404 is returned
         // unchanged. The fallback attempt gets no 429/503 retry.
         if (status == 404 && model == "gemini-2.5-flash-lite")
         {
             model = DefaultModel;
-            (status, body) = await PostOnceAsync(client, ApiUrl(model, key), LimitPayload(json, model));
+            (status, body) = await PostOnceAsync(client, ApiUrl(baseUrl, model, key), LimitPayload(json, model));
         }
         else if (ShouldRetry(status)) // 429(한도 초과)·503(과부하) 때만 — 400/401/404(키·모델)은 같은 요청을 다시 보내도 결과가 같다
         {
             await Task.Delay(TimeSpan.FromSeconds(2));
-            (status, body) = await PostOnceAsync(client, ApiUrl(model, key), LimitPayload(json, model));
+            (status, body) = await PostOnceAsync(client, ApiUrl(baseUrl, model, key), LimitPayload(json, model));
         }
         // The returned model may differ from the one passed in. The caller saves it and prices by
         // it.
@@ -102,8 +106,8 @@ internal sealed class GeminiVisionProvider : IAiVisionProvider
     /// <summary>
     /// Both model and key are escaped. The key travels in the query string.
     /// </summary>
-    private static string ApiUrl(string model, string key) =>
-        "https://generativelanguage.googleapis.com/v1beta/models/" + Uri.EscapeDataString(model)
+    private static string ApiUrl(string baseUrl, string model, string key) =>
+        baseUrl + "/v1beta/models/" + Uri.EscapeDataString(model)
         + ":generateContent?key=" + Uri.EscapeDataString(key);
 
     /// <summary>

@@ -343,10 +343,9 @@ internal static partial class GridColumnStore
         grid.ColumnAdded += (_, e) =>
         {
             // A new column undoes the restore, so the next paint runs Apply again over all
-            // columns.
+            // columns, and Apply raises its header minimum. Raising it here already would make
+            // a width the page sets next below the minimum, which Mono refuses.
             hook.Applied = false;
-            int min = HeaderMinWidth(e.Column);
-            if (min > e.Column.MinimumWidth) e.Column.MinimumWidth = min;
         };
 
         // Debounced: a drag fires width events per pixel.

@@ -192,7 +192,7 @@ internal static class HhtBatches
         var supplier = supplierId > 0 ? db.GetPartner(supplierId) : null;
         // The partner must exist, be active and match the mode: a sales partner for S/SR, a
         // purchase partner for P/R. Otherwise the device's name is kept and the batch is flagged.
-        var supplierOk = supplier is not null && supplier.IsActive && supplier.Kind == (isSale ? PartnerKind.Sale : PartnerKind.Purchase);
+        var supplierOk = supplier is not null && supplier.IsActive && supplier.Kind == (isSale ? PartnerKind.Store : PartnerKind.Supplier);
         var bookName = supplierOk ? supplier!.Name : supplierName;
         var now = DateTime.Now;
         var normDate = ScanChecks.NormalizeScanDate(tradeDay, now, out var dateWarn, false);

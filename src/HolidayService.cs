@@ -99,7 +99,7 @@ internal static class HolidayService
                 {
                     years = new[] { year - 1, year, year + 1, year + 2 },
                     seasons = true,
-                }, timeoutSeconds: 20);
+                }, timeoutSec: 20);
 
             // Seasons are saved only when the response carried a usable block, so a
             // reply without one never overwrites the held cache.

@@ -41,7 +41,7 @@ internal sealed class IconToolbar : Panel
         BackColor = Color.White;
         Height = 66;
         Padding = new Padding(0, 0, 0, 1);
-        _customize = Tool("⚙", "툴바에 꺼내 둘 화면을 고릅니다.", () => CustomizeRequested?.Invoke());
+        _customize = Tool("⋯", "툴바에 꺼내 둘 화면을 고릅니다.", () => CustomizeRequested?.Invoke());
         AddUtility("print", "인쇄", "_printer", "현재 화면 인쇄 (F9)", () => PrintRequested?.Invoke());
         AddUtility("excel", "엑셀", "_excel", "지금 화면의 표를 엑셀로 저장", () => ExcelRequested?.Invoke());
         AddUtility("telegram", "매입 수신함", "telegram_inbox", "폰·텔레그램으로 받은 매입 사진과 주문", () => TelegramRequested?.Invoke());

@@ -261,6 +261,17 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
                     // A null page matches no entry, so every panel is hidden and every button is
                     // drawn unselected.
                     bool active = ReferenceEquals(entry.Page, page);
+                    // Tag holds the section's builder until it is first shown. The emptied page is
+                    // kept for disposal; Tag is cleared only after a successful build.
+                    if (active && entry.Page.Tag is Func<TabPage> build)
+                    {
+                        TabPage built = build();
+                        builtPages.Add(built);
+                        entry.Panel.Controls.AddRange(built.Controls.Cast<Control>().ToArray());
+                        entry.Page.Tag = null;
+                        // Printer selections need the section's controls, so they load after the move.
+                        if (entry.Page.Text == "프린터") LoadPrinterSelections();
+                    }
                     entry.Panel.Visible = active;
                     entry.Button.Font = active ? itemSelectedFont : itemFont;
                     entry.Button.BackColor = active ? UiTheme.AccentSoft : UiTheme.Surface;
@@ -342,7 +353,7 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
             int width = Math.Max(120, nav.ClientSize.Width);
             foreach (Control item in nav.Controls) item.Width = width;
         };
-        Disposed += (s, e) => groupFont.Dispose();
+        Disposed += (s, e) => { groupFont.Dispose(); foreach (TabPage built in builtPages) built.Dispose(); };
         // Runs once with an empty search box so every button and header starts visible before the
         // first section is chosen.
         FilterSections();

@@ -59,27 +59,27 @@ internal sealed class LaborContractForm : Form
         Font = UiHelpers.BaseFont;
         BackColor = UiTheme.PanelBg;
         StartPosition = FormStartPosition.CenterParent;
-        Size = new Size(LogicalToDeviceUnits(1320), LogicalToDeviceUnits(920)); MinimumSize = new Size(LogicalToDeviceUnits(1040), LogicalToDeviceUnits(720));
+        Size = new Size(this.LogicalToDeviceUnits(1320), this.LogicalToDeviceUnits(920)); MinimumSize = new Size(this.LogicalToDeviceUnits(1040), this.LogicalToDeviceUnits(720));
 
-        var topBar = new Panel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = UiTheme.Surface, Padding = new Padding(LogicalToDeviceUnits(16), LogicalToDeviceUnits(10), LogicalToDeviceUnits(16), LogicalToDeviceUnits(11)) };
+        var topBar = new Panel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = UiTheme.Surface, Padding = new Padding(this.LogicalToDeviceUnits(16), this.LogicalToDeviceUnits(10), this.LogicalToDeviceUnits(16), this.LogicalToDeviceUnits(11)) };
         topBar.Paint += (_, e) => { using var pen = new Pen(UiTheme.BorderLight); e.Graphics.DrawLine(pen, 0, topBar.Height - 1, topBar.Width, topBar.Height - 1); };
         var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, Margin = System.Windows.Forms.Padding.Empty, Padding = System.Windows.Forms.Padding.Empty };
-        int ButtonHeight() => LogicalToDeviceUnits(36);
+        int ButtonHeight() => this.LogicalToDeviceUnits(36);
         var print = UiHelpers.PrimaryButton("🖨 계약서 인쇄");
         print.MinimumSize = new Size(0, ButtonHeight());
         print.Margin = System.Windows.Forms.Padding.Empty;
         print.Click += (_, _) => PrintContract();
         var phone = UiHelpers.SoftButton("📱 휴대폰 서명 요청");
         phone.MinimumSize = new Size(0, ButtonHeight());
-        phone.Margin = new Padding(LogicalToDeviceUnits(8), 0, 0, 0);
+        phone.Margin = new Padding(this.LogicalToDeviceUnits(8), 0, 0, 0);
         phone.Click += (_, _) => SendToPhone();
         var save = UiHelpers.SoftButton("💾 PDF 보관철 저장");
         save.MinimumSize = new Size(0, ButtonHeight());
-        save.Margin = new Padding(LogicalToDeviceUnits(8), 0, 0, 0);
+        save.Margin = new Padding(this.LogicalToDeviceUnits(8), 0, 0, 0);
         save.Click += (_, _) => SaveToArchive();
         var example = UiHelpers.SoftButton("💡 최저임금 예시 채우기");
         example.MinimumSize = new Size(0, ButtonHeight());
-        example.Margin = new Padding(LogicalToDeviceUnits(8), 0, 0, 0);
+        example.Margin = new Padding(this.LogicalToDeviceUnits(8), 0, 0, 0);
         example.Click += (_, _) => FillExample();
         bar.Controls.AddRange([print, phone, save, example]);
         topBar.Controls.Add(bar);
@@ -87,7 +87,7 @@ internal sealed class LaborContractForm : Form
         _topButtonsForTest = [print, phone, save, example];
 
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Margin = System.Windows.Forms.Padding.Empty };
-        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, LogicalToDeviceUnits(660)));
+        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, this.LogicalToDeviceUnits(660)));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 1));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
@@ -97,13 +97,13 @@ internal sealed class LaborContractForm : Form
         Controls.Add(layout);
         Controls.Add(topBar);
 
-        var formPanel = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = UiTheme.PanelBg, Padding = new Padding(LogicalToDeviceUnits(14), LogicalToDeviceUnits(12), LogicalToDeviceUnits(14), LogicalToDeviceUnits(16)), Margin = System.Windows.Forms.Padding.Empty };
+        var formPanel = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = UiTheme.PanelBg, Padding = new Padding(this.LogicalToDeviceUnits(14), this.LogicalToDeviceUnits(12), this.LogicalToDeviceUnits(14), this.LogicalToDeviceUnits(16)), Margin = System.Windows.Forms.Padding.Empty };
         UiHelpers.EnableDoubleBuffer(formPanel, true);
         layout.Controls.Add(formPanel, 0, 0);
         layout.Controls.Add(new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.BorderLight, Margin = System.Windows.Forms.Padding.Empty }, 1, 0);
 
         var previewHost = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 2, ColumnCount = 1, BackColor = Color.FromArgb(226, 232, 240), Margin = System.Windows.Forms.Padding.Empty };
-        previewHost.RowStyles.Add(new RowStyle(SizeType.Absolute, LogicalToDeviceUnits(34)));
+        previewHost.RowStyles.Add(new RowStyle(SizeType.Absolute, this.LogicalToDeviceUnits(34)));
         previewHost.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         var previewHeader = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.HeaderBg, Padding = new Padding(12, 0, 12, 0), Margin = System.Windows.Forms.Padding.Empty };
         previewHeader.Controls.Add(new StandardIconLabel { Text = "A4 인쇄 미리보기  (마우스 휠 확대·축소 / 끌어서 이동)", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = SmallHintFont, ForeColor = UiTheme.TextSecondary });
@@ -168,9 +168,9 @@ internal sealed class LaborContractForm : Form
         // The count shown counts active employees only.
         var leaveHint = new Label { Text = $"재직 {_employees.Count}명 · 5인 미만은 미적용 선택 가능", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = SmallHintFont, ForeColor = UiTheme.TextMuted, Margin = new Padding(8, 0, 0, 0) };
         int leaveRow = grid3.RowCount++;
-        grid3.RowStyles.Add(new RowStyle(SizeType.Absolute, LogicalToDeviceUnits(35)));
+        grid3.RowStyles.Add(new RowStyle(SizeType.Absolute, this.LogicalToDeviceUnits(35)));
         _leave.Dock = DockStyle.Fill;
-        _leave.Margin = new Padding(0, LogicalToDeviceUnits(3), LogicalToDeviceUnits(8), LogicalToDeviceUnits(3));
+        _leave.Margin = new Padding(0, this.LogicalToDeviceUnits(3), this.LogicalToDeviceUnits(8), this.LogicalToDeviceUnits(3));
         grid3.Controls.Add(FieldLabel("연차휴가"), 0, leaveRow);
         grid3.Controls.Add(_leave, 1, leaveRow);
         grid3.Controls.Add(leaveHint, 2, leaveRow);
@@ -274,15 +274,15 @@ internal sealed class LaborContractForm : Form
         Control DateBox(string key, string placeholder = "YYYY-MM-DD")
         {
             var box = AddBox(key, placeholder);
-            var host = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = new Padding(0, LogicalToDeviceUnits(3), LogicalToDeviceUnits(6), LogicalToDeviceUnits(2)) };
+            var host = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = new Padding(0, this.LogicalToDeviceUnits(3), this.LogicalToDeviceUnits(6), this.LogicalToDeviceUnits(2)) };
             host.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            host.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, LogicalToDeviceUnits(30)));
+            host.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, this.LogicalToDeviceUnits(30)));
             box.Dock = DockStyle.Top;
             box.Margin = System.Windows.Forms.Padding.Empty;
             var calBtn = new Button
             {
                 Text = "📅", Dock = DockStyle.Top, Height = box.PreferredHeight, FlatStyle = FlatStyle.Flat,
-                BackColor = UiTheme.HeaderBg, ForeColor = UiTheme.TextSecondary, Margin = new Padding(LogicalToDeviceUnits(3), 0, 0, 0),
+                BackColor = UiTheme.HeaderBg, ForeColor = UiTheme.TextSecondary, Margin = new Padding(this.LogicalToDeviceUnits(3), 0, 0, 0),
                 TabStop = false, Cursor = Cursors.Hand, Font = new Font("맑은 고딕", 8.5f),
             };
             // The calendar button follows the text box height so the two stay aligned at any DPI.
@@ -296,17 +296,17 @@ internal sealed class LaborContractForm : Form
 
         Control TimeRange(string fromKey, string toKey)
         {
-            var from = AddBox(fromKey, "09:00", LogicalToDeviceUnits(58));
-            var to = AddBox(toKey, "18:00", LogicalToDeviceUnits(58));
+            var from = AddBox(fromKey, "09:00", this.LogicalToDeviceUnits(58));
+            var to = AddBox(toKey, "18:00", this.LogicalToDeviceUnits(58));
             from.TextAlign = HorizontalAlignment.Center;
             to.TextAlign = HorizontalAlignment.Center;
             AttachTimeMenu(from);
             AttachTimeMenu(to);
-            var row = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = new Padding(0, LogicalToDeviceUnits(2), LogicalToDeviceUnits(4), LogicalToDeviceUnits(2)), Padding = System.Windows.Forms.Padding.Empty };
+            var row = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = new Padding(0, this.LogicalToDeviceUnits(2), this.LogicalToDeviceUnits(4), this.LogicalToDeviceUnits(2)), Padding = System.Windows.Forms.Padding.Empty };
             row.Controls.AddRange(
             [
                 from,
-                new Label { Text = "~", AutoSize = true, ForeColor = UiTheme.TextMuted, Padding = new Padding(LogicalToDeviceUnits(3), LogicalToDeviceUnits(5), LogicalToDeviceUnits(3), 0) },
+                new Label { Text = "~", AutoSize = true, ForeColor = UiTheme.TextMuted, Padding = new Padding(this.LogicalToDeviceUnits(3), this.LogicalToDeviceUnits(5), this.LogicalToDeviceUnits(3), 0) },
                 to,
             ]);
             return row;
@@ -314,28 +314,28 @@ internal sealed class LaborContractForm : Form
 
         (TableLayoutPanel outer, TableLayoutPanel grid) BeginCard(string sectionTitle)
         {
-            int padX = LogicalToDeviceUnits(14), barTop = LogicalToDeviceUnits(12), barH = LogicalToDeviceUnits(16);
-            int lineY = LogicalToDeviceUnits(34);
+            int padX = this.LogicalToDeviceUnits(14), barTop = this.LogicalToDeviceUnits(12), barH = this.LogicalToDeviceUnits(16);
+            int lineY = this.LogicalToDeviceUnits(34);
             var grid = new TableLayoutPanel
             {
                 Dock = DockStyle.Top, AutoSize = false, ColumnCount = 4,
-                BackColor = UiTheme.Surface, Padding = new Padding(padX, LogicalToDeviceUnits(11), padX, LogicalToDeviceUnits(12)), Margin = new Padding(0, 0, 0, LogicalToDeviceUnits(10)),
+                BackColor = UiTheme.Surface, Padding = new Padding(padX, this.LogicalToDeviceUnits(11), padX, this.LogicalToDeviceUnits(12)), Margin = new Padding(0, 0, 0, this.LogicalToDeviceUnits(10)),
             };
-            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, LogicalToDeviceUnits(92)));
+            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, this.LogicalToDeviceUnits(92)));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, LogicalToDeviceUnits(92)));
+            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, this.LogicalToDeviceUnits(92)));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             grid.Paint += (_, e) =>
             {
                 using var pen = new Pen(UiTheme.BorderLight); e.Graphics.DrawRectangle(pen, 0, 0, Math.Max(1, grid.Width - 1), Math.Max(1, grid.Height - 1));
                 using var barBrush = new SolidBrush(UiTheme.Accent);
-                e.Graphics.FillRectangle(barBrush, padX, barTop, Math.Max(3, LogicalToDeviceUnits(3)), barH);
+                e.Graphics.FillRectangle(barBrush, padX, barTop, Math.Max(3, this.LogicalToDeviceUnits(3)), barH);
                 e.Graphics.DrawLine(pen, padX, lineY, Math.Max(padX, grid.Width - padX), lineY);
             };
 
             grid.RowCount = 1;
-            grid.RowStyles.Add(new RowStyle(SizeType.Absolute, LogicalToDeviceUnits(30)));
-            var title = new StandardIconLabel { Text = sectionTitle, AutoSize = true, Font = SectionTitleFont, ForeColor = UiTheme.TitleColor, Margin = new Padding(LogicalToDeviceUnits(9), 1, 0, 0) };
+            grid.RowStyles.Add(new RowStyle(SizeType.Absolute, this.LogicalToDeviceUnits(30)));
+            var title = new StandardIconLabel { Text = sectionTitle, AutoSize = true, Font = SectionTitleFont, ForeColor = UiTheme.TitleColor, Margin = new Padding(this.LogicalToDeviceUnits(9), 1, 0, 0) };
             grid.Controls.Add(title, 0, 0);
             grid.SetColumnSpan(title, 4);
             grid.Height = CardHeight(grid);
@@ -345,11 +345,11 @@ internal sealed class LaborContractForm : Form
         void AddRow(TableLayoutPanel grid, string l1, Control c1, string l2, Control c2, int height = 35)
         {
             int row = grid.RowCount++;
-            grid.RowStyles.Add(new RowStyle(SizeType.Absolute, LogicalToDeviceUnits(height)));
+            grid.RowStyles.Add(new RowStyle(SizeType.Absolute, this.LogicalToDeviceUnits(height)));
             c1.Dock = DockStyle.Fill;
             c2.Dock = DockStyle.Fill;
-            if (c1 is TextBox or ComboBox or NumericUpDown) c1.Margin = new Padding(0, LogicalToDeviceUnits(3), LogicalToDeviceUnits(8), LogicalToDeviceUnits(3));
-            if (c2 is TextBox or ComboBox or NumericUpDown) c2.Margin = new Padding(0, LogicalToDeviceUnits(3), 0, LogicalToDeviceUnits(3));
+            if (c1 is TextBox or ComboBox or NumericUpDown) c1.Margin = new Padding(0, this.LogicalToDeviceUnits(3), this.LogicalToDeviceUnits(8), this.LogicalToDeviceUnits(3));
+            if (c2 is TextBox or ComboBox or NumericUpDown) c2.Margin = new Padding(0, this.LogicalToDeviceUnits(3), 0, this.LogicalToDeviceUnits(3));
             grid.Controls.Add(FieldLabel(l1), 0, row);
             grid.Controls.Add(c1, 1, row);
             grid.Controls.Add(FieldLabel(l2), 2, row);
@@ -361,9 +361,9 @@ internal sealed class LaborContractForm : Form
         {
             int row = grid.RowCount++;
             // A height of 0 is kept as 0 rather than scaled, which lets a row start collapsed.
-            grid.RowStyles.Add(new RowStyle(SizeType.Absolute, height == 0 ? 0 : LogicalToDeviceUnits(height)));
+            grid.RowStyles.Add(new RowStyle(SizeType.Absolute, height == 0 ? 0 : this.LogicalToDeviceUnits(height)));
             c.Dock = DockStyle.Fill;
-            if (c is TextBox or ComboBox) c.Margin = new Padding(0, LogicalToDeviceUnits(3), 0, LogicalToDeviceUnits(3));
+            if (c is TextBox or ComboBox) c.Margin = new Padding(0, this.LogicalToDeviceUnits(3), 0, this.LogicalToDeviceUnits(3));
             grid.Controls.Add(FieldLabel(label), 0, row);
             grid.Controls.Add(c, 1, row);
             grid.SetColumnSpan(c, 3);
@@ -534,7 +534,7 @@ internal sealed class LaborContractForm : Form
                 // The grid is not AutoSize, so its height has to be rebuilt by hand from the
                 // padding plus every absolute row height, the same sum that CardHeight makes. With
                 // the 36-unit row included, the card grows by exactly that amount.
-                _card3Grid.RowStyles[_netPayRowIndex].Height = showNet ? LogicalToDeviceUnits(36) : 0;
+                _card3Grid.RowStyles[_netPayRowIndex].Height = showNet ? this.LogicalToDeviceUnits(36) : 0;
                 int chrome = _card3Grid.Padding.Vertical;
                 for (int i = 0; i < _card3Grid.RowStyles.Count; i++) chrome += (int)_card3Grid.RowStyles[i].Height;
                 _card3Grid.Height = chrome;

@@ -474,7 +474,7 @@ internal static class LegacyFixEngine
         var occurrenceBySignature = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var line in read.Lines)
         {
-            var kind = line.Kind == "Purchase" ? PartnerKind.Purchase : PartnerKind.Sales;
+            var kind = line.Kind == "Purchase" ? PartnerKind.Supplier : PartnerKind.Store;
             long partnerMatchId = 0;
             var partnerName = line.PartnerName;
             // An id match also needs the same kind and name key; otherwise matching falls back to

@@ -58,12 +58,12 @@ internal sealed class ListPrintPreviewForm : Form
 
         TableLayoutPanel side = new()
         {
-            Dock = DockStyle.Right, Width = LogicalToDeviceUnits(290), ColumnCount = 1,
+            Dock = DockStyle.Right, Width = this.LogicalToDeviceUnits(290), ColumnCount = 1,
             Padding = new Padding(18, 16, 18, 16), BackColor = Color.White,
         };
         void Add(Control c) { side.RowStyles.Add(new RowStyle(SizeType.AutoSize)); side.Controls.Add(c); }
         Add(new Label { Text = report.Title, AutoSize = true,
-            MaximumSize = new Size(LogicalToDeviceUnits(250), 0), Font = new Font("맑은 고딕", 13f, FontStyle.Bold),
+            MaximumSize = new Size(this.LogicalToDeviceUnits(250), 0), Font = new Font("맑은 고딕", 13f, FontStyle.Bold),
             ForeColor = UiTheme.TextPrimary });
         Add(_pageInfo = new Label { AutoSize = true, Font = new Font("맑은 고딕", 10.5f),
             Padding = new Padding(6, 8, 6, 0) });
@@ -116,7 +116,7 @@ internal sealed class ListPrintPreviewForm : Form
 
         _print = UiHelpers.PrimaryButton("🖨 인쇄");
         _print.Dock = DockStyle.Top;
-        _print.Height = LogicalToDeviceUnits(48);
+        _print.Height = this.LogicalToDeviceUnits(48);
         _print.Font = new Font("맑은 고딕", 12, FontStyle.Bold);
         Button btnClose = UiHelpers.OutlineButton("닫기 (Esc)");
         btnClose.Dock = DockStyle.Top;

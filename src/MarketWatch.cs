@@ -70,8 +70,8 @@ internal static class MarketWatch
         // Rows with a nonzero percent come first, then larger absolute moves; null and zero sort
         // last.
         var lines = mine
-            .OrderByDescending(r => MarketNewsService.PickMove(r).Percent is { } p && Math.Abs(p) > 0)
-            .ThenByDescending(r => Math.Abs(MarketNewsService.PickMove(r).Percent ?? 0))
+            .OrderByDescending(r => MarketNewsService.PickMove(r).Pct is { } p && Math.Abs(p) > 0)
+            .ThenByDescending(r => Math.Abs(MarketNewsService.PickMove(r).Pct ?? 0))
             .Take(3)
             .Select(r =>
             {

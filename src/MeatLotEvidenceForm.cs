@@ -19,14 +19,13 @@ internal sealed class MeatLotEvidenceForm : FitDialogForm
         foreach (var (name, h, w) in new[] { ("Kind", "종류", 160), ("Title", "제목", 260), ("Date", "서류일", 90),
             ("Page", "쪽(0=모름)", 90), ("Source", "출처/메모", 220) })
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = name, HeaderText = h, Width = w, ReadOnly = name != "Page" });
-        GridLayoutKit.Apply(_grid, "MeatLotEvidence", frozen: new[] { "Use", "Title", "Page" },
-            readOnly: new[] { "Kind", "Date", "Source" });
+        GridLayoutKit.Apply(_grid, "MeatLotEvidence", required: new[] { "Use", "Title", "Page" });
         foreach (var doc in db.GetMeatDocuments().Where(AppDb.LotEvidenceAllowed))
         {
-            // When the document has no stored link, the default entry has DocumentId 0, so the box
+            // When the document has no stored link, the default entry has DocId 0, so the box
             // starts unchecked and the page shows 0.
-            var ex = before.FirstOrDefault(l => l.DocumentId == doc.Id);
-            var i = _grid.Rows.Add(ex.DocumentId > 0, doc.Kind, doc.Title, doc.Date, ex.Page,
+            var ex = before.FirstOrDefault(l => l.DocId == doc.Id);
+            var i = _grid.Rows.Add(ex.DocId > 0, doc.Kind, doc.Title, doc.Date, ex.Page,
                 string.Join(" · ", db.GetDocumentSources(doc.Id).Append(doc.Note)));
             _grid.Rows[i].Tag = doc;
         }
@@ -56,7 +55,7 @@ internal sealed class MeatLotEvidenceForm : FitDialogForm
                         System.Globalization.CultureInfo.InvariantCulture))).ToList();
                 // 표시 필터(거래처 등) 밖에 이미 연결된 서류가 저장에서 통째로 사라지면 안 된다
                 var allowedIds = _grid.Rows.Cast<DataGridViewRow>().Select(r => ((MeatDocument)r.Tag!).Id).ToHashSet();
-                picked.AddRange(before.Where(l => !allowedIds.Contains(l.DocumentId)));
+                picked.AddRange(before.Where(l => !allowedIds.Contains(l.DocId)));
                 db.SaveMeatLotEvidence(lot, before, picked, reason.Text);
                 // The dialog closes only after the save succeeds.
                 DialogResult = DialogResult.OK; Close();

@@ -38,7 +38,7 @@ internal sealed class MeatReviewProgressPage : UserControl, IPageActivated
         // Name and Trace 230, and the rest 150.
         foreach ((string Name, string Head) in new[] { ("Id", "매입행 ID"), ("Date", "매입일"), ("Name", "품목"), ("Origin", "기존 원산지"), ("Trace", "전용 이력번호"), ("Source", "원본"), ("Lots", "로트 연결"), ("Prepare", "신고 준비"), ("Receipt", "접수 확인"), ("Scale", "저울 입력 안내") })
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = Name, HeaderText = Head, Width = Name is "Name" or "Trace" ? 230 : Name is "Prepare" or "Scale" ? 380 : 150 });
-        GridLayoutKit.Apply(_grid, "MeatReviewProgress430", new("Id", "Name", "Trace"), null, null, null, null, new("Date", "Lots", "Prepare", "Scale"), null, null);
+        GridLayoutKit.Apply(_grid, "MeatReviewProgress430", ["Id", "Name", "Trace"], null, null, null, null, ["Date", "Lots", "Prepare", "Scale"], null, null);
         Label note = new()
         {
             Dock = DockStyle.Bottom,

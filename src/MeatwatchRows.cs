@@ -8,7 +8,7 @@ namespace JalvaTec;
 /// What Meatwatch's spreadsheet gives us, read into plain rows.
 /// Kept apart from CDP so it can be tested against a saved file.
 /// </summary>
-internal sealed record MeatSiteRow(string TraceNo, DateTime? Date, string Partner, string Part, decimal? HeadCount, decimal Kg, string TradeType);
+internal sealed record MeatSiteRow(string TraceNo, DateTime? Date, string Partner, string Part, decimal Boxes, decimal Kg, string TradeType);
 
 /// <summary>
 /// Parsing only, with no fetching or writing here. Every row returned carries a trace number of at
@@ -69,7 +69,7 @@ internal static class MeatwatchRows
                 Date: ParseDate(Cell(date)),
                 Partner: Cell(partner),
                 Part: Cell(part),
-                HeadCount: Num(Cell(qty)),
+                Boxes: Num(Cell(qty)),
                 Kg: Num(Cell(kg)),
                 TradeType: Cell(trade)));
         }

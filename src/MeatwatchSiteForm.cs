@@ -21,7 +21,7 @@ namespace JalvaTec;
 /// <summary>
 /// MeatWatch screen control for the official fetch and upload work.
 /// </summary>
-internal sealed class MeatwatchSiteForm : FitDialogForm
+internal sealed partial class MeatwatchSiteForm : FitDialogForm
 {
     /// <summary>
     /// Open only shows a login hint, Fetch runs FetchAllAsync, and Upload runs OpenUploadAsync;

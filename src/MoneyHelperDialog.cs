@@ -85,7 +85,7 @@ internal sealed class MoneyHelperHero : Panel
 
         // Layout is authored at 96 DPI and scaled by k. At 144 DPI, k is 1.5, so S(18) gives 27 px
         // of padding.
-        float k = DeviceDpi / 96f;
+        float k = this.DeviceDpi / 96f;
         int S(float v) => (int)Math.Round(v * k);
         int pad = S(18f);
 

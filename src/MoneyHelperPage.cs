@@ -238,6 +238,19 @@ internal sealed class MoneyHelperPage : UserControl
         return results;
     }
 
+    /// <summary>윗줄 바로가기에 입출금 도우미를 한 번만 더한다(이미 있거나 18칸이 찼으면 두고, 다시 묻지 않는다).</summary>
+    internal static List<string> PinOnce(AppDb db, List<string> keys, string settingKey)
+    {
+        const string pinnedKey = "toolbar.money_helper_pinned";
+        if (db.GetSetting(pinnedKey, "") == "1") return keys;
+        db.SaveSetting(pinnedKey, "1");
+        if (keys.Contains("money_helper") || keys.Count >= 18) return keys;
+        var pinned = keys.ToList();
+        pinned.Add("money_helper");
+        db.SaveSetting(settingKey, string.Join(",", pinned));
+        return pinned;
+    }
+
     // ── 수금·지급 수정 창에서 쓰는 출처 보기 ──
 
     /// <summary>도우미로 들어온 수금·지급이면 그 출처(원문·파일·날짜), 손으로 넣었으면 null.</summary>

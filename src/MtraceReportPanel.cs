@@ -1,7 +1,7 @@
 namespace JalvaTec;
 
 // 국내산 축산물이력제 신고 — 매입·판매 줄을 모아 사이트 신고를 돕는 화면
-internal sealed class MtraceReportPanel : UserControl, IPageActivated
+internal sealed partial class MtraceReportPanel : UserControl, IPageActivated
 {
     public const string HowTo = "국내산(소·돼지·닭·오리)은 사려고 들여온 날과 업체에 판 날부터 5영업일 안에 축산물이력제 사이트에 신고합니다(소비자 판매는 신고 안 함).\n매입: [📄 입고 신고 파일] → 사이트 [입고정보관리 › 입고 파일전송]에 올리기 → 올라간 것을 확인하고 [✅ 신고함 표시].  이 프로그램은 사이트에 아무것도 보내지 않습니다.\n부위코드는 명세서의 이력신고 QR 값(없으면 돼지 품목 이름으로 짐작)입니다. 판매 줄은 로트의 '판매' 기록(메모 = 거래처 이름)에서 옵니다.";
 
@@ -239,7 +239,7 @@ internal sealed class MtraceReportPanel : UserControl, IPageActivated
         // start on the 31st reaches back to the 30th when that month is shorter.
         var outcome = MtraceSiteCheck.Apply(_db,
             _db.GetMtraceLines(_from.Value.Date.AddMonths(-2), _to.Value.Date), registered, waiting,
-            note: "사이트 확인");
+            by: "사이트 확인");
         OnActivated();
         SetStatus($"✅ 사이트 확인({log}): 신고함으로 {outcome.Done}줄 · 입고대기 {outcome.Waiting}줄(메모 확인 — 사이트에서 [입고등록]) · 사이트에 없음 {outcome.Missing}줄"
             + (outcome.WaitingNotInLedger > 0 ? $" · 입고대기 중 장부에 없는 이력번호 {outcome.WaitingNotInLedger}개(바로장부 매입 확인)" : ""),

@@ -265,7 +265,7 @@ internal static partial class NonghalLauncher
                 // thread reports them.
                 result = await UpdateService.DownloadVerifiedAsync(Http, info, dest,
                     (got, total) => Ui(prog, () => prog.SetProgress(got, total)),
-                    note => Ui(prog, () => prog.SetNote(note)));
+                    note => Ui(prog, () => prog.SetNote(note)), UpdateService.StallSeconds, CancellationToken.None);
                 if (!result.Ok) throw new IOException(result.Message);
 
                 Ui(prog, () => prog.SetNote("설치하는 중… (1~2분)"));

@@ -75,14 +75,14 @@ internal sealed partial class OrderInboxPage
             list.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             _detailHost.Controls.Add(list);
             void Line(Control c) { list.Controls.Add(c); list.SetColumnSpan(c, 2); }
-            void Rule() => Line(new Panel { Height = 1, Width = width - LogicalToDeviceUnits(8), BackColor = UiTheme.BorderLight, Margin = new Padding(2, 8, 2, 6) });
+            void Rule() => Line(new Panel { Height = 1, Width = width - this.LogicalToDeviceUnits(8), BackColor = UiTheme.BorderLight, Margin = new Padding(2, 8, 2, 6) });
             Label Text(string text, Font font, Color? color = null, int top = 2) => new StandardIconLabel
             {
                 Text = text,
                 AutoSize = true,
                 Font = font,
                 ForeColor = color ?? UiTheme.TextPrimary,
-                MaximumSize = new Size(width - LogicalToDeviceUnits(8), 0),
+                MaximumSize = new Size(width - this.LogicalToDeviceUnits(8), 0),
                 Margin = new Padding(2, top, 2, 2),
             };
             TextBox RawView(string text)
@@ -99,8 +99,8 @@ internal sealed partial class OrderInboxPage
                     Font = RawFont,
                     BackColor = UiTheme.PanelBg,
                     BorderStyle = BorderStyle.FixedSingle,
-                    Width = width - LogicalToDeviceUnits(8),
-                    Height = LogicalToDeviceUnits(10 + lines * 18),
+                    Width = width - this.LogicalToDeviceUnits(8),
+                    Height = this.LogicalToDeviceUnits(10 + lines * 18),
                     Margin = new Padding(2, 2, 2, 4),
                 };
             }
@@ -138,7 +138,7 @@ internal sealed partial class OrderInboxPage
                 {
                     Image = img,
                     SizeMode = PictureBoxSizeMode.Zoom,
-                    Width = width - LogicalToDeviceUnits(8),
+                    Width = width - this.LogicalToDeviceUnits(8),
                     Height = PhotoHeight(_detailHost, this),
                     BackColor = UiTheme.PanelBg,
                     Cursor = Cursors.Hand,

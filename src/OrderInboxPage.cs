@@ -146,7 +146,7 @@ internal sealed partial class OrderInboxPage : UserControl, IPageActivated
         var split = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = new Padding(0) };
         // The 600 here is only a starting width; FitPane resizes this column to the visible grid
         // columns.
-        var leftColumn = new ColumnStyle(SizeType.Absolute, LogicalToDeviceUnits(600));
+        var leftColumn = new ColumnStyle(SizeType.Absolute, this.LogicalToDeviceUnits(600));
         split.ColumnStyles.Add(leftColumn);
         split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
         layout.Controls.Add(split, 0, 2);
@@ -159,8 +159,8 @@ internal sealed partial class OrderInboxPage : UserControl, IPageActivated
             // Width is the sum of visible columns plus scroll bar, 4 and 8 spare, capped at 900.
             // E.g. 634 px of columns with a 17 px bar gives 663 at 100% scale.
             var cols = _grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Sum(c => c.Width);
-            var want = Math.Min(LogicalToDeviceUnits(900),
-                cols + SystemInformation.VerticalScrollBarWidth + LogicalToDeviceUnits(4) + LogicalToDeviceUnits(8));
+            var want = Math.Min(this.LogicalToDeviceUnits(900),
+                cols + SystemInformation.VerticalScrollBarWidth + this.LogicalToDeviceUnits(4) + this.LogicalToDeviceUnits(8));
             // The half-pixel tolerance avoids setting an equal width again, which would trigger
             // another layout pass.
             if (Math.Abs(leftColumn.Width - want) > 0.5f) leftColumn.Width = want;
@@ -275,7 +275,7 @@ internal sealed partial class OrderInboxPage : UserControl, IPageActivated
         {
             Name = name,
             HeaderText = header,
-            Width = LogicalToDeviceUnits(width),
+            Width = this.LogicalToDeviceUnits(width),
             SortMode = DataGridViewColumnSortMode.NotSortable,
         });
         _grid.Dock = DockStyle.Fill;
@@ -284,7 +284,7 @@ internal sealed partial class OrderInboxPage : UserControl, IPageActivated
         _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
         _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
         _grid.RowHeadersVisible = false;
-        _grid.RowTemplate.Height = LogicalToDeviceUnits(34);
+        _grid.RowTemplate.Height = this.LogicalToDeviceUnits(34);
         Col("Mark", "", 28);
         Col("Store", "거래처", 130);
         Col("Source", "출처", 96);

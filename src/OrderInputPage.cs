@@ -292,7 +292,7 @@ namespace JalvaTec
             {
                 Text = "받은 주문",
                 Dock = DockStyle.Right,
-                Width = LogicalToDeviceUnits(ScanTreeWidth),
+                Width = this.LogicalToDeviceUnits(ScanTreeWidth),
                 Font = new Font("맑은 고딕", 9.5f, FontStyle.Bold),
                 Padding = new Padding(4),
                 Visible = false // 대기 건이 있을 때만 보인다(RefreshScanTree)
@@ -414,7 +414,7 @@ namespace JalvaTec
                 _scanBox.Text = $"받은 주문 ({recent.Count})";
                 // Hidden when nothing is recent, or when the host is narrower than 690 logical
                 // units. Without a host, only the count matters.
-                _scanBox.Visible = recent.Count > 0 && (_scanHost == null || _scanHost.Width >= LogicalToDeviceUnits(690));
+                _scanBox.Visible = recent.Count > 0 && (_scanHost == null || _scanHost.Width >= this.LogicalToDeviceUnits(690));
             }
             finally
             {
@@ -432,7 +432,7 @@ namespace JalvaTec
             // Counts only group nodes with children, so the "older" footer alone never shows the
             // box.
             var hasScans = _scanTree.Nodes.Cast<TreeNode>().Any(n => n.Nodes.Count > 0);
-            _scanBox.Visible = hasScans && _scanHost.Width >= LogicalToDeviceUnits(690);
+            _scanBox.Visible = hasScans && _scanHost.Width >= this.LogicalToDeviceUnits(690);
         }
 
         private async Task OpenScanFromTreeAsync(AutoScanItem scan)

@@ -370,9 +370,6 @@ internal enum PartnerKind
 {
     Store = 0,
     Supplier = 1,
-    Sales = Store, 거래처 = Store, Normal = Store, Both = Supplier, // 세금계산서 쪽 이름: 매출처, 그리고 계산서를 주고받는 모든 카드
-    Sale = Store, // HHT·텔레그램 쪽 이름: 매출 모드의 거래처
-    Purchase = Supplier, Supply = Supplier, // 매입 모드·대리점 쪽 이름: 매입처
 }
 
 internal enum PasswordDialogMode

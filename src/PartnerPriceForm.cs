@@ -74,7 +74,7 @@ internal sealed class PartnerPriceForm : FitDialogForm
         _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
         foreach (var (col, head, w, right) in new (string, string, int, bool)[]
         {
-            ("Id", "ID", 1, false),
+            ("Id", "ID", 5, false),   // 숨김 칸 — 표의 최소 폭(5)보다 좁게는 못 잡는다
             ("Product", "품목", 200, false),
             ("Spec", "규격", 90, false),
             ("Grade", "등급", 70, false),

@@ -605,7 +605,7 @@ internal sealed class PassReportPage : UserControl, IPageActivated
         try
         {
             SetStatus("사이트에서 양수내역을 받는 중… 잠시만 기다려 주세요.", Color.FromArgb(29, 78, 216));
-            using var form = new PassSiteForm(_db, () => { ReloadAll(); _changed?.Invoke(); }, auto: true, lotsOnly: true);
+            using var form = new PassSiteForm(_db, () => { ReloadAll(); _changed?.Invoke(); }, autoFetchLots: true, silent: true);
             form.ShowDialog(this);
             ReloadAll();
             int after = _db.CountPassLots();

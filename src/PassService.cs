@@ -347,7 +347,7 @@ internal static class PassService
         var submitted = db.GetPassReportsByTransaction(transactionId).Where(x => x.Status == "제출완료").ToList();
         // A missing or non-sale transaction drops all unsubmitted reports and flags every
         // submitted one for correction.
-        if (draft == null || draft.Kind != TransactionKinds.Sale)
+        if (draft == null || draft.Kind != TransactionKind.Sale)
         {
             db.ReplaceUnsubmittedPassReports(transactionId, System.Array.Empty<(PassReport, System.Collections.Generic.List<(long, decimal)>)>(),
                 submitted.Select(s => (s.Id, "매출이 삭제/변경됨 — 유통이력 사이트에서 정정요청 필요")).ToList());

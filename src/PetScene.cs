@@ -10,7 +10,7 @@ internal sealed class PetScene
     public PetSceneKind Kind { get; private set; } = PetSceneKind.Idle;
 
     /// <summary>저장 장면을 켠 저장 종류입니다.</summary>
-    public PetSaveKind SaveKind { get; private set; } = PetSaveKind.Idle;
+    public PetSaveKind SaveKind { get; private set; }
 
     /// <summary>지금 재생 중이면 true입니다.</summary>
     public bool Playing { get; private set; }
@@ -76,11 +76,11 @@ internal sealed class PetScene
         return true;
     }
 
-    /// <summary>인식(Recognize) / 이어 재개(Continuity) / 순간(Moment) 장면을 시작합니다. 전체 모드에서만 받고, 다른 장면이 흐르는 중이면 무시합니다.</summary>
+    /// <summary>도착(Arrive) / 퇴근(Depart) / 순간(Moment) 장면을 시작합니다. 전체 모드에서만 받고, 다른 장면이 흐르는 중이면 무시합니다.</summary>
     public bool StartSpecial(PetSceneKind kind, PetMode mode, double seconds)
     {
         // Kinds other than the three special ones are rejected and counted even in full mode.
-        if (kind is not (PetSceneKind.Recognize or PetSceneKind.Continuity or PetSceneKind.Moment)
+        if (kind is not (PetSceneKind.Arrive or PetSceneKind.Depart or PetSceneKind.Moment)
             || mode != PetMode.Full || Playing)
         { IgnoredCount++; return false; }
         AcceptedCount++;

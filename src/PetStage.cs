@@ -217,7 +217,7 @@ internal sealed class PetStage : IDisposable
     /// <summary>
     /// The factor is never below 1. Example: 144 DPI gives 1.5; 72 DPI gives 1.
     /// </summary>
-    private float DpiFactor => MathF.Max(1f, _owner.DeviceDpi / 96f);
+    private float DpiFactor => MathF.Max(1f, DashboardStyle.Dpi(_owner) / 96f);
 
     private void RefreshIcon()
     {
@@ -507,7 +507,7 @@ internal sealed class PetStage : IDisposable
     internal void EndHoldForTest() => EndHold();
 
     /// <summary>말 명령 전용 — 준비된 클립으로 장면을 보인다. 보일 수 없으면 말풍선 글을 상태줄에 대신 적고 false.</summary>
-    internal bool ShowVoice(string clip, string bubble, double seconds, bool loop)
+    internal bool ShowVoice(string clip, string bubble, double seconds, bool persist)
     {
         // The voice scene is built from one step. It borrows the height of the save scene's first
         // step, and its length is at least 0.5 s; for example, 0.2 s becomes 0.5 s.
@@ -515,7 +515,7 @@ internal sealed class PetStage : IDisposable
         // The images are forced to decode now, so a broken clip falls back to the status note.
         try { _bundle.ClipImages(clip); } catch (Exception ex) when (ex is IOException or InvalidDataException or ArgumentException or OutOfMemoryException) { VoiceNote(bubble); return false; }
         var h = _bundle.Manifest.Scenes["save"].Steps[0].Height;
-        _voiceDef = new PetSceneDef("", new[] { new PetStep(Math.Max(0.5, seconds), "wave", "wave", h, bubble, 0, clip, 0, loop) });
+        _voiceDef = new PetSceneDef("", new[] { new PetStep(Math.Max(0.5, seconds), "wave", "wave", h, bubble, 0, clip, 0, persist) });
         // _lastDrawn is cleared so the first voice frame is never skipped as unchanged.
         _frameTimer.Stop(); _simpleTimer.Stop(); _lastDrawn = null;
         _scene.StartVoice(Math.Max(0.5, seconds));

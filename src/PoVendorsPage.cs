@@ -607,7 +607,7 @@ internal sealed class PoVendorsPage : UserControl, IPageActivated
         if (candidates.Count == 0) { _status.Text = "더 넣을 매입처가 없습니다(매입처 관리에서 등록)."; return 0; }
         var picked = PartnerPickDialog.Pick(FindForm(), "＋ 매입처 추가",
             "이름을 치고 Enter를 누르면 넣고 다음 이름을 칠 수 있어요. 넣은 뒤 ▲▼로 순서를 바꿉니다.", candidates,
-            hint: id =>
+            note: id =>
             {
                 var link = posMap.ContainsKey(id) ? "포스 연결" : "";
                 var dup = extra.TryGetValue(id, out var d) && d.Count > 0

@@ -185,7 +185,7 @@ internal sealed class StandardIconLabel : Label
 
         // The icon is 20 pixels at 96 DPI, scaled with DPI and never below 16. For example, 144
         // DPI gives 30.
-        int icon = Math.Max(16, (int)(20 * DeviceDpi / 96f));
+        int icon = Math.Max(16, (int)(20 * this.DeviceDpi / 96f));
         // A proposed width of 0, 1 or int.MaxValue means unconstrained, so the text is measured
         // without wrapping.
         int width = proposedSize.Width > 1 && proposedSize.Width < int.MaxValue
@@ -217,7 +217,7 @@ internal sealed class StandardIconLabel : Label
         }
         Rectangle content = Rectangle.FromLTRB(Padding.Left, Padding.Top,
             Width - Padding.Right, Height - Padding.Bottom);
-        int icon = Math.Max(16, (int)(20 * DeviceDpi / 96f));
+        int icon = Math.Max(16, (int)(20 * this.DeviceDpi / 96f));
         TextFormatFlags flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPadding;
         if (!UseMnemonic) flags |= TextFormatFlags.NoPrefix;
         if (TextAlign is ContentAlignment.MiddleLeft or ContentAlignment.MiddleCenter or ContentAlignment.MiddleRight)
@@ -258,7 +258,7 @@ internal sealed class StandardIconGroupBox : GroupBox
             base.OnPaint(e);
             return;
         }
-        int headerHeight = Math.Max(Font.Height + 2, (int)(20 * DeviceDpi / 96f));
+        int headerHeight = Math.Max(Font.Height + 2, (int)(20 * this.DeviceDpi / 96f));
         Color color = Enabled ? ForeColor : SystemColors.GrayText;
         using Pen border = new(UiTheme.Border);
         // The border starts at half the header height so its top line passes through the caption's

@@ -8,7 +8,7 @@ internal sealed partial class AppDb
     // 판매 전표에서 매입처가 비어 있는 줄을, 대입(FIFO)으로 그 줄에 잡히는 입고 묶음의 매입처로 채웁니다.
     public TransactionDraft FillSaleShippers(TransactionDraft draft)
     {
-        if (draft.Kind != TransactionKinds.Sale
+        if (draft.Kind != TransactionKind.Sale
             || !draft.Lines.Any(l => l.ProductId > 0 && l.Quantity > 0 && string.IsNullOrWhiteSpace(l.Shipper)))
         {
             return draft;

@@ -279,7 +279,7 @@ sealed class QuotationEditForm : FitDialogForm
     // ---- 품목 자동완성 후보(활성 상품 전체)
     void BuildItemCands()
     {
-        _itemCands = _db.GetActiveProducts().Select(p => new ItemSuggest.Cand(p.Id, p.Code, p.Name, p.Origin, p.Spec, p.Unit, p.DefaultSalePrice, p.DefaultPurchasePrice, 0, p.Grade, null, null, null, 0m, ProductGroupRole.Single)).ToList();
+        _itemCands = _db.GetActiveProducts().Select(p => new ItemSuggest.Cand(p.Id, p.Code, p.Name, p.Origin, p.Spec, p.Unit, p.DefaultSalePrice, p.DefaultPurchasePrice, 0, p.Grade, null, null, null, 0m, ProductGroupRole.None)).ToList();
     }
 
     void OnPickItemCand(int rowIndex, ItemSuggest.Cand cand)

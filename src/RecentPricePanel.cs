@@ -544,7 +544,7 @@ namespace JalvaTec
                 int floor = new[] { "Partner", "Product", "Origin", "Qty", "Stock", "Price", "Date" }
                     .Sum(c => GridColumnStore.HeaderMinWidth(_grid.Columns[c]));
                 return floor + Padding.Horizontal + SystemInformation.VerticalScrollBarWidth
-                    + (int)(detailWidth * (DeviceDpi / 96f));
+                    + (int)(detailWidth * (this.DeviceDpi / 96f));
             }
         }
 

@@ -29,7 +29,7 @@ internal enum TransactionKind { Sale = 0, Purchase = 1 }
 /// <summary>
 /// Weekday is 0, so default(WeatherDayTone) is the weekday tone.
 /// </summary>
-internal enum WeatherDayTone { Weekday = 0, Saturday = 1, Holiday = 2 }
+internal enum WeatherDayTone { Weekday = 0, Saturday = 1, Holiday = 2, None = Weekday }
 
 /// <summary>
 /// None is 0, so default(WeatherKind) and an unset value mean no weather. Real conditions start at

@@ -79,15 +79,15 @@ internal sealed class StandardActionButton : Button {
     private Font SymbolFont() {
         // The cached font is tied to the DPI it was built for. A DPI change disposes it and builds
         // a new one, so the glyph keeps its 16px-per-96-DPI size.
-        if (_symbolFont != null && _fontDpi == DeviceDpi) {
+        if (_symbolFont != null && _fontDpi == this.DeviceDpi) {
             return _symbolFont;
         }
 
         _symbolFont?.Dispose();
-        _fontDpi = DeviceDpi;
+        _fontDpi = this.DeviceDpi;
         // 16px at 96 DPI, scaled with the device DPI; Segoe Fluent Icons
         // where present (Win11), else Segoe MDL2 Assets (Win10)
-        float size = 16f * DeviceDpi / 96f;
+        float size = 16f * this.DeviceDpi / 96f;
         Font font = new("Segoe Fluent Icons", size, FontStyle.Regular, GraphicsUnit.Pixel);
         // The Font constructor quietly substitutes another family when the named one is not
         // installed, so the resulting Name shows whether Segoe Fluent Icons really exists.
@@ -262,7 +262,7 @@ internal sealed class StandardActionButton : Button {
 
         // 27px icon slot with a caption, 20px icon-only, 6px trailing
         // and 10px vertical slack; all scaled by the device DPI
-        float k = DeviceDpi / 96f;
+        float k = this.DeviceDpi / 96f;
         var caption = symbol.Caption.Length == 0
             ? Size.Empty
             : TextRenderer.MeasureText(
@@ -350,7 +350,7 @@ internal sealed class StandardActionButton : Button {
 
         // Disabled buttons draw in the system grey regardless of ForeColor.
         Color ink = Enabled ? ForeColor : SystemColors.GrayText;
-        float k = DeviceDpi / 96f;
+        float k = this.DeviceDpi / 96f;
         int icon = (int)Math.Ceiling(20 * k);
         int gap = symbol.Caption.Length == 0
             ? 0

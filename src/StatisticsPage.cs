@@ -16,8 +16,8 @@ internal sealed class StatisticsPage : ReportPageBase
         AddCol("Name", "매출처", 200, false);
         AddCol("Sales", "기간 매출", 130);
         AddCol("Share", "비중", 70);
-        AddCol("First", "첫 거래", 100, false);
-        AddCol("Last", "마지막 거래", 100, false);
+        AddCol("First", "첫 거래", 110, false);
+        AddCol("Last", "마지막 거래", 110, false);
         AddCol("Quiet", "안 온 지", 80);
         Grid.Columns["Name"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
     }

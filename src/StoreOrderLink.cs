@@ -404,6 +404,35 @@ internal static class StoreOrderLink
 
     private static readonly SemaphoreSlim SheetSyncLock = new(1, 1);
 
+    /// <summary>주문함 양식(품목·보기·배치)이 바뀐 링크만 서버에 다시 올린다. 올린 링크 수를 돌려준다.</summary>
+    internal static async Task<int> SyncSheetsAsync(AppDb db)
+    {
+        if (!HasConsent(db)) return 0;
+        if (!await SheetSyncLock.WaitAsync(0).ConfigureAwait(false)) return 0;
+        try
+        {
+            int sent = 0;
+            foreach (var link in db.GetCoLinks())
+            {
+                if (db.GetPartner(link.PartnerId) is not { } customer) continue;
+                var body = new
+                {
+                    @ref = Ref(customer.Id), label = customer.Name, note = link.Note, items = OrderItems(db, customer.Id),
+                    view = View(db, customer.Id), layout = LayoutFor(db, customer.Id),
+                };
+                string key = "co.sheet_hash." + link.LinkId;
+                string hash = Convert.ToHexString(
+                    System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body))))[..16];
+                if (db.GetSetting(key, "") == hash) continue;
+                using (await PostAsync(db, "/j/pc/upsert", body).ConfigureAwait(false)) { }
+                db.SaveSetting(key, hash);
+                sent++;
+            }
+            return sent;
+        }
+        finally { SheetSyncLock.Release(); }
+    }
+
     internal static async Task<int> SyncDocsAsync(AppDb db, bool force = false, DateTime? today = null)
     {
         if (!HasConsent(db) || !DocsEnabled(db)) return 0;

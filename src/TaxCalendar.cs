@@ -14,6 +14,17 @@ internal static class TaxCalendar
 
     public static bool Enabled(AppDb db) => db.GetSetting(SettingKey, "") != "0";
 
+    private const string IdPrefix = "tax:";
+
+    /// <summary>책상 달력에 넣을 그날의 기한들(알림 없음, 반복 없음).</summary>
+    public static List<DeskEvent> On(AppDb db, DateTime day) =>
+        Year(day.Year, ProfileOf(db)).Where(e => e.Start.Date == day.Date)
+            .Select((e, i) => new DeskEvent($"{IdPrefix}{e.Start:yyyyMMdd}.{i}", e.Start.Date, e.Title, e.Memo, -1, "없음", null, false))
+            .ToList();
+
+    /// <summary>달력 일정 가운데 세무 기한인 것.</summary>
+    public static bool IsTax(DeskEvent entry) => entry.Id.StartsWith(IdPrefix, StringComparison.Ordinal);
+
     public static Profile ProfileOf(AppDb db)
     {
         var main = IssuerProfiles.Primary(db);

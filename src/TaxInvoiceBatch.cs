@@ -79,7 +79,7 @@ internal static class TaxInvoiceBatch
         // The branch numbers are equal by now, so any non-empty one rules out grouping.
         if (!string.IsNullOrWhiteSpace(first.SubBusinessNo))
             return "전자발행에 종사업장번호를 함께 보낼 수 없어 이 카드들은 따로 작성합니다.";
-        if (!first.IsActive || !next.IsActive || first.Kind != PartnerKind.거래처 || next.Kind != PartnerKind.거래처)
+        if (!first.IsActive || !next.IsActive || first.Kind != PartnerKind.Store || next.Kind != PartnerKind.Store)
             return "사용 중인 매출처 카드만 묶을 수 있습니다.";
         var a = GroupRecipientOf(first);
         // Only the first partner's fields are checked here, because the equality test below makes

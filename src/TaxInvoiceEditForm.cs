@@ -494,7 +494,7 @@ internal sealed class TaxInvoiceEditForm : FitDialogForm
 
     private void ReloadPartnerAutoComplete()
     {
-        var kind = Convert.ToString(_direction.SelectedItem) == "매입" ? PartnerKind.Purchase : PartnerKind.Sales;
+        var kind = Convert.ToString(_direction.SelectedItem) == "매입" ? PartnerKind.Supplier : PartnerKind.Store;
         // Only active partners of the current direction are offered.
         _partnerNames = _db.GetPartners(kind).Where(x => x.IsActive).Select(x => x.Name).ToList();
     }
@@ -504,7 +504,7 @@ internal sealed class TaxInvoiceEditForm : FitDialogForm
     {
         var name = _partner.Text.Trim();
         if (name.Length == 0) return null;
-        var kind = Convert.ToString(_direction.SelectedItem) == "매입" ? PartnerKind.Purchase : PartnerKind.Sales;
+        var kind = Convert.ToString(_direction.SelectedItem) == "매입" ? PartnerKind.Supplier : PartnerKind.Store;
         var all = _db.GetPartners(kind);
         // The lookup with false is tried first; the one with true runs only when it finds nothing.
         return PartnerEntryFilter.FindByName(all, name, false) ?? PartnerEntryFilter.FindByName(all, name, true);

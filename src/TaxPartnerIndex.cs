@@ -32,7 +32,7 @@ static class TaxPartnerIndex
         }
         return string.Join("\n", parts);
     }
-    static bool IsTrading(Partner p) => p.Kind is PartnerKind.Normal or PartnerKind.Both;
+    static bool IsTrading(Partner p) => p.Kind is PartnerKind.Store or PartnerKind.Supplier;
 
     /// <summary>이 거래처에 연결할 수 있는 열 거래처 — 사업자번호가 같으면 한 사람으로 묶는다.</summary>
     internal static List<Partner> CardsFor(IEnumerable<Partner> cards, string key)

@@ -67,6 +67,123 @@ sealed class TelegramInboxPage : UserControl, IPageActivated
     int _selectedRowForTest;
     readonly InboxViewBar _view;
 
+    public TelegramInboxPage(AppDb db, Action<string>? openPage = null, Action? changed = null)
+    {
+        _db = db;
+        _openPage = openPage;
+        _changed = changed;
+        Dock = DockStyle.Fill;
+        BackColor = UiTheme.PageBg;
+        Font = UiHelpers.BaseFont;
+
+        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, Padding = new Padding(6) };
+        layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+        Controls.Add(layout);
+
+        _switch = new InboxSwitchBar(purchase: true, openPage);
+        layout.Controls.Add(_switch, 0, 0);
+        // The trash is its own page, so the bar's trash button opens it and the list shows to-do or done.
+        _view = new InboxViewBar(trashIsPage: true);
+        _view.ViewChanged += OnViewChanged;
+        _view.TrashClicked += OpenTrash;
+        layout.Controls.Add(_view, 0, 1);
+
+        var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true, Margin = new Padding(0, 0, 0, 2) };
+        _days = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 110, Margin = new Padding(3, 2, 3, 2) };
+        _days.Items.AddRange(DayLabels);
+        // A saved period that is not in DayValues gives IndexOf -1, which is clamped to the first entry.
+        _days.SelectedIndex = Math.Max(0, Array.IndexOf(DayValues, Days(db)));
+        _days.SelectedIndexChanged += OnDaysChanged;
+        bar.Controls.Add(new StandardIconLabel { Text = "기간", AutoSize = true, Padding = new Padding(4, 5, 2, 0) });
+        bar.Controls.Add(_days);
+        _search = new TextBox { Width = 180, Margin = new Padding(3, 2, 3, 2), PlaceholderText = "거래처·보낸 사람 찾기" };
+        _search.TextChanged += OnSearchChanged;
+        bar.Controls.Add(_search);
+        var refreshButton = UiHelpers.ToolbarButton("새로고침");
+        refreshButton.Margin = new Padding(6, 2, 3, 2);
+        refreshButton.Click += OnRefreshClick;
+        bar.Controls.Add(refreshButton);
+        _showSales = new CheckBox { Text = "매출 보기", AutoSize = true, Margin = new Padding(8, 6, 3, 2) };
+        new HelpTip().SetToolTip(_showSales, "매출 수신함으로 보낸 건도 함께 봅니다.");
+        _showSales.CheckedChanged += OnShowSalesChanged;
+        bar.Controls.Add(_showSales);
+        var more = UiHelpers.ToolbarMoreButton("more.telegraminbox",
+            ("🖼 사진 보기", OnViewImage),
+            ("✏ 기록 수정", OnEdit),
+            ("🗑 휴지통", OpenTrash));
+        more.Margin = new Padding(6, 2, 3, 2);
+        bar.Controls.Add(more);
+        _summary = new StandardIconLabel { AutoSize = true, Padding = new Padding(8, 5, 8, 0), ForeColor = UiTheme.TextSecondary };
+        bar.Controls.Add(_summary);
+        layout.Controls.Add(bar, 0, 2);
+
+        _grid = UiHelpers.Grid();
+        BuildGrid();
+        _detailHost = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.White, Padding = new Padding(14, 10, 14, 10) };
+        _xdocDetailPanel = new Panel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Color.White, Padding = new Padding(14, 6, 14, 6), Visible = false };
+        _actions = new FlowLayoutPanel
+        {
+            Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, WrapContents = true,
+            Padding = new Padding(8, 6, 8, 6), BackColor = UiTheme.PanelBg,
+        };
+        _primary = UiHelpers.PrimaryButton("매입 입력 ▶");
+        _primary.Click += OnPrimaryClick;
+        _xdocFix = UiHelpers.OutlineButton("앞 매입 열어 수정");
+        _xdocFix.Visible = false;
+        _xdocFix.Click += OnXdocFixClick;
+
+        var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, FixedPanel = FixedPanel.Panel1 };
+        split.Panel1.Controls.Add(_grid);
+        var right = new Panel { Dock = DockStyle.Fill, BorderStyle = BorderStyle.FixedSingle, BackColor = Color.White };
+        right.Controls.Add(_detailHost);
+        right.Controls.Add(_xdocDetailPanel);
+        right.Controls.Add(_actions);
+        split.Panel2.Controls.Add(right);
+        layout.Controls.Add(split, 0, 3);
+        SplitStore.Attach(split, "TelegramInbox.list", this.LogicalToDeviceUnits(600), () => split.LogicalToDeviceUnits(TreeMinWidth));
+
+        _resizeDelay = new System.Windows.Forms.Timer { Interval = 150 };
+        _resizeDelay.Tick += OnResizeDelayTick;
+        Disposed += OnDisposed;
+        _detailHost.Resize += OnDetailHostResize;
+        SetupContextMenu();
+        LoadRows();
+    }
+
+    void BuildGrid()
+    {
+        void Col(string name, string header, int width, bool visible = true) => _grid.Columns.Add(new DataGridViewTextBoxColumn
+        {
+            Name = name, HeaderText = header, Width = this.LogicalToDeviceUnits(width), Visible = visible,
+            SortMode = DataGridViewColumnSortMode.Automatic,
+        });
+        _grid.ReadOnly = true;
+        _grid.MultiSelect = true;
+        _grid.RowTemplate.Height = this.LogicalToDeviceUnits(30);
+        // The columns follow the value order of FillGrid, after the tick column that InboxCheck puts first.
+        Col("Id", "Id", 40, visible: false);
+        Col("No", "#", 36);
+        Col("Partner", "거래처", 140);
+        Col("Source", "받은 곳", 86);
+        Col("ReceivedAt", "받은 시각", 84);
+        Col("Mode", "구분", 64);
+        Col("Status", "상태", 56);
+        Col("Sender", "보낸 사람", 100);
+        Col("FileName", "파일", 140);
+        Col("Result", "읽은 내용", 200);
+        Col("Memo", "메모", 120);
+        _grid.Columns["No"]!.SortMode = DataGridViewColumnSortMode.NotSortable;
+        _grid.Columns["ReceivedAt"]!.DefaultCellStyle.Format = "M'/'d HH:mm";
+        InboxCheck.Attach(_grid);
+        GridLayoutKit.Apply(_grid, "TelegramInbox.list", ["Partner", "ReceivedAt", "Status"], ["Sender", "FileName", "Result", "Memo"], ListWidths, ["Id", InboxCheck.Column]);
+        _grid.CellDoubleClick += OnCellDoubleClick;
+        _grid.SelectionChanged += OnSelectionChanged;
+        _grid.Sorted += OnSorted;
+    }
+
     public void OnActivated() => LoadRows();
 
     internal static int Days(AppDb db) =>
@@ -309,10 +426,10 @@ sealed class TelegramInboxPage : UserControl, IPageActivated
                 list.SetColumnSpan(c, 2);
             }
             Label Text(string text, Font font, Color? color = null, int top = 2)
-                => new StandardIconLabel { Text = text, AutoSize = true, Font = font, ForeColor = color ?? UiTheme.TextPrimary, MaximumSize = new Size(width - LogicalToDeviceUnits(8), 0), Margin = new Padding(2, top, 2, 2) };
+                => new StandardIconLabel { Text = text, AutoSize = true, Font = font, ForeColor = color ?? UiTheme.TextPrimary, MaximumSize = new Size(width - this.LogicalToDeviceUnits(8), 0), Margin = new Padding(2, top, 2, 2) };
             void AddRule()
             {
-                AddRow(new Panel { Height = 1, Width = width - LogicalToDeviceUnits(8), BackColor = UiTheme.BorderLight, Margin = new Padding(2, 8, 2, 6) });
+                AddRow(new Panel { Height = 1, Width = width - this.LogicalToDeviceUnits(8), BackColor = UiTheme.BorderLight, Margin = new Padding(2, 8, 2, 6) });
             }
             var item = SelectedItem();
             _primary.Visible = false;
@@ -347,8 +464,8 @@ sealed class TelegramInboxPage : UserControl, IPageActivated
                     // 8 lines, 10 + 8×18 = 154 logical units plus a scrollbar. 1 line gives 2
                     // lines, 46 units.
                     var boxLines = Math.Clamp(lineCount, 2, 8);
-                    var boxHeight = LogicalToDeviceUnits(10 + boxLines * 18);
-                    var box = new TextBox { Text = content.Replace("\n", "\r\n"), ReadOnly = true, Multiline = true, ScrollBars = boxLines >= 8 ? ScrollBars.Vertical : ScrollBars.None, Font = RawFont, BackColor = UiTheme.PanelBg, BorderStyle = BorderStyle.FixedSingle, Width = width - LogicalToDeviceUnits(8), Height = boxHeight, Margin = new Padding(2, 2, 2, 4) };
+                    var boxHeight = this.LogicalToDeviceUnits(10 + boxLines * 18);
+                    var box = new TextBox { Text = content.Replace("\n", "\r\n"), ReadOnly = true, Multiline = true, ScrollBars = boxLines >= 8 ? ScrollBars.Vertical : ScrollBars.None, Font = RawFont, BackColor = UiTheme.PanelBg, BorderStyle = BorderStyle.FixedSingle, Width = width - this.LogicalToDeviceUnits(8), Height = boxHeight, Margin = new Padding(2, 2, 2, 4) };
                     AddRow(box);
                 }
             }
@@ -356,7 +473,7 @@ sealed class TelegramInboxPage : UserControl, IPageActivated
             {
                 AddRule();
                 AddRow(Text("받은 사진", HeadFont));
-                var pic = new PictureBox { Image = img, SizeMode = PictureBoxSizeMode.Zoom, Width = width - LogicalToDeviceUnits(8), Height = OrderInboxPage.PhotoHeight(_detailHost, this), BackColor = UiTheme.PanelBg, Cursor = Cursors.Hand, Margin = new Padding(2, 2, 2, 4) };
+                var pic = new PictureBox { Image = img, SizeMode = PictureBoxSizeMode.Zoom, Width = width - this.LogicalToDeviceUnits(8), Height = OrderInboxPage.PhotoHeight(_detailHost, this), BackColor = UiTheme.PanelBg, Cursor = Cursors.Hand, Margin = new Padding(2, 2, 2, 4) };
                 new HelpTip().SetToolTip(pic, "누르면 크게 봅니다");
                 pic.Click += (_, _) => ViewSelectedImage();
                 // The thumbnail is owned by the picture box and freed when the box is disposed on

@@ -613,7 +613,7 @@ internal static class TelegramService
 
         // 붙여넣은 글에서 거래처 이름을 고릅니다(당사 사업자명은 거름).
         var txKind = mode == "sale" ? TransactionKind.Sale : TransactionKind.Purchase;
-        var txPartyKind = mode == "sale" ? PartnerKind.Sale : PartnerKind.Purchase;
+        var txPartyKind = mode == "sale" ? PartnerKind.Store : PartnerKind.Supplier;
         var ourName = db.GetSetting("company.name", "");
         var matchedPartner = "";
         var pastedHead = PastedPartyNames.ChooseFor(PastedPartyNames.Extract(rawText), txKind, ourName);

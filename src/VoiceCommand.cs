@@ -375,7 +375,7 @@ internal sealed class VoiceCommand : IDisposable
         {
             // Sales prefer buyers and purchases prefer farmers. A better-scoring partner of the
             // other kind still wins.
-            var p = FindPartners(db, v.Partner, kind == TransactionKind.Sale ? PartnerKind.Buyer : PartnerKind.Farmer).FirstOrDefault();
+            var p = FindPartners(db, v.Partner, kind == TransactionKind.Sale ? PartnerKind.Store : PartnerKind.Supplier).FirstOrDefault();
             if (p is null) return new(false, $"'{Short(v.Partner)}' 거래처를 찾지 못했어요");
             pid = p.Id; who = p.Name + " ";
         }
@@ -390,7 +390,7 @@ internal sealed class VoiceCommand : IDisposable
     {
         var noun = receivable ? "미수금" : "미지급금";
         if (v.Partner.Length == 0) return new(false, $"어느 거래처의 {noun}인지\n거래처 이름과 함께 말해 주세요");
-        var kind = receivable ? PartnerKind.Buyer : PartnerKind.Farmer;
+        var kind = receivable ? PartnerKind.Store : PartnerKind.Supplier;
         var hits = FindPartners(db, v.Partner, kind);
         if (hits.Count == 0) return new(false, $"'{Short(v.Partner)}' 거래처를 찾지 못했어요");
         var first = hits[0];

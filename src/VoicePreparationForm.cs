@@ -67,7 +67,7 @@ void Simulate(){if(VoicePreparationStore.NormalizePhone(_caller.Text).Length==0)
  // months.
  foreach(Partner partner in matches.Take(5)){lines.Add($"\n거래처 ID {partner.Id} | {partner.Name}");
  // The end is tomorrow's date so that rows dated today fall inside the range.
- var recent=_db.GetLedgerRows(partnerId:partner.Id,start:DateTime.Today.AddMonths(-3),end:DateTime.Today.AddDays(1)).OrderByDescending(r=>r.Date).Take(3).ToList();
+ var recent=_db.GetLedgerRows(kind:null,partnerId:partner.Id,from:DateTime.Today.AddMonths(-3),to:DateTime.Today.AddDays(1)).OrderByDescending(r=>r.Date).Take(3).ToList();
  lines.AddRange(recent.Select(r=>$"{r.Date:yyyy-MM-dd} | {(r.Kind==TransactionKind.Purchase?"매입":"매출")} | {r.TotalAmount:N0}원"));
  if(recent.Count==0)lines.Add("최근 3개월 거래 없음");}
  if(matches.Count>5)lines.Add("후보가 많아 앞의 5곳만 표시합니다.");

@@ -686,7 +686,7 @@ load();$('scan').focus();
                         ? "스마트폰에서 접속: " + BaseUrl()
                         : $"이 PC에서만 접속 가능: {BaseUrl()}\n(폰 접속을 열려면 관리자 PowerShell에서: netsh http add urlacl url=http://+:{port}/ user=Everyone)";
                     return (true, "공유 서버 시작됨.\n" + link);
-                } catch (HttpListenerException) { }
+                } catch (Exception ex) when (ex is HttpListenerException or SocketException) { } // Mono reports a taken port as SocketException
             }
         }
         return (false, $"포트 {basePort}~{basePort + 9} 에서 서버를 시작하지 못했습니다. 환경설정에서 다른 포트로 바꿔보세요.");

@@ -331,7 +331,7 @@ internal sealed class PetBundle : IDisposable
 }
 
 /// <summary>간판 동물을 한 번 그릴 때의 상태.</summary>
-internal readonly record struct PetFrame(
+internal record struct PetFrame(
     string Pose,
     float X,
     float Y,

@@ -14,7 +14,7 @@ internal sealed record PassReport(
     string ItemName, string Origin,
     decimal UnitWeightKg, decimal PieceCount, decimal TotalKg,
     string Deadline, string BatchKey,
-    string Status, string HoldReason, string SubmittedAt, string SubmitRef);
+    string Status, string HoldReason, string SubmittedAt = "", string SubmitRef = "");
 
 /// <summary>
 /// Holds one product's reporting settings together with its unit weight in kilograms.

@@ -194,3 +194,610 @@ ROUTES.update({
     ("POST", "/rs/state"): rs_state,
     ("POST", "/rs/end"): rs_end,
 })
+
+
+# ---- shared: the signed PC side ---------------------------------------------------------------
+import datetime as _dt
+import os as _os
+import re as _re
+import shutil as _shutil
+
+
+def _iid(req):
+    return (req.headers.get("X-Install-Id") or "").strip()
+
+
+def _install(req):
+    return STATE["core"]["installs"][_iid(req)]
+
+
+def _pc_only(fn):
+    """A route for the PC's own signed calls (the install registered at /p/pc/register)."""
+    def wrapped(req):
+        if not _verified(req):
+            return 401, {"ok": False, "detail": "unknown_or_revoked_install"}
+        return fn(req)
+    return wrapped
+
+
+def _now_iso():
+    return _dt.datetime.utcnow().replace(microsecond=0).isoformat() + "Z"
+
+
+def _digits(text):
+    return _re.sub(r"\D", "", str(text or ""))
+
+
+# ---- cloud backup (/bk/*) ---------------------------------------------------------------------
+# Backups belong to the licence serial the PC registered with; a PC that registered without a serial
+# is not tied to a licence and is refused (license_inactive). The PC sends only sealed .bjbk files, a
+# wrapped key and a verifier hash; the stand-in never sees the phrase or the key. Restores identify a
+# shop by serial and business number: the number for a serial comes from DATA/customers.json (as the
+# operator console's customers do: {"serial": ..., "bizNo": ...}). The reseller's review of a
+# phrase-escrow request happens in the management web, which this stand-in does not have: a test or a
+# try decides one through POST /bk/_test/escrow-decide {"request_id": n, "approve": true|false}.
+_BK_KEEP = 30
+_BK_TRIES = 5
+
+
+def _bk():
+    return STATE.setdefault("bk", {"stores": {}, "reqs": {}, "tries": {}})
+
+
+def _bk_dir(serial):
+    return DATA / "bk" / _re.sub(r"[^A-Za-z0-9-]", "_", serial)
+
+
+def _bk_store(req):
+    serial = (_install(req).get("serial") or "").strip().upper()
+    if not serial:
+        return None, (403, {"ok": False, "detail": "license_inactive"})
+    store = _bk()["stores"].setdefault(serial, {"enabled": False, "keys": [], "escrow": {}, "files": [],
+                                                "last_upload": None, "next_file": 1})
+    return (serial, store), None
+
+
+def bk_key(req):
+    got, refused = _bk_store(req)
+    if refused:
+        return refused
+    serial, store = got
+    body = req.json()
+    if not body.get("salt") or not body.get("wrapped") or not body.get("verifier_hash"):
+        return 400, {"ok": False, "detail": "bad_key"}
+    with LOCK:
+        key_id = len(store["keys"]) + 1
+        store["keys"].append({"key_id": key_id, "salt": body["salt"], "wrapped": body["wrapped"],
+                              "iterations": int(body.get("iterations") or 0),
+                              "verifier_hash": str(body["verifier_hash"]).lower()})
+        if body.get("escrow_phrase"):
+            store["escrow"][key_id] = body["escrow_phrase"]
+        store["enabled"] = True
+    return 200, {"key_id": key_id}
+
+
+def bk_escrow(req):
+    got, refused = _bk_store(req)
+    if refused:
+        return refused
+    _, store = got
+    if not store["enabled"] or not store["keys"]:
+        return 409, {"ok": False, "detail": "not_enabled"}
+    key_id = store["keys"][-1]["key_id"]
+    phrase = req.json().get("phrase") or ""
+    with LOCK:
+        if phrase:
+            store["escrow"][key_id] = phrase
+        else:
+            store["escrow"].pop(key_id, None)
+    return 200, {"ok": True}
+
+
+def bk_off(req):
+    got, refused = _bk_store(req)
+    if refused:
+        return refused
+    serial, store = got
+    with LOCK:
+        store["enabled"] = False
+        if req.json().get("delete_now"):
+            store["files"] = []
+            _shutil.rmtree(_bk_dir(serial), ignore_errors=True)
+    return 200, {"ok": True}
+
+
+def bk_status(req):
+    got, refused = _bk_store(req)
+    if refused:
+        return refused
+    _, store = got
+    key_id = store["keys"][-1]["key_id"] if store["keys"] else None
+    return 200, {"enabled": store["enabled"],
+                 "files": [{"id": f["id"], "size": f["size"], "made_at": f["made_at"]} for f in store["files"]],
+                 "total": sum(f["size"] for f in store["files"]), "last_upload": store["last_upload"],
+                 "escrow": key_id in store["escrow"]}
+
+
+def bk_part(req):
+    got, refused = _bk_store(req)
+    if refused:
+        return refused
+    serial, store = got
+    if not store["enabled"]:
+        return 409, {"ok": False, "detail": "not_enabled"}
+    upload = _re.sub(r"[^A-Za-z0-9]", "", req.headers.get("X-Upload-Id") or "")
+    part = req.headers.get("X-Part") or ""
+    if not upload or not part.isdigit():
+        return 400, {"ok": False, "detail": "bad_part"}
+    folder = _bk_dir(serial) / "uploads" / upload
+    folder.mkdir(parents=True, exist_ok=True)
+    (folder / part).write_bytes(req.body)
+    return 200, {"ok": True}
+
+
+def bk_commit(req):
+    got, refused = _bk_store(req)
+    if refused:
+        return refused
+    serial, store = got
+    body = req.json()
+    upload = _re.sub(r"[^A-Za-z0-9]", "", str(body.get("upload_id") or ""))
+    folder = _bk_dir(serial) / "uploads" / upload
+    parts = int(body.get("parts") or 0)
+    if not upload or parts <= 0 or not all((folder / str(i)).exists() for i in range(parts)):
+        return 400, {"ok": False, "detail": "missing_part"}
+    data = b"".join((folder / str(i)).read_bytes() for i in range(parts))
+    _shutil.rmtree(folder, ignore_errors=True)
+    if len(data) != int(body.get("size") or -1) or _hashlib.sha256(data).hexdigest() != str(body.get("sha256") or "").lower():
+        return 400, {"ok": False, "detail": "bad_upload"}
+    if not any(k["key_id"] == body.get("key_id") for k in store["keys"]):
+        return 409, {"ok": False, "detail": "unknown_key"}
+    with LOCK:
+        file_id = store["next_file"]
+        store["next_file"] += 1
+        path = _bk_dir(serial) / ("%d.bjbk" % file_id)
+        path.write_bytes(data)
+        store["files"].append({"id": file_id, "size": len(data), "made_at": str(body.get("made_at") or _now_iso()),
+                               "key_id": body["key_id"], "path": str(path)})
+        store["last_upload"] = _now_iso()
+        while len(store["files"]) > _BK_KEEP:
+            old = store["files"].pop(0)
+            try:
+                _os.remove(old["path"])
+            except OSError:
+                pass
+    return 200, {"count": len(store["files"])}
+
+
+def _bk_who(body):
+    """The restore side's proof: serial and business number. Returns (store or None, error)."""
+    serial = str(body.get("serial") or "").strip().upper()
+    customer = next((c for c in _load("customers.json", []) if str(c.get("serial") or "").upper() == serial), None)
+    if not serial or customer is None:
+        return None, (404, {"ok": False, "detail": "unknown_serial"})
+    want = _digits(customer.get("bizNo"))
+    if not want:
+        return None, (403, {"ok": False, "detail": "no_biz"})
+    day_key = serial + "|" + _dt.date.today().isoformat()
+    tries = _bk()["tries"]
+    if tries.get(day_key, 0) >= _BK_TRIES:
+        return None, (429, {"ok": False, "detail": "locked"})
+    if _digits(body.get("biz_no")) != want:
+        with LOCK:
+            tries[day_key] = tries.get(day_key, 0) + 1
+        return None, (403, {"ok": False, "detail": "biz_mismatch", "tries_left": _BK_TRIES - tries[day_key]})
+    return _bk()["stores"].get(serial) or {"keys": [], "escrow": {}, "files": []}, None
+
+
+def bk_r_list(req):
+    store, refused = _bk_who(req.json())
+    if refused:
+        return refused
+    escrowed = [k for k in store["escrow"]]
+    return 200, {"files": [{"id": f["id"], "size": f["size"], "made_at": f["made_at"], "key_id": f["key_id"]}
+                           for f in reversed(store["files"])],
+                 "keys": [{k: key[k] for k in ("key_id", "salt", "wrapped", "iterations")} for key in store["keys"]],
+                 "escrow": escrowed[-1] if escrowed else None}
+
+
+def bk_r_prove(req):
+    body = req.json()
+    store, refused = _bk_who(body)
+    if refused:
+        return refused
+    key = next((k for k in store["keys"] if k["key_id"] == body.get("key_id")), None)
+    try:
+        raw = bytes.fromhex(str(body.get("verifier") or ""))
+    except ValueError:
+        raw = b""
+    if key is None or not raw or _hashlib.sha256(raw).hexdigest() != key["verifier_hash"]:
+        return 403, {"ok": False, "detail": "bad_verifier"}
+    return 200, {"ticket": _secrets.token_urlsafe(24), "hours": 24}
+
+
+def bk_r_get(req):
+    body = req.json()
+    store, refused = _bk_who(body)
+    if refused:
+        return refused
+    f = next((f for f in store["files"] if f["id"] == body.get("file_id")), None)
+    if f is None or not _os.path.exists(f["path"]):
+        return 404, {"ok": False, "detail": "no_file"}
+    with open(f["path"], "rb") as fh:
+        return 200, fh.read(), "application/octet-stream"
+
+
+def bk_r_escrow_ask(req):
+    body = req.json()
+    store, refused = _bk_who(body)
+    if refused:
+        return refused
+    if not store["escrow"]:
+        return 404, {"ok": False, "detail": "no_escrow"}
+    with LOCK:
+        rid = len(_bk()["reqs"]) + 1
+        _bk()["reqs"][rid] = {"serial": str(body.get("serial")).strip().upper(), "secret": _secrets.token_urlsafe(18),
+                              "status": "pending", "at": _time.time()}
+    return 200, {"request_id": rid, "secret": _bk()["reqs"][rid]["secret"]}
+
+
+def bk_r_escrow_take(req):
+    body = req.json()
+    store, refused = _bk_who(body)
+    if refused:
+        return refused
+    r = _bk()["reqs"].get(body.get("request_id"))
+    if r is None or not _hmac.compare_digest(r["secret"], str(body.get("secret") or "")):
+        return 404, {"ok": False, "detail": "no_request"}
+    if r["status"] == "pending" and _time.time() - r["at"] > 72 * 3600:
+        r["status"] = "expired"
+    if r["status"] == "approved":
+        return 200, {"status": "approved", "phrase": store["escrow"][max(store["escrow"])]}
+    return 200, {"status": r["status"]}
+
+
+def bk_test_escrow_decide(req):
+    body = req.json()
+    r = _bk()["reqs"].get(body.get("request_id"))
+    if r is None:
+        return 404, {"ok": False}
+    r["status"] = "approved" if body.get("approve") else "denied"
+    return 200, {"ok": True}
+
+
+ROUTES.update({
+    ("POST", "/bk/pc/key"): _pc_only(bk_key),
+    ("POST", "/bk/pc/escrow"): _pc_only(bk_escrow),
+    ("POST", "/bk/pc/off"): _pc_only(bk_off),
+    ("POST", "/bk/pc/status"): _pc_only(bk_status),
+    ("POST", "/bk/pc/part"): _pc_only(bk_part),
+    ("POST", "/bk/pc/commit"): _pc_only(bk_commit),
+    ("POST", "/bk/r/list"): bk_r_list,
+    ("POST", "/bk/r/prove"): bk_r_prove,
+    ("POST", "/bk/r/get"): bk_r_get,
+    ("POST", "/bk/r/escrow-ask"): bk_r_escrow_ask,
+    ("POST", "/bk/r/escrow-take"): bk_r_escrow_take,
+    ("POST", "/bk/_test/escrow-decide"): bk_test_escrow_decide,
+})
+
+
+# ---- phone link (/m/*) ------------------------------------------------------------------------
+# The PC side is the program's (PhoneLink, PhoneCatalog, PhoneHygieneRemote, RelayLink's phone list).
+# The phone is a device this stand-in does not have; its side is three plain calls: POST /m/ph/join
+# {code, device} with the code from the pairing address (/m/?pair=CODE, valid 10 minutes) gives a
+# token; POST /m/ph/job {token, job} queues a job as the phone app would send it (kind, text, mode,
+# pages, ...); POST /m/ph/notes {token} reads what the PC answered. Mail intake and shared agents
+# (/m/pc/mail, /m/pc/agent) are not served: nothing in the program opens them yet.
+import threading as _threading
+
+_WAKE = _threading.Condition()
+
+
+def _m(iid):
+    return STATE.setdefault("m", {}).setdefault(iid, {"code": "", "code_at": 0, "phones": [], "jobs": [], "notes": {},
+                                                      "results": {}, "catalog": None, "hygiene": None, "next": 1})
+
+
+def _phone(token):
+    for iid, m in STATE.get("m", {}).items():
+        for p in m["phones"]:
+            if token and _hmac.compare_digest(p["token"], token):
+                return iid, m, p
+    return None, None, None
+
+
+def m_pair(req):
+    m = _m(_iid(req))
+    with LOCK:
+        m["code"], m["code_at"] = _secrets.token_urlsafe(9), _time.time()
+    return 200, {"url": "http://%s/m/?pair=%s" % (req.headers.get("Host") or "127.0.0.1", m["code"]),
+                 "phones": len(m["phones"])}
+
+
+def m_inbox(req):
+    m = _m(_iid(req))
+    most = max(1, int(req.json().get("max") or 1))
+    return 200, {"jobs": m["jobs"][:most]}
+
+
+def m_ack(req):
+    m = _m(_iid(req))
+    body = req.json()
+    ids = set(body.get("ids") or [])
+    with LOCK:
+        m["jobs"] = [j for j in m["jobs"] if j["id"] not in ids]
+        m["notes"].update(body.get("notes") or {})
+        m["results"].update(body.get("results") or {})
+    return 200, {"ok": True}
+
+
+def m_catalog(req):
+    _m(_iid(req))["catalog"] = req.json()
+    return 200, {"ok": True}
+
+
+def m_hygiene_form(req):
+    m = _m(_iid(req))
+    m["hygiene"] = req.json().get("form")
+    return 200, {"phones": len(m["phones"])}
+
+
+def m_phones(req):
+    m = _m(_iid(req))
+    return 200, {"phones": [{"id": p["id"], "device": p["device"], "created": p["created"], "lastSeen": p["lastSeen"],
+                             "byThisPc": True} for p in m["phones"]],
+                 "relay": _relay_status(_iid(req))}
+
+
+def m_phones_revoke(req):
+    m = _m(_iid(req))
+    pid = req.json().get("id")
+    with LOCK:
+        before = len(m["phones"])
+        m["phones"] = [p for p in m["phones"] if p["id"] != pid]
+    return 200, {"ok": len(m["phones"]) < before}
+
+
+def m_ph_join(req):
+    body = req.json()
+    code = str(body.get("code") or "")
+    for iid, m in STATE.get("m", {}).items():
+        if code and m["code"] == code and _time.time() - m["code_at"] < 600:
+            with LOCK:
+                m["code"] = ""
+                pid = m["next"]
+                m["next"] += 1
+                p = {"id": pid, "device": str(body.get("device") or "폰"), "created": _now_iso(), "lastSeen": _now_iso(),
+                     "token": _secrets.token_urlsafe(24)}
+                m["phones"].append(p)
+            return 200, {"token": p["token"], "phone_id": pid}
+    return 404, {"ok": False, "detail": "연결 번호가 맞지 않거나 시간이 지났습니다."}
+
+
+def m_ph_job(req):
+    body = req.json()
+    iid, m, p = _phone(str(body.get("token") or ""))
+    if p is None or not isinstance(body.get("job"), dict):
+        return 401, {"ok": False, "detail": "unknown_phone"}
+    with LOCK:
+        job = dict(body["job"])
+        job["id"] = "j%d" % m["next"]
+        m["next"] += 1
+        job.setdefault("created", _time.time())
+        job["phone"] = p["id"]
+        p["lastSeen"] = _now_iso()
+        m["jobs"].append(job)
+    return 200, {"id": job["id"]}
+
+
+def m_ph_notes(req):
+    iid, m, p = _phone(str(req.json().get("token") or ""))
+    if p is None:
+        return 401, {"ok": False, "detail": "unknown_phone"}
+    return 200, {"notes": m["notes"], "results": m["results"], "waiting": [j["id"] for j in m["jobs"]]}
+
+
+ROUTES.update({
+    ("POST", "/m/pc/pair"): _pc_only(m_pair),
+    ("POST", "/m/pc/inbox"): _pc_only(m_inbox),
+    ("POST", "/m/pc/ack"): _pc_only(m_ack),
+    ("POST", "/m/pc/catalog"): _pc_only(m_catalog),
+    ("POST", "/m/pc/hygiene-form"): _pc_only(m_hygiene_form),
+    ("POST", "/m/pc/phones"): _pc_only(m_phones),
+    ("POST", "/m/pc/phones/revoke"): _pc_only(m_phones_revoke),
+    ("POST", "/m/ph/join"): m_ph_join,
+    ("POST", "/m/ph/job"): m_ph_job,
+    ("POST", "/m/ph/notes"): m_ph_notes,
+})
+
+
+# ---- relay: the ledger seen from outside (/r/*) ------------------------------------------------
+# A paired phone asks through POST /r/ph/ask {token, req} (req as the phone app builds it: kind
+# login/read/..., nonce, proof, session, ep, args); the stand-in adds the phone's id, hands it to the
+# PC's next /r/pc/pull and answers with what the PC pushed (or 504 after 25 s). Which shop is in the
+# pilot is the vendor's decision: this stand-in enrolls none by itself; a test or a try enrolls one
+# through POST /r/_test/enroll {"install_id": ...}.
+def _r(iid):
+    return STATE.setdefault("r", {}).setdefault(iid, {"on": False, "queue": [], "answers": {}, "asked": 0, "pulled": 0,
+                                                      "next": 1})
+
+
+def _relay_status(iid):
+    if iid not in STATE.setdefault("r_pilots", set()):
+        return {"pilot": False}
+    r = _r(iid)
+    here = r["on"] and _time.time() - r["pulled"] < 60
+    active = _time.time() - r["asked"] < 600
+    return {"pilot": True, "on": r["on"], "here": here, "phoneActive": active, "awake": r["on"] and active}
+
+
+def r_register(req):
+    iid = _iid(req)
+    if iid not in STATE.setdefault("r_pilots", set()):
+        return 403, {"ok": False, "code": "not_pilot"}
+    _r(iid)["on"] = bool(req.json().get("on"))
+    return 200, _relay_status(iid)
+
+
+def r_pull(req):
+    iid = _iid(req)
+    if iid not in STATE.setdefault("r_pilots", set()):
+        return 403, {"ok": False, "code": "not_pilot"}
+    r = _r(iid)
+    if not r["on"]:
+        return 200, {"reqs": [], "stop": "off"}
+    r["pulled"] = _time.time()
+    wait = min(25, max(0, int(req.json().get("wait") or 0)))
+    with _WAKE:
+        _WAKE.wait_for(lambda: r["queue"], timeout=wait)
+        reqs, r["queue"] = r["queue"], []
+    return 200, {"reqs": reqs, "active": _time.time() - r["asked"] < 600}
+
+
+def r_push(req):
+    r = _r(_iid(req))
+    body = req.json()
+    with _WAKE:
+        r["answers"][str(body.get("id") or "")] = body.get("body")
+        _WAKE.notify_all()
+    return 200, {"ok": True}
+
+
+def r_ph_ask(req):
+    body = req.json()
+    iid, m, p = _phone(str(body.get("token") or ""))
+    if p is None or not isinstance(body.get("req"), dict):
+        return 401, {"ok": False, "detail": "unknown_phone"}
+    r = _r(iid)
+    if not r["on"] or _time.time() - r["pulled"] > 60:
+        return 503, {"ok": False, "detail": "pc_offline"}
+    with _WAKE:
+        rid = "q%d" % r["next"]
+        r["next"] += 1
+        r["asked"] = _time.time()
+        r["queue"].append(dict(body["req"], id=rid, phone=p["id"]))
+        _WAKE.notify_all()
+        if not _WAKE.wait_for(lambda: rid in r["answers"], timeout=25):
+            r["queue"] = [q for q in r["queue"] if q["id"] != rid]
+            return 504, {"ok": False, "detail": "pc_timeout"}
+        return 200, r["answers"].pop(rid)
+
+
+def r_test_enroll(req):
+    STATE.setdefault("r_pilots", set()).add(str(req.json().get("install_id") or ""))
+    return 200, {"ok": True}
+
+
+ROUTES.update({
+    ("POST", "/r/pc/register"): _pc_only(r_register),
+    ("POST", "/r/pc/pull"): _pc_only(r_pull),
+    ("POST", "/r/pc/push"): _pc_only(r_push),
+    ("POST", "/r/ph/ask"): r_ph_ask,
+    ("POST", "/r/_test/enroll"): r_test_enroll,
+})
+
+
+# ---- sibling PCs: head office and workshop (/y/*) ---------------------------------------------
+# PCs of one licence serial form one group (a PC registered without a serial is a group of its own).
+# A PC that issues a connection code is the head office; a PC joins through the licence server's
+# /lic/pair, which this stand-in always refuses, so a group only forms from PCs registered with the
+# same serial. Each push appends numbered entries; a pull hands a PC the other PCs' entries after
+# the number it last saw.
+def _y():
+    return STATE.setdefault("y", {"log": [], "rev": 0, "role": {}, "label": {}, "seen": {}, "pulled": {}, "rev_of": {}})
+
+
+def _group(iid):
+    serial = (STATE["core"]["installs"].get(iid, {}).get("serial") or "").strip().upper()
+    return serial or iid
+
+
+def y_status(req):
+    iid, y = _iid(req), _y()
+    y["seen"][iid] = _now_iso()
+    group = _group(iid)
+    siblings = [{"name": inst.get("pc_name", ""), "role": y["role"].get(other, ""), "last_seen": y["seen"].get(other, ""),
+                 "last_pull": y["pulled"].get(other, ""), "last_rev": y["rev_of"].get(other, 0)}
+                for other, inst in STATE["core"]["installs"].items() if other != iid and _group(other) == group]
+    return 200, {"me": {"role": y["role"].get(iid, ""), "label": y["label"].get(iid, "")}, "siblings": siblings,
+                 "rev": max([e["rev"] for e in y["log"] if e["group"] == group] or [0])}
+
+
+def y_pin_issue(req):
+    iid, y, body = _iid(req), _y(), req.json()
+    with LOCK:
+        y["role"][iid] = "hq"
+        y["label"][iid] = str(body.get("label") or "")
+    expires = (_dt.datetime.now() + _dt.timedelta(hours=24)).strftime("%Y-%m-%d %H:%M")
+    return 200, {"pin": "%06d" % _secrets.randbelow(1000000), "expires_at": expires, "mode": str(body.get("mode") or "")}
+
+
+def y_push(req):
+    iid, y, body = _iid(req), _y(), req.json()
+    group = _group(iid)
+    items = [i for i in body.get("items") or [] if isinstance(i, dict)]
+    changed = 0
+    with LOCK:
+        latest = {}
+        for e in y["log"]:
+            if e["from"] == iid:
+                latest[(e["item"].get("kind"), e["item"].get("key"))] = e
+        sent = {(i.get("kind"), i.get("key")) for i in items}
+        for kind in body.get("replace") or []:
+            for (k, key), e in list(latest.items()):
+                if k == kind and (k, key) not in sent and not e["item"].get("deleted"):
+                    items.append({"kind": k, "key": key, "deleted": True})
+        for item in items:
+            old = latest.get((item.get("kind"), item.get("key")))
+            if old is not None and old["item"] == item:
+                continue
+            y["rev"] += 1
+            y["log"].append({"rev": y["rev"], "from": iid, "group": group, "item": item})
+            changed += 1
+    return 200, {"changed": changed, "rev": y["rev"]}
+
+
+def y_pull(req):
+    iid, y, body = _iid(req), _y(), req.json()
+    group = _group(iid)
+    after = int(body.get("after") or 0)
+    limit = max(1, min(1000, int(body.get("limit") or 500)))
+    mine = [e for e in y["log"] if e["group"] == group and e["from"] != iid and e["rev"] > after]
+    page = mine[:limit]
+    rev = page[-1]["rev"] if len(mine) > limit else max([e["rev"] for e in y["log"] if e["group"] == group] or [after])
+    y["pulled"][iid] = _now_iso()
+    y["rev_of"][iid] = rev
+    return 200, {"items": [dict(e["item"], rev=e["rev"]) for e in page], "rev": rev, "more": len(mine) > limit}
+
+
+ROUTES.update({
+    ("POST", "/y/pc/status"): _pc_only(y_status),
+    ("POST", "/y/pc/pin-issue"): _pc_only(y_pin_issue),
+    ("POST", "/y/pc/push"): _pc_only(y_push),
+    ("POST", "/y/pc/pull"): _pc_only(y_pull),
+})
+
+
+# ---- setup kits on the operator console (/op/setup/*) ------------------------------------------
+# A kit is signed with the vendor's setup key, which this stand-in does not hold: it answers as a
+# server without the key would. Setup records are kept in memory.
+def op_setup_sign(req):
+    refused = _operator_gate(req)
+    if refused:
+        return refused
+    return 503, {"ok": False, "detail": "setup_key_missing"}
+
+
+def op_setup_record(req):
+    refused = _operator_gate(req)
+    if refused:
+        return refused
+    body = req.json()
+    STATE.setdefault("setup_records", {})[str(body.get("kitId") or "")] = body.get("record")
+    return 200, {"ok": True}
+
+
+ROUTES.update({
+    ("POST", "/op/setup/sign"): op_setup_sign,
+    ("POST", "/op/setup/record"): op_setup_record,
+})

@@ -1,7 +1,7 @@
 // Stand-ins for small members that .NET Core added and net48 lacks: Environment.TickCount64,
 // double.IsFinite, float.IsFinite,
 // MatchCollection.Select (net48's MatchCollection is not IEnumerable<Match>),
-// IPAddress.IsIPv6UniqueLocal.
+// IPAddress.IsIPv6UniqueLocal, Task.IsCompletedSuccessfully.
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -36,5 +36,10 @@ internal static class RuntimeStatics
     {
         // fc00::/7
         public bool IsIPv6UniqueLocal => ip.AddressFamily == AddressFamily.InterNetworkV6 && (ip.GetAddressBytes()[0] & 0xFE) == 0xFC;
+    }
+
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
     }
 }

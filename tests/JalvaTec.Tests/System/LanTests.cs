@@ -46,8 +46,8 @@ public class LanTests
             var steps = LanSetup.MainSteps(@"C:\data", "secret");
             var results = LanSetup.Run(steps);
             Assert.True(results[0].Ok);                      // 계정 만들기 실패는 넘어간다
-            Assert.Equal("장부 폴더 공유", results[^1].Title); // 꼭 필요한 단계에서 멈춘다
-            Assert.False(results[^1].Ok);
+            Assert.Equal("장부 폴더 공유", results.Last().Title); // 꼭 필요한 단계에서 멈춘다
+            Assert.False(results.Last().Ok);
             Assert.DoesNotContain("장부 폴더 권한", ran);
             Assert.False(LanSetup.Succeeded(steps, results));
         }

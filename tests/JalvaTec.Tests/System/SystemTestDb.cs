@@ -1,6 +1,9 @@
+using System.Diagnostics;
+using System.Net.Http;
+
 namespace JalvaTec.Tests;
 
-/// <summary>시험마다 따로 쓰는 임시 장부(끝나면 지운다).</summary>
+/// <summary>시험마다 따로 쓰는 임시 장부(끝나면 지운다). 장부 폴더도 이 폴더로 돌린다.</summary>
 internal sealed class SystemTestDb : IDisposable
 {
     public string Dir { get; } = Path.Combine(Path.GetTempPath(), "bjb-sys-" + Guid.NewGuid().ToString("N"));
@@ -9,12 +12,50 @@ internal sealed class SystemTestDb : IDisposable
     public SystemTestDb()
     {
         Directory.CreateDirectory(Dir);
+        Environment.SetEnvironmentVariable(AppPaths.DataDirEnv, Dir);
         Db = new AppDb(Path.Combine(Dir, "barojangbu_cs.db"));
     }
 
     public void Dispose()
     {
+        Environment.SetEnvironmentVariable(AppPaths.DataDirEnv, null);
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(Dir, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>stubs/central/server.py on a free port of this machine, with its own data folder.</summary>
+internal sealed class CentralStandIn : IDisposable
+{
+    private readonly Process _server;
+    private static readonly HttpClient Http = new();
+    public string Url { get; }
+
+    public CentralStandIn(string dataDir, string? customersJson = null)
+    {
+        Directory.CreateDirectory(dataDir);
+        if (customersJson != null) File.WriteAllText(Path.Combine(dataDir, "customers.json"), customersJson);
+        var port = LicenseTests.FreePort();
+        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+        _server = Process.Start(new ProcessStartInfo("python3",
+            $"\"{Path.Combine(root, "stubs/central/server.py")}\" --port {port} --data \"{dataDir}\"")
+        { UseShellExecute = false, CreateNoWindow = true })!;
+        Url = "http://127.0.0.1:" + port;
+        LicenseTests.WaitForPort(port);
+    }
+
+    /// <summary>An unsigned call, as a phone or the management side makes it.</summary>
+    public System.Text.Json.JsonElement Post(string path, object body)
+    {
+        using var content = new StringContent(System.Text.Json.JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json");
+        using var resp = Http.PostAsync(Url + path, content).GetAwaiter().GetResult();
+        using var doc = System.Text.Json.JsonDocument.Parse(resp.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+        return doc.RootElement.Clone();
+    }
+
+    public void Dispose()
+    {
+        try { _server.Kill(); } catch (InvalidOperationException) { }
+        _server.Dispose();
     }
 }

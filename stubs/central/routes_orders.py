@@ -1,0 +1,811 @@
+"""Routes of part orders on the central stand-in.
+
+Not the vendor's server: a small local replacement, state in memory, every PC call signed like the
+other /…/pc/ routes (X-Install-Id, X-Timestamp, X-Signature over timestamp + "\\n" + body).
+
+- /x/pc/* — statements between two ledgers (TradeLink): a PC tells its business number in state/send/
+  inbox; a statement sent to a number goes to the PCs that receive under that number. A new sender
+  waits for the receiver's decision (mode "approve"; "allowlist" refuses it), an allowed one is queued
+  for the receiver's inbox, a blocked one is undeliverable. Whether a shop is in the pilot is the
+  vendor's decision: this stand-in enrolls no shop by itself; a test or a try enrolls one through
+  POST /x/_test/enroll {"install_id": ...}.
+- /pt/biz/status, /pt/biz/validate — the business-status lookup (a public registry, a host this
+  stand-in does not reach). Statuses come from STATE, set by POST /pt/biz/_test/set
+  {"bizNo", "stateCode", "state", "closedDate", "openDate", "ceoName"}; any other number answers as
+  not registered.
+- /j/pc/* — customer order links (StoreOrderLink). The customer's side is /j/o/<link_id>: GET ?pin=
+  shows the order sheet, POST {pin, delivery_date, lines: [{k, qty, hot_price?}], memo, kind?,
+  revises?} places an order that /j/pc/orders hands to the PC until acknowledged.
+- /d/pc/* — delivery staff phones (DeliveryLink). The phone's side is POST /d/m/done {pin, pid,
+  store_label, day, items, memo, sign?: {png, name}} (a delivery record) and POST /d/m/fix.
+- /g/pc/* — group buys between shops (GroupBuy): a campaign is kept with its items, invitees and
+  quantities; an invitee that is another PC (by business number) sees it in /g/pc/invites.
+- /a/pc/grant, /a/pc/revoke, /a/pc/grants — app permission links (AppGrants).
+- /o/pc/sales-*, /o/pc/m/* — purchase orders from a linked buyer ledger answered as sales, and the
+  phone purchase-order board: answered with what this stand-in holds (nothing unless a test put it).
+"""
+import hashlib
+import hmac
+import json
+import secrets
+import time
+
+
+def _installs():
+    return STATE.setdefault("core", {"installs": {}, "published": {}})["installs"]
+
+
+def _install(req):
+    iid = (req.headers.get("X-Install-Id") or "").strip()
+    install = _installs().get(iid)
+    ts = req.headers.get("X-Timestamp") or ""
+    sig = (req.headers.get("X-Signature") or "").strip().lower()
+    if install is None or not ts.isdigit() or abs(time.time() - int(ts)) > 600:
+        return None
+    want = hmac.new(install["secret"].encode(), ts.encode() + b"\n" + req.body, hashlib.sha256).hexdigest()
+    return iid if hmac.compare_digest(want, sig) else None
+
+
+def signed(fn):
+    def run(req):
+        iid = _install(req)
+        if iid is None:
+            return 401, {"ok": False, "error": "bad_signature"}
+        with LOCK:
+            return fn(iid, req.json(), req)
+    return run
+
+
+def _base(req):
+    return "http://" + (req.headers.get("Host") or "127.0.0.1")
+
+
+def _digits(s):
+    return "".join(c for c in str(s or "") if c.isdigit())
+
+
+def _pin(n=4):
+    return "".join(str(secrets.randbelow(10)) for _ in range(n))
+
+
+# ---------------------------------------------------------------- /x/pc  statements between ledgers
+
+def _x():
+    return STATE.setdefault("x", {"pcs": {}, "decisions": {}, "docs": [], "enrolled": set()})
+
+
+def _peer(biz):
+    return "p" + hashlib.sha1(("peer:" + biz).encode()).hexdigest()[:12]
+
+
+def _pc(iid, body=None):
+    pc = _x()["pcs"].setdefault(iid, {"biz": "", "name": "", "send": False, "receive": False,
+                                      "mode": "approve", "recv_here": True})
+    biz = _digits((body or {}).get("biz"))
+    if len(biz) == 10:
+        pc["biz"] = biz
+    return pc
+
+
+def _biz_of_peer(peer):
+    for d in _x()["docs"]:
+        if _peer(d["from_biz"]) == peer:
+            return d["from_biz"]
+    for (me, other) in _x()["decisions"]:
+        if _peer(other) == peer:
+            return other
+    return ""
+
+
+def _x_state(iid, body, req):
+    pc = _pc(iid, body)
+    x = _x()
+    me = pc["biz"]
+    others = {}
+    for (who, other), state in x["decisions"].items():
+        if who == me:
+            others[other] = state
+    held = {}
+    for d in x["docs"]:
+        if d["to_biz"] == me and d["status"] == "pending":
+            held[d["from_biz"]] = held.get(d["from_biz"], 0) + 1
+            others.setdefault(d["from_biz"], "pending")
+    links = [{"peer": _peer(b), "biz": b, "bizs": [b], "name": _name_of(b), "state": s, "held": held.get(b, 0)}
+             for b, s in others.items()]
+    return 200, {"allowed": iid in x["enrolled"], "links": links, "pending": sum(held.values()), "mode": pc["mode"]}
+
+
+def _name_of(biz):
+    for d in reversed(_x()["docs"]):
+        if d["from_biz"] == biz and d["sender_name"]:
+            return d["sender_name"]
+    return ""
+
+
+def _x_set(iid, body, req):
+    pc = _pc(iid, body)
+    if iid not in _x()["enrolled"]:
+        return 403, {"ok": False, "error": "not_pilot", "message": "시범 매장이 아닙니다."}
+    for key, field in (("send", "send"), ("receive", "receive"), ("recvHere", "recv_here")):
+        if isinstance(body.get(key), bool):
+            pc[field] = body[key]
+    if body.get("mode") in ("approve", "allowlist"):
+        pc["mode"] = body["mode"]
+    return 200, {"ok": True}
+
+
+def _x_withdraw(iid, body, req):
+    pc = _pc(iid, body)
+    pc["send"] = pc["receive"] = False
+    _x()["docs"] = [d for d in _x()["docs"] if not (d["from_iid"] == iid and d["status"] in ("queued", "pending"))]
+    return 200, {"ok": True}
+
+
+def _x_decide(iid, body, req):
+    pc = _pc(iid, body)
+    other = _digits(body.get("biz")) or _biz_of_peer(body.get("peer") or "")
+    action = body.get("action")
+    if len(other) != 10 or action not in ("allow", "block"):
+        return 400, {"ok": False, "error": "bad_request", "message": "상대를 찾지 못했습니다."}
+    _x()["decisions"][(pc["biz"], other)] = "allowed" if action == "allow" else "blocked"
+    for d in _x()["docs"]:
+        if d["to_biz"] == pc["biz"] and d["from_biz"] == other and d["status"] == "pending":
+            d["status"] = "queued" if action == "allow" else "undeliverable"
+    return 200, {"ok": True}
+
+
+def _x_send(iid, body, req):
+    pc = _pc(iid, body)
+    x = _x()
+    if iid not in x["enrolled"] or not pc["send"]:
+        return 403, {"ok": False, "error": "send_off", "message": "명세서 보내기가 꺼져 있습니다."}
+    to = _digits(body.get("toBiz"))
+    payload = body.get("payload") or {}
+    receivers = [p for i, p in x["pcs"].items() if p["biz"] == to and p["receive"] and i in x["enrolled"]]
+    decision = x["decisions"].get((to, pc["biz"]))
+    if not receivers or decision == "blocked":
+        status = "undeliverable"
+    elif decision == "allowed":
+        status = "queued"
+    elif all(r["mode"] == "allowlist" for r in receivers):
+        status = "undeliverable"
+    else:
+        status = "pending"
+    name = ((payload.get("supplier") or {}).get("name") if isinstance(payload, dict) else "") or pc["name"]
+    doc = next((d for d in x["docs"] if d["from_biz"] == pc["biz"] and d["doc_key"] == body.get("docKey")), None)
+    if doc is None:
+        doc = {"from_iid": iid, "from_biz": pc["biz"], "doc_key": body.get("docKey") or ""}
+        x["docs"].append(doc)
+    doc.update({"to_biz": to, "rev": int(body.get("rev") or 1), "kind": body.get("kind") or "statement",
+                "payload": payload, "sender_name": name, "status": status})
+    return 200, {"status": status}
+
+
+def _x_inbox(iid, body, req):
+    pc = _pc(iid, body)
+    x = _x()
+    if iid not in x["enrolled"] or not pc["receive"]:
+        return 200, {"docs": [], "pending": 0}
+    mine = [d for d in x["docs"] if d["to_biz"] == pc["biz"]]
+    docs = [{"docKey": d["doc_key"], "peer": _peer(d["from_biz"]), "rev": d["rev"], "kind": d["kind"],
+             "senderName": d["sender_name"], "senderBiz": d["from_biz"], "payload": d["payload"]}
+            for d in mine if d["status"] == "queued"][: int(body.get("max") or 20)]
+    return 200, {"docs": docs, "pending": sum(1 for d in mine if d["status"] == "pending")}
+
+
+def _x_ack(iid, body, req):
+    pc = _pc(iid, body)
+    for a in body.get("docs") or []:
+        for d in _x()["docs"]:
+            if d["to_biz"] == pc["biz"] and _peer(d["from_biz"]) == a.get("peer") and d["doc_key"] == a.get("docKey") \
+                    and d["rev"] == int(a.get("rev") or 1):
+                d["status"] = "delivered"
+    return 200, {"ok": True}
+
+
+def _x_sent_status(iid, body, req):
+    keys = set(body.get("docKeys") or [])
+    return 200, {"docs": [{"docKey": d["doc_key"], "rev": d["rev"], "status": d["status"]}
+                          for d in _x()["docs"] if d["from_iid"] == iid and d["doc_key"] in keys]}
+
+
+def _x_enroll(req):
+    iid = str(req.json().get("install_id") or "")
+    with LOCK:
+        _x()["enrolled"].add(iid)
+    return 200, {"ok": True}
+
+
+# ---------------------------------------------------------------- /pt/biz  business status
+
+def _biz_table():
+    return STATE.setdefault("biz_status", {})
+
+
+def _biz_result(no):
+    s = _biz_table().get(no)
+    if s is None:
+        return {"bizNo": no, "registered": False, "stateCode": "", "state": "국세청에 등록되지 않은 사업자등록번호입니다",
+                "taxTypeCode": "", "taxType": "", "closedDate": "", "canTaxInvoice": False, "canInvoice": False,
+                "note": "등록되지 않은 번호입니다."}
+    code = s.get("stateCode", "01")
+    return {"bizNo": no, "registered": True, "stateCode": code,
+            "state": s.get("state") or {"01": "계속사업자", "02": "휴업자", "03": "폐업자"}.get(code, ""),
+            "taxTypeCode": "01", "taxType": "부가가치세 일반과세자", "closedDate": s.get("closedDate", ""),
+            "canTaxInvoice": code == "01", "canInvoice": code == "01",
+            "note": {"02": "휴업 중인 사업자입니다.", "03": "폐업한 사업자입니다."}.get(code, "")}
+
+
+def _biz_status(iid, body, req):
+    return 200, {"results": [_biz_result(_digits(n)) for n in body.get("bizNos") or []]}
+
+
+def _biz_validate(iid, body, req):
+    no = _digits(body.get("bizNo"))
+    s = _biz_table().get(no)
+    valid = s is not None and s.get("openDate", "") == body.get("openDate") and s.get("ceoName", "") == (body.get("ceoName") or "").strip()
+    return 200, {"valid": valid, "message": "확인되었습니다." if valid else "국세청 정보와 일치하지 않습니다.",
+                 "status": _biz_result(no)}
+
+
+def _biz_set(req):
+    b = req.json()
+    with LOCK:
+        _biz_table()[_digits(b.get("bizNo"))] = b
+    return 200, {"ok": True}
+
+
+# ---------------------------------------------------------------- /j  customer order links
+
+def _j(iid):
+    return STATE.setdefault("j", {}).setdefault(iid, {"links": {}, "orders": [], "catalog": [], "hot": {},
+                                                      "closed": {}, "settings": {}})
+
+
+def _j_link_by_id(link_id):
+    for iid, j in STATE.setdefault("j", {}).items():
+        for link in j["links"].values():
+            if link["link_id"] == link_id:
+                return iid, link
+    return None, None
+
+
+def _j_upsert(iid, body, req):
+    j = _j(iid)
+    ref = body.get("ref") or ""
+    link = j["links"].get(ref)
+    fresh = link is None
+    if fresh:
+        link = {"link_id": "L" + secrets.token_hex(5), "ref": ref, "pin": _pin()}
+        link["link"] = _base(req) + "/j/o/" + link["link_id"]
+        j["links"][ref] = link
+    link.update({"label": body.get("label") or "", "note": body.get("note") or "", "items": body.get("items") or [],
+                 "view": body.get("view") or "", "layout": body.get("layout")})
+    return 200, {"link_id": link["link_id"], "link": link["link"] if fresh else "", "pin": link["pin"] if fresh else ""}
+
+
+def _j_find(iid, link_id):
+    return next((l for l in _j(iid)["links"].values() if l["link_id"] == link_id), None)
+
+
+def _j_reissue(iid, body, req):
+    link = _j_find(iid, body.get("link_id"))
+    if link is None:
+        return 404, {"ok": False, "error": "no_link", "message": "링크를 찾지 못했습니다."}
+    link["pin"] = _pin()
+    link["link"] = _base(req) + "/j/o/" + link["link_id"] + "?v=" + secrets.token_hex(3)
+    return 200, {"link": link["link"], "pin": link["pin"]}
+
+
+def _j_disable(iid, body, req):
+    links = _j(iid)["links"]
+    for ref in [r for r, l in links.items() if l["link_id"] == body.get("link_id")]:
+        del links[ref]
+    return 200, {"ok": True}
+
+
+def _j_invite(iid, body, req):
+    link = _j_find(iid, body.get("link_id"))
+    if link is None:
+        return 404, {"ok": False, "error": "no_link"}
+    return 200, {"text": f"{link['label']} 주문 링크입니다.\n{link['link']}\n확인번호 {link['pin']}"}
+
+
+def _j_links(iid, body, req):
+    return 200, {"links": [{"link_id": l["link_id"], "ref": l["ref"], "label": l["label"]} for l in _j(iid)["links"].values()]}
+
+
+def _j_ok(iid, body, req):
+    return 200, {"ok": True}
+
+
+def _j_catalog(iid, body, req):
+    _j(iid)["catalog"] = body.get("items") or []
+    return 200, {"ok": True}
+
+
+def _j_settings(iid, body, req):
+    _j(iid)["settings"].update(body)
+    return 200, {"ok": True}
+
+
+def _j_orders(iid, body, req):
+    return 200, {"orders": [o for o in _j(iid)["orders"] if not o.get("acked")]}
+
+
+def _j_ack(iid, body, req):
+    for o in _j(iid)["orders"]:
+        if o["order_id"] == body.get("order_id") and o["rev"] == int(body.get("rev") or 1):
+            o["acked"] = True
+    return 200, {"ok": True}
+
+
+def _j_find_order(iid, body, req):
+    o = next((o for o in _j(iid)["orders"] if o["order_id"].startswith(body.get("no") or "-")), None)
+    return (200, {"order": o}) if o else (404, {"ok": False, "error": "not_found"})
+
+
+def _j_day_orders(iid, body, req):
+    day = body.get("delivery_date") or ""
+    return 200, {"orders": [o for o in _j(iid)["orders"] if o["delivery_date"] == day]}
+
+
+def _j_hot(iid, body, req):
+    _j(iid)["hot"] = body
+    return 200, {"ok": True}
+
+
+def _j_hot_status(iid, body, req):
+    sold = {}
+    for o in _j(iid)["orders"]:
+        for l in o["lines"]:
+            if l.get("hot_price") is not None:
+                sold[str(l.get("k"))] = sold.get(str(l.get("k")), 0) + float(l.get("qty") or 0)
+    items = []
+    for it in (_j(iid)["hot"].get("items") or []):
+        k = str(it.get("k"))
+        limit = it.get("limit")
+        left = None if limit is None else max(0, float(limit) - sold.get(k, 0))
+        items.append({"k": k, "sold": sold.get(k, 0), "left": left, "soldout": left == 0})
+    return 200, {"items": items}
+
+
+def _j_close(iid, body, req):
+    _j(iid)["closed"][body.get("delivery_date") or ""] = bool(body.get("closed"))
+    return 200, {"ok": True}
+
+
+def _j_close_status(iid, body, req):
+    return 200, {"closed": _j(iid)["closed"].get(body.get("delivery_date") or "", False)}
+
+
+def _j_guest_hidden(iid, body, req):
+    return 200, {"hidden": {}}
+
+
+def _j_requests(iid, body, req):
+    return 200, {"requests": []}
+
+
+def _j_customer(req):
+    link_id = req.path[len("/j/o/"):].split("/")[0]
+    with LOCK:
+        iid, link = _j_link_by_id(link_id)
+        body = req.json() if req.method == "POST" else {}
+        pin = body.get("pin") if req.method == "POST" else req.query.get("pin")
+        if link is None:
+            return 404, {"ok": False, "error": "no_link"}
+        if pin != link["pin"]:
+            return 403, {"ok": False, "error": "bad_pin", "message": "확인번호가 맞지 않습니다."}
+        if req.method == "GET":
+            return 200, {"label": link["label"], "items": [i for i in link["items"] if not i.get("hidden")],
+                         "hot": _j(iid)["hot"].get("items") or []}
+        day = body.get("delivery_date") or time.strftime("%Y-%m-%d")
+        if _j(iid)["closed"].get(day):
+            return 409, {"ok": False, "error": "closed", "message": "그 날 주문은 마감되었습니다."}
+        order = {"order_id": "C" + secrets.token_hex(6), "ref": link["ref"], "rev": 1, "label": link["label"],
+                 "delivery_date": day, "kind": body.get("kind") or "", "revises": body.get("revises") or "",
+                 "lines": body.get("lines") or [], "memo": body.get("memo") or ""}
+        _j(iid)["orders"].append(order)
+        return 200, {"ok": True, "order_id": order["order_id"]}
+
+
+# ---------------------------------------------------------------- /d  delivery staff phones
+
+def _d(iid):
+    return STATE.setdefault("d", {}).setdefault(iid, {"staff": {}, "records": [], "seq": 0, "board": None,
+                                                      "fixes": [], "signs": {}, "photos": {}, "receipts": {}})
+
+
+def _d_staff(iid, body, req):
+    d = _d(iid)
+    s = d["staff"].setdefault(body.get("sid") or "", {"pin": _pin(6)})
+    s.update({"name": body.get("name") or "", "link": _base(req) + "/d/m/" + (body.get("sid") or "")})
+    return 200, {"link": s["link"], "pin": s["pin"]}
+
+
+def _d_staff_off(iid, body, req):
+    _d(iid)["staff"].pop(body.get("sid") or "", None)
+    return 200, {"ok": True}
+
+
+def _d_keep(field):
+    def run(iid, body, req):
+        _d(iid)[field] = body
+        return 200, {"ok": True}
+    return run
+
+
+def _d_pull(iid, body, req):
+    after = int(body.get("after") or 0)
+    recs = [r for r in _d(iid)["records"] if r["seq"] > after][:500]
+    return 200, {"deliveries": recs, "cursor": recs[-1]["seq"] if recs else after}
+
+
+def _d_empty(field):
+    def run(iid, body, req):
+        return 200, {field: [], "cursor": int(body.get("after") or 0)}
+    return run
+
+
+def _d_fixes(iid, body, req):
+    return 200, {"fixes": [f for f in _d(iid)["fixes"] if not f.get("decided")]}
+
+
+def _d_fix_decide(iid, body, req):
+    d = _d(iid)
+    for f in d["fixes"]:
+        if f["id"] == body.get("id"):
+            f["decided"] = True
+            if body.get("ok"):
+                rec = next((r for r in d["records"] if r["id"] == f["did"]), None)
+                if rec is not None:
+                    d["seq"] += 1
+                    rec.update({"items": f["items"], "memo": f.get("memo") or rec["memo"], "rev": rec["rev"] + 1, "seq": d["seq"]})
+    return 200, {"ok": True}
+
+
+def _d_sign(iid, body, req):
+    s = _d(iid)["signs"].get(body.get("id") or "")
+    return 200, s or {"png": ""}
+
+
+def _d_photo(iid, body, req):
+    return 200, {"jpeg": _d(iid)["photos"].get(body.get("id") or "", "")}
+
+
+def _d_receipt(iid, body, req):
+    for r in body.get("receipts") or []:
+        _d(iid)["receipts"][r.get("did")] = r
+    return 200, {"ok": True}
+
+
+def _d_store_link(iid, body, req):
+    return 200, {"link": _base(req) + "/d/s/" + str(body.get("pid") or "")}
+
+
+def _d_visit_confirm(iid, body, req):
+    return 404, {"ok": False, "error": "no_visit", "message": "방문 예정을 찾지 못했습니다."}
+
+
+def _d_phone(req):
+    """The staff phone's side: POST /d/m/done (a delivery) or /d/m/fix (a change asked after it)."""
+    body = req.json()
+    with LOCK:
+        for iid, d in STATE.setdefault("d", {}).items():
+            sid = next((sid for sid, s in d["staff"].items() if s["pin"] == body.get("pin")), None)
+            if sid is None:
+                continue
+            now = time.time()
+            if req.path == "/d/m/fix":
+                rec = next((r for r in d["records"] if r["id"] == body.get("did")), None)
+                if rec is None:
+                    return 404, {"ok": False, "error": "no_record"}
+                d["fixes"].append({"id": "f" + secrets.token_hex(4), "did": rec["id"], "staff": rec["staff_name"],
+                                   "store": rec["store_label"], "day": rec["day"], "reason": body.get("reason") or "",
+                                   "old_memo": rec["memo"], "memo": body.get("memo") or rec["memo"],
+                                   "old_items": rec["items"], "items": body.get("items") or [], "created": now})
+                return 200, {"ok": True}
+            d["seq"] += 1
+            rid = body.get("id") or "d" + secrets.token_hex(6)
+            rec = {"id": rid, "sid": sid, "staff_name": d["staff"][sid]["name"], "day": body.get("day") or time.strftime("%Y-%m-%d"),
+                   "pid": str(body.get("pid") or ""), "store_label": body.get("store_label") or "", "items": body.get("items") or [],
+                   "memo": body.get("memo") or "", "photo": bool(body.get("jpeg")), "done_at": now, "rev": 1,
+                   "cancelled": bool(body.get("cancelled")), "seq": d["seq"]}
+            if body.get("sign"):
+                rec["sign_at"] = now
+                d["signs"][rid] = {"png": body["sign"].get("png", ""), "name": body["sign"].get("name", ""), "at": now}
+            if body.get("jpeg"):
+                d["photos"][rid] = body["jpeg"]
+            d["records"].append(rec)
+            return 200, {"ok": True, "id": rid}
+    return 403, {"ok": False, "error": "bad_pin"}
+
+
+# ---------------------------------------------------------------- /g/pc  group buys
+
+def _g():
+    return STATE.setdefault("g", {"campaigns": {}})
+
+
+def _g_find(body):
+    return _g()["campaigns"].get(body.get("campaign_id") or "")
+
+
+def _g_items(items):
+    return [dict(i, item_no=n + 1) for n, i in enumerate(items or [])]
+
+
+def _g_create(iid, body, req):
+    cid = "G" + secrets.token_hex(5)
+    _g()["campaigns"][cid] = {"id": cid, "owner": iid, "organizer": _installs().get(iid, {}).get("pc_name") or "주최 매장",
+                              "title": body.get("title") or "", "note": body.get("note") or "",
+                              "delivery_date": body.get("delivery_date") or "", "deadline_ts": body.get("deadline_ts") or 0,
+                              "state": "open", "price_mode": body.get("price_mode") or "base", "ver": 1,
+                              "items": _g_items(body.get("items")), "invitees": []}
+    return 200, {"id": cid}
+
+
+def _g_update(iid, body, req):
+    c = _g_find(body)
+    if c is None or c["owner"] != iid:
+        return 404, {"ok": False, "error": "no_campaign"}
+    if int(body.get("ver") or 0) != c["ver"]:
+        return 409, {"ok": False, "error": "stale", "message": "다른 곳에서 먼저 고쳤습니다. 다시 열어 주세요."}
+    c.update({k: body.get(k) for k in ("title", "note", "delivery_date", "deadline_ts", "price_mode")})
+    c["items"] = _g_items(body.get("items"))
+    c["ver"] += 1
+    for p in body.get("prices") or []:
+        inv = next((i for i in c["invitees"] if i["id"] == p.get("invitee_id")), None)
+        if inv is not None:
+            inv["prices"][str(p.get("item_no"))] = p.get("price")
+    return 200, {"ok": True}
+
+
+def _g_invite(iid, body, req):
+    c = _g_find(body)
+    if c is None or c["owner"] != iid:
+        return 404, {"ok": False, "error": "no_campaign"}
+    biz = _digits(body.get("biz"))
+    member = body.get("mode") != "guest" and any(p["biz"] == biz for p in _x()["pcs"].values()) and len(biz) == 10
+    inv = {"id": "i" + secrets.token_hex(4), "kind": "member" if member else "guest", "label": body.get("label") or "",
+           "member_biz": biz if member else "", "revoked": False, "locked": False, "hard_locked": False,
+           "prices": {str(p.get("item_no")): p.get("price") for p in body.get("prices") or []}, "qty": {}, "actor": "",
+           "pin": _pin()}
+    c["invitees"].append(inv)
+    link = "" if member else _base(req) + "/g/o/" + c["id"] + "/" + inv["id"]
+    return 200, {"result": inv["kind"], "invitee_id": inv["id"], "link": link, "pin": "" if member else inv["pin"]}
+
+
+def _g_totals(c):
+    totals = []
+    for it in c["items"]:
+        qtys = [float(i["qty"].get(str(it["item_no"]), 0)) for i in c["invitees"] if not i["revoked"]]
+        totals.append({"item_no": it["item_no"], "name": it.get("name"), "unit": it.get("unit"), "icon": it.get("icon"),
+                       "qty": sum(qtys), "stores": sum(1 for q in qtys if q > 0)})
+    return totals
+
+
+def _g_public(c):
+    return {k: c[k] for k in ("id", "title", "note", "delivery_date", "deadline_ts", "state", "price_mode", "ver")}
+
+
+def _g_sheet(iid, body, req):
+    c = _g_find(body)
+    if c is None:
+        return 404, {"ok": False, "error": "no_campaign"}
+    return 200, {"campaign": _g_public(c), "items": c["items"], "invitees": c["invitees"], "totals": _g_totals(c),
+                 "stores": sum(1 for i in c["invitees"] if not i["revoked"] and any(float(q) > 0 for q in i["qty"].values()))}
+
+
+def _g_calendar(iid, body, req):
+    month = body.get("month") or ""
+    out = []
+    for c in _g()["campaigns"].values():
+        if c["owner"] == iid and (c["delivery_date"] or "").startswith(month):
+            out.append(dict(_g_public(c), icon=(c["items"][0].get("icon") if c["items"] else ""), totals=_g_totals(c),
+                            stores=sum(1 for t in _g_totals(c) if t["qty"] > 0)))
+    return 200, {"campaigns": out}
+
+
+def _g_my_invite(iid, c):
+    biz = _x()["pcs"].get(iid, {}).get("biz", "")
+    return next((i for i in c["invitees"] if i["kind"] == "member" and i["member_biz"] == biz and biz and not i["revoked"]), None)
+
+
+def _g_invites(iid, body, req):
+    out = []
+    for c in _g()["campaigns"].values():
+        if _g_my_invite(iid, c) is not None:
+            out.append({"campaign_id": c["id"], "title": c["title"], "organizer": c["organizer"], "verified": True,
+                        "deadline_ts": c["deadline_ts"], "delivery_date": c["delivery_date"]})
+    return 200, {"invites": out}
+
+
+def _g_view(iid, body, req):
+    c = _g_find(body)
+    inv = _g_my_invite(iid, c) if c else None
+    if inv is None:
+        return 404, {"ok": False, "error": "not_invited", "message": "초대받지 않은 공동구매입니다."}
+    items = [dict(it, price=inv["prices"].get(str(it["item_no"]), it.get("base_price", 0)),
+                  qty=inv["qty"].get(str(it["item_no"]), 0)) for it in c["items"]]
+    return 200, {"campaign": dict(_g_public(c), organizer=c["organizer"]), "items": items}
+
+
+def _g_entry(iid, body, req):
+    c = _g_find(body)
+    inv = _g_my_invite(iid, c) if c else None
+    if inv is None:
+        return 404, {"ok": False, "error": "not_invited"}
+    if c["state"] != "open" or time.time() > float(c["deadline_ts"] or 0) or inv["locked"]:
+        return 409, {"ok": False, "error": "closed", "message": "마감된 공동구매입니다."}
+    for e in body.get("entries") or []:
+        inv["qty"][str(e.get("item_no"))] = e.get("qty")
+    return 200, {"ok": True}
+
+
+def _g_simple(iid, body, req):
+    c = _g_find(body)
+    if c is None or c["owner"] != iid:
+        return 404, {"ok": False, "error": "no_campaign"}
+    action = req.path[len("/g/pc/"):]
+    inv = next((i for i in c["invitees"] if i["id"] == body.get("invitee_id")), None)
+    if action == "adjust" and inv is not None:
+        inv["qty"][str(body.get("item_no"))] = body.get("qty")
+    elif action == "extend":
+        c["deadline_ts"] = body.get("deadline_ts")
+        c["state"] = "open"
+    elif action == "reissue-pin" and inv is not None:
+        inv["pin"] = _pin()
+        return 200, {"pin": inv["pin"], "link": _base(req) + "/g/o/" + c["id"] + "/" + inv["id"] if body.get("relink") else ""}
+    elif action in ("close", "cancel", "reopen"):
+        c["state"] = {"close": "closed", "cancel": "cancelled", "reopen": "open"}[action]
+    elif action == "revoke" and inv is not None:
+        inv["revoked"] = True
+    elif action == "unlock" and inv is not None:
+        inv["locked"] = inv["hard_locked"] = False
+    return 200, {"ok": True}
+
+
+# ---------------------------------------------------------------- /a/pc  app permission links
+
+def _a(iid):
+    return STATE.setdefault("a", {}).setdefault(iid, {})
+
+
+def _a_grant(iid, body, req):
+    gid = body.get("gid") or ""
+    _a(iid)[gid] = {"name": body.get("name") or "", "perms": body.get("perms") or [], "pin": _pin(6), "ot": secrets.token_hex(6),
+                    "devices": 0, "last_used": 0}
+    g = _a(iid)[gid]
+    return 200, {"link": _base(req) + "/a/?g=" + gid, "pin": g["pin"], "ot": g["ot"]}
+
+
+def _a_revoke(iid, body, req):
+    _a(iid).pop(body.get("gid") or "", None)
+    return 200, {"ok": True}
+
+
+def _a_grants(iid, body, req):
+    return 200, {"grants": [{"gid": gid, "devices": g["devices"], "last_used": g["last_used"], "kind": "app", "ot": g["ot"]}
+                            for gid, g in _a(iid).items()]}
+
+
+# ---------------------------------------------------------------- /o/pc  answered purchase orders, phone board
+
+def _o_list(field):
+    def run(iid, body, req):
+        return 200, {field: STATE.setdefault("o_sales", {}).get(field, [])}
+    return run
+
+
+def _o_ok(iid, body, req):
+    return 200, {"ok": True}
+
+
+def _m(iid):
+    return STATE.setdefault("m", {}).setdefault(iid, {"on": False, "pin": "", "board": None, "changes": []})
+
+
+def _m_setup(iid, body, req):
+    m = _m(iid)
+    m.update({"on": True, "pin": _pin(6)})
+    return 200, {"link": _base(req) + "/o/m/" + iid, "pin": m["pin"]}
+
+
+def _m_off(iid, body, req):
+    _m(iid)["on"] = False
+    return 200, {"ok": True}
+
+
+def _m_board(iid, body, req):
+    _m(iid)["board"] = body
+    return 200, {"ok": True}
+
+
+def _m_pull(iid, body, req):
+    m = _m(iid)
+    after = int(body.get("after") or 0)
+    return 200, {"enabled": m["on"], "changes": [c for c in m["changes"] if c.get("seq", 0) > after], "cursor": after}
+
+
+ROUTES = {
+    ("POST", "/x/pc/state"): signed(_x_state),
+    ("POST", "/x/pc/set"): signed(_x_set),
+    ("POST", "/x/pc/withdraw"): signed(_x_withdraw),
+    ("POST", "/x/pc/decide"): signed(_x_decide),
+    ("POST", "/x/pc/send"): signed(_x_send),
+    ("POST", "/x/pc/inbox"): signed(_x_inbox),
+    ("POST", "/x/pc/ack"): signed(_x_ack),
+    ("POST", "/x/pc/sent-status"): signed(_x_sent_status),
+    ("POST", "/x/_test/enroll"): _x_enroll,
+    ("POST", "/pt/biz/status"): signed(_biz_status),
+    ("POST", "/pt/biz/validate"): signed(_biz_validate),
+    ("POST", "/pt/biz/_test/set"): _biz_set,
+    ("POST", "/j/pc/upsert"): signed(_j_upsert),
+    ("POST", "/j/pc/reissue"): signed(_j_reissue),
+    ("POST", "/j/pc/disable"): signed(_j_disable),
+    ("POST", "/j/pc/invite"): signed(_j_invite),
+    ("POST", "/j/pc/links"): signed(_j_links),
+    ("POST", "/j/pc/adopt"): signed(_j_ok),
+    ("POST", "/j/pc/catalog"): signed(_j_catalog),
+    ("POST", "/j/pc/settings"): signed(_j_settings),
+    ("POST", "/j/pc/orders"): signed(_j_orders),
+    ("POST", "/j/pc/ack"): signed(_j_ack),
+    ("POST", "/j/pc/find"): signed(_j_find_order),
+    ("POST", "/j/pc/day-orders"): signed(_j_day_orders),
+    ("POST", "/j/pc/hot"): signed(_j_hot),
+    ("POST", "/j/pc/hot-status"): signed(_j_hot_status),
+    ("POST", "/j/pc/close"): signed(_j_close),
+    ("POST", "/j/pc/close-status"): signed(_j_close_status),
+    ("POST", "/j/pc/guest-hidden"): signed(_j_guest_hidden),
+    ("POST", "/j/pc/group-requests"): signed(_j_requests),
+    ("POST", "/j/pc/doc-requests"): signed(_j_requests),
+    ("POST", "/j/pc/docs"): signed(_j_ok),
+    ("POST", "/d/pc/staff"): signed(_d_staff),
+    ("POST", "/d/pc/staff-off"): signed(_d_staff_off),
+    ("POST", "/d/pc/board"): signed(_d_keep("board")),
+    ("POST", "/d/pc/ledgers"): signed(_d_keep("ledgers")),
+    ("POST", "/d/pc/pull"): signed(_d_pull),
+    ("POST", "/d/pc/deals"): signed(_d_empty("deals")),
+    ("POST", "/d/pc/baldocs"): signed(_d_empty("docs")),
+    ("POST", "/d/pc/fixes"): signed(_d_fixes),
+    ("POST", "/d/pc/fix-decide"): signed(_d_fix_decide),
+    ("POST", "/d/pc/sign"): signed(_d_sign),
+    ("POST", "/d/pc/photo"): signed(_d_photo),
+    ("POST", "/d/pc/receipt"): signed(_d_receipt),
+    ("POST", "/d/pc/store-link"): signed(_d_store_link),
+    ("POST", "/d/pc/visits"): signed(lambda iid, body, req: (200, {"visits": []})),
+    ("POST", "/d/pc/visit-confirm"): signed(_d_visit_confirm),
+    ("POST", "/d/pc/visit-discard"): signed(_j_ok),
+    ("POST", "/d/m/done"): _d_phone,
+    ("POST", "/d/m/fix"): _d_phone,
+    ("POST", "/g/pc/create"): signed(_g_create),
+    ("POST", "/g/pc/update"): signed(_g_update),
+    ("POST", "/g/pc/invite"): signed(_g_invite),
+    ("POST", "/g/pc/sheet"): signed(_g_sheet),
+    ("POST", "/g/pc/calendar"): signed(_g_calendar),
+    ("POST", "/g/pc/invites"): signed(_g_invites),
+    ("POST", "/g/pc/view"): signed(_g_view),
+    ("POST", "/g/pc/entry"): signed(_g_entry),
+    ("POST", "/a/pc/grant"): signed(_a_grant),
+    ("POST", "/a/pc/revoke"): signed(_a_revoke),
+    ("POST", "/a/pc/grants"): signed(_a_grants),
+    ("POST", "/o/pc/sales-invites"): signed(_o_list("invites")),
+    ("POST", "/o/pc/sales-drafts"): signed(_o_list("drafts")),
+    ("POST", "/o/pc/sales-open"): signed(_o_list("orders")),
+    ("POST", "/o/pc/sales-accept"): signed(_o_ok),
+    ("POST", "/o/pc/sales-connect"): signed(_o_ok),
+    ("POST", "/o/pc/sales-disconnect"): signed(_o_ok),
+    ("POST", "/o/pc/sales-reply"): signed(_o_ok),
+    ("POST", "/o/pc/m/setup"): signed(_m_setup),
+    ("POST", "/o/pc/m/off"): signed(_m_off),
+    ("POST", "/o/pc/m/board"): signed(_m_board),
+    ("POST", "/o/pc/m/pull"): signed(_m_pull),
+}
+
+PREFIX_ROUTES = [
+    ("GET", "/j/o/", _j_customer),
+    ("POST", "/j/o/", _j_customer),
+    ("POST", "/g/pc/", signed(_g_simple)),
+]

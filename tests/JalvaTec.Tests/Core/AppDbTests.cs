@@ -1,0 +1,160 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+
+namespace JalvaTec.Tests;
+
+/// <summary>The ledger database on a new file: settings, partners and products as the program saves and reads them.</summary>
+public sealed class AppDbTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "jt-core-" + Guid.NewGuid().ToString("N"));
+
+    public AppDbTests() => Directory.CreateDirectory(_dir);
+
+    private string Ledger => Path.Combine(_dir, "ledger.db");
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public void NewLedgerKeepsASettingAcrossOpens()
+    {
+        new AppDb(Ledger).SaveSetting("company.name", "바로상회");
+        Assert.Equal("바로상회", new AppDb(Ledger).GetSetting("company.name"));
+    }
+
+    [Fact]
+    public void SecretSettingIsStoredEncryptedAndNeverListed()
+    {
+        var db = new AppDb(Ledger);
+        db.SaveSetting("telegram.bot_token", "123:abc");
+        Assert.StartsWith("enc:", db.GetRawSetting("telegram.bot_token"));
+        Assert.Equal("123:abc", db.GetSetting("telegram.bot_token"));
+        Assert.DoesNotContain("telegram.bot_token", db.GetSettingsWithPrefix("telegram.").Keys);
+    }
+
+    [Fact]
+    public void SavedPartnerIsFoundByKindNameAndBusinessNumber()
+    {
+        var db = new AppDb(Ledger);
+        var id = db.SavePartner(new Partner(0, PartnerKind.Supplier, " 가나 상회 ", "123-45-67890", "김대표", "02-1", "서울", "", true,
+            Corners: "채소,과일\n채소"));
+        var saved = db.GetPartner(id)!;
+        Assert.Equal("가나 상회", saved.Name);
+        Assert.Equal(new[] { "채소", "과일" }, saved.CornerNames);
+        Assert.Empty(db.GetPartners(PartnerKind.Store));
+        Assert.Equal(id, db.FindPartnerByBizNo(PartnerKind.Supplier, "1234567890")?.Id);
+        Assert.Equal(id, db.GetPartners(null, "가나").FindByName("가나상회", ignoreSpaces: true)?.Id);
+    }
+
+    [Fact]
+    public void SavedSupplierKeepsTheKindTheLedgerQueriesLookFor()
+    {
+        // Purchase-order lists copy only to rows whose stored kind is the text 'Supplier'.
+        var db = new AppDb(Ledger);
+        var source = db.SavePartner(new Partner(0, PartnerKind.Supplier, "가락청과", "", "", "", "", "", true));
+        var target = db.SavePartner(new Partner(0, PartnerKind.Supplier, "나라청과", "", "", "", "", "", true));
+        var apple = db.SaveProduct(new Product(0, "", "사과", "", "", "박스", 0m, 0m, true));
+        db.ReplacePoVendorItems(source, new[] { (apple, "") });
+        Assert.Equal(1, db.CopyPoVendorItems(source, new[] { target }, new[] { apple }));
+    }
+
+    [Fact]
+    public void InactivePartnerStaysListedButIsNotOfferedForNewEntries()
+    {
+        var db = new AppDb(Ledger);
+        var id = db.SavePartner(new Partner(0, PartnerKind.Store, "다라마트", "123-45-67890", "", "", "", "", true));
+        db.SavePartner(db.GetPartner(id)! with { IsActive = false });
+        Assert.Single(db.GetPartners(PartnerKind.Store));
+        Assert.Empty(db.GetPartners(PartnerKind.Store).ForNewEntry());
+        Assert.Null(db.FindPartnerByBizNo(PartnerKind.Store, "123-45-67890"));
+    }
+
+    [Fact]
+    public void ProductEditIsLoggedFieldByField()
+    {
+        var db = new AppDb(Ledger);
+        var id = db.SaveProduct(new Product(0, "P1", "사과", "국산", "5kg", "박스", 20000m, 25000m, true, IsTaxable: false));
+        db.SaveProduct(db.GetProduct(id)! with { DefaultSalePrice = 26000m, Spec = "10kg" }, "품목 관리", "가격 조정");
+        var logs = db.GetProductChangeLogs(id);
+        Assert.Equal(new[] { "규격", "매출단가" }, logs.Select(l => l.FieldName).OrderBy(x => x, StringComparer.Ordinal));
+        var price = logs.Single(l => l.FieldName == "매출단가");
+        Assert.Equal(("25,000", "26,000", "품목 관리", "가격 조정"), (price.OldValue, price.NewValue, price.Source, price.Context));
+        Assert.Equal(db.GetProduct(id), db.GetProductsByIds(new[] { id })[id]);
+    }
+
+    [Fact]
+    public void DeactivatedProductLeavesTheActiveList()
+    {
+        var db = new AppDb(Ledger);
+        var keep = db.SaveProduct(new Product(0, "", "배", "", "", "개", 0m, 0m, true));
+        var drop = db.SaveProduct(new Product(0, "", "배추", "", "", "개", 0m, 0m, true));
+        Assert.Equal(1, db.CleanupDeactivateProducts(new[] { drop }, "안 팖"));
+        Assert.Equal(new[] { keep }, db.GetActiveProducts("배").Select(p => p.Id));
+        Assert.Equal(2, db.GetProducts("배").Count);
+    }
+
+    [Fact]
+    public void SaleStatementIsSharedAsALinkOnTheCentralServer()
+    {
+        using var central = new CentralStandIn();
+        var db = new AppDb(Ledger);
+        db.SaveSetting("central.base_url", central.BaseUrl);
+        db.SaveSetting("central.enabled", "1");
+        db.SaveSetting(AgentAccess.EnabledKey, "1");
+        var store = db.SavePartner(new Partner(0, PartnerKind.Store, "다라마트", "", "", "", "", "", true));
+        var id = db.SaveTransaction(new TransactionDraft(0, DateTime.Today, TransactionKind.Sale, store, "다라마트", "",
+            [new TransactionLine(0, "", "사과", "국산", "5kg", "박스", 2m, 30000m, 60000m, "")]));
+
+        var reply = JsonSerializer.SerializeToElement(AgentAccess.Handle(db, "share",
+            JsonSerializer.SerializeToElement(new { id = id.ToString(System.Globalization.CultureInfo.InvariantCulture) })));
+
+        var url = reply.GetProperty("url").GetString()!;
+        Assert.StartsWith(central.BaseUrl + "/s/", url);
+        using var http = new HttpClient();
+        var page = http.GetStringAsync(url).GetAwaiter().GetResult();
+        Assert.Contains("다라마트", page);
+        Assert.Contains("사과", page);
+        Assert.Contains(reply.GetProperty("proof_code").GetString()!, page);
+    }
+
+    /// <summary>The central stand-in (stubs/central/server.py) on a free port of this machine.</summary>
+    private sealed class CentralStandIn : IDisposable
+    {
+        private readonly Process _process;
+
+        public CentralStandIn()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var root = new DirectoryInfo(AppContext.BaseDirectory);
+            while (root is not null && !File.Exists(Path.Combine(root.FullName, "stubs", "central", "server.py"))) root = root.Parent;
+            _process = Process.Start(new ProcessStartInfo("python3",
+                $"\"{Path.Combine(root!.FullName, "stubs", "central", "server.py")}\" --port {port} --data \"{Path.Combine(Path.GetTempPath(), "jt-central-" + port)}\"")
+                { UseShellExecute = false, CreateNoWindow = true })!;
+            BaseUrl = $"http://127.0.0.1:{port}";
+            for (var i = 0; i < 50; i++)
+            {
+                try { using var probe = new TcpClient("127.0.0.1", port); return; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            throw new InvalidOperationException("central stand-in did not start");
+        }
+
+        public string BaseUrl { get; }
+
+        public void Dispose()
+        {
+            try { _process.Kill(); } catch (InvalidOperationException) { }
+            _process.Dispose();
+        }
+    }
+}

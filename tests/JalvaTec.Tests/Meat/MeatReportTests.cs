@@ -1,0 +1,211 @@
+using System.Text;
+
+namespace JalvaTec.Tests;
+
+/// <summary>축산물: 관리 화면, 국내산·수입 이력신고, 이력신고 QR, 위생교육, 수산물·식품 이력, 농할 통행증.</summary>
+public class MeatReportTests
+{
+    private static readonly DateTime Day = DateTime.Today.AddDays(-3);
+
+    /// <summary>매입처·매출처와 축산물 매입 한 장(국내산 돼지, 미국산 소), 각 줄의 로트. 돌려주는 값은 (국내 로트, 수입 로트).</summary>
+    private static (long Domestic, long Imported) Seed(AppDb db)
+    {
+        var supplier = db.SavePartner(new Partner(0, PartnerKind.Supplier, "한돈유통", "123-45-67890", "김공급", "02-111-2222", "서울 중구 1", "", true));
+        db.SavePartner(new Partner(0, PartnerKind.Store, "정육식당", "222-33-44444", "박식당", "", "대전 유성구 2", "", true));
+        db.SaveTransaction(new TransactionDraft(0, Day, TransactionKind.Purchase, supplier, "한돈유통", "", new List<TransactionLine>
+        {
+            new(0, "", "한돈 삼겹살", "국내산", "", "kg", 10m, 20000m, 200000m),
+            new(0, "", "소고기 척롤", "미국산", "", "kg", 20m, 15000m, 300000m),
+        }));
+        var rows = db.GetMeatTradeRows(Day, Day);
+        var pork = db.AddMeatLot(rows.Single(r => r.Origin == "국내산").ItemId, "L11503040001234", 10m, 1m, "부위코드 430427");
+        var beef = db.AddMeatLot(rows.Single(r => r.Origin == "미국산").ItemId, "123456789012345678901234", 20m, 4m, "");
+        return (pork, beef);
+    }
+
+    [Fact]
+    public void MeatManagementPageListsTheLotsAndTheirRemainingWeight()
+    {
+        using var t = new SystemTestDb();
+        var (pork, _) = Seed(t.Db);
+        t.Db.AddMeatMovement(pork, "판매", 4m, Day, "정육식당");
+        using var page = new MeatManagementPage(t.Db, _ => { });
+        var rows = page.LotGridForTest.Rows.Cast<DataGridViewRow>().Select(r => (MeatLot)r.Tag!).ToList();
+        Assert.Equal(2, rows.Count);
+        Assert.Equal(6m, rows.Single(l => l.Id == pork).RemainingKg);
+    }
+
+    [Fact]
+    public void DomesticPurchasesAndBusinessSalesAreMtraceLinesUntilMarkedDone()
+    {
+        using var t = new SystemTestDb();
+        var (pork, beef) = Seed(t.Db);
+        t.Db.AddMeatMovement(pork, "판매", 3m, Day, "정육식당");
+        t.Db.AddMeatMovement(pork, "판매", 1m, Day, "손님");
+        t.Db.AddMeatMovement(beef, "판매", 2m, Day, "정육식당");
+        var lines = t.Db.GetMtraceLines(Day, Day);
+        Assert.Equal(3, lines.Count);
+        var purchase = lines.Single(l => l.Kind == Mtrace.Purchase);
+        Assert.Equal(("한돈유통", "123-45-67890", "돼지", "430427"), (purchase.PartnerName, purchase.BizNo, purchase.Species, purchase.PartCode));
+        Assert.True(lines.Single(l => l.PartnerName == "정육식당").Open);
+        Assert.False(lines.Single(l => l.PartnerName == "손님").Business);
+
+        t.Db.SetMtraceState(new[] { (purchase.Kind, purchase.RefId) }, Mtrace.Done, "tester", "");
+        Assert.DoesNotContain(t.Db.GetMtraceDue(DateTime.Today), l => l.Kind == Mtrace.Purchase);
+        Assert.Single(t.Db.GetMtraceDue(DateTime.Today));
+        t.Db.SetMtraceState(new[] { (purchase.Kind, purchase.RefId) }, Mtrace.Todo, "", "");
+        Assert.Equal("", t.Db.GetMtraceLines(Day, Day).Single(l => l.Kind == Mtrace.Purchase).DoneAt);
+        Assert.Throws<ArgumentException>(() => t.Db.SetMtraceState(new[] { (purchase.Kind, purchase.RefId) }, "완료", "", ""));
+    }
+
+    [Fact]
+    public void MtraceFilesPutTheTraceWhereTheSiteReadsItAndSkipLinesThatCannotBeFiled()
+    {
+        var pork = new MtraceLine { Date = new DateTime(2025, 3, 4), Kind = Mtrace.Purchase, TraceNo = "L11503040001234", ItemName = "돼지 목살", Kg = 12.5m, BizNo = "123-45-67890", PartnerName = "한돈|유통" };
+        var beef = new MtraceLine { Date = new DateTime(2025, 3, 4), Kind = Mtrace.Purchase, TraceNo = "002012345678", ItemName = "한우 등심", Kg = 3m, Species = "소" };
+        var chicken = new MtraceLine { Date = new DateTime(2025, 3, 4), Kind = Mtrace.Purchase, TraceNo = "123456789012", ItemName = "닭", Kg = 1m, Species = "닭" };
+        var noTrace = new MtraceLine { Kind = Mtrace.Purchase, ItemName = "삼겹", Kg = 1m };
+        var sale = new MtraceLine { Kind = Mtrace.Sale, TraceNo = "002012345678", Kg = 1m };
+        var (rows, skipped) = MtraceFile.Prepare(new[] { pork, beef, chicken, noTrace, sale });
+        Assert.Equal(2, rows.Count);
+        Assert.Equal(2, skipped.Count);
+        var porkRow = rows.Single(MtraceFile.IsPork);
+        Assert.Equal(("430468", true), (porkRow.PartCode, porkRow.CodeGuessed));
+        var porkFile = MtraceFile.BuildPork(new[] { porkRow }, "가공장");
+        Assert.Equal("P1|20250304|가공장|L11503040001234||430468|12.5|1234567890|한돈 유통\r\n", porkFile);
+        Assert.Equal("L11503040001234", MtraceScripts.FirstTraceOf(porkFile.TrimEnd()));
+        var beefFile = MtraceFile.Build(rows.Where(r => !MtraceFile.IsPork(r)));
+        Assert.Equal("002012345678", MtraceScripts.FirstTraceOf(beefFile.TrimEnd()));
+    }
+
+    [Fact]
+    public void ImportedSaleGoesFromUnreportedToFileMadeToDoneOnce()
+    {
+        using var t = new SystemTestDb();
+        var (_, beef) = Seed(t.Db);
+        t.Db.AddMeatMovement(beef, "판매", 5m, Day, "정육식당");
+        t.Db.AddMeatMovement(beef, "판매", 1m, Day, "손님");
+        var lines = t.Db.GetMeatSaleLines(Day, Day).Where(l => !l.Domestic).ToList();
+        var business = lines.Single(l => l.Business);
+        Assert.Equal(("미신고", 1m, "222-33-44444"), (business.State, business.Boxes, business.BizNo));
+        Assert.False(lines.Single(l => !l.Business).Selected);
+        Assert.Single(t.Db.GetMeatSalesDue(DateTime.Today));
+
+        var file = Path.Combine(t.Dir, "sale.csv");
+        File.WriteAllText(file, "x");
+        var batch = t.Db.AddMeatReportBatch("매출", file, 1, new[] { ("move", business.MoveId) });
+        Assert.Equal("파일 만듦", t.Db.GetMeatSaleLines(Day, Day).Single(l => l.MoveId == business.MoveId).State);
+        Assert.Equal(MeatwatchFile.Sha256(file), t.Db.GetMeatReportBatches().Single().Sha256);
+        Assert.Throws<ArgumentException>(() => t.Db.MarkMeatReportDone(batch, " ", "", ""));
+        t.Db.MarkMeatReportDone(batch, "사장", "전체 1 / 정상 1", "");
+        Assert.Equal("신고 완료", t.Db.GetMeatSaleLines(Day, Day).Single(l => l.MoveId == business.MoveId).State);
+        Assert.Empty(t.Db.GetMeatSalesDue(DateTime.Today));
+        Assert.Throws<InvalidOperationException>(() => t.Db.MarkMeatReportDone(batch, "사장", "", ""));
+    }
+
+    [Fact]
+    public void CancelledAndExcludedSalesLeaveTheReportLists()
+    {
+        using var t = new SystemTestDb();
+        var (pork, beef) = Seed(t.Db);
+        t.Db.AddMeatMovement(pork, "판매", 2m, Day, "정육식당");
+        t.Db.AddMeatMovement(beef, "판매", 2m, Day, "정육식당");
+        var porkSale = t.Db.GetMeatMovements(pork).Single();
+        t.Db.CancelMeatMovement(porkSale.Id, "잘못 입력");
+        Assert.DoesNotContain(t.Db.GetMtraceLines(Day, Day), l => l.Kind == Mtrace.Sale);
+        var beefSale = t.Db.GetMeatSaleLines(Day, Day).Single();
+        Assert.Throws<ArgumentException>(() => t.Db.ExcludeMeatSale(beefSale.MoveId, ""));
+        t.Db.ExcludeMeatSale(beefSale.MoveId, "자체 사용");
+        Assert.Equal(("신고 제외", "자체 사용"), (t.Db.GetMeatSaleLines(Day, Day).Single().State, t.Db.GetMeatSaleLines(Day, Day).Single().Note));
+        Assert.Equal(("한돈유통", "123-45-67890", "김공급"), t.Db.GetMeatLotSupplier(beef));
+    }
+
+    [Fact]
+    public void TraceAppQrFillsBlankTracesOfMatchingLinesAndIsKeptInTheScanBox()
+    {
+        using var t = new SystemTestDb();
+        var result = new GeminiScanResult { BizNo = "123-45-67890" };
+        result.Items.Add(new GeminiScanLine { Name = "돈 삼겹", Kg = 10.2m });
+        result.Items.Add(new GeminiScanLine { Name = "돈 목살", Kg = 8m });
+        var qr = "TRACEAPP|1234567890|20250304|P=L11503040001234|삼겹|430427|10.2^L11503040005678|목살|430468|7.5";
+        var memo = TraceAppFill.Apply(t.Db, result, null, new[] { qr });
+        Assert.Equal(("L11503040001234", ""), (result.Items[0].TraceNo, result.Items[1].TraceNo));
+        Assert.Equal("이력신고 QR 2줄 중 1줄 채움 — 나머지는 이력번호 스캔함에서 확인", memo);
+        Assert.Equal(qr, t.Db.GetMeatTraceScans().Single().Raw);
+        Assert.Equal("이력신고 QR: 다른 공급자의 QR — 채우지 않음",
+            TraceAppFill.Apply(t.Db, new GeminiScanResult { BizNo = "999-99-99999" }, null, new[] { qr }));
+        Assert.Null(TraceAppQr.TryParse("TRACEAPP|1234567890|20250304|P=L11503040001234|삼겹|430427|-1"));
+    }
+
+    [Fact]
+    public void MeatLedgerKnowsMeatByCategoryNameOrTraceWordsInTheMemo()
+    {
+        Assert.Equal(new[] { "123456789012", "L11503040001234" }, MeatTradeLedgerPage.MemoTraceCandidates("이력 123456789012, L11503040001234 / 1234567890123 전화 010-1234-5678"));
+        Assert.True(MeatTradeLedgerPage.LooksLikeMeat("모듬", "정육"));
+        Assert.True(MeatTradeLedgerPage.LooksLikeMeat("한돈 앞다리", ""));
+        Assert.False(MeatTradeLedgerPage.LooksLikeMeat("양파", "채소"));
+    }
+
+    [Fact]
+    public void HygieneAlertStaysUntilThisYearsRequiredEducationIsRecorded()
+    {
+        using var t = new SystemTestDb();
+        var year = DateTime.Today.Year;
+        Assert.Equal(new[] { "정기" }, HygieneEduRules.RequiredKinds(t.Db));
+        Assert.Contains("영업자 정기 위생교육", HygieneEduRules.TodayAlert(t.Db, DateTime.Today));
+        t.Db.SaveHygieneCert(year, "정기", DateTime.Today, "한국식육협회", 3m, null, "");
+        Assert.Null(HygieneEduRules.TodayAlert(t.Db, DateTime.Today));
+        t.Db.SaveSetting("company.open_date", $"{year}-01-02");
+        Assert.Contains("신규 영업자 위생교육", HygieneEduRules.TodayAlert(t.Db, DateTime.Today));
+        Assert.StartsWith("✔ 이수", HygieneEduRules.StatusText(t.Db, t.Db.GetHygieneCert(year, "정기"), year, "정기", DateTime.Today));
+        Assert.StartsWith("✖", HygieneEduRules.StatusText(t.Db, null, year - 1, "정기", DateTime.Today));
+    }
+
+    [Fact]
+    public void HygieneCertificatePicturesThatTheCabinetCannotHoldAreStoredAsPng()
+    {
+        using var t = new SystemTestDb();
+        var bmp = Path.Combine(t.Dir, "cert.bmp");
+        using (var image = new Bitmap(20, 10)) image.Save(bmp, System.Drawing.Imaging.ImageFormat.Bmp);
+        Assert.True(HygieneEduRules.Accepts(bmp));
+        Assert.False(HygieneEduRules.Accepts(Path.Combine(t.Dir, "cert.hwp")));
+        t.Db.SaveHygieneCert(DateTime.Today.Year, "정기", DateTime.Today, "", 3m, bmp, "");
+        var (doc, path) = t.Db.HygieneCertFile(t.Db.GetHygieneCert(DateTime.Today.Year, "정기")!)!.Value;
+        Assert.Equal(".png", Path.GetExtension(path));
+        Assert.Equal("위생교육 수료증", doc.Kind);
+    }
+
+    [Fact]
+    public void ImportedFishSalesNeedAStateWordWhenTheSpeciesIsSoldBothWays()
+    {
+        Assert.Equal("냉동고등어", FishTrace.Match("냉동 고등어 1kg", out _));
+        Assert.Null(FishTrace.Match("고등어", out var need));
+        Assert.NotEqual("", need);
+        Assert.Equal("8801220250304", FoodTrace.TraceFrom("880-12", new DateTime(2025, 3, 4)));
+    }
+
+    [Fact]
+    public void NonghalPassIsWrittenOnlyFromAJsonObject()
+    {
+        using var t = new SystemTestDb();
+        NonghalLauncher.PassFolderForTest = t.Dir;
+        try
+        {
+            NonghalLauncher.ApplyPassResponse("{\"pass\":[1,2]}");
+            Assert.False(File.Exists(NonghalLauncher.PassPath));
+            NonghalLauncher.ApplyPassResponse("{\"pass\":{\"mg\":\"abc\",\"sig\":\"x\"}}");
+            Assert.Equal("{\"mg\":\"abc\",\"sig\":\"x\"}", File.ReadAllText(NonghalLauncher.PassPath, Encoding.UTF8));
+        }
+        finally { NonghalLauncher.PassFolderForTest = null; }
+    }
+
+    [Fact]
+    public void PassListKeepsOpenReportsOutsideThePeriod()
+    {
+        PassReport Report(string date, string status) => new(1, 1, date, 1, "", "", "", "", 0, 0, 0, "", "", status, "");
+        Assert.True(PassReportPage.ShowInList(Report("2024-01-01", "보류"), "2025-01-01", "2025-01-31"));
+        Assert.False(PassReportPage.ShowInList(Report("2024-01-01", "제출완료"), "2025-01-01", "2025-01-31"));
+        Assert.Equal(("홍길동상회", "01012345678"), PassExcelHelpers.SplitNamePhone("홍길동상회 010-1234-5678"));
+        Assert.Equal(("㈜가나 유통", ""), PassExcelHelpers.SplitNamePhone("㈜가나 유통"));
+    }
+}

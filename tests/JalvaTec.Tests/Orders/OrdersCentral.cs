@@ -1,0 +1,50 @@
+using System.Diagnostics;
+using System.Net.Http;
+using System.Text;
+
+namespace JalvaTec.Tests;
+
+/// <summary>시험마다 띄우는 중앙 서버 대역(stubs/central/server.py)과, 그 서버를 보는 장부들.</summary>
+internal sealed class OrdersCentral : IDisposable
+{
+    private readonly Process _server;
+    private readonly List<SystemTestDb> _ledgers = [];
+    public string BaseUrl { get; }
+
+    public OrdersCentral()
+    {
+        var port = LicenseTests.FreePort();
+        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+        _server = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(root, "stubs/central/server.py")}\" --port {port}")
+        { UseShellExecute = false, CreateNoWindow = true })!;
+        LicenseTests.WaitForPort(port);
+        BaseUrl = "http://127.0.0.1:" + port;
+    }
+
+    /// <summary>서버를 보는 새 장부 — 상호·사업자번호를 적고 발행키를 받아 둔다.</summary>
+    public AppDb Ledger(string name, string biz)
+    {
+        var t = new SystemTestDb();
+        _ledgers.Add(t);
+        t.Db.SaveSetting("central.base_url", BaseUrl);
+        t.Db.SaveSetting("company.name", name);
+        t.Db.SaveSetting("company.business_number", biz);
+        Assert.True(CentralPublisher.EnsureRegisteredAsync(t.Db).GetAwaiter().GetResult().Ok);
+        return t.Db;
+    }
+
+    /// <summary>폰·손님·시험 칸처럼 서명 없이 부르는 길.</summary>
+    public string Post(string path, string json)
+    {
+        using var http = new HttpClient();
+        using var res = http.PostAsync(BaseUrl + path, new StringContent(json, Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
+        return res.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+    }
+
+    public void Dispose()
+    {
+        try { _server.Kill(); } catch (InvalidOperationException) { }
+        _server.Dispose();
+        foreach (var t in _ledgers) t.Dispose();
+    }
+}
