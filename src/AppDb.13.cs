@@ -124,7 +124,7 @@ order by t.tx_date desc, t.id desc, ti.id desc limit 1";
     private static (decimal Price, DateTime Date)? LastHistoryUnitPrice(SqliteConnection db, long partnerId, long productId,
                                                                          string productName, TransactionKind kind)
     {
-        // transaction_history(누적 거래 이력) 조회
+        // transaction_history(누적 거래 이력: price_history 위의 뷰, amount = 단가) 조회
         var partnerFilter = partnerId > 0 ? " and ph.partner_id = @partner_id" : "";
 
         (decimal Price, DateTime Date)? ReadHistory(string condition)

@@ -335,6 +335,8 @@ create table if not exists price_history (
 create index if not exists ix_price_history_product on price_history(product_id, kind, tx_date);
 create index if not exists ix_price_history_partner_product on price_history(partner_id, product_id, kind, tx_date);
 create index if not exists ix_price_history_name on price_history(product_name, kind, tx_date);
+create view if not exists transaction_history as
+select id, kind, tx_date as date, partner_id, product_id, product_name, unit_price as amount from price_history;
 """);
 
     /// <summary>

@@ -3,8 +3,13 @@ namespace JalvaTec;
 // 자동매입 — 품목 표의 칸 만들기와 표 이벤트(편집·서식·휠·지우기·더블클릭·클릭·오른쪽 메뉴).
 internal sealed partial class AutoPurchasePage
 {
-    private void AddItemColumn(string name, string header, int width, bool readOnly = false) =>
-        _items.Columns.Add(new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = width, ReadOnly = readOnly });
+    private void AddItemColumn(string name, string header, int width, bool readOnly = false)
+    {
+        var column = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, ReadOnly = readOnly };
+        // Hidden data columns ask for width 1: the grid keeps its minimum width (5) instead.
+        column.Width = Math.Max(width, column.MinimumWidth);
+        _items.Columns.Add(column);
+    }
 
     private void OnItemsCellBeginEdit(object? sender, DataGridViewCellCancelEventArgs e)
     {

@@ -23,12 +23,14 @@ internal static class DeskSky
 
     internal static SkyNow Now(DateTime now, Place place)
     {
-        var (rise, set) = Sun(now.Date, place);
+        // The day is the place's own solar day, so a computer kept on another time zone still gets
+        // the sunrise and sunset around its moment.
+        var (rise, set) = Sun(now.ToUniversalTime().AddHours(place.Lon / 15).Date, place);
         bool day = rise is { } r && set is { } s ? now >= r && now < s : now.Hour is >= 6 and < 18;
         return new SkyNow(day, rise, set);
     }
 
-    /// <summary>그날의 일출·일몰(이 컴퓨터의 현지 시각).</summary>
+    /// <summary>그 장소 날짜의 일출·일몰(이 컴퓨터의 현지 시각으로).</summary>
     internal static (DateTime? Rise, DateTime? Set) Sun(DateTime date, Place place)
     {
         int n = date.DayOfYear;

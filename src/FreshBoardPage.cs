@@ -111,6 +111,7 @@ internal sealed class FreshBoardPage : UserControl
         };
         bar.Controls.AddRange(new Control[] { new Label { Text = "날짜", AutoSize = true, Margin = new Padding(0, 8, 4, 0) }, _day, pull, rebuild });
         _totals.Dock = DockStyle.Top;
+        _totals.ReadOnly = _slips.ReadOnly = true;
         _totals.Height = 240;
         foreach (var (name, head, w) in new[] { ("Name", "품목", 220), ("Unit", "단위", 60), ("Export", "나감", 90), ("Import", "들어옴", 90) })
             _totals.Columns.Add(new DataGridViewTextBoxColumn { Name = name, HeaderText = head, Width = w });

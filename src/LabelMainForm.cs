@@ -257,6 +257,12 @@ internal sealed class LabelMainForm : Form
         buttons.Controls.Add(add);
         buttons.Controls.Add(clear);
         _text.TextChanged += (_, _) => { if (_coloring) return; _colorTimer.Stop(); _colorTimer.Start(); };
+        _text.KeyDown += (_, e) =>
+        {
+            if (!(e.Control && e.KeyCode == Keys.V || e.Shift && e.KeyCode == Keys.Insert)) return;
+            e.Handled = e.SuppressKeyPress = true;
+            PasteOrder(Clipboard.GetText());
+        };
         _colorTimer.Tick += (_, _) => { _colorTimer.Stop(); ColorLines(); };
         var textWrap = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 6, 0, 0) };
         textWrap.Controls.Add(_text);
@@ -391,8 +397,7 @@ internal sealed class LabelMainForm : Form
     }
 
     /// <summary>
-    /// 주문 글을 라벨 주문으로 넣는다. 납품처는 고른 단추, 없으면 글에서 찾는다. 품목·매장이 아닌 줄(인사·메모)은 버리고,
-    /// 모르는 품목이 있으면 멈춘다. 애매한 품목은 확인 창에서 고른다. 넣은 줄 수를 돌려준다(안 넣으면 0).
+    /// 주문 글을 라벨 주문으로 넣는다. 납품처는 고른 단추, 없으면 글에서 찾는다. 모르는 품목(빨간 줄)이 있으면 멈춘다. 애매한 품목은 확인 창에서 고른다. 넣은 줄 수를 돌려준다(안 넣으면 0).
     /// </summary>
     internal int SubmitOrder()
     {
@@ -402,14 +407,13 @@ internal sealed class LabelMainForm : Form
         var text = _text.Text;
         var store = _store ?? LabelOrderParser.DetectStore(text.Replace("\r", ""), stores);
         if (string.IsNullOrEmpty(store)) { Note("납품처를 먼저 누르세요.", true); return 0; }
-        var (kept, ignored) = LabelOrderParser.FilterPaste(text, stores, active);
-        if (kept.Count == 0) { Note("넣을 품목 줄이 없습니다.", true); return 0; }
-        var parsed = LabelOrderParser.Prepare(string.Join("\n", kept), stores, active);
+        var parsed = LabelOrderParser.Prepare(text, stores, active);
         if (parsed.UnknownName is { } unknown)
         {
             Note($"'{unknown}' — 라벨 품목에 없는 이름입니다. 고치거나 [🏷 품목]에서 넣어 주세요.", true);
             return 0;
         }
+        if (parsed.Confirmed.Count + parsed.Ambiguous.Count == 0) { Note("넣을 품목 줄이 없습니다.", true); return 0; }
         var lines = new Dictionary<string, int>(parsed.Confirmed, StringComparer.Ordinal);
         if (parsed.Ambiguous.Count > 0)
         {
@@ -426,9 +430,16 @@ internal sealed class LabelMainForm : Form
         _fromOnline = null;
         SelectStore(null);
         RefreshInput();
-        Note($"✔ [{store}] {lines.Count}품목 {lines.Values.Sum()}장을 {_inputDate.Value:M/d}에 넣었습니다."
-             + (ignored.Count > 0 ? $" (품목이 아닌 줄 {ignored.Count}개는 뺌)" : ""), false);
+        Note($"✔ [{store}] {lines.Count}품목 {lines.Values.Sum()}장을 {_inputDate.Value:M/d}에 넣었습니다.", false);
         return lines.Count;
+    }
+
+    /// <summary>붙여 넣는 주문 글에서 품목·납품처 줄만 남긴다 — 인사·머리말·운송 메모 줄은 빼고 알려 준다.</summary>
+    internal void PasteOrder(string text)
+    {
+        var (kept, ignored) = LabelOrderParser.FilterPaste(text, _db.GetLabelStores(true).Select(s => s.Name).ToList(), _db.GetLabelItems(true));
+        _text.SelectedText = string.Join("\n", kept);
+        if (ignored.Count > 0) Note($"품목이 아닌 줄 {ignored.Count}개는 뺐습니다: " + string.Join(" / ", ignored.Take(3)) + (ignored.Count > 3 ? " …" : ""), false);
     }
 
     private void Note(string text, bool bad)

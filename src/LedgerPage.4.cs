@@ -467,6 +467,8 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         // selecting a partner.
         _syncingPartnerList = true;
         _partnerList!.BeginUpdate();
+        // Mono's Items.Clear() throws while an item is still selected.
+        _partnerList.ClearSelected();
         _partnerList.Items.Clear();
         _partnerList.Items.Add(AllPartnersRowText);
         var own = _kind == TransactionKind.Sale ? PartnerKind.Store : PartnerKind.Supplier;

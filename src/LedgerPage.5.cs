@@ -260,7 +260,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         if (dlg.ShowDialog(this) == DialogResult.OK)
         {
             LoadPartners();      // 새 거래처가 있을 수 있음
-            LoadRows();
+            RefreshBalance();   // 위 잔액 표시와 목록을 함께 새로 — 잔액 없이 보면 목록만
         }
         // This runs whether or not the dialog returned OK. The sequence comparison alone decides
         // if something was saved after `seqBefore`.

@@ -85,7 +85,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         // 저장 뒤 알림을 띄울지 가리려 저장 순번을 떠 둔다
         long seqBefore = AppDb.LastSavedTransactionSeq;
         using var form = new TransactionEditForm(_db, tx.Kind, tx);
-        if (form.ShowDialog(this) == DialogResult.OK) LoadRows();
+        if (form.ShowDialog(this) == DialogResult.OK) RefreshBalance();
         // This runs whether or not the dialog was confirmed. The saved-sequence number taken
         // before the form opened decides whether a notice appears.
         ShowSavedNoticeIfOutside(seqBefore);

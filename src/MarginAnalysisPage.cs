@@ -28,6 +28,7 @@ internal sealed class MarginAnalysisPage : UserControl
         _belowOnly.CheckedChanged += (_, _) => Reload();
         bar.Controls.AddRange(new Control[] { _period, _belowOnly });
         _grid.Dock = DockStyle.Fill;
+        _grid.ReadOnly = true;
         foreach (var (name, head, w) in new[] { ("Name", "품목", 220), ("Spec", "규격", 80), ("Qty", "판매수량", 90), ("Sale", "매출", 110), ("Cost", "판매 원가", 110),
                      ("Margin", "이익", 110), ("Rate", "이익률", 80), ("Target", "목표/최소", 90), ("Note", "원가 근거", 200) })
         {

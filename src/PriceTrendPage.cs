@@ -30,6 +30,7 @@ internal sealed class PriceTrendPage : UserControl
         var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true };
         bar.Controls.AddRange(new Control[] { new Label { Text = "품목", AutoSize = true, Margin = new Padding(0, 7, 4, 0) }, _product, _period });
         _grid.Dock = DockStyle.Left;
+        _grid.ReadOnly = true;
         _grid.Width = 520;
         foreach (var (name, head) in new[] { ("Month", "달"), ("Sale", "매출 단가"), ("Buy", "매입 단가"), ("Range", "매출 최저~최고"), ("Gap", "차이") })
             _grid.Columns.Add(name, head);

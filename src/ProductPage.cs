@@ -49,6 +49,7 @@ internal sealed class ProductPage : UserControl
         _badges.CheckedChanged += (_, _) => { ProductGroupHierarchy.BadgesEnabled = _badges.Checked; _grid.Invalidate(); };
 
         _grid.Dock = DockStyle.Fill;
+        _grid.ReadOnly = true;
         _grid.MultiSelect = true;
         foreach (var (name, head, w) in new[] { ("Code", "코드", 90), ("Name", "품목명", 220), ("Spec", "규격", 80), ("Origin", "원산지", 90), ("Unit", "단위", 60),
                      ("Category", "분류", 100), ("Group", "품목그룹", 150), ("Buy", "매입단가", 90), ("Sale", "판매가", 90), ("Tax", "과세", 50), ("Fixed", "고정", 70) })

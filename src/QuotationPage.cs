@@ -120,7 +120,10 @@ internal sealed class QuotationPage : UserControl, IPageActivated
             ("Status", "상태", 70),
         })
         {
-            _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = name, HeaderText = text, Width = width });
+            var column = new DataGridViewTextBoxColumn { Name = name, HeaderText = text };
+            // The hidden Id column asks for width 0: the grid keeps its minimum width instead (Mono throws below it).
+            column.Width = Math.Max(width, column.MinimumWidth);
+            _grid.Columns.Add(column);
         }
         _grid.Columns["Id"].Visible = false;
         _grid.Columns["Title"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;

@@ -32,6 +32,7 @@ internal sealed class ScaleImportDialog : FitDialogForm
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(8, 8, 8, 2) };
         top.Controls.AddRange(new Control[] { new Label { Text = "이 품목표는 어느 저울 것인가요?", AutoSize = true, Margin = new Padding(0, 7, 6, 0) }, _device, _deactivate });
         _grid.Dock = DockStyle.Fill;
+        _grid.ReadOnly = true;
         foreach (var (name, head, w) in new[] { ("Line", "줄", 50), ("Status", "결과", 70), ("Plu", "PLU", 80), ("Name", "품명", 220), ("Section", "부문", 90), ("Unit", "단위", 60), ("Price", "판매가", 80), ("Detail", "설명", 240) })
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = name, HeaderText = head, Width = w });
         var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 52, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8, 8, 8, 6) };

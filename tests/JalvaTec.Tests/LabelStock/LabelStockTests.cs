@@ -22,7 +22,8 @@ public class LabelModeTests
         Seed(t.Db);
         LabelMainForm.SuppressSyncForTest = true;
         using var form = new LabelMainForm(t.Db);
-        form.OrderTextForTest.Text = "터미널점\n한우 3\n사과 2개\n안녕하세요 내일 부탁해요";
+        form.PasteOrder("터미널점\n한우 3\n안녕하세요 내일 부탁해요\n사과 2개");
+        Assert.Contains("안녕하세요", form.InputNoteForTest);
         Assert.Equal(2, form.SubmitOrder());
         var orders = t.Db.GetLabelOrders(Today).ToDictionary(o => o.Item, o => (o.Store, o.Qty));
         Assert.Equal(("터미널점", 3), orders["한우(국내)"]);
@@ -262,9 +263,57 @@ public class StockTests
     }
 }
 
-/// <summary>포스 중복 상품과 저울 품목표.</summary>
+/// <summary>포스 연결(포스 SQL Server 대역 stubs/possql 위), 포스 중복 상품과 저울 품목표.</summary>
 public class PosScaleTests
 {
+    [Fact]
+    public void PosProductsComeInAndAPurchaseLandsInTheHandTerminalInbox()
+    {
+        using var t = new SystemTestDb();
+        var pos = Path.Combine(t.Dir, "pos.db");
+        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+        using (var cn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + pos))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = File.ReadAllText(Path.Combine(root, "stubs/possql/schema.sql"))
+                + "insert into goods values (11, '8801  ', '새우깡 90g', 1000, 1500, 7, 1, '2024-05-01 00:00:00', 0, '90g', 1, null, null);"
+                + "insert into supplier values (7, '농심유통 ', null);";
+            cmd.ExecuteNonQuery();
+        }
+        t.Db.SaveSetting(PosSettings.ServerKey, pos);
+        t.Db.SaveSetting(PosSettings.UserKey, "sa");
+        var sync = PosLink.SyncMasters(t.Db);
+        Assert.True(sync.Ok, sync.Message);
+        Assert.Equal(new PosItem("8801", 11, "새우깡 90g", "90g", 7, 1000m, 1500m, 1, "2024-05-01", 0, 1), t.Db.GetPosItems().Single());
+
+        var partner = t.Db.SavePartner(new Partner(0, PartnerKind.Supplier, "농심유통", "", "", "", "", "", true));
+        var product = t.Db.SaveProduct(new Product(0, "", "새우깡", "", "90g", "봉", 1000m, 1500m, true));
+        t.Db.SavePosPartnerMap(partner, 7, "user");
+        t.Db.SavePosItemMap(product, "8801", "user");
+        var txId = t.Db.SaveTransaction(new TransactionDraft(0, DateTime.Today, TransactionKind.Purchase, partner, "농심유통", "",
+            new List<TransactionLine> { new(product, "", "새우깡", "", "90g", "봉", 3m, 1000m, 3000m) }));
+        PosSendDialog.SuppressMessagesForTest = true;
+        using (var dialog = new PosSendDialog(t.Db, new List<TransactionDraft> { t.Db.GetTransaction(txId)! }))
+        {
+            dialog.Send();
+            Assert.True(dialog.Result!.Ok, dialog.Result.Message);
+        }
+        using (var cn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + pos))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "select pht_inout, pht_supplier, pht_barcode, pht_qty, pht_bprice, pht_sprice, pht_seq, pht_day from purhht";
+            using var r = cmd.ExecuteReader();
+            Assert.True(r.Read());
+            Assert.Equal(("P", 7L, "8801", 3L, 3000.0, 1500L, 1L, (long)PosPdaInbox.DayOf(DateTime.Today)),
+                (r.GetString(0), r.GetInt64(1), r.GetString(2), r.GetInt64(3), r.GetDouble(4), r.GetInt64(5), r.GetInt64(6), r.GetInt64(7)));
+            Assert.False(r.Read());
+        }
+        t.Db.SaveSetting(PosSettings.ServerKey, Path.Combine(t.Dir, "no-such-pos.db"));
+        Assert.Contains("포스 서버에 연결하지 못했습니다", PosLink.TestConnection(t.Db).Message);
+    }
+
     [Fact]
     public void HiddenDuplicatePosItemsDropOutOfMatching()
     {

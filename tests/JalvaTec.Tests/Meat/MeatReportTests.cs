@@ -59,6 +59,23 @@ public class MeatReportTests
     }
 
     [Fact]
+    public void MtracePanelWritesThePorkPurchaseFileForTheOpenLines()
+    {
+        using var t = new SystemTestDb();
+        Seed(t.Db);
+        var path = Path.Combine(t.Dir, "in.txt");
+        MtraceReportPanel.SavePathForTest = () => path;
+        try
+        {
+            using var panel = new MtraceReportPanel(t.Db);
+            panel.MakeInFile();
+            Assert.Equal(panel.LastFileTextForTest, File.ReadAllText(path, CodePagesEncodingProvider.Instance.GetEncoding(949)!));
+            Assert.StartsWith($"P1|{Day:yyyyMMdd}|가공장|L11503040001234||430427|10|1234567890|한돈유통", panel.LastFileTextForTest);
+        }
+        finally { MtraceReportPanel.SavePathForTest = null; }
+    }
+
+    [Fact]
     public void MtraceFilesPutTheTraceWhereTheSiteReadsItAndSkipLinesThatCannotBeFiled()
     {
         var pork = new MtraceLine { Date = new DateTime(2025, 3, 4), Kind = Mtrace.Purchase, TraceNo = "L11503040001234", ItemName = "돼지 목살", Kg = 12.5m, BizNo = "123-45-67890", PartnerName = "한돈|유통" };

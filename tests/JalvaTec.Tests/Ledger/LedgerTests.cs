@@ -1,0 +1,218 @@
+namespace JalvaTec.Tests;
+
+/// <summary>매출·매입 원장, 전표 입력, 결제, 명세서, 휴지통·마감·통계 화면 — 프로그램이 쓰는 길 그대로.</summary>
+public class LedgerTests
+{
+    private readonly AppDb _db = new(Path.Combine(Path.GetTempPath(), $"ledger_{Guid.NewGuid():N}.db"));
+    private readonly long _store, _store2, _supplier;
+    private static readonly DateTime Day = DateTime.Today.AddDays(-10);
+
+    public LedgerTests()
+    {
+        _store = _db.SavePartner(new Partner(0, PartnerKind.Store, "한빛마트", "", "", "", "", "", true));
+        _store2 = _db.SavePartner(new Partner(0, PartnerKind.Store, "늘봄식당", "", "", "", "", "", true));
+        _supplier = _db.SavePartner(new Partner(0, PartnerKind.Supplier, "가락청과", "", "", "", "", "", true));
+    }
+
+    private long Sale(long partner, DateTime date, decimal amount, string name = "사과") =>
+        _db.SaveTransaction(new TransactionDraft(0, date, TransactionKind.Sale, partner, _db.GetPartner(partner)!.Name, "",
+            [new TransactionLine(0, "", name, "", "", "박스", 1, amount, amount, "")]));
+
+    private long Pay(long partner, DateTime date, decimal amount, string kind = "수금") =>
+        _db.SavePayment(new PaymentRecord(0, partner, kind, date, amount, "현금"));
+
+    [Fact]
+    public void LedgerShowsPartnerBalanceAndTotals()
+    {
+        Sale(_store, Day, 100_000);
+        Sale(_store, Day.AddDays(1), 50_000);
+        Pay(_store, Day.AddDays(2), 30_000);
+        using var page = new LedgerPage(_db, TransactionKind.Sale);
+        page.SetPeriodForTest(Day.AddDays(-1), DateTime.Today);
+        page.SelectPartnerForTest(_db.GetPartner(_store));
+        Assert.Equal("(미수금 120,000원)", page.BalanceTextForTest);
+        Assert.Contains("매출합계: 150,000원", page.FooterTextForTest);
+        Assert.Contains("외상매출: 120,000원", page.FooterTextForTest);
+        // 맨 위(가장 최근) 줄의 잔액이 지금 남은 돈이다.
+        Assert.Equal("120,000", page.GridForTest.Rows[0].Cells["Balance"].Value);
+    }
+
+    [Fact]
+    public void OpeningBalanceCountsEverythingBeforeThePeriod()
+    {
+        Sale(_store, Day.AddDays(-30), 80_000);
+        Pay(_store, Day.AddDays(-20), 50_000);
+        Sale(_store, Day, 10_000);
+        using var page = new LedgerPage(_db, TransactionKind.Sale);
+        page.SetPeriodForTest(Day.AddDays(-1), DateTime.Today);
+        page.SelectPartnerForTest(_db.GetPartner(_store));
+        // 이월 30,000 + 기간 매출 10,000
+        Assert.Equal("40,000", page.GridForTest.Rows[0].Cells["Balance"].Value);
+    }
+
+    [Fact]
+    public void EntryFormSavesANewSale()
+    {
+        using var form = new TransactionEditForm(_db, TransactionKind.Sale, null, _store);
+        form.SetDateForTest(DateTime.Today);
+        form.SetLineForTest(0, "배", 3, 12_000);
+        Assert.True(form.SaveForTest());
+        var tx = _db.GetTransaction(form.SavedTransactionIdForTest)!;
+        Assert.Equal(_store, tx.PartnerId);
+        Assert.Equal(36_000m, tx.Lines.Sum(l => l.Amount));
+    }
+
+    [Fact]
+    public void ReturnSlipIsStoredNegative()
+    {
+        using var form = new TransactionEditForm(_db, TransactionKind.Sale, null, _store);
+        form.SetDateForTest(DateTime.Today);
+        form.SetLineForTest(0, "배", 2, 5_000);
+        form.SetReturnForTest(true);
+        Assert.True(form.SaveForTest());
+        Assert.Equal(-10_000m, _db.GetTransaction(form.SavedTransactionIdForTest)!.Lines.Sum(l => l.Amount));
+    }
+
+    [Fact]
+    public void PaymentEditChangesAmountAndDc()
+    {
+        var id = Pay(_store, Day, 50_000);
+        var payment = _db.GetPayments(_store, "수금", Day, Day).Single(p => p.Id == id);
+        using var dialog = new PaymentEditDialog(_db, TransactionKind.Sale, "한빛마트", payment) { QuietForTest = true };
+        dialog.SetForTest(Day, 45_000);
+        dialog.SetDcForTest(5_000);
+        Assert.True(dialog.SaveForTest());
+        var parts = PaymentGroups.Parts(_db, _db.GetPayments(_store, "수금", Day, Day).Single(p => p.Id == id));
+        Assert.Equal(50_000m, parts.Sum(p => p.Amount));
+        Assert.Equal(5_000m, PaymentGroups.Split(parts).Dc!.Amount);
+    }
+
+    [Fact]
+    public void ClosedPeriodRefusesChangesIncludingTheClosingDay()
+    {
+        var tx = Sale(_store, Day, 10_000);
+        using var page = new LedgerManagementPage(_db) { ConfirmForTest = _ => true };
+        page.CloseUntil(Day);
+        Assert.Equal(Day, _db.GetLedgerClosedUntil());
+        Assert.Throws<LedgerClosedException>(() => _db.DeleteTransaction(tx));
+        Sale(_store, Day.AddDays(1), 5_000);   // 마감 다음 날은 그대로 적힌다
+        page.CloseUntil(null);
+        Assert.Null(_db.GetLedgerClosedUntil());
+    }
+
+    [Fact]
+    public void YearSummaryAddsMonths()
+    {
+        var year = Day.Year;
+        Sale(_store, new DateTime(year, 1, 5), 10_000);
+        Sale(_store2, new DateTime(year, 1, 20), 20_000);
+        Pay(_store, new DateTime(year, 2, 1), 7_000);
+        using var page = new LedgerManagementPage(_db);
+        page.SetYearForTest(year);
+        Assert.Equal("30,000", page.GridForTest.Rows[0].Cells["Sale"].Value);
+        Assert.Equal("7,000", page.GridForTest.Rows[1].Cells["Received"].Value);
+        Assert.Equal("합계", page.GridForTest.Rows[12].Cells["Month"].Value);
+    }
+
+    [Fact]
+    public void DeletedSlipGoesToTrashAndComesBack()
+    {
+        var tx = Sale(_store, Day, 10_000);
+        _db.DeleteTransaction(tx);
+        using var page = new TrashPage(_db, null) { ConfirmForTest = _ => true };
+        Assert.Equal("매출 전표", page.GridForTest.Rows[0].Cells["What"].Value);
+        page.GridForTest.CurrentCell = page.GridForTest.Rows[0].Cells["Partner"];
+        page.RestoreSelected();
+        Assert.Single(_db.GetLedgerRows(TransactionKind.Sale, _store, Day, Day));
+        Assert.Empty(_db.GetTrashTransactions());
+    }
+
+    [Fact]
+    public void PartnerWithSlipsCannotBeDeletedButEmptyOneGoesToTrash()
+    {
+        Sale(_store, Day, 10_000);
+        Assert.False(_db.CheckPartnerDeletable(_store).CanDelete);
+        Assert.True(_db.CheckPartnerDeletable(_store2).CanDelete);
+        _db.TrashPartner(_store2);
+        Assert.Null(_db.GetPartner(_store2));
+        Assert.Equal("거래처", TrashPage.WhatOf(_db.GetTrashTransactions()[0]));
+    }
+
+    [Fact]
+    public void ReceivablesAgeOldestChargesFirst()
+    {
+        Sale(_store, DateTime.Today.AddDays(-100), 30_000);
+        Sale(_store, DateTime.Today.AddDays(-10), 20_000);
+        Pay(_store, DateTime.Today.AddDays(-5), 10_000);
+        var aging = ReceivableAging.ComputeAll(_db, true, DateTime.Today)[_store];
+        // 받은 10,000은 가장 오래된 30,000에서 먼저 빠진다.
+        Assert.Equal(new[] { 20_000m, 0m, 0m, 20_000m }, aging.Buckets);
+        using var page = new ReceivablePayablePage(_db, null);
+        Assert.Contains("미수 합계 40,000원", page.StatusForTest);
+    }
+
+    [Fact]
+    public void StatisticsRanksStoresBySales()
+    {
+        Sale(_store, Day, 10_000);
+        Sale(_store2, Day, 30_000);
+        using var page = new StatisticsPage(_db);
+        page.ReloadForTest();
+        Assert.Equal("늘봄식당", page.GridForTest.Rows[0].Cells["Name"].Value);
+        Assert.Equal("75.0%", page.GridForTest.Rows[0].Cells["Share"].Value);
+    }
+
+    [Fact]
+    public void PartnerStatementCarriesOpeningBalance()
+    {
+        Sale(_store, Day.AddDays(-40), 60_000);
+        Sale(_store, Day, 40_000);
+        Pay(_store, Day.AddDays(1), 25_000);
+        var statement = new PartnerStatementRenderer(_db, TransactionKind.Sale, _db.GetPartner(_store)!, Day.AddDays(-1), DateTime.Today);
+        Assert.Equal(60_000m, statement.OpeningBalance);
+        Assert.Equal(40_000m, statement.TotalCharges);
+        Assert.Equal(25_000m, statement.TotalPaid);
+        Assert.Equal(75_000m, statement.FinalBalance);
+    }
+
+    [Fact]
+    public void SameDayDuplicatesAreFlaggedButNotReturns()
+    {
+        Sale(_store, Day, 10_000);
+        Sale(_store, Day, 10_000);
+        Sale(_store2, Day, 5_000);
+        Sale(_store2, Day, -5_000);
+        var marks = LedgerSameDay.Find(_db.GetLedgerRows(TransactionKind.Sale, null, Day, Day));
+        Assert.Equal(2, marks.Count);
+        Assert.All(marks.Values, m => Assert.True(m.SameAmount));
+        LedgerSameDay.SetOk(_db, marks.Values.First().Key, true);
+        Assert.Contains(marks.Values.First().Key, LedgerSameDay.LoadOk(_db));
+    }
+
+    [Fact]
+    public void PartnerListShowsBalancesAndThisMonthsCards()
+    {
+        Sale(_store, DateTime.Today, 12_000);
+        Pay(_store, DateTime.Today, 2_000);
+        using var page = new PartnerPage(_db, PartnerKind.Store);
+        page.SearchForTest("한빛");
+        Assert.Equal("미수 10,000원", page.GridForTest.Rows[0].Cells["Balance"].Value);
+        var report = page.BuildPrintReport();   // 목록 인쇄는 카드도 함께 만든다
+        var card = page.BoardForTest.Cards.Single(c => c.Partner.Id == _store);
+        Assert.Equal((12_000m, 1, 10_000m), (card.Amount, card.Count, card.Balance));
+        Assert.Contains(("미수 합계", "10,000원"), report.Facts);
+    }
+
+    [Fact]
+    public void MonthEndBatchSavesOneStatementPdfPerPartner()
+    {
+        Sale(_store, DateTime.Today, 10_000);
+        Sale(_store2, DateTime.Today, 20_000);
+        using var form = new BatchStatementForm(_db, TransactionKind.Sale);
+        var dir = Path.Combine(Path.GetTempPath(), $"batch_{Guid.NewGuid():N}");
+        Assert.Equal(2, form.SavePdfsTo(dir, form.CheckedPartners()));
+        var files = Directory.GetFiles(dir, "*.pdf");
+        Assert.Equal(2, files.Length);
+        Assert.All(files, f => Assert.StartsWith("%PDF", File.ReadAllText(f).Substring(0, 4)));
+    }
+}
