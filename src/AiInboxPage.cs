@@ -58,7 +58,9 @@ internal sealed class AiInboxPage : UserControl, IPageActivated
         _openFit.Click += (_, _) => OpenFitting();
         bar.Controls.AddRange([open, paste, clear, _read, _toPurchase, _toSale, _openFit]);
 
-        var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 420, FixedPanel = FixedPanel.None, BackColor = UiTheme.BorderLight };
+        // The text side keeps its 420 px when the page grows: sized first, so the distance is not clamped
+        // to a new control's 150 px and then stretched with it.
+        var split = new SplitContainer { Size = new Size(1200, 600), SplitterDistance = 420, FixedPanel = FixedPanel.Panel1, Dock = DockStyle.Fill, BackColor = UiTheme.BorderLight };
         split.Panel1.BackColor = Color.White;
         split.Panel2.BackColor = Color.White;
         split.Panel1.Padding = new Padding(8);

@@ -221,9 +221,7 @@ internal sealed partial class AutoPurchasePage
         using var dialog = new FreeAiReadDialog(paths, Math.Max(1, _pageCount), false);
         bool paste = FreeAiDialogForTest != null ? FreeAiDialogForTest(dialog) : dialog.ShowDialog(this) == DialogResult.OK && dialog.PasteRequested;
         if (!paste) return;
-        ShowPastePanel(true);
         PasteFromClipboard();
-        ApplyPastedText();
     }
 
     private string[]? PickImageFiles()

@@ -87,8 +87,9 @@ internal static partial class CardMailFetcher
                     if (incremental && marks.TryGetValue(key, out var mk)
                         && mk.UidValidity == folder.UidValidity && mk.LastUid > 0)
                         // 추가 모으기 — 이 자리보다 새 것만. 앞은 이미 훑어 본 것.
+                        // IMAP reads "n:*" as running to the newest mail even when that one is older than n, so it is dropped here.
                         ids = folder.Search(SearchQuery.Uids(new UniqueIdRange(new UniqueId(mk.LastUid + 1), UniqueId.MaxValue))
-                                               .And(query), ct);
+                                               .And(query), ct).Where(u => u.Id > mk.LastUid).ToList();
                     else
                         ids = folder.Search(query, ct);
                     progress?.Invoke($"{tag}메일 {ids.Count}통의 보낸 곳·제목을 보는 중…" + (folders.Count > 1 ? $" (편지함 {folderN}/{folders.Count})" : ""));

@@ -367,7 +367,7 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
     /// </summary>
     private Control BuildCompanySettings()
     {
-        var host = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = UiTheme.PanelBg };
+        var host = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = UiTheme.PanelBg, MinimumSize = new System.Drawing.Size(40, 40) }; // Mono: squeezed below a scrollbar's width, an AutoScroll panel stops laying out
         var cards = new FlowLayoutPanel
         {
             Dock = DockStyle.Top,

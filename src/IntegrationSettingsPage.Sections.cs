@@ -175,6 +175,7 @@ internal sealed partial class IntegrationSettingsPage
             _hhtState.ForeColor = running && WebShareService.PhoneReachable ? UiTheme.Success : UiTheme.WarningDark;
             var url = running ? WebShareService.BaseUrl() : "";
             _hhtAddress.Text = url;
+            _hhtCode.Text = running ? "연결번호 " + (HhtPairing.Current is { Length: > 0 } code ? code : HhtPairing.NewCode()) : "";
             if (url == _hhtShownCode) return;
             _hhtShownCode = url;
             _hhtPairQr.Image?.Dispose();

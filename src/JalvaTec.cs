@@ -159,7 +159,10 @@ namespace JalvaTec
                         p.Name, p.BizNo.Length == 10 ? InputFormat.BusinessNumber(p.BizNo) : p.BizNo,
                         UiHelpers.Money(inv.Supply), UiHelpers.Money(inv.Tax), UiHelpers.Money(inv.Total), inv.FirstItem.Name, inv.ApprovalNo);
                     if (!r.NeedsCheck)
-                        cells.Cells[0] = new DataGridViewTextBoxCell { Value = "" };   // 일반 줄에는 체크박스 숨김
+                    {   // 일반 줄에는 체크박스 숨김 — 빼고 끼운다(Mono의 칸 대입은 바꾸지 않고 끼워 넣어 칸이 밀린다).
+                        cells.Cells.RemoveAt(0);
+                        cells.Cells.Insert(0, new DataGridViewTextBoxCell { Value = "" });
+                    }
                     cells.Cells[1].ToolTipText = r.DetailText;
                     cells.Cells[1].Style.ForeColor =
                         r.State == HometaxImport.RowState.New ? UiTheme.Success :

@@ -194,10 +194,8 @@ internal sealed class LabelLayoutForm : Form
         // 라벨은 mm로 그리고 종이는 px로 그리므로, mm→px 배율을 좌표계에 맡긴다
         var state = g.Save();
         g.SetClip(new RectangleF(x + 0, y + 0, w, h));
-        g.PageUnit = GraphicsUnit.Millimeter;
-        var pxPerMm = g.DpiX / 25.4F;
-        g.TranslateTransform(x / pxPerMm, y / pxPerMm);
-        g.ScaleTransform(px / pxPerMm, px / pxPerMm);
+        g.TranslateTransform(x, y);
+        g.ScaleTransform(px, px);
         LabelRenderer.Draw(g, _sample, _texts with { Layout = Current }, new PointF(_offX, _offY));
         g.Restore(state);
 

@@ -125,8 +125,10 @@ sealed class LabelPrintJob : IDisposable
         {
             // The modulo repeats the pages for each set. With 3 pages and 2 sets, six pages print
             // in the order 1,2,3,1,2,3.
-            LabelRenderer.Draw(g, _pages[_next % _pages.Count], Texts,
-                               new PointF(dx, dy));
+            // The label goes to the page as a 300 dpi picture drawn in millimetres: Mono's printer
+            // Graphics places text wrongly in millimetre page units, pictures it places right.
+            using var picture = LabelSetupForm.RenderSample(Texts, _pages[_next % _pages.Count], 1181);
+            g.DrawImage(picture, dx, dy, LabelRenderer.WidthMm, LabelRenderer.HeightMm);
         }
         _next++;
         e.HasMorePages = _next < TotalPages;

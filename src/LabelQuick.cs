@@ -682,7 +682,7 @@ internal static class LabelQuick
     }
 
     /// <summary>미리보기 그림 — mm당 픽셀 수로 키운 라벨 한 장과 회색 테두리.</summary>
-    public static Bitmap Preview(LabelQuickDesign d, LabelQuickValues v, float pxPerMm)
+    public static Bitmap Preview(LabelQuickDesign d, LabelQuickValues v, float pxPerMm, bool border = true)
     {
         // Two spare pixels leave room for the grey border; 50×30 mm at 8 px/mm gives 402×242, and
         // never less than 10×10.
@@ -697,8 +697,8 @@ internal static class LabelQuick
         g.ScaleTransform(pxPerMm, pxPerMm);
         Draw(g, d, v, PointF.Empty);
         // A pen of 1/pxPerMm mm comes out one pixel wide after the scale.
-        using var border = new Pen(Color.FromArgb(0x99, 0x99, 0x99), 1f / pxPerMm);
-        g.DrawRectangle(border, 0, 0, d.WidthMm, d.HeightMm);
+        using var edge = new Pen(Color.FromArgb(0x99, 0x99, 0x99), 1f / pxPerMm);
+        if (border) g.DrawRectangle(edge, 0, 0, d.WidthMm, d.HeightMm);
         // The caller owns and must dispose the returned bitmap.
         return bmp;
     }
@@ -757,7 +757,11 @@ internal static class LabelQuick
                 var origin = d.SlotOrigin(i);
                 // The per-computer offset moves every slot by the same amount to correct printer
                 // alignment.
-                Draw(g, d, labels[index], new PointF(origin.X + d.OffsetX - ox, origin.Y + d.OffsetY - oy));
+                // Each label goes on as a 300 dpi picture without the grey edge: Mono's printer
+                // Graphics places text wrongly in millimetre page units, pictures it places right.
+                using var picture = Preview(d, labels[index], 300f / 25.4f, false);
+                g.DrawImage(picture, new RectangleF(origin.X + d.OffsetX - ox, origin.Y + d.OffsetY - oy,
+                    picture.Width * 25.4f / 300f, picture.Height * 25.4f / 300f));
                 index++;
             }
             // Printing continues until every entry in labels has been drawn once.

@@ -2,7 +2,7 @@ namespace JalvaTec;
 
 /// <summary>
 /// 100×70 mm 레이블 표를 GDI+로 그리는 공용 렌더러.
-/// 캔버스는 mm 단위이고 폰트는 GraphicsUnit.Point다. 각 칸의 글꼴은 칸 안에 맞을 때까지 줄인다.
+/// 캔버스는 mm 단위이고 글꼴 크기는 pt로 고른 뒤 mm(World)로 만든다. 각 칸의 글꼴은 칸 안에 맞을 때까지 줄인다.
 /// </summary>
 internal static class LabelRenderer
 {
@@ -10,6 +10,9 @@ internal static class LabelRenderer
     public const float HeightMm = 70f;
     private const string FontName = "맑은 고딕";
     private const float Px = 0.75f;
+
+    /// <summary>pt 크기의 글꼴을 캔버스 단위(mm)로 — 좌표를 mm로 바꾸는 Graphics 어디서나 같은 크기로 재고 그린다.</summary>
+    private static Font MmFont(float pt, FontStyle style) => new(FontName, pt * 25.4f / 72f, style, GraphicsUnit.World);
     public const float MinReadablePt = 5f;
 
     /// <summary>
@@ -22,10 +25,10 @@ internal static class LabelRenderer
     public static List<string> TooSmall(LabelPage p, LabelTexts t)
     {
         // The bitmap is only a surface to measure on; it is never drawn to a screen or saved.
-        // Millimeter page units make measurements match the units Draw uses.
+        // Scaling to millimetres makes measurements match the units Draw uses.
         using var bmp = new Bitmap(400, 280);
         using var g = Graphics.FromImage(bmp);
-        g.PageUnit = GraphicsUnit.Millimeter;
+        g.ScaleTransform(g.DpiX / 25.4f, g.DpiY / 25.4f);
         _probe = new List<(string, float, bool)>();
         try
         {
@@ -45,7 +48,7 @@ internal static class LabelRenderer
     static void Record(Graphics g, string text, float pt, SizeF box, bool bold, bool wrap)
     {
         if (_probe == null) return;
-        using var f = new Font(FontName, pt, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Point);
+        using var f = MmFont(pt, bold ? FontStyle.Bold : FontStyle.Regular);
         using var fmt = Format(StringAlignment.Near, wrap);
         _probe.Add((text, pt, Fits(g, text, f, box, fmt, wrap)));
     }
@@ -147,7 +150,7 @@ internal static class LabelRenderer
         // overflow, and Record then marks it as not fitting.
         for (var pt = basePt; pt > 2; pt -= 0.25f)
         {
-            using var font = new Font(FontName, pt, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Point);
+            using var font = MmFont(pt, bold ? FontStyle.Bold : FontStyle.Regular);
             if (Fits(g, text, font, box, fmt, wrap)) return pt;
         }
         return 2;
@@ -168,7 +171,7 @@ internal static class LabelRenderer
         if (string.IsNullOrWhiteSpace(text)) return;
         var pt = FitSize(g, text, box.Size, basePt, bold, wrap);
         Record(g, text, pt, box.Size, bold, wrap);
-        using var font = new Font(FontName, pt, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Point);
+        using var font = MmFont(pt, bold ? FontStyle.Bold : FontStyle.Regular);
         using var fmt = Format(align, wrap);
         g.DrawString(text, font, Brushes.Black, box, fmt);
     }
@@ -195,14 +198,14 @@ internal static class LabelRenderer
             }
         }
         Record(g, text, chosen, box.Size, true, text.Contains('\n'));
-        using var font = new Font(FontName, chosen, FontStyle.Bold, GraphicsUnit.Point);
+        using var font = MmFont(chosen, FontStyle.Bold);
         using var fmt = Format(StringAlignment.Center, text.Contains('\n'));
         g.DrawString(text, font, Brushes.Black, box, fmt);
     }
 
     static bool Overflows(Graphics g, string text, float pt, RectangleF box)
     {
-        using var font = new Font(FontName, pt, FontStyle.Bold, GraphicsUnit.Point);
+        using var font = MmFont(pt, FontStyle.Bold);
         using var fmt = Format(StringAlignment.Center, true);
         return text.Split('\n').Any(line => g.MeasureString(line, font, new SizeF(1000, 1000), fmt).Width > box.Width + 0.05f);
     }
@@ -240,7 +243,7 @@ internal static class LabelRenderer
         if (whole_pt >= basePt * 0.7f || name.Length <= 2)
         {
             Record(g, whole, whole_pt, box.Size, true, false);
-            using var f0 = new Font(FontName, whole_pt, FontStyle.Bold, GraphicsUnit.Point);
+            using var f0 = MmFont(whole_pt, FontStyle.Bold);
             using var fmt0 = Format(StringAlignment.Near);
             g.DrawString(whole, f0, Brushes.Black, box, fmt0);
             return;
@@ -251,7 +254,7 @@ internal static class LabelRenderer
         // the prefix, at the same size.
         for (var spt = basePt; spt > 2; spt -= 0.25f)
         {
-            using var f = new Font(FontName, spt, FontStyle.Bold, GraphicsUnit.Point);
+            using var f = MmFont(spt, FontStyle.Bold);
             var w = g.MeasureString(prefix, f, new SizeF(1000, 1000), fmt2).Width;
             var nameBox = new SizeF(box.Width - w, box.Height);
             if (nameBox.Width > 2 && Fits(g, name, f, nameBox, fmt1, true))
@@ -269,7 +272,7 @@ internal static class LabelRenderer
             }
         }
         _probe?.Add((whole, 2, false));
-        using var fx = new Font(FontName, 2, FontStyle.Bold, GraphicsUnit.Point);
+        using var fx = MmFont(2, FontStyle.Bold);
         g.DrawString(whole, fx, Brushes.Black, box, fmt1);
     }
 }

@@ -920,7 +920,7 @@ sealed class LabelSetupForm : Form
         using var g = Graphics.FromImage(bmp);
         g.Clear(Color.White);
         // The renderer draws in millimetres, matching the resolution set above.
-        g.PageUnit = GraphicsUnit.Millimeter;
+        g.ScaleTransform(g.DpiX / 25.4f, g.DpiY / 25.4f);
         LabelRenderer.Draw(g, p, t, PointF.Empty);
         return bmp;
     }

@@ -27,9 +27,10 @@ internal static class LegalNotice
             Text = "바로장부를 쓰시려면 이용약관과 개인정보 처리방침에 동의해 주세요.\n아래 링크에서 전문을 볼 수 있고, 도움말 메뉴에서도 언제든 다시 볼 수 있습니다.",
             Location = new Point(20, 20), Size = new Size(480, 60),
         };
-        var terms = new LinkLabel { Text = "📜 이용약관 보기", AutoSize = true, Location = new Point(20, 96) };
+        // Plain link text: Mono's LinkLabel lays out the text after an emoji (a surrogate pair) in broken pieces.
+        var terms = new LinkLabel { Text = "이용약관 보기", AutoSize = true, Location = new Point(20, 96) };
         terms.LinkClicked += (_, _) => LegalDocForm.Open(form, LegalDoc.Terms, null);
-        var privacy = new LinkLabel { Text = "🔒 개인정보 처리방침 보기", AutoSize = true, Location = new Point(180, 96) };
+        var privacy = new LinkLabel { Text = "개인정보 처리방침 보기", AutoSize = true, Location = new Point(180, 96) };
         privacy.LinkClicked += (_, _) => LegalDocForm.Open(form, LegalDoc.Privacy, null);
         var agree = UiHelpers.PrimaryButton("동의합니다");
         agree.Location = new Point(250, 150);

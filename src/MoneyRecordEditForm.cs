@@ -5,7 +5,7 @@ internal sealed class MoneyRecordEditForm : FitDialogForm
 {
     private readonly string _kind;
     private readonly MoneyRecord? _record;
-    private readonly DateTimePicker _date = new() { Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd", Width = 130 };
+    private readonly DateTimePicker _date = new() { Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd", Width = 130, MinimumSize = new Size(130, 0) };
     private readonly ComboBox _category = new() { Width = 240, DropDownStyle = ComboBoxStyle.DropDown };
     private readonly ComboBox _partner = new() { Width = 240, DropDownStyle = ComboBoxStyle.DropDown };
     private readonly TextBox _amount = new() { Width = 140, TextAlign = HorizontalAlignment.Right };

@@ -132,6 +132,7 @@ internal static class ProductHistoryDialog
         };
         table.Controls.Add(heading, 0, 0);
         table.SetColumnSpan(heading, 2);
+        table.RowCount = 1;
         return table;
     }
 

@@ -388,6 +388,8 @@ internal sealed partial class StatementPrintForm
 
     private void PrintPage(object? sender, PrintPageEventArgs e) => e.HasMorePages = DrawPrintPage(e);
 
+    private bool _onMonoBitmap;
+
     /// <summary>
     /// Draws one printer page and returns whether more pages follow. Thermal output is always one
     /// page. Its width is the driver's printable width when that lies between 100 and the page
@@ -395,6 +397,24 @@ internal sealed partial class StatementPrintForm
     /// </summary>
     private bool DrawPrintPage(PrintPageEventArgs e)
     {
+        // Mono only: its printer graphics set DrawString text lower than its box, where the cells
+        // clip it away. The page is drawn on a bitmap at three times the page units, as the preview
+        // is, and the bitmap is printed.
+        if (!_onMonoBitmap && Type.GetType("Mono.Runtime") != null)
+        {
+            using var bitmap = new Bitmap(e.PageBounds.Width * 3, e.PageBounds.Height * 3);
+            bool more;
+            using (var g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(Color.White);
+                g.ScaleTransform(3f, 3f);
+                _onMonoBitmap = true;
+                try { more = DrawPrintPage(new PrintPageEventArgs(g, e.MarginBounds, e.PageBounds, e.PageSettings)); }
+                finally { _onMonoBitmap = false; }
+            }
+            e.Graphics!.DrawImage(bitmap, e.PageBounds);
+            return more;
+        }
         var data = BuildRenderData();
         if (IsThermal)
         {

@@ -295,7 +295,7 @@ internal sealed class TaxInvoicePrintForm : FitDialogForm
             // matches the batch layout.
             DrawTo(g, 30, 30, A4Pixels.Width - 60, A4Pixels.Height - 56);
         }
-        var pic = new PictureBox { Image = bm, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };
+        var pic = new PictureBox { Image = bm, Size = bm.Size, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };
         var holder = new FlowLayoutPanel { AutoSize = true, Padding = new Padding(18) };
         holder.Controls.Add(pic);
         _preview.Controls.Clear();

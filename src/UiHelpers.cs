@@ -475,7 +475,7 @@ internal static class UiHelpers
     /// </summary>
     public static DataGridView Grid(string? key = null)
     {
-        var grid = new DataGridView
+        var grid = new EnterFlowGrid
         {
             Dock = DockStyle.Fill,
             BackgroundColor = Color.White,

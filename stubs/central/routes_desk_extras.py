@@ -1,6 +1,6 @@
 """Routes of part desk_extras on the central stand-in: the weather forecast (/pt/weather), the market
-prices (/pt/market/news), the calendar's 24 seasonal days (/pt/holidays) and the voice command
-(/ai/voice/status, /ai/voice/command).
+prices (/pt/market/news), the calendar's 24 seasonal days (/pt/holidays), the AI reading (/ai/scan) and
+the voice command (/ai/voice/status, /ai/voice/command).
 
 Not the vendor's server and not the outside services behind it (the weather service, the price
 survey, the astronomy office, the speech model): a small local replacement. Requests must carry the
@@ -12,14 +12,24 @@ install's HMAC signature, as on the real server.
   hash of item and date; the day, week, month and year changes compare with those earlier dates.
 - /pt/holidays computes the 24 seasonal days (절기) from the sun's apparent longitude; it sends no
   public-holiday list (the program keeps its own table when none comes).
+- /ai/scan refuses an install that has not agreed at /ai/consent (403 ai_consent_required), as the real
+  server does; else it reads the request as the Gemini stand-in (stubs/gemini/server.py) reads one:
+  pasted lines become items, a picture an empty receipt.
 - /ai/voice/status reports the voice beta as on with its counts; /ai/voice/command cannot hear, so
   it answers the intent "unknown" (the program then asks to say it again).
 """
 import datetime
 import hashlib
 import hmac
+import importlib.util
+import json
 import math
+import pathlib
 import time
+
+_spec = importlib.util.spec_from_file_location("gemini_stand_in", pathlib.Path(__file__).parent.parent / "gemini" / "server.py")
+gemini = importlib.util.module_from_spec(_spec)
+_spec.loader.exec_module(gemini)
 
 KST = datetime.timezone(datetime.timedelta(hours=9))
 
@@ -179,6 +189,18 @@ def holidays(body):
     return 200, {"seasons": seasons}
 
 
+# ---- AI reading ----
+def ai_scan(req):
+    if not _verified(req):
+        return 401, {"ok": False, "detail": "bad_signature"}
+    consent = STATE.get("ai_consent", {}).get((req.headers.get("X-Install-Id") or "").strip())
+    if not (consent and consent["agree"]):
+        return 403, {"detail": "ai_consent_required"}
+    body = req.json()
+    parts = [{"text": body.get("prompt") or ""}] + ([{"inline_data": {}}] if body.get("image_b64") else [])
+    return 200, {"text": json.dumps(gemini.answer({"contents": [{"parts": parts}]}), ensure_ascii=False)}
+
+
 # ---- voice ----
 def _voice_state():
     return {"enabled": True, "today": 0, "dayLimit": 20, "month": 0, "monthLimit": 500, "note": "시험용 대역"}
@@ -198,6 +220,7 @@ ROUTES = {
     ("POST", "/pt/weather"): signed(weather),
     ("POST", "/pt/market/news"): signed(market),
     ("POST", "/pt/holidays"): signed(holidays),
+    ("POST", "/ai/scan"): ai_scan,
     ("POST", "/ai/voice/status"): signed(voice_status),
     ("POST", "/ai/voice/command"): signed(voice_command),
 }

@@ -101,6 +101,22 @@ public sealed class AppDbTests : IDisposable
     }
 
     [Fact]
+    public void ImportedPriceHistoryGivesTheLastPriceByIdThenByNameOnRowsWithoutAnId()
+    {
+        // No slip holds these products: the price comes from the accumulated history alone.
+        var db = new AppDb(Ledger);
+        var day = new DateTime(2026, 3, 2);
+        db.AddPriceHistory("엑셀", new[]
+        {
+            new PriceHistoryRow("Purchase", day, 0, "", 7, "양파", "망", "", 2m, 12000m, 24000m, "a"),
+            new PriceHistoryRow("Purchase", day.AddDays(1), 0, "", 0, "대파", "단", "", 1m, 3000m, 3000m, "b"),
+        });
+        Assert.Equal((12000m, day), db.GetItemLastPriceWithDate(7, "양파", TransactionKind.Purchase)!.Value);
+        Assert.Equal((3000m, day.AddDays(1)), db.GetItemLastPriceWithDate(9, "대파", TransactionKind.Purchase)!.Value);
+        Assert.Null(db.GetItemLastPriceWithDate(7, "양파", TransactionKind.Sale));
+    }
+
+    [Fact]
     public void SaleStatementIsSharedAsALinkOnTheCentralServer()
     {
         using var central = new CentralStandIn();

@@ -182,4 +182,32 @@ public class DocsJobsTests
         Assert.NotSame(first, StampSettings.LoadImage(path));
         Assert.Null(StampSettings.LoadImage(path + ".none"));
     }
+
+    [Fact]
+    public void StampedDocumentIsFiledInTheEmployeesBox()
+    {
+        var db = HrDb.New();
+        var a = HrDb.Emp(db, "가", "2020-01-01", 2_000_000m);
+        using (var st = new Bitmap(Png())) { var (f, s) = StampSettings.SaveImages(db, st, st); StampSettings.Save(db, new StampConfig { File = f, Source = s }); }
+        DocStampForm.SuppressMessagesForTest = true;
+        using var form = new DocStampForm(db, db.GetEmployees(true), a, Png(620, 877));
+        form.SaveToArchive();
+        Assert.True(form.SavedToArchive);
+        var doc = Assert.Single(db.GetHrDocuments(a.Id));
+        Assert.Contains("회사 도장 찍음", doc.Note);
+        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(ContractArchivePage.DocDir, doc.FileName)), 0, 4));
+    }
+
+    [Fact]
+    public void OfficialLetterTakesItsNumberAndIsListed()
+    {
+        var db = HrDb.New();
+        var d = OfficialLetter.New(db, OfficialLetter.Kinds[0], new DateTime(2025, 5, 2));
+        OfficialLetterForm.SuppressMessagesForTest = true;
+        using (var f = new OfficialLetterForm(db, d)) f.Save("발송");
+        Assert.NotEqual(d.DocNo, OfficialLetter.New(db, OfficialLetter.Kinds[0], new DateTime(2025, 5, 2)).DocNo);
+        using var page = new OfficialLetterPage(db);          // its hidden Id column is narrower than Mono allows
+        page.LoadRows();
+        Assert.Equal("발송", Assert.Single(db.GetOfficialLetters()).Status);
+    }
 }

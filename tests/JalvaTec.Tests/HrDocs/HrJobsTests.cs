@@ -120,4 +120,53 @@ public class HrJobsTests
         Assert.Equal(YearEndTaxCalc.Truncate10(r.DecidedTax - 107_170m * 12), r.Diff);
         Assert.Contains("12000000", db.GetSetting(YearEndTaxPage.InputKey(2025, a.Id), ""));
     }
+
+    [Fact]
+    public void PayrollMonthFillsDeductionsAndGoesOnThePayslipAndTheStatement()
+    {
+        var db = HrDb.New();
+        HrDb.Tables();
+        var a = HrDb.Emp(db, "가", "2020-01-01", 2_000_000m);
+        using var page = new PayrollPage(db);
+        page.SetMonthForTest(2025, 3);
+        Assert.Equal(1, page.AutoCalc(showMessage: false));
+        page.SetAllPayDatesForTest(new DateTime(2025, 3, 25));
+        page.SaveAllForTest();
+        const decimal ded = 90_000 + 70_900 + 9_180 + 18_000 + 19_500 + 1_950;
+        Assert.Equal(2_000_000m - ded, Assert.Single(db.GetPayrolls("2025-03")).NetPay);
+        Assert.Equal(ded, Payslip.For(db, a, "2025-03")!.DeductionTotal);
+        PayslipForm.SuppressMessagesForTest = true;
+        using (var slip = new PayslipForm(db, "2025-03", a.Id)) Assert.Equal(1, slip.SaveAll());
+        Assert.Single(db.GetHrDocuments(a.Id));
+        using var statement = new PayStatementPage(db);
+        statement.SetForTest(0, 2025, "상반기(1~6월)");
+        var line = Assert.Single(statement.LinesForTest);
+        Assert.Equal((2_000_000m, 19_500m), (line.Taxable, line.IncomeTax));
+    }
+
+    [Fact]
+    public void LeaveLedgerSubtractsTakenDaysFromTheGrant()
+    {
+        var db = HrDb.New();
+        var a = HrDb.Emp(db, "가", "2023-03-02", 2_000_000m);
+        db.SetAttendanceMany([(a.Id, "2025-04-10", "휴가", ""), (a.Id, "2025-04-11", "반차", "")]);
+        using var page = new LeaveManagePage(db);
+        page.SetAsOfForTest(new DateTime(2025, 6, 1));
+        Assert.Equal("1.5", page.CellForTest(0, "Used"));
+        Assert.Equal(decimal.Parse(page.CellForTest(0, "Granted"), CultureInfo.InvariantCulture) - 1.5m, decimal.Parse(page.CellForTest(0, "Left"), CultureInfo.InvariantCulture));
+    }
+
+    [Fact]
+    public void YearEndSummaryTotalsTheYearAndKeepsChecklistTicks()
+    {
+        var db = HrDb.New();
+        var a = HrDb.Emp(db, "가", "2020-01-01", 2_000_000m);
+        db.SavePayroll(new PayrollRecord(0, a.Id, "2025-04", 2_000_000m, 0, 0, 2_000_000m, "2025-04-25", ""));
+        using var page = new YearEndSummaryPage(db);
+        page.SetYearForTest(2025);
+        Assert.Equal("2,000,000", page.CellForTest(0, "Taxable"));
+        page.SetCheckForTest(0, 1, true);
+        page.ReloadForTest();
+        Assert.Equal("1/5", page.CheckCellForTest(0, "Progress"));
+    }
 }

@@ -57,7 +57,9 @@ public class SeveranceWithholdingTests
         db.SavePayrollDeduction(a.Id, "2025-03", new PayrollCalc.Deductions(90_000, 70_900, 9_180, 18_000, 30_410, 3_040));
         db.SavePayItem(new PayItem(0, b.Id, "2025-03-10", "알바비", 400_000m, true, "", 2, 200_000m));
         db.SavePayItem(new PayItem(0, a.Id, "2025-03-31", "퇴직금", 5_000_000m, false, "퇴직일 2025-03-31 · 퇴직소득세 12,340 · 지방소득세 1,230"));
-        var r = WithholdingCalc.Build(db, "2025-03", "2025-03");
+        using var page = new WithholdingPage(db);
+        page.SetForTest(new DateTime(2025, 3, 1), half: false);
+        var r = page.ReportForTest;
         var earn = Assert.Single(r.Rows, x => x.Code == "A01");
         Assert.Equal(30_410m, earn.IncomeTax);
         Assert.False(earn.Estimated);

@@ -59,6 +59,9 @@ public class LabelModeTests
         Assert.Equal(4, dialog.LastAllPagesForTest);
         var page = LabelLogic.BuildPages(t.Db, Today, "터미널점", new[] { ("한우(국내)", 1) }).Single();
         Assert.Equal("대전복합터미널점", page.Store);
+        Assert.Empty(LabelRenderer.TooSmall(page, LabelTexts.Load(t.Db)));
+        var tooLong = page with { ItemName = string.Concat(Enumerable.Repeat("한우 등심 특선 ", 40)) };
+        Assert.Contains(LabelRenderer.TooSmall(tooLong, LabelTexts.Load(t.Db)), x => x.Contains("특선"));
     }
 
     [Fact]
@@ -191,6 +194,36 @@ public class ProductPriceTests
     }
 
     [Fact]
+    public void AQuickLabelCarriesTheRunningDiscountOnlyForItsProducts()
+    {
+        using var t = new SystemTestDb();
+        var beef = t.Db.SaveProduct(new Product(0, "", "한우 등심", "국내", "1kg", "kg", 30000m, 46000m, true));
+        var pork = t.Db.SaveProduct(new Product(0, "", "돼지 목살", "국내", "", "kg", 12000m, 18000m, true));
+        PriceDiscounts.Upsert(t.Db, new PriceDiscounts.Discount("d1", "연말 할인", DateTime.Today.AddDays(-1), DateTime.Today.AddDays(6),
+            PriceDiscounts.Scope.All, [], [], PriceDiscounts.ItemScope.Picked, [], [beef], PriceDiscounts.Kind.Percent, 10m, 0, false, DateTime.Now));
+        using var panel = new LabelQuickPrintPanel(t.Db, new List<Product> { t.Db.GetProduct(beef)!, t.Db.GetProduct(pork)! }, null);
+        var labels = panel.Labels();
+        Assert.Equal(41400m, labels.Single(l => l.Product.Id == beef).Discounted);
+        Assert.Null(labels.Single(l => l.Product.Id == pork).Discounted);
+    }
+
+    [Fact]
+    public void ThePriceTrendAveragesEachMonthsPricesAndLeavesOutZeroPrices()
+    {
+        using var t = new SystemTestDb();
+        var id = t.Db.SaveProduct(new Product(0, "", "한우 등심", "국내", "1kg", "kg", 0m, 0m, true));
+        var store = t.Db.SavePartner(new Partner(0, PartnerKind.Store, "터미널점", "", "", "", "", "", true));
+        var supplier = t.Db.SavePartner(new Partner(0, PartnerKind.Supplier, "한우상회", "", "", "", "", "", true));
+        void Slip(TransactionKind kind, long partner, params decimal[] prices) => t.Db.SaveTransaction(new TransactionDraft(0, DateTime.Today, kind, partner, "", "",
+            prices.Select(p => new TransactionLine(id, "", "한우 등심", "국내", "1kg", "kg", 1m, p, p)).ToList()));
+        Slip(TransactionKind.Sale, store, 44000m, 48000m, 0m);
+        Slip(TransactionKind.Purchase, supplier, 30000m);
+        using var page = new PriceTrendPage(t.Db);
+        page.ShowForTest("한우 등심");
+        Assert.Equal(new PriceTrendRow(DateTime.Today.ToString("yyyy-MM"), 46000m, 30000m, 44000m, 48000m), page.RowsForTest.Single());
+    }
+
+    [Fact]
     public void GroupMeasuresAreSavedOnlyWithAKnownBaseUnit()
     {
         using var t = new SystemTestDb();
@@ -245,6 +278,20 @@ public class StockTests
             Assert.False(StockQuickAdjust.Run(null!, t.Db, 0, "배추", "망", true));
         }
         finally { StockQuickAdjust.AnswerForTest = null; }
+    }
+
+    [Fact]
+    public void AStockAreaCardListsItsItemsAndItsCountBecomesTheLedgerStock()
+    {
+        using var t = new SystemTestDb();
+        var id = t.Db.SaveProduct(new Product(0, "", "돼지 목살", "국내", "", "kg", 0m, 0m, true));
+        var area = t.Db.AddStockArea("냉장 창고");
+        t.Db.AddStockAreaItems(area, new[] { id });
+        using var page = new StockAreasPage(t.Db);
+        page.SetSimpleForTest(true);
+        Assert.Equal("돼지 목살", Convert.ToString(page.GridsForTest.Single().Rows.Cast<DataGridViewRow>().Single().Cells[0].Value));
+        t.Db.SaveStockAreaCount(area, id, 18m);
+        Assert.Equal(18m, t.Db.GetOnHandByProducts(new[] { id })[id]);
     }
 
     [Fact]

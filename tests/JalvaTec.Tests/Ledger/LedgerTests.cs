@@ -117,8 +117,15 @@ public class LedgerTests
     [Fact]
     public void DeletedSlipGoesToTrashAndComesBack()
     {
-        var tx = Sale(_store, Day, 10_000);
-        _db.DeleteTransaction(tx);
+        Sale(_store, Day, 10_000);
+        using (var ledger = new LedgerPage(_db, TransactionKind.Sale) { ConfirmDeleteForTest = _ => true })
+        {
+            ledger.SetPeriodForTest(Day, Day);
+            ledger.SelectPartnerForTest(_db.GetPartner(_store));
+            ledger.GridForTest.CurrentCell = ledger.GridForTest.Rows[0].Cells["Summary"];
+            ledger.DeleteSelectedForTest();
+        }
+        Assert.Empty(_db.GetLedgerRows(TransactionKind.Sale, _store, Day, Day));
         using var page = new TrashPage(_db, null) { ConfirmForTest = _ => true };
         Assert.Equal("매출 전표", page.GridForTest.Rows[0].Cells["What"].Value);
         page.GridForTest.CurrentCell = page.GridForTest.Rows[0].Cells["Partner"];
@@ -215,4 +222,82 @@ public class LedgerTests
         Assert.Equal(2, files.Length);
         Assert.All(files, f => Assert.StartsWith("%PDF", File.ReadAllText(f).Substring(0, 4)));
     }
+
+    [Fact]
+    public void EveryPageOpensFromTheMainWindowAndShowsNewPartners()
+    {
+        // 거래처 하나 없는 새 장부에서 시작한다(빈 목록에서 다시 그릴 때 깨지던 길).
+        var db = new AppDb(Path.Combine(Path.GetTempPath(), $"ledger_{Guid.NewGuid():N}.db"));
+        using var main = new MainForm(db: db);
+        main.Show();
+        foreach (var key in new[] { "partner_transaction_store", "partner_transaction_supplier", "supplier_mgmt",
+                     "store_mgmt", "purchase_sales_summary", "partner_ranking", "product_transaction", "sale_profit", "daily_closing",
+                     "receivable_payable", "statistics", "ledger", "trash" })
+        {
+            main.NavigateForTest(key);
+            Assert.Same(main.PageInstanceForTest(key), main.VisiblePageForTest);
+        }
+        db.SavePartner(new Partner(0, PartnerKind.Store, "새봄분식", "", "", "", "", "", true));
+        main.NavigateForTest("partner_transaction_store");
+        Assert.Contains("새봄분식", ((LedgerPage)main.PageInstanceForTest("partner_transaction_store")!).PartnerListTextsForTest);
+        main.CloseForTest();
+    }
+
+    [Fact]
+    public void SameDayGuardStopsASecondSaleOfTheSameItem()
+    {
+        var partner = _db.GetPartner(_store)! with { BusinessNumber = "123-45-67890" };
+        _db.SavePartner(partner);
+        bool Enter()
+        {
+            using var form = new TransactionEditForm(_db, TransactionKind.Sale, null, _store);
+            form.SetDateForTest(DateTime.Today);
+            form.SetLineForTest(0, "배", 1, 12_000);
+            return form.SaveForTest();
+        }
+        Assert.True(Enter());
+        SameDaySaleGuard.AnswerForTest = _ => SameDaySaleGuard.Choice.CancelWrong;
+        try { Assert.False(Enter()); }
+        finally { SameDaySaleGuard.AnswerForTest = null; }
+        Assert.Single(_db.GetLedgerRows(TransactionKind.Sale, _store, DateTime.Today, DateTime.Today));
+    }
+
+    [Fact]
+    public void PaymentRegisterAndBatchLowerTheBalance()
+    {
+        Sale(_store, Day, 30_000);
+        Sale(_store2, Day, 20_000);
+        using (var register = new PaymentRegisterDialog("수금", "한빛마트", _db, _store) { QuietForTest = true })
+        {
+            register.SetForTest(Day, 25_000, 5_000);
+            Assert.True(register.AcceptForTest());
+            register.Save(_db, _store);
+        }
+        Assert.Equal(0m, _db.GetOutstandingBalance(_store, true));
+        PaymentBatchDialog.ConfirmForTest = _ => true;
+        try
+        {
+            using var batch = new PaymentBatchDialog(_db, _db.GetLedgerRows(TransactionKind.Sale, _store2, Day, Day).Select(r => r.Id).ToList(), TransactionKind.Sale);
+            batch.SaveForTest();
+            Assert.Equal(1, batch.SavedCount);
+        }
+        finally { PaymentBatchDialog.ConfirmForTest = null; }
+        Assert.Equal(0m, _db.GetOutstandingBalance(_store2, true));
+    }
+
+    [Fact]
+    public void SaleProfitAndDailyClosingUseTheDaysSlips()
+    {
+        _db.SaveTransaction(new TransactionDraft(0, DateTime.Today, TransactionKind.Purchase, _supplier, "가락청과", "",
+            [new TransactionLine(0, "", "사과", "", "", "박스", 10, 20_000, 200_000, "")]));
+        Sale(_store, DateTime.Today, 28_000);
+        using var profit = new SaleProfitPage(_db);
+        profit.SetViewForTest(false);
+        Assert.Contains("이익 8,000원", profit.StatusForTest);
+        using var closing = new DailyClosingPage(_db);
+        IEnumerable<string> Texts(Control c) => c.Controls.Cast<Control>().SelectMany(Texts).Prepend(c.Text);
+        Assert.Contains("28,000원", Texts(closing));
+        Assert.Contains("200,000원", Texts(closing));
+    }
 }
+

@@ -69,7 +69,7 @@ public class MeatReportTests
         {
             using var panel = new MtraceReportPanel(t.Db);
             panel.MakeInFile();
-            Assert.Equal(panel.LastFileTextForTest, File.ReadAllText(path, CodePagesEncodingProvider.Instance.GetEncoding(949)!));
+            Assert.Equal(panel.LastFileTextForTest, File.ReadAllText(path, Encoding.GetEncoding(949)));
             Assert.StartsWith($"P1|{Day:yyyyMMdd}|가공장|L11503040001234||430427|10|1234567890|한돈유통", panel.LastFileTextForTest);
         }
         finally { MtraceReportPanel.SavePathForTest = null; }

@@ -74,29 +74,32 @@ public class PurchaseLinkTests : IDisposable
     }
 }
 
-/// <summary>다른 매장이 보낸 명세표 링크를 매입 검수함으로 — 사진 없이, 한 번만.</summary>
-public class SlipImportTests : IDisposable
+/// <summary>다른 매장이 보낸 명세표 링크를 매입 검수함으로 — 중앙 서버 대역을 거쳐, 사진 없이, 한 번만.</summary>
+public class SlipImportTests
 {
-    private readonly SystemTestDb _t = new();
-
-    public void Dispose()
-    {
-        SlipImport.FetchForTest = null;
-        _t.Dispose();
-    }
-
     [Fact]
-    public async Task SharedStatementLinkIsImportedOnce()
+    public async Task SellersStatementLinkIsImportedOnceOverTheCentralServer()
     {
-        const string json = """{"meta":{"supplier":"가락청과","supplier_biz":"1018212345"},"store_name":"가락청과","proof_code":"123456","sale_date":"2026-03-02","total":36000,"items":[{"name":"양파","specification":"15kg","unit":"망","quantity":3,"unit_price":12000,"amount":36000}]}""";
-        SlipImport.FetchForTest = (kind, token) => Task.FromResult<string?>(kind == "s" && token == "AbCdEfGhIjKlMnOp" ? json : null);
-        var link = SlipImport.Find("명세표 https://slipbook.example/s/AbCdEfGhIjKlMnOp 확인 부탁");
+        using var seller = new SystemTestDb();
+        using var buyer = new SystemTestDb();
+        using var central = new CentralStandIn(Path.Combine(seller.Dir, "central"));
+        foreach (var db in new[] { seller.Db, buyer.Db }) db.SaveSetting("central.base_url", central.Url);
+        seller.Db.SaveSetting(DoorQrLink.OnKey, "1");
+        seller.Db.SaveSetting(DoorQrLink.SignQrKey, "1");
+        Assert.True((await CentralPublisher.EnsureRegisteredAsync(seller.Db)).Ok);
+        long store = seller.Db.SavePartner(new Partner(0, PartnerKind.Store, "우리가게", "", "", "", "", "", true));
+        long sale = seller.Db.SaveTransaction(new TransactionDraft(0, DateTime.Today, TransactionKind.Sale, store, "우리가게", "",
+            new List<TransactionLine> { new(0, "", "양파", "국산", "15kg", "망", 3, 12000, 36000) }));
+        var view = await DoorQrLink.StatementQrAsync(seller.Db, seller.Db.GetTransaction(sale)!);
+
+        var link = SlipImport.Find("명세표 " + view + " 확인 부탁");
         Assert.NotNull(link);
-        var (ok, _, id) = await SlipImport.ImportAsync(_t.Db, link!, "시험");
+        var (ok, _, id) = await SlipImport.ImportAsync(buyer.Db, link!, "시험");
         Assert.True(ok);
-        var scan = _t.Db.GetAutoScanItem(id)!;
-        Assert.Equal(("가락청과", "스캔완료", 36000m), (scan.PartnerName, scan.Status, scan.TotalAmount));
-        var (again, _, sameId) = await SlipImport.ImportAsync(_t.Db, link!, "시험");
+        var scan = buyer.Db.GetAutoScanItem(id)!;
+        // The stand-in names the sender by the PC name it registered with.
+        Assert.Equal((Environment.MachineName, "스캔완료", 36000m), (scan.PartnerName, scan.Status, scan.TotalAmount));
+        var (again, _, sameId) = await SlipImport.ImportAsync(buyer.Db, link!, "시험");
         Assert.False(again);
         Assert.Equal(id, sameId);
     }
