@@ -225,6 +225,8 @@ internal static class AppInstance
         _closing = false;
     }
 
+    private static bool OnWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
+
     /// <summary>
     /// Brings the main window forward. Coming back from the tray it opens maximized;
     /// a window minimized to the taskbar is restored. A popup that was last active
@@ -239,11 +241,14 @@ internal static class AppInstance
         {
             if (wasTrayed)
                 form.WindowState = FormWindowState.Maximized;
+            else if (!OnWindows)
+                form.WindowState = FormWindowState.Normal; // Mono: user32 is not there outside Windows
             else
                 ShowWindow(form.Handle, SwRestore);
         }
 
         form.Activate();
+        if (!OnWindows) return; // Mono: no user32 popups to bring forward
 
         // Returns the main window itself when no popup owned by it was active last, hence the
         // second check.

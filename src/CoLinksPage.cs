@@ -79,9 +79,9 @@ internal sealed class CoLinksPage : UserControl, IPageActivated
         Controls.Add(left);
         Controls.Add(_status);
         Controls.Add(toolbar);
-        Reload();
     }
 
+    // Filled when shown: a list box filled while its page is still hidden keeps a stale top row under Mono.
     public void OnActivated() => Reload();
 
     private Partner? Current => _stores.SelectedIndex >= 0 && _stores.SelectedIndex < _storeRows.Count ? _storeRows[_stores.SelectedIndex] : null;

@@ -1,8 +1,8 @@
 namespace JalvaTec;
 
 /// <summary>
-/// 확장 기능 — 장부 밖으로 이어지는 기능(텔레그램 봇·폰 연결·PC 여러 대·웹 공유·원격지원·클라우드 백업)이 지금
-/// 켜져 있는지 한눈에 보이고, 그 설정이나 화면으로 간다. 아직 준비 중인 기능도 함께 알린다.
+/// 확장 기능 — 장부 밖으로 이어지는 기능(텔레그램 봇·폰 연결·PC 여러 대·웹 공유·원격지원·클라우드 백업·핸드터미널)이 지금
+/// 켜져 있는지 한눈에 보이고, 그 설정이나 화면으로 간다. 핸드터미널(포스 연동)은 여기서 켠다. 아직 준비 중인 기능도 함께 알린다.
 /// </summary>
 internal sealed class ExtensionsPage : UserControl, IPageActivated
 {
@@ -41,6 +41,11 @@ internal sealed class ExtensionsPage : UserControl, IPageActivated
             ("웹 공유(폰 화면)", WebShareService.IsRunning ? "실행 중 — " + WebShareService.BaseUrl() : "꺼짐", "환경설정", () => _showPage("env_settings")),
             ("원격지원", RemoteSupport.Available(_db) ? "쓸 수 있음" : "이 PC에서는 쓸 수 없음(윈도 전용 도구)", "원격지원", () => _showPage("remote_support")),
             ("클라우드 백업(보조)", RemoteBackupService.Enabled(_db) ? "켜짐" : "꺼짐", "데이터 관리", () => _showPage("data_management")),
+            ("핸드터미널(포스)", PosSettings.IsEnabled(_db) ? "켜짐" : "꺼짐", PosSettings.IsEnabled(_db) ? "열기" : "켜기", () =>
+            {
+                if (!PosSettings.IsEnabled(_db)) PosSettings.EnableAndPin(_db);
+                _showPage("pos_link");
+            }),
         };
     }
 

@@ -221,6 +221,7 @@ internal sealed class FirstStartChooser : Form
             {
                 // The key is saved only for a new ledger or a successful pairing. Cancelling asks
                 // again on the next launch.
+                if (answer == null && !RunSetup(db)) return false;
                 db.SaveSetting(ChosenKey, "new");
                 return true;
             }
@@ -243,5 +244,19 @@ internal sealed class FirstStartChooser : Form
             }
             return true;
         }
+    }
+
+    /// <summary>새 장부의 시작 창(샘플 자료·백업 복원·서브/지점 연결). 복원 재시작·서브 연결·닫기는 false(끝).</summary>
+    static bool RunSetup(AppDb db)
+    {
+        using var setup = new FirstRunSetupForm
+        {
+            RestoreAction = owner => { using var f = new RemoteRestoreForm(db); f.ShowDialog(owner); },
+            SubPcAction = owner => LanSetupDialog.ShowAndHandle(owner, null, false, true),
+            PairMainAction = owner => PairDialog.Run(owner, db, out _),
+        };
+        if (setup.ShowDialog() != DialogResult.OK) { LanSetup.StartPendingRestart(); return false; }
+        FirstRunSetupForm.ApplySelection(db, setup.Selection);
+        return true;
     }
 }

@@ -282,6 +282,24 @@ internal static partial class GridColumnStore
         return 0;
     }
 
+    internal static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
+    /// <summary>
+    /// Widest cell of the column over all rows, or over the displayed rows only, header left out.
+    /// Mono differs: its DataGridViewColumn.GetPreferredWidth is unfinished and returns
+    /// MinimumWidth whatever the cells hold, so there each cell's PreferredSize is measured instead.
+    /// </summary>
+    private static int ContentWidth(DataGridViewColumn col, DataGridViewAutoSizeColumnMode mode)
+    {
+        if (!OnMono) return col.GetPreferredWidth(mode, true);
+        bool displayedOnly = mode == DataGridViewAutoSizeColumnMode.DisplayedCellsExceptHeader;
+        int widest = 0;
+        foreach (DataGridViewRow row in col.DataGridView!.Rows)
+            if (row.Visible && (!displayedOnly || row.Displayed))
+                widest = Math.Max(widest, row.Cells[col.Index].PreferredSize.Width);
+        return widest;
+    }
+
     /// <summary>
     /// Only the column's default cell style is checked; per-cell alignment is ignored.
     /// </summary>
@@ -327,7 +345,7 @@ internal static partial class GridColumnStore
             int preferred;
             try
             {
-                preferred = col.GetPreferredWidth(DataGridViewAutoSizeColumnMode.DisplayedCellsExceptHeader, true)
+                preferred = ContentWidth(col, DataGridViewAutoSizeColumnMode.DisplayedCellsExceptHeader)
                           + (int)Math.Ceiling(4 * dpi);
             }
             catch (InvalidOperationException) { continue; } // handle teardown

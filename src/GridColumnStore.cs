@@ -510,9 +510,9 @@ internal static partial class GridColumnStore
                         // without expand: a text column needing 250 gives min(254, 200) = 200.
                         preferred = grid.Rows.Count == 0
                             ? 0
-                            : col.GetPreferredWidth(expand
+                            : ContentWidth(col, expand
                                   ? DataGridViewAutoSizeColumnMode.AllCellsExceptHeader
-                                  : DataGridViewAutoSizeColumnMode.DisplayedCellsExceptHeader, true)
+                                  : DataGridViewAutoSizeColumnMode.DisplayedCellsExceptHeader)
                               + (int)Math.Ceiling(4 * dpi);
                     }
                     catch (InvalidOperationException) { preferred = 0; }

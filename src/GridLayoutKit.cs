@@ -349,7 +349,10 @@ internal static class GridLayoutKit
         if (kind == GridWidthStandard.Kind.Fixed) return (col.Width, false);
         if (kind == GridWidthStandard.Kind.Fit)
             return (col.InheritedAutoSizeMode == DataGridViewAutoSizeColumnMode.Fill ? (int)Math.Round(100f * scale) : col.Width, true);
-        return ((int)Math.Round(GridWidthStandard.Base(kind) * scale), numeric || GridWidthStandard.IsNumberKind(kind));
+        // A kind with no standard width (Unknown) is fitted to its content, or a text column such as
+        // a month would stay at its header's width.
+        return ((int)Math.Round(GridWidthStandard.Base(kind) * scale),
+            numeric || GridWidthStandard.IsNumberKind(kind) || kind == GridWidthStandard.Kind.Unknown);
     }
 
     private static bool IsNumeric(DataGridViewColumn col)

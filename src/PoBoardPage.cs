@@ -65,9 +65,9 @@ internal sealed class PoBoardPage : UserControl, IPageActivated
         Controls.Add(toolbar);
         PoMobile.Changed += OnMobileChanged;
         Disposed += (_, _) => PoMobile.Changed -= OnMobileChanged;
-        Reload();
     }
 
+    // Filled when shown: a list box filled while its page is still hidden keeps a stale top row under Mono.
     public void OnActivated() => Reload();
 
     private void OnMobileChanged()

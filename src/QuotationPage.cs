@@ -461,6 +461,9 @@ internal sealed class QuotationPage : UserControl, IPageActivated
         // SelectedIndexChanged handler.
         _syncingPartnerList = true;
         _partnerList.BeginUpdate();
+        // Mono only: a row selected while the list has no height leaves its top row past the last
+        // item, and Items.Clear() then throws redrawing the selection; put the top row back first.
+        typeof(ListBox).GetField("top_index", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.SetValue(_partnerList, 0);
         _partnerList.Items.Clear();
         _partnerList.Items.Add("◀ 전체 매출처");
         _partnerList.Items.AddRange(_partnerListItems.Select(p => (object)p.Name).ToArray());

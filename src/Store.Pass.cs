@@ -279,7 +279,7 @@ internal sealed partial class AppDb
     {
         using var db = Open();
         using var cmd = db.CreateCommand();
-        // Rows come back in insert order, with quantity exactly as stored in the column.
+        // Rows come back in insert order; the stored rows are negative, so the quantity is turned back.
         cmd.CommandText = "select product_id, quantity, reason from stock_adjustments "
                         + "where memo=@memo and reason like @reason order by id";
         AddParam(cmd, "@memo", ReturnHoldMemo(deliveryId));
@@ -289,7 +289,7 @@ internal sealed partial class AppDb
         // Quantity goes through Convert because SQLite may return the stored number as an integer
         // or a real.
         while (r.Read())
-            list.Add((r.GetInt64(0), Convert.ToDecimal(r.GetValue(1), CultureInfo.InvariantCulture), r.GetString(2)));
+            list.Add((r.GetInt64(0), -Convert.ToDecimal(r.GetValue(1), CultureInfo.InvariantCulture), r.GetString(2)));
         return list;
     }
 

@@ -475,7 +475,7 @@ internal static class UiHelpers
     /// </summary>
     public static DataGridView Grid(string? key = null)
     {
-        var grid = new EnterFlowGrid
+        var grid = new StandardGrid
         {
             Dock = DockStyle.Fill,
             BackgroundColor = Color.White,
@@ -508,6 +508,66 @@ internal static class UiHelpers
         EnableDoubleBuffer(grid, true);
         if (!string.IsNullOrEmpty(key)) GridColumnStore.Attach(grid, key!);
         return grid;
+    }
+
+    /// <summary>
+    /// The grid that <see cref="Grid"/> makes. Mono differs from Windows Forms here: it sizes Fill
+    /// columns as each one is added, against the grid's size before any layout, where Windows Forms
+    /// waits for the first layout. A page that adds its columns with their widths and only then
+    /// turns Fill off keeps those widths on Windows but gets them squeezed on Mono, so under Mono a
+    /// column added to a filling grid before the handle exists gets the width the page gave it back
+    /// when the handle is created, unless it still fills.
+    /// </summary>
+    private sealed class StandardGrid : EnterFlowGrid
+    {
+        private readonly Dictionary<DataGridViewColumn, int> _givenWidths = new();
+        // Set while Mono's own add, layout and resize passes size the columns.
+        private bool _autoPass;
+
+        protected override DataGridViewColumnCollection CreateColumnsInstance() => new GivenWidthColumns(this);
+
+        protected override void OnLayout(LayoutEventArgs e) => AutoPass(() => base.OnLayout(e));
+
+        protected override void OnResize(EventArgs e) => AutoPass(() => base.OnResize(e));
+
+        private void AutoPass(Action pass)
+        {
+            var outer = _autoPass;
+            _autoPass = true;
+            try { pass(); }
+            finally { _autoPass = outer; }
+        }
+
+        // A width the page sets later, before the handle exists, replaces the one it gave at the add.
+        protected override void OnColumnWidthChanged(DataGridViewColumnEventArgs e)
+        {
+            if (!_autoPass && _givenWidths.ContainsKey(e.Column)) _givenWidths[e.Column] = e.Column.Width;
+            base.OnColumnWidthChanged(e);
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            var givenWidths = _givenWidths.ToList();
+            _givenWidths.Clear();
+            foreach (var (column, width) in givenWidths)
+                if (column.DataGridView == this && column.InheritedAutoSizeMode != DataGridViewAutoSizeColumnMode.Fill)
+                    column.Width = Math.Max(column.MinimumWidth, width);
+        }
+
+        private sealed class GivenWidthColumns(StandardGrid grid) : DataGridViewColumnCollection(grid)
+        {
+            public override int Add(DataGridViewColumn column)
+            {
+                if (!GridColumnStore.OnMono || grid.IsHandleCreated || column.AutoSizeMode != DataGridViewAutoSizeColumnMode.NotSet
+                    || grid.AutoSizeColumnsMode != DataGridViewAutoSizeColumnsMode.Fill)
+                    return base.Add(column);
+                int width = column.Width;
+                grid.AutoPass(() => base.Add(column));
+                grid._givenWidths[column] = width;
+                return column.Index;
+            }
+        }
     }
 
     /// <summary>(이름, 머리글, 폭, 정렬) 열로 만든 표. 정렬이 null이면 왼쪽.</summary>

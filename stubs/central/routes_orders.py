@@ -21,6 +21,11 @@ other /…/pc/ routes (X-Install-Id, X-Timestamp, X-Signature over timestamp + "
 - /g/pc/* — group buys between shops (GroupBuy): a campaign is kept with its items, invitees and
   quantities; an invitee that is another PC (by business number) sees it in /g/pc/invites.
 - /a/pc/grant, /a/pc/revoke, /a/pc/grants — app permission links (AppGrants).
+- /q/pc/sync — door signs (DoorQrLink): the PC sends its shop, items and layout and gets its door link,
+  phone keys, the kept layout, and what the phones made: statements (after a cursor), customers' orders
+  and receivers' signatures not yet in its done lists. The customer's side is /q/d/<door> (GET the shown
+  items; POST {partner, deliver, lines, memo, order?} an order or its revision); a shop phone posts
+  /q/m/slip {key, to, pay, lines, rid?} and a receiver's signature /q/m/sign {k | key+rid, name, img}.
 - /o/pc/sales-*, /o/pc/m/* — purchase orders from a linked buyer ledger answered as sales, and the
   phone purchase-order board: answered with what this stand-in holds (nothing unless a test put it).
 """
@@ -691,6 +696,161 @@ def _a_grants(iid, body, req):
                             for gid, g in _a(iid).items()]}
 
 
+# ---------------------------------------------------------------- /q  door signs (매장 QR)
+
+def _q(iid):
+    return STATE.setdefault("q", {}).setdefault(iid, {"door": "d" + secrets.token_hex(6), "staff": "", "clerk": "",
+                                                      "shop": {}, "items": [], "tiers": {}, "layout": None,
+                                                      "slips": [], "orders": {}, "signs": [], "seq": 0.0})
+
+
+def _q_by(field, value):
+    return next(((iid, q) for iid, q in STATE.setdefault("q", {}).items() if value and q[field] == value), (None, None))
+
+
+def _num(v):
+    return v if isinstance(v, (int, float)) and not isinstance(v, bool) else None
+
+
+def _q_sync(iid, body, req):
+    """The PC's sync: it sends its shop, items and layout, and gets its links and what the phones made."""
+    q = _q(iid)
+    if not q["staff"] or body.get("new_staff"):
+        q["staff"] = secrets.token_urlsafe(12)
+    if not q["clerk"] or body.get("new_clerk"):
+        q["clerk"] = secrets.token_urlsafe(12)
+    q["shop"] = {k: str(body.get(k) or "") for k in ("store", "kind", "tel", "say")}
+    q["items"] = body.get("items") or []
+    q["tiers"] = body.get("partner_tiers") or {}
+    # The PC's layout is kept when it changed it (or none is kept yet); else the kept one is answered.
+    if body.get("layout_dirty") or q["layout"] is None:
+        q["layout"] = {"order": [i["id"] for i in q["items"]], "show": [i["id"] for i in q["items"] if i.get("show")]}
+    after = _num(body.get("after")) or 0
+    fresh = sorted((s for s in q["slips"] if s["seq"] > after), key=lambda s: s["seq"])[:200]
+    orders_done, signs_done = set(body.get("orders_done") or []), set(body.get("signs_done") or [])
+    today = [s for s in q["slips"] if s["at"].startswith(time.strftime("%Y-%m-%d"))]
+    return 200, {"door": _base(req) + "/q/d/" + q["door"], "staff": q["staff"], "clerk": q["clerk"],
+                 "layout": q["layout"], "slips": [{k: v for k, v in s.items() if k != "seq"} for s in fresh],
+                 "cursor": fresh[-1]["seq"] if fresh else after,
+                 "orders": [o for o in q["orders"].values() if "%s:%d" % (o["id"], o["rev"]) not in orders_done],
+                 "signs": [s for s in q["signs"] if s["rid"] + ":" + s["at"] not in signs_done],
+                 "today_summary": {"slip_count": len(today), "unassigned_count": sum(1 for s in today if s["unassigned"]),
+                                   "bid_count": 0, "bid_total": 0}}
+
+
+def _q_shown(q):
+    items = {i["id"]: i for i in q["items"]}
+    show = set(q["layout"]["show"]) if q["layout"] else set()
+    return [items[k] for k in (q["layout"] or {}).get("order", []) if k in items and k in show]
+
+
+def _q_door(req):
+    """The customer's side of the door sign: GET shows the shown items (prices only on specials);
+    POST {partner, deliver, lines: [{id, qty} | {name, unit, qty}], memo, order?, deleted?} places an
+    order, or with order: its id, revises it."""
+    door = req.path[len("/q/d/"):].split("/")[0]
+    with LOCK:
+        iid, q = _q_by("door", door)
+        if q is None:
+            return 404, {"ok": False, "error": "no_door"}
+        shown = {i["id"]: i for i in _q_shown(q)}
+        if req.method == "GET":
+            return 200, dict(q["shop"], items=[{"id": i["id"], "name": i["name"], "spec": i.get("spec") or "",
+                                                "unit": i.get("unit") or "", "price": i.get("price") if i.get("hot") else None}
+                                               for i in shown.values()])
+        body = req.json()
+        partner = str(body.get("partner") or "").strip()
+        if not partner:
+            return 400, {"ok": False, "error": "no_partner", "message": "가게 이름을 적어 주세요."}
+        lines = []
+        for ln in body.get("lines") or []:
+            qty, i = _num(ln.get("qty")), shown.get(ln.get("id"))
+            if not qty:
+                continue
+            if i is not None:
+                lines.append({"id": i["id"], "name": i["name"], "spec": i.get("spec") or "", "unit": i.get("unit") or "", "qty": qty})
+            elif str(ln.get("name") or "").strip():
+                lines.append({"name": str(ln["name"]).strip(), "unit": str(ln.get("unit") or ""), "qty": qty})
+        deleted = bool(body.get("deleted"))
+        if not lines and not deleted:
+            return 400, {"ok": False, "error": "no_lines", "message": "수량을 적은 품목이 없습니다."}
+        old = q["orders"].get(str(body.get("order") or ""))
+        oid = old["id"] if old else "q" + secrets.token_hex(6)
+        tomorrow = time.strftime("%Y-%m-%d", time.localtime(time.time() + 86400))
+        q["orders"][oid] = {"id": oid, "rev": old["rev"] + 1 if old else 1, "partner": partner,
+                            "deliver": str(body.get("deliver") or tomorrow), "by": "손님", "memo": str(body.get("memo") or ""),
+                            "lines": lines, "deleted": deleted}
+        return 200, {"ok": True, "order": oid, "rev": q["orders"][oid]["rev"]}
+
+
+def _q_staff(key):
+    iid, q = _q_by("staff", key)
+    if q is not None:
+        return q, "관리자"
+    iid, q = _q_by("clerk", key)
+    return q, "직원"
+
+
+def _q_slip(req):
+    """A shop phone's statement: POST {key, to, pay, lines: [{id, qty, price?} | {name, unit, qty, price}], rid?}.
+    The manager's phone (staff key) may set prices; a clerk's phone gets the shop's price for listed items.
+    With rid it revises that statement."""
+    body = req.json()
+    with LOCK:
+        q, by = _q_staff(str(body.get("key") or ""))
+        if q is None:
+            return 403, {"ok": False, "error": "bad_key"}
+        items = {i["id"]: i for i in q["items"]}
+        to = str(body.get("to") or "").strip()
+        tier = q["tiers"].get(to)
+        lines = []
+        for ln in body.get("lines") or []:
+            qty, i = _num(ln.get("qty")), items.get(ln.get("id"))
+            if not qty:
+                continue
+            if i is not None:
+                shop_price = (i.get("t%d" % tier) if tier else None) or i.get("price") or 0
+                price = _num(ln.get("price")) if by == "관리자" and _num(ln.get("price")) is not None else shop_price
+                lines.append({"id": i["id"], "name": i["name"], "spec": i.get("spec") or "", "unit": i.get("unit") or "",
+                              "qty": qty, "price": price})
+            elif str(ln.get("name") or "").strip():
+                lines.append({"name": str(ln["name"]).strip(), "unit": str(ln.get("unit") or ""), "qty": qty,
+                              "price": _num(ln.get("price")) or 0, "free": True})
+        if not lines:
+            return 400, {"ok": False, "error": "no_lines"}
+        old = next((s for s in q["slips"] if s["rid"] == body.get("rid")), None)
+        day = time.strftime("%Y-%m-%d")
+        slip = old or {"rid": secrets.token_hex(8), "rev": 0, "at": time.strftime("%Y-%m-%d %H:%M"),
+                       "no": time.strftime("%y%m%d") + "-%d" % (1 + sum(1 for s in q["slips"] if s["at"].startswith(day)))}
+        q["seq"] = max(time.time(), q["seq"] + 0.001)
+        pay = body.get("pay") if body.get("pay") in ("cash", "card", "credit") else "credit"
+        slip.update(rev=slip["rev"] + 1, seq=q["seq"], to=to, unassigned=not to, pay=pay, by=by, lines=lines)
+        if old is None:
+            q["slips"].append(slip)
+        return 200, {"ok": True, "rid": slip["rid"], "no": slip["no"], "rev": slip["rev"]}
+
+
+def _q_sign(req):
+    """The receiver's signature: POST {k, name, img} on a statement view (/q/pc/view), or {key, rid, name, img}
+    on a shop phone's statement. img is a data:image/png;base64 address."""
+    body = req.json()
+    img = str(body.get("img") or "")
+    if not img.startswith("data:image/png;base64,"):
+        return 400, {"ok": False, "error": "no_png"}
+    with LOCK:
+        view = STATE.setdefault("q_views", {}).get(str(body.get("k") or ""))
+        if view is not None:
+            q, rid = _q(view["install"]), view["rid"]
+        else:
+            q, _ = _q_staff(str(body.get("key") or ""))
+            rid = str(body.get("rid") or "")
+            if q is None or not any(s["rid"] == rid for s in q["slips"]):
+                return 404, {"ok": False, "error": "not_found"}
+        now = time.strftime("%Y-%m-%d %H:%M:%S")
+        q["signs"].append({"rid": rid, "at": now, "when": now, "img": img, "name": str(body.get("name") or "").strip()})
+    return 200, {"ok": True}
+
+
 # ---------------------------------------------------------------- /o/pc  answered purchase orders, phone board
 
 def _o_list(field):
@@ -802,10 +962,15 @@ ROUTES = {
     ("POST", "/o/pc/m/off"): signed(_m_off),
     ("POST", "/o/pc/m/board"): signed(_m_board),
     ("POST", "/o/pc/m/pull"): signed(_m_pull),
+    ("POST", "/q/pc/sync"): signed(_q_sync),
+    ("POST", "/q/m/slip"): _q_slip,
+    ("POST", "/q/m/sign"): _q_sign,
 }
 
 PREFIX_ROUTES = [
     ("GET", "/j/o/", _j_customer),
     ("POST", "/j/o/", _j_customer),
     ("POST", "/g/pc/", signed(_g_simple)),
+    ("GET", "/q/d/", _q_door),
+    ("POST", "/q/d/", _q_door),
 ]

@@ -38,6 +38,7 @@ CONF
 /usr/sbin/cupsd -f -c "$dir/conf/cupsd.conf" -s "$dir/conf/cups-files.conf" >"$dir/logs/cupsd.out" 2>&1 &
 pid=$!
 for _ in $(seq 50); do lpstat -h "127.0.0.1:$port" -r >/dev/null 2>&1 && break; sleep 0.2; done
-lpadmin -h "127.0.0.1:$port" -p LabelPrinter -E -v cups-pdf:/ -P /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd
+# A scheduler that has just started may still refuse the first lpadmin: try a few times.
+for _ in $(seq 10); do lpadmin -h "127.0.0.1:$port" -p LabelPrinter -E -v cups-pdf:/ -P /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd 2>/dev/null && break; sleep 0.5; done
 lpadmin -h "127.0.0.1:$port" -d LabelPrinter
 echo "$pid"

@@ -225,4 +225,73 @@ public class MeatReportTests
         Assert.Equal(("홍길동상회", "01012345678"), PassExcelHelpers.SplitNamePhone("홍길동상회 010-1234-5678"));
         Assert.Equal(("㈜가나 유통", ""), PassExcelHelpers.SplitNamePhone("㈜가나 유통"));
     }
+    [Fact]
+    public void MeatReviewCommandLineAppliesOnlyTheUnchangedPreview()
+    {
+        using var t = new SystemTestDb();
+        Seed(t.Db);
+        t.Db.SaveSetting("company.business_number", "111-22-33333");
+        var item = t.Db.GetMeatTradeRows(Day, Day).Single(r => r.Origin == "미국산");
+        var source = Path.Combine(t.Dir, "명세서.pdf");
+        File.WriteAllText(source, "%PDF-1.4");
+        var csv = Path.Combine(t.Dir, "review.csv");
+        File.WriteAllText(csv, "매입거래ID,매입행ID,거래일,기존거래처ID,원래수량,원래단위,원래금액,이력번호_원문확인만,실중량kg_확정만,국내수입구분,축종_원문확인만,원본파일,SHA256,원본행,원본쪽,검수확정,검수사유\n"
+            + $"1,{item.ItemId},{Day:yyyy-MM-dd},1,20,kg,300000,123456789012345678901234,20,수입,소,{source},{MeatReviewCsv.HashFile(source)},3,0,1,원본 명세서 대조함\n", Encoding.GetEncoding(949)); // Excel이 한글 윈도에서 저장하는 cp949 그대로
+        string plan = Path.Combine(t.Dir, "plan.json"), result = Path.Combine(t.Dir, "result.json"), db = Path.Combine(t.Dir, "barojangbu_cs.db");
+        Assert.Equal(0, Program.Main(new[] { "--meat-review-preview", csv, "--out", plan, "--db", db, "--reviewer", "사장" }));
+        File.WriteAllText(plan + "2", File.ReadAllText(plan).Replace("\"OriginalAmount\": 300000", "\"OriginalAmount\": 300001"));
+        Assert.Equal(1, Program.Main(new[] { "--meat-review-apply", plan + "2", "--out", result, "--db", db, "--reviewer", "사장", "--yes" }));
+        Assert.Equal(0, Program.Main(new[] { "--meat-review-apply", plan, "--out", result, "--db", db, "--reviewer", "사장", "--yes" }));
+        var saved = System.Text.Json.JsonSerializer.Deserialize<MeatReviewResult>(File.ReadAllText(result))!.Rows.Single();
+        Assert.True(saved.DocumentId > 0);
+        Assert.Equal("123456789012345678901234", t.Db.GetMeatLots().Single(l => l.Id == saved.LotId).TraceNo);
+    }
+
+    [Fact]
+    public void PassSubmissionFileReportsTheSaleAgainstTheImportedLot()
+    {
+        using var t = new SystemTestDb();
+        var store = t.Db.SavePartner(new Partner(0, PartnerKind.Store, "정육식당", "222-33-44444", "박식당", "", "대전 유성구 2", "", true));
+        t.Db.SaveSetting(PassService.EnabledKey, "1");
+        var lots = Path.Combine(t.Dir, "lots.xlsx");
+        MiniXlsx.Write(lots, "양수내역", new List<object?[]> {
+            new object?[] { "수입신고번호", "란번호", "유통식별번호", "거래일련번호", "품목", "원산지", "양도업체명", "양수일자", "양도물량", "잔량" },
+            new object?[] { "12345678901234", "001", "D0001", "1", "마늘", "중국", "수입상사", $"{Day:yyyy-MM-dd}", "100", "100" } }, false);
+        Assert.Equal(1, PassExcel.ImportLots(t.Db, lots).Inserted);
+        var sale = t.Db.SaveTransaction(new TransactionDraft(0, Day, TransactionKind.Sale, store, "정육식당", "", new List<TransactionLine>
+            { new(0, "", "마늘 1kg", "중국산", "1kg", "봉", 10m, 5000m, 50000m) }));
+        PassService.SyncTransaction(t.Db, sale);
+        var file = PassExcel.BuildSubmissionFile(t.Db, t.Dir)!;
+        var rows = TabularReader.Read(file.FilePath);
+        var head = rows.FindIndex(r => r.Contains("수입신고번호"));
+        string Cell(string name) => rows[head + 1][Array.IndexOf(rows[head], name)];
+        Assert.Equal(("12345678901234", "001", "음식점", "2223344444", "10"), (Cell("수입신고번호"), Cell("란번호"), Cell("거래유형"), Cell("사업자등록번호"), Cell("총무게(kg)")));
+    }
+
+    [Fact]
+    public void MeatwatchUploadFileAndInspectionPdfAreBuiltFromTheLedger()
+    {
+        using var t = new SystemTestDb();
+        Seed(t.Db);
+        var path = Path.Combine(t.Dir, "sale.xlsx");
+        MeatwatchFile.WriteXlsx(path, new[] { new MeatwatchFileLine("매출", Day, MeatwatchCodes.Number(7), "222-33-44444", "정육식당", "박식당", "123456789012", "430427", "등심", 1m, 5m) });
+        var rows = TabularReader.Read(path);
+        Assert.Equal(MeatwatchCodes.Headers.Length, rows[0].Length);
+        Assert.Equal(new[] { "2223344444", "정육식당", "123456789012", "430427", "5" }, new[] { rows[1][4], rows[1][5], rows[1][9], rows[1][10], rows[1][13] });
+        var pdf = MeatInspectionPdf.Build(t.Db, Day.AddDays(-1), DateTime.Today);
+        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(pdf.Pdf, 0, 4));
+        Assert.Contains(pdf.Sections, s => s.StartsWith("거래내역서"));
+    }
+
+    [Fact]
+    public void HygieneAlarmRingsOnceADayAfterItsTimeOnlyOnTheSharedJobsPc()
+    {
+        var evening = DateTime.Today.AddHours(19);
+        Assert.True(MeatHygieneAlarm.ShouldNotify(evening, "18:00", false, true, ""));
+        Assert.False(MeatHygieneAlarm.ShouldNotify(evening, "18:00", false, true, $"{DateTime.Today:yyyy-MM-dd}"));
+        Assert.False(MeatHygieneAlarm.ShouldNotify(evening, "18:00", true, true, ""));
+        Assert.False(MeatHygieneAlarm.ShouldNotify(evening, "18:00", false, false, ""));
+        Assert.False(MeatHygieneAlarm.ShouldNotify(evening, "20:00", false, true, ""));
+        Assert.False(MeatHygieneAlarm.ShouldNotify(evening, "off", false, true, ""));
+    }
 }

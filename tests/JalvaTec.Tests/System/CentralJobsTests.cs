@@ -78,6 +78,7 @@ public class CentralJobsTests
     public void OperatorConsoleOpensOnlyOnADesignatedPcAndFiltersCustomers()
     {
         using var t = new SystemTestDb();
+        DemoMode.MarkerPathForTest = Path.Combine(t.Dir, "operator_pc.dat"); // not this machine's own marker
         var data = Path.Combine(t.Dir, "central");
         using var central = new CentralStandIn(data,
             """[{"cid":"c1","store":"가나상회","bizNo":"2208162517","daysLeft":-3,"status":"active"},{"cid":"c2","store":"다라마트","daysLeft":200,"status":"active"}]""");
@@ -93,5 +94,6 @@ public class CentralJobsTests
         var expired = OperatorClient.CustomersAsync(t.Db, "", "expired").GetAwaiter().GetResult();
         Assert.Equal("가나상회", Assert.Single(expired.Customers).Store);
         Assert.Equal(2, OperatorClient.CustomersAsync(t.Db, null, "nonsense").GetAwaiter().GetResult().Total);
+        DemoMode.MarkerPathForTest = null;
     }
 }

@@ -1,0 +1,81 @@
+using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+
+namespace JalvaTec.Tests;
+
+public class TelegramServiceTests
+{
+    private static readonly HttpClient Direct = new();
+
+    [Fact]
+    public void APhotoAndAnImageDocumentSentToTheBotReachTheInboxAndAreAnswered()
+    {
+        using var t = new SystemTestDb();
+        const string token = "123456789:AAEtesttokentesttoken";
+        var port = LicenseTests.FreePort();
+        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+        var start = Process.Start(new ProcessStartInfo("bash", $"\"{Path.Combine(root, "stubs/telegram/run.sh")}\" \"{t.Dir}/tg\" {port} {token}")
+        { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var lines = start.StandardOutput.ReadToEnd().Trim().Split('\n');
+        start.WaitForExit();
+        // run.sh이 알려 준 대로: 대역의 CA를 Mono 신뢰 목록에 두고, https를 대역(프록시)으로 돌린다.
+        var trustDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config/.mono/new-certs/Trust");
+        Directory.CreateDirectory(trustDir);
+        var trusted = Path.Combine(trustDir, lines[2].Split('/').Last());
+        File.Copy(Path.Combine(t.Dir, "tg", "ca.pem"), trusted, true);
+        Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:" + port);
+        Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1,localhost");
+        try
+        {
+            t.Db.SaveSetting("telegram.enabled", "1");
+            t.Db.SaveSetting("telegram.bot_token", token);
+            TelegramService.StartIfEnabled(t.Db);
+            Assert.Equal((false, "Unauthorized"), TelegramService.GetMeAsync("123456789:AAEwrongtokenwrongtoken").Result);
+            Assert.True(TelegramService.GetMeAsync(token).Result.ok);
+            Assert.Equal("barojangbu_test_bot", t.Db.GetSetting(TelegramService.BotUsernameKey, ""));
+
+            Post(port, new { chat_id = 555, from = "kim", photo = Image(8, ImageFormat.Jpeg), caption = "영수증" });
+            var last = Post(port, new { chat_id = 555, from = "kim", document = Image(9, ImageFormat.Png), file_name = "scan.png", mime_type = "image/png" });
+            var until = DateTime.Now.AddSeconds(15);
+            while (t.Db.GetSetting("telegram.update_offset", "0") != last && DateTime.Now < until) Thread.Sleep(100);
+
+            var items = t.Db.GetTelegramInboxItems(DateTime.Today, DateTime.Today);
+            Assert.Equal(2, items.Count);
+            Assert.All(items, x => Assert.Equal(("대기", "kim (@kim)", "purchase"), (x.Status, x.Sender, x.Mode)));
+            Assert.Contains(items, x => x.FileName.EndsWith(".png"));
+            using var sent = JsonDocument.Parse(Direct.GetStringAsync($"http://127.0.0.1:{port}/_test/sent?chat_id=555").Result);
+            Assert.Equal(2, sent.RootElement.GetArrayLength());
+            Assert.All(sent.RootElement.EnumerateArray(), m => Assert.Contains("매입 접수 완료", m.GetProperty("text").GetString()));
+            using var page = new TelegramInboxPage(t.Db, _ => { }, () => { });
+            Assert.Equal(2, page.RowCountForTest);
+        }
+        finally
+        {
+            TelegramService.Stop();
+            Environment.SetEnvironmentVariable("https_proxy", null);
+            Environment.SetEnvironmentVariable("no_proxy", null);
+            File.Delete(trusted);
+            try { Process.GetProcessById(int.Parse(lines[0])).Kill(); } catch (ArgumentException) { }
+        }
+    }
+
+    /// <summary>폰에서 봇에게 보낸 것처럼 대역에 메시지를 넣는다. 돌려받는 값은 그 update_id.</summary>
+    private static string Post(int port, object message)
+    {
+        using var content = new StringContent(JsonSerializer.Serialize(message), Encoding.UTF8, "application/json");
+        using var resp = Direct.PostAsync($"http://127.0.0.1:{port}/_test/send", content).Result;
+        using var doc = JsonDocument.Parse(resp.Content.ReadAsStringAsync().Result);
+        return doc.RootElement.GetProperty("update_id").GetInt64().ToString();
+    }
+
+    private static string Image(int size, ImageFormat format)
+    {
+        using var bmp = new Bitmap(size, size);
+        using var ms = new MemoryStream();
+        bmp.Save(ms, format);
+        return Convert.ToBase64String(ms.ToArray());
+    }
+}
