@@ -152,6 +152,17 @@ namespace JalvaTec
             using var cmd = db.CreateCommand();
             // The insert and last_insert_rowid run as one command on the same connection, so the
             // id returned is this row's.
+            SetPaymentInsert(cmd, payment);
+            long id = Convert.ToInt64(cmd.ExecuteScalar(), CultureInfo.InvariantCulture);
+            MarkPaymentRecorded(db, id, payment);
+            LogPaymentSaved(db, id, payment, null);
+            BumpDataVersion();
+            return id;
+        }
+
+        // 입출금 한 줄을 넣고 새 id를 돌려받는 명령(연결·트랜잭션은 부르는 쪽 것).
+        private static void SetPaymentInsert(SqliteCommand cmd, PaymentRecord payment)
+        {
             cmd.CommandText = "insert into payments(partner_id, kind, pay_date, amount, memo, transaction_id, group_id)\r\nvalues(@partner_id, @kind, @pay_date, @amount, @memo, @tx, @group);\r\nselect last_insert_rowid();";
             AddParam(cmd, "@partner_id", payment.PartnerId);
             AddParam(cmd, "@kind", payment.Kind);
@@ -161,11 +172,6 @@ namespace JalvaTec
             AddParam(cmd, "@tx", payment.TransactionId);
             // A GroupId of 0 or less is stored as NULL. Readers coalesce it back to 0.
             AddParam(cmd, "@group", payment.GroupId > 0 ? payment.GroupId : DBNull.Value);
-            long id = Convert.ToInt64(cmd.ExecuteScalar(), CultureInfo.InvariantCulture);
-            MarkPaymentRecorded(db, id, payment);
-            LogPaymentSaved(db, id, payment, null);
-            BumpDataVersion();
-            return id;
         }
 
         public List<PaymentRecord> GetPaymentsByTransaction(long transactionId)

@@ -114,14 +114,7 @@ internal sealed partial class AppDb
         using (var cmd = db.CreateCommand())
         {
             cmd.Transaction = tx;
-            cmd.CommandText = "insert into payments(partner_id, kind, pay_date, amount, memo, transaction_id, group_id)\r\nvalues(@partner_id, @kind, @pay_date, @amount, @memo, @tx, @group);\r\nselect last_insert_rowid();";
-            AddParam(cmd, "@partner_id", payment.PartnerId);
-            AddParam(cmd, "@kind", payment.Kind);
-            AddParam(cmd, "@pay_date", payment.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-            AddParam(cmd, "@amount", payment.Amount);
-            AddParam(cmd, "@memo", payment.Memo);
-            AddParam(cmd, "@tx", payment.TransactionId);
-            AddParam(cmd, "@group", payment.GroupId > 0 ? payment.GroupId : DBNull.Value);
+            SetPaymentInsert(cmd, payment);
             id = Convert.ToInt64(cmd.ExecuteScalar(), CultureInfo.InvariantCulture);
         }
         using (var src = db.CreateCommand())

@@ -30,18 +30,9 @@ internal sealed class AttendancePage : UserControl, IPageActivated
     public AttendancePage(AppDb db)
     {
         _db = db;
-        BackColor = Color.White;
         _month.Value = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
-        var main = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 4, Padding = new Padding(6) };
-        main.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        main.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        main.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        main.RowStyles.Add(new RowStyle(SizeType.Absolute, 24));
-        Controls.Add(main);
-
-        var bar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true, Margin = new Padding(0, 0, 0, 4) };
-        bar.Controls.Add(UiHelpers.ToolbarTitle("🗓 근태관리대장",
-            "칸을 누르면 출근 → 지각 → 조퇴 → 결근 → 휴가(연차) → 반차 → 빈칸 순으로 바뀝니다.\n· 오른쪽 단추로 골라 넣을 수도 있습니다.\n· 일요일·공휴일 출근은 휴일근로로 급여관리대장에 표시됩니다."));
+        var (main, bar) = ContractArchivePage.PageFrame(this, "🗓 근태관리대장",
+            "칸을 누르면 출근 → 지각 → 조퇴 → 결근 → 휴가(연차) → 반차 → 빈칸 순으로 바뀝니다.\n· 오른쪽 단추로 골라 넣을 수도 있습니다.\n· 일요일·공휴일 출근은 휴일근로로 급여관리대장에 표시됩니다.", 2);
         var prev = UiHelpers.ToolbarButton("◀");
         prev.Click += (_, _) => _month.Value = _month.Value.AddMonths(-1);
         var next = UiHelpers.ToolbarButton("▶");

@@ -273,6 +273,12 @@ namespace JalvaTec
             }
             // The amount is recomputed even when the price was kept, so the total matches the
             // picked item.
+            RecomputeLine(row);
+        }
+
+        // 수량·단가로 금액을 다시 잡고 수수료 줄·색·합계를 고친다.
+        private void RecomputeLine(DataGridViewRow row)
+        {
             row.Cells["Amount"].Value = PurchaseMath.LineAmount(
                 UiHelpers.DecimalFrom(row.Cells["Qty"].Value),
                 UiHelpers.DecimalFrom(row.Cells["UnitPrice"].Value),

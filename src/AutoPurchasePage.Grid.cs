@@ -113,13 +113,7 @@ internal sealed partial class AutoPurchasePage
             decimal autoPrice = TransactionEditForm.FixedPrice(_db, picked.Id, TransactionKind.Purchase) ?? picked.DefaultPurchasePrice;
             if (UiHelpers.DecimalFrom(row.Cells["UnitPrice"].Value) == 0 && autoPrice > 0)
                 row.Cells["UnitPrice"].Value = autoPrice;
-            row.Cells["Amount"].Value = PurchaseMath.LineAmount(
-                UiHelpers.DecimalFrom(row.Cells["Qty"].Value),
-                UiHelpers.DecimalFrom(row.Cells["UnitPrice"].Value),
-                UiHelpers.DecimalFrom(row.Cells["Amount"].Value));
-            RefreshCommissionRow(row);
-            RecolorRow(row);
-            UpdateTotal();
+            RecomputeLine(row);
         }
         // 남은 편집 상태는 다음 틱에 정리한다
         BeginInvoke(new Action(() =>

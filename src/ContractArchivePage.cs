@@ -31,16 +31,8 @@ internal sealed class ContractArchivePage : UserControl, IPageActivated
     public ContractArchivePage(AppDb db)
     {
         _db = db;
-        BackColor = Color.White;
-        var main = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 3, Padding = new Padding(6) };
-        main.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        main.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        main.RowStyles.Add(new RowStyle(SizeType.Absolute, 24));
-        Controls.Add(main);
-
-        var bar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true, Margin = new Padding(0, 0, 0, 4) };
-        bar.Controls.Add(UiHelpers.ToolbarTitle("📂 근로계약서보관철",
-            "근로계약서·재직증명서·경력증명서를 만들면 PDF가 여기 쌓입니다.\n· 받은 종이 서류는 [서류 넣기·도장]으로 넣습니다.\n· 근로계약서는 근로자에게 1부를 주고 3년 보관합니다(근로기준법 제17조·제42조)."));
+        var (main, bar) = PageFrame(this, "📂 근로계약서보관철",
+            "근로계약서·재직증명서·경력증명서를 만들면 PDF가 여기 쌓입니다.\n· 받은 종이 서류는 [서류 넣기·도장]으로 넣습니다.\n· 근로계약서는 근로자에게 1부를 주고 3년 보관합니다(근로기준법 제17조·제42조).");
         var contract = UiHelpers.ToolbarPrimaryButton("📝 근로계약서 작성");
         contract.Click += (_, _) => { using var f = new LaborContractForm(_db, _db.GetEmployees(true), SelectedEmployee()); f.ShowDialog(this); LoadRows(); };
         var cert = UiHelpers.ToolbarButton("📄 재직·경력증명서");
@@ -70,6 +62,22 @@ internal sealed class ContractArchivePage : UserControl, IPageActivated
         main.Controls.Add(_summary, 0, 2);
         FillWho();
         LoadRows();
+    }
+
+    /// <summary>흰 바탕에 도구줄(제목 포함)·표·한 줄 안내의 틀을 page에 얹는다. 인사 화면들이 같이 쓴다.
+    /// 표 위에 놓을 줄은 autoRows(첫 줄이 도구줄)만큼 둔다.</summary>
+    internal static (TableLayoutPanel Main, FlowLayoutPanel Bar) PageFrame(Control page, string title, string tip, int autoRows = 1)
+    {
+        page.BackColor = Color.White;
+        var main = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = autoRows + 2, Padding = new Padding(6) };
+        for (int i = 0; i < autoRows; i++) main.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        main.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        main.RowStyles.Add(new RowStyle(SizeType.Absolute, 24));
+        page.Controls.Add(main);
+
+        var bar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true, Margin = new Padding(0, 0, 0, 4) };
+        bar.Controls.Add(UiHelpers.ToolbarTitle(title, tip));
+        return (main, bar);
     }
 
     private void FillWho()

@@ -21,17 +21,8 @@ internal sealed class EmployeePage : UserControl, IPageActivated
     public EmployeePage(AppDb db)
     {
         _db = db;
-        BackColor = Color.White;
-        var main = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 4, Padding = new Padding(6) };
-        main.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        main.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        main.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        main.RowStyles.Add(new RowStyle(SizeType.Absolute, 24));
-        Controls.Add(main);
-
-        var bar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true, Margin = new Padding(0, 0, 0, 4) };
-        bar.Controls.Add(UiHelpers.ToolbarTitle("👥 사원관리대장",
-            "직원을 등록하면 급여·근태·연차·증명서 화면에 모두 쓰입니다.\n· 두 번 누르면 수정합니다.\n· 그만둔 직원은 '재직 중'을 끄면 목록에서 숨고 기록은 남습니다."));
+        var (main, bar) = ContractArchivePage.PageFrame(this, "👥 사원관리대장",
+            "직원을 등록하면 급여·근태·연차·증명서 화면에 모두 쓰입니다.\n· 두 번 누르면 수정합니다.\n· 그만둔 직원은 '재직 중'을 끄면 목록에서 숨고 기록은 남습니다.", 2);
         var add = UiHelpers.ToolbarPrimaryButton("＋ 직원 등록");
         add.Click += (_, _) => Edit(null);
         var edit = UiHelpers.ToolbarButton("✏ 수정");

@@ -58,7 +58,8 @@ internal sealed class FishTracePage : UserControl, IPageActivated
         OnActivated();
     }
 
-    private static void Setup(DataGridView grid, params string[] headers)
+    /// <summary>읽기 전용·한 줄 선택 표로 맞추고 머리글 칸을 넣는다(식품이력추적 화면도 쓴다).</summary>
+    internal static void Setup(DataGridView grid, params string[] headers)
     {
         grid.Dock = DockStyle.Fill;
         grid.ReadOnly = true;
@@ -68,16 +69,22 @@ internal sealed class FishTracePage : UserControl, IPageActivated
         foreach (var h in headers) grid.Columns.Add(h, h);
     }
 
-    private Button Tool(string text, Action click)
+    private Button Tool(string text, Action click) => Tool(this, "수산물 유통이력", text, click);
+
+    /// <summary>누르면 Run(owner, caption, click)을 하는 도구 단추. 다른 신고·위생 화면도 쓴다.</summary>
+    internal static Button Tool(Control owner, string caption, string text, Action click)
     {
         var b = UiHelpers.ToolbarButton(text);
-        b.Click += (_, _) =>
-        {
-            try { click(); }
-            catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or IOException)
-            { MessageBox.Show(this, ex.Message, "수산물 유통이력", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-        };
+        b.Click += (_, _) => Run(owner, caption, click);
         return b;
+    }
+
+    /// <summary>action을 하고, 막힌 까닭(예외 메시지)은 caption 제목의 경고로 보인다.</summary>
+    internal static void Run(Control owner, string caption, Action action)
+    {
+        try { action(); }
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or IOException)
+        { MessageBox.Show(owner, ex.Message, caption, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
     }
 
     public void OnActivated()

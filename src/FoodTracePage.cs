@@ -63,27 +63,9 @@ internal sealed class FoodTracePage : UserControl, IPageActivated
         OnActivated();
     }
 
-    private static void Setup(DataGridView grid, params string[] headers)
-    {
-        grid.Dock = DockStyle.Fill;
-        grid.ReadOnly = true;
-        grid.AllowUserToAddRows = false;
-        grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        grid.MultiSelect = false;
-        foreach (var h in headers) grid.Columns.Add(h, h);
-    }
+    private static void Setup(DataGridView grid, params string[] headers) => FishTracePage.Setup(grid, headers);
 
-    private Button Tool(string text, Action click)
-    {
-        var b = UiHelpers.ToolbarButton(text);
-        b.Click += (_, _) =>
-        {
-            try { click(); }
-            catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or IOException)
-            { MessageBox.Show(this, ex.Message, "식품이력추적", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-        };
-        return b;
-    }
+    private Button Tool(string text, Action click) => FishTracePage.Tool(this, "식품이력추적", text, click);
 
     public void OnActivated()
     {

@@ -52,19 +52,9 @@ internal sealed class HygieneEduBinderPage : UserControl, IPageActivated
 
     private int Year => (int)_year.Value;
 
-    private Button Tool(string text, Action click)
-    {
-        var b = UiHelpers.ToolbarButton(text);
-        b.Click += (_, _) => Run(click);
-        return b;
-    }
+    private Button Tool(string text, Action click) => FishTracePage.Tool(this, "위생교육·수료증철", text, click);
 
-    private void Run(Action action)
-    {
-        try { action(); }
-        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or IOException)
-        { MessageBox.Show(this, ex.Message, "위생교육·수료증철", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-    }
+    private void Run(Action action) => FishTracePage.Run(this, "위생교육·수료증철", action);
 
     public void OnActivated()
     {

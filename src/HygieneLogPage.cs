@@ -62,17 +62,7 @@ internal sealed class HygieneLogPage : UserControl, IPageActivated
         OnActivated();
     }
 
-    private Button Tool(string text, Action click)
-    {
-        var b = UiHelpers.ToolbarButton(text);
-        b.Click += (_, _) =>
-        {
-            try { click(); }
-            catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or IOException)
-            { MessageBox.Show(this, ex.Message, "위생점검 일지", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-        };
-        return b;
-    }
+    private Button Tool(string text, Action click) => FishTracePage.Tool(this, "위생점검 일지", text, click);
 
     public void OnActivated()
     {

@@ -111,7 +111,8 @@ static class LabelMode
 
     /// <summary>바로가기·재실행에 쓸 exe 경로(ClickOnce/run 경로 고려).</summary>
     private static string ExePath =>
-        Environment.ProcessPath ?? Application.ExecutablePath;
+        // Under Mono the process path is mono itself; Mono starts the program's own exe through it.
+        (Type.GetType("Mono.Runtime") is null ? Environment.ProcessPath : null) ?? Application.ExecutablePath;
 
     /// <summary>
     /// 데스크톱에 '라벨출력기' 바로가기를 만든다(WScript.Shell).

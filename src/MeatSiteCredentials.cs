@@ -30,32 +30,40 @@ internal static class MeatSiteCredentials
     public static void Save(AppDb db, string id, string password)
     {
         db.SaveSetting(IdSetting, (id ?? "").Trim());
+        SavePassword(db, PwSetting, Entropy, password);
+    }
+
+    /// <summary>비밀번호를 DPAPI로 암호화해 설정 한 칸에 둔다(다른 사이트 계정도 같은 방식으로 쓴다).</summary>
+    internal static void SavePassword(AppDb db, string pwSetting, byte[] entropy, string password)
+    {
         var pw = password ?? "";
         // An empty password clears the stored value instead of encrypting an empty string.
         if (pw.Length == 0)
         {
-            db.SaveSetting(PwSetting, "");
+            db.SaveSetting(pwSetting, "");
             return;
         }
         try
         {
             // CurrentUser scope means only the same Windows account can decrypt. Under another
             // account LoadPassword returns "".
-            var encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(pw), Entropy, DataProtectionScope.CurrentUser);
-            db.SaveSetting(PwSetting, EncPrefix + Convert.ToBase64String(encrypted));
+            var encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(pw), entropy, DataProtectionScope.CurrentUser);
+            db.SaveSetting(pwSetting, EncPrefix + Convert.ToBase64String(encrypted));
         }
         catch
         {
             // DPAPI 암호화에 실패하면 평문을 저장하지 않는다 ― 비밀번호 없이 저장한 것으로 둔다.
-            db.SaveSetting(PwSetting, "");
+            db.SaveSetting(pwSetting, "");
         }
     }
 
     public static string LoadId(AppDb db) => db.GetSetting(IdSetting, "").Trim();
 
-    public static string LoadPassword(AppDb db)
+    public static string LoadPassword(AppDb db) => LoadPassword(db, PwSetting, Entropy);
+
+    internal static string LoadPassword(AppDb db, string pwSetting, byte[] entropy)
     {
-        var stored = db.GetSetting(PwSetting, "");
+        var stored = db.GetSetting(pwSetting, "");
         // A missing, unprefixed, bad-base64 or undecryptable value all give "", so HasCredentials
         // returns false.
         if (string.IsNullOrEmpty(stored) || !stored.StartsWith(EncPrefix, StringComparison.Ordinal))
@@ -65,7 +73,7 @@ internal static class MeatSiteCredentials
         try
         {
             var bytes = Convert.FromBase64String(stored[EncPrefix.Length..]);
-            var clear = ProtectedData.Unprotect(bytes, Entropy, DataProtectionScope.CurrentUser);
+            var clear = ProtectedData.Unprotect(bytes, entropy, DataProtectionScope.CurrentUser);
             return Encoding.UTF8.GetString(clear);
         }
         catch

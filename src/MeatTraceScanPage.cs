@@ -47,19 +47,9 @@ internal sealed class MeatTraceScanPage : UserControl, IPageActivated
         OnActivated();
     }
 
-    private Button Tool(string text, Action click)
-    {
-        var b = UiHelpers.ToolbarButton(text);
-        b.Click += (_, _) => Run(click);
-        return b;
-    }
+    private Button Tool(string text, Action click) => FishTracePage.Tool(this, "이력번호 스캔함", text, click);
 
-    private void Run(Action action)
-    {
-        try { action(); }
-        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or IOException)
-        { MessageBox.Show(this, ex.Message, "이력번호 스캔함", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-    }
+    private void Run(Action action) => FishTracePage.Run(this, "이력번호 스캔함", action);
 
     private static string Who => Environment.UserName;
 

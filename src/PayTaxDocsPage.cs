@@ -21,16 +21,8 @@ internal sealed class PayTaxDocsPage : UserControl, IPageActivated
     public PayTaxDocsPage(AppDb db)
     {
         _db = db;
-        BackColor = Color.White;
-        var main = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 3, Padding = new Padding(6) };
-        main.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        main.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        main.RowStyles.Add(new RowStyle(SizeType.Absolute, 24));
-        Controls.Add(main);
-
-        var bar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true, Margin = new Padding(0, 0, 0, 4) };
-        bar.Controls.Add(UiHelpers.ToolbarTitle("🗂 급여·세금 서류함",
-            $"원천징수영수증·지급명세서·임금명세서를 귀속 연도별로 모았습니다.\n· 급여·원천세 증빙은 {PayTaxDocs.KeepYears}년 보관합니다(국세기본법).\n· 서류는 직원마다 [직원 서류]로 넣습니다."));
+        var (main, bar) = ContractArchivePage.PageFrame(this, "🗂 급여·세금 서류함",
+            $"원천징수영수증·지급명세서·임금명세서를 귀속 연도별로 모았습니다.\n· 급여·원천세 증빙은 {PayTaxDocs.KeepYears}년 보관합니다(국세기본법).\n· 서류는 직원마다 [직원 서류]로 넣습니다.");
         _year.Items.Add("전체");
         for (int y = DateTime.Today.Year; y >= DateTime.Today.Year - 7; y--) _year.Items.Add(y.ToString(CultureInfo.InvariantCulture));
         _year.SelectedIndex = 0;

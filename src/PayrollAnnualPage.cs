@@ -21,16 +21,8 @@ internal sealed class PayrollAnnualPage : UserControl, IPageActivated
     public PayrollAnnualPage(AppDb db)
     {
         _db = db;
-        BackColor = Color.White;
-        var main = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 3, Padding = new Padding(6) };
-        main.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        main.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        main.RowStyles.Add(new RowStyle(SizeType.Absolute, 24));
-        Controls.Add(main);
-
-        var bar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true, Margin = new Padding(0, 0, 0, 4) };
-        bar.Controls.Add(UiHelpers.ToolbarTitle("📅 연간급여지급내역",
-            "급여관리대장에 저장한 달별 급여와 추가 지급(알바비·상여 등)을 직원별로 모았습니다.\n· 귀속 월 기준입니다.\n· 퇴직금은 따로 봅니다."));
+        var (main, bar) = ContractArchivePage.PageFrame(this, "📅 연간급여지급내역",
+            "급여관리대장에 저장한 달별 급여와 추가 지급(알바비·상여 등)을 직원별로 모았습니다.\n· 귀속 월 기준입니다.\n· 퇴직금은 따로 봅니다.");
         for (int y = DateTime.Today.Year; y >= DateTime.Today.Year - 6; y--) _year.Items.Add(y.ToString(CultureInfo.InvariantCulture));
         _year.SelectedIndex = 0;
         _view.Items.AddRange(Views);

@@ -16,15 +16,7 @@ internal sealed class PilotConsentDialog : FitDialogForm
     private PilotConsentDialog(AppDb db)
     {
         _db = db;
-        Text = "시범 기능 신청";
-        StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MinimizeBox = MaximizeBox = false;
-        AutoSize = true;
-        AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        Font = UiHelpers.BaseFont;
-        var root = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(20, 16, 20, 14) };
-        Controls.Add(root);
+        var root = FixedDialogBody("시범 기능 신청", new Padding(20, 16, 20, 14));
         root.Controls.Add(new StandardIconLabel
         {
             AutoSize = true, MaximumSize = new Size(520, 0), ForeColor = UiTheme.TextSecondary, Margin = new Padding(0, 0, 0, 10),
@@ -50,9 +42,7 @@ internal sealed class PilotConsentDialog : FitDialogForm
         ok.Click += async (_, _) => await ApplyAsync(ok);
         var cancel = UiHelpers.SoftButton("취소");
         cancel.DialogResult = DialogResult.Cancel;
-        var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 10, 0, 0) };
-        row.Controls.AddRange(new Control[] { ok, cancel });
-        root.Controls.Add(row);
+        root.Controls.Add(ButtonRow(ok, cancel));
         CancelButton = cancel;
     }
 

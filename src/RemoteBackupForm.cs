@@ -18,16 +18,7 @@ internal sealed class RemoteBackupForm : FitDialogForm
     public RemoteBackupForm(AppDb db)
     {
         _db = db;
-        Text = "클라우드 백업 (보조)";
-        StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MinimizeBox = MaximizeBox = false;
-        AutoSize = true;
-        AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        Font = UiHelpers.BaseFont;
-
-        var root = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(22, 18, 22, 16) };
-        Controls.Add(root);
+        var root = FixedDialogBody("클라우드 백업 (보조)", new Padding(22, 18, 22, 16));
         root.Controls.Add(UiHelpers.Title("☁ 클라우드 백업 (보조)"));
         root.Controls.Add(Note("장부만 이 PC에서 암호화해 하루 한 번 회사 서버에 보관합니다. 영수증 사진·증빙 파일은 올리지 않으니 USB·NAS 백업도 함께 해 주세요.\n" +
                                "켜면 복구 카드의 24글자 복구 문구가 나옵니다. 문구가 있어야 다른 PC에서 되살릴 수 있습니다.", UiTheme.TextSecondary, 520));

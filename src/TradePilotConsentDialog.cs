@@ -13,15 +13,7 @@ internal sealed class TradePilotConsentDialog : FitDialogForm
     private TradePilotConsentDialog(AppDb db)
     {
         _db = db;
-        Text = "거래처 명세서 주고받기";
-        StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MinimizeBox = MaximizeBox = false;
-        AutoSize = true;
-        AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        Font = UiHelpers.BaseFont;
-        var root = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(20, 16, 20, 14) };
-        Controls.Add(root);
+        var root = FixedDialogBody("거래처 명세서 주고받기", new Padding(20, 16, 20, 14));
         root.Controls.Add(new Label
         {
             AutoSize = true, MaximumSize = new Size(520, 0), Margin = new Padding(0, 0, 0, 10),
@@ -37,9 +29,7 @@ internal sealed class TradePilotConsentDialog : FitDialogForm
         ok.Click += async (_, _) => await AgreeAsync(ok);
         var cancel = UiHelpers.SoftButton("취소");
         cancel.DialogResult = DialogResult.Cancel;
-        var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 10, 0, 0) };
-        row.Controls.AddRange(new Control[] { ok, cancel });
-        root.Controls.Add(row);
+        root.Controls.Add(ButtonRow(ok, cancel));
         CancelButton = cancel;
     }
 

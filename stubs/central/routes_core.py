@@ -10,8 +10,6 @@ The public address is this server's own address (not reachable from outside), so
 it as a link that only works on this machine.
 """
 import datetime
-import hashlib
-import hmac
 import html
 import secrets
 import time
@@ -35,13 +33,7 @@ def _register(req):
 
 
 def _verified(req):
-    install = _core()["installs"].get((req.headers.get("X-Install-Id") or "").strip())
-    ts = req.headers.get("X-Timestamp") or ""
-    sig = (req.headers.get("X-Signature") or "").strip().lower()
-    if install is None or not ts.isdigit() or abs(time.time() - int(ts)) > 600:
-        return False
-    want = hmac.new(install["secret"].encode(), ts.encode() + b"\n" + req.body, hashlib.sha256).hexdigest()
-    return hmac.compare_digest(want, sig)
+    return signed_install(req) is not None
 
 
 def _consent(req):

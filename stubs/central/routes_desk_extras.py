@@ -20,12 +20,10 @@ install's HMAC signature, as on the real server.
 """
 import datetime
 import hashlib
-import hmac
 import importlib.util
 import json
 import math
 import pathlib
-import time
 
 _spec = importlib.util.spec_from_file_location("gemini_stand_in", pathlib.Path(__file__).parent.parent / "gemini" / "server.py")
 gemini = importlib.util.module_from_spec(_spec)
@@ -35,13 +33,7 @@ KST = datetime.timezone(datetime.timedelta(hours=9))
 
 
 def _verified(req):
-    install = STATE.get("core", {}).get("installs", {}).get((req.headers.get("X-Install-Id") or "").strip())
-    ts = req.headers.get("X-Timestamp") or ""
-    sig = (req.headers.get("X-Signature") or "").strip().lower()
-    if install is None or not ts.isdigit() or abs(time.time() - int(ts)) > 600:
-        return False
-    want = hmac.new(install["secret"].encode(), ts.encode() + b"\n" + req.body, hashlib.sha256).hexdigest()
-    return hmac.compare_digest(want, sig)
+    return signed_install(req) is not None
 
 
 def signed(fn):

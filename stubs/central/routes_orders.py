@@ -30,7 +30,6 @@ other /…/pc/ routes (X-Install-Id, X-Timestamp, X-Signature over timestamp + "
   phone purchase-order board: answered with what this stand-in holds (nothing unless a test put it).
 """
 import hashlib
-import hmac
 import json
 import secrets
 import time
@@ -41,14 +40,7 @@ def _installs():
 
 
 def _install(req):
-    iid = (req.headers.get("X-Install-Id") or "").strip()
-    install = _installs().get(iid)
-    ts = req.headers.get("X-Timestamp") or ""
-    sig = (req.headers.get("X-Signature") or "").strip().lower()
-    if install is None or not ts.isdigit() or abs(time.time() - int(ts)) > 600:
-        return None
-    want = hmac.new(install["secret"].encode(), ts.encode() + b"\n" + req.body, hashlib.sha256).hexdigest()
-    return iid if hmac.compare_digest(want, sig) else None
+    return signed_install(req)
 
 
 def signed(fn):

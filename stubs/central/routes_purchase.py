@@ -15,7 +15,6 @@ Not the vendor's server: a small local replacement, state in memory.
   POST /recv/<code> with the document JSON); /recv/log records a use; /recv/hello is the receiving
   trial, and this stand-in grants none: it always answers that the trial has ended.
 """
-import hashlib
 import hmac
 import secrets
 import time
@@ -27,14 +26,7 @@ def _installs():
 
 def _install(req):
     """The install id of a correctly signed request, else None."""
-    iid = (req.headers.get("X-Install-Id") or "").strip()
-    install = _installs().get(iid)
-    ts = req.headers.get("X-Timestamp") or ""
-    sig = (req.headers.get("X-Signature") or "").strip().lower()
-    if install is None or not ts.isdigit() or abs(time.time() - int(ts)) > 600:
-        return None
-    want = hmac.new(install["secret"].encode(), ts.encode() + b"\n" + req.body, hashlib.sha256).hexdigest()
-    return iid if hmac.compare_digest(want, sig) else None
+    return signed_install(req)
 
 
 def _orders():

@@ -29,14 +29,7 @@ import time as _time
 
 
 def _verified(req):
-    install = STATE.setdefault("core", {"installs": {}, "published": {}})["installs"].get(
-        (req.headers.get("X-Install-Id") or "").strip())
-    ts = req.headers.get("X-Timestamp") or ""
-    sig = (req.headers.get("X-Signature") or "").strip().lower()
-    if install is None or not ts.isdigit() or abs(_time.time() - int(ts)) > 600:
-        return False
-    want = _hmac.new(install["secret"].encode(), ts.encode() + b"\n" + req.body, _hashlib.sha256).hexdigest()
-    return _hmac.compare_digest(want, sig)
+    return signed_install(req) is not None
 
 
 def _load(name, default):

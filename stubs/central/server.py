@@ -11,7 +11,7 @@ The licence endpoints always refuse.
 
 Usage: python3 stubs/central/server.py [--port 8790] [--data DIR]
 """
-import argparse, importlib.util, json, os, pathlib, sys, threading
+import argparse, hashlib, hmac, importlib.util, json, os, pathlib, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs
 
@@ -38,11 +38,24 @@ class Request:
             return {}
 
 
+def signed_install(req):
+    """The install id of a PC call signed with its secret (X-Install-Id, X-Timestamp at most ten
+    minutes off, X-Signature over timestamp + "\\n" + body), else None. routes_core registers installs."""
+    iid = (req.headers.get("X-Install-Id") or "").strip()
+    install = STATE.setdefault("core", {"installs": {}, "published": {}})["installs"].get(iid)
+    ts = req.headers.get("X-Timestamp") or ""
+    sig = (req.headers.get("X-Signature") or "").strip().lower()
+    if install is None or not ts.isdigit() or abs(time.time() - int(ts)) > 600:
+        return None
+    want = hmac.new(install["secret"].encode(), ts.encode() + b"\n" + req.body, hashlib.sha256).hexdigest()
+    return iid if hmac.compare_digest(want, sig) else None
+
+
 def load_routes():
     for f in sorted(HERE.glob("routes_*.py")):
         spec = importlib.util.spec_from_file_location(f.stem, f)
         mod = importlib.util.module_from_spec(spec)
-        mod.STATE, mod.LOCK, mod.DATA = STATE, LOCK, DATA
+        mod.STATE, mod.LOCK, mod.DATA, mod.signed_install = STATE, LOCK, DATA, signed_install
         spec.loader.exec_module(mod)
         ROUTES.update(getattr(mod, "ROUTES", {}))
         PREFIX_ROUTES.extend(getattr(mod, "PREFIX_ROUTES", []))

@@ -1,7 +1,4 @@
-using System.Diagnostics;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 
@@ -119,9 +116,9 @@ public sealed class AppDbTests : IDisposable
     [Fact]
     public void SaleStatementIsSharedAsALinkOnTheCentralServer()
     {
-        using var central = new CentralStandIn();
+        using var central = new CentralStandIn(Path.Combine(_dir, "central"));
         var db = new AppDb(Ledger);
-        db.SaveSetting("central.base_url", central.BaseUrl);
+        db.SaveSetting("central.base_url", central.Url);
         db.SaveSetting("central.enabled", "1");
         db.SaveSetting(AgentAccess.EnabledKey, "1");
         var store = db.SavePartner(new Partner(0, PartnerKind.Store, "다라마트", "", "", "", "", "", true));
@@ -132,45 +129,11 @@ public sealed class AppDbTests : IDisposable
             JsonSerializer.SerializeToElement(new { id = id.ToString(System.Globalization.CultureInfo.InvariantCulture) })));
 
         var url = reply.GetProperty("url").GetString()!;
-        Assert.StartsWith(central.BaseUrl + "/s/", url);
+        Assert.StartsWith(central.Url + "/s/", url);
         using var http = new HttpClient();
         var page = http.GetStringAsync(url).GetAwaiter().GetResult();
         Assert.Contains("다라마트", page);
         Assert.Contains("사과", page);
         Assert.Contains(reply.GetProperty("proof_code").GetString()!, page);
-    }
-
-    /// <summary>The central stand-in (stubs/central/server.py) on a free port of this machine.</summary>
-    private sealed class CentralStandIn : IDisposable
-    {
-        private readonly Process _process;
-
-        public CentralStandIn()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var root = new DirectoryInfo(AppContext.BaseDirectory);
-            while (root is not null && !File.Exists(Path.Combine(root.FullName, "stubs", "central", "server.py"))) root = root.Parent;
-            _process = Process.Start(new ProcessStartInfo("python3",
-                $"\"{Path.Combine(root!.FullName, "stubs", "central", "server.py")}\" --port {port} --data \"{Path.Combine(Path.GetTempPath(), "jt-central-" + port)}\"")
-                { UseShellExecute = false, CreateNoWindow = true })!;
-            BaseUrl = $"http://127.0.0.1:{port}";
-            for (var i = 0; i < 50; i++)
-            {
-                try { using var probe = new TcpClient("127.0.0.1", port); return; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
-            throw new InvalidOperationException("central stand-in did not start");
-        }
-
-        public string BaseUrl { get; }
-
-        public void Dispose()
-        {
-            try { _process.Kill(); } catch (InvalidOperationException) { }
-            _process.Dispose();
-        }
     }
 }

@@ -7,8 +7,7 @@ public class DeskJobsTests
 {
     private static string Root => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
 
-    private static Process Stub(string script, int port) => Process.Start(new ProcessStartInfo("python3",
-        $"\"{Path.Combine(Root, script)}\" --port {port}") { UseShellExecute = false, CreateNoWindow = true })!;
+    private static Process Stub(string script, int port) => CentralStandIn.StartScript(script, "--port " + port);
 
     private static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
         root.Controls.Cast<Control>().SelectMany(c => new[] { c as T }.Concat(c.HasChildren ? [Find(c, match)] : []))

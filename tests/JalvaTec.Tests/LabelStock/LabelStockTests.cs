@@ -314,6 +314,20 @@ public class StockTests
 public class PosScaleTests
 {
     [Fact]
+    public void TheExtensionsPageTurnsTheHandTerminalOnPinsItAndOpensItsPage()
+    {
+        using var t = new SystemTestDb();
+        string? opened = null;
+        using var page = new ExtensionsPage(t.Db, key => opened = key);
+        page.CreateControl();
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+        All(page).OfType<Button>().Single(b => b.Text == "켜기").PerformClick();
+        Assert.True(PosSettings.IsEnabled(t.Db));
+        Assert.Contains("pos_link", t.Db.GetSetting("toolbar.page_keys").Split(','));
+        Assert.Equal("pos_link", opened);
+    }
+
+    [Fact]
     public void PosProductsComeInAndAPurchaseLandsInTheHandTerminalInbox()
     {
         using var t = new SystemTestDb();

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.Http;
 using System.Text;
 
@@ -7,19 +6,12 @@ namespace JalvaTec.Tests;
 /// <summary>시험마다 띄우는 중앙 서버 대역(stubs/central/server.py)과, 그 서버를 보는 장부들.</summary>
 internal sealed class OrdersCentral : IDisposable
 {
-    private readonly Process _server;
+    private readonly string _dataDir = Path.Combine(Path.GetTempPath(), "bjb-central-" + Guid.NewGuid().ToString("N"));
+    private readonly CentralStandIn _central;
     private readonly List<SystemTestDb> _ledgers = [];
-    public string BaseUrl { get; }
+    public string BaseUrl => _central.Url;
 
-    public OrdersCentral()
-    {
-        var port = LicenseTests.FreePort();
-        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-        _server = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(root, "stubs/central/server.py")}\" --port {port}")
-        { UseShellExecute = false, CreateNoWindow = true })!;
-        LicenseTests.WaitForPort(port);
-        BaseUrl = "http://127.0.0.1:" + port;
-    }
+    public OrdersCentral() => _central = new CentralStandIn(_dataDir);
 
     /// <summary>서버를 보는 새 장부 — 상호·사업자번호를 적고 발행키를 받아 둔다.</summary>
     public AppDb Ledger(string name, string biz)
@@ -43,8 +35,8 @@ internal sealed class OrdersCentral : IDisposable
 
     public void Dispose()
     {
-        try { _server.Kill(); } catch (InvalidOperationException) { }
-        _server.Dispose();
+        _central.Dispose();
         foreach (var t in _ledgers) t.Dispose();
+        try { Directory.Delete(_dataDir, true); } catch (IOException) { }
     }
 }

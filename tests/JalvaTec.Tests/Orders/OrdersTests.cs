@@ -65,13 +65,7 @@ public class OrdersTests
     public void CustomerOrderLinkOrderReachesTheInboxAndIsHandedToSaleEntryOnce()
     {
         using var central = new OrdersCentral();
-        var db = central.Ledger("바로상회", "1112233333");
-        var store = Store(db, "한빛식당");
-        var onion = Product(db, "양파", "망", 12000m);
-        db.AddCoStores([store]);
-        db.ReplaceCoItems(store, [(onion, "채소")]);
-        StoreOrderLink.SetConsent(db, true);
-        var link = StoreOrderLink.UploadAsync(db, db.GetPartner(store)!).GetAwaiter().GetResult();
+        var (db, store, onion, link) = LinkedShop(central);
         Assert.False(link.Reused);
         var linkId = link.OrderId;
 
@@ -101,6 +95,19 @@ public class OrdersTests
         Assert.False(StoreOrderQr.ImportText(db, qr).Ok);
     }
 
+    /// <summary>한빛식당에 양파(채소)를 보이는 고객 주문 링크를 올린 장부.</summary>
+    private static (AppDb Db, long Store, long Onion, PoLinkResult Link) LinkedShop(OrdersCentral central)
+    {
+        var db = central.Ledger("바로상회", "1112233333");
+        var store = Store(db, "한빛식당");
+        var onion = Product(db, "양파", "망", 12000m);
+        db.AddCoStores([store]);
+        db.ReplaceCoItems(store, [(onion, "채소")]);
+        StoreOrderLink.SetConsent(db, true);
+        var link = StoreOrderLink.UploadAsync(db, db.GetPartner(store)!).GetAwaiter().GetResult();
+        return (db, store, onion, link);
+    }
+
     [Fact]
     public void OrderSeenMarksSurviveAndCanBeCleared()
     {
@@ -117,13 +124,7 @@ public class OrdersTests
     public void KakaoMessageWithAnOrderNumberFillsSaleEntryFromTheCustomerOrder()
     {
         using var central = new OrdersCentral();
-        var db = central.Ledger("바로상회", "1112233333");
-        var store = Store(db, "한빛식당");
-        var onion = Product(db, "양파", "망", 12000m);
-        db.AddCoStores([store]);
-        db.ReplaceCoItems(store, [(onion, "채소")]);
-        StoreOrderLink.SetConsent(db, true);
-        var link = StoreOrderLink.UploadAsync(db, db.GetPartner(store)!).GetAwaiter().GetResult();
+        var (db, store, onion, link) = LinkedShop(central);
         using var sent = JsonDocument.Parse(central.Post("/j/o/" + link.OrderId, $$"""{"pin":"{{link.Pin}}","delivery_date":"{{Today:yyyy-MM-dd}}","lines":[{"k":"{{onion}}","qty":4}]}"""));
         var orderNo = sent.RootElement.GetProperty("order_id").GetString()!;
         OrderInputPage.SuppressPromptsForTest = true;

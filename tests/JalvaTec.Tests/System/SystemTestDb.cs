@@ -36,13 +36,15 @@ internal sealed class CentralStandIn : IDisposable
         Directory.CreateDirectory(dataDir);
         if (customersJson != null) File.WriteAllText(Path.Combine(dataDir, "customers.json"), customersJson);
         var port = LicenseTests.FreePort();
-        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-        _server = Process.Start(new ProcessStartInfo("python3",
-            $"\"{Path.Combine(root, "stubs/central/server.py")}\" --port {port} --data \"{dataDir}\"")
-        { UseShellExecute = false, CreateNoWindow = true })!;
+        _server = StartScript("stubs/central/server.py", $"--port {port} --data \"{dataDir}\"");
         Url = "http://127.0.0.1:" + port;
         LicenseTests.WaitForPort(port);
     }
+
+    /// <summary>A stand-in script of this repository (path from its root) run by python3 with these arguments.</summary>
+    internal static Process StartScript(string script, string args) => Process.Start(new ProcessStartInfo("python3",
+        $"\"{Path.Combine(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..")), script)}\" {args}")
+    { UseShellExecute = false, CreateNoWindow = true })!;
 
     /// <summary>An unsigned call, as a phone or the management side makes it.</summary>
     public System.Text.Json.JsonElement Post(string path, object body)
