@@ -15,6 +15,9 @@ internal sealed partial class AppDb
 {
     private sealed partial class LotDetailFill
     {
+        public List<MeatMovement> movements = new();
+        public Dictionary<long, MeatDetail> details = new(), tradeDetails = new();
+
         /// <summary>출고 누계·고기 속성을 채운 로트. 출고 누계는 이동 장부에서 다시 계산한다.</summary>
         internal MeatLot FillLot(MeatLot l)
         {
@@ -298,7 +301,7 @@ internal sealed partial class AppDb
         {
             // Null inputs are evaluated as empty strings.
             var result = LanCompatibility.Evaluate(main ?? "", protocol ?? "", minimum ?? "");
-            if (result == LanCompatibility.Result.Ok)
+            if (result == LanCompatibility.Result.Compatible)
             {
                 // Only an Ok result marks the version as checked, so a failing version is
                 // evaluated again on the next observation.

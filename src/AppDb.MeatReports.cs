@@ -43,25 +43,23 @@ internal sealed partial class AppDb
         var list = new List<ReportLot>();
         using var r = cmd.ExecuteReader();
         while (r.Read())
-            list.Add(new ReportLot(r.GetInt64(0), r.GetString(1), r.GetString(2), r.GetString(3), ParseDay(r.GetString(4)),
+            list.Add(new ReportLot(r.GetInt64(0), r.GetString(1), r.GetString(2), r.GetString(3), FoodPD(r.GetString(4)),
                 Dec(r.GetValue(5)), Dec(r.GetValue(6)), r.GetString(7), r.GetInt64(8), r.GetString(9), r.GetString(10),
                 r.GetString(11), r.GetString(12), r.GetString(13)));
         return list;
     }
 
     /// <summary>취소되지 않은 '판매' 기록들(id, 로트, kg, 날짜, 메모).</summary>
-    private static List<MeatMovement> ReadLiveSales(SqliteConnection db) =>
-        ReadMeatMoves(db).Where(m => m.Kind == "판매").Except(CancelledMoves(db)).ToList();
-
-    private static List<MeatMovement> CancelledMoves(SqliteConnection db)
+    private static List<MeatMovement> ReadLiveSales(SqliteConnection db)
     {
-        var moves = ReadMeatMoves(db).ToDictionary(m => m.Id);
-        using var cmd = db.CreateCommand();
-        cmd.CommandText = "select original_id from meat_move_cancellations";
-        var list = new List<MeatMovement>();
-        using var r = cmd.ExecuteReader();
-        while (r.Read()) if (moves.TryGetValue(r.GetInt64(0), out var m)) list.Add(m);
-        return list;
+        var cancelled = new HashSet<long>();
+        using (var cmd = db.CreateCommand())
+        {
+            cmd.CommandText = "select original_id from meat_move_cancellations";
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) cancelled.Add(r.GetInt64(0));
+        }
+        return ReadMeatMoves(db).Where(m => m.Kind == "판매" && !cancelled.Contains(m.Id)).ToList();
     }
 
     /// <summary>판매 메모의 거래처 이름과 같은 이름의 거래처(사업자번호가 있는 것을 먼저).</summary>
@@ -75,9 +73,6 @@ internal sealed partial class AppDb
                 map.TryAdd(r.GetString(1).Trim(), (r.GetInt64(0), r.GetString(2), r.GetString(3), r.GetString(4), r.GetString(5)));
         return name => map.TryGetValue((name ?? "").Trim(), out var p) ? p : null;
     }
-
-    private static DateTime ParseDay(string value) =>
-        DateTime.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : DateTime.MinValue;
 
     // ───────────────────────────── 국내산 이력신고
 
@@ -128,7 +123,7 @@ internal sealed partial class AppDb
         foreach (var move in ReadLiveSales(db))
         {
             if (!lots.TryGetValue(move.LotId, out var lot) || !MeatExport.IsDomestic(lot.Origin)) continue;
-            var date = ParseDay(move.Date);
+            var date = FoodPD(move.Date);
             if (date < from.Date || date > to.Date) continue;
             var line = Line(Mtrace.Sale, move.Id, lot, date, move.Kg);
             line.PartnerName = move.Note.Trim();
@@ -202,7 +197,7 @@ internal sealed partial class AppDb
         foreach (var move in ReadLiveSales(db))
         {
             if (!lots.TryGetValue(move.LotId, out var lot)) continue;
-            var date = ParseDay(move.Date);
+            var date = FoodPD(move.Date);
             if (date < from.Date || date > to.Date) continue;
             var part = MeatExport.DetectPart(lot.Name);
             var p = partner(move.Note);

@@ -17,6 +17,8 @@ internal sealed class AppGrantsForm : FitDialogForm
     private readonly Label _status = new() { Dock = DockStyle.Bottom, Height = 24, ForeColor = UiTheme.TextSecondary, Padding = new Padding(8, 4, 8, 0) };
     private List<AppGrants.Grant> _grants = [];
     private List<Employee> _employees = [];
+    // 권한 목록 칸 순서대로의 기능(보이는 것만). 칸 번호로 기능을 찾는다.
+    private readonly AppGrants.Feature[] _shown;
 
     public AppGrantsForm(AppDb db, Action<string> openPage, long employeeId)
     {
@@ -36,7 +38,8 @@ internal sealed class AppGrantsForm : FitDialogForm
         var roles = AppGrants.Roles(db);
         foreach (var r in roles) _role.Items.Add(r.Rname);
         _role.SelectedIndexChanged += (_, _) => { if (_role.SelectedIndex >= 0 && _role.SelectedIndex < roles.Count) CheckPerms(roles[_role.SelectedIndex].Perms); };
-        foreach (var f in AppGrants.Features.Where(f => AppGrants.Visible(db, f.Key))) _perms.Items.Add(f.Name);
+        _shown = AppGrants.Features.Where(f => AppGrants.Visible(db, f.Key)).ToArray();
+        foreach (var f in _shown) _perms.Items.Add(f.Name);
         CheckPerms(AppGrants.DefaultStaffPerms(db));
 
         var add = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(10, 8, 10, 4) };
@@ -82,14 +85,12 @@ internal sealed class AppGrantsForm : FitDialogForm
 
     private void CheckPerms(IEnumerable<string> keys)
     {
-        var shown = AppGrants.Features.Where(f => AppGrants.Visible(_db, f.Key)).ToList();
-        for (int i = 0; i < shown.Count; i++) _perms.SetItemChecked(i, keys.Contains(shown[i].Key));
+        for (int i = 0; i < _shown.Length; i++) _perms.SetItemChecked(i, keys.Contains(_shown[i].Key));
     }
 
     private string[] CheckedPerms()
     {
-        var shown = AppGrants.Features.Where(f => AppGrants.Visible(_db, f.Key)).ToList();
-        return _perms.CheckedIndices.Cast<int>().Select(i => shown[i].Key).ToArray();
+        return _perms.CheckedIndices.Cast<int>().Select(i => _shown[i].Key).ToArray();
     }
 
     private void Reload(Dictionary<string, (int Devices, DateTime? LastUsed, string Kind)>? status)

@@ -120,8 +120,9 @@ internal sealed class CoLinksPage : UserControl, IPageActivated
                 : $"{p.Name} 주문 링크: {link.Link}   확인번호 {link.Pin}" + (link.LastOrderAt is { } at ? $"   · 마지막 주문 {at:MM-dd HH:mm}" : "");
             if (p == null) return;
             _view.SelectedIndex = Math.Max(0, Array.FindIndex(StoreOrderLink.Views, v => v.Value == StoreOrderLink.View(_db, p.Id)));
-            var products = _db.GetProductsByIds(_db.GetCoItems(p.Id).Select(i => i.ProductId));
-            _itemRows = _db.GetCoItems(p.Id).OrderBy(i => i.SortNo).Where(i => products.ContainsKey(i.ProductId)).ToList();
+            var coItems = _db.GetCoItems(p.Id);
+            var products = _db.GetProductsByIds(coItems.Select(i => i.ProductId));
+            _itemRows = coItems.OrderBy(i => i.SortNo).Where(i => products.ContainsKey(i.ProductId)).ToList();
             foreach (var i in _itemRows)
             {
                 var prod = products[i.ProductId];

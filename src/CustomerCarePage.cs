@@ -70,14 +70,15 @@ internal sealed class CustomerCarePage : UserControl, IPageActivated
     private void LoadNotes()
     {
         var names = _partners.ToDictionary(p => p.Id, p => p.Name);
-        _notes = _db.GetPartnerNotes(SelectedPartnerId).Where(n => !_openOnly.Checked || (n.FollowUp.Length > 0 && !n.Done)).ToList();
+        var all = _db.GetPartnerNotes(SelectedPartnerId);
+        _notes = all.Where(n => !_openOnly.Checked || (n.FollowUp.Length > 0 && !n.Done)).ToList();
         _grid.Rows.Clear();
         foreach (var n in _notes)
         {
             var i = _grid.Rows.Add(n.NoteDate, names.GetValueOrDefault(n.PartnerId, ""), n.Kind, n.Content, n.FollowUp, n.Done ? "✔" : "");
             if (n.FollowUp.Length > 0 && !n.Done) _grid.Rows[i].Cells["Follow"].Style.ForeColor = UiTheme.WarningDark;
         }
-        var open = _db.GetPartnerNotes(SelectedPartnerId).Count(n => n.FollowUp.Length > 0 && !n.Done);
+        var open = all.Count(n => n.FollowUp.Length > 0 && !n.Done);
         _summary.Text = $"기록 {_notes.Count}건 · 남은 할 일 {open}건";
     }
 

@@ -44,7 +44,6 @@ internal sealed class GroupBuyPage : UserControl, IPageActivated
         Controls.Add(split);
         Controls.Add(_status);
         Controls.Add(toolbar);
-        HandleCreated += async (_, _) => await ReloadAsync();
     }
 
     public void OnActivated() => _ = ReloadAsync();
@@ -62,11 +61,11 @@ internal sealed class GroupBuyPage : UserControl, IPageActivated
             return;
         }
         if (IsDisposed) return;
+        _campaigns = _campaigns.OrderBy(c => c.DeliveryDate).ToList();
         _mine.Rows.Clear();
-        foreach (var c in _campaigns.OrderBy(c => c.DeliveryDate))
+        foreach (var c in _campaigns)
             _mine.Rows.Add($"{c.DeliveryDate:M/d}({GroupBuy.Dow(c.DeliveryDate)})", $"{c.Icon} {c.Title}", GroupBuy.StateLabel(c.State), GroupBuy.DeadlineText(c.Deadline),
                 c.Stores + "곳", string.Join(", ", c.Totals.Where(t => t.Qty > 0).Select(t => $"{t.Name} {GroupBuy.Qty(t.Qty)}{t.Unit}")));
-        _campaigns = _campaigns.OrderBy(c => c.DeliveryDate).ToList();
         _invites.Rows.Clear();
         foreach (var i in _inviteRows)
             _invites.Rows.Add(i.Organizer, i.Title, i.DeliveryDate, GroupBuy.DeadlineText(i.Deadline), i.Verified ? "✔ 바로장부" : "");

@@ -22,12 +22,7 @@ internal sealed class HygieneEduBinderPage : UserControl, IPageActivated
         Padding = new Padding(6);
         _year.Value = DateTime.Today.Year;
 
-        _edu.Dock = DockStyle.Fill;
-        _edu.ReadOnly = true;
-        _edu.AllowUserToAddRows = false;
-        _edu.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        _edu.MultiSelect = false;
-        foreach (var h in new[] { "교육일", "시간", "대상", "강사", "내용" }) _edu.Columns.Add(h, h);
+        FishTracePage.Setup(_edu, "교육일", "시간", "대상", "강사", "내용");
         _edu.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Run(EditEdu); };
 
         var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true };

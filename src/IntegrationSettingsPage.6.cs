@@ -230,7 +230,6 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
                 ShowPage(page);
                 description.Focus();
             };
-            button.Visible = !_hiddenSections.Contains(page.Text);
             nav.Controls.Add(button);
             }
         }

@@ -467,9 +467,7 @@ internal sealed partial class LedgerPage : UserControl, IPageActivated
         // selecting a partner.
         _syncingPartnerList = true;
         _partnerList!.BeginUpdate();
-        // Mono only: a row selected while the list has no height leaves its top row past the last
-        // item, and Items.Clear() then throws redrawing the selection; put the top row back first.
-        typeof(ListBox).GetField("top_index", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.SetValue(_partnerList, 0);
+        UiHelpers.ResetTopRow(_partnerList);
         _partnerList.Items.Clear();
         _partnerList.Items.Add(AllPartnersRowText);
         var own = _kind == TransactionKind.Sale ? PartnerKind.Store : PartnerKind.Supplier;

@@ -56,9 +56,7 @@ internal sealed class OfficialLetterPage : UserControl, IPageActivated
         _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
         foreach (var (name, header, width) in new[] { ("Id", "", 0), ("No", "문서번호", 90), ("Date", "시행일자", 100), ("Kind", "종류", 140), ("Title", "제목", 280), ("To", "수신", 200), ("Status", "상태", 90) })
         {
-            var col = _grid.Columns[_grid.Columns.Add(name, header)];
-            // Mono throws when Width is below MinimumWidth (5) where .NET clamps, so clamp here.
-            col.Width = Math.Max(width, col.MinimumWidth);
+            var col = UiHelpers.AddTextColumn(_grid, name, header, width);
             col.Visible = name != "Id";
         }
         // RowIndex is -1 for the header row, so double-clicking a header does not open anything.

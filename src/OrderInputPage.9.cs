@@ -385,10 +385,7 @@ internal sealed partial class OrderInputPage : UserControl, IPageActivated
     private string DraftStateKey() => $"{_selectedStoreId}|{_date.Value:yyyy-MM-dd}|{_orderText.Text}";
     private void AddTextColumn(string name, string header, int width, bool readOnly = false)
     {
-        var column = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, ReadOnly = readOnly };
-        // Hidden data columns ask for width 1: the grid keeps its minimum width instead (Mono throws below it).
-        column.Width = Math.Max(width, column.MinimumWidth);
-        _parsed.Columns.Add(column);
+        UiHelpers.AddTextColumn(_parsed, name, header, width, readOnly);
     }
     internal static Button CreateIconButton(string glyph, string tip, bool symbolFont = true)
     {

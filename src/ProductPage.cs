@@ -19,6 +19,8 @@ internal sealed class ProductPage : UserControl
     private List<Product> _all = new();
     private List<Product> _shown = new();
     private Dictionary<long, ProductGroupBadgeInfo> _groups = new();
+    // 고정 칸 글(매입·판매) — 찾기 글자마다 다시 읽지 않도록 Reload까지 둔다.
+    private readonly Dictionary<long, string> _fixedTexts = new();
 
     public ProductPage(AppDb db)
     {
@@ -84,6 +86,7 @@ internal sealed class ProductPage : UserControl
     {
         _all = _db.GetProducts("");
         _groups = ProductGroupHierarchy.Analyze(_all);
+        _fixedTexts.Clear();
         var keep = _category.SelectedItem as string;
         _category.Items.Clear();
         _category.Items.Add("(모든 분류)");
@@ -107,7 +110,8 @@ internal sealed class ProductPage : UserControl
         _grid.Rows.Clear();
         foreach (var p in _shown)
         {
-            var fixedText = string.Join("·", new[] { ProductFixedCost.Load(_db, p.Id) > 0 ? "매입" : "", ProductFixedSale.Load(_db, p.Id) > 0 ? "판매" : "" }.Where(s => s.Length > 0));
+            if (!_fixedTexts.TryGetValue(p.Id, out var fixedText))
+                _fixedTexts[p.Id] = fixedText = string.Join("·", new[] { ProductFixedCost.Load(_db, p.Id) > 0 ? "매입" : "", ProductFixedSale.Load(_db, p.Id) > 0 ? "판매" : "" }.Where(s => s.Length > 0));
             int r = _grid.Rows.Add(p.Code, p.Name, p.Spec, p.Origin, p.Unit, p.Category, p.StandardName, p.DefaultPurchasePrice, p.DefaultSalePrice,
                 p.IsTaxable ? "과세" : "", fixedText);
             if (!p.IsActive) _grid.Rows[r].DefaultCellStyle.ForeColor = UiTheme.TextMuted;

@@ -120,10 +120,7 @@ internal sealed class QuotationPage : UserControl, IPageActivated
             ("Status", "상태", 70),
         })
         {
-            var column = new DataGridViewTextBoxColumn { Name = name, HeaderText = text };
-            // The hidden Id column asks for width 0: the grid keeps its minimum width instead (Mono throws below it).
-            column.Width = Math.Max(width, column.MinimumWidth);
-            _grid.Columns.Add(column);
+            UiHelpers.AddTextColumn(_grid, name, text, width);
         }
         _grid.Columns["Id"].Visible = false;
         _grid.Columns["Title"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
@@ -461,9 +458,7 @@ internal sealed class QuotationPage : UserControl, IPageActivated
         // SelectedIndexChanged handler.
         _syncingPartnerList = true;
         _partnerList.BeginUpdate();
-        // Mono only: a row selected while the list has no height leaves its top row past the last
-        // item, and Items.Clear() then throws redrawing the selection; put the top row back first.
-        typeof(ListBox).GetField("top_index", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.SetValue(_partnerList, 0);
+        UiHelpers.ResetTopRow(_partnerList);
         _partnerList.Items.Clear();
         _partnerList.Items.Add("◀ 전체 매출처");
         _partnerList.Items.AddRange(_partnerListItems.Select(p => (object)p.Name).ToArray());

@@ -77,7 +77,7 @@ internal static class RecommendDisplay
         if (parts.HasFlag(RecommendParts.Cost)) samples.Add("고정원가 000,000.5");
         var font = column.DefaultCellStyle.Font ?? column.DataGridView?.DefaultCellStyle.Font ?? UiHelpers.BaseFont;
         var measured = TextRenderer.MeasureText(string.Join(" · ", samples), font).Width;
-        var dpi = column.DataGridView is { } owner ? DashboardStyle.Dpi(owner) : 96;
+        var dpi = column.DataGridView?.DeviceDpi ?? 96;
         // 14 px of padding at 96 DPI, scaled with the grid. At 144 DPI this is 21.
         var cellPadding = (int)Math.Ceiling(14f * ((float)dpi / 96f));
         return measured + cellPadding;

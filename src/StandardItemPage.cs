@@ -34,8 +34,9 @@ internal sealed class StandardItemPage : UserControl
         _search.TextChanged += (_, _) => Fill();
         bar.Controls.AddRange(new Control[] { _search, rename, move, save });
         _groups.SelectedIndexChanged += (_, _) => ShowMembers();
-        // Mono: a ListBox whose handle comes before its size scrolls the chosen first row out of range (top index 1) and fails to paint; filling it again once sized mends it.
-        _groups.SizeChanged += (_, _) => { if (_groups.Items.Count > 0 && _groups.TopIndex >= _groups.Items.Count) BeginInvoke(new Action(Fill)); };
+        // Mono: a ListBox whose handle comes before its size scrolls the chosen first row out (top index 1): past the last row it fails to paint,
+        // and where every row fits the first stays hidden; the top row goes back as it is sized.
+        _groups.SizeChanged += (_, _) => { if (_groups.TopIndex > 0 && (_groups.TopIndex >= _groups.Items.Count || _groups.Items.Count * _groups.ItemHeight <= _groups.ClientSize.Height)) _groups.TopIndex = 0; };
         _grid.Dock = DockStyle.Fill;
         _grid.ReadOnly = false;
         _grid.AllowUserToAddRows = false;

@@ -587,6 +587,25 @@ internal static class UiHelpers
         return grid;
     }
 
+    /// <summary>
+    /// 글 칸 하나를 표에 넣는다. A width below the column's MinimumWidth (a hidden data column asks
+    /// for 0 or 1) gets the minimum width instead: Mono throws below it where .NET clamps.
+    /// </summary>
+    public static DataGridViewTextBoxColumn AddTextColumn(DataGridView grid, string name, string header, int width, bool readOnly = false)
+    {
+        var column = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, ReadOnly = readOnly };
+        column.Width = Math.Max(width, column.MinimumWidth);
+        grid.Columns.Add(column);
+        return column;
+    }
+
+    /// <summary>
+    /// Mono only: a row selected while the list has no height leaves its top row past the last
+    /// item, and Items.Clear() then throws redrawing the selection; call this first to put the top row back.
+    /// </summary>
+    public static void ResetTopRow(ListBox list) =>
+        typeof(ListBox).GetField("top_index", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.SetValue(list, 0);
+
     /// <summary>숫자 칸을 오른쪽 맞춤.</summary>
     public static void RightAlign(DataGridView grid, params string[] columns)
     {

@@ -39,13 +39,9 @@ def _installs():
     return STATE.setdefault("core", {"installs": {}, "published": {}})["installs"]
 
 
-def _install(req):
-    return signed_install(req)
-
-
 def signed(fn):
     def run(req):
-        iid = _install(req)
+        iid = signed_install(req)
         if iid is None:
             return 401, {"ok": False, "error": "bad_signature"}
         with LOCK:

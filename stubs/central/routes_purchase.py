@@ -24,11 +24,6 @@ def _installs():
     return STATE.setdefault("core", {"installs": {}, "published": {}})["installs"]
 
 
-def _install(req):
-    """The install id of a correctly signed request, else None."""
-    return signed_install(req)
-
-
 def _orders():
     return STATE.setdefault("po_orders", {})
 
@@ -43,7 +38,7 @@ def _link(req, order_id):
 
 def _signed(fn):
     def wrapped(req):
-        iid = _install(req)
+        iid = signed_install(req)
         if iid is None:
             return 401, {"ok": False, "detail": "bad_signature"}
         return fn(req, iid)
@@ -146,11 +141,9 @@ def _views():
     return STATE.setdefault("q_views", {})
 
 
-def _view_put(req):
+@_signed
+def _view_put(req, iid):
     """Keeps a sale slip under a view token: 16 hex of the rid, then 12 URL-safe characters."""
-    iid = _install(req)
-    if iid is None:
-        return 401, {"ok": False, "detail": "bad_signature"}
     body = req.json()
     rid = str(body.get("rid") or "")
     if len(rid) != 16 or any(c not in "0123456789abcdef" for c in rid):

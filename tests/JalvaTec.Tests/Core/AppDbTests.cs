@@ -1,23 +1,16 @@
 using System.Net.Http;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 
 namespace JalvaTec.Tests;
 
 /// <summary>The ledger database on a new file: settings, partners and products as the program saves and reads them.</summary>
 public sealed class AppDbTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "jt-core-" + Guid.NewGuid().ToString("N"));
+    private readonly SystemTestDb _t = new();
 
-    public AppDbTests() => Directory.CreateDirectory(_dir);
+    private string Ledger => Path.Combine(_t.Dir, "ledger.db");
 
-    private string Ledger => Path.Combine(_dir, "ledger.db");
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
+    public void Dispose() => _t.Dispose();
 
     [Fact]
     public void NewLedgerKeepsASettingAcrossOpens()
@@ -29,7 +22,7 @@ public sealed class AppDbTests : IDisposable
     [Fact]
     public void SecretSettingIsStoredEncryptedAndNeverListed()
     {
-        var db = new AppDb(Ledger);
+        var db = _t.Db;
         db.SaveSetting("telegram.bot_token", "123:abc");
         Assert.StartsWith("enc:", db.GetRawSetting("telegram.bot_token"));
         Assert.Equal("123:abc", db.GetSetting("telegram.bot_token"));
@@ -39,7 +32,7 @@ public sealed class AppDbTests : IDisposable
     [Fact]
     public void SavedPartnerIsFoundByKindNameAndBusinessNumber()
     {
-        var db = new AppDb(Ledger);
+        var db = _t.Db;
         var id = db.SavePartner(new Partner(0, PartnerKind.Supplier, " 가나 상회 ", "123-45-67890", "김대표", "02-1", "서울", "", true,
             Corners: "채소,과일\n채소"));
         var saved = db.GetPartner(id)!;
@@ -54,7 +47,7 @@ public sealed class AppDbTests : IDisposable
     public void SavedSupplierKeepsTheKindTheLedgerQueriesLookFor()
     {
         // Purchase-order lists copy only to rows whose stored kind is the text 'Supplier'.
-        var db = new AppDb(Ledger);
+        var db = _t.Db;
         var source = db.SavePartner(new Partner(0, PartnerKind.Supplier, "가락청과", "", "", "", "", "", true));
         var target = db.SavePartner(new Partner(0, PartnerKind.Supplier, "나라청과", "", "", "", "", "", true));
         var apple = db.SaveProduct(new Product(0, "", "사과", "", "", "박스", 0m, 0m, true));
@@ -65,7 +58,7 @@ public sealed class AppDbTests : IDisposable
     [Fact]
     public void InactivePartnerStaysListedButIsNotOfferedForNewEntries()
     {
-        var db = new AppDb(Ledger);
+        var db = _t.Db;
         var id = db.SavePartner(new Partner(0, PartnerKind.Store, "다라마트", "123-45-67890", "", "", "", "", true));
         db.SavePartner(db.GetPartner(id)! with { IsActive = false });
         Assert.Single(db.GetPartners(PartnerKind.Store));
@@ -76,7 +69,7 @@ public sealed class AppDbTests : IDisposable
     [Fact]
     public void ProductEditIsLoggedFieldByField()
     {
-        var db = new AppDb(Ledger);
+        var db = _t.Db;
         var id = db.SaveProduct(new Product(0, "P1", "사과", "국산", "5kg", "박스", 20000m, 25000m, true, IsTaxable: false));
         db.SaveProduct(db.GetProduct(id)! with { DefaultSalePrice = 26000m, Spec = "10kg" }, "품목 관리", "가격 조정");
         var logs = db.GetProductChangeLogs(id);
@@ -89,7 +82,7 @@ public sealed class AppDbTests : IDisposable
     [Fact]
     public void DeactivatedProductLeavesTheActiveList()
     {
-        var db = new AppDb(Ledger);
+        var db = _t.Db;
         var keep = db.SaveProduct(new Product(0, "", "배", "", "", "개", 0m, 0m, true));
         var drop = db.SaveProduct(new Product(0, "", "배추", "", "", "개", 0m, 0m, true));
         Assert.Equal(1, db.CleanupDeactivateProducts(new[] { drop }, "안 팖"));
@@ -101,7 +94,7 @@ public sealed class AppDbTests : IDisposable
     public void ImportedPriceHistoryGivesTheLastPriceByIdThenByNameOnRowsWithoutAnId()
     {
         // No slip holds these products: the price comes from the accumulated history alone.
-        var db = new AppDb(Ledger);
+        var db = _t.Db;
         var day = new DateTime(2026, 3, 2);
         db.AddPriceHistory("엑셀", new[]
         {
@@ -116,8 +109,8 @@ public sealed class AppDbTests : IDisposable
     [Fact]
     public void SaleStatementIsSharedAsALinkOnTheCentralServer()
     {
-        using var central = new CentralStandIn(Path.Combine(_dir, "central"));
-        var db = new AppDb(Ledger);
+        using var central = new CentralStandIn(Path.Combine(_t.Dir, "central"));
+        var db = _t.Db;
         db.SaveSetting("central.base_url", central.Url);
         db.SaveSetting("central.enabled", "1");
         db.SaveSetting(AgentAccess.EnabledKey, "1");

@@ -7,7 +7,8 @@ public class GridLayoutTests
     public void ReportColumnsFitTheirValues()
     {
         GridColumnStore.OverridePathForTest(Path.Combine(Path.GetTempPath(), $"grid_{Guid.NewGuid():N}.json"));
-        var db = new AppDb(Path.Combine(Path.GetTempPath(), $"grid_{Guid.NewGuid():N}.db"));
+        using var t = new SystemTestDb();
+        var db = t.Db;
         var store = db.SavePartner(new Partner(0, PartnerKind.Store, "한빛마트", "", "", "", "", "", true));
         db.SaveTransaction(new TransactionDraft(0, DateTime.Today, TransactionKind.Sale, store, "한빛마트", "",
             [new TransactionLine(0, "", "사과", "", "", "박스", 7_654, 41_000m, 313_814_000m, "")]));
@@ -15,7 +16,7 @@ public class GridLayoutTests
         var page = new PurchaseSalesSummaryPage(db) { Dock = DockStyle.Fill };
         form.Controls.Add(page);
         form.Show();
-        var grid = page.Controls.OfType<Control>().SelectMany(Descend).OfType<DataGridView>().Single();
+        var grid = PartnerEditForm.EnumerateChildren(page).OfType<DataGridView>().Single();
         for (var end = DateTime.Now.AddSeconds(5); DateTime.Now < end && GridColumnStore.ContentPendingForTest(grid);)
             Application.DoEvents();
         Application.DoEvents();
@@ -25,6 +26,4 @@ public class GridLayoutTests
                 Assert.True(cell.OwningColumn.Width >= TextRenderer.MeasureText(Convert.ToString(cell.Value), cell.InheritedStyle.Font).Width,
                     $"{cell.OwningColumn.Name} {cell.OwningColumn.Width}px: {cell.Value}");
     }
-
-    private static IEnumerable<Control> Descend(Control c) => new[] { c }.Concat(c.Controls.OfType<Control>().SelectMany(Descend));
 }

@@ -5,8 +5,8 @@ public class StartModeTests
     [Fact]
     public void ModeFollowsArgumentsThenPcModeSetting()
     {
-        var path = Path.Combine(Path.GetTempPath(), "jt-start-" + Guid.NewGuid().ToString("N") + ".db");
-        var db = new AppDb(path);
+        using var t = new SystemTestDb();
+        var db = t.Db;
         Assert.Equal(Program.StartMode.Main, Program.ChooseMode([], db));
         Assert.Equal(Program.StartMode.Label, Program.ChooseMode(["--label"], db));
         Assert.Equal(Program.StartMode.Receive, Program.ChooseMode(["--RECEIVE"], db));

@@ -1,18 +1,8 @@
-using System.Diagnostics;
-
 namespace JalvaTec.Tests;
 
 /// <summary>The jobs of the desk part, each through the program's own screens and services.</summary>
 public class DeskJobsTests
 {
-    private static string Root => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-
-    private static Process Stub(string script, int port) => CentralStandIn.StartScript(script, "--port " + port);
-
-    private static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
-        root.Controls.Cast<Control>().SelectMany(c => new[] { c as T }.Concat(c.HasChildren ? [Find(c, match)] : []))
-            .FirstOrDefault(c => c != null && match(c))!;
-
     [Fact]
     public void DashboardCountsTodaysEventAndOpensTheInboxFromItsCard()
     {
@@ -35,7 +25,7 @@ public class DeskJobsTests
     {
         using var t = new SystemTestDb();
         var port = LicenseTests.FreePort();
-        using var gemini = Stub("stubs/gemini/server.py", port);
+        using var gemini = CentralStandIn.StartScript("stubs/gemini/server.py", "--port " + port);
         try
         {
             LicenseTests.WaitForPort(port);
@@ -84,7 +74,7 @@ public class DeskJobsTests
         using var page = new HelpPage(opened.Add, t.Db);
         page.ShowTopic("order_input");
         Assert.Contains("주문 문자 붙여넣기", page.BodyForTest);
-        Find<Button>(page, b => b.Text == "이 화면 열기").PerformClick();
+        PartnerEditForm.EnumerateChildren(page).OfType<Button>().First(b => b.Text == "이 화면 열기").PerformClick();
         Assert.Equal(["order_input"], opened);
     }
 
@@ -161,7 +151,7 @@ public class DeskJobsTests
         try
         {
             Assert.Same(form, DeskCalendarForm.OpenOrFocus(t.Db, day.AddDays(1), null));
-            var list = Find<ListBox>(form, l => l.DrawMode == DrawMode.OwnerDrawFixed);
+            var list = PartnerEditForm.EnumerateChildren(form).OfType<ListBox>().First(l => l.DrawMode == DrawMode.OwnerDrawFixed);
             Assert.Empty(list.Items);
             DeskCalendarForm.OpenOrFocus(t.Db, day, null);
             Assert.Equal("09:00  주간 회의  ⏰", Assert.Single(list.Items.Cast<string>()));
@@ -179,7 +169,7 @@ public class DeskJobsTests
         var area = new Panel { Dock = DockStyle.Fill };
         var strip = new StatusStrip();
         form.Controls.AddRange([area, strip]);
-        using var pet = PetStage.Attach(form, strip, Path.Combine(Root, "src/Resources/Pets/otter"), area);
+        using var pet = PetStage.Attach(form, strip, Path.Combine(CentralStandIn.Root, "src/Resources/Pets/otter"), area);
         pet.AssumeActiveForTest = true;
         using var voice = new VoiceCommand(form, t.Db, pet, _ => true);
         pet.Voice = voice;

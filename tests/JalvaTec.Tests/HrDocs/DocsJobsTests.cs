@@ -7,7 +7,7 @@ public class DocsJobsTests
 {
     private static string Png(int w = 120, int h = 60)
     {
-        var path = Path.Combine(AppPaths.LocalDir, Guid.NewGuid().ToString("N") + ".png");
+        var path = Path.Combine(HrDb.DataDir(), Guid.NewGuid().ToString("N") + ".png");
         using var b = new Bitmap(w, h);
         using (var g = Graphics.FromImage(b)) { g.Clear(Color.White); g.DrawLine(new Pen(Color.Black, 6), 5, 5, w - 5, h - 5); g.DrawLine(new Pen(Color.Black, 6), 5, h - 5, w - 5, 5); }
         b.Save(path, System.Drawing.Imaging.ImageFormat.Png);

@@ -3,9 +3,16 @@ namespace JalvaTec.Tests;
 /// <summary>Fresh ledger per test, with the data folder (receipts, stamps, documents) in a temp folder.</summary>
 internal static class HrDb
 {
-    static HrDb() => Environment.SetEnvironmentVariable(AppPaths.DataDirEnv, Path.Combine(Path.GetTempPath(), "jt_hr_" + Guid.NewGuid().ToString("N")));
+    private static readonly string Dir = Path.Combine(Path.GetTempPath(), "jt_hr_" + Guid.NewGuid().ToString("N"));
 
-    public static AppDb New() => new(Path.Combine(AppPaths.LocalDir, Guid.NewGuid().ToString("N") + ".db"));
+    /// <summary>Points the data folder at this class's temp folder each time: another test's SystemTestDb clears it when it ends.</summary>
+    public static string DataDir()
+    {
+        Environment.SetEnvironmentVariable(AppPaths.DataDirEnv, Dir);
+        return AppPaths.LocalDir;
+    }
+
+    public static AppDb New() => new(Path.Combine(DataDir(), Guid.NewGuid().ToString("N") + ".db"));
 
     public static Employee Emp(AppDb db, string name, string hire, decimal pay, string type = "월급", bool active = true)
     {

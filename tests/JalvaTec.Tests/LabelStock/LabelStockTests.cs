@@ -320,8 +320,7 @@ public class PosScaleTests
         string? opened = null;
         using var page = new ExtensionsPage(t.Db, key => opened = key);
         page.CreateControl();
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
-        All(page).OfType<Button>().Single(b => b.Text == "켜기").PerformClick();
+        PartnerEditForm.EnumerateChildren(page).OfType<Button>().Single(b => b.Text == "켜기").PerformClick();
         Assert.True(PosSettings.IsEnabled(t.Db));
         Assert.Contains("pos_link", t.Db.GetSetting("toolbar.page_keys").Split(','));
         Assert.Equal("pos_link", opened);
@@ -332,12 +331,11 @@ public class PosScaleTests
     {
         using var t = new SystemTestDb();
         var pos = Path.Combine(t.Dir, "pos.db");
-        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
         using (var cn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + pos))
         {
             cn.Open();
             using var cmd = cn.CreateCommand();
-            cmd.CommandText = File.ReadAllText(Path.Combine(root, "stubs/possql/schema.sql"))
+            cmd.CommandText = File.ReadAllText(Path.Combine(CentralStandIn.Root, "stubs/possql/schema.sql"))
                 + "insert into goods values (11, '8801  ', '새우깡 90g', 1000, 1500, 7, 1, '2024-05-01 00:00:00', 0, '90g', 1, null, null);"
                 + "insert into supplier values (7, '농심유통 ', null);";
             cmd.ExecuteNonQuery();

@@ -1,14 +1,16 @@
 namespace JalvaTec.Tests;
 
 /// <summary>매출·매입 원장, 전표 입력, 결제, 명세서, 휴지통·마감·통계 화면 — 프로그램이 쓰는 길 그대로.</summary>
-public class LedgerTests
+public class LedgerTests : IDisposable
 {
-    private readonly AppDb _db = new(Path.Combine(Path.GetTempPath(), $"ledger_{Guid.NewGuid():N}.db"));
+    private readonly SystemTestDb _t = new();
+    private readonly AppDb _db;
     private readonly long _store, _store2, _supplier;
     private static readonly DateTime Day = DateTime.Today.AddDays(-10);
 
     public LedgerTests()
     {
+        _db = _t.Db;
         _store = _db.SavePartner(new Partner(0, PartnerKind.Store, "한빛마트", "", "", "", "", "", true));
         _store2 = _db.SavePartner(new Partner(0, PartnerKind.Store, "늘봄식당", "", "", "", "", "", true));
         _supplier = _db.SavePartner(new Partner(0, PartnerKind.Supplier, "가락청과", "", "", "", "", "", true));
@@ -17,6 +19,8 @@ public class LedgerTests
     private long Sale(long partner, DateTime date, decimal amount, string name = "사과") =>
         _db.SaveTransaction(new TransactionDraft(0, date, TransactionKind.Sale, partner, _db.GetPartner(partner)!.Name, "",
             [new TransactionLine(0, "", name, "", "", "박스", 1, amount, amount, "")]));
+
+    public void Dispose() => _t.Dispose();
 
     private long Pay(long partner, DateTime date, decimal amount, string kind = "수금") =>
         _db.SavePayment(new PaymentRecord(0, partner, kind, date, amount, "현금"));
@@ -216,7 +220,7 @@ public class LedgerTests
         Sale(_store, DateTime.Today, 10_000);
         Sale(_store2, DateTime.Today, 20_000);
         using var form = new BatchStatementForm(_db, TransactionKind.Sale);
-        var dir = Path.Combine(Path.GetTempPath(), $"batch_{Guid.NewGuid():N}");
+        var dir = Path.Combine(_t.Dir, "batch");
         Assert.Equal(2, form.SavePdfsTo(dir, form.CheckedPartners()));
         var files = Directory.GetFiles(dir, "*.pdf");
         Assert.Equal(2, files.Length);
@@ -227,7 +231,8 @@ public class LedgerTests
     public void EveryPageOpensFromTheMainWindowAndShowsNewPartners()
     {
         // 거래처 하나 없는 새 장부에서 시작한다(빈 목록에서 다시 그릴 때 깨지던 길).
-        var db = new AppDb(Path.Combine(Path.GetTempPath(), $"ledger_{Guid.NewGuid():N}.db"));
+        using var t = new SystemTestDb();
+        var db = t.Db;
         using var main = new MainForm(db: db);
         main.Show();
         foreach (var key in new[] { "partner_transaction_store", "partner_transaction_supplier", "supplier_mgmt",

@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Text;
-
 namespace JalvaTec.Tests;
 
 /// <summary>시험마다 띄우는 중앙 서버 대역(stubs/central/server.py)과, 그 서버를 보는 장부들.</summary>
@@ -26,12 +23,7 @@ internal sealed class OrdersCentral : IDisposable
     }
 
     /// <summary>폰·손님·시험 칸처럼 서명 없이 부르는 길.</summary>
-    public string Post(string path, string json)
-    {
-        using var http = new HttpClient();
-        using var res = http.PostAsync(BaseUrl + path, new StringContent(json, Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
-        return res.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-    }
+    public string Post(string path, string json) => _central.Post(path, json);
 
     public void Dispose()
     {

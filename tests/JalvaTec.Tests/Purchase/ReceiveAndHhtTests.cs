@@ -50,15 +50,6 @@ public class ReceiveAndHhtTests : IDisposable
 
     private static StringContent Json(object value) => new(JsonSerializer.Serialize(value), Encoding.UTF8, "application/json");
 
-    private static int FreePort()
-    {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task PairedTerminalSendsABatchIntoThePurchaseList()
     {
@@ -67,7 +58,7 @@ public class ReceiveAndHhtTests : IDisposable
         long onion = db.SaveProduct(new Product(0, "", "양파", "국산", "15kg", "망", 0m, 0m, true));
         db.SaveProductBarcode("8801234567893", onion, 1m, "낱개", "시험");
         db.SaveSetting(HhtBatches.PurchaseInboxKey, "1");
-        db.SaveSetting("api.port", FreePort().ToString());
+        db.SaveSetting("api.port", LicenseTests.FreePort().ToString());
         Assert.True(WebShareService.TryStart(db).ok);
         using var http = new HttpClient { BaseAddress = new Uri($"http://localhost:{WebShareService.Port}/api/hht/") };
 

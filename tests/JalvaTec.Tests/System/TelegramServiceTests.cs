@@ -16,16 +16,9 @@ public class TelegramServiceTests
         using var t = new SystemTestDb();
         const string token = "123456789:AAEtesttokentesttoken";
         var port = LicenseTests.FreePort();
-        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-        var start = Process.Start(new ProcessStartInfo("bash", $"\"{Path.Combine(root, "stubs/telegram/run.sh")}\" \"{t.Dir}/tg\" {port} {token}")
-        { UseShellExecute = false, RedirectStandardOutput = true })!;
-        var lines = start.StandardOutput.ReadToEnd().Trim().Split('\n');
-        start.WaitForExit();
+        var lines = CentralStandIn.RunScript("stubs/telegram/run.sh", $"\"{t.Dir}/tg\" {port} {token}");
         // run.sh이 알려 준 대로: 대역의 CA를 Mono 신뢰 목록에 두고, https를 대역(프록시)으로 돌린다.
-        var trustDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config/.mono/new-certs/Trust");
-        Directory.CreateDirectory(trustDir);
-        var trusted = Path.Combine(trustDir, lines[2].Split('/').Last());
-        File.Copy(Path.Combine(t.Dir, "tg", "ca.pem"), trusted, true);
+        var trusted = CentralStandIn.Trust(Path.Combine(t.Dir, "tg", "ca.pem"));
         Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:" + port);
         Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1,localhost");
         try

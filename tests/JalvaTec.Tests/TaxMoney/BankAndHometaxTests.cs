@@ -98,8 +98,7 @@ public class BankAndHometaxTests
         using (var preview = new HometaxImportPreviewDialog("매입 세금계산서", batch)) // 가져오기 전에 프로그램이 보여 주는 확인 창
         {
             Assert.Equal("반영 (새로 1 · 연결 0)", preview.RunTextForTest);
-            static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
-            var grid = All(preview).OfType<DataGridView>().Single(g => g.Columns.Contains("Pick"));
+            var grid = PartnerEditForm.EnumerateChildren(preview).OfType<DataGridView>().Single(g => g.Columns.Contains("Pick"));
             Assert.Equal(("매입", "청과도매"), (grid.Rows[0].Cells["Direction"].Value, grid.Rows[0].Cells["Partner"].Value));
         }
         HometaxImport.Apply(t.Db, batch, batch.PartnerChanges);

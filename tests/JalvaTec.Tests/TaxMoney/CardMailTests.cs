@@ -27,12 +27,8 @@ public class CardMailTests
         File.WriteAllText(Path.Combine(maildir, "new", "1.host"), Mail("[KG이니시스] 결제 승인 안내", Receipt(11000m, "12345678")));
         File.WriteAllText(Path.Combine(maildir, "new", "2.host"), Mail("회원 혜택 소식", "이번 달 혜택"));
         var port = LicenseTests.FreePort();
-        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-        var start = Process.Start(new ProcessStartInfo("bash", $"\"{Path.Combine(root, "stubs/imap/run.sh")}\" \"{dir}\" {port} tester s3cret")
-        { UseShellExecute = false, RedirectStandardOutput = true })!;
-        var pid = int.Parse(start.StandardOutput.ReadToEnd().Trim());
-        start.WaitForExit();
-        var trusted = Trust(Path.Combine(dir, "cert.pem"));
+        var pid = int.Parse(CentralStandIn.RunScript("stubs/imap/run.sh", $"\"{dir}\" {port} tester s3cret")[0]);
+        var trusted = CentralStandIn.Trust(Path.Combine(dir, "cert.pem"));
         try
         {
             var line = t.Db.SaveMoneyRecord(new MoneyRecord(0, "카드지출", Today, "소모품", "문구나라", 11000, "신한카드 *5678", ""));
@@ -72,17 +68,5 @@ public class CardMailTests
         Assert.False(CardMailMatcher.Fits(pay, same with { Memo = "승인 99999999" }));
         Assert.False(CardMailMatcher.Fits(pay, same with { Date = Today.AddDays(3) }));
         Assert.True(CardMailMatcher.IsCancelled(pay, CardMailMatcher.CancelledKeys([pay, cancel])));
-    }
-
-    /// <summary>대역 메일함의 자체 서명 인증서를 이 사용자의 Mono 신뢰 목록(new-certs/Trust, 이름은 주체 해시)에 시험 동안만 둔다.</summary>
-    private static string Trust(string pem)
-    {
-        var hash = Process.Start(new ProcessStartInfo("openssl", $"x509 -subject_hash -noout -in \"{pem}\"") { UseShellExecute = false, RedirectStandardOutput = true })!
-            .StandardOutput.ReadToEnd().Trim();
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config/.mono/new-certs/Trust");
-        Directory.CreateDirectory(dir);
-        var path = Path.Combine(dir, hash + ".0");
-        File.Copy(pem, path, true);
-        return path;
     }
 }
