@@ -15,11 +15,15 @@ other /…/pc/ routes (X-Install-Id, X-Timestamp, X-Signature over timestamp + "
   not registered.
 - /j/pc/* — customer order links (StoreOrderLink). The customer's side is /j/o/<link_id>: GET ?pin=
   shows the order sheet, POST {pin, delivery_date, lines: [{k, qty, hot_price?}], memo, kind?,
-  revises?} places an order that /j/pc/orders hands to the PC until acknowledged.
+  revises?} places an order that /j/pc/orders hands to the PC until acknowledged; its hidden items,
+  sheet groups, requests for statements and the statements the PC put in are under /j/o/<link_id>/
+  (see _j_customer). The shop's phone makes a link with POST /j/m/link (a PC adopts it by its label).
 - /d/pc/* — delivery staff phones (DeliveryLink). The phone's side is POST /d/m/done {pin, pid,
-  store_label, day, items, memo, sign?: {png, name}} (a delivery record) and POST /d/m/fix.
+  store_label, day, items, memo, sign?: {png, name}} (a delivery record), /d/m/fix, /d/m/visit,
+  /d/m/deal and /d/m/baldoc (see _d_phone).
 - /g/pc/* — group buys between shops (GroupBuy): a campaign is kept with its items, invitees and
-  quantities; an invitee that is another PC (by business number) sees it in /g/pc/invites.
+  quantities; an invitee that is another PC (by business number) sees it in /g/pc/invites; asked
+  with mode "auto", a store that is no member is answered "not_member" and not invited.
 - /a/pc/grant, /a/pc/revoke, /a/pc/grants — app permission links (AppGrants).
 - /q/pc/sync — door signs (DoorQrLink): the PC sends its shop, items and layout and gets its door link,
   phone keys, the kept layout, and what the phones made: statements (after a cursor), customers' orders
@@ -252,7 +256,8 @@ def _biz_set(req):
 
 def _j(iid):
     return STATE.setdefault("j", {}).setdefault(iid, {"links": {}, "orders": [], "catalog": [], "hot": {},
-                                                      "closed": {}, "settings": {}})
+                                                      "closed": {}, "settings": {}, "docs": {}, "hidden": {},
+                                                      "requests": [], "doc_requests": [], "seq": 0, "consent": None})
 
 
 def _j_link_by_id(link_id):
@@ -305,7 +310,41 @@ def _j_invite(iid, body, req):
 
 
 def _j_links(iid, body, req):
-    return 200, {"links": [{"link_id": l["link_id"], "ref": l["ref"], "label": l["label"]} for l in _j(iid)["links"].values()]}
+    """Links made on the shop's phone that no PC has taken yet, and the consent given there."""
+    j = _j(iid)
+    return 200, {"links": [{"link_id": l["link_id"], "ref": "", "label": l["label"]} for l in j["links"].values() if not l["ref"]],
+                 "phone_consent": j["consent"]}
+
+
+def _j_adopt(iid, body, req):
+    j = _j(iid)
+    key = next((k for k, l in j["links"].items() if l["link_id"] == body.get("link_id")), None)
+    if key is None or j["links"][key]["ref"]:
+        return 409, {"ok": False, "error": "adopted", "message": "이미 다른 PC가 가져간 링크입니다."}
+    link = j["links"].pop(key)
+    link["ref"] = str(body.get("ref") or "")
+    j["links"][link["ref"]] = link
+    return 200, {"ok": True}
+
+
+def _j_phone_link(req):
+    """The shop's phone (paired through /m/ph/join) makes a link for a customer: POST /j/m/link
+    {token, label, consent?: version}; the PC takes it over by the label (/j/pc/links, /j/pc/adopt)."""
+    body = req.json()
+    with LOCK:
+        iid, phone = next(((i, p) for i, m in STATE.get("m", {}).items() for p in m.get("phones") or []
+                           if body.get("token") and p.get("token") == body.get("token")), (None, None))
+        label = str(body.get("label") or "").strip()
+        if iid is None or not label:
+            return 403 if iid is None else 400, {"ok": False, "error": "bad_token" if iid is None else "no_label"}
+        j = _j(iid)
+        if body.get("consent"):
+            j["consent"] = {"ver": str(body["consent"]), "by": phone.get("device") or ""}
+        link = {"link_id": "L" + secrets.token_hex(5), "ref": "", "pin": _pin(), "label": label, "note": "", "items": [],
+                "view": "", "layout": None}
+        link["link"] = _base(req) + "/j/o/" + link["link_id"]
+        j["links"]["phone|" + link["link_id"]] = link
+        return 200, {"link_id": link["link_id"], "link": link["link"], "pin": link["pin"]}
 
 
 def _j_ok(iid, body, req):
@@ -373,15 +412,40 @@ def _j_close_status(iid, body, req):
 
 
 def _j_guest_hidden(iid, body, req):
-    return 200, {"hidden": {}}
+    return 200, {"refs": {ref: list(items.values()) for ref, items in _j(iid)["hidden"].items() if items}}
 
 
-def _j_requests(iid, body, req):
-    return 200, {"requests": []}
+def _j_requests(field):
+    """The customers' requests (sheet groups, statements again): listed until the PC says they are done."""
+    def run(iid, body, req):
+        j = _j(iid)
+        if "done" in body:
+            done = set(body.get("done") or [])
+            j[field] = [r for r in j[field] if r["id"] not in done]
+            return 200, {"ok": True}
+        return 200, {"requests": [r for r in j[field] if body.get("cat") or r.get("k") != "#cat"]}
+    return run
+
+
+def _j_docs(iid, body, req):
+    """The PC's statements for each link's customer (a deleted one goes)."""
+    j = _j(iid)
+    for doc in body.get("docs") or []:
+        if _j_find(iid, doc.get("link_id")) is None:
+            continue
+        mine = j["docs"].setdefault(doc["link_id"], {})
+        if doc.get("deleted"):
+            mine.pop(str(doc.get("doc_id")), None)
+        else:
+            mine[str(doc.get("doc_id"))] = {k: v for k, v in doc.items() if k != "resend"}
+    return 200, {"ok": True}
 
 
 def _j_customer(req):
-    link_id = req.path[len("/j/o/"):].split("/")[0]
+    """The customer's side: GET ?pin= the sheet, POST an order; under /j/o/<id>/: GET docs?pin= the
+    statements, POST hide {pin, k, hide} an item on the sheet, group {pin, k, group} (k "#cat": the cat
+    cells, group "1"/"") and doc-request {pin, from, to} statements again."""
+    link_id, _, action = req.path[len("/j/o/"):].partition("/")
     with LOCK:
         iid, link = _j_link_by_id(link_id)
         body = req.json() if req.method == "POST" else {}
@@ -390,16 +454,36 @@ def _j_customer(req):
             return 404, {"ok": False, "error": "no_link"}
         if pin != link["pin"]:
             return 403, {"ok": False, "error": "bad_pin", "message": "확인번호가 맞지 않습니다."}
+        j = _j(iid)
+        hidden = j["hidden"].setdefault(link["ref"], {})
         if req.method == "GET":
+            if action == "docs":
+                return 200, {"docs": sorted(j["docs"].get(link_id, {}).values(), key=lambda d: (d.get("date") or "", d["doc_id"]))}
             return 200, {"label": link["label"], "items": [i for i in link["items"] if not i.get("hidden")],
-                         "hot": _j(iid)["hot"].get("items") or []}
+                         "guest_hidden": list(hidden), "hot": j["hot"].get("items") or []}
+        if action:
+            item = next((i for i in link["items"] if str(i.get("k")) == str(body.get("k"))), None)
+            if action == "hide" and item is not None:
+                if body.get("hide", True):
+                    hidden[item["k"]] = {"k": item["k"], "name": item.get("name") or ""}
+                else:
+                    hidden.pop(item["k"], None)
+            elif action == "group" and (item is not None or body.get("k") == "#cat"):
+                j["seq"] += 1
+                j["requests"].append({"id": j["seq"], "ref": link["ref"], "k": str(body.get("k")), "group": str(body.get("group") or "")})
+            elif action == "doc-request" and body.get("from") and body.get("to"):
+                j["seq"] += 1
+                j["doc_requests"].append({"id": j["seq"], "link_id": link_id, "from": body["from"], "to": body["to"]})
+            else:
+                return 400, {"ok": False, "error": "bad_request"}
+            return 200, {"ok": True}
         day = body.get("delivery_date") or time.strftime("%Y-%m-%d")
-        if _j(iid)["closed"].get(day):
+        if j["closed"].get(day):
             return 409, {"ok": False, "error": "closed", "message": "그 날 주문은 마감되었습니다."}
         order = {"order_id": "C" + secrets.token_hex(6), "ref": link["ref"], "rev": 1, "label": link["label"],
                  "delivery_date": day, "kind": body.get("kind") or "", "revises": body.get("revises") or "",
                  "lines": body.get("lines") or [], "memo": body.get("memo") or ""}
-        _j(iid)["orders"].append(order)
+        j["orders"].append(order)
         return 200, {"ok": True, "order_id": order["order_id"]}
 
 
@@ -407,7 +491,8 @@ def _j_customer(req):
 
 def _d(iid):
     return STATE.setdefault("d", {}).setdefault(iid, {"staff": {}, "records": [], "seq": 0, "board": None,
-                                                      "fixes": [], "signs": {}, "photos": {}, "receipts": {}})
+                                                      "fixes": [], "signs": {}, "photos": {}, "receipts": {},
+                                                      "visits": [], "deals": [], "baldocs": []})
 
 
 def _d_staff(iid, body, req):
@@ -435,9 +520,12 @@ def _d_pull(iid, body, req):
     return 200, {"deliveries": recs, "cursor": recs[-1]["seq"] if recs else after}
 
 
-def _d_empty(field):
+def _d_after(field, answer, most):
+    """What the phones made since the PC's cursor (discount promises, balance confirmations)."""
     def run(iid, body, req):
-        return 200, {field: [], "cursor": int(body.get("after") or 0)}
+        after = int(body.get("after") or 0)
+        got = [x for x in _d(iid)[field] if x["seq"] > after][:most]
+        return 200, {answer: got, "cursor": got[-1]["seq"] if got else after}
     return run
 
 
@@ -477,12 +565,40 @@ def _d_store_link(iid, body, req):
     return 200, {"link": _base(req) + "/d/s/" + str(body.get("pid") or "")}
 
 
+def _d_visits(iid, body, req):
+    return 200, {"visits": [{k: v for k, v in x.items() if k != "state"} for x in _d(iid)["visits"] if x["state"] == "open"]}
+
+
 def _d_visit_confirm(iid, body, req):
-    return 404, {"ok": False, "error": "no_visit", "message": "방문 예정을 찾지 못했습니다."}
+    """A visit confirmed on the PC becomes a planned delivery record (id "visit-…") on its day."""
+    d = _d(iid)
+    v = next((x for x in d["visits"] if x["id"] == body.get("id") and x["state"] != "discarded"), None)
+    if v is None:
+        return 404, {"ok": False, "error": "no_visit", "message": "방문 예정을 찾지 못했습니다."}
+    did = "visit-" + v["id"]
+    if v["state"] == "open":
+        v["state"] = "confirmed"
+        d["seq"] += 1
+        d["records"].append({"id": did, "sid": v["sid"], "staff_name": v["staff"], "day": body.get("day") or v["plan_day"],
+                             "pid": v["pid"], "store_label": v["store"], "items": v["items"], "memo": v["memo"], "photo": False,
+                             "done_at": time.time(), "rev": 1, "cancelled": False, "planned": True, "seq": d["seq"]})
+    return 200, {"did": did}
+
+
+def _d_visit_discard(iid, body, req):
+    for v in _d(iid)["visits"]:
+        if v["id"] == body.get("id") and v["state"] == "open":
+            v["state"] = "discarded"
+    return 200, {"ok": True}
 
 
 def _d_phone(req):
-    """The staff phone's side: POST /d/m/done (a delivery) or /d/m/fix (a change asked after it)."""
+    """The staff phone's side, known by its pin: POST /d/m/done (a delivery; with the id of a kept one,
+    its next version), /d/m/fix (a change asked after it), /d/m/visit {pin, pid, store_label, plan_day,
+    items: [{k, name, qty (< 0 a return), why?, exp?}], memo} (what a store orders and returns, written
+    the day before), /d/m/deal {pin, id?, name, from, to, how: pct|amt|price, value, off?, pids?, ks?,
+    memo?} (a discount promise, from a boss's phone only) and /d/m/baldoc {pin, pid, store, asof, bal,
+    role, name, doc: PNG in base64} (a balance confirmation signed at the store)."""
     body = req.json()
     with LOCK:
         for iid, d in STATE.setdefault("d", {}).items():
@@ -490,6 +606,31 @@ def _d_phone(req):
             if sid is None:
                 continue
             now = time.time()
+            staff = d["staff"][sid]["name"]
+            if req.path == "/d/m/visit":
+                if not str(body.get("plan_day") or "") or not body.get("items"):
+                    return 400, {"ok": False, "error": "bad_request"}
+                v = {"id": secrets.token_hex(6), "sid": sid, "staff": staff, "pid": str(body.get("pid") or ""),
+                     "store": body.get("store_label") or "", "plan_day": body["plan_day"], "items": body["items"],
+                     "memo": body.get("memo") or "", "at": now, "state": "open"}
+                d["visits"].append(v)
+                return 200, {"ok": True, "id": v["id"]}
+            if req.path == "/d/m/deal":
+                if not any(s.get("sid") == sid and s.get("boss") for s in (d["board"] or {}).get("staff") or []):
+                    return 403, {"ok": False, "error": "not_boss", "message": "관리자 폰에서만 할인 약속을 적을 수 있습니다."}
+                d["seq"] += 1
+                deal = {k: body.get(k) for k in ("name", "from", "to", "how", "value", "off", "pids", "ks", "memo")}
+                deal.update(id=body.get("id") or "dl-" + secrets.token_hex(5), by=staff, seq=d["seq"])
+                d["deals"] = [x for x in d["deals"] if x["id"] != deal["id"]] + [deal]
+                return 200, {"ok": True, "id": deal["id"]}
+            if req.path == "/d/m/baldoc":
+                if not body.get("doc"):
+                    return 400, {"ok": False, "error": "no_doc"}
+                d["seq"] += 1
+                doc = {k: body.get(k) for k in ("pid", "store", "asof", "bal", "role", "name", "doc")}
+                doc.update(id="b" + secrets.token_hex(6), staff=staff, at=now, seq=d["seq"])
+                d["baldocs"].append(doc)
+                return 200, {"ok": True, "id": doc["id"]}
             if req.path == "/d/m/fix":
                 rec = next((r for r in d["records"] if r["id"] == body.get("did")), None)
                 if rec is None:
@@ -501,9 +642,12 @@ def _d_phone(req):
                 return 200, {"ok": True}
             d["seq"] += 1
             rid = body.get("id") or "d" + secrets.token_hex(6)
-            rec = {"id": rid, "sid": sid, "staff_name": d["staff"][sid]["name"], "day": body.get("day") or time.strftime("%Y-%m-%d"),
+            old = next((r for r in d["records"] if r["id"] == rid), None)
+            if old is not None:
+                d["records"].remove(old)
+            rec = {"id": rid, "sid": sid, "staff_name": staff, "day": body.get("day") or time.strftime("%Y-%m-%d"),
                    "pid": str(body.get("pid") or ""), "store_label": body.get("store_label") or "", "items": body.get("items") or [],
-                   "memo": body.get("memo") or "", "photo": bool(body.get("jpeg")), "done_at": now, "rev": 1,
+                   "memo": body.get("memo") or "", "photo": bool(body.get("jpeg")), "done_at": now, "rev": old["rev"] + 1 if old else 1,
                    "cancelled": bool(body.get("cancelled")), "seq": d["seq"]}
             if body.get("sign"):
                 rec["sign_at"] = now
@@ -561,6 +705,9 @@ def _g_invite(iid, body, req):
         return 404, {"ok": False, "error": "no_campaign"}
     biz = _digits(body.get("biz"))
     member = body.get("mode") != "guest" and any(p["biz"] == biz for p in _x()["pcs"].values()) and len(biz) == 10
+    if not member and body.get("mode") != "guest":
+        # A store that is no member is only answered; the program asks again with mode "guest".
+        return 200, {"result": "not_member", "invitee_id": "", "link": "", "pin": ""}
     inv = {"id": "i" + secrets.token_hex(4), "kind": "member" if member else "guest", "label": body.get("label") or "",
            "member_biz": biz if member else "", "revoked": False, "locked": False, "hard_locked": False,
            "prices": {str(p.get("item_no")): p.get("price") for p in body.get("prices") or []}, "qty": {}, "actor": "",
@@ -895,7 +1042,7 @@ ROUTES = {
     ("POST", "/j/pc/disable"): signed(_j_disable),
     ("POST", "/j/pc/invite"): signed(_j_invite),
     ("POST", "/j/pc/links"): signed(_j_links),
-    ("POST", "/j/pc/adopt"): signed(_j_ok),
+    ("POST", "/j/pc/adopt"): signed(_j_adopt),
     ("POST", "/j/pc/catalog"): signed(_j_catalog),
     ("POST", "/j/pc/settings"): signed(_j_settings),
     ("POST", "/j/pc/orders"): signed(_j_orders),
@@ -907,27 +1054,31 @@ ROUTES = {
     ("POST", "/j/pc/close"): signed(_j_close),
     ("POST", "/j/pc/close-status"): signed(_j_close_status),
     ("POST", "/j/pc/guest-hidden"): signed(_j_guest_hidden),
-    ("POST", "/j/pc/group-requests"): signed(_j_requests),
-    ("POST", "/j/pc/doc-requests"): signed(_j_requests),
-    ("POST", "/j/pc/docs"): signed(_j_ok),
+    ("POST", "/j/pc/group-requests"): signed(_j_requests("requests")),
+    ("POST", "/j/pc/doc-requests"): signed(_j_requests("doc_requests")),
+    ("POST", "/j/pc/docs"): signed(_j_docs),
+    ("POST", "/j/m/link"): _j_phone_link,
     ("POST", "/d/pc/staff"): signed(_d_staff),
     ("POST", "/d/pc/staff-off"): signed(_d_staff_off),
     ("POST", "/d/pc/board"): signed(_d_keep("board")),
     ("POST", "/d/pc/ledgers"): signed(_d_keep("ledgers")),
     ("POST", "/d/pc/pull"): signed(_d_pull),
-    ("POST", "/d/pc/deals"): signed(_d_empty("deals")),
-    ("POST", "/d/pc/baldocs"): signed(_d_empty("docs")),
+    ("POST", "/d/pc/deals"): signed(_d_after("deals", "deals", 300)),
+    ("POST", "/d/pc/baldocs"): signed(_d_after("baldocs", "docs", 20)),
     ("POST", "/d/pc/fixes"): signed(_d_fixes),
     ("POST", "/d/pc/fix-decide"): signed(_d_fix_decide),
     ("POST", "/d/pc/sign"): signed(_d_sign),
     ("POST", "/d/pc/photo"): signed(_d_photo),
     ("POST", "/d/pc/receipt"): signed(_d_receipt),
     ("POST", "/d/pc/store-link"): signed(_d_store_link),
-    ("POST", "/d/pc/visits"): signed(lambda iid, body, req: (200, {"visits": []})),
+    ("POST", "/d/pc/visits"): signed(_d_visits),
     ("POST", "/d/pc/visit-confirm"): signed(_d_visit_confirm),
-    ("POST", "/d/pc/visit-discard"): signed(_j_ok),
+    ("POST", "/d/pc/visit-discard"): signed(_d_visit_discard),
     ("POST", "/d/m/done"): _d_phone,
     ("POST", "/d/m/fix"): _d_phone,
+    ("POST", "/d/m/visit"): _d_phone,
+    ("POST", "/d/m/deal"): _d_phone,
+    ("POST", "/d/m/baldoc"): _d_phone,
     ("POST", "/g/pc/create"): signed(_g_create),
     ("POST", "/g/pc/update"): signed(_g_update),
     ("POST", "/g/pc/invite"): signed(_g_invite),
