@@ -3,12 +3,13 @@ public share of statements and tables (CentralPublisher in src/CentralPublisher.
 the AI consent (AiConsent, /ai/consent).
 
 Not the vendor's server: a small local replacement. /p/pc/register gives an install id and a secret
-(kept in memory with the serial it was bound to); /p/pc/publish and /p/pc/pdf check the request's
+(kept with the serial it was bound to); /p/pc/publish and /p/pc/pdf check the request's
 HMAC signature (X-Install-Id, X-Timestamp, X-Signature over timestamp + "\\n" + body) and keep the
 table and its PDF; GET /s/<token> shows the kept table as a page and /s/<token>.pdf its PDF.
 The public address is this server's own address (not reachable from outside), so the program treats
 it as a link that only works on this machine.
 """
+import base64
 import datetime
 import html
 import secrets
@@ -73,7 +74,7 @@ def _pdf(req):
     if not req.body.startswith(b"%PDF"):
         return 400, {"ok": False, "error": "not_pdf"}
     with LOCK:
-        item["pdf"] = req.body
+        item["pdf"] = base64.b64encode(req.body).decode("ascii")
     return 200, {"ok": True}
 
 
@@ -85,7 +86,7 @@ def _show(req):
     if item is None:
         return 404, {"ok": False, "error": "not_found"}
     if want_pdf:
-        return (200, item["pdf"], "application/pdf") if item["pdf"] else (404, {"ok": False, "error": "no_pdf"})
+        return (200, base64.b64decode(item["pdf"]), "application/pdf") if item["pdf"] else (404, {"ok": False, "error": "no_pdf"})
     t = item["table"]
     meta = t.get("meta") or {}
     e = lambda v: html.escape(str(v if v is not None else ""))

@@ -1,7 +1,7 @@
 """Routes of part label_stock on the central stand-in: the tablet warehouse board (/t/pc/...) and the
 stock-area sync with the phone order board (/o/pc/m/stock).
 
-Not the vendor's server. State lives in memory per install id (header X-Install-Id). The tablet side
+Not the vendor's server. State is kept per install id (header X-Install-Id). The tablet side
 of the board is the tablet's own web page, which this stand-in does not serve; POST /t/tab/record
 with {"link", "pin", "kind", "pid", "partner", "lines": [{"k", "qty"}], "day"} stands in for a tablet
 writing one record, so the PC's pull has something to fetch.
@@ -15,8 +15,9 @@ import time as _time
 def _board(req):
     pc = (req.headers.get("X-Install-Id") or "").strip() or "anonymous"
     boards = STATE.setdefault("fresh_boards", {})
-    return boards.setdefault(pc, {"on": False, "link": "", "pin": "", "code": "", "master": {"partners": [], "items": []},
-                                  "rev": 0, "warehouses": [], "stock": {}, "prices": None, "events": [], "seq": 0})
+    b = boards.setdefault(pc, {"on": False, "link": "", "pin": "", "code": "", "master": {"partners": [], "items": []},
+                               "rev": 0, "warehouses": [], "stock": {}, "prices": None, "events": [], "seq": 0})
+    return boards[b] if isinstance(b, str) else b  # a paired PC keeps the install id of the board it joined
 
 
 def _master_out(b):
@@ -34,11 +35,11 @@ def setup(req):
 def pair(req):
     code = str(req.json().get("code") or "").upper()
     with LOCK:
-        for b in STATE.setdefault("fresh_boards", {}).values():
-            if b["on"] and b["code"] == code:
+        for owner, b in STATE.setdefault("fresh_boards", {}).items():
+            if isinstance(b, dict) and b["on"] and b["code"] == code:
                 mine = _board(req)
                 if mine is not b:
-                    STATE["fresh_boards"][(req.headers.get("X-Install-Id") or "").strip() or "anonymous"] = b
+                    STATE["fresh_boards"][(req.headers.get("X-Install-Id") or "").strip() or "anonymous"] = owner
                 return 200, {"ok": True, "link": b["link"], "pin": b["pin"], **_master_out(b)}
     return 404, {"ok": False, "detail": "태블릿 글자를 찾지 못했습니다."}
 
@@ -102,7 +103,7 @@ def tablet_record(req):
     body = req.json()
     with LOCK:
         for b in STATE.setdefault("fresh_boards", {}).values():
-            if b["on"] and body.get("link") == b["link"] and str(body.get("pin")) == b["pin"]:
+            if isinstance(b, dict) and b["on"] and body.get("link") == b["link"] and str(body.get("pin")) == b["pin"]:
                 b["seq"] += 1
                 names = {i.get("k"): i for i in b["master"]["items"]}
                 lines = [{"k": l.get("k"), "name": names.get(l.get("k"), {}).get("name", ""), "unit": names.get(l.get("k"), {}).get("unit", ""),
@@ -123,9 +124,9 @@ def area_stock(req):
         book = STATE.setdefault("stock_areas", {}).setdefault(pc, {"areas": [], "counts": {}})
         book["areas"] = body.get("areas") or []
         for e in body.get("edits") or []:
-            book["counts"][(str(e.get("area")), str(e.get("k")))] = {"qty": e.get("qty"), "rev": str(e.get("rev") or "")}
+            book["counts"].setdefault(str(e.get("area")), {})[str(e.get("k"))] = {"qty": e.get("qty"), "rev": str(e.get("rev") or "")}
         counts = [{"area": a, "k": k, "qty": v["qty"], "rev": v["rev"], "updated": _time.strftime("%Y-%m-%d %H:%M:%S")}
-                  for (a, k), v in book["counts"].items()]
+                  for a, ks in book["counts"].items() for k, v in ks.items()]
         digest = _hashlib.sha256(_json.dumps(book["areas"], sort_keys=True, ensure_ascii=False).encode()).hexdigest()[:16]
         return 200, {"ok": True, "counts": counts, "hash": digest}
 

@@ -1,6 +1,6 @@
 """Routes of part orders on the central stand-in.
 
-Not the vendor's server: a small local replacement, state in memory, every PC call signed like the
+Not the vendor's server: a small local replacement, every PC call signed like the
 other /…/pc/ routes (X-Install-Id, X-Timestamp, X-Signature over timestamp + "\\n" + body).
 
 - /x/pc/* — statements between two ledgers (TradeLink): a PC tells its business number in state/send/
@@ -9,6 +9,10 @@ other /…/pc/ routes (X-Install-Id, X-Timestamp, X-Signature over timestamp + "
   for the receiver's inbox, a blocked one is undeliverable. Whether a shop is in the pilot is the
   vendor's decision: this stand-in enrolls no shop by itself; a test or a try enrolls one through
   POST /x/_test/enroll {"install_id": ...}.
+- /pilot/pc/status, /pilot/pc/request, /pilot/pc/withdraw — the shop's requests for the pilots (PilotLink):
+  a feature is "approved" when the vendor enrolled the shop (xdoc by /x/_test/enroll, relay by
+  /r/_test/enroll; "legacy" when the shop had not asked), "requested" while it waits, else "none". A
+  withdrawal takes the shop out of the pilot it asked for.
 - /pt/biz/status, /pt/biz/validate — the business-status lookup (a public registry, a host this
   stand-in does not reach). Statuses come from STATE, set by POST /pt/biz/_test/set
   {"bizNo", "stateCode", "state", "closedDate", "openDate", "ceoName"}; any other number answers as
@@ -64,7 +68,7 @@ def _pin(n=4):
 # ---------------------------------------------------------------- /x/pc  statements between ledgers
 
 def _x():
-    return STATE.setdefault("x", {"pcs": {}, "decisions": {}, "docs": [], "enrolled": set()})
+    return STATE.setdefault("x", {"pcs": {}, "decisions": {}, "docs": [], "enrolled": []})
 
 
 def _peer(biz):
@@ -84,7 +88,7 @@ def _biz_of_peer(peer):
     for d in _x()["docs"]:
         if _peer(d["from_biz"]) == peer:
             return d["from_biz"]
-    for (me, other) in _x()["decisions"]:
+    for other in [o for mine in _x()["decisions"].values() for o in mine]:
         if _peer(other) == peer:
             return other
     return ""
@@ -94,10 +98,7 @@ def _x_state(iid, body, req):
     pc = _pc(iid, body)
     x = _x()
     me = pc["biz"]
-    others = {}
-    for (who, other), state in x["decisions"].items():
-        if who == me:
-            others[other] = state
+    others = dict(x["decisions"].get(me, {}))
     held = {}
     for d in x["docs"]:
         if d["to_biz"] == me and d["status"] == "pending":
@@ -140,7 +141,7 @@ def _x_decide(iid, body, req):
     action = body.get("action")
     if len(other) != 10 or action not in ("allow", "block"):
         return 400, {"ok": False, "error": "bad_request", "message": "상대를 찾지 못했습니다."}
-    _x()["decisions"][(pc["biz"], other)] = "allowed" if action == "allow" else "blocked"
+    _x()["decisions"].setdefault(pc["biz"], {})[other] = "allowed" if action == "allow" else "blocked"
     for d in _x()["docs"]:
         if d["to_biz"] == pc["biz"] and d["from_biz"] == other and d["status"] == "pending":
             d["status"] = "queued" if action == "allow" else "undeliverable"
@@ -155,7 +156,7 @@ def _x_send(iid, body, req):
     to = _digits(body.get("toBiz"))
     payload = body.get("payload") or {}
     receivers = [p for i, p in x["pcs"].items() if p["biz"] == to and p["receive"] and i in x["enrolled"]]
-    decision = x["decisions"].get((to, pc["biz"]))
+    decision = x["decisions"].get(to, {}).get(pc["biz"])
     if not receivers or decision == "blocked":
         status = "undeliverable"
     elif decision == "allowed":
@@ -205,8 +206,38 @@ def _x_sent_status(iid, body, req):
 def _x_enroll(req):
     iid = str(req.json().get("install_id") or "")
     with LOCK:
-        _x()["enrolled"].add(iid)
+        if iid not in _x()["enrolled"]:
+            _x()["enrolled"].append(iid)
     return 200, {"ok": True}
+
+
+def _pilot(iid, body=None, req=None):
+    asked = STATE.setdefault("pilot_requests", {}).setdefault(iid, [])
+    features, legacy = {}, {}
+    for f, enrolled in (("xdoc", _x()["enrolled"]), ("relay", STATE.setdefault("r_pilots", []))):
+        features[f] = "approved" if iid in enrolled else "requested" if f in asked else "none"
+        legacy[f] = iid in enrolled and f not in asked
+    return 200, {"features": features, "legacy": legacy, "xdocOpen": False}
+
+
+def _pilot_request(iid, body, req):
+    asked = STATE.setdefault("pilot_requests", {}).setdefault(iid, [])
+    for f in body.get("features") or []:
+        if f in ("xdoc", "relay") and f not in asked:
+            asked.append(f)
+    return _pilot(iid)
+
+
+def _pilot_withdraw(iid, body, req):
+    f, asked = body.get("feature"), STATE.setdefault("pilot_requests", {}).setdefault(iid, [])
+    if f in asked:  # a pilot the vendor gave unasked is not stopped from the PC
+        asked.remove(f)
+        enrolled = _x()["enrolled"] if f == "xdoc" else STATE.setdefault("r_pilots", [])
+        if iid in enrolled:
+            enrolled.remove(iid)
+        if f == "xdoc":
+            _x_withdraw(iid, {}, req)
+    return _pilot(iid)
 
 
 # ---------------------------------------------------------------- /pt/biz  business status
@@ -887,6 +918,9 @@ ROUTES = {
     ("POST", "/x/pc/ack"): signed(_x_ack),
     ("POST", "/x/pc/sent-status"): signed(_x_sent_status),
     ("POST", "/x/_test/enroll"): _x_enroll,
+    ("POST", "/pilot/pc/status"): signed(_pilot),
+    ("POST", "/pilot/pc/request"): signed(_pilot_request),
+    ("POST", "/pilot/pc/withdraw"): signed(_pilot_withdraw),
     ("POST", "/pt/biz/status"): signed(_biz_status),
     ("POST", "/pt/biz/validate"): signed(_biz_validate),
     ("POST", "/pt/biz/_test/set"): _biz_set,

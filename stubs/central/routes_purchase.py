@@ -1,7 +1,7 @@
 """Routes of part purchase on the central stand-in: purchase-order reply links and the goods-receiving
 client.
 
-Not the vendor's server: a small local replacement, state in memory.
+Not the vendor's server: a small local replacement.
 - /o/pc/create, /o/pc/reissue, /o/pc/close, /o/pc/replies, /o/pc/ack (PurchaseOrderLink, signed like
   every /…/pc/ call: X-Install-Id, X-Timestamp, X-Signature over timestamp + "\\n" + body). An order is
   kept per install and per ref (date|partner); sending the same ref again updates it and keeps its id.

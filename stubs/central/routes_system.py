@@ -20,7 +20,7 @@ PREFIX_ROUTES = [("POST", "/lic/", refuse_licence)]
 # listed in DATA/operators.json (["pc-..."]) counts as an operator PC. Customers come from
 # DATA/customers.json (a list of customer objects as /op/customers returns them, each with
 # optional "pcs", "payments" and "timeline" lists). Support agents come from DATA/agents.json
-# ([{"id": "a1", "no": 1, "name": "..."}]). Remote-support sessions live in memory.
+# ([{"id": "a1", "no": 1, "name": "..."}]). Remote-support sessions are kept in STATE.
 import hashlib as _hashlib
 import hmac as _hmac
 import json as _json
@@ -264,7 +264,7 @@ def bk_key(req):
                               "iterations": int(body.get("iterations") or 0),
                               "verifier_hash": str(body["verifier_hash"]).lower()})
         if body.get("escrow_phrase"):
-            store["escrow"][key_id] = body["escrow_phrase"]
+            store["escrow"][str(key_id)] = body["escrow_phrase"]
         store["enabled"] = True
     return 200, {"key_id": key_id}
 
@@ -280,9 +280,9 @@ def bk_escrow(req):
     phrase = req.json().get("phrase") or ""
     with LOCK:
         if phrase:
-            store["escrow"][key_id] = phrase
+            store["escrow"][str(key_id)] = phrase
         else:
-            store["escrow"].pop(key_id, None)
+            store["escrow"].pop(str(key_id), None)
     return 200, {"ok": True}
 
 
@@ -308,7 +308,7 @@ def bk_status(req):
     return 200, {"enabled": store["enabled"],
                  "files": [{"id": f["id"], "size": f["size"], "made_at": f["made_at"]} for f in store["files"]],
                  "total": sum(f["size"] for f in store["files"]), "last_upload": store["last_upload"],
-                 "escrow": key_id in store["escrow"]}
+                 "escrow": str(key_id) in store["escrow"]}
 
 
 def bk_part(req):
@@ -386,7 +386,7 @@ def bk_r_list(req):
     store, refused = _bk_who(req.json())
     if refused:
         return refused
-    escrowed = [k for k in store["escrow"]]
+    escrowed = [int(k) for k in store["escrow"]]
     return 200, {"files": [{"id": f["id"], "size": f["size"], "made_at": f["made_at"], "key_id": f["key_id"]}
                            for f in reversed(store["files"])],
                  "keys": [{k: key[k] for k in ("key_id", "salt", "wrapped", "iterations")} for key in store["keys"]],
@@ -429,9 +429,9 @@ def bk_r_escrow_ask(req):
         return 404, {"ok": False, "detail": "no_escrow"}
     with LOCK:
         rid = len(_bk()["reqs"]) + 1
-        _bk()["reqs"][rid] = {"serial": str(body.get("serial")).strip().upper(), "secret": _secrets.token_urlsafe(18),
-                              "status": "pending", "at": _time.time()}
-    return 200, {"request_id": rid, "secret": _bk()["reqs"][rid]["secret"]}
+        _bk()["reqs"][str(rid)] = {"serial": str(body.get("serial")).strip().upper(), "secret": _secrets.token_urlsafe(18),
+                                   "status": "pending", "at": _time.time()}
+    return 200, {"request_id": rid, "secret": _bk()["reqs"][str(rid)]["secret"]}
 
 
 def bk_r_escrow_take(req):
@@ -439,19 +439,19 @@ def bk_r_escrow_take(req):
     store, refused = _bk_who(body)
     if refused:
         return refused
-    r = _bk()["reqs"].get(body.get("request_id"))
+    r = _bk()["reqs"].get(str(body.get("request_id")))
     if r is None or not _hmac.compare_digest(r["secret"], str(body.get("secret") or "")):
         return 404, {"ok": False, "detail": "no_request"}
     if r["status"] == "pending" and _time.time() - r["at"] > 72 * 3600:
         r["status"] = "expired"
     if r["status"] == "approved":
-        return 200, {"status": "approved", "phrase": store["escrow"][max(store["escrow"])]}
+        return 200, {"status": "approved", "phrase": store["escrow"][max(store["escrow"], key=int)]}
     return 200, {"status": r["status"]}
 
 
 def bk_test_escrow_decide(req):
     body = req.json()
-    r = _bk()["reqs"].get(body.get("request_id"))
+    r = _bk()["reqs"].get(str(body.get("request_id")))
     if r is None:
         return 404, {"ok": False}
     r["status"] = "approved" if body.get("approve") else "denied"
@@ -616,7 +616,7 @@ def _r(iid):
 
 
 def _relay_status(iid):
-    if iid not in STATE.setdefault("r_pilots", set()):
+    if iid not in STATE.setdefault("r_pilots", []):
         return {"pilot": False}
     r = _r(iid)
     here = r["on"] and _time.time() - r["pulled"] < 60
@@ -626,7 +626,7 @@ def _relay_status(iid):
 
 def r_register(req):
     iid = _iid(req)
-    if iid not in STATE.setdefault("r_pilots", set()):
+    if iid not in STATE.setdefault("r_pilots", []):
         return 403, {"ok": False, "code": "not_pilot"}
     _r(iid)["on"] = bool(req.json().get("on"))
     return 200, _relay_status(iid)
@@ -634,7 +634,7 @@ def r_register(req):
 
 def r_pull(req):
     iid = _iid(req)
-    if iid not in STATE.setdefault("r_pilots", set()):
+    if iid not in STATE.setdefault("r_pilots", []):
         return 403, {"ok": False, "code": "not_pilot"}
     r = _r(iid)
     if not r["on"]:
@@ -677,7 +677,9 @@ def r_ph_ask(req):
 
 
 def r_test_enroll(req):
-    STATE.setdefault("r_pilots", set()).add(str(req.json().get("install_id") or ""))
+    pilots, iid = STATE.setdefault("r_pilots", []), str(req.json().get("install_id") or "")
+    if iid not in pilots:
+        pilots.append(iid)
     return 200, {"ok": True}
 
 
@@ -773,7 +775,7 @@ ROUTES.update({
 
 # ---- setup kits on the operator console (/op/setup/*) ------------------------------------------
 # A kit is signed with the vendor's setup key, which this stand-in does not hold: it answers as a
-# server without the key would. Setup records are kept in memory.
+# server without the key would. Setup records are kept in STATE.
 def op_setup_sign(req):
     refused = _operator_gate(req)
     if refused:

@@ -2,7 +2,7 @@
 and the receipt network (statements between a supplier and its buyers) behind /receipt/*.
 
 Not Popbill and not the vendor's server: a small local replacement that issues and answers for real,
-in memory. Each install (header X-Install-Id) and business (body "corp", "" for the main business)
+kept in STATE. Each install (header X-Install-Id) and business (body "corp", "" for the main business)
 has its own link membership, consent, certificate and documents. /pb/issue checks the document
 (buyer number, totals of the lines, the issue deadline with its late confirmation, a document number
 used once), gives it an approval number and keeps it; /pb/states answers each document's state
@@ -245,7 +245,7 @@ ROUTES = {
 # ---- The receipt network (거래 연결) behind /receipt/*: a supplier's PC (/receipt/pc, by install)
 # invites buyers, sends statements and sees their inspection; a buyer's receiving box (/receipt/join
 # gives it a token, then /receipt/receiver with X-Receipt-Token) lists what was sent to it, proposes
-# the received quantities and reports the purchase as applied. State lives in memory.
+# the received quantities and reports the purchase as applied.
 
 import secrets
 import time

@@ -6,7 +6,9 @@ program's calls to central.base_url run here. Each part of the program that talk
 server adds its routes in a file routes_<part>.py beside this one, as
     ROUTES = {("POST", "/path"): handler}
 where handler(req) gets a Request and returns (status, json_value) or (status, bytes, content_type).
-State lives in memory for the life of the process (and in files under --data where a route keeps files).
+STATE is kept in --data's state.json: written after each request that changed it and read at start, so a
+restart keeps the registered installs and what the routes hold (routes keep it JSON: dicts with string keys,
+lists, str, numbers, bool, None). Routes that keep files keep them under --data too.
 The licence endpoints always refuse.
 
 Usage: python3 stubs/central/server.py [--port 8790] [--data DIR]
@@ -21,6 +23,7 @@ PREFIX_ROUTES = []  # (method, prefix, handler) for paths that carry an id
 STATE = {}
 LOCK = threading.Lock()
 DATA = HERE / "data"
+SAVED = ""  # state.json as last written
 
 
 class Request:
@@ -51,6 +54,21 @@ def signed_install(req):
     return iid if hmac.compare_digest(want, sig) else None
 
 
+def save_state():
+    """Writes STATE to DATA/state.json when it changed, through a temporary file (a stop mid-write keeps the last one).
+    Functions that routes hand each other through STATE are no state."""
+    global SAVED
+    with LOCK:
+        try:
+            text = json.dumps({k: v for k, v in STATE.items() if not callable(v)}, ensure_ascii=False)
+        except RuntimeError:  # a route changed it meanwhile without LOCK; the next request writes it
+            return
+        if text != SAVED:
+            (DATA / "state.json.tmp").write_text(text, encoding="utf-8")
+            os.replace(DATA / "state.json.tmp", DATA / "state.json")
+            SAVED = text
+
+
 def load_routes():
     for f in sorted(HERE.glob("routes_*.py")):
         spec = importlib.util.spec_from_file_location(f.stem, f)
@@ -75,6 +93,7 @@ class Handler(BaseHTTPRequestHandler):
         else:
             try:
                 result = fn(req)
+                save_state()
             except Exception as e:  # a route's fault answers 500, as a real server would
                 result = (500, {"ok": False, "error": str(e)})
         status, payload = result[0], result[1]
@@ -99,13 +118,16 @@ class Handler(BaseHTTPRequestHandler):
 
 
 def main():
-    global DATA
+    global DATA, SAVED
     ap = argparse.ArgumentParser()
     ap.add_argument("--port", type=int, default=8790)
     ap.add_argument("--data", default=str(HERE / "data"))
     a = ap.parse_args()
     DATA = pathlib.Path(a.data)
     DATA.mkdir(parents=True, exist_ok=True)
+    if (DATA / "state.json").exists():
+        SAVED = (DATA / "state.json").read_text(encoding="utf-8")
+        STATE.update(json.loads(SAVED))
     load_routes()
     ThreadingHTTPServer(("127.0.0.1", a.port), Handler).serve_forever()
 

@@ -1,0 +1,47 @@
+namespace JalvaTec.Tests;
+
+/// <summary>What the central stand-in keeps: installs across its restart, and the shop's pilot requests.</summary>
+public class CentralStateTests
+{
+    [Fact]
+    public void OperatorPcStillAnswersAfterTheCentralServerRestarts()
+    {
+        using var t = new SystemTestDb();
+        DemoMode.MarkerPathForTest = Path.Combine(t.Dir, "operator_pc.dat"); // not this machine's own marker
+        var data = Path.Combine(t.Dir, "central");
+        try
+        {
+            using (var central = new CentralStandIn(data))
+            {
+                t.Db.SaveSetting("central.base_url", central.Url);
+                Assert.True(CentralPublisher.EnsureRegisteredAsync(t.Db).GetAwaiter().GetResult().Ok);
+                File.WriteAllText(Path.Combine(data, "operators.json"), $"[\"{CentralPublisher.InstallId(t.Db)}\"]");
+                Assert.NotNull(OperatorClient.WhoAmIAsync(t.Db).GetAwaiter().GetResult());
+            }
+            using var restarted = new CentralStandIn(data);
+            t.Db.SaveSetting("central.base_url", restarted.Url);
+            Assert.NotNull(OperatorClient.WhoAmIAsync(t.Db).GetAwaiter().GetResult());
+        }
+        finally { DemoMode.MarkerPathForTest = null; }
+    }
+
+    [Fact]
+    public void RequestedPilotEnrolledByTheVendorOpensTheTradeLinkAndAWithdrawalClosesIt()
+    {
+        using var central = new OrdersCentral();
+        var db = central.Ledger("바로상회", "1112233333");
+        PilotLink.RequestAsync(db, [PilotLink.Xdoc]).GetAwaiter().GetResult();
+        Assert.Equal("requested", PilotLink.Status(db, PilotLink.Xdoc));
+        Assert.False(TradeLink.PilotAllowed(db));
+
+        central.Post("/x/_test/enroll", $$"""{"install_id":"{{CentralPublisher.InstallId(db)}}"}""");
+        PilotLink.RefreshAsync(db).GetAwaiter().GetResult();
+        Assert.Equal("approved", PilotLink.Status(db, PilotLink.Xdoc));
+        Assert.False(PilotLink.Legacy(db, PilotLink.Xdoc));
+        Assert.True(TradeLink.PilotAllowed(db));
+
+        PilotLink.WithdrawAsync(db, PilotLink.Xdoc).GetAwaiter().GetResult();
+        Assert.Equal("none", PilotLink.Status(db, PilotLink.Xdoc));
+        Assert.False(TradeLink.PilotAllowed(db));
+    }
+}
