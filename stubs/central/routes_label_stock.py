@@ -1,13 +1,11 @@
-"""Routes of part label_stock on the central stand-in: the tablet warehouse board (/t/pc/...) and the
-stock-area sync with the phone order board (/o/pc/m/stock).
+"""Routes of part label_stock on the central stand-in: the tablet warehouse board (/t/pc/...). The stock-area
+sync with the phone order board (/o/pc/m/stock) is in routes_orders, beside the board.
 
 Not the vendor's server. State lives in memory per install id (header X-Install-Id). The tablet side
 of the board is the tablet's own web page, which this stand-in does not serve; POST /t/tab/record
 with {"link", "pin", "kind", "pid", "partner", "lines": [{"k", "qty"}], "day"} stands in for a tablet
 writing one record, so the PC's pull has something to fetch.
 """
-import hashlib as _hashlib
-import json as _json
 import secrets as _secrets
 import time as _time
 
@@ -115,21 +113,6 @@ def tablet_record(req):
     return 403, {"ok": False, "detail": "링크나 PIN이 맞지 않습니다."}
 
 
-def area_stock(req):
-    """Stock-area sync: keeps the PC's areas and edits; answers the phone's counts and the areas' hash."""
-    body = req.json()
-    with LOCK:
-        pc = (req.headers.get("X-Install-Id") or "").strip() or "anonymous"
-        book = STATE.setdefault("stock_areas", {}).setdefault(pc, {"areas": [], "counts": {}})
-        book["areas"] = body.get("areas") or []
-        for e in body.get("edits") or []:
-            book["counts"][(str(e.get("area")), str(e.get("k")))] = {"qty": e.get("qty"), "rev": str(e.get("rev") or "")}
-        counts = [{"area": a, "k": k, "qty": v["qty"], "rev": v["rev"], "updated": _time.strftime("%Y-%m-%d %H:%M:%S")}
-                  for (a, k), v in book["counts"].items()]
-        digest = _hashlib.sha256(_json.dumps(book["areas"], sort_keys=True, ensure_ascii=False).encode()).hexdigest()[:16]
-        return 200, {"ok": True, "counts": counts, "hash": digest}
-
-
 ROUTES = {
     ("POST", "/t/pc/setup"): setup,
     ("POST", "/t/pc/pair"): pair,
@@ -140,5 +123,4 @@ ROUTES = {
     ("POST", "/t/pc/prices"): prices,
     ("POST", "/t/pc/pull"): pull,
     ("POST", "/t/tab/record"): tablet_record,
-    ("POST", "/o/pc/m/stock"): area_stock,
 }

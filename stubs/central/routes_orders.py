@@ -26,8 +26,13 @@ other /…/pc/ routes (X-Install-Id, X-Timestamp, X-Signature over timestamp + "
   and receivers' signatures not yet in its done lists. The customer's side is /q/d/<door> (GET the shown
   items; POST {partner, deliver, lines, memo, order?} an order or its revision); a shop phone posts
   /q/m/slip {key, to, pay, lines, rid?} and a receiver's signature /q/m/sign {k | key+rid, name, img}.
-- /o/pc/sales-*, /o/pc/m/* — purchase orders from a linked buyer ledger answered as sales, and the
-  phone purchase-order board: answered with what this stand-in holds (nothing unless a test put it).
+- /o/pc/sales-* — purchase orders (routes_purchase's /o/pc/create) answered as sales by the supplier's
+  ledger: an order whose vendor_biz is a PC's business number is that PC's invite; once it accepts (or
+  connects with the order's PIN) it sees that buyer's open orders and the replies made on the order's
+  link as sale drafts, and its sales-reply reaches the buyer's /o/pc/replies. A PC's business number is
+  the vendor's knowledge: its registered licence serial's entry in DATA/customers.json.
+- /o/pc/m/* — the phone purchase-order board: the PC puts up its board and stock areas and pulls the
+  phone's changes. The phone's side is /o/m/<mid> (see _m_phone): edits, stock counts, sending an order.
 """
 import hashlib
 import json
@@ -841,24 +846,135 @@ def _q_sign(req):
 
 # ---------------------------------------------------------------- /o/pc  answered purchase orders, phone board
 
-def _o_list(field):
-    def run(iid, body, req):
-        return 200, {field: STATE.setdefault("o_sales", {}).get(field, [])}
-    return run
+def _o_shop(iid):
+    """(business number, store name) of an install as the vendor knows it: the licence serial it registered
+    with, looked up in DATA/customers.json ({"serial", "bizNo", "store"}); else ("", "")."""
+    serial = (_installs().get(iid, {}).get("serial") or "").strip().upper()
+    try:
+        customers = json.loads((DATA / "customers.json").read_text(encoding="utf-8"))
+    except (OSError, ValueError):
+        customers = []
+    c = next((c for c in customers if serial and str(c.get("serial") or "").strip().upper() == serial), {})
+    return _digits(c.get("bizNo")), str(c.get("store") or "")
 
 
-def _o_ok(iid, body, req):
+def _o_links(iid):
+    """The buyers' business numbers this supplier PC has linked."""
+    return STATE.setdefault("o_sales", {}).setdefault(iid, [])
+
+
+def _o_orders(iid, order_id=None):
+    """Purchase orders (routes_purchase's po_orders) sent to this PC's business number: (order, buyer_biz, buyer_name)."""
+    me = _o_shop(iid)[0]
+    out = []
+    for o in STATE.get("po_orders", {}).values():
+        buyer, name = _o_shop(o["install"])
+        if me and _digits(o["order"].get("vendor_biz")) == me and len(buyer) == 10 and buyer != me \
+                and order_id in (None, o["id"]):
+            out.append((o, buyer, name))
+    return out
+
+
+def _o_mine(iid, body):
+    """Orders from the buyers this PC linked, of those whose number's SHA-256 it asks for."""
+    want = {str(h).lower() for h in body.get("customer_hashes") or []}
+    return [(o, b, n) for o, b, n in _o_orders(iid) if b in _o_links(iid) and hashlib.sha256(b.encode()).hexdigest() in want]
+
+
+def _o_invites(iid, body, req):
+    since = time.strftime("%Y-%m-%d", time.localtime(time.time() - 14 * 86400))
+    latest = {}
+    for o, buyer, name in _o_orders(iid):
+        if buyer not in _o_links(iid) and not o["closed"] and o["order"].get("order_date", "") >= since:
+            latest[buyer] = {"order_id": o["id"], "order_date": o["order"].get("order_date", ""), "buyer_biz": buyer, "buyer_name": name}
+    return 200, {"invites": list(latest.values())}
+
+
+def _o_link(iid, got):
+    if not got:
+        return 404, {"ok": False, "error": "unknown_order", "message": "우리 사업자번호로 온 발주가 아닙니다."}
+    o, buyer, name = got[0]
+    if buyer not in _o_links(iid):
+        _o_links(iid).append(buyer)
+    return 200, {"ok": True, "buyer_biz": buyer, "buyer_name": name, "catalog": o["order"].get("catalog") or []}
+
+
+def _o_accept(iid, body, req):
+    return _o_link(iid, _o_orders(iid, str(body.get("order_id") or "")))
+
+
+def _o_connect(iid, body, req):
+    """The supplier pasted a reply link's token (the order id) and its PIN."""
+    got = _o_orders(iid, str(body.get("token") or ""))
+    if got and str(body.get("pin") or "") != got[0][0]["pin"]:
+        return 403, {"ok": False, "error": "bad_pin", "message": "확인번호가 맞지 않습니다."}
+    return _o_link(iid, got)
+
+
+def _o_disconnect(iid, body, req):
+    biz = _digits(body.get("buyer_biz"))
+    if biz in _o_links(iid):
+        _o_links(iid).remove(biz)
     return 200, {"ok": True}
 
 
+def _o_open(iid, body, req):
+    out = []
+    for o, buyer, name in _o_mine(iid, body):
+        ver = o.get("ver", 1)
+        if not o["closed"]:
+            out.append({"order_id": o["id"], "order_date": o["order"].get("order_date", ""), "buyer_biz": buyer,
+                        "store_name": name, "items_ver": ver, "replied": any(r.get("ver", 1) == ver for r in o["replies"]),
+                        "items": o["order"].get("items") or []})
+    return 200, {"orders": out}
+
+
+def _o_drafts(iid, body, req):
+    """Replies made on the order's link (the supplier's phone), for the supplier PC to turn into sale drafts."""
+    known = body.get("known") or {}
+    out = []
+    for o, buyer, name in _o_mine(iid, body):
+        by_link = [r for r in o["replies"] if r.get("by") != "pc"]
+        if by_link and by_link[-1]["rev"] > int(known.get(o["id"]) or 0):
+            r = by_link[-1]
+            out.append({"order_id": o["id"], "rev": r["rev"], "order_date": o["order"].get("order_date", ""),
+                        "buyer_biz": buyer, "vendor_biz": _digits(o["order"].get("vendor_biz")),
+                        "items": o["order"].get("items") or [], "reply": {"lines": r["items"], "extra": []}})
+    return 200, {"drafts": out}
+
+
+def _o_reply(iid, body, req):
+    """The supplier PC's sale slip as the reply: the buyer's /o/pc/replies hands it on like a link's reply."""
+    got = [g for g in _o_orders(iid, str(body.get("order_id") or "")) if g[1] in _o_links(iid)]
+    if not got:
+        return 404, {"ok": False, "error": "unknown_order", "message": "연결한 거래처의 발주가 아닙니다."}
+    o = got[0][0]
+    if o["closed"]:
+        return 409, {"ok": False, "error": "closed", "message": "닫힌 발주입니다."}
+    asked = {str(i.get("k")): i for i in o["order"].get("items") or []}
+    items = []
+    for ln in body.get("lines") or []:
+        src = asked.get(str(ln.get("k") or ""), {})
+        items.append({"k": str(ln.get("k") or ""), "name": src.get("name", ""), "spec": src.get("spec", ""), "unit": src.get("unit", ""),
+                      "qty": ln.get("qty"), "price": ln.get("price"), "soldout": bool(ln.get("soldout")), "memo": ""})
+    for x in body.get("extra") or []:
+        items.append({"k": "", "name": str(x.get("name") or ""), "spec": str(x.get("spec") or ""), "unit": str(x.get("unit") or ""),
+                      "qty": x.get("qty"), "price": x.get("price"), "soldout": False, "memo": "추가 품목"})
+    reply = {"rev": len(o["replies"]) + 1, "items": items, "memo": str(body.get("memo") or ""), "at": time.time(),
+             "ver": int(body.get("items_ver") or o.get("ver", 1)), "by": "pc"}
+    o["replies"].append(reply)
+    return 200, {"ok": True, "rev": reply["rev"]}
+
+
 def _m(iid):
-    return STATE.setdefault("m", {}).setdefault(iid, {"on": False, "pin": "", "board": None, "changes": []})
+    return STATE.setdefault("po_m", {}).setdefault(iid, {"on": False, "pin": "", "mid": "", "board": None, "changes": [],
+                                                         "seq": 0, "areas": [], "counts": {}})
 
 
 def _m_setup(iid, body, req):
     m = _m(iid)
-    m.update({"on": True, "pin": _pin(6)})
-    return 200, {"link": _base(req) + "/o/m/" + iid, "pin": m["pin"]}
+    m.update({"on": True, "pin": _pin(6), "mid": secrets.token_urlsafe(9)})
+    return 200, {"link": _base(req) + "/o/m/" + m["mid"], "pin": m["pin"]}
 
 
 def _m_off(iid, body, req):
@@ -872,9 +988,93 @@ def _m_board(iid, body, req):
 
 
 def _m_pull(iid, body, req):
+    """The phone's changes after the PC's cursor; those at or before it are applied and dropped."""
     m = _m(iid)
     after = int(body.get("after") or 0)
-    return 200, {"enabled": m["on"], "changes": [c for c in m["changes"] if c.get("seq", 0) > after], "cursor": after}
+    m["changes"] = [c for c in m["changes"] if c["seq"] > after]
+    return 200, {"enabled": m["on"], "lines": [c for c in m["changes"] if "k" in c],
+                 "sent": [c for c in m["changes"] if "order_id" in c], "cursor": m["changes"][-1]["seq"] if m["changes"] else after}
+
+
+def _m_stock(iid, body, req):
+    """Stock-area sync: keeps the PC's areas, takes a PC edit made on the count it last saw (else the phone's count
+    stays and the PC sees the conflict), and answers every count with the areas' hash."""
+    m = _m(iid)
+    m["areas"] = body.get("areas") or []
+    for e in body.get("edits") or []:
+        key = "%s|%s" % (e.get("area"), e.get("k"))
+        now = m["counts"].get(key)
+        if now is None or now["rev"] in (str(e.get("base_rev") or ""), str(e.get("rev") or "")):
+            m["counts"][key] = {"area": str(e.get("area")), "k": str(e.get("k")), "qty": e.get("qty"),
+                                "rev": str(e.get("rev") or ""), "updated": time.strftime("%Y-%m-%d %H:%M:%S")}
+    digest = hashlib.sha256(json.dumps(m["areas"], sort_keys=True, ensure_ascii=False).encode()).hexdigest()[:16]
+    return 200, {"ok": True, "counts": list(m["counts"].values()), "hash": digest}
+
+
+def _m_send(iid, m, date, pid, req):
+    """Sends one vendor's order of the board as a reply link (routes_purchase's order), with the phone's edits."""
+    board = next((b for b in (m["board"] or {}).get("boards") or [] if b.get("date") == date), {})
+    v = next((v for v in board.get("vendors") or [] if v.get("pid") == pid), None)
+    if v is None:
+        return 404, {"ok": False, "error": "no_vendor"}
+    rows = {r["k"]: dict(r) for r in v.get("rows") or []}
+    note = v.get("note") or ""
+    for c in m["changes"]:
+        if c.get("date") == date and c.get("pid") == pid and c.get("k") == "#note":
+            note = c["memo"]
+        elif c.get("date") == date and c.get("pid") == pid and c.get("k") in rows:
+            rows[c["k"]].update(qty=c["qty"], memo=c["memo"])
+    items = [{"k": r["k"], "name": r.get("name", ""), "spec": r.get("spec", ""), "unit": r.get("unit", ""), "qty": r["qty"],
+              "slot": r.get("slot", ""), "memo": r.get("memo", ""), "barcodes": r.get("barcodes") or [], "ret": None}
+             for r in rows.values() if r.get("qty")]
+    items += [{"k": r["k"], "name": r.get("name", ""), "spec": r.get("spec", ""), "unit": r.get("unit", ""), "qty": -(r.get("qty") or 0),
+               "slot": "", "memo": r.get("memo", ""), "barcodes": [], "ret": {"from": r.get("from"), "price": r.get("price")}}
+              for r in v.get("returns") or []]
+    if not items:
+        return 400, {"ok": False, "error": "empty_order"}
+    order = {"catalog": v.get("catalog"), "ref": date + "|" + pid, "order_date": date, "vendor_label": v.get("name", ""),
+             "vendor_biz": v.get("vendor_biz", ""), "balance": v.get("balance") if v.get("include_balance") else None,
+             "note": "입고일 " + date + (" · " + note.strip() if note.strip() else ""), "items": items}
+    orders = STATE.setdefault("po_orders", {})
+    o = next((o for o in orders.values() if o["install"] == iid and o["ref"] == order["ref"] and not o["closed"]), None)
+    if o is None:
+        o = {"id": "po" + secrets.token_hex(6), "install": iid, "ref": order["ref"], "order": order, "pin": _pin(),
+             "closed": False, "replies": [], "acked": 0, "ver": 1}
+        orders[o["id"]] = o
+    elif o["order"].get("items") != items:
+        o.update(order=order, ver=o.get("ver", 1) + 1)
+    m["seq"] += 1
+    sent = {"date": date, "pid": pid, "order_id": o["id"], "link": _base(req) + "/o/r/" + o["id"], "pin": o["pin"], "seq": m["seq"]}
+    m["changes"].append(sent)
+    return 200, {"ok": True, "order_id": o["id"], "link": sent["link"], "pin": o["pin"]}
+
+
+def _m_phone(req):
+    """The phone's side of the board link /o/m/<mid>: GET ?pin= shows the PC's board and stock areas with their counts;
+    POST {pin, lines: [{date, pid, k, qty, slot, memo, price?}]} edits the board (k "#note" is the vendor's note, a
+    return key its return), {pin, counts: [{area, k, qty}]} counts stock, {pin, send: {date, pid}} sends that
+    vendor's order as a reply link."""
+    mid = req.path[len("/o/m/"):].strip("/")
+    body = req.json() if req.method == "POST" else {}
+    with LOCK:
+        iid, m = next(((i, m) for i, m in STATE.get("po_m", {}).items() if m["on"] and m["mid"] == mid), (None, None))
+        if m is None:
+            return 404, {"ok": False, "error": "unknown_link"}
+        if str(body.get("pin") or req.query.get("pin") or "") != m["pin"]:
+            return 403, {"ok": False, "error": "bad_pin"}
+        if req.method == "GET":
+            return 200, {"ok": True, "board": m["board"], "areas": m["areas"], "counts": list(m["counts"].values())}
+        for ln in body.get("lines") or []:
+            m["seq"] += 1
+            change = {f: str(ln.get(f) or "") for f in ("date", "pid", "k", "slot", "memo")}
+            change.update({"qty": ln.get("qty"), "seq": m["seq"]}, **({"price": ln["price"]} if "price" in ln else {}))
+            m["changes"].append(change)
+        for c in body.get("counts") or []:
+            m["counts"]["%s|%s" % (c.get("area"), c.get("k"))] = {"area": str(c.get("area")), "k": str(c.get("k")), "qty": c.get("qty"),
+                                                                 "rev": secrets.token_hex(8), "updated": time.strftime("%Y-%m-%d %H:%M:%S")}
+        if body.get("send"):
+            return _m_send(iid, m, str(body["send"].get("date") or ""), str(body["send"].get("pid") or ""), req)
+        return 200, {"ok": True, "seq": m["seq"]}
 
 
 ROUTES = {
@@ -939,17 +1139,18 @@ ROUTES = {
     ("POST", "/a/pc/grant"): signed(_a_grant),
     ("POST", "/a/pc/revoke"): signed(_a_revoke),
     ("POST", "/a/pc/grants"): signed(_a_grants),
-    ("POST", "/o/pc/sales-invites"): signed(_o_list("invites")),
-    ("POST", "/o/pc/sales-drafts"): signed(_o_list("drafts")),
-    ("POST", "/o/pc/sales-open"): signed(_o_list("orders")),
-    ("POST", "/o/pc/sales-accept"): signed(_o_ok),
-    ("POST", "/o/pc/sales-connect"): signed(_o_ok),
-    ("POST", "/o/pc/sales-disconnect"): signed(_o_ok),
-    ("POST", "/o/pc/sales-reply"): signed(_o_ok),
+    ("POST", "/o/pc/sales-invites"): signed(_o_invites),
+    ("POST", "/o/pc/sales-drafts"): signed(_o_drafts),
+    ("POST", "/o/pc/sales-open"): signed(_o_open),
+    ("POST", "/o/pc/sales-accept"): signed(_o_accept),
+    ("POST", "/o/pc/sales-connect"): signed(_o_connect),
+    ("POST", "/o/pc/sales-disconnect"): signed(_o_disconnect),
+    ("POST", "/o/pc/sales-reply"): signed(_o_reply),
     ("POST", "/o/pc/m/setup"): signed(_m_setup),
     ("POST", "/o/pc/m/off"): signed(_m_off),
     ("POST", "/o/pc/m/board"): signed(_m_board),
     ("POST", "/o/pc/m/pull"): signed(_m_pull),
+    ("POST", "/o/pc/m/stock"): signed(_m_stock),
     ("POST", "/q/pc/sync"): signed(_q_sync),
     ("POST", "/q/m/slip"): _q_slip,
     ("POST", "/q/m/sign"): _q_sign,
@@ -961,4 +1162,6 @@ PREFIX_ROUTES = [
     ("POST", "/g/pc/", signed(_g_simple)),
     ("GET", "/q/d/", _q_door),
     ("POST", "/q/d/", _q_door),
+    ("GET", "/o/m/", _m_phone),
+    ("POST", "/o/m/", _m_phone),
 ]

@@ -4,7 +4,9 @@ client.
 Not the vendor's server: a small local replacement, state in memory.
 - /o/pc/create, /o/pc/reissue, /o/pc/close, /o/pc/replies, /o/pc/ack (PurchaseOrderLink, signed like
   every /…/pc/ call: X-Install-Id, X-Timestamp, X-Signature over timestamp + "\\n" + body). An order is
-  kept per install and per ref (date|partner); sending the same ref again updates it and keeps its id.
+  kept per install and per ref (date|partner); sending the same ref again updates it and keeps its id
+  (its items' version "ver" goes up when the items change). routes_orders' /o/pc/sales-* show it to a
+  supplier PC of its vendor_biz and add that PC's replies.
 - /o/r/<order_id> is the supplier's side of the link: GET ?pin= shows the order, POST {pin, items:
   [{k, qty, price, soldout}], memo} sends a reply, which /o/pc/replies then hands to the PC until it
   is acknowledged.
@@ -54,11 +56,13 @@ def _create(req, iid):
     with LOCK:
         same = next((o for o in _orders().values() if o["install"] == iid and o["ref"] == ref and not o["closed"]), None)
         if same is not None:
+            if same["order"].get("items") != body.get("items"):
+                same["ver"] = same.get("ver", 1) + 1
             same["order"] = body
             return 200, {"order_id": same["id"], "link": _link(req, same["id"]), "pin": same["pin"], "reused": True}
         oid = "po" + secrets.token_hex(6)
         _orders()[oid] = {"id": oid, "install": iid, "ref": ref, "order": body, "pin": "%04d" % secrets.randbelow(10000),
-                          "closed": False, "replies": [], "acked": 0}
+                          "closed": False, "replies": [], "acked": 0, "ver": 1}
     return 200, {"order_id": oid, "link": _link(req, oid), "pin": _orders()[oid]["pin"], "reused": False}
 
 
@@ -132,7 +136,8 @@ def _supplier(req):
                       "unit": line.get("unit") or src.get("unit", ""), "qty": line.get("qty"), "price": line.get("price"),
                       "soldout": bool(line.get("soldout")), "memo": line.get("memo") or ""})
     with LOCK:
-        reply = {"rev": len(o["replies"]) + 1, "items": items, "memo": str(body.get("memo") or ""), "at": time.time()}
+        reply = {"rev": len(o["replies"]) + 1, "items": items, "memo": str(body.get("memo") or ""), "at": time.time(),
+                 "ver": o.get("ver", 1)}
         o["replies"].append(reply)
     return 200, {"ok": True, "rev": reply["rev"]}
 
