@@ -17,7 +17,7 @@ internal static class Program
     [STAThread]
     internal static int Main(string[] args)
     {
-        // 명령줄 도구는 창 없이 끝난다.
+        // 명령줄 도구는 창 없이 끝난다. 장부에 쓰기 전에는 장부의 라이선스 상태를 따른다(EnterLicenseState).
         if (MigrationCli.TryRun(args, out int code)) return code;
         if (MeatWorkCli.TryRun(args, out code)) return code;
         if (args.Length > 0 && string.Equals(args[0], "--export-move", StringComparison.OrdinalIgnoreCase))
@@ -104,6 +104,16 @@ internal static class Program
         }
         if (!status.IsValid) AppMode.EnterReadOnly(status.Message);
         return true;
+    }
+
+    /// <summary>
+    /// 명령줄 도구가 장부에 쓰기 전의 라이선스 확인. 네트워크·창 없이 장부에 남은 상태만 읽고(오프라인 유예 포함),
+    /// 쓸 수 없는 상태면 본창처럼 보기 전용으로 둔다 — 쓰기는 쓰기 관문(AppMode.EnsureWritable)에서 막힌다.
+    /// </summary>
+    internal static void EnterLicenseState(AppDb db)
+    {
+        var status = LicenseService.Load(db);
+        if (!status.IsValid) AppMode.EnterReadOnly(status.Message);
     }
 
     /// <summary>켜 둔 연결·수신 작업을 뒤에서 돌린다. 하위 PC는 공유 작업을 주 PC에 맡긴다.</summary>

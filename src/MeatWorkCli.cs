@@ -80,6 +80,8 @@ static class MeatWorkCli
                 // Only apply requires --yes and a non-blank reviewer. Preview passes the reviewer
                 // through, possibly empty.
                 if (!args.Contains("--yes") || reviewer.Trim().Length == 0) throw new ArgumentException("실제 연결 저장에는 --yes와 --reviewer가 필요합니다. 매입은 재등록하지 않습니다.");
+                // 보기 전용 장부면 아래 저장이 쓰기 관문에서 막힌다.
+                Program.EnterLicenseState(db);
                 var package = JsonSerializer.Deserialize<MeatWorkPackage>(File.ReadAllText(args[1])) ?? throw new ArgumentException("검수 패키지가 아닙니다.");
                 // Rehearsed is false when no row was marked reviewed at preview time, so such a
                 // package can never be applied.

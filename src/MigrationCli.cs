@@ -113,7 +113,7 @@ internal static class MigrationCli
 
     /// <summary>
     /// 쓰기 작업 머리글의 공통 단계 — (가) 돌아가는 장부 PC 검사(바로장부·라벨출력기 떠 있으면
-    /// 거절) (나) 전체 백업(실패하면 잠시 뒤 한 번 더 해 본다). 성공하면 true.
+    /// 거절) (나) 라이선스 상태(보기 전용이면 여기서 멈춤) (다) 전체 백업(실패하면 잠시 뒤 한 번 더 해 본다). 성공하면 true.
     /// </summary>
     private static bool PrepareWrite(AppDb db, Action<string> Out)
     {
@@ -122,6 +122,8 @@ internal static class MigrationCli
             Out("✗ 바로장부(또는 라벨출력기)가 켜져 있습니다. 모두 끄고 다시 실행하세요.");
             return false;
         }
+        Program.EnterLicenseState(db);
+        AppMode.EnsureWritable();
         BackupRunResult backup = BackupService.BackupNowFull(db);
         if (!backup.LocalOk)
         {
