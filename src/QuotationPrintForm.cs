@@ -69,14 +69,26 @@ internal sealed class QuotationPrintForm : FitDialogForm
 
     private void Print()
     {
-        using var doc = new PrintDocument { DocumentName = "견적서 " + _doc.PartnerName };
+        using var doc = CreateDocument();
+        using var dialog = new PrintDialog { Document = doc, UseEXDialog = true };
+        if (dialog.ShowDialog(this) == DialogResult.OK) doc.Print();
+    }
+
+    internal PrintDocument CreateDocument()
+    {
+        var doc = new PrintDocument { DocumentName = "견적서 " + _doc.PartnerName };
         doc.PrintPage += (_, e) =>
         {
             var r = e.MarginBounds;
-            QuotationRenderer.Draw(e.Graphics!, r.Left, r.Top, r.Width, r.Height, _db, _doc, QuotationShare.QrPayload(_db, _doc));
+            void Draw(Graphics g) => QuotationRenderer.Draw(g, r.Left, r.Top, r.Width, r.Height, _db, _doc, QuotationShare.QrPayload(_db, _doc));
+            if (!GridColumnStore.OnMono) { Draw(e.Graphics!); return; }
+            // Mono only: its printer graphics drop DrawString text drawn in a box. The page is drawn
+            // on a bitmap at three times the page units, as the preview is, and the bitmap is printed.
+            using var bitmap = new Bitmap(e.PageBounds.Width * 3, e.PageBounds.Height * 3);
+            using (var g = Graphics.FromImage(bitmap)) { g.Clear(Color.White); g.ScaleTransform(3f, 3f); Draw(g); }
+            e.Graphics!.DrawImage(bitmap, e.PageBounds);
         };
-        using var dialog = new PrintDialog { Document = doc, UseEXDialog = true };
-        if (dialog.ShowDialog(this) == DialogResult.OK) doc.Print();
+        return doc;
     }
 
     protected override void Dispose(bool disposing)
