@@ -125,6 +125,7 @@ internal sealed class PayslipForm : FitDialogForm
     }
 
     internal static bool SuppressMessagesForTest;
+    internal static Func<PrintDocument, bool>? PrintDialogForTest;
 
     /// <summary>전체 서류함 저장. 전 직원 서류를 서류함에 넣고 저장한 명세서 수를 돌려준다(시험용).</summary>
     internal int SaveAll()
@@ -149,7 +150,7 @@ internal sealed class PayslipForm : FitDialogForm
     }
 
     /// <summary>선택한 직원의 명세서를 인쇄하고, 인쇄했으면 서류함에 넣는다.</summary>
-    private void Print()
+    internal void Print()
     {
         if (_list.SelectedIndex < 0) return;
         var (emp, pay) = _rows[_list.SelectedIndex];
@@ -157,21 +158,22 @@ internal sealed class PayslipForm : FitDialogForm
         document.DefaultPageSettings.PaperSize = PrintSupport.A4(document);
         document.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
         var page = 0;
+        List<Bitmap> pictures = [];
         // The counter is captured by the closure and reset at the start of each print job, so a
         // repeated print starts again at page 0.
-        document.BeginPrint += (_, _) => page = 0;        // 자꾸 눌러도 2쪽이 되지 않는다.
+        document.BeginPrint += (_, _) => { page = 0; pictures = Payslip.RenderPages(pay, 3f); };   // 자꾸 눌러도 2쪽이 되지 않는다.
+        document.EndPrint += (_, _) => pictures.ForEach(p => p.Dispose());
         document.PrintPage += (_, pe) =>
         {
-            pe.Graphics.PageUnit = GraphicsUnit.Pixel;
-            // Both axes get the same factor, so the page keeps its proportions.
-            pe.Graphics.ScaleTransform(1.0416666f, 1.0416666f);
-            // page++ moves on after each page is drawn. HasMorePages stays true until page reaches
-            // PageCount.
-            Payslip.Draw(pe.Graphics, pay, page++);
-            pe.HasMorePages = page < Payslip.PageCount(pay);
+            // Mono's printer graphics set DrawString text lower than its box, where the cells clip it
+            // away, and shrink pixel units: each page is drawn on a bitmap at three times its 96 dpi
+            // size, as the preview is, and the bitmap is printed over the whole page.
+            pe.Graphics!.DrawImage(pictures[page++], pe.PageBounds);
+            pe.HasMorePages = page < pictures.Count;
         };
         using var dialog = PrintSupport.CreatePrintDialog(document);
-        if (dialog.ShowDialog(this) != DialogResult.OK) { return; }
+        // In tests the hook answers in place of the print dialog and may set the print controller.
+        if (PrintDialogForTest is { } answer ? !answer(document) : dialog.ShowDialog(this) != DialogResult.OK) { return; }
         document.Print();
         // This is reached only when the print dialog returned OK, so cancelling archives nothing.
         Payslip.SaveToArchive(_db, emp, pay);

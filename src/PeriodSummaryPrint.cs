@@ -191,6 +191,9 @@ internal sealed class PeriodSummaryPrint(
             WindowState = FormWindowState.Maximized,
         };
         var toolbar = dlg.Controls.OfType<ToolStrip>().FirstOrDefault();
+        // Mono's preview has a ToolBar of its own, whose print button sends no job, and no ToolStrip:
+        // the buttons get a strip of their own there.
+        if (toolbar == null) dlg.Controls.Add(toolbar = new ToolStrip());
         if (toolbar != null)
         {
             // This hides the dialog's own first toolbar button, so printing goes through
@@ -294,10 +297,15 @@ internal sealed class PeriodSummaryPrint(
         if (dlg.ShowDialog(owner) != DialogResult.OK) return;
         // The chosen printer is saved before printing, so it is kept even if printing fails.
         db.SaveSetting(PrinterKey, doc.PrinterSettings.PrinterName);
+        // Mono's preview leaves its own controller on the document, which sends no job: the print
+        // goes through a standard controller, and the preview's is put back for its next drawing.
+        var preview = doc.PrintController;
+        doc.PrintController = new StandardPrintController();
         // Only printer errors are shown to the user; any other exception propagates.
         try { doc.Print(); }
         catch (Exception ex) when (ex is InvalidPrinterException or System.ComponentModel.Win32Exception)
         { MessageBox.Show(owner, "인쇄하지 못했습니다.\n" + ex.Message, "인쇄"); }
+        finally { doc.PrintController = preview; }
     }
 
     /// <summary>PDF로 저장 — <see cref="BuildPdf"/>의 결과를 고른 파일에 씁니다.</summary>
@@ -324,22 +332,27 @@ internal sealed class PeriodSummaryPrint(
         var out2 = new List<ImagePdf.JpegPage>();
         for (var p = 0; p < pages; p++)
         {
-            // The bitmap is scale times larger. ScaleTransform lets Draw keep working in 100-dpi
-            // units, so scale 2 renders at 200 dpi.
-            using var bmp = new Bitmap(827 * scale, 1169 * scale);
-            bmp.SetResolution(100, 100);
-            using (var g = Graphics.FromImage(bmp))
-            {
-                g.Clear(Color.White);
-                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-                g.ScaleTransform(scale, scale);
-                Draw(g, b, p, pages);
-            }
+            using var bmp = RenderPage(new Size(827, 1169), b, p, pages, scale);
             // This converts bitmap pixels to PDF points; A4 is 595 pt wide. At scale 2, 1654 px
             // map to 595 pt.
             out2.Add(ImagePdf.Jpeg(bmp, 595f / (827 * scale), 90L));
         }
         return ImagePdf.FromJpegs(out2);
+    }
+
+    /// <summary>한 쪽을 그림으로 — PDF와 인쇄가 같이 쓴다.</summary>
+    private Bitmap RenderPage(Size page, Rectangle b, int p, int pages, int scale)
+    {
+        // The bitmap is scale times larger. ScaleTransform lets Draw keep working in 100-dpi
+        // units, so scale 2 renders at 200 dpi.
+        var bmp = new Bitmap(page.Width * scale, page.Height * scale);
+        bmp.SetResolution(100, 100);
+        using var g = Graphics.FromImage(bmp);
+        g.Clear(Color.White);
+        g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+        g.ScaleTransform(scale, scale);
+        Draw(g, b, p, pages);
+        return bmp;
     }
 
     public PrintDocument CreateDocument()
@@ -359,7 +372,11 @@ internal sealed class PeriodSummaryPrint(
             // The page count is recomputed from the printer's real bounds, so it can differ from
             // the PDF's.
             var pageCount = PageCount(b);
-            Draw(e.Graphics!, b, page, pageCount);
+            // Mono's printer graphics set DrawString text lower than its box, where the cells clip it
+            // away: the page is drawn on a bitmap at three times the page units, as the PDF is, and the
+            // bitmap is printed.
+            using var bitmap = RenderPage(e.PageBounds.Size, b, page, pageCount, 3);
+            e.Graphics!.DrawImage(bitmap, e.PageBounds);
             e.HasMorePages = ++page < pageCount;
         };
         return doc;
