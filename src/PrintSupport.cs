@@ -35,6 +35,17 @@ namespace JalvaTec
         /// <summary>거래내역서는 거래내역서, A4 문서, 거래명세서 프린터 순서입니다.</summary>
         public static string[] PartnerStatementPrinterKeys => [PartnerStatementPrinterKey, A4PrinterKey, StatementPrinterKey];
 
+        /// <summary>
+        /// Mono only: its printer graphics drop or misplace DrawString text drawn in a box. The page is
+        /// drawn on a bitmap at three times the page units, as the preview is, and the bitmap is printed.
+        /// </summary>
+        internal static void PrintAsPicture(PrintPageEventArgs e, Action<Graphics> draw)
+        {
+            using var bitmap = new Bitmap(e.PageBounds.Width * 3, e.PageBounds.Height * 3);
+            using (var g = Graphics.FromImage(bitmap)) { g.Clear(Color.White); g.ScaleTransform(3f, 3f); draw(g); }
+            e.Graphics!.DrawImage(bitmap, e.PageBounds);
+        }
+
         internal static string[] InstalledPrinterNames()
         {
             try { return PrinterSettings.InstalledPrinters.Cast<string>().ToArray(); }

@@ -81,12 +81,9 @@ internal sealed class QuotationPrintForm : FitDialogForm
         {
             var r = e.MarginBounds;
             void Draw(Graphics g) => QuotationRenderer.Draw(g, r.Left, r.Top, r.Width, r.Height, _db, _doc, QuotationShare.QrPayload(_db, _doc));
-            if (!GridColumnStore.OnMono) { Draw(e.Graphics!); return; }
-            // Mono only: its printer graphics drop DrawString text drawn in a box. The page is drawn
-            // on a bitmap at three times the page units, as the preview is, and the bitmap is printed.
-            using var bitmap = new Bitmap(e.PageBounds.Width * 3, e.PageBounds.Height * 3);
-            using (var g = Graphics.FromImage(bitmap)) { g.Clear(Color.White); g.ScaleTransform(3f, 3f); Draw(g); }
-            e.Graphics!.DrawImage(bitmap, e.PageBounds);
+            // Mono only: its printer graphics drop DrawString text drawn in a box (PrintSupport.PrintAsPicture).
+            if (GridColumnStore.OnMono) PrintSupport.PrintAsPicture(e, Draw);
+            else Draw(e.Graphics!);
         };
         return doc;
     }

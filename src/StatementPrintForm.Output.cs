@@ -398,21 +398,16 @@ internal sealed partial class StatementPrintForm
     private bool DrawPrintPage(PrintPageEventArgs e)
     {
         // Mono only: its printer graphics set DrawString text lower than its box, where the cells
-        // clip it away. The page is drawn on a bitmap at three times the page units, as the preview
-        // is, and the bitmap is printed.
+        // clip it away (PrintSupport.PrintAsPicture).
         if (!_onMonoBitmap && Type.GetType("Mono.Runtime") != null)
         {
-            using var bitmap = new Bitmap(e.PageBounds.Width * 3, e.PageBounds.Height * 3);
-            bool more;
-            using (var g = Graphics.FromImage(bitmap))
+            var more = false;
+            PrintSupport.PrintAsPicture(e, g =>
             {
-                g.Clear(Color.White);
-                g.ScaleTransform(3f, 3f);
                 _onMonoBitmap = true;
                 try { more = DrawPrintPage(new PrintPageEventArgs(g, e.MarginBounds, e.PageBounds, e.PageSettings)); }
                 finally { _onMonoBitmap = false; }
-            }
-            e.Graphics!.DrawImage(bitmap, e.PageBounds);
+            });
             return more;
         }
         var data = BuildRenderData();

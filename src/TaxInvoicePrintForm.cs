@@ -354,16 +354,10 @@ internal sealed class TaxInvoicePrintForm : FitDialogForm
         pd.PrintPage += (_, e) =>
         {
             var b = PrintSupport.SafeBounds(e);
-            if (!GridColumnStore.OnMono) DrawTo(e.Graphics, b.Left, b.Top, b.Width, b.Height);
-            else
-            {
-                // Mono only: its printer graphics scale text unlike lines, so the page came out shifted
-                // and cut off. The page is drawn on a bitmap at three times the page units, as the
-                // preview is, and the bitmap is printed.
-                using var bitmap = new Bitmap(e.PageBounds.Width * 3, e.PageBounds.Height * 3);
-                using (var g = Graphics.FromImage(bitmap)) { g.Clear(Color.White); g.ScaleTransform(3f, 3f); DrawTo(g, b.Left, b.Top, b.Width, b.Height); }
-                e.Graphics.DrawImage(bitmap, e.PageBounds);
-            }
+            // Mono only: its printer graphics scale text unlike lines, so the page came out shifted and
+            // cut off (PrintSupport.PrintAsPicture).
+            if (GridColumnStore.OnMono) PrintSupport.PrintAsPicture(e, g => DrawTo(g, b.Left, b.Top, b.Width, b.Height));
+            else DrawTo(e.Graphics, b.Left, b.Top, b.Width, b.Height);
             // A single invoice always fits on one page; mode 2 shares that page through the
             // half-page layout.
             e.HasMorePages = false;
