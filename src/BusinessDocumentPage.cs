@@ -1,4 +1,3 @@
-using System.Drawing.Printing;
 using System.Globalization;
 
 namespace JalvaTec;
@@ -158,11 +157,17 @@ internal sealed class BusinessDocumentPage : UserControl, IPageActivated
 
     private void Print(BusinessDocument d)
     {
-        using var doc = new PrintDocument { DocumentName = $"{_kind}_{d.PartnerName}_{d.DocDate:yyyyMMdd}" };
         using var stamp = EmploymentCertificate.CompanyStamp(_db);
-        doc.PrintPage += (_, e) => { Draw(e.Graphics!, e.MarginBounds, d, stamp); e.HasMorePages = false; };
-        using var preview = new DocPrintPreviewForm(doc, 1);
-        preview.ShowDialog(this);
+        // 서류함 인쇄(미리보기 → 프린터 고르기 → A4 인쇄)로 보낸다 — 쪽은 A4(96 dpi)의 두 배 그림으로 그린다.
+        DocCabinet.PrintPages(this, _db, [(() =>
+        {
+            var page = new Bitmap(1588, 2246);
+            using var g = Graphics.FromImage(page);
+            g.Clear(Color.White);
+            g.ScaleTransform(2, 2);
+            Draw(g, new Rectangle(96, 96, 602, 931), d, stamp);
+            return page;
+        }, $"{_kind}_{d.PartnerName}_{d.DocDate:yyyyMMdd}")], []);
     }
 
     /// <summary>한 쪽 서류 — 제목, 받는 쪽·보내는 쪽, 금액(한글·숫자), 내용, 날짜와 도장.</summary>

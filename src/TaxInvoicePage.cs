@@ -55,6 +55,8 @@ internal sealed class TaxInvoicePage : UserControl
         add.Click += (_, _) => Edit(null);
         var issue = UiHelpers.ToolbarButton("⚡ 전자발행");
         issue.Click += (_, _) => IssueSelected();
+        var copy = UiHelpers.ToolbarButton("복사 발행");
+        copy.Click += (_, _) => CopySelected();
         var modify = UiHelpers.ToolbarButton("수정발행");
         modify.Click += (_, _) => ModifySelected();
         var batch = UiHelpers.ToolbarButton("📅 월말 일괄");
@@ -76,7 +78,7 @@ internal sealed class TaxInvoicePage : UserControl
         _view.Items.AddRange(Views.Select(v => (object)v.Text).ToArray());
         _view.SelectedIndex = 0;
         _direction.Margin = _view.Margin = _search.Margin = new Padding(0, 2, 6, 2);
-        bar.Controls.AddRange(new Control[] { _direction, _view, _search, add, issue, modify, batch, states, print, more });
+        bar.Controls.AddRange(new Control[] { _direction, _view, _search, add, issue, copy, modify, batch, states, print, more });
         layout.Controls.Add(bar, 0, 0);
         layout.Controls.Add(_period, 0, 1);
 
@@ -89,6 +91,8 @@ internal sealed class TaxInvoicePage : UserControl
         UiHelpers.RightAlign(_grid, "Supply", "Tax", "Total");
         _grid.ReadOnly = true;
         _grid.MultiSelect = true;
+        _grid.ContextMenuStrip = new ContextMenuStrip { Font = UiHelpers.MenuFont };
+        _grid.ContextMenuStrip.Items.Add("발행취소(국세청 전송 전)", null, (_, _) => _ = CancelSelectedAsync());
         GridLayoutKit.Apply(_grid, "TaxInvoice", required: new[] { "Date", "Partner", "Total" }, detail: new[] { "Approval", "Memo" });
         _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Edit(Current); };
         _grid.SelectionChanged += (_, _) => ShowDetail();
@@ -230,9 +234,21 @@ internal sealed class TaxInvoicePage : UserControl
         Issue(targets);
     }
 
-    private void Issue(List<TaxInvoiceRecord> targets)
+    /// <summary>지난 발행분을 새 세금계산서로 복사해 전자발행한다.</summary>
+    private void CopySelected()
     {
-        using var dialog = new TaxInvoiceCopyDialog(_db, targets, targets.Count == 1 ? targets[0].IssueDate : null, true);
+        var targets = Selected.Where(r => r.Status != "작성").ToList();
+        if (targets.Count == 0)
+        {
+            MessageBox.Show(this, "지난 발행분을 골라 주세요 — 고른 문서를 새 세금계산서로 복사해 전자발행합니다.", "복사 발행");
+            return;
+        }
+        Issue(targets, false);
+    }
+
+    private void Issue(List<TaxInvoiceRecord> targets, bool inPlace = true)
+    {
+        using var dialog = new TaxInvoiceCopyDialog(_db, targets, inPlace && targets.Count == 1 ? targets[0].IssueDate : null, inPlace);
         if (dialog.ShowDialog(this) == DialogResult.OK) TaxInvoiceLedgerLink.OfferAfterIssue(this, _db, dialog.DoneIds);
         LoadRows();
     }

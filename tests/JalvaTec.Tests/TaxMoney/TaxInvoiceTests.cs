@@ -8,15 +8,15 @@ public class TaxInvoiceTests
 {
     private static readonly DateTime Today = DateTime.Today;
 
-    private static Partner Buyer(AppDb db, string biz = "222-33-44444")
+    internal static Partner Buyer(AppDb db, string biz = "222-33-44444")
         => db.GetPartner(db.SavePartner(new Partner(0, PartnerKind.Store, "한빛식당", biz, "박식당", "", "대전 유성구 2", "", true, Email: "buy@example.kr")))!;
 
-    private static TaxInvoiceRules.Doc Doc(DateTime date, decimal qty = 10, decimal price = 1000)
+    internal static TaxInvoiceRules.Doc Doc(DateTime date, decimal qty = 10, decimal price = 1000)
         => new(true, date, [new TaxInvoiceItem(date.ToString("MMdd"), "사과", "", "박스", qty, price, qty * price, qty * price / 10)],
             qty * price, qty * price / 10, []);
 
     /// <summary>발행할 수 있게 된 장부: 대역이 유료 요금제를 켜 주고(시험만의 호출), 연동 가입·인증서 등록을 마친다.</summary>
-    private static AppDb ReadyLedger(OrdersCentral central)
+    internal static AppDb ReadyLedger(OrdersCentral central)
     {
         var db = central.Ledger("바로상회", "123-45-67890");
         var install = CentralPublisher.EffectiveSecret(db).InstallId;
@@ -28,7 +28,7 @@ public class TaxInvoiceTests
         return db;
     }
 
-    private static (long Id, string MgtKey, Task<string> Issue) Issue(AppDb db, Partner buyer, TaxInvoiceRules.Doc doc, object? late = null)
+    internal static (long Id, string MgtKey, Task<string> Issue) Issue(AppDb db, Partner buyer, TaxInvoiceRules.Doc doc, object? late = null)
     {
         long id = TaxInvoiceIssuer.Record(db, doc, buyer, "청구", "작성", "전자발행");
         var stored = db.GetTaxInvoicesByIds([id]).Single();

@@ -1,0 +1,90 @@
+using System.Drawing.Printing;
+
+namespace JalvaTec.Tests;
+
+/// <summary>세금계산서 화면의 복사 발행과 목록 메뉴의 발행취소(팝빌 대역을 거쳐), 영수증·발주서와 사유서의 인쇄.</summary>
+[Collection("tax_money")]
+public class TaxCopyDocPrintTests
+{
+    /// <summary>모달 창 안에서: 맞는 창이 보이면 act를 한 번 부른다.</summary>
+    private static System.Windows.Forms.Timer WhenShown(Func<Form, bool> match, Action<Form> act)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f)) is not { } form) return;
+            timer.Stop();
+            act(form);
+        };
+        timer.Start();
+        return timer;
+    }
+
+    [Fact]
+    public void CopyIssueMakesANewIssuedInvoiceAndTheListMenuCancelsIt()
+    {
+        using var central = new OrdersCentral();
+        var db = TaxInvoiceTests.ReadyLedger(central);
+        var (id, _, issue) = TaxInvoiceTests.Issue(db, TaxInvoiceTests.Buyer(db, "222-33-44402"), TaxInvoiceTests.Doc(DateTime.Today));
+        var first = issue.GetAwaiter().GetResult();
+        using var page = new TaxInvoicePage(db);
+        page.CreateControl();
+        var copyButton = PartnerEditForm.EnumerateChildren(page).OfType<Button>().Single(b => b.Text == "복사 발행");
+        using (WhenShown(f => f is TaxInvoiceCopyDialog, f =>
+               {
+                   SynchronizationContext.SetSynchronizationContext(null);
+                   ((TaxInvoiceCopyDialog)f).IssueForTest().GetAwaiter().GetResult();
+                   if (f.Visible) f.DialogResult = DialogResult.Cancel;
+               }))
+            copyButton.PerformClick();
+        var copy = db.GetTaxInvoices(DateTime.Today, DateTime.Today).Single(r => r.Id != id);
+        Assert.Equal(("발행", 10000m, 1000m), (copy.Status, copy.SupplyAmount, copy.TaxAmount));
+        Assert.NotEqual(first, copy.ApprovalNo);
+
+        var grid = page.GridForTest;
+        grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => ((TaxInvoiceRecord)r.Tag).Id == copy.Id).Cells["Partner"];
+        SynchronizationContext.SetSynchronizationContext(null);
+        using (WhenShown(f => f.Text == "발행취소", f => f.DialogResult = DialogResult.Yes))
+            grid.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text.StartsWith("발행취소", StringComparison.Ordinal)).PerformClick();
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (db.GetTaxInvoicesByIds([copy.Id]).Single().Status != "취소" && sw.ElapsedMilliseconds < 10000) { Application.DoEvents(); Thread.Sleep(20); }
+        Assert.Equal("취소", db.GetTaxInvoicesByIds([copy.Id]).Single().Status);
+        Assert.Equal("발행", db.GetTaxInvoicesByIds([id]).Single().Status);
+    }
+
+    /// <summary>인쇄 단추를 누르면 미리보기 뒤 프린터로 가는 문서(미리보기 창이 뜨면 [인쇄…]를 누른다).</summary>
+    private static PrintDocument? Printed(Action click)
+    {
+        PrintDocument? printed = null;
+        DocCabinet.PreviewForTest = doc => { printed = doc; return true; };
+        try
+        {
+            using (WhenShown(f => f is DocPrintPreviewForm, f => f.DialogResult = DialogResult.OK))
+                click();
+        }
+        finally { DocCabinet.PreviewForTest = null; }
+        return printed;
+    }
+
+    [Fact]
+    public void AReceiptPrintsAfterItsPreview()
+    {
+        using var t = new SystemTestDb();
+        t.Db.SaveBusinessDocument(new BusinessDocument(0, "영수증", DateTime.Today, "손님", "현금", 10_000m, "발행", ""));
+        using var page = new BusinessDocumentPage(t.Db, "영수증");
+        page.CreateControl();
+        var print = page.Controls[0].Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "🖨 인쇄");
+        Assert.NotNull(Printed(print.PerformClick));
+    }
+
+    [Fact]
+    public void AReasonDocumentPrintsAfterItsPreview()
+    {
+        using var t = new SystemTestDb();
+        var record = new TaxInvoiceRecord(0, DateTime.Today.AddMonths(-2), "매출", "한빛식당", "2223344444", 40000m, 4000m, "작성", "");
+        using var dialog = new ReasonDocDialog(t.Db, ReasonDocData.ForLate(t.Db, record, "거래처 요청", DateTime.Today), [ReasonDocKind.LateNotice]);
+        dialog.Show();
+        var print = PartnerEditForm.EnumerateChildren(dialog).OfType<Button>().Single(b => b.Text == "🖨 인쇄");
+        Assert.NotNull(Printed(print.PerformClick));
+    }
+}
