@@ -28,6 +28,10 @@ internal sealed class DocPrintPreviewForm : Form
         Font = new Font("맑은 고딕", 10.5f);
         // Lets the form's KeyDown see arrow and Page keys before the focused button consumes them.
         KeyPreview = true;
+        // Mono's preview leaves its own controller on the document, so the caller's Print() sends no
+        // job: the document's own controller is put back when the preview closes.
+        var controller = doc.PrintController;
+        FormClosed += (_, _) => doc.PrintController = controller;
 
         _preview = new PrintPreviewControl
         {

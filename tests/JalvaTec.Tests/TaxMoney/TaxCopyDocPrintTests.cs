@@ -1,4 +1,5 @@
 using System.Drawing.Printing;
+using System.Runtime.InteropServices;
 
 namespace JalvaTec.Tests;
 
@@ -52,18 +53,32 @@ public class TaxCopyDocPrintTests
         Assert.Equal("발행", db.GetTaxInvoicesByIds([id]).Single().Status);
     }
 
-    /// <summary>인쇄 단추를 누르면 미리보기 뒤 프린터로 가는 문서(미리보기 창이 뜨면 [인쇄…]를 누른다).</summary>
-    private static PrintDocument? Printed(Action click)
+    [DllImport("libcups")] private static extern void cupsSetServer(string? server);
+
+    /// <summary>인쇄 단추를 눌러 미리보기와 인쇄 창에서 [인쇄]·[OK]를 누르면 라벨 프린터 대역(CUPS)에 쌓이는 PDF 수.</summary>
+    private static int PrintedPdfs(AppDb db, Action click)
     {
-        PrintDocument? printed = null;
-        DocCabinet.PreviewForTest = doc => { printed = doc; return true; };
+        var dir = Path.Combine(Path.GetTempPath(), "bjb-print-" + Guid.NewGuid().ToString("N"));
+        var port = LicenseTests.FreePort();
+        var cupsd = int.Parse(CentralStandIn.RunScript("stubs/labelprinter/run.sh", $"\"{dir}\" {port}").Last());
+        cupsSetServer("127.0.0.1:" + port);
+        db.SaveSetting(PrintSupport.A4PrinterKey, "LabelPrinter");
         try
         {
-            using (WhenShown(f => f is DocPrintPreviewForm, f => f.DialogResult = DialogResult.OK))
+            using (WhenShown(f => f is DocPrintPreviewForm, f => { for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(50); } f.DialogResult = DialogResult.OK; }))
+            using (WhenShown(f => f.GetType().Name == "DialogForm", f => f.DialogResult = DialogResult.OK))
                 click();
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            while (Directory.GetFiles(Path.Combine(dir, "pdf")).Length == 0 && sw.ElapsedMilliseconds < 10000) Thread.Sleep(100);
+            return Directory.GetFiles(Path.Combine(dir, "pdf")).Length;
         }
-        finally { DocCabinet.PreviewForTest = null; }
-        return printed;
+        finally
+        {
+            cupsSetServer(null);
+            try { System.Diagnostics.Process.GetProcessById(cupsd).Kill(); } catch (ArgumentException) { }
+            _ = PrinterSettings.InstalledPrinters; // Mono keeps its printer list until it is read again
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
     }
 
     [Fact]
@@ -74,7 +89,7 @@ public class TaxCopyDocPrintTests
         using var page = new BusinessDocumentPage(t.Db, "영수증");
         page.CreateControl();
         var print = page.Controls[0].Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "🖨 인쇄");
-        Assert.NotNull(Printed(print.PerformClick));
+        Assert.Equal(1, PrintedPdfs(t.Db, print.PerformClick));
     }
 
     [Fact]
@@ -85,6 +100,6 @@ public class TaxCopyDocPrintTests
         using var dialog = new ReasonDocDialog(t.Db, ReasonDocData.ForLate(t.Db, record, "거래처 요청", DateTime.Today), [ReasonDocKind.LateNotice]);
         dialog.Show();
         var print = PartnerEditForm.EnumerateChildren(dialog).OfType<Button>().Single(b => b.Text == "🖨 인쇄");
-        Assert.NotNull(Printed(print.PerformClick));
+        Assert.Equal(1, PrintedPdfs(t.Db, print.PerformClick));
     }
 }
