@@ -45,7 +45,7 @@ public class TaxCopyDocPrintTests
         var grid = page.GridForTest;
         grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => ((TaxInvoiceRecord)r.Tag).Id == copy.Id).Cells["Partner"];
         SynchronizationContext.SetSynchronizationContext(null);
-        using (WhenShown(f => f.Text == "발행취소", f => f.DialogResult = DialogResult.Yes))
+        using (WhenShown(f => f.Text == "발행취소", f => { SynchronizationContext.SetSynchronizationContext(null); f.DialogResult = DialogResult.Yes; }))
             grid.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text.StartsWith("발행취소", StringComparison.Ordinal)).PerformClick();
         var sw = System.Diagnostics.Stopwatch.StartNew();
         while (db.GetTaxInvoicesByIds([copy.Id]).Single().Status != "취소" && sw.ElapsedMilliseconds < 10000) { Application.DoEvents(); Thread.Sleep(20); }
