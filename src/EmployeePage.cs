@@ -98,6 +98,7 @@ internal sealed class EmployeePage : UserControl, IPageActivated
         var id = _db.SaveEmployee(dlg.Value);
         _db.LogActivity("인사", e == null ? "직원 등록" : "직원 수정", dlg.Value.Name);
         LoadRows();
+        _guide.Reload();
         Select(id);
     }
 

@@ -1637,7 +1637,7 @@ internal sealed class MainForm : Form
     /// <summary>
     /// Maps old page keys to current ones. Every target must be a key that CreatePageCore knows.
     /// </summary>
-    private static readonly Dictionary<string, string> LegacyAliases = new()
+    internal static readonly Dictionary<string, string> LegacyAliases = new()
     {
         ["sales"] = "partner_transaction_store",
         ["purchases"] = "partner_transaction_supplier",
@@ -1646,6 +1646,8 @@ internal sealed class MainForm : Form
         ["partner_store"] = "store_mgmt",
         ["partner_supplier"] = "supplier_mgmt",
         ["products"] = "product_mgmt",
+        ["sale_ledger"] = "partner_transaction_store",
+        ["purchase_ledger"] = "partner_transaction_supplier",
         ["statements"] = "partner_transaction_store",
         ["transaction_statement"] = "partner_transaction_store",
         ["orders"] = "delivery_order",

@@ -518,7 +518,7 @@ sealed class MeatwatchReportPanel : UserControl, IPageActivated
             false, batch.FilePath, batch.Trade);
         site.ShowDialog(this);
         // Kept so a later [④ 신고 완료 표시] can pass the site's validation text to the done dialog.
-        _lastValidation = site.LastValidation;
+        _lastValidation = site.LastValidation ?? "";
         // Offered only when the site reported completion. The user still has to confirm, and No
         // falls through to the status message.
         if (site.SiteSaidDone

@@ -66,7 +66,7 @@ internal sealed class PartnerItemCodeForm : FitDialogForm
         _grid.EditMode = DataGridViewEditMode.EditOnEnter;
         _grid.SelectionMode = DataGridViewSelectionMode.CellSelect;
         foreach (var (name, header2, width) in new[] { ("Id", "ID", 1), ("OurCode", "우리 코드", 100), ("Product", "품목", 240), ("Spec", "규격", 90), ("Unit", "단위", 60), ("Code", partner.Name + " 코드", 160) })
-            _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = name, HeaderText = header2, Width = width, ReadOnly = name != "Code" });
+            UiHelpers.AddTextColumn(_grid, name, header2, width, readOnly: name != "Code");
         _grid.Columns["Id"].Visible = false;
         _grid.Columns["Code"].DefaultCellStyle.BackColor = Color.FromArgb(255, 252, 224);
         _grid.CellEndEdit += (_, e) =>

@@ -127,6 +127,8 @@ internal sealed class PaymentEditDialog : FitDialogForm
             Controls.Add(_sum);
             y += 26;
         }
+        _date.Value = payment.Date.Date;
+        _amount.Text = payment.Amount.ToString("#,0.##", CultureInfo.InvariantCulture);
         if (_askStatement)
         {
             _onStatement.AutoSize = true;
