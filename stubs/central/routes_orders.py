@@ -27,7 +27,8 @@ other /…/pc/ routes (X-Install-Id, X-Timestamp, X-Signature over timestamp + "
   /d/m/deal and /d/m/baldoc (see _d_phone).
 - /g/pc/* — group buys between shops (GroupBuy): a campaign is kept with its items, invitees and
   quantities; an invitee that is another PC (by business number) sees it in /g/pc/invites; asked
-  with mode "auto", a store that is no member is answered "not_member" and not invited.
+  with mode "auto", a store that is no member is answered "not_member" and not invited; invited as
+  a guest, it opens its link /g/o/<campaign>/<invitee> with the PIN and sends its quantities there.
 - /a/pc/grant, /a/pc/revoke, /a/pc/grants — app permission links (AppGrants).
 - /q/pc/sync — door signs (DoorQrLink): the PC sends its shop, items and layout and gets its door link,
   phone keys, the kept layout, and what the phones made: statements (after a cursor), customers' orders
@@ -803,9 +804,13 @@ def _g_view(iid, body, req):
     inv = _g_my_invite(iid, c) if c else None
     if inv is None:
         return 404, {"ok": False, "error": "not_invited", "message": "초대받지 않은 공동구매입니다."}
+    return 200, _g_own_sheet(c, inv)
+
+
+def _g_own_sheet(c, inv):
     items = [dict(it, price=inv["prices"].get(str(it["item_no"]), it.get("base_price", 0)),
                   qty=inv["qty"].get(str(it["item_no"]), 0)) for it in c["items"]]
-    return 200, {"campaign": dict(_g_public(c), organizer=c["organizer"]), "items": items}
+    return {"campaign": dict(_g_public(c), organizer=c["organizer"]), "items": items}
 
 
 def _g_entry(iid, body, req):
@@ -813,11 +818,31 @@ def _g_entry(iid, body, req):
     inv = _g_my_invite(iid, c) if c else None
     if inv is None:
         return 404, {"ok": False, "error": "not_invited"}
+    return _g_send(c, inv, body)
+
+
+def _g_send(c, inv, body):
     if c["state"] != "open" or time.time() > float(c["deadline_ts"] or 0) or inv["locked"]:
         return 409, {"ok": False, "error": "closed", "message": "마감된 공동구매입니다."}
     for e in body.get("entries") or []:
         inv["qty"][str(e.get("item_no"))] = e.get("qty")
+    inv["actor"] = inv["kind"]
     return 200, {"ok": True}
+
+
+def _g_guest(req):
+    """A store invited by link (no member): GET /g/o/<campaign>/<invitee>?pin= its sheet (prices and the
+    quantities sent), POST {pin, entries: [{item_no, qty}]} sends its quantities until the deadline."""
+    cid, _, inv_id = req.path[len("/g/o/"):].partition("/")
+    with LOCK:
+        c = _g()["campaigns"].get(cid)
+        inv = next((i for i in c["invitees"] if i["id"] == inv_id and i["kind"] == "guest" and not i["revoked"]), None) if c else None
+        body = req.json() if req.method == "POST" else {}
+        if inv is None:
+            return 404, {"ok": False, "error": "not_invited", "message": "초대받지 않은 공동구매입니다."}
+        if (body.get("pin") if req.method == "POST" else req.query.get("pin")) != inv["pin"]:
+            return 403, {"ok": False, "error": "bad_pin", "message": "확인번호가 맞지 않습니다."}
+        return (200, _g_own_sheet(c, inv)) if req.method == "GET" else _g_send(c, inv, body)
 
 
 def _g_simple(iid, body, req):
@@ -828,6 +853,7 @@ def _g_simple(iid, body, req):
     inv = next((i for i in c["invitees"] if i["id"] == body.get("invitee_id")), None)
     if action == "adjust" and inv is not None:
         inv["qty"][str(body.get("item_no"))] = body.get("qty")
+        inv["actor"] = "organizer"
     elif action == "extend":
         c["deadline_ts"] = body.get("deadline_ts")
         c["state"] = "open"
@@ -1345,6 +1371,8 @@ PREFIX_ROUTES = [
     ("GET", "/j/o/", _j_customer),
     ("POST", "/j/o/", _j_customer),
     ("POST", "/g/pc/", signed(_g_simple)),
+    ("GET", "/g/o/", _g_guest),
+    ("POST", "/g/o/", _g_guest),
     ("GET", "/q/d/", _q_door),
     ("POST", "/q/d/", _q_door),
     ("GET", "/o/m/", _m_phone),

@@ -115,7 +115,7 @@ public class DeliveryLinkGroupCentralTests
     }
 
     [Fact]
-    public void GroupBuySheetListsAStoreThatIsNoMemberOnceAsAGuest()
+    public void GroupBuySheetListsAStoreThatIsNoMemberOnceAsAGuestThatSendsThroughItsLink()
     {
         using var central = new OrdersCentral();
         var host = central.Ledger("바로상회", "1112233333");
@@ -129,6 +129,15 @@ public class DeliveryLinkGroupCentralTests
         Assert.True(dialog.SaveForTest().GetAwaiter().GetResult());
         var sheet = GroupBuy.SheetAsync(host, dialog.CampaignId!).GetAwaiter().GetResult();
         Assert.Equal("한빛식당", sheet.Invitees.Single().Label);
-        Assert.Equal("guest", host.GetGroupBuyInvitees(dialog.CampaignId!).Single().Kind);
+        var guest = host.GetGroupBuyInvitees(dialog.CampaignId!).Single();
+        Assert.Equal("guest", guest.Kind);
+
+        // 링크로 초대받은 가게가 확인번호로 수량을 보내고, 주최가 고치면 취합표에 '주최 수정'으로 남는다.
+        central.Post(new Uri(guest.Link!).AbsolutePath, $$"""{"pin":"{{guest.Pin}}","entries":[{"item_no":1,"qty":4},{"item_no":2,"qty":1}]}""");
+        var sent = GroupBuy.SheetAsync(host, dialog.CampaignId!).GetAwaiter().GetResult().Invitees.Single();
+        Assert.Equal((4m, 1m, "guest"), (sent.Qty[1], sent.Qty[2], sent.Actor));
+        GroupBuy.AdjustAsync(host, dialog.CampaignId!, guest.InviteeId, 2, 3m).GetAwaiter().GetResult();
+        var adjusted = GroupBuy.SheetAsync(host, dialog.CampaignId!).GetAwaiter().GetResult().Invitees.Single();
+        Assert.Equal((3m, "organizer"), (adjusted.Qty[2], adjusted.Actor));
     }
 }
