@@ -161,15 +161,26 @@ internal sealed class PayslipForm : FitDialogForm
         List<Bitmap> pictures = [];
         // The counter is captured by the closure and reset at the start of each print job, so a
         // repeated print starts again at page 0.
-        document.BeginPrint += (_, _) => { page = 0; pictures = Payslip.RenderPages(pay, 3f); };   // 자꾸 눌러도 2쪽이 되지 않는다.
+        document.BeginPrint += (_, _) => { page = 0; if (GridColumnStore.OnMono) pictures = Payslip.RenderPages(pay, 3f); };   // 자꾸 눌러도 2쪽이 되지 않는다.
         document.EndPrint += (_, _) => pictures.ForEach(p => p.Dispose());
         document.PrintPage += (_, pe) =>
         {
-            // Mono's printer graphics set DrawString text lower than its box, where the cells clip it
-            // away, and shrink pixel units: each page is drawn on a bitmap at three times its 96 dpi
-            // size, as the preview is, and the bitmap is printed over the whole page.
-            pe.Graphics!.DrawImage(pictures[page++], pe.PageBounds);
-            pe.HasMorePages = page < pictures.Count;
+            if (GridColumnStore.OnMono)
+            {
+                // Mono only: its printer graphics set DrawString text lower than its box, where the cells
+                // clip it away, and shrink pixel units: each page is drawn on a bitmap at three times its
+                // 96 dpi size, as the preview is, and the bitmap is printed over the whole page.
+                pe.Graphics!.DrawImage(pictures[page++], pe.PageBounds);
+                pe.HasMorePages = page < pictures.Count;
+                return;
+            }
+            pe.Graphics.PageUnit = GraphicsUnit.Pixel;
+            // Both axes get the same factor, so the page keeps its proportions.
+            pe.Graphics.ScaleTransform(1.0416666f, 1.0416666f);
+            // page++ moves on after each page is drawn. HasMorePages stays true until page reaches
+            // PageCount.
+            Payslip.Draw(pe.Graphics, pay, page++);
+            pe.HasMorePages = page < Payslip.PageCount(pay);
         };
         using var dialog = PrintSupport.CreatePrintDialog(document);
         // In tests the hook answers in place of the print dialog and may set the print controller.

@@ -194,35 +194,32 @@ internal sealed class PeriodSummaryPrint(
         // Mono's preview has a ToolBar of its own, whose print button sends no job, and no ToolStrip:
         // the buttons get a strip of their own there.
         if (toolbar == null) dlg.Controls.Add(toolbar = new ToolStrip());
-        if (toolbar != null)
+        // This hides the dialog's own first toolbar button, so printing goes through
+        // PrintWithChoice instead.
+        if (toolbar.Items.Count > 0) toolbar.Items[0].Visible = false;
+        var printBtn = new ToolStripButton("🖨 인쇄(프린터 선택)") { DisplayStyle = ToolStripItemDisplayStyle.Text, Font = UiHelpers.HeaderFont };
+        printBtn.Click += (_, _) => PrintWithChoice(dlg, doc, db);
+        var pdfBtn = new ToolStripButton("📄 PDF로 저장") { DisplayStyle = ToolStripItemDisplayStyle.Text, Font = UiHelpers.HeaderFont };
+        pdfBtn.Click += (_, _) => SavePdf(dlg);
+        var memoBtn = new ToolStripButton("📝 메모 및 전달사항") { DisplayStyle = ToolStripItemDisplayStyle.Text, Font = UiHelpers.HeaderFont };
+        memoBtn.Click += (_, _) =>
         {
-            // This hides the dialog's own first toolbar button, so printing goes through
-            // PrintWithChoice instead.
-            if (toolbar.Items.Count > 0) toolbar.Items[0].Visible = false;
-            var printBtn = new ToolStripButton("🖨 인쇄(프린터 선택)") { DisplayStyle = ToolStripItemDisplayStyle.Text, Font = UiHelpers.HeaderFont };
-            printBtn.Click += (_, _) => PrintWithChoice(dlg, doc, db);
-            var pdfBtn = new ToolStripButton("📄 PDF로 저장") { DisplayStyle = ToolStripItemDisplayStyle.Text, Font = UiHelpers.HeaderFont };
-            pdfBtn.Click += (_, _) => SavePdf(dlg);
-            var memoBtn = new ToolStripButton("📝 메모 및 전달사항") { DisplayStyle = ToolStripItemDisplayStyle.Text, Font = UiHelpers.HeaderFont };
-            memoBtn.Click += (_, _) =>
-            {
-                // Re-rendering the preview shows the new memo and any change in page count.
-                if (EditMemo(dlg, db)) dlg.Controls.OfType<PrintPreviewControl>().FirstOrDefault()?.InvalidatePreview();
-            };
-            foreach (var b in new ToolStripItem[] { printBtn, memoBtn, pdfBtn })
-            {
-                b.Padding = new Padding(10, 4, 10, 4);
-                b.Margin = new Padding(4, 1, 4, 2);
-            }
-            // Inserting at index 0 in reverse gives this final order: print, separator, memo,
-            // separator, PDF, separator.
-            toolbar.Items.Insert(0, new ToolStripSeparator());
-            toolbar.Items.Insert(0, pdfBtn);
-            toolbar.Items.Insert(0, new ToolStripSeparator());
-            toolbar.Items.Insert(0, memoBtn);
-            toolbar.Items.Insert(0, new ToolStripSeparator());
-            toolbar.Items.Insert(0, printBtn);
+            // Re-rendering the preview shows the new memo and any change in page count.
+            if (EditMemo(dlg, db)) dlg.Controls.OfType<PrintPreviewControl>().FirstOrDefault()?.InvalidatePreview();
+        };
+        foreach (var b in new ToolStripItem[] { printBtn, memoBtn, pdfBtn })
+        {
+            b.Padding = new Padding(10, 4, 10, 4);
+            b.Margin = new Padding(4, 1, 4, 2);
         }
+        // Inserting at index 0 in reverse gives this final order: print, separator, memo,
+        // separator, PDF, separator.
+        toolbar.Items.Insert(0, new ToolStripSeparator());
+        toolbar.Items.Insert(0, pdfBtn);
+        toolbar.Items.Insert(0, new ToolStripSeparator());
+        toolbar.Items.Insert(0, memoBtn);
+        toolbar.Items.Insert(0, new ToolStripSeparator());
+        toolbar.Items.Insert(0, printBtn);
         dlg.ShowDialog(owner);
     }
 
@@ -332,27 +329,22 @@ internal sealed class PeriodSummaryPrint(
         var out2 = new List<ImagePdf.JpegPage>();
         for (var p = 0; p < pages; p++)
         {
-            using var bmp = RenderPage(new Size(827, 1169), b, p, pages, scale);
+            // The bitmap is scale times larger. ScaleTransform lets Draw keep working in 100-dpi
+            // units, so scale 2 renders at 200 dpi.
+            using var bmp = new Bitmap(827 * scale, 1169 * scale);
+            bmp.SetResolution(100, 100);
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.Clear(Color.White);
+                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+                g.ScaleTransform(scale, scale);
+                Draw(g, b, p, pages);
+            }
             // This converts bitmap pixels to PDF points; A4 is 595 pt wide. At scale 2, 1654 px
             // map to 595 pt.
             out2.Add(ImagePdf.Jpeg(bmp, 595f / (827 * scale), 90L));
         }
         return ImagePdf.FromJpegs(out2);
-    }
-
-    /// <summary>한 쪽을 그림으로 — PDF와 인쇄가 같이 쓴다.</summary>
-    private Bitmap RenderPage(Size page, Rectangle b, int p, int pages, int scale)
-    {
-        // The bitmap is scale times larger. ScaleTransform lets Draw keep working in 100-dpi
-        // units, so scale 2 renders at 200 dpi.
-        var bmp = new Bitmap(page.Width * scale, page.Height * scale);
-        bmp.SetResolution(100, 100);
-        using var g = Graphics.FromImage(bmp);
-        g.Clear(Color.White);
-        g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-        g.ScaleTransform(scale, scale);
-        Draw(g, b, p, pages);
-        return bmp;
     }
 
     public PrintDocument CreateDocument()
@@ -372,11 +364,10 @@ internal sealed class PeriodSummaryPrint(
             // The page count is recomputed from the printer's real bounds, so it can differ from
             // the PDF's.
             var pageCount = PageCount(b);
-            // Mono's printer graphics set DrawString text lower than its box, where the cells clip it
-            // away: the page is drawn on a bitmap at three times the page units, as the PDF is, and the
-            // bitmap is printed.
-            using var bitmap = RenderPage(e.PageBounds.Size, b, page, pageCount, 3);
-            e.Graphics!.DrawImage(bitmap, e.PageBounds);
+            // Mono only: its printer graphics set DrawString text lower than its box, where the cells clip
+            // it away (PrintSupport.PrintAsPicture).
+            if (GridColumnStore.OnMono) PrintSupport.PrintAsPicture(e, g => Draw(g, b, page, pageCount));
+            else Draw(e.Graphics!, b, page, pageCount);
             e.HasMorePages = ++page < pageCount;
         };
         return doc;

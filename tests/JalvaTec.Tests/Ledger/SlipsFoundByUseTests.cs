@@ -9,7 +9,7 @@ public class SlipsFoundByUseTests : IDisposable
     public void Dispose() => _t.Dispose();
 
     /// <summary>The modal windows a click opens, answered in turn on the same thread (a timer ticks inside their loops).</summary>
-    private static void Answering(Action click, params Action<Form>[] answers)
+    internal static void Answering(Action click, params Action<Form>[] answers)
     {
         var shown = new HashSet<Form>();
         var next = 0;

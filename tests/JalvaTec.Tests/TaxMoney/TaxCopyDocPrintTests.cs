@@ -1,26 +1,9 @@
-using System.Drawing.Printing;
-using System.Runtime.InteropServices;
-
 namespace JalvaTec.Tests;
 
 /// <summary>세금계산서 화면의 복사 발행과 목록 메뉴의 발행취소(팝빌 대역을 거쳐), 영수증·발주서와 사유서의 인쇄.</summary>
 [Collection("tax_money")]
 public class TaxCopyDocPrintTests
 {
-    /// <summary>모달 창 안에서: 맞는 창이 보이면 act를 한 번 부른다.</summary>
-    private static System.Windows.Forms.Timer WhenShown(Func<Form, bool> match, Action<Form> act)
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f)) is not { } form) return;
-            timer.Stop();
-            act(form);
-        };
-        timer.Start();
-        return timer;
-    }
-
     [Fact]
     public void CopyIssueMakesANewIssuedInvoiceAndTheListMenuCancelsIt()
     {
@@ -31,13 +14,12 @@ public class TaxCopyDocPrintTests
         using var page = new TaxInvoicePage(db);
         page.CreateControl();
         var copyButton = PartnerEditForm.EnumerateChildren(page).OfType<Button>().Single(b => b.Text == "복사 발행");
-        using (WhenShown(f => f is TaxInvoiceCopyDialog, f =>
-               {
-                   SynchronizationContext.SetSynchronizationContext(null);
-                   ((TaxInvoiceCopyDialog)f).IssueForTest().GetAwaiter().GetResult();
-                   if (f.Visible) f.DialogResult = DialogResult.Cancel;
-               }))
-            copyButton.PerformClick();
+        SlipsFoundByUseTests.Answering(copyButton.PerformClick, f =>
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            ((TaxInvoiceCopyDialog)f).IssueForTest().GetAwaiter().GetResult();
+            if (f.Visible) f.DialogResult = DialogResult.Cancel;
+        });
         var copy = db.GetTaxInvoices(DateTime.Today, DateTime.Today).Single(r => r.Id != id);
         Assert.Equal(("발행", 10000m, 1000m), (copy.Status, copy.SupplyAmount, copy.TaxAmount));
         Assert.NotEqual(first, copy.ApprovalNo);
@@ -45,41 +27,25 @@ public class TaxCopyDocPrintTests
         var grid = page.GridForTest;
         grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => ((TaxInvoiceRecord)r.Tag).Id == copy.Id).Cells["Partner"];
         SynchronizationContext.SetSynchronizationContext(null);
-        using (WhenShown(f => f.Text == "발행취소", f => { SynchronizationContext.SetSynchronizationContext(null); f.DialogResult = DialogResult.Yes; }))
-            grid.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text.StartsWith("발행취소", StringComparison.Ordinal)).PerformClick();
+        SlipsFoundByUseTests.Answering(grid.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text.StartsWith("발행취소", StringComparison.Ordinal)).PerformClick,
+            f => { SynchronizationContext.SetSynchronizationContext(null); f.DialogResult = DialogResult.Yes; });
         var sw = System.Diagnostics.Stopwatch.StartNew();
         while (db.GetTaxInvoicesByIds([copy.Id]).Single().Status != "취소" && sw.ElapsedMilliseconds < 10000) { Application.DoEvents(); Thread.Sleep(20); }
         Assert.Equal("취소", db.GetTaxInvoicesByIds([copy.Id]).Single().Status);
         Assert.Equal("발행", db.GetTaxInvoicesByIds([id]).Single().Status);
     }
 
-    [DllImport("libcups")] private static extern void cupsSetServer(string? server);
-
     /// <summary>인쇄 단추를 눌러 미리보기와 인쇄 창에서 [인쇄]·[OK]를 누르면 라벨 프린터 대역(CUPS)에 쌓이는 PDF 수.</summary>
-    private static int PrintedPdfs(AppDb db, Action click)
+    private static int PrintedPdfs(AppDb db, Action click) => PrintedPage.OnLabelPrinter(dir =>
     {
-        var dir = Path.Combine(Path.GetTempPath(), "bjb-print-" + Guid.NewGuid().ToString("N"));
-        var port = LicenseTests.FreePort();
-        var cupsd = int.Parse(CentralStandIn.RunScript("stubs/labelprinter/run.sh", $"\"{dir}\" {port}").Last());
-        cupsSetServer("127.0.0.1:" + port);
         db.SaveSetting(PrintSupport.A4PrinterKey, "LabelPrinter");
-        try
-        {
-            using (WhenShown(f => f is DocPrintPreviewForm, f => { for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(50); } f.DialogResult = DialogResult.OK; }))
-            using (WhenShown(f => f.GetType().Name == "DialogForm", f => f.DialogResult = DialogResult.OK))
-                click();
-            var sw = System.Diagnostics.Stopwatch.StartNew();
-            while (Directory.GetFiles(Path.Combine(dir, "pdf")).Length == 0 && sw.ElapsedMilliseconds < 10000) Thread.Sleep(100);
-            return Directory.GetFiles(Path.Combine(dir, "pdf")).Length;
-        }
-        finally
-        {
-            cupsSetServer(null);
-            try { System.Diagnostics.Process.GetProcessById(cupsd).Kill(); } catch (ArgumentException) { }
-            _ = PrinterSettings.InstalledPrinters; // Mono keeps its printer list until it is read again
-            try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-    }
+        SlipsFoundByUseTests.Answering(click,
+            f => { for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(50); } f.DialogResult = DialogResult.OK; },
+            f => f.DialogResult = DialogResult.OK);
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (Directory.GetFiles(Path.Combine(dir, "pdf")).Length == 0 && sw.ElapsedMilliseconds < 10000) Thread.Sleep(100);
+        return Directory.GetFiles(Path.Combine(dir, "pdf")).Length;
+    });
 
     [Fact]
     public void AReceiptPrintsAfterItsPreview()
