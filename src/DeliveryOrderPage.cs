@@ -121,7 +121,7 @@ internal static class DeliveryOrderPrint
     {
         if (batches.Count == 0) { MessageBox.Show(owner, "인쇄할 품목이 없습니다.", title); return false; }
         if (PrintForTest is { } fake) return fake(batches);
-        using var doc = new PrintDocument { DocumentName = title };
+        using var doc = new PicturePrintDocument { DocumentName = title };
         doc.DefaultPageSettings.PaperSize = doc.PrinterSettings.PaperSizes.Cast<PaperSize>().FirstOrDefault(p => p.Kind == PaperKind.A4) ?? doc.DefaultPageSettings.PaperSize;
         int batch = 0, line = 0;
         using var head = new Font("맑은 고딕", 16f, FontStyle.Bold);

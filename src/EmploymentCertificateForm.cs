@@ -322,7 +322,7 @@ sealed class EmploymentCertificateForm : FitDialogForm
     private void Print()
     {
         var data = Data();
-        var doc = new PrintDocument { DocumentName = data.Kind + "_" + data.Name };
+        var doc = new PicturePrintDocument { DocumentName = data.Kind + "_" + data.Name };
         using (doc)
         {
             doc.DefaultPageSettings.PaperSize = PrintSupport.A4(doc);

@@ -262,6 +262,7 @@ internal sealed class LabelQuickPrintPanel : UserControl
             if (preview)
             {
                 using var dlg = new PrintPreviewDialog { Document = doc, Width = 900, Height = 700 };
+                PrintSupport.MendPreviewPrint(dlg);
                 dlg.ShowDialog(FindForm());
                 return;
             }

@@ -584,7 +584,7 @@ internal sealed class LaborContractForm : Form
     private void PrintContract()
     {
         LaborContractData d = Data();
-        using var doc = new PrintDocument { DocumentName = LaborContract.Title(d) };
+        using var doc = new PicturePrintDocument { DocumentName = LaborContract.Title(d) };
         doc.DefaultPageSettings.PaperSize = PrintSupport.A4(doc);
         doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
         doc.PrintPage += (_, e) =>

@@ -46,7 +46,7 @@ internal sealed class ListReport
 
     public PrintDocument CreateDocument()
     {
-        var doc = new PrintDocument { DocumentName = Title };
+        var doc = new PicturePrintDocument { DocumentName = Title };
         int next = 0, page = 0;
         doc.BeginPrint += (_, _) => { next = 0; page = 0; };
         doc.PrintPage += (_, e) =>

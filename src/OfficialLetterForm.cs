@@ -482,7 +482,7 @@ internal sealed class OfficialLetterForm : FitDialogForm
     {
         var d = Data();
         var pages = OfficialLetter.PageRecipients(d);
-        using var doc = new PrintDocument { DocumentName = "공문_" + d.Title };
+        using var doc = new PicturePrintDocument { DocumentName = "공문_" + d.Title };
         doc.DefaultPageSettings.PaperSize = PrintSupport.A4(doc);
         doc.DefaultPageSettings.Landscape = false;
         doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);

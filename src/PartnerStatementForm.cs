@@ -154,6 +154,7 @@ internal sealed class PartnerStatementForm : FitDialogForm
     {
         using var doc = Renderer.CreateDocument();
         using var preview = new PrintPreviewDialog { Document = doc, Width = 1000, Height = 800, UseAntiAlias = true, Text = Text };
+        PrintSupport.MendPreviewPrint(preview);
         preview.ShowDialog(this);
     }
 

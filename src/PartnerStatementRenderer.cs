@@ -346,7 +346,7 @@ internal sealed class PartnerStatementRenderer : IStatementRenderer
     /// <summary>인쇄·미리보기에 쓰는 문서. 페이지마다 30줄씩 그린다.</summary>
     public PrintDocument CreateDocument()
     {
-        var doc = new PrintDocument();
+        var doc = new PicturePrintDocument();
         ConfigureDocument(doc);
         int printIndex = 0;
         // Resetting at BeginPrint lets the same document print again, for example after a preview.

@@ -294,15 +294,7 @@ internal sealed class PeriodSummaryPrint(
         if (dlg.ShowDialog(owner) != DialogResult.OK) return;
         // The chosen printer is saved before printing, so it is kept even if printing fails.
         db.SaveSetting(PrinterKey, doc.PrinterSettings.PrinterName);
-        // Mono's preview leaves its own controller on the document, which sends no job: the print
-        // goes through a standard controller, and the preview's is put back for its next drawing.
-        var preview = doc.PrintController;
-        doc.PrintController = new StandardPrintController();
-        // Only printer errors are shown to the user; any other exception propagates.
-        try { doc.Print(); }
-        catch (Exception ex) when (ex is InvalidPrinterException or System.ComponentModel.Win32Exception)
-        { MessageBox.Show(owner, "인쇄하지 못했습니다.\n" + ex.Message, "인쇄"); }
-        finally { doc.PrintController = preview; }
+        PrintSupport.PrintFromPreview(owner, doc);
     }
 
     /// <summary>PDF로 저장 — <see cref="BuildPdf"/>의 결과를 고른 파일에 씁니다.</summary>
@@ -349,7 +341,7 @@ internal sealed class PeriodSummaryPrint(
 
     public PrintDocument CreateDocument()
     {
-        var doc = new PrintDocument { DocumentName = $"{Title} {_from:yyyy-MM-dd}~{_to:yyyy-MM-dd}" };
+        var doc = new PicturePrintDocument { DocumentName = $"{Title} {_from:yyyy-MM-dd}~{_to:yyyy-MM-dd}" };
         doc.DefaultPageSettings.Landscape = false;
         // If no A4 paper size can be set, the printer's default paper stays.
         try { doc.DefaultPageSettings.PaperSize = PrintSupport.A4(doc); } catch (Exception) { }
@@ -364,10 +356,7 @@ internal sealed class PeriodSummaryPrint(
             // The page count is recomputed from the printer's real bounds, so it can differ from
             // the PDF's.
             var pageCount = PageCount(b);
-            // Mono only: its printer graphics set DrawString text lower than its box, where the cells clip
-            // it away (PrintSupport.PrintAsPicture).
-            if (GridColumnStore.OnMono) PrintSupport.PrintAsPicture(e, g => Draw(g, b, page, pageCount));
-            else Draw(e.Graphics!, b, page, pageCount);
+            Draw(e.Graphics!, b, page, pageCount);
             e.HasMorePages = ++page < pageCount;
         };
         return doc;

@@ -300,7 +300,7 @@ internal static class PoPaper
         string store = db.GetSetting("company.name", "");
         string phone = db.GetSetting("company.phone", "");
         var extras = PurchaseOrders.Columns(db);
-        using var prn = new PrintDocument { DocumentName = $"바로장부 발주서 {date:yyyy-MM-dd}" };
+        using var prn = new PicturePrintDocument { DocumentName = $"바로장부 발주서 {date:yyyy-MM-dd}" };
         PrintSupport.ApplySavedPrinter(prn.PrinterSettings, db, PrintSupport.A4DocumentPrinterKeys);
         prn.DefaultPageSettings.PaperSize = PrintSupport.A4(prn);   // A4로 고정
         prn.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);

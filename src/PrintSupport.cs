@@ -46,6 +46,32 @@ namespace JalvaTec
             e.Graphics!.DrawImage(bitmap, e.PageBounds);
         }
 
+        /// <summary>
+        /// Mono only: its PrintPreviewDialog has a ToolBar instead of a ToolStrip, whose print button (the
+        /// first) only writes "do print here". Its click prints the document to the document's printer, as
+        /// the dialog's own button does on Windows, where this finds no ToolBar and does nothing.
+        /// </summary>
+        internal static void MendPreviewPrint(PrintPreviewDialog dialog)
+        {
+            if (dialog.Controls.OfType<ToolBar>().FirstOrDefault() is not { } bar) return;
+            bar.ButtonClick += (_, e) => { if (e.Button == bar.Buttons[0]) PrintFromPreview(dialog, dialog.Document); };
+        }
+
+        /// <summary>
+        /// Mono's preview leaves its own controller on the document, which sends no job: the print goes
+        /// through a standard controller, and the preview's is put back for its next drawing.
+        /// </summary>
+        internal static void PrintFromPreview(IWin32Window owner, PrintDocument doc)
+        {
+            var preview = doc.PrintController;
+            doc.PrintController = new StandardPrintController();
+            // Only printer errors are shown to the user; any other exception propagates.
+            try { doc.Print(); }
+            catch (Exception ex) when (ex is InvalidPrinterException or System.ComponentModel.Win32Exception)
+            { MessageBox.Show(owner, "인쇄하지 못했습니다.\n" + ex.Message, "인쇄"); }
+            finally { doc.PrintController = preview; }
+        }
+
         internal static string[] InstalledPrinterNames()
         {
             try { return PrinterSettings.InstalledPrinters.Cast<string>().ToArray(); }
@@ -212,7 +238,7 @@ namespace JalvaTec
         /// <summary>현재 프린터·용지에 인쇄 가능한 영역 안의 테두리·눈금·치수를 출력하는 시험지.</summary>
         public static void TestPrint(IWin32Window? owner, AppDb db, string printerName)
         {
-            using var doc = new PrintDocument();
+            using var doc = new PicturePrintDocument();
             if (!string.IsNullOrEmpty(printerName)) doc.PrinterSettings.PrinterName = printerName;
             // 40 hundredths of an inch is about 10 mm on each side before the saved offset is
             // applied.
@@ -275,5 +301,24 @@ namespace JalvaTec
             ("거래명세서", "printer_거래명세서"), ("A4 문서", "printer_A4문서"),
             ("매출·매입내역서", "printer_거래내역서"), ("주문장", "printer_주문장"),
         };
+    }
+
+    /// <summary>
+    /// A document whose pages go to the printer as pictures under Mono, whose printer graphics drop, shift
+    /// or scale DrawString text (<see cref="PrintSupport.PrintAsPicture"/>). Previews and Windows draw as ever.
+    /// </summary>
+    internal class PicturePrintDocument : PrintDocument
+    {
+        protected override void OnPrintPage(PrintPageEventArgs e)
+        {
+            if (!GridColumnStore.OnMono || PrintController.IsPreview) { base.OnPrintPage(e); return; }
+            PrintSupport.PrintAsPicture(e, g =>
+            {
+                var page = new PrintPageEventArgs(g, e.MarginBounds, e.PageBounds, e.PageSettings);
+                base.OnPrintPage(page);
+                e.HasMorePages = page.HasMorePages;
+                e.Cancel = page.Cancel;
+            });
+        }
     }
 }

@@ -120,7 +120,7 @@ internal sealed class PurchaseSlipForm : Form
         var opt = Options();
         var printTime = DateTime.Now;
         int page = 0;
-        using var doc = new PrintDocument { DocumentName = Text };
+        using var doc = new PicturePrintDocument { DocumentName = Text };
         doc.BeginPrint += (_, _) => page = 0;
         doc.PrintPage += (_, e) =>
         {
@@ -133,6 +133,7 @@ internal sealed class PurchaseSlipForm : Form
             if (preview)
             {
                 using var dialog = new PrintPreviewDialog { Document = doc, Width = 1000, Height = 800, UseAntiAlias = true, Text = Text };
+                PrintSupport.MendPreviewPrint(dialog);
                 dialog.ShowDialog(this);
             }
             else

@@ -76,14 +76,11 @@ internal sealed class QuotationPrintForm : FitDialogForm
 
     internal PrintDocument CreateDocument()
     {
-        var doc = new PrintDocument { DocumentName = "견적서 " + _doc.PartnerName };
+        var doc = new PicturePrintDocument { DocumentName = "견적서 " + _doc.PartnerName };
         doc.PrintPage += (_, e) =>
         {
             var r = e.MarginBounds;
-            void Draw(Graphics g) => QuotationRenderer.Draw(g, r.Left, r.Top, r.Width, r.Height, _db, _doc, QuotationShare.QrPayload(_db, _doc));
-            // Mono only: its printer graphics drop DrawString text drawn in a box (PrintSupport.PrintAsPicture).
-            if (GridColumnStore.OnMono) PrintSupport.PrintAsPicture(e, Draw);
-            else Draw(e.Graphics!);
+            QuotationRenderer.Draw(e.Graphics!, r.Left, r.Top, r.Width, r.Height, _db, _doc, QuotationShare.QrPayload(_db, _doc));
         };
         return doc;
     }

@@ -21,7 +21,7 @@ internal sealed partial class StatementPrintForm
         BackColor = UiTheme.PanelBg;
         KeyPreview = true;
 
-        _document = new PrintDocument { DocumentName = "거래명세서" };
+        _document = new PicturePrintDocument { DocumentName = "거래명세서" };
         _paper = new ComboBox { Width = 140, DropDownStyle = ComboBoxStyle.DropDownList };
         _paper.Items.AddRange(PaperNames);
         var savedPaper = Array.IndexOf(PaperNames, db.GetSetting("statement.paper", PaperNames[2]));

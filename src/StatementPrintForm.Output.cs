@@ -388,8 +388,6 @@ internal sealed partial class StatementPrintForm
 
     private void PrintPage(object? sender, PrintPageEventArgs e) => e.HasMorePages = DrawPrintPage(e);
 
-    private bool _onMonoBitmap;
-
     /// <summary>
     /// Draws one printer page and returns whether more pages follow. Thermal output is always one
     /// page. Its width is the driver's printable width when that lies between 100 and the page
@@ -397,19 +395,6 @@ internal sealed partial class StatementPrintForm
     /// </summary>
     private bool DrawPrintPage(PrintPageEventArgs e)
     {
-        // Mono only: its printer graphics set DrawString text lower than its box, where the cells
-        // clip it away (PrintSupport.PrintAsPicture).
-        if (!_onMonoBitmap && Type.GetType("Mono.Runtime") != null)
-        {
-            var more = false;
-            PrintSupport.PrintAsPicture(e, g =>
-            {
-                _onMonoBitmap = true;
-                try { more = DrawPrintPage(new PrintPageEventArgs(g, e.MarginBounds, e.PageBounds, e.PageSettings)); }
-                finally { _onMonoBitmap = false; }
-            });
-            return more;
-        }
         var data = BuildRenderData();
         if (IsThermal)
         {

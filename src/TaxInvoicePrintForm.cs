@@ -172,7 +172,7 @@ internal sealed class TaxInvoicePrintForm : FitDialogForm
     {
         // With no pages, nothing is printed, and pages[0] is never read.
         if (pages.Count == 0) return;
-        using var pd = new PrintDocument();
+        using var pd = new PicturePrintDocument();
         PrintSupport.ApplySavedPrinter(pd.PrinterSettings, db, PrintSupport.A4DocumentPrinterKeys);
         pd.DefaultPageSettings.PaperSize = PrintSupport.A4(pd);
         pd.DefaultPageSettings.Margins = PrintSupport.WithOffset(db, new Margins(30, 30, 30, 30));
@@ -346,7 +346,7 @@ internal sealed class TaxInvoicePrintForm : FitDialogForm
 
     internal PrintDocument CreateDocument()
     {
-        var pd = new PrintDocument();
+        var pd = new PicturePrintDocument();
         PrintSupport.ApplySavedPrinter(pd.PrinterSettings, _db, PrintSupport.A4DocumentPrinterKeys);
         pd.DefaultPageSettings.PaperSize = PrintSupport.A4(pd);
         // The top margin here is 40, against 30 in PrintPages.
@@ -354,10 +354,7 @@ internal sealed class TaxInvoicePrintForm : FitDialogForm
         pd.PrintPage += (_, e) =>
         {
             var b = PrintSupport.SafeBounds(e);
-            // Mono only: its printer graphics scale text unlike lines, so the page came out shifted and
-            // cut off (PrintSupport.PrintAsPicture).
-            if (GridColumnStore.OnMono) PrintSupport.PrintAsPicture(e, g => DrawTo(g, b.Left, b.Top, b.Width, b.Height));
-            else DrawTo(e.Graphics, b.Left, b.Top, b.Width, b.Height);
+            DrawTo(e.Graphics, b.Left, b.Top, b.Width, b.Height);
             // A single invoice always fits on one page; mode 2 shares that page through the
             // half-page layout.
             e.HasMorePages = false;

@@ -698,7 +698,7 @@ internal static class UiHelpers
             return;
         }
         var company = db.GetSetting("company.name", "").Trim();
-        using var doc = new System.Drawing.Printing.PrintDocument { DocumentName = title };
+        using var doc = new PicturePrintDocument { DocumentName = title };
         PrintSupport.ApplySavedPrinter(doc.PrinterSettings, db, "printer.list", "printer.default");
         doc.DefaultPageSettings.Landscape = columns.Count > 7;
         int next = 0;
@@ -742,6 +742,7 @@ internal static class UiHelpers
             e.HasMorePages = next < rows.Count;
         };
         using var preview = new PrintPreviewDialog { Document = doc, Width = 1000, Height = 760, UseAntiAlias = true, Text = title };
+        PrintSupport.MendPreviewPrint(preview);
         preview.ShowDialog(owner);
     }
 

@@ -34,7 +34,7 @@ internal sealed class VatAggregatePrintForm : FitDialogForm
 
     private PrintDocument CreateDocument()
     {
-        var pd = new PrintDocument { DocumentName = $"{_args.Title} 자료집계" };
+        var pd = new PicturePrintDocument { DocumentName = $"{_args.Title} 자료집계" };
         PrintSupport.ApplySavedPrinter(pd.PrinterSettings, _db, PrintSupport.A4DocumentPrinterKeys);
         pd.DefaultPageSettings.PaperSize = PrintSupport.A4(pd);
         pd.DefaultPageSettings.Margins = new Margins(40, 40, 40, 40);

@@ -262,7 +262,7 @@ internal sealed class WithholdingPage : UserControl
         if (_report is null) return;
         var lines = WithholdingCalc.Text(_report, _db.GetSetting("company.name", "").Trim()).Split('\n');
 
-        var doc = new System.Drawing.Printing.PrintDocument { DocumentName = "원천세 신고 자료" };
+        var doc = new PicturePrintDocument { DocumentName = "원천세 신고 자료" };
         doc.DefaultPageSettings.PaperSize = PrintSupport.A4(doc);
         int at = 0;
 
