@@ -8,13 +8,15 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
     private void OfferPosSend(long txId)
     {
         // This runs before every early return, so it still happens in tests, when POS sending is
-        // off or unconfigured, and when txId is 0 or less.
+        // off or unconfigured, and when txId is 0 or less. It also clears the group matched with 📟 PDA와
+        // 맞춰 보기, so that group is taken first: sending then fixes its PDA rows.
+        PdaGroup? pda = _pdaMatchedGroup;
         LinkPosPdaBatches(txId);
         if (SuppressMessagesForTest || txId <= 0 || !PosSettings.IsEnabled(_db) || !PosSettings.IsConfigured(_db)) return;
         TransactionDraft? tx = _db.GetTransaction(txId);
         if (tx is null) return;
         PosSendPlan plan = PosSend.BuildPlan(tx, _db.GetPosItemMap(), _db.GetPosPartnerMap(),
-            null, _db.GetPosGroupMap(), _db.GetProducts().ToDictionary(p => p.Id), PosSendKind.Purchase);
+            _db.GetPosItems().GroupBy(x => x.Barcode.Trim()).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal), _db.GetPosGroupMap(), _db.GetProducts().ToDictionary(p => p.Id), PosSendKind.Purchase);
         // With no sendable rows the question is not asked, even when blockers exist.
         if (plan.Rows.Count == 0) return;
 
@@ -25,6 +27,14 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
                          ? "\n\n전송 화면에서 해결할 것:\n - " + string.Join("\n - ", plan.Blockers.Take(4)) + (plan.Blockers.Count > 4 ? "\n - …" : "")
                          : "");
         if (MessageBox.Show(this, ask, "핸드터미널 전송", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+        // After a PDA match the POS's rows of that group are made to match this purchase (PosPdaFix, with
+        // its undo log) instead of new rows beside them. With blockers the dialog shows them and sends nothing.
+        if (pda is not null && plan.Blockers.Count == 0)
+        {
+            PdaFixResult fix = PosPdaFix.Apply(_db, txId, pda, PosPdaFix.Build(plan.Rows, pda, false), false);
+            MessageBox.Show(this, fix.Message, "핸드터미널 전송", MessageBoxButtons.OK, fix.Ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+            return;
+        }
         using var dlg = new PosSendDialog(_db, new List<TransactionDraft> { tx });
         dlg.ShowDialog(this);
     }
