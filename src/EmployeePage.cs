@@ -121,6 +121,7 @@ internal sealed class EmployeePage : UserControl, IPageActivated
         _db.DeleteEmployee(e.Id);
         _db.LogActivity("인사", "직원 삭제", e.Name);
         LoadRows();
+        _guide.Reload();
     }
 
     internal int RowCountForTest => _grid.Rows.Count;

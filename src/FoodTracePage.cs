@@ -123,7 +123,7 @@ internal sealed class FoodTracePage : UserControl, IPageActivated
         var value = (Convert.ToString(row.Cells["이력추적관리번호"].Value) ?? "").Trim();
         if (value == (r.TraceNo ?? "")) return;
         _db.SetFoodInTrace(r.Id, value);
-        OnActivated();
+        BeginInvoke(new Action(OnActivated));   // 표의 CellEndEdit 안에서 행을 다시 채우지 않도록
     }
 
     private void MakeTrace()

@@ -33,7 +33,7 @@ internal sealed partial class TransactionEditForm : FitDialogForm
                     true, "", "", Cell("Grade"), false, 0, "");
             }
         }
-        using var edit = new ProductEditForm(draft, _db, null);
+        using var edit = new ProductEditForm(draft ?? new Product(0, "", "", "", "", "개", 0m, 0m, true), _db, null);
         if (edit.ShowDialog(this) != DialogResult.OK) return;
         long id = _db.SaveProduct(edit.Value);
         edit.ApplyPricing(_db, id);

@@ -67,6 +67,22 @@ public class LedgerTests : IDisposable
     }
 
     [Fact]
+    public void NewProductOnAnEmptyRowOpensAnEmptyFormAndFillsTheRow()
+    {
+        using var form = new TransactionEditForm(_db, TransactionKind.Purchase, null, _supplier);
+        form.Show();
+        var button = PartnerEditForm.EnumerateChildren(form).OfType<Button>().First(b => b.Text == "+ 새 품목");
+        SlipsFoundByUseTests.Answering(button.PerformClick, f =>
+        {
+            var edit = (ProductEditForm)f;
+            edit.NameBoxForTest.Text = "단호박";
+            edit.SaveForTest();
+        });
+        Assert.Equal("단호박", form.RowNameForTest(0));
+        Assert.Contains(_db.GetProducts(""), p => p.Name == "단호박");
+    }
+
+    [Fact]
     public void ReturnSlipIsStoredNegative()
     {
         using var form = new TransactionEditForm(_db, TransactionKind.Sale, null, _store);

@@ -1,6 +1,6 @@
 namespace JalvaTec.Tests;
 
-/// <summary>쓰다가 드러난 틈(issue 16): 도움말 안내, 수금 수정, 이력신고 올리기, 품목코드 매칭, 사원관리대장 안내 줄.</summary>
+/// <summary>쓰다가 드러난 틈(issue 16): 도움말 안내, 수금 수정, 이력신고 올리기, 품목코드 매칭, 사원관리대장 안내 줄(등록·삭제).</summary>
 public class SlipsFoundByUseTests : IDisposable
 {
     private readonly SystemTestDb _t = new();
@@ -79,7 +79,7 @@ public class SlipsFoundByUseTests : IDisposable
     }
 
     [Fact]
-    public void AddingAnEmployeeUpdatesTheGuideHeadcount()
+    public void AddingOrDeletingAnEmployeeUpdatesTheGuideHeadcount()
     {
         using var page = new EmployeePage(_t.Db);
         Answering(ButtonOf(page, "＋ 직원 등록").PerformClick, form =>
@@ -89,5 +89,7 @@ public class SlipsFoundByUseTests : IDisposable
             Assert.True(edit.Save());
         });
         Assert.Contains(PartnerEditForm.EnumerateChildren(page).OfType<Label>(), l => l.Text.StartsWith("👥 재직 1명"));
+        Answering(ButtonOf(page, "🗑 삭제").PerformClick, box => box.DialogResult = DialogResult.Yes);
+        Assert.Contains(PartnerEditForm.EnumerateChildren(page).OfType<Label>(), l => l.Text.StartsWith("👥 재직 0명"));
     }
 }

@@ -202,6 +202,36 @@ public class MeatReportTests
     }
 
     [Fact]
+    public void FoodTraceNumbersTypedRowAfterRowAreAllReadyForTheExcel()
+    {
+        using var t = new SystemTestDb();
+        var food = t.Db.SaveProduct(new Product(0, "", "앱솔루트 분유", "", "800g", "캔", 25_000m, 0m, true));
+        var supplier = t.Db.SavePartner(new Partner(0, PartnerKind.Supplier, "아가마트유통", "", "", "", "서울 마포구 월드컵로 100", "", true));
+        t.Db.SaveSetting(FoodTrace.EnabledKey, "1");
+        FoodTrace.SetTarget(t.Db, food, new FoodTrace.Target());
+        t.Db.SaveTransaction(new TransactionDraft(0, DateTime.Today, TransactionKind.Purchase, supplier, "아가마트유통", "", new List<TransactionLine>
+        {
+            new(food, "", "앱솔루트 분유", "", "800g", "캔", 6m, 25_000m, 150_000m),
+            new(food, "", "앱솔루트 분유", "", "800g", "캔", 2m, 25_000m, 50_000m),
+        }));
+        FoodTrace.Recalculate(t.Db);
+        using var form = new Form();
+        var page = new FoodTracePage(t.Db) { Dock = DockStyle.Fill };
+        form.Controls.Add(page);
+        form.Show();
+        var grid = PartnerEditForm.EnumerateChildren(page).OfType<DataGridView>().Single(g => g.Columns.Contains("이력추적관리번호"));
+        foreach (var (row, number) in new[] { (0, "880123420270101"), (1, "880123420270202") })
+        {
+            grid.CurrentCell = grid.Rows[row].Cells["이력추적관리번호"];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = number;
+            grid.CurrentCell = grid.Rows[1 - row].Cells["이력추적관리번호"];   // as Enter leaves the cell
+            Application.DoEvents();
+        }
+        Assert.Equal(2, FoodTrace.ReadyRows(t.Db).Count);
+    }
+
+    [Fact]
     public void NonghalPassIsWrittenOnlyFromAJsonObject()
     {
         using var t = new SystemTestDb();
