@@ -41,9 +41,12 @@ namespace JalvaTec
         /// </summary>
         internal static void PrintAsPicture(PrintPageEventArgs e, Action<Graphics> draw)
         {
-            using var bitmap = new Bitmap(e.PageBounds.Width * 3, e.PageBounds.Height * 3);
+            // Mono gives a landscape page its paper's upright bounds, though it prints the page turned.
+            var page = e.PageSettings.Landscape && e.PageBounds.Width < e.PageBounds.Height
+                ? new Rectangle(0, 0, e.PageBounds.Height, e.PageBounds.Width) : e.PageBounds;
+            using var bitmap = new Bitmap(page.Width * 3, page.Height * 3);
             using (var g = Graphics.FromImage(bitmap)) { g.Clear(Color.White); g.ScaleTransform(3f, 3f); draw(g); }
-            e.Graphics!.DrawImage(bitmap, e.PageBounds);
+            e.Graphics!.DrawImage(bitmap, page);
         }
 
         /// <summary>
