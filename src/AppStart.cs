@@ -117,7 +117,7 @@ internal static class Program
     }
 
     /// <summary>켜 둔 연결·수신 작업을 뒤에서 돌린다. 하위 PC는 공유 작업을 주 PC에 맡긴다.</summary>
-    private static void StartServices(AppDb db)
+    internal static void StartServices(AppDb db)
     {
         if (!LanConfig.RunsSharedJobs) return;
         WebShareService.TryStart(db);
@@ -125,6 +125,8 @@ internal static class Program
         PhoneLink.StartIfEnabled(db);
         RelayLink.StartIfEnabled(db);
         TradeLink.Start(db);
+        TradeLink.ProbeIfDue(db);
+        PilotLink.ProbeAtStartup(db);
         SignLink.Start(db);
         CoOrderInbox.Start(db);
         DeliverySync.Start(db);

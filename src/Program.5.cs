@@ -181,7 +181,11 @@ internal sealed class StandardIconLabel : Label
         // This fallback condition must stay identical to the one in OnPaint, or the measured size
         // will not match the painted layout.
         if (glyph.Length == 0 || Image is not null || BorderStyle != BorderStyle.None)
-            return base.GetPreferredSize(proposedSize);
+            // Mono measures a label asked with no width on unwrapped lines and only then cuts the width
+            // to MaximumSize, so a wrapping label told its panel too little height: ask at that width,
+            // as Windows Forms does by itself.
+            return base.GetPreferredSize(MaximumSize.Width > 0 && (proposedSize.Width <= 1 || proposedSize.Width > MaximumSize.Width)
+                ? new Size(MaximumSize.Width, proposedSize.Height) : proposedSize);
 
         // The icon is 20 pixels at 96 DPI, scaled with DPI and never below 16. For example, 144
         // DPI gives 30.

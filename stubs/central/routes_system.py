@@ -1,7 +1,8 @@
 """Routes of part system on the central stand-in: licence, remote backup, relay, phone and operator.
 
 The licence endpoints always refuse: this stand-in issues no trial, key or signed state, so the
-program's own offline grace and read-only states decide what the user may do.
+program's own offline grace and read-only states decide what the user may do. Cloud backup is a
+licensed job, so its endpoints refuse as an inactive licence (license_inactive).
 """
 
 
@@ -11,8 +12,13 @@ def refuse_licence(req):
     return 403, {"ok": False, "detail": "license_refused"}
 
 
+def refuse_backup(req):
+    """Every cloud-backup call (/bk/pc/* and the restore side /bk/r/*): a licensed job, and no licence is active."""
+    return 403, {"ok": False, "detail": "license_inactive"}
+
+
 ROUTES = {}
-PREFIX_ROUTES = [("POST", "/lic/", refuse_licence)]
+PREFIX_ROUTES = [("POST", "/lic/", refuse_licence), ("POST", "/bk/", refuse_backup)]
 
 
 # ---- operator console and remote support ------------------------------------------------------
@@ -21,7 +27,6 @@ PREFIX_ROUTES = [("POST", "/lic/", refuse_licence)]
 # DATA/customers.json (a list of customer objects as /op/customers returns them, each with
 # optional "pcs", "payments" and "timeline" lists). Support agents come from DATA/agents.json
 # ([{"id": "a1", "no": 1, "name": "..."}]). Remote-support sessions are kept in STATE.
-import hashlib as _hashlib
 import hmac as _hmac
 import json as _json
 import secrets as _secrets
@@ -191,17 +196,10 @@ ROUTES.update({
 
 # ---- shared: the signed PC side ---------------------------------------------------------------
 import datetime as _dt
-import os as _os
-import re as _re
-import shutil as _shutil
 
 
 def _iid(req):
     return (req.headers.get("X-Install-Id") or "").strip()
-
-
-def _install(req):
-    return STATE["core"]["installs"][_iid(req)]
 
 
 def _pc_only(fn):
@@ -215,263 +213,6 @@ def _pc_only(fn):
 
 def _now_iso():
     return _dt.datetime.utcnow().replace(microsecond=0).isoformat() + "Z"
-
-
-def _digits(text):
-    return _re.sub(r"\D", "", str(text or ""))
-
-
-# ---- cloud backup (/bk/*) ---------------------------------------------------------------------
-# Backups belong to the licence serial the PC registered with; a PC that registered without a serial
-# is not tied to a licence and is refused (license_inactive). The PC sends only sealed .bjbk files, a
-# wrapped key and a verifier hash; the stand-in never sees the phrase or the key. Restores identify a
-# shop by serial and business number: the number for a serial comes from DATA/customers.json (as the
-# operator console's customers do: {"serial": ..., "bizNo": ...}). The reseller's review of a
-# phrase-escrow request happens in the management web, which this stand-in does not have: a test or a
-# try decides one through POST /bk/_test/escrow-decide {"request_id": n, "approve": true|false}.
-_BK_KEEP = 30
-_BK_TRIES = 5
-
-
-def _bk():
-    return STATE.setdefault("bk", {"stores": {}, "reqs": {}, "tries": {}})
-
-
-def _bk_dir(serial):
-    return DATA / "bk" / _re.sub(r"[^A-Za-z0-9-]", "_", serial)
-
-
-def _bk_store(req):
-    serial = (_install(req).get("serial") or "").strip().upper()
-    if not serial:
-        return None, (403, {"ok": False, "detail": "license_inactive"})
-    store = _bk()["stores"].setdefault(serial, {"enabled": False, "keys": [], "escrow": {}, "files": [],
-                                                "last_upload": None, "next_file": 1})
-    return (serial, store), None
-
-
-def bk_key(req):
-    got, refused = _bk_store(req)
-    if refused:
-        return refused
-    serial, store = got
-    body = req.json()
-    if not body.get("salt") or not body.get("wrapped") or not body.get("verifier_hash"):
-        return 400, {"ok": False, "detail": "bad_key"}
-    with LOCK:
-        key_id = len(store["keys"]) + 1
-        store["keys"].append({"key_id": key_id, "salt": body["salt"], "wrapped": body["wrapped"],
-                              "iterations": int(body.get("iterations") or 0),
-                              "verifier_hash": str(body["verifier_hash"]).lower()})
-        if body.get("escrow_phrase"):
-            store["escrow"][str(key_id)] = body["escrow_phrase"]
-        store["enabled"] = True
-    return 200, {"key_id": key_id}
-
-
-def bk_escrow(req):
-    got, refused = _bk_store(req)
-    if refused:
-        return refused
-    _, store = got
-    if not store["enabled"] or not store["keys"]:
-        return 409, {"ok": False, "detail": "not_enabled"}
-    key_id = store["keys"][-1]["key_id"]
-    phrase = req.json().get("phrase") or ""
-    with LOCK:
-        if phrase:
-            store["escrow"][str(key_id)] = phrase
-        else:
-            store["escrow"].pop(str(key_id), None)
-    return 200, {"ok": True}
-
-
-def bk_off(req):
-    got, refused = _bk_store(req)
-    if refused:
-        return refused
-    serial, store = got
-    with LOCK:
-        store["enabled"] = False
-        if req.json().get("delete_now"):
-            store["files"] = []
-            _shutil.rmtree(_bk_dir(serial), ignore_errors=True)
-    return 200, {"ok": True}
-
-
-def bk_status(req):
-    got, refused = _bk_store(req)
-    if refused:
-        return refused
-    _, store = got
-    key_id = store["keys"][-1]["key_id"] if store["keys"] else None
-    return 200, {"enabled": store["enabled"],
-                 "files": [{"id": f["id"], "size": f["size"], "made_at": f["made_at"]} for f in store["files"]],
-                 "total": sum(f["size"] for f in store["files"]), "last_upload": store["last_upload"],
-                 "escrow": str(key_id) in store["escrow"]}
-
-
-def bk_part(req):
-    got, refused = _bk_store(req)
-    if refused:
-        return refused
-    serial, store = got
-    if not store["enabled"]:
-        return 409, {"ok": False, "detail": "not_enabled"}
-    upload = _re.sub(r"[^A-Za-z0-9]", "", req.headers.get("X-Upload-Id") or "")
-    part = req.headers.get("X-Part") or ""
-    if not upload or not part.isdigit():
-        return 400, {"ok": False, "detail": "bad_part"}
-    folder = _bk_dir(serial) / "uploads" / upload
-    folder.mkdir(parents=True, exist_ok=True)
-    (folder / part).write_bytes(req.body)
-    return 200, {"ok": True}
-
-
-def bk_commit(req):
-    got, refused = _bk_store(req)
-    if refused:
-        return refused
-    serial, store = got
-    body = req.json()
-    upload = _re.sub(r"[^A-Za-z0-9]", "", str(body.get("upload_id") or ""))
-    folder = _bk_dir(serial) / "uploads" / upload
-    parts = int(body.get("parts") or 0)
-    if not upload or parts <= 0 or not all((folder / str(i)).exists() for i in range(parts)):
-        return 400, {"ok": False, "detail": "missing_part"}
-    data = b"".join((folder / str(i)).read_bytes() for i in range(parts))
-    _shutil.rmtree(folder, ignore_errors=True)
-    if len(data) != int(body.get("size") or -1) or _hashlib.sha256(data).hexdigest() != str(body.get("sha256") or "").lower():
-        return 400, {"ok": False, "detail": "bad_upload"}
-    if not any(k["key_id"] == body.get("key_id") for k in store["keys"]):
-        return 409, {"ok": False, "detail": "unknown_key"}
-    with LOCK:
-        file_id = store["next_file"]
-        store["next_file"] += 1
-        path = _bk_dir(serial) / ("%d.bjbk" % file_id)
-        path.write_bytes(data)
-        store["files"].append({"id": file_id, "size": len(data), "made_at": str(body.get("made_at") or _now_iso()),
-                               "key_id": body["key_id"], "path": str(path)})
-        store["last_upload"] = _now_iso()
-        while len(store["files"]) > _BK_KEEP:
-            old = store["files"].pop(0)
-            try:
-                _os.remove(old["path"])
-            except OSError:
-                pass
-    return 200, {"count": len(store["files"])}
-
-
-def _bk_who(body):
-    """The restore side's proof: serial and business number. Returns (store or None, error)."""
-    serial = str(body.get("serial") or "").strip().upper()
-    customer = next((c for c in _load("customers.json", []) if str(c.get("serial") or "").upper() == serial), None)
-    if not serial or customer is None:
-        return None, (404, {"ok": False, "detail": "unknown_serial"})
-    want = _digits(customer.get("bizNo"))
-    if not want:
-        return None, (403, {"ok": False, "detail": "no_biz"})
-    day_key = serial + "|" + _dt.date.today().isoformat()
-    tries = _bk()["tries"]
-    if tries.get(day_key, 0) >= _BK_TRIES:
-        return None, (429, {"ok": False, "detail": "locked"})
-    if _digits(body.get("biz_no")) != want:
-        with LOCK:
-            tries[day_key] = tries.get(day_key, 0) + 1
-        return None, (403, {"ok": False, "detail": "biz_mismatch", "tries_left": _BK_TRIES - tries[day_key]})
-    return _bk()["stores"].get(serial) or {"keys": [], "escrow": {}, "files": []}, None
-
-
-def bk_r_list(req):
-    store, refused = _bk_who(req.json())
-    if refused:
-        return refused
-    escrowed = [int(k) for k in store["escrow"]]
-    return 200, {"files": [{"id": f["id"], "size": f["size"], "made_at": f["made_at"], "key_id": f["key_id"]}
-                           for f in reversed(store["files"])],
-                 "keys": [{k: key[k] for k in ("key_id", "salt", "wrapped", "iterations")} for key in store["keys"]],
-                 "escrow": escrowed[-1] if escrowed else None}
-
-
-def bk_r_prove(req):
-    body = req.json()
-    store, refused = _bk_who(body)
-    if refused:
-        return refused
-    key = next((k for k in store["keys"] if k["key_id"] == body.get("key_id")), None)
-    try:
-        raw = bytes.fromhex(str(body.get("verifier") or ""))
-    except ValueError:
-        raw = b""
-    if key is None or not raw or _hashlib.sha256(raw).hexdigest() != key["verifier_hash"]:
-        return 403, {"ok": False, "detail": "bad_verifier"}
-    return 200, {"ticket": _secrets.token_urlsafe(24), "hours": 24}
-
-
-def bk_r_get(req):
-    body = req.json()
-    store, refused = _bk_who(body)
-    if refused:
-        return refused
-    f = next((f for f in store["files"] if f["id"] == body.get("file_id")), None)
-    if f is None or not _os.path.exists(f["path"]):
-        return 404, {"ok": False, "detail": "no_file"}
-    with open(f["path"], "rb") as fh:
-        return 200, fh.read(), "application/octet-stream"
-
-
-def bk_r_escrow_ask(req):
-    body = req.json()
-    store, refused = _bk_who(body)
-    if refused:
-        return refused
-    if not store["escrow"]:
-        return 404, {"ok": False, "detail": "no_escrow"}
-    with LOCK:
-        rid = len(_bk()["reqs"]) + 1
-        _bk()["reqs"][str(rid)] = {"serial": str(body.get("serial")).strip().upper(), "secret": _secrets.token_urlsafe(18),
-                                   "status": "pending", "at": _time.time()}
-    return 200, {"request_id": rid, "secret": _bk()["reqs"][str(rid)]["secret"]}
-
-
-def bk_r_escrow_take(req):
-    body = req.json()
-    store, refused = _bk_who(body)
-    if refused:
-        return refused
-    r = _bk()["reqs"].get(str(body.get("request_id")))
-    if r is None or not _hmac.compare_digest(r["secret"], str(body.get("secret") or "")):
-        return 404, {"ok": False, "detail": "no_request"}
-    if r["status"] == "pending" and _time.time() - r["at"] > 72 * 3600:
-        r["status"] = "expired"
-    if r["status"] == "approved":
-        return 200, {"status": "approved", "phrase": store["escrow"][max(store["escrow"], key=int)]}
-    return 200, {"status": r["status"]}
-
-
-def bk_test_escrow_decide(req):
-    body = req.json()
-    r = _bk()["reqs"].get(str(body.get("request_id")))
-    if r is None:
-        return 404, {"ok": False}
-    r["status"] = "approved" if body.get("approve") else "denied"
-    return 200, {"ok": True}
-
-
-ROUTES.update({
-    ("POST", "/bk/pc/key"): _pc_only(bk_key),
-    ("POST", "/bk/pc/escrow"): _pc_only(bk_escrow),
-    ("POST", "/bk/pc/off"): _pc_only(bk_off),
-    ("POST", "/bk/pc/status"): _pc_only(bk_status),
-    ("POST", "/bk/pc/part"): _pc_only(bk_part),
-    ("POST", "/bk/pc/commit"): _pc_only(bk_commit),
-    ("POST", "/bk/r/list"): bk_r_list,
-    ("POST", "/bk/r/prove"): bk_r_prove,
-    ("POST", "/bk/r/get"): bk_r_get,
-    ("POST", "/bk/r/escrow-ask"): bk_r_escrow_ask,
-    ("POST", "/bk/r/escrow-take"): bk_r_escrow_take,
-    ("POST", "/bk/_test/escrow-decide"): bk_test_escrow_decide,
-})
 
 
 # ---- phone link (/m/*) ------------------------------------------------------------------------

@@ -3,49 +3,16 @@ namespace JalvaTec.Tests;
 /// <summary>The jobs that go through the central server, against its stand-in (stubs/central).</summary>
 public class CentralJobsTests
 {
-    private const string Serial = "BJB-20250101-ABCD-0123456789ABCDEF0123";
-
     [Fact]
-    public void CloudBackupGoesUpSealedAndComesBackOnlyWithTheShopsNumberAndPhrase()
+    public void CloudBackupIsALicensedJobRefusedWithTheProgramsOwnMessage()
     {
         using var t = new SystemTestDb();
-        using var central = new CentralStandIn(Path.Combine(t.Dir, "central"),
-            $$"""[{"cid":"c1","store":"가나상회","serial":"{{Serial}}","bizNo":"220-81-62517"}]""");
+        using var central = new CentralStandIn(Path.Combine(t.Dir, "central"));
         t.Db.SaveSetting("central.base_url", central.Url);
-        t.Db.SaveSetting("license.key", Serial);
-        BackupService.BackupDirOverride = Path.Combine(t.Dir, "backups");
-        BackupService.DatabasePathOverride = t.Db.LedgerPath;
-        RemoteBackupService.State.PathOverride = Path.Combine(t.Dir, "remote_backup.json");
-        try
-        {
-            t.Db.SaveSetting("company.name", "가나상회");
-            var phrase = RemoteBackupService.EnableAsync(t.Db, escrow: false).GetAwaiter().GetResult();
-            Assert.Contains("클라우드에 올렸습니다", RemoteBackupService.UploadNowAsync(t.Db).GetAwaiter().GetResult());
-            Assert.Equal(1, RemoteBackupService.StatusAsync(t.Db).GetAwaiter().GetResult().Count);
-
-            var wrong = Assert.Throws<InvalidOperationException>(() => RemoteBackupService.ListAsync(t.Db, Serial, "1234567890").GetAwaiter().GetResult());
-            Assert.Contains("사업자등록번호가 맞지 않습니다", wrong.Message);
-            var list = RemoteBackupService.ListAsync(t.Db, Serial, "2208162517").GetAwaiter().GetResult();
-            var file = Assert.Single(list.Files);
-            var key = Assert.Single(list.Keys);
-            Assert.Null(list.EscrowKey);
-            Assert.Null(RemoteBackupService.OpenKey(key, RemoteBackupService.NewPhrase()));
-            var dek = RemoteBackupService.OpenKey(key, phrase)!;
-            RemoteBackupService.ProveAsync(t.Db, Serial, "2208162517", key.KeyId, dek).GetAwaiter().GetResult();
-            Assert.NotEqual("", RemoteBackupService.RestoreTicket(t.Db, Serial));
-
-            var restored = RemoteBackupService.DownloadAsync(t.Db, Serial, "2208162517", file, dek).GetAwaiter().GetResult();
-            Assert.Equal("ok", BackupService.QuickCheck(restored));
-            Assert.Equal("가나상회", new AppDb(restored).GetSetting("company.name", ""));
-            var noEscrow = Assert.Throws<InvalidOperationException>(() => RemoteBackupService.AskEscrowAsync(t.Db, Serial, "2208162517").GetAwaiter().GetResult());
-            Assert.Contains("맡긴 복구 문구가 없습니다", noEscrow.Message);
-        }
-        finally
-        {
-            BackupService.BackupDirOverride = null;
-            BackupService.DatabasePathOverride = null;
-            RemoteBackupService.State.PathOverride = null;
-        }
+        var on = Assert.Throws<InvalidOperationException>(() => RemoteBackupService.EnableAsync(t.Db, escrow: false).GetAwaiter().GetResult());
+        // The restore side as this PC's form fills it: no key in the ledger.
+        var back = Assert.Throws<InvalidOperationException>(() => RemoteBackupService.ListAsync(t.Db, "", "2208162517").GetAwaiter().GetResult());
+        Assert.All(new[] { on.Message, back.Message }, m => Assert.Equal("인증키 사용 기간이 끝났거나 이 PC가 등록되어 있지 않아 올릴 수 없습니다.", m));
     }
 
     [Fact]

@@ -44,4 +44,30 @@ public class CentralStateTests
         Assert.Equal("none", PilotLink.Status(db, PilotLink.Xdoc));
         Assert.False(TradeLink.PilotAllowed(db));
     }
+
+    [Fact]
+    public void AShopTheVendorEnrolledHasItsTradeLinkTabFromTheNextStartWithNoOtherStep()
+    {
+        using var central = new OrdersCentral();
+        var db = central.Ledger("바로상회", "1112233333");
+        central.Post("/x/_test/enroll", $$"""{"install_id":"{{CentralPublisher.InstallId(db)}}"}""");
+        try
+        {
+            Program.StartServices(db);
+            Assert.True(SpinWait.SpinUntil(() => TradeLink.PilotAllowed(db) && PilotLink.Status(db, PilotLink.Xdoc) == "approved", TimeSpan.FromSeconds(60)));
+            using var page = new IntegrationSettingsPage(db);
+            Assert.True(page.TradeLinkTabPresentForTest);
+        }
+        finally { WebShareService.Stop(); TradeLink.Stop(); }
+    }
+
+    [Fact]
+    public void PilotRequestDialogShowsItsButtonsWithinTheWindow()
+    {
+        using var t = new SystemTestDb();
+        List<DialogFit.Clip> clipped = [];
+        SlipsFoundByUseTests.Answering(() => PilotConsentDialog.Show(null, t.Db),
+            dialog => { clipped = DialogFit.FindClipped(dialog); dialog.DialogResult = DialogResult.Cancel; });
+        Assert.DoesNotContain(clipped, c => c.Control is Button);
+    }
 }
