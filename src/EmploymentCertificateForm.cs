@@ -143,6 +143,10 @@ sealed class EmploymentCertificateForm : FitDialogForm
             : "은행·관공서처럼 원본 날인을 요구하면 체크를 끄고 인쇄해 실제 도장을 찍으세요.";
         var stampRow = new FlowLayoutPanel { AutoSize = true, FlowDirection = SwFlowDirection.TopDown, WrapContents = false };
         stampRow.Controls.AddRange(new Control[] { _stamp, _stampNote });
+        // Mono only: its flow panel measures the note under the checkbox at its maximum width, not the cell's,
+        // so the panel came out shorter than the wrapped note, and fitting the dialog grew the row in every
+        // pass until the buttons lay below the window.
+        if (GridColumnStore.OnMono) stampRow.Dock = DockStyle.Fill;
         // The row is taller than the 32 used for others so the wrapped stamp note fits under the
         // checkbox.
         form.RowStyles.Add(new RowStyle(SizeType.Absolute, 74));

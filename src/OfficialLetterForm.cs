@@ -159,6 +159,8 @@ internal sealed class OfficialLetterForm : FitDialogForm
         Add("직    인", _stampBox);
 
         var actions = new FlowLayoutPanel { AutoSize = true, WrapContents = true, Dock = DockStyle.Fill };
+        // Mono only: its scroll area leaves out controls docked Fill, so the table never scrolled to this last row.
+        if (GridColumnStore.OnMono) actions.Dock = DockStyle.None;
         var save = UiHelpers.PrimaryButton("💾 저장");
         save.Click += (_, _) =>
         {

@@ -210,4 +210,25 @@ public class DocsJobsTests
         page.LoadRows();
         Assert.Equal("발송", Assert.Single(db.GetOfficialLetters()).Status);
     }
+
+    [Fact]
+    public void CertificateAndLetterPrintButtonsShowInTheirWindow()
+    {
+        var db = HrDb.New();
+        var a = HrDb.Emp(db, "가", "2020-01-01", 2_000_000m);
+        foreach (var form in new Form[] { new EmploymentCertificateForm(db, db.GetEmployees(true), a),
+                     new OfficialLetterForm(db, OfficialLetter.New(db, OfficialLetter.Kinds[0], DateTime.Today)) })
+            using (form)
+            {
+                form.Show();
+                Application.DoEvents();
+                // Scrolled to the end as a user would, the print button lies inside every panel around it.
+                var all = PartnerEditForm.EnumerateChildren(form).ToList();
+                foreach (var s in all.OfType<ScrollableControl>().Where(s => s.AutoScroll)) s.AutoScrollPosition = new Point(0, 10_000);
+                var print = all.OfType<Button>().Single(b => b.Text == "🖨 인쇄");
+                var shown = print.RectangleToScreen(print.ClientRectangle);
+                for (var c = print.Parent; c != null; c = c.Parent)
+                    Assert.True(c.RectangleToScreen(c.ClientRectangle).Contains(shown), $"{form.Text}: 인쇄 {shown} lies outside {c.GetType().Name}");
+            }
+    }
 }
