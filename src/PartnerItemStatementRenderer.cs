@@ -147,7 +147,7 @@ sealed class PartnerItemStatementRenderer : IStatementRenderer
 
     public PrintDocument CreateDocument()
     {
-        var doc = new PrintDocument();
+        var doc = new PicturePrintDocument();
         PrintSupport.ApplySavedPrinter(doc.PrinterSettings, _db, PrintSupport.PartnerStatementPrinterKeys);
         doc.DefaultPageSettings.PaperSize = PrintSupport.A4(doc);
         doc.DefaultPageSettings.Margins = PrintSupport.WithOffset(_db, new Margins(30, 30, 30, 30));

@@ -41,9 +41,11 @@ namespace JalvaTec
         /// </summary>
         internal static void PrintAsPicture(PrintPageEventArgs e, Action<Graphics> draw)
         {
-            using var bitmap = new Bitmap(e.PageBounds.Width * 3, e.PageBounds.Height * 3);
+            // Mono's PageBounds keeps the paper upright on a landscape page, whose right side was lost.
+            var page = e.PageSettings.Landscape ? new Rectangle(0, 0, e.PageBounds.Height, e.PageBounds.Width) : e.PageBounds;
+            using var bitmap = new Bitmap(page.Width * 3, page.Height * 3);
             using (var g = Graphics.FromImage(bitmap)) { g.Clear(Color.White); g.ScaleTransform(3f, 3f); draw(g); }
-            e.Graphics!.DrawImage(bitmap, e.PageBounds);
+            e.Graphics!.DrawImage(bitmap, page);
         }
 
         /// <summary>

@@ -25,7 +25,7 @@ internal sealed class StatementBatchPrint : IDisposable
     internal static Action<StatementBatchPrint> PreviewForTest;
     internal static Func<TransactionDraft, (string, string, string)> PublishForTest;
 
-    private readonly PrintDocument _document = new PrintDocument();
+    private readonly PrintDocument _document = new PicturePrintDocument();
     private PrintSupport.AreaMemo _areas = new PrintSupport.AreaMemo();
 
     internal List<(long, int, int)> PageLog { get; } = new List<(long, int, int)>();
@@ -235,8 +235,8 @@ internal sealed class StatementBatchPrint : IDisposable
         var done = Math.Min(_slip, _drafts.Count);
         DropSheet();
         // Preview runs drop the sheet but leave no activity record and do not set
-        // PrintedToPrinter.
-        if (e.PrintAction != PrintAction.PrintToPrinter) return;
+        // PrintedToPrinter. Mono leaves PrintAction unset: there the controller tells a preview.
+        if (e.PrintAction != PrintAction.PrintToPrinter && (!GridColumnStore.OnMono || _document.PrintController.IsPreview)) return;
 
         PrintedToPrinter = true;
         // At least the first slip's partner is counted, so a run cancelled before any slip
@@ -262,10 +262,13 @@ internal sealed class StatementBatchPrint : IDisposable
 
     public void ShowPreview(IWin32Window owner)
     {
+        // Mono's preview draws through a PrintControllerWithStatusDialog it finds on the document (its print
+        // dialog leaves one too), so it printed at once and showed no page: there a plain one lets it use its own.
         _document.PrintController = ControllerForTest?.Invoke()
-            ?? new PrintControllerWithStatusDialog(new StandardPrintController(), "거래명세서 일괄 인쇄");
+            ?? (GridColumnStore.OnMono ? new StandardPrintController() : new PrintControllerWithStatusDialog(new StandardPrintController(), "거래명세서 일괄 인쇄"));
         if (PreviewForTest != null) { PreviewForTest(this); return; }
         using var dialog = CreatePreviewDialog();
+        PrintSupport.MendPreviewPrint(dialog);
         dialog.ShowDialog(owner);
     }
 

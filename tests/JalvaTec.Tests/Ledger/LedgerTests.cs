@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace JalvaTec.Tests;
 
 /// <summary>매출·매입 원장, 전표 입력, 결제, 명세서, 휴지통·마감·통계 화면 — 프로그램이 쓰는 길 그대로.</summary>
@@ -226,6 +228,45 @@ public class LedgerTests : IDisposable
         Assert.Equal(2, files.Length);
         Assert.All(files, f => Assert.StartsWith("%PDF", File.ReadAllText(f).Substring(0, 4)));
     }
+
+    [Fact]
+    public void MonthEndStatementPrintsItsTableAsThePreviewShowsIt()
+    {
+        Sale(_store, DateTime.Today, 10_000);
+        Sale(_store, DateTime.Today, 20_000, "배");
+        using var form = new BatchStatementForm(_db, TransactionKind.Sale);
+        var mismatch = PrintedPage.AgainstPreview(form.RendererFor(form.CheckedPartners().Single()).CreateDocument);
+        Assert.True(mismatch < 0.7, $"printed page differs from the preview by {mismatch:P0}");
+    }
+
+    [Fact]
+    public void BatchStatementPreviewShowsItsPagesAndItsPrintButtonSendsThem() => PrintedPage.OnLabelPrinter(dir =>
+    {
+        Sale(_store, Day, 10_000);
+        Sale(_store2, Day, 20_000);
+        _db.SaveSetting(PrintSupport.StatementPrinterKey, "LabelPrinter");
+        using var page = new LedgerPage(_db, TransactionKind.Sale);
+        page.SetPeriodForTest(Day, Day);
+        page.ToggleForTest(0);
+        page.ToggleForTest(1);
+        page.OpenGridMenuForTest();
+        bool printedByPreview = true;
+        SlipsFoundByUseTests.Answering(page.BatchPreviewMenuItemForTest!.PerformClick, preview =>
+        {
+            for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(50); }
+            printedByPreview = page.LastBatchForTest!.PrintedToPrinter;
+            var bar = preview.Controls.OfType<ToolBar>().Single();   // Mono's preview: its print button is the first
+            typeof(ToolBar).GetMethod("OnButtonClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(bar, [new ToolBarButtonClickEventArgs(bar.Buttons[0])]);
+            preview.Close();
+        });
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (Directory.GetFiles(Path.Combine(dir, "pdf")).Length == 0 && sw.ElapsedMilliseconds < 10000) Thread.Sleep(100);
+        Assert.False(printedByPreview);
+        Assert.Single(Directory.GetFiles(Path.Combine(dir, "pdf")));
+        Assert.Contains(_db.GetActivityLog(new ActivityLogQuery()).Entries, a => a.Action == "거래명세서 일괄 인쇄");
+        return 0;
+    });
 
     [Fact]
     public void EveryPageOpensFromTheMainWindowAndShowsNewPartners()
