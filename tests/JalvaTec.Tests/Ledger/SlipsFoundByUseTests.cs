@@ -89,7 +89,8 @@ public class SlipsFoundByUseTests : IDisposable
             Assert.True(edit.Save());
         });
         Assert.Contains(PartnerEditForm.EnumerateChildren(page).OfType<Label>(), l => l.Text.StartsWith("👥 재직 1명"));
-        Answering(ButtonOf(page, "🗑 삭제").PerformClick, box => box.DialogResult = DialogResult.Yes);
+        EmployeePage.SuppressMessagesForTest = true; // as HrJobsTests sets it: no Yes/No box, in any order
+        ButtonOf(page, "🗑 삭제").PerformClick();
         Assert.Contains(PartnerEditForm.EnumerateChildren(page).OfType<Label>(), l => l.Text.StartsWith("👥 재직 0명"));
     }
 }
