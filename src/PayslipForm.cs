@@ -154,26 +154,15 @@ internal sealed class PayslipForm : FitDialogForm
     {
         if (_list.SelectedIndex < 0) return;
         var (emp, pay) = _rows[_list.SelectedIndex];
-        using var document = new PrintDocument { DocumentName = "임금명세서_" + emp.Name + "_" + _ym };
+        using var document = new PicturePrintDocument { DocumentName = "임금명세서_" + emp.Name + "_" + _ym };
         document.DefaultPageSettings.PaperSize = PrintSupport.A4(document);
         document.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
         var page = 0;
-        List<Bitmap> pictures = [];
         // The counter is captured by the closure and reset at the start of each print job, so a
         // repeated print starts again at page 0.
-        document.BeginPrint += (_, _) => { page = 0; if (GridColumnStore.OnMono) pictures = Payslip.RenderPages(pay, 3f); };   // 자꾸 눌러도 2쪽이 되지 않는다.
-        document.EndPrint += (_, _) => pictures.ForEach(p => p.Dispose());
+        document.BeginPrint += (_, _) => page = 0;        // 자꾸 눌러도 2쪽이 되지 않는다.
         document.PrintPage += (_, pe) =>
         {
-            if (GridColumnStore.OnMono)
-            {
-                // Mono only: its printer graphics set DrawString text lower than its box, where the cells
-                // clip it away, and shrink pixel units: each page is drawn on a bitmap at three times its
-                // 96 dpi size, as the preview is, and the bitmap is printed over the whole page.
-                pe.Graphics!.DrawImage(pictures[page++], pe.PageBounds);
-                pe.HasMorePages = page < pictures.Count;
-                return;
-            }
             pe.Graphics.PageUnit = GraphicsUnit.Pixel;
             // Both axes get the same factor, so the page keeps its proportions.
             pe.Graphics.ScaleTransform(1.0416666f, 1.0416666f);
