@@ -58,7 +58,16 @@ public class CentralStateTests
             using var page = new IntegrationSettingsPage(db);
             Assert.True(page.TradeLinkTabPresentForTest);
         }
-        finally { WebShareService.Stop(); TradeLink.Stop(); }
+        finally
+        {
+            WebShareService.Stop();
+            TradeLink.Stop();
+            // The other loops have no Stop of their own: their tokens end them, so they poll no closed
+            // stand-in and no removed ledger through the rest of the test run.
+            foreach (var loop in new[] { typeof(SignLink), typeof(CoOrderInbox), typeof(DeliverySync), typeof(DoorQrSync),
+                         typeof(FreshBoardSync), typeof(GroupBuyInbox), typeof(PoMobileSync), typeof(PoReplyInbox) })
+                (loop.GetField("_cts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null) as CancellationTokenSource)?.Cancel();
+        }
     }
 
     [Fact]
