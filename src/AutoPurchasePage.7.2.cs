@@ -16,7 +16,7 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         TransactionDraft? tx = _db.GetTransaction(txId);
         if (tx is null) return;
         PosSendPlan plan = PosSend.BuildPlan(tx, _db.GetPosItemMap(), _db.GetPosPartnerMap(),
-            _db.GetPosItems().GroupBy(x => x.Barcode.Trim()).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal), _db.GetPosGroupMap(), _db.GetProducts().ToDictionary(p => p.Id), PosSendKind.Purchase);
+            PosSendDialog.ItemsByBarcode(_db), _db.GetPosGroupMap(), _db.GetProducts().ToDictionary(p => p.Id), PosSendKind.Purchase);
         // With no sendable rows the question is not asked, even when blockers exist.
         if (plan.Rows.Count == 0) return;
 

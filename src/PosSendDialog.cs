@@ -12,10 +12,14 @@ internal sealed class PosSendDialog : FitDialogForm
     internal static bool SuppressMessagesForTest;
     internal PosSendResult? Result { get; private set; }
 
+    /// <summary>POS 상품을 바코드(앞뒤 공백 없이)로 찾는 표 — 같은 바코드가 여럿이면 처음 것.</summary>
+    internal static Dictionary<string, PosItem> ItemsByBarcode(AppDb db) =>
+        db.GetPosItems().GroupBy(x => x.Barcode.Trim()).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
+
     public PosSendDialog(AppDb db, List<TransactionDraft> txs)
     {
         _db = db;
-        var items = db.GetPosItems().GroupBy(x => x.Barcode.Trim()).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
+        var items = ItemsByBarcode(db);
         var products = db.GetProducts().ToDictionary(p => p.Id);
         var itemMap = db.GetPosItemMap();
         var partnerMap = db.GetPosPartnerMap();
