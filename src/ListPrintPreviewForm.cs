@@ -224,6 +224,8 @@ internal sealed class ListPrintPreviewForm : Form
         // preview is not drawn with the counting controller still attached.
         _doc.PrintController = new StandardPrintController();
         _preview.Document = _doc;
+        // Mono's preview keeps the old document's pages until it is told to draw again.
+        _preview.InvalidatePreview();
         // The old document is disposed only after the preview holds the new one.
         old?.Dispose();
         // A new orientation or layout can lower the page count, so the current page is pulled back

@@ -194,9 +194,10 @@ internal sealed class PeriodSummaryPrint(
         // Mono's preview has a ToolBar of its own, whose print button sends no job, and no ToolStrip:
         // the buttons get a strip of their own there.
         if (toolbar == null) dlg.Controls.Add(toolbar = new ToolStrip());
-        // This hides the dialog's own first toolbar button, so printing goes through
-        // PrintWithChoice instead.
+        // This hides the dialog's own first toolbar button (under Mono its ToolBar's), so printing goes
+        // through PrintWithChoice instead.
         if (toolbar.Items.Count > 0) toolbar.Items[0].Visible = false;
+        foreach (var bar in dlg.Controls.OfType<ToolBar>()) bar.Buttons[0].Visible = false;
         var printBtn = new ToolStripButton("🖨 인쇄(프린터 선택)") { DisplayStyle = ToolStripItemDisplayStyle.Text, Font = UiHelpers.HeaderFont };
         printBtn.Click += (_, _) => PrintWithChoice(dlg, doc, db);
         var pdfBtn = new ToolStripButton("📄 PDF로 저장") { DisplayStyle = ToolStripItemDisplayStyle.Text, Font = UiHelpers.HeaderFont };

@@ -146,8 +146,9 @@ internal sealed class PoVendorsPage : UserControl, IPageActivated
             DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight } });
         _suppliers.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
         _suppliers.MultiSelect = true;                     // ▲▼는 1행에만, 삭제는 여러 행에
-        // Selection changes made while loading do not reload the item grid.
-        _suppliers.SelectionChanged += (_, _) => { if (!_loading) LoadItems(); };
+        // Selection changes made while loading, or by the grid's own dispose (Mono clears its selection
+        // there, after the item grid lost its columns), do not reload the item grid.
+        _suppliers.SelectionChanged += (_, _) => { if (!_loading && !Disposing) LoadItems(); };
         leftStack.Controls.Add(_suppliers, 0, 1);
         split.Panel1.Controls.Add(leftStack);
 

@@ -260,12 +260,11 @@ namespace JalvaTec
                 g.DrawLine(pen, b.Right, b.Top, b.Right - 30, b.Top);
                 g.DrawLine(pen, b.Right, b.Bottom, b.Right - 30, b.Bottom);
                 g.DrawLine(pen, b.Left, b.Bottom, b.Left, b.Bottom - 30);
-                var dpiX = g.DpiX;
-                // Ticks are DpiX/2.54 units apart starting at the left edge. Every fifth tick is
-                // longer and labelled, and the loop stops past the right edge.
+                // Ticks are 1 cm (100/2.54 hundredths of an inch, the page's unit) apart starting at the
+                // left edge. Every fifth tick is longer and labelled, and the loop stops past the right edge.
                 for (int cm = 0; ; cm++)
                 {
-                    var x = b.Left + (int)(cm * dpiX / 2.54);
+                    var x = b.Left + (int)(cm * 100 / 2.54);
                     if (x > b.Right) break;
                     g.DrawLine(pen2, x, b.Top, x, b.Top + (cm % 5 == 0 ? 16 : 8));
                     if (cm % 5 == 0) g.DrawString($"{cm}", small, black, x + 1, b.Top + 16);

@@ -711,6 +711,7 @@ internal static partial class TradeLink
                 // Active with the new settings.
                 await Task.Delay(TimeSpan.FromSeconds(30)).ConfigureAwait(false);
                 await RefreshStateAsync(db, null).ConfigureAwait(false);
+                db.SaveSetting(ProbeAtKey, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
                 Start(db);
             }
             catch (Exception e)

@@ -8,13 +8,13 @@ internal sealed class TradePilotConsentDialog : FitDialogForm
 {
     private readonly AppDb _db;
     private readonly CheckBox _agree = new() { AutoSize = true, Text = "위 내용을 읽었고, 거래처 명세서 주고받기에 동의합니다." };
-    private readonly Label _error = new() { AutoSize = true, ForeColor = UiTheme.DangerDark, MaximumSize = new Size(520, 0) };
+    private readonly Label _error = new StandardIconLabel { AutoSize = true, ForeColor = UiTheme.DangerDark, MaximumSize = new Size(520, 0) };
 
     private TradePilotConsentDialog(AppDb db)
     {
         _db = db;
         var root = FixedDialogBody("거래처 명세서 주고받기", new Padding(20, 16, 20, 14));
-        root.Controls.Add(new Label
+        root.Controls.Add(new StandardIconLabel
         {
             AutoSize = true, MaximumSize = new Size(520, 0), Margin = new Padding(0, 0, 0, 10),
             Text = "매출 명세서를 인쇄하면 사업자번호가 같은 거래처(바로장부를 쓰는 매장)에 명세서 자료가 전달되어 그 매장의 매입 검수함에 들어갑니다.\n" +

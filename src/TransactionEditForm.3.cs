@@ -11,6 +11,8 @@ internal sealed partial class TransactionEditForm : FitDialogForm
     private void RegisterNewProductForRow(bool fromButton = false)
     {
         // 버튼으로 온 경우 현재 행이 비어 있으면 그 행을, 아니면 이름이 빈 다른 행을 쓴다.
+        // A cell still in edit (the row menu leaves it open) would write its text back over the filled row.
+        _items.EndEdit();
         int row = _items.CurrentCell?.RowIndex ?? -1;
         if (fromButton) row = NewProductTargetRow(row);
 

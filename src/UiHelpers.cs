@@ -713,7 +713,8 @@ internal static class UiHelpers
             float y = area.Top;
             g.DrawString(title, titleFont, Brushes.Black, area.Left, y);
             y += titleFont.GetHeight(g) + 2;
-            var sub = string.Join(" · ", new[] { company, subtitle }.Where(s => !string.IsNullOrWhiteSpace(s)));
+            // A subtitle that already names the company (the pay statements' does) gets it once.
+            var sub = string.Join(" · ", new[] { subtitle.Contains(company) ? "" : company, subtitle }.Where(s => !string.IsNullOrWhiteSpace(s)));
             if (sub.Length > 0) { g.DrawString(sub, small, Brushes.DimGray, area.Left, y); y += small.GetHeight(g) + 6; }
             float total = columns.Sum(c => (float)Math.Max(20, c.Width));
             var widths = columns.Select(c => Math.Max(20, c.Width) / total * area.Width).ToArray();

@@ -85,6 +85,26 @@ public class LedgerTests : IDisposable
     }
 
     [Fact]
+    public void NewProductFromTheRowMenuWhileTheNameCellIsInEditKeepsItsName()
+    {
+        using var form = new TransactionEditForm(_db, TransactionKind.Purchase, null, _supplier);
+        form.SetDateForTest(DateTime.Today);
+        form.Show();
+        var items = form.ItemsGridForTest;
+        items.CurrentCell = items.Rows[0].Cells["Name"];
+        Assert.True(items.BeginEdit(true));
+        SlipsFoundByUseTests.Answering(form.ItemsMenuForTest!.Items.Cast<ToolStripItem>().First(i => i.Text == "＋ 신규 품목 등록").PerformClick, f =>
+        {
+            var edit = (ProductEditForm)f;
+            edit.NameBoxForTest.Text = "단호박";
+            edit.SaveForTest();
+        });
+        items.CurrentCell = items.Rows[1].Cells["Name"];
+        Assert.Equal("단호박", form.RowNameForTest(0));
+        Assert.True(form.SaveForTest());
+    }
+
+    [Fact]
     public void ReturnSlipIsStoredNegative()
     {
         using var form = new TransactionEditForm(_db, TransactionKind.Sale, null, _store);

@@ -304,6 +304,19 @@ public class OrdersTests
     // ── 발주 ──
 
     [Fact]
+    public void ClosingTheVendorItemsPageWithASupplierSelectedLeavesTheProgramRunning()
+    {
+        using var t = new SystemTestDb();
+        var vendor = t.Db.SavePartner(new Partner(0, PartnerKind.Supplier, "농협공판장", "", "", "", "", "", true));
+        t.Db.AddPoVendors([vendor]);
+        t.Db.ReplacePoVendorItems(vendor, [(Product(t.Db, "양파", "망", 12000m), "")]);
+        var page = new PoVendorsPage(t.Db) { Size = new Size(1200, 800) };
+        page.CreateControl();
+        page.OnActivated();
+        page.Dispose();
+    }
+
+    [Fact]
     public void PurchaseOrderBoardSendsTheVendorsQuantitiesAsALink()
     {
         using var central = new OrdersCentral();

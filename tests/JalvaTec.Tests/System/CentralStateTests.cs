@@ -55,6 +55,9 @@ public class CentralStateTests
         {
             Program.StartServices(db);
             Assert.True(SpinWait.SpinUntil(() => TradeLink.PilotAllowed(db) && PilotLink.Status(db, PilotLink.Xdoc) == "approved", TimeSpan.FromSeconds(60)));
+            // The probe keeps its time, so a shop out of the pilot is not probed again for 20 hours.
+            Assert.True(SpinWait.SpinUntil(() => DateTime.TryParse(db.GetSetting(TradeLink.ProbeAtKey, ""), out var at)
+                && DateTime.Now - at < TimeSpan.FromMinutes(2), TimeSpan.FromSeconds(5)));
             using var page = new IntegrationSettingsPage(db);
             Assert.True(page.TradeLinkTabPresentForTest);
         }
@@ -78,5 +81,22 @@ public class CentralStateTests
         SlipsFoundByUseTests.Answering(() => PilotConsentDialog.Show(null, t.Db),
             dialog => { clipped = DialogFit.FindClipped(dialog); dialog.DialogResult = DialogResult.Cancel; });
         Assert.DoesNotContain(clipped, c => c.Control is Button);
+    }
+
+    [Fact]
+    public void TradeConsentDialogShowsItsButtonsWithinTheWindowAlsoWithItsErrorLine()
+    {
+        using var t = new SystemTestDb();
+        List<DialogFit.Clip> clipped = [], withError = [];
+        SlipsFoundByUseTests.Answering(() => TradePilotConsentDialog.Show(null, t.Db), dialog =>
+        {
+            clipped = DialogFit.FindClipped(dialog);
+            PartnerEditForm.EnumerateChildren(dialog).OfType<Button>().First(b => b.Text == "동의하고 켜기").PerformClick();
+            dialog.PerformLayout();
+            withError = DialogFit.FindClipped(dialog);
+            dialog.DialogResult = DialogResult.Cancel;
+        });
+        Assert.DoesNotContain(clipped, c => c.Control is Button);
+        Assert.DoesNotContain(withError, c => c.Control is Button);
     }
 }
