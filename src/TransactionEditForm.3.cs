@@ -10,9 +10,9 @@ internal sealed partial class TransactionEditForm : FitDialogForm
     /// <summary>현재 행에 적힌 내용으로 신규 품목 등록 창을 열고, 저장하면 그 품목을 행에 채운다.</summary>
     private void RegisterNewProductForRow(bool fromButton = false)
     {
-        // 버튼으로 온 경우 현재 행이 비어 있으면 그 행을, 아니면 이름이 빈 다른 행을 쓴다.
         // A cell still in edit (the row menu leaves it open) would write its text back over the filled row.
         _items.EndEdit();
+        // 버튼으로 온 경우 현재 행이 비어 있으면 그 행을, 아니면 이름이 빈 다른 행을 쓴다.
         int row = _items.CurrentCell?.RowIndex ?? -1;
         if (fromButton) row = NewProductTargetRow(row);
 
