@@ -42,6 +42,8 @@ internal sealed class IconToolbar : Panel
         Height = 66;
         Padding = new Padding(0, 0, 0, 1);
         _customize = Tool("⋯", "툴바에 꺼내 둘 화면을 고릅니다.", () => CustomizeRequested?.Invoke());
+        // 화면 단추가 많아 왼쪽 줄이 넘쳐도 ⋯는 가려지지 않도록 오른쪽 도구 줄의 맨 앞(화면 단추 바로 다음)에 둔다.
+        _tools.Controls.Add(_customize);
         AddUtility("print", "인쇄", "_printer", "현재 화면 인쇄 (F9)", () => PrintRequested?.Invoke());
         AddUtility("excel", "엑셀", "_excel", "지금 화면의 표를 엑셀로 저장", () => ExcelRequested?.Invoke());
         AddUtility("telegram", "매입 수신함", "telegram_inbox", "폰·텔레그램으로 받은 매입 사진과 주문", () => TelegramRequested?.Invoke());
@@ -80,7 +82,7 @@ internal sealed class IconToolbar : Panel
         {
             Text = text, FlatStyle = FlatStyle.Flat, UseVisualStyleBackColor = false, BackColor = Color.White,
             ForeColor = UiTheme.TextStrong, Font = UiHelpers.ToolbarButtonFont, Cursor = Cursors.Hand,
-            AutoSize = true, Margin = new Padding(1, 0, 1, 0), Padding = new Padding(2, 0, 2, 0),
+            AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(1, 0, 1, 0), Padding = new Padding(2, 0, 2, 0),
         };
         b.FlatAppearance.BorderSize = 0;
         b.FlatAppearance.MouseOverBackColor = UiHelpers.OutlineHover;
@@ -135,7 +137,6 @@ internal sealed class IconToolbar : Panel
             b.Disposed += (_, _) => menu.Dispose();
             _pages.Controls.Add(b);
         }
-        _pages.Controls.Add(_customize);
         ResumeLayout();
     }
 

@@ -46,4 +46,24 @@ public class StartTests
         }
         finally { DemoMode.MarkerPathForTest = null; DemoMode.TryEnter(t.Db); }
     }
+
+    [Fact]
+    public void ToolbarCustomizeButtonShowsWholeAtTheDefaultWindowSize()
+    {
+        using var t = new SystemTestDb();
+        foreach (var mode in new[] { ScreenMode.Compact, ScreenMode.Wide })
+        {
+            t.Db.SaveSetting(ScreenMode.SettingKey, mode);
+            using var main = new MainForm(db: t.Db);
+            main.Show();
+            Application.DoEvents();
+            var bar = main.ToolbarForTest;
+            var customize = PartnerEditForm.EnumerateChildren(bar).OfType<Button>().Single(x => x.Text == "⋯");
+            // 1400 폭 기본 창: ⋯와 오른쪽 도구는 어느 모드에서나, 기본 화면 단추는 넓은 모드에서 잘리지 않는다.
+            foreach (var b in PartnerEditForm.EnumerateChildren(bar).OfType<Button>().Where(x => mode == ScreenMode.Wide || x.Parent == customize.Parent))
+                Assert.True(b.Parent!.ClientRectangle.Contains(b.Bounds) && bar.ClientRectangle.Contains(b.Parent.Bounds),
+                    $"{mode}: {b.Text} {b.Bounds} in {b.Parent.Bounds}");
+            main.CloseForTest();
+        }
+    }
 }
