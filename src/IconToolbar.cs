@@ -121,7 +121,7 @@ internal sealed class IconToolbar : Panel
         foreach (Control c in _pages.Controls.Cast<Control>().ToList())
         {
             _pages.Controls.Remove(c);
-            if (c != _customize) { (c as Button)?.Image?.Dispose(); c.Dispose(); }
+            (c as Button)?.Image?.Dispose(); c.Dispose();
         }
         foreach (var key in _keys)
         {
