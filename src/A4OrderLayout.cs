@@ -445,8 +445,8 @@ internal static class A4OrderLayout
 
     /// <summary>
     /// Backward jump. Pins the target page's blocks to their columns, moves the block back next to
-    /// the neighbours recorded by <see cref="JumpForward"/> (else before its current flow successor,
-    /// else at the end), rebuilds the page break / <see cref="A4EditState.ExtraEmptyPages"/> around it,
+    /// the neighbours recorded by <see cref="JumpForward"/> (else at the end of the target page),
+    /// rebuilds the page break / <see cref="A4EditState.ExtraEmptyPages"/> around it,
     /// and restores the recorded column.
     /// </summary>
     private static PageMoveResult JumpBackward(A4EditState state, List<List<A4Block>> pages, A4Block block,
@@ -463,8 +463,6 @@ internal static class A4OrderLayout
             if ((b.LockedCol ?? ColumnOf(grid, b.Id)) is { } col) b.LockedCol = col;
 
         int idx = state.Blocks.IndexOf(block);
-        if (state.PageBreakAfter.Remove(blockId) && idx > 0)
-            state.PageBreakAfter.Add(state.Blocks[idx - 1].Id);
 
         // Consume the nearest page break above the block, else one trailing empty page.
         string? consumedBreakId = null;
@@ -475,10 +473,17 @@ internal static class A4OrderLayout
         if (consumedBreakId != null) state.PageBreakAfter.Remove(consumedBreakId);
         else if (state.ExtraEmptyPages > 0) state.ExtraEmptyPages--;
 
-        // Snapshot the flow successor before removing the block.
+        // A break after the card passes to its predecessor, unless that predecessor's break was
+        // the one just consumed.
+        if (state.PageBreakAfter.Remove(blockId) && idx > 0 && state.Blocks[idx - 1].Id != consumedBreakId)
+            state.PageBreakAfter.Add(state.Blocks[idx - 1].Id);
+
+        // Snapshot the departing page's first other card, else the flow successor, before removing
+        // the block.
         var returnNeighbor = state.PageJumpReturnNeighbor.GetValueOrDefault(blockId);
         // Taken before the removal, which shifts the indices.
-        string? firstRemainingNext = (idx + 1 < state.Blocks.Count) ? state.Blocks[idx + 1].Id : null;
+        string? firstRemainingNext = pages[PageOf(pages, blockId)].FirstOrDefault(b => b.Id != blockId)?.Id
+            ?? ((idx + 1 < state.Blocks.Count) ? state.Blocks[idx + 1].Id : null);
         state.Blocks.Remove(block);
         // The recorded neighbours are used once.
         state.PageJumpReturnNeighbor.Remove(blockId, out _);
@@ -494,16 +499,17 @@ internal static class A4OrderLayout
             int pIdx = state.Blocks.FindIndex(b => b.Id == returnNeighbor.Item1);
             if (pIdx >= 0) insertAt = pIdx + 1;
         }
-        // No recorded neighbour found → land before the block's former flow successor, else at the end.
-        if (insertAt < 0 && firstRemainingNext != null)
+        // No recorded neighbour found → land after the target page's last block, else at the end.
+        if (insertAt < 0)
         {
-            insertAt = state.Blocks.FindIndex(b => b.Id == firstRemainingNext);
+            int lastIdx = state.Blocks.FindIndex(b => b.Id == targetPage[targetPage.Count - 1].Id);
+            if (lastIdx >= 0) insertAt = lastIdx + 1;
         }
         if (insertAt < 0) insertAt = state.Blocks.Count;
         state.Blocks.Insert(insertAt, block);
 
-        // Put a page break back before the former successor, or add a trailing empty page when
-        // there is no successor and a break was consumed above.
+        // Put a page break back before the rest of the departed page (else the former successor), or
+        // add a trailing empty page when there is no successor and a break was consumed above.
         if (firstRemainingNext != null)
         {
             int nextIdx = state.Blocks.FindIndex(b => b.Id == firstRemainingNext);
