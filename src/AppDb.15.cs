@@ -261,7 +261,9 @@ values(@id, @at, @date, @kind, @partner, @total, @payload)
         // The payload comes from the claimed row, not from the caller's copy, so a stale list
         // entry cannot restore different data.
         trash = trash with { Payload = row.Payload };
-        var draft = System.Text.Json.JsonSerializer.Deserialize<TransactionDraft>(trash.Payload);
+        TransactionDraft? draft;
+        try { draft = System.Text.Json.JsonSerializer.Deserialize<TransactionDraft>(trash.Payload); }
+        catch (System.Text.Json.JsonException) { draft = null; }
         if (draft is null)
         {
             PutBackTrashRow(row);
