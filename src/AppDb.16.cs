@@ -292,9 +292,10 @@ group by t.partner_id, ti.product_id";
         BumpDataVersion();
         using var db = Open();
         using var c = db.CreateCommand();
-        // A row whose memo already equals the new value is left untouched.
+        // A row whose memo already equals the new value is left untouched. A null memo is written
+        // as an empty string.
         c.CommandText = "update transactions set memo=@memo where id=@id and memo <> @memo";
-        AddParam(c, "@memo", memo);
+        AddParam(c, "@memo", memo ?? "");
         AddParam(c, "@id", transactionId);
         c.ExecuteNonQuery();
     }
