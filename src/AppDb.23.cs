@@ -498,6 +498,14 @@ internal sealed partial class AppDb
             AddParam(cmd, "@id", mainId);
             cmd.ExecuteNonQuery();
         }
+        if (mainId > 0)
+        {
+            written.Add((mainId, main with { Id = mainId, GroupId = dcId > 0 ? mainId : 0 }));
+        }
+        if (dcId > 0)
+        {
+            written.Add((dcId, main with { Id = dcId, Amount = plan.DcDue, Memo = dcMemo, GroupId = mainId }));
+        }
         foreach (var (id, payment) in written)
         {
             LogPaymentSaved(db, id, payment, tx);
