@@ -141,7 +141,7 @@ internal sealed partial class AppDb
         // means no limit clause.
         var limitClause = limit is > 0 ? $"\n            limit {limit.Value}" : "";
         cmd.CommandText = $"""
-            select t.id, t.tx_date, t.kind, p.name,
+            select * from (select t.id, t.tx_date, t.kind, p.name,
                    coalesce(group_concat(i.product_name, ', '), '') as names,
                    count(i.id) as item_count,
                    coalesce(sum(i.quantity), 0) as quantity,
@@ -157,6 +157,7 @@ internal sealed partial class AppDb
             where {string.Join(" and ", conditions)}
             group by t.tx_date, t.id
             order by t.tx_date desc, t.id desc{limitClause}
+            ) order by tx_date, id
             """;
         // Both are bound even when their condition was left out; the query text only refers to
         // those added above.
@@ -167,8 +168,8 @@ internal sealed partial class AppDb
 
         using var reader = cmd.ExecuteReader();
         var rows = new List<LedgerRow>();
-        // The balance starts at zero and is added to in read order, newest first, so it covers
-        // only the rows returned by this range and limit.
+        // The balance starts at zero and is added to in read order, oldest first, so it covers
+        // only the rows returned by this range and limit. Rows are returned newest first.
         var runningBalance = 0m;
         while (reader.Read())
         {
@@ -193,6 +194,7 @@ internal sealed partial class AppDb
                 total - tax, tax, total,
                 runningBalance, reader.GetString(8), taxableAmount, reader.GetDecimal(11)));
         }
+        rows.Reverse();
         return rows;
     }
 
