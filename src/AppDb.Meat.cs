@@ -16,7 +16,7 @@ internal sealed partial class AppDb
         var lots = GetMeatLots();
         var docs = GetMeatDocuments().ToDictionary(d => d.Id);
         var plus = GetScalePlus().ToDictionary(p => p.Id);
-        // Caches each document's check result by id, so a file is verified at most once per call,
+        // Caches each document's path check result by id, so a file is verified at most once per call,
         // even when many lines share it.
         var docState = new Dictionary<long, bool>();
         var links = GetMeatLotDocumentLinkMap();
@@ -38,15 +38,16 @@ internal sealed partial class AppDb
             var sourceIntact = false;
             if (review != null && long.TryParse(review[4], out var docId) && docs.TryGetValue(docId, out var sourceDoc))
             {
-                if (!docState.TryGetValue(docId, out sourceIntact))
+                if (!docState.TryGetValue(docId, out var pathOk))
                 {
                     // A failed path check (IO, invalid state, access denied) counts as not intact.
-                    // Convert.ToHexString gives upper-case hex, so the stored hash is compared
-                    // ignoring case.
-                    try { VerifiedMeatDocumentPath(sourceDoc); sourceIntact = sourceDoc.Hash.Equals(review[5], StringComparison.OrdinalIgnoreCase); }
-                    catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException) { sourceIntact = false; }
-                    docState[docId] = sourceIntact;
+                    try { VerifiedMeatDocumentPath(sourceDoc); pathOk = true; }
+                    catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException) { pathOk = false; }
+                    docState[docId] = pathOk;
                 }
+                // Convert.ToHexString gives upper-case hex, so the stored hash is compared
+                // ignoring case.
+                sourceIntact = pathOk && sourceDoc.Hash.Equals(review[5], StringComparison.OrdinalIgnoreCase);
                 doc = sourceIntact ? $"원본 #{docId} · 해시 확인" : "원본 재검수 필요";
             }
             var linkedDocIds = itemLots
