@@ -428,7 +428,7 @@ sealed partial class AppDb
         }
     }
 
-    /// <summary>서류 파일 바꾸기 — 새 파일을 새 서류로 넣고 위생교육·로트 연결을 옮긴 뒤 기존 서류는 휴지통으로 보냅니다.</summary>
+    /// <summary>서류 파일 바꾸기 — 새 파일을 새 서류로 넣고 기존 서류를 휴지통으로 보낸 뒤 위생교육·로트 연결을 옮깁니다.</summary>
     public long ReplaceCabinetFile(long id, string newSource)
     {
         MeatDocument old = ReadDocuments(false).FirstOrDefault(d => d.Id == id) ?? throw new InvalidOperationException("서류를 찾을 수 없습니다.");
@@ -453,6 +453,17 @@ sealed partial class AppDb
 
         // The new document copies the old metadata, but its original name comes from the new file.
         long newId = AddDocumentCore(newSource, old.Kind, old.Title, date, old.Expires, old.KeepUntil, old.Note, old.Person, old.Source, Path.GetFileName(newSource), true, old.Folder).Id;
+        // The old document is trashed before links move; if that fails, the new document is trashed too.
+        try
+        {
+            TrashDocument(id);
+        }
+        catch
+        {
+            TrashDocument(newId);
+            throw;
+        }
+
         using (SqliteConnection db = Open())
         {
             foreach ((string table, string sql) in new[] {
@@ -472,8 +483,6 @@ sealed partial class AppDb
             }
         }
 
-        // Links are moved to the new id before the old document is trashed.
-        TrashDocument(id);
         return newId;
     }
 
