@@ -157,7 +157,7 @@ where id in ({string.Join(",", part.Select((_, i) => "@p" + i))})";
                     q.Enqueue(r.GetString(1).Trim());
                 }
             }
-            foreach (var o in byTx)
+            foreach (var o in byTx.OrderBy(o => o.DoId))
                 if (queues.TryGetValue(o.ProductName, out var q) && q.Count > 0)
                 {
                     // An empty corner still uses up its slot. Items A:"1", A:"", A:"3" against
