@@ -179,7 +179,7 @@ internal sealed partial class AppDb
         using var c = db.CreateCommand();
         c.CommandText = "select id from transactions where kind='Sale' and tx_date between @from and @to order by tx_date";
         AddParam(c, "@from", from.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
-        AddParam(c, "@to", to.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+        AddParam(c, "@to", to.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " 99");
         var list = new List<long>();
         using var rd = c.ExecuteReader();
         while (rd.Read()) list.Add(rd.GetInt64(0));
