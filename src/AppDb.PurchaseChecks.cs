@@ -85,15 +85,22 @@ where t.kind='Purchase' and t.tx_date between @from and @to order by f.id";
             {
                 // Failures whose reason starts with "분리 PDF" count as resolved once any PDF bundle
                 // has the same source path. Other failures count as resolved by a receipt whose
-                // original_name equals the stored hash, ignoring case. Without a hash, they count
+                // file hash equals the stored hash, ignoring case. Without a hash, they count
                 // as resolved by a receipt at the same full path.
                 bool bundleFail = f.Reason.StartsWith("분리 PDF", StringComparison.Ordinal);
                 bool archived = bundleFail ? bundles.Any(b => SamePath(b.PdfPath, f.Image))
-                    : f.Hash.Length > 0 ? (originalByTx.GetValueOrDefault(f.Tx) ?? []).Any(d => d.Name.Equals(f.Hash, StringComparison.OrdinalIgnoreCase))
+                    : f.Hash.Length > 0 ? (originalByTx.GetValueOrDefault(f.Tx) ?? []).Any(d => HashOf(d.Path).Equals(f.Hash, StringComparison.OrdinalIgnoreCase))
                     : (originalByTx.GetValueOrDefault(f.Tx) ?? []).Any(d => SamePath(d.Path, f.Image));
                 // Failures are read in id order, so only the earliest unresolved failure per
                 // transaction is kept.
                 if (!archived && !failedImage.ContainsKey(f.Tx)) failedImage[f.Tx] = (f.Image, f.Reason);
+            }
+            string HashOf(string p)
+            {
+                if (fileHash.TryGetValue(p, out var h)) return h;
+                try { h = File.Exists(p) ? ScanChecks.FileSha256(p) : ""; }
+                catch (IOException) { h = ""; } catch (UnauthorizedAccessException) { h = ""; }
+                return fileHash[p] = h;
             }
         }
         HashSet<long> inPdf;
@@ -217,7 +224,9 @@ on conflict(item_id) do update set reason=excluded.reason, at=datetime('now','lo
         try { if (File.Exists(imagePath) && !reason.StartsWith("분리 PDF", StringComparison.Ordinal)) hash = ScanChecks.FileSha256(imagePath); }
         catch (IOException) { } catch (UnauthorizedAccessException) { }
         using var cmd = conn.CreateCommand();
-        cmd.CommandText = "insert into receipt_archive_failures(tx_id, image_path, reason, image_hash) values(@t, @p, @r, @h)";
+        cmd.CommandText = ColumnExists(conn, "receipt_archive_failures", "image_hash")
+            ? "insert into receipt_archive_failures(tx_id, image_path, reason, image_hash) values(@t, @p, @r, @h)"
+            : "insert into receipt_archive_failures(tx_id, image_path, reason) values(@t, @p, @r)";
         // Reasons are cut to 300 characters.
         AddParam(cmd, "@t", txId); AddParam(cmd, "@p", imagePath); AddParam(cmd, "@r", reason.Length > 300 ? reason[..300] : reason); AddParam(cmd, "@h", hash);
         cmd.ExecuteNonQuery();
