@@ -236,9 +236,9 @@ on conflict(partner_id) do update set
         if (coOrderId.Length == 0) return null;
         using var conn = Open();
         using var cmd = conn.CreateCommand();
-        // When several orders match, the highest id wins.
-        cmd.CommandText = "select id, status from customer_orders where raw_text like @m order by id desc limit 1";
-        AddParam(cmd, "@m", "%※ 주문 번호 " + coOrderId + "%");
+        // When several orders match, the highest id wins. The number matches regardless of case.
+        cmd.CommandText = "select id, status from customer_orders where lower(raw_text || char(10)) glob @m order by id desc limit 1";
+        AddParam(cmd, "@m", "*※ 주문 번호 " + coOrderId.ToLowerInvariant() + "[^0-9a-z]*");
         using var r = cmd.ExecuteReader();
         return r.Read() ? (r.GetInt64(0), r.GetString(1)) : null;
     }
@@ -279,9 +279,9 @@ on conflict(partner_id) do update set
         // changed status.
         inbox.CommandText =
             "update telegram_inbox set status = '처리완료', result_summary = result_summary || ' · ' || " +
-            "(select c.status from customer_orders c where c.raw_text like '%※ 주문 번호 ' || substr(telegram_inbox.file_name, 4) || '%' order by c.id desc limit 1)" +
+            "(select c.status from customer_orders c where lower(c.raw_text || char(10)) glob '*※ 주문 번호 ' || lower(substr(telegram_inbox.file_name, 4)) || '[^0-9a-z]*' order by c.id desc limit 1)" +
             " where file_name like 'co:%' and status = '대기'" +
-            " and (select c.status from customer_orders c where c.raw_text like '%※ 주문 번호 ' || substr(telegram_inbox.file_name, 4) || '%' order by c.id desc limit 1)" +
+            " and (select c.status from customer_orders c where lower(c.raw_text || char(10)) glob '*※ 주문 번호 ' || lower(substr(telegram_inbox.file_name, 4)) || '[^0-9a-z]*' order by c.id desc limit 1)" +
             " in (@done, @skip, @chg)";
         AddParam(inbox, "@done", OrderStatusDoneBySale);
         AddParam(inbox, "@skip", OrderStatusSkipped);
