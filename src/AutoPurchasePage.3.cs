@@ -297,13 +297,14 @@ sealed partial class AutoPurchasePage : UserControl, IPageActivated
         _pasteText.Text = _pasteText.Text.Trim().Length > 0
             ? _pasteText.Text.TrimEnd() + Environment.NewLine + clip.Trim()
             : clip.Trim();
-        // The whole box is parsed, not just the newly added clip.
-        ApplyPastedText();
+        // Only the newly added clip is parsed, so rows read from earlier text are not added again.
+        ApplyPastedText(clip.Trim());
     }
 
-    private void ApplyPastedText()
+    private void ApplyPastedText() => ApplyPastedText(_pasteText.Text);
+
+    private void ApplyPastedText(string text)
     {
-        string text = _pasteText.Text;
         if (text.Trim().Length == 0)
         {
             ShowPastePanel(true);
