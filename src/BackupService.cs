@@ -1172,8 +1172,10 @@ internal static class BackupService
                 return safe;
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            TryDelete(safe);
+            throw new InvalidOperationException("되돌리기 전 현재 장부의 안전복사본을 만들지 못해 복원을 멈췄습니다: " + Friendly(ex), ex);
         }
         // An empty string means no safety copy was made. Restore then leaves the safety note out
         // of its activity log.
