@@ -124,9 +124,9 @@ internal static class BankImport
             return false;
         }
         var description = Get(row, map, "description");
-        var deposit = ParseMoney(Get(row, map, "deposit"));
-        var withdrawal = ParseMoney(Get(row, map, "withdrawal"));
-        var fee = ParseMoney(Get(row, map, "fee"));
+        var deposit = Math.Abs(ParseMoney(Get(row, map, "deposit")));
+        var withdrawal = Math.Abs(ParseMoney(Get(row, map, "withdrawal")));
+        var fee = Math.Abs(ParseMoney(Get(row, map, "fee")));
         var balance = ParseMoney(Get(row, map, "balance"));
         if (deposit == 0 && withdrawal == 0 && fee == 0 && description.Length == 0)
         {
@@ -167,7 +167,7 @@ internal static class BankImport
         {
             value = "-" + value[1..^1];
         }
-        return decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? Math.Abs(parsed) : 0;
+        return decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
     }
 
     private static bool TryParseDateTime(string dateText, string timeText, out DateTime value)
