@@ -112,8 +112,10 @@ internal static class BankStatement
             {
                 // The dashed form is tried first. A bare 10–16 digit run is taken only from a cell
                 // that mentions 계좌.
-                Match m = Regex.Match(line, @"\d{2,6}-\d{2,8}-\d{1,8}(?:-\d{1,6})?");
-                if (m.Success) accountNo = m.Value;
+                // Dashed runs that read as dates (inquiry period, print date) are passed over.
+                Match? m = Regex.Matches(line, @"\d{2,6}-\d{2,8}-\d{1,8}(?:-\d{1,6})?").Cast<Match>()
+                    .FirstOrDefault(x => !TryDate(x.Value, null, out _, out _));
+                if (m is not null) accountNo = m.Value;
                 else if (line.Contains("계좌", StringComparison.Ordinal) && Regex.Match(line, @"\d{10,16}") is { Success: true } z)
                     accountNo = z.Value;
             }
