@@ -43,7 +43,7 @@ internal static class MtraceSiteCheck
                 for (var c = 0; c < ds.Cols.Count; c++)
                 {
                     // Short rows count as blank cells, and blanks are left out of the ratio.
-                    var vals = ds.Rows.Select(r => c < r.Count ? r[c].Trim() : "").Where(v => v.Length > 0).ToList();
+                    var vals = ds.Rows.Select(r => c < r.Count ? r[c]?.Trim() ?? "" : "").Where(v => v.Length > 0).ToList();
                     if (vals.Count == 0) continue;
                     var s = (double)vals.Count(v => test(v)) / vals.Count;
                     if (s > bs) { bs = s; best = c; }
@@ -65,7 +65,7 @@ internal static class MtraceSiteCheck
             var dc = Best(v => DateRe.IsMatch(v) && v.Length <= 19);                       // 날짜
             foreach (var r in ds.Rows)
             {
-                string Cell(int c) => c >= 0 && c < r.Count ? r[c].Trim() : "";
+                string Cell(int c) => c >= 0 && c < r.Count ? r[c]?.Trim() ?? "" : "";
                 var t = NormalizeTrace(Cell(ic));
                 if (!TraceRe.IsMatch(t)) continue;
                 DateTime? d = null;
