@@ -443,10 +443,15 @@ internal sealed class BusinessCardEditForm : FitDialogForm
             : null;
         string source = path;
         if (original != null && File.Exists(original))
-            File.Copy(original, path, true);
+        {
+            source = Path.Combine(Path.GetTempPath(), Path.GetFileName(path));
+            File.Copy(original, source, true);
+        }
         using var crop = new ReceiptCropDialog(source);
         crop.Text = "✂ 명함 테두리 조정";
-        crop.ShowDialog(this);
+        if (crop.ShowDialog(this) == DialogResult.OK && source != path)
+            File.Copy(source, path, true);
+        if (source != path) File.Delete(source);
         ShowSide(_showBack);
     }
 
@@ -457,6 +462,7 @@ internal sealed class BusinessCardEditForm : FitDialogForm
         // showing when the button was pressed.
         string file = CurrentFile;
         string path = FullPath(file);
+        bool back = _showBack;
         if (!File.Exists(path)) { AttachImage(); return; }        // 사진 없이도 누르면 바로 넣는 길로 안내합니다
         AppDb? db = _db;
         // With the test hook set, consent and usage-limit checks are skipped and db may be null.
@@ -512,7 +518,7 @@ internal sealed class BusinessCardEditForm : FitDialogForm
         if (!SkipAnimationForTest) await Task.Delay(700);
         if (cropped != null)                                       // AI로 잘라 낸 것을 바로 보여 줍니다
         {
-            if (_showBack) _imageBack = cropped; else _imageFile = cropped;
+            if (back) _imageBack = cropped; else _imageFile = cropped;
             ShowSide(_showBack);
         }
         int filled = 0;
