@@ -21,7 +21,7 @@ internal sealed class BuyerTxProgressPage : UserControl, IPageActivated
         Button batch = UiHelpers.PrimaryButton("기존 판매 묶음 검수"); batch.AutoSize = true; batch.Click += (_, _) => { using BuyerTxBatchForm f = new(_db); f.ShowDialog(this); OnActivated(); };
         // Tabs and line feeds in cell text become spaces so each grid row pastes as one
         // tab-separated line.
-        Button copy = UiHelpers.SoftButton("표시 결과 복사"); copy.Click += (_, _) => { Clipboard.SetText(string.Join("\r\n", _grid.Rows.Cast<DataGridViewRow>().Select(r => string.Join("\t", r.Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.Value)?.Replace('\t', ' ').Replace('\n', ' ')))))); UiHelpers.ShowCopyCompleted(copy); };
+        Button copy = UiHelpers.SoftButton("표시 결과 복사"); copy.Click += (_, _) => { string text = string.Join("\r\n", _grid.Rows.Cast<DataGridViewRow>().Select(r => string.Join("\t", r.Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.Value)?.Replace('\t', ' ').Replace('\n', ' '))))); if (text.Length == 0) return; Clipboard.SetText(text); UiHelpers.ShowCopyCompleted(copy); };
         top.Controls.AddRange([load, batch, copy]);
         (string Name, string Head)[] cols = [("Id","거래행 ID"),("Date","날짜"),("Product","품명"),("Customer","표시 고객"),("Buyer","실사용자"),("Old","기존 상대처"),("Invoice","계산서"),("Trace","영수증·이력"),("Stock","적재·현재고"),("Present","원본열"),("Guide","행동안내"),("Review","검수")];
         foreach ((string n, string h) in cols) _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = n is "Product" or "Invoice" or "Guide" ? 240 : 150 });
