@@ -50,7 +50,7 @@ internal static class CardMerchants
         var linked = LinkedReceipts(db);
 
         // 사업자번호가 하나로 정해진 상호는 상호만 있는 거래도 그 번호로 묶음
-        var nameToBiz = rows.Where(r => bizNos.ContainsKey(r.Id) && !IsPaymentAgent(r.PartnerName))
+        var nameToBiz = rows.Where(r => bizNos.TryGetValue(r.Id, out var bn) && bn.Length > 0 && !IsPaymentAgent(r.PartnerName))
             .GroupBy(r => Norm(r.PartnerName))
             .Where(g => g.Select(r => bizNos[r.Id]).Distinct().Count() == 1)
             .ToDictionary(g => g.Key, g => bizNos[g.First().Id]);
