@@ -1014,7 +1014,7 @@ internal static partial class DeliveryLink
                 await File.WriteAllBytesAsync(PhotoPath(rec.Id), Convert.FromBase64String(jpeg)).ConfigureAwait(false);
                 fetched++;
             }
-            catch (HttpRequestException) { /* 받지 못한 사진만 건너뛴다 */ }
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException or FormatException) { /* 받지 못한 사진만 건너뛴다 */ }
         }
     }
 
