@@ -365,6 +365,7 @@ internal sealed class DeskCalendarForm : Windows.Form
         // _empty and _list share the same Fill area. RefreshList shows exactly one of them.
         _empty.BringToFront();
         _list.DrawItem += DrawEntry;
+        HandleCreated += (_, _) => _list.ItemHeight = this.LogicalToDeviceUnits(76);
         // _entries is replaced before Items is cleared, so an index can briefly be out of range
         // for it.
         _list.SelectedIndexChanged += (_, _) => _memo.Text =
@@ -573,7 +574,8 @@ internal sealed class DeskCalendarForm : Windows.Form
         try { action(); }
         catch (Exception error) when (error is System.Text.Json.JsonException
             or InvalidOperationException or IOException or UnauthorizedAccessException
-            or Microsoft.Data.Sqlite.SqliteException)
+            or Microsoft.Data.Sqlite.SqliteException
+            or System.Runtime.InteropServices.ExternalException)
         {
             Windows.MessageBox.Show(this, "처리하지 못했습니다. " + error.Message, "탁상달력",
                 Windows.MessageBoxButtons.OK, Windows.MessageBoxIcon.Warning);
