@@ -190,6 +190,8 @@ internal sealed class DocStampForm : FitDialogForm
         if (_pages.Count == 0) return null;
         // 도장 없이: keep the PDF untouched (no recompression).
         if (_noStamp.Checked && DocCabinet.IsPdf(_file)) { Rasterized = false; return File.ReadAllBytes(_file); }
+        // 도장 없이 for a picture: build the PDF with a fully transparent 1×1 bitmap, so no stamp shows.
+        if (_noStamp.Checked) { using var blank = new Bitmap(1, 1); Rasterized = true; return DocStamp.BuildPdf(_pages, blank, _pos); }
         if (_stamp == null) return null;
         var exact = DocStamp.OverlayPdf(_file, _stamp, _pos);
         // This is set on every Build. ConfirmEncryptedRaster and RasterNote read it, so they must
