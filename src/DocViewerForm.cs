@@ -294,7 +294,7 @@ internal sealed class DocViewerForm : Form
         GoPage(it.StartPage > 0 ? Math.Min(it.StartPage, _pageCount) - 1 : 0);
     }
 
-    private int Rotation => Current.Doc is { } d ? _rotations.GetValueOrDefault(d.Id) : 0;
+    private int Rotation => _rotations.GetValueOrDefault(Current.Doc?.Id ?? -1L);
 
     /// <summary>회전 전 쪽 — PDF는 렌더할 때마다 디스크를 다시 읽으니 처음 한 번만 그려 둔다.</summary>
     private Bitmap Raw(int page) => _raw.TryGetValue(page, out var b)
