@@ -166,7 +166,7 @@ internal sealed class FreeAiReadDialog : Form
             // so it is excluded here, and the next catch shows its own message.
             try { a(); }
             catch (ExternalException ex) when (ex is not Win32Exception) { _status.ForeColor = UiTheme.Danger; _status.Text = "클립보드를 다른 프로그램이 쓰고 있습니다 — 잠시 뒤 다시 누르거나, 사진은 끌어다 놓으세요"; }
-            catch (Exception e) when (e is IOException or ArgumentException or Win32Exception)
+            catch (Exception e) when (e is IOException or ArgumentException or Win32Exception or OutOfMemoryException)
             { _status.ForeColor = UiTheme.Danger; _status.Text = e.Message; }
         };
         return b;
