@@ -266,7 +266,7 @@ internal sealed class GroupBuyEditorDialog : FitDialogForm
         {
             string id;
             if (_existing is null)
-                id = await GroupBuy.CreateAsync(_db, title, _note.Text.Trim(),
+                id = CampaignId ?? await GroupBuy.CreateAsync(_db, title, _note.Text.Trim(),
                     _delivery.Value.Date, deadline, _perInvitee.Checked, items);
             else
             {
@@ -296,6 +296,7 @@ internal sealed class GroupBuyEditorDialog : FitDialogForm
                 if (r.InviteeId.Length == 0) continue;
                 _db.SaveGroupBuyInvitee(new GbLocalInvitee(id, r.InviteeId, pid, name,
                     r.Result == "member" ? "member" : "guest", r.Link, r.Pin));
+                _alreadyInvited.Add(pid);
                 if (r.Result == "member") members++; else guests++;
             }
             string msg = $"저장했습니다. 새로 초대: 바로장부 매장 {members}곳(수신함에 초대가 갑니다) · 링크 {guests}곳";
