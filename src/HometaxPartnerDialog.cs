@@ -60,6 +60,7 @@ internal sealed class HometaxPartnerDialog : FitDialogForm {
                      ("FromFile", "파일 값", 260)}) {
             _grid.Columns.Add(new DataGridViewTextBoxColumn {
                 Name = name, HeaderText = header, Width = width, ReadOnly = true,
+                SortMode = DataGridViewColumnSortMode.NotSortable,
             });
         }
         // Column widths are fixed, so this column takes whatever width remains.
