@@ -304,7 +304,7 @@ internal static class LabelLogic
         var list = new List<(LabelItem, int, int)>();
         foreach (var it in db.GetLabelItems(true))
         {
-            var head = Regex.Match(it.Stock ?? "", @"-?\d+");
+            var head = Regex.Match(TextWidth.Half(it.Stock ?? ""), @"-?[0-9]+");
             // Items whose stock has no readable number are never flagged.
             if (!head.Success || !int.TryParse(head.Value, out var stock)) continue;
             var ord = order.TryGetValue(it.FullName, out var q) ? q : 0;
