@@ -186,9 +186,10 @@ internal sealed class LabelOrderDetail : Panel
         // Clamps the popup inside the screen's working area: near the right edge, X becomes
         // wa.Right minus the popup width.
         cal.Location = new Point(Math.Max(wa.Left, Math.Min(p.X, wa.Right - cal.Width)), Math.Max(wa.Top, Math.Min(p.Y, wa.Bottom - cal.Height)));
-        // Picking the same day does nothing. _order is checked again because another order may be
-        // selected while the popup is open.
-        cal.Picked += day => { if (_order is not null && LabelLogic.Day(day) != _order.Date) MoveTo(day); };
+        // Picking the same day does nothing. _order is checked again, and must still be the order the
+        // popup was opened for, because another order may be selected while the popup is open.
+        var openedId = _order.Id;
+        cal.Picked += day => { if (_order is not null && _order.Id == openedId && LabelLogic.Day(day) != _order.Date) MoveTo(day); };
         // Shown without blocking, and owned by the panel's form.
         cal.Show(FindForm());
     }
