@@ -63,7 +63,7 @@ internal static class LabelOrderParser
         line = Prenormalize(line.Trim());
         // Splits on , / ; · or on whitespace that follows a number (with an optional unit) and
         // precedes a name. "배추 3 양파 2박스" gives "배추 3" and "양파 2박스".
-        var parts = Regex.Split(line, @"\s*[,/;·]\s*|(?<=\d\s*(?:개|박스|상자|단|봉|팩|근|망|ea|EA)?)\s+(?=[가-힣A-Za-z""'“‘(\[])")
+        var parts = Regex.Split(line, @"\s*[,/;·]\s*|(?<=\d\s*(?:개|박스|상자|단|봉|팩|근|망|ea|EA)?)\s+(?=[가-힣A-Za-z""'“‘(\[])(?![^(]*\))")
             .Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
         if (parts.Count <= 1) return new() { line };
         // If any part has a name that nothing in the catalogue matches, the split is discarded and
