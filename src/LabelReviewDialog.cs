@@ -101,11 +101,11 @@ internal sealed class LabelReviewDialog : Form
                     .DistinctBy(i => i.FullName)
                     .OrderBy(i => LabelOrderParser.Family(i.Name) == fam ? 0 : 1)
                     .ThenBy(ChoiceText, System.StringComparer.CurrentCulture)).ToList();
-                // Index 0 gets ✔ even when there is no exact match, in which case it is just the
-                // first near item. Every later entry gets ↔.
-                combo.Items.AddRange(choices.Select((c, n) => (object)((n == 0 ? "✔ " : n <= near.Count ? "↔ " : "") + ChoiceText(c))).ToArray());
-                if (choices.Count > 0) combo.SelectedIndex = 0;
-                AddRow(m.Original, m.Qty, combo, () => choices[System.Math.Max(0, combo.SelectedIndex)].FullName);
+                // Index 0 gets ✔ and is preselected only when there is an exact match. Every other
+                // entry gets ↔. With nothing selected, the parsed item is used.
+                combo.Items.AddRange(choices.Select((c, n) => (object)((n == 0 && exact is not null ? "✔ " : n <= near.Count ? "↔ " : "") + ChoiceText(c))).ToArray());
+                if (exact is not null) combo.SelectedIndex = 0;
+                AddRow(m.Original, m.Qty, combo, () => combo.SelectedIndex >= 0 ? choices[combo.SelectedIndex].FullName : m.Item.FullName);
             }
         }
         if (rest.Any())
