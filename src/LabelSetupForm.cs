@@ -442,13 +442,17 @@ sealed class LabelSetupForm : Form
         // In ledger mode every left row Tag is a Partner, set in LoadPartners.
         var sent = _partners.SelectedRows.Cast<DataGridViewRow>().OrderBy(r => r.Index)
             .Select(r => (Partner)r.Tag!).ToList();
-        var existing = _db.GetLabelStores(false);
+        var existing = _db.GetLabelStores(false).ToList();
         var aliasIds = new List<long>();
         foreach (var p in sent)
         {
             // 이미 넘긴 매출처는 건너뜀 — 별칭·라벨 이름은 매출처 이름을 그대로 씁니다
             if (existing.Any(s => s.PartnerId == p.Id || s.Name == p.Name.Trim())) continue;
-            aliasIds.Add(_db.SaveLabelStore(new LabelStore(0, p.Name.Trim(), p.Name.Trim(), p.Id, true)));
+            var store = new LabelStore(0, p.Name.Trim(), p.Name.Trim(), p.Id, true);
+            var newId = 0L;
+            if (!TrySave(() => newId = _db.SaveLabelStore(store))) continue;
+            aliasIds.Add(newId);
+            existing.Add(store);   // 같은 묶음의 뒤 줄도 이미 넘긴 것으로 봄
         }
         LoadTargets();
         FocusAlias(_labelStores, "name", aliasIds);
