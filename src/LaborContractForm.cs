@@ -45,6 +45,8 @@ internal sealed class LaborContractForm : Form
     private readonly System.Windows.Forms.Timer _redraw = new() { Interval = 220 };
     private readonly System.Windows.Forms.Timer _draftSave = new() { Interval = 900 };
     private bool _loading, _draftDirty;
+    /// <summary>현재 입력칸에 불러와 있는 초안의 직원.</summary>
+    private Employee? _draftOwner;
     internal static bool SuppressMessagesForTest;
     /// <summary>보관철에 계약서 PDF를 저장했는지 여부.</summary>
     public bool SavedToArchive { get; private set; }
@@ -211,7 +213,7 @@ internal sealed class LaborContractForm : Form
             }
         }
         _kind.SelectedIndexChanged += (_, _) => { UpdateEndDateState(); QueueRedraw(); };
-        _employee.SelectedIndexChanged += (_, _) => { FlushDraftSave(); LoadEmployee(); };
+        _employee.SelectedIndexChanged += (_, _) => { FlushDraftSave(); _draftOwner = CurrentEmployee; LoadEmployee(); };
         // Edits are debounced twice. The preview redraws 220 ms after the last change, and only
         // then is the draft marked dirty and a save scheduled 900 ms later. A burst of typing
         // therefore costs one render and one database write.
@@ -432,7 +434,7 @@ internal sealed class LaborContractForm : Form
         // pending change is dropped.
         if (!_draftDirty) return;
         _draftDirty = false;
-        if (CurrentEmployee is { } e)
+        if (_draftOwner is { } e)
             _db.SaveSetting(DraftKey(e), JsonSerializer.Serialize(Data()));
     }
 
