@@ -192,6 +192,7 @@ internal static class PcSettings
     /// </summary>
     private static Dictionary<string, string> _cache = new(StringComparer.Ordinal);
     private static DateTime _cacheStamp;
+    private static bool _lastReadFailed;
     /// <summary>
     /// Prefixes match the start of the key with ordinal case, so "label.scan." is needed separately
     /// from "scan.".
@@ -249,6 +250,7 @@ internal static class PcSettings
             // Because the cache was dropped, Read loads the file again, so values another process
             // wrote are kept in the merge.
             var all = new Dictionary<string, string>(Read(path), StringComparer.Ordinal);
+            if (_lastReadFailed) throw new IOException("설정 파일을 읽지 못했습니다: " + path);
             // A null value is stored as "".
             foreach (var (k, v) in values) all[k] = v ?? "";
             // The path must have a directory part.
@@ -280,20 +282,28 @@ internal static class PcSettings
         if (string.Equals(_cachePath, path, StringComparison.OrdinalIgnoreCase) && stamp == _cacheStamp)
             return _cache;
         var map = new Dictionary<string, string>(StringComparer.Ordinal);
+        _lastReadFailed = false;
         try
         {
             if (stamp != DateTime.MinValue)
             {
-                var json = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path));
-                if (json != null) foreach (var (k, v) in json) map[k] = v ?? "";
+                var json = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path));
+                if (json != null) foreach (var (k, v) in json)
+                    map[k] = v.ValueKind switch { JsonValueKind.String => v.GetString() ?? "", JsonValueKind.Null => "", _ => v.GetRawText() };
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // 읽지 못하면 빈 설정으로 본다.
+            // 읽지 못하면 빈 설정으로 본다. A file that could not be opened (locked, no access) is
+            // not cached, and SetMany refuses to write over it.
+            if (ex is IOException or UnauthorizedAccessException)
+            {
+                _lastReadFailed = true;
+                return map;
+            }
         }
-        // A failed or empty read is cached too, so a broken file is not parsed again until its
-        // write time changes.
+        // An empty or unparsable read is cached too, so a broken file is not parsed again until
+        // its write time changes.
         _cache = map;
         _cachePath = path;
         _cacheStamp = stamp;
