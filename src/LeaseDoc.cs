@@ -211,6 +211,8 @@ internal static class LeaseDoc
     {
         using var bmp = new Bitmap(8, 8);
         using var g = Graphics.FromImage(bmp);
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
         // The 8x8 bitmap only supplies a Graphics for MeasureString. With drawPage -1 nothing is
         // ever drawn.
         return Layout(g, d, null, -1);
@@ -448,7 +450,15 @@ internal static class LeaseDoc
     /// <summary>모든 쪽을 비트맵으로. scale은 PDF용 확대와 미리보기에 쓴다.</summary>
     public static List<Bitmap> Render(LeaseDocData d, Signs? signs, float scale = 1f)
     {
-        int total = PageCount(d);
+        int total;
+        using (var mb = new Bitmap(8, 8))
+        using (var mg = Graphics.FromImage(mb))
+        {
+            mg.ScaleTransform(scale, scale);
+            mg.SmoothingMode = SmoothingMode.AntiAlias;
+            mg.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+            total = Layout(mg, d, null, -1);
+        }
         var pages = new List<Bitmap>();
         for (int p = 0; p < total; p++)
         {
