@@ -308,8 +308,8 @@ internal sealed class MeatManagementPage : UserControl, IPageActivated
                     var c = Selected();
                     using var f = new MeatFieldsDialog($"{c.ItemName} — 사진·포장 라벨과 대조한 값",
                         new[] { "이력번호", "입고 중량 kg", "박스 수", "확인 메모" },
-                        new[] { c.ReadTrace, c.Kg > 0 ? c.Kg.ToString(CultureInfo.InvariantCulture) : "",
-                            c.Boxes.ToString(CultureInfo.InvariantCulture), "" });
+                        new[] { c.ReadTrace, c.Kg > 0 ? c.Kg.ToString(CultureInfo.CurrentCulture) : "",
+                            c.Boxes.ToString(CultureInfo.CurrentCulture), "" });
                     if (f.ShowDialog(form) != DialogResult.OK) return;
                     _db.ResolveMeatTraceCheck(c, f.Values[0], Number(f.Values[1]), Number(f.Values[2]), f.Values[3]);
                     Refresh();
@@ -441,7 +441,7 @@ internal sealed class MeatManagementPage : UserControl, IPageActivated
         var lot = SelectedLot();
         using var dlg = new MeatFieldsDialog("로트 수정 — 이전 값과 사유를 보존합니다",
             new[] { "이력번호", "입고 중량 kg", "박스 수", "수정 사유" },
-            new[] { lot.TraceNo, lot.InKg.ToString(CultureInfo.InvariantCulture), lot.Boxes.ToString(CultureInfo.InvariantCulture), "" });
+            new[] { lot.TraceNo, lot.InKg.ToString(CultureInfo.CurrentCulture), lot.Boxes.ToString(CultureInfo.CurrentCulture), "" });
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         _db.EditMeatLot(lot, dlg.Values[0], Number(dlg.Values[1]), Number(dlg.Values[2]), dlg.Values[3]);
         OnActivated();
@@ -473,7 +473,7 @@ internal sealed class MeatManagementPage : UserControl, IPageActivated
         if (pick.ShowDialog(this) != DialogResult.OK || grid.CurrentRow?.Tag is not MeatTradeRow row) return;
         // The trace number is left blank when the row's number came from lots (TraceFromLots). The
         // weight is prefilled only when positive.
-        using var dlg = new MeatFieldsDialog("로트 등록", new[] { "이력번호", "입고 중량 kg", "박스 수", "확인 메모" }, new[] { row.TraceFromLots ? "" : row.TraceNo, row.WeightKg > 0 ? row.WeightKg.ToString(CultureInfo.InvariantCulture) : "", "0", "" });
+        using var dlg = new MeatFieldsDialog("로트 등록", new[] { "이력번호", "입고 중량 kg", "박스 수", "확인 메모" }, new[] { row.TraceFromLots ? "" : row.TraceNo, row.WeightKg > 0 ? row.WeightKg.ToString(CultureInfo.CurrentCulture) : "", "0", "" });
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         _db.AddMeatLot(row.ItemId, dlg.Values[0], Number(dlg.Values[1]), Number(dlg.Values[2]), dlg.Values[3]);
         OnActivated();
