@@ -30,7 +30,9 @@ internal sealed class MeatReviewProgressPage : UserControl, IPageActivated
         {
             // Tabs and line feeds become spaces so each row stays one tab-separated line when
             // pasted.
-            Clipboard.SetText(string.Join("\r\n", _grid.Rows.Cast<DataGridViewRow>().Select(r => string.Join("\t", r.Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.Value)?.Replace('\t', ' ').Replace('\n', ' '))))));
+            string text = string.Join("\r\n", _grid.Rows.Cast<DataGridViewRow>().Select(r => string.Join("\t", r.Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.Value)?.Replace('\t', ' ').Replace('\n', ' ')))));
+            if (text.Length == 0) return;
+            Clipboard.SetText(text);
             UiHelpers.ShowCopyCompleted(copy);
         };
         top.Controls.AddRange([load, batch, copy]);
