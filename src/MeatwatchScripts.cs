@@ -320,8 +320,12 @@ internal static class MeatwatchScripts
               var opts = {bubbles: true, cancelable: true, view: window};
               try { e.dispatchEvent(new MouseEvent('mousedown', opts)); } catch (x) {}
               try { e.dispatchEvent(new MouseEvent('mouseup', opts)); } catch (x) {}
+              var p = e.parentElement, reached = false;
+              function mark() { reached = true; }
+              try { if (p) { p.addEventListener('click', mark); } } catch (x) {}
               try { e.click(); } catch (x) {}
-              try { if (e.parentElement && !danger(e.parentElement, d)) { e.parentElement.dispatchEvent(new MouseEvent('click', opts)); } } catch (x) {}
+              try { if (p) { p.removeEventListener('click', mark); } } catch (x) {}
+              try { if (p && !reached && !danger(p, d)) { p.dispatchEvent(new MouseEvent('click', opts)); } } catch (x) {}
             }
             var loose = null, looseDoc = null;
             for (var d = 0; d < docs.length; d++) {
