@@ -71,7 +71,7 @@ namespace JalvaTec
     /// <summary>백업 폴더를 골랐을 때 알리는 내용.</summary>
     internal sealed record BackupLocationInfo(BackupLocationKind Kind, string Message)
     {
-        public bool Protects => Kind is not (BackupLocationKind.Good or BackupLocationKind.LocalCopy);
+        public bool Protects => Kind is BackupLocationKind.Good;
     }
 
     /// <summary>백업 상태를 알리는 경고 한 건.</summary>
