@@ -318,8 +318,11 @@ internal sealed partial class OrderInboxPage : UserControl, IPageActivated
             // KeyUp runs after the current row has moved, so the newly reached row is the one
             // marked seen.
             if (e.KeyCode is Keys.Up or Keys.Down or Keys.PageUp or Keys.PageDown or Keys.Home or Keys.End) MarkCurrentSeen();
+        };
+        _grid.KeyDown += (_, e) =>
+        {
             // Enter = '처리' — 지금 버튼이 뜬(주문) 목록에서만. 휴지통·매출로 넣은 주문에서는 뜻이 다릅니다.
-            if (e.KeyCode == Keys.Enter && _primary.Visible) PutIntoSale();
+            if (e.KeyCode == Keys.Enter && _primary.Visible) { e.Handled = true; e.SuppressKeyPress = true; PutIntoSale(); }
         };
         // 더블클릭 = '처리' — 버튼·Enter·더블클릭, 같은 것으로 갑니다.
         _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0 && _primary.Visible) PutIntoSale(); };
