@@ -111,9 +111,13 @@ internal sealed partial class OrderInputPage : UserControl, IPageActivated
             if (InboxScanPickDialog.LinesOf(picked).Count == 0)     // 인식 전 사진: 품목 줄이 없으면 행이 못 붙으니 먼저 읽어 둠
             {
                 if (!AiConsent.EnsureInteractive(this, _db, false) || !AiUsagePolicy.Confirm(this, _db, 1, "")) return;
-                var r = await GeminiScanService.ScanAsync(_db, picked.ImagePath, "sale");
-                picked = picked with { PartnerName = r.PartnerName, Status = "스캔완료", ResultJson = JsonSerializer.Serialize(r) };  // 저장해 두면 다음엔 기존 결과를 씀
-                _db.SaveAutoScanItem(picked);
+                try
+                {
+                    var r = await GeminiScanService.ScanAsync(_db, picked.ImagePath, "sale");
+                    picked = picked with { PartnerName = r.PartnerName, Status = "스캔완료", ResultJson = JsonSerializer.Serialize(r) };  // 저장해 두면 다음엔 기존 결과를 씀
+                    _db.SaveAutoScanItem(picked);
+                }
+                catch (Exception ex) { MessageBox.Show(this, ex.Message, "수신사진 스캔 실패"); return; }
             }
             AppendInboxScan(picked);
         }
