@@ -47,7 +47,10 @@ internal readonly record struct PackageMeasure(decimal Quantity, string BaseUnit
         // normalizes to kg, L, 개 or 박스. Otherwise the text is parsed.
         var baseUnit = NormalizeBaseUnit(explicitBaseUnit);
         if (explicitQuantity > 0m && baseUnit.Length > 0)
-            return new PackageMeasure(explicitQuantity, baseUnit);
+        {
+            var scale = NormalizeText(explicitBaseUnit).Replace(" ", "", StringComparison.Ordinal) is "g" or "그램" or "ml" or "cc" or "밀리리터" ? 0.001m : 1m;
+            return new PackageMeasure(explicitQuantity * scale, baseUnit);
+        }
 
         return TryParse(spec, unit, out var measure) ? measure : null;
     }
