@@ -81,7 +81,7 @@ internal sealed class PartnerAppContactsForm : Form
 
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 50, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(4) };
         var save = UiHelpers.PrimaryButton("저장");
-        save.Click += (_, _) => { SaveCurrent(); Status("저장했어요. PC를 켜 두면 10분 안에 폰으로 갈 수 있게 올라가요."); };
+        save.Click += (_, _) => { SaveCurrent(); if (!_status.Text.TrimStart().StartsWith("⚠")) Status("저장했어요. PC를 켜 두면 10분 안에 폰으로 갈 수 있게 올라가요."); };
         var close = UiHelpers.SoftButton("닫기"); close.Click += (_, _) => Close();
         var paste = UiHelpers.OutlineButton("일괄 붙여넣기"); paste.Click += (_, _) => OpenPaste();
         var del = UiHelpers.OutlineButton("선택 행 제외"); del.Click += (_, _) =>
@@ -183,10 +183,10 @@ internal sealed class PartnerAppContactsForm : Form
     /// <summary>현재 거래처의 표를 통째로 저장 — 번호가 빈 줄은 버리고, 짧은 번호는 상태 줄에 알린다.</summary>
     private void SaveCurrent()
     {
-        if (_current == null || !_dirty) return;
         // The cell being edited is committed so its value is included. This also runs the Phone
         // formatting.
         _grid.EndEdit();
+        if (_current == null || !_dirty) return;
         var rows = _grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow)
             .Select(r => (label: Convert.ToString(r.Cells["Label"].Value) ?? "", phone: Convert.ToString(r.Cells["Phone"].Value) ?? ""))
             .Where(r => PhoneCatalog.PhoneDigits(r.phone).Length > 0).ToList();
