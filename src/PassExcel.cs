@@ -393,6 +393,7 @@ internal static class PassExcel
 
         var sentAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         // Only exported reports move to "제출중", and only after the file has been written.
+        pending = pending.Where(x => allocsByReport.ContainsKey(x.Id)).ToList();
         foreach (var report in pending)
         {
             db.SetPassReportStatus(report.Id, "제출중", "", fileName, sentAt);
