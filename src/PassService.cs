@@ -158,7 +158,9 @@ internal static class PassService
                 return kg;
             // The g must not be followed by another letter.
             var gm = System.Text.RegularExpressions.Regex.Match(t, @"(\d+(?:[.,]\d+)?)\s*(g|그램)(?![a-zA-Z가-힣])", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            if (gm.Success && decimal.TryParse(gm.Groups[1].Value.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var g))
+            // A comma followed by exactly three digits is a thousands separator ("1,000g").
+            var gv = System.Text.RegularExpressions.Regex.IsMatch(gm.Groups[1].Value, @"^[1-9]\d{0,2},\d{3}$") ? gm.Groups[1].Value.Replace(",", "") : gm.Groups[1].Value.Replace(",", ".");
+            if (gm.Success && decimal.TryParse(gv, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var g))
                 return g / 1000m;
         }
         // 무게표기가 없으면 단위가 kg류일 때만 1kg
@@ -340,6 +342,9 @@ internal static class PassService
 
     private static void SyncTransactionCore(AppDb db, long transactionId)
     {
+        // Loss reports carry transaction id 0; there is no slip to re-sync, and judging 0 as a
+        // deleted sale would drop every unsubmitted loss report.
+        if (transactionId == 0) return;
         var draft = db.GetTransaction(transactionId);
         // The frozen check runs before the null check so a deleted transaction can still be judged
         // from its report history.
@@ -617,6 +622,7 @@ internal static class PassService
     {
         // Each transaction with a pending report is re-synced once, however many reports it has.
         var pending = db.GetPassReports().Where(x => x.Status is "대기" or "보류" or "합산대기" or "제출준비")
+            .Where(x => x.TransactionId != 0)   // 손실 신고는 전표가 없으므로 재계산 대상 아님
             .Select(x => x.TransactionId).Distinct().ToList();
         foreach (var id in pending) SyncTransaction(db, id);
         return pending.Count;
