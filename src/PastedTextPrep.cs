@@ -122,7 +122,8 @@ internal static class PastedTextPrep
             string numbers = "";
             // An optional following line of only numbers joins the row and is skipped too. "3 양파",
             // "8801234567890", "10 2,500" gives "8801234567890 양파 10 2,500".
-            if (i + 2 < lines.Count && NumbersOnlyLine.IsMatch(lines[i + 2]) && lines[i + 2].Trim().Length > 0)
+            if (i + 2 < lines.Count && NumbersOnlyLine.IsMatch(lines[i + 2]) && lines[i + 2].Trim().Length > 0
+                && !BarcodeOnlyLine.IsMatch(lines[i + 2]))
             {
                 numbers = " " + lines[i + 2].Trim();
                 i++;
@@ -173,7 +174,10 @@ internal static class PastedTextPrep
             string line = raw.Replace('\t', ' ').Trim();
             // Fractions become decimals so digit checks see a quantity: "양파 ½" becomes "양파 0.5".
             foreach (var (fraction, value) in Fractions)
+            {
+                line = Regex.Replace(line, @"(?<=\d)" + Regex.Escape(fraction), value.Substring(1));
                 line = line.Replace(fraction, value, System.StringComparison.Ordinal);
+            }
             // Drops any whitespace-delimited token holding a half- or full-width question mark.
             line = QuestionToken.Replace(line, " ").Trim();
             line = line.Replace("**", "", System.StringComparison.Ordinal).Trim();
