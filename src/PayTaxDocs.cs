@@ -77,7 +77,9 @@ internal static class PayTaxDocs
         if (CategoryOf(d.DocType) == Cat.Withholding)
             // 서류(원천징수영수증·지급명세서)는 보통 다음 해 초에 받는다 — 파일명·메모에
             // 귀속 연도("2025 원천징수영수증")가 있으면 그것을, 없으면 저장 전년으로 본다.
-            return GuessYear((d.Note.Length > 0 ? d.Note : d.FileName), addedOn);
+            return GuessYear((d.Note.Length > 0 && FileYearRx.Matches(Path.GetFileNameWithoutExtension(d.Note)).Cast<Match>()
+                .Any(m => int.Parse(m.Groups[1].Value) is var y && y >= addedOn.Year - 10 && y <= addedOn.Year)
+                ? d.Note : d.FileName), addedOn);
         return addedOn.Year;   // 그 밖에는 저장일의 연도로 본다
     }
 
