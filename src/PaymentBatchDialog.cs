@@ -81,7 +81,7 @@ sealed class PaymentBatchDialog : Form
             _grid.Columns.Add(new DataGridViewTextBoxColumn
             {
                 Name = c.name, HeaderText = c.header, Width = c.width,
-                ReadOnly = c.ro, AutoSizeMode = DataGridViewAutoSizeColumnMode.None
+                ReadOnly = c.ro, AutoSizeMode = DataGridViewAutoSizeColumnMode.None, SortMode = DataGridViewColumnSortMode.NotSortable
             });
         UiHelpers.RightAlign(_grid, "Amount", "Left");
         _grid.Columns["Amount"].DefaultCellStyle.BackColor = Color.FromArgb(255, 251, 230); // 고칠 수 있는 칸 표시
