@@ -354,6 +354,7 @@ internal sealed class PayrollPage : UserControl
                 // basePay is re-read from the kept edit so the holiday estimate and the
                 // minimum-wage check use the unsaved amount.
                 row.Tag = "changed"; row.Cells["State"].Value = "고침"; basePay = Parse(row.Cells["Base"]);
+                row.Cells["Net"].Value = Money(basePay + Parse(row.Cells["Allowance"]) + Parse(row.Cells["NonTax"]) - Parse(row.Cells["Deduction"]));
             }
             // Previous- and current-month attendance are both passed to Summarize.
             var attend = _db.GetAttendance(e.Id, prev).Concat(_db.GetAttendance(e.Id, Ym()));
