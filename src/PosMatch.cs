@@ -56,7 +56,7 @@ internal static class PosMatch
 				if (other.Length > 2 && name.Length > 2 && (other.Contains(name, StringComparison.Ordinal) || name.Contains(other, StringComparison.Ordinal)))
 					Offer(i, 0.85, "이름 포함");
 				else if (other.StartsWith(name, StringComparison.Ordinal) || name.StartsWith(other, StringComparison.Ordinal))
-					Offer(i, 1.0, "이름이 그대로 들어 있음");
+					Offer(i, 0.85, "이름이 그대로 들어 있음");
 				else if (gram >= 0.75)
 					Offer(i, gram, "이름 비슷함");
 			}
