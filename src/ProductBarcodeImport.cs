@@ -14,10 +14,15 @@ namespace JalvaTec
             // Spaces and hyphens are removed, e.g. "880-1234 5678" → "88012345678".
             var value = (raw ?? "").Trim().Replace(" ", "").Replace("-", "");
             // 엑셀이 긴 숫자 바코드를 1.23457E+13처럼 저장하면 0을 붙이는 방식으로는 원래 자리수를 알 수 없음.
+            // 가수(E 앞)에 모든 자리가 있을 때만 펼치고, 반올림된 값은 버린다.
             if (value.Contains('E', StringComparison.OrdinalIgnoreCase) &&
                 decimal.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var exact) &&
                 exact > 0 && exact == decimal.Truncate(exact))
-                value = exact.ToString("0", CultureInfo.InvariantCulture);
+            {
+                var digits = exact.ToString("0", CultureInfo.InvariantCulture);
+                var mantissa = value[..value.IndexOfAny(new[] { 'E', 'e' })].TrimStart('+').Replace(".", "").TrimStart('0');
+                value = mantissa.Length >= digits.Length ? digits : "";
+            }
             // 숫자 서식 셀은 끝에 ".0"을 남김
             if (value.EndsWith(".0", StringComparison.Ordinal)) value = value[..^2];
             var length = value.Length;
