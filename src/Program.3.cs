@@ -664,9 +664,9 @@ internal static partial class DoorQrLink
             // With a time the key is rid:pay:at. Without one it is rid:pay.
             var key = at.Length > 0 ? $"{rid}:{pay}:{at}" : rid + ":" + pay;
             if (rid.Length == 0 || PayName(pay).Length == 0) continue;
-            // Only keys with a time (two colons) are skipped once done. A key without one is
+            // Only keys with a time are skipped once done. A key without one is
             // processed on every sync.
-            if (done.Contains(key) && key.Count(c => c == ':') == 2) continue;
+            if (done.Contains(key) && at.Length > 0) continue;
             var txId = SlipTx(db, rid);
             var tx = txId > 0 ? db.GetTransaction(txId) : null;
             if (tx == null)
