@@ -60,14 +60,15 @@ sealed class PromotionFromPurchaseDialog : Form
         fill.Click += (_, _) => FillOff();
         bar3.Controls.AddRange([L("판매가에서"), _off, L("% 할인한 값으로"), fill]);
 
-        // With no blank new-row at the end, grid row i always matches _items[i], which FillOff and
-        // Save rely on when they index rows.
+        // Each row's Tag holds its index in _items, so FillOff and Save find an item's row even
+        // after the user sorts the grid.
         _grid.ReadOnly = false; _grid.AllowUserToAddRows = false; _grid.Dock = DockStyle.Fill;
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Name", HeaderText = "품목", Width = 220, ReadOnly = true });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Price", HeaderText = "판매가", Width = 90, ReadOnly = true, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight, Format = "#,0" } });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Promo", HeaderText = "행사가", Width = 100, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight, Format = "#,0", Font = UiHelpers.HeaderFont } });
         // A sale price of zero or less shows as a blank cell rather than 0.
-        foreach (var (_, title, price) in items) _grid.Rows.Add(title, price > 0 ? (object)price : null, null);
+        for (var index = 0; index < items.Count; index++)
+            _grid.Rows[_grid.Rows.Add(items[index].name, items[index].price > 0 ? (object)items[index].price : null, null)].Tag = index;
 
         var act = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Padding = new(8) };
         var save = UiHelpers.PrimaryButton("행사 등록");
@@ -105,6 +106,8 @@ sealed class PromotionFromPurchaseDialog : Form
     void ShowPartners() => _partnerText.Text = _allPartners.Checked ? "전체"
         : _partnerIds.Count == 0 ? "선택 안 함" : $"{_partnerIds.Count}곳";
 
+    DataGridViewRow Row(int index) => _grid.Rows.Cast<DataGridViewRow>().First(r => (int)r.Tag! == index);
+
     void FillOff()
     {
         for (var index = 0; index < _items.Count; index++)
@@ -115,7 +118,7 @@ sealed class PromotionFromPurchaseDialog : Form
             if (price <= 0) continue;
             // Rounds down to a multiple of 10. For example, a price of 12,345 at 10% gives
             // 11,110.5, which becomes 11,110.
-            _grid.Rows[index].Cells["Promo"].Value = Math.Floor(price * (100 - _off.Value) / 100 / 10m) * 10m;
+            Row(index).Cells["Promo"].Value = Math.Floor(price * (100 - _off.Value) / 100 / 10m) * 10m;
         }
     }
 
@@ -130,7 +133,7 @@ sealed class PromotionFromPurchaseDialog : Form
         var priced = new List<(long id, decimal promo)>();
         for (var index = 0; index < _items.Count; index++)
         {
-            var promo = UiHelpers.DecimalFrom(_grid.Rows[index].Cells["Promo"].Value);
+            var promo = UiHelpers.DecimalFrom(Row(index).Cells["Promo"].Value);
             // Blank, zero or negative promo prices are skipped.
             if (promo > 0) priced.Add((_items[index].id, promo));
         }
