@@ -251,10 +251,12 @@ internal static class RealBusinessSimulation
                 foreach (var table in new[]{"transactions","payments"})
                     using (var command=db.CreateCommand()){command.Transaction=tx;command.CommandText=$"update {table} set partner_id=@target where partner_id=@old";command.Parameters.AddWithValue("@target",target.Id);command.Parameters.AddWithValue("@old",row.Id);command.ExecuteNonQuery();}
                 using var delete=db.CreateCommand();delete.Transaction=tx;delete.CommandText="delete from partners where id=@id";delete.Parameters.AddWithValue("@id",row.Id);delete.ExecuteNonQuery();
+                active.RemoveAll(x=>x.Id==row.Id);
             }
             else
             {
                 using var update=db.CreateCommand();update.Transaction=tx;update.CommandText="update partners set name=@name where id=@id";update.Parameters.AddWithValue("@name",clean);update.Parameters.AddWithValue("@id",row.Id);update.ExecuteNonQuery();
+                var index=active.FindIndex(x=>x.Id==row.Id); if (index>=0) active[index]=(row.Id,row.Kind,clean);
             }
             // Each partner is committed on its own.
             tx.Commit();
