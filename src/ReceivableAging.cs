@@ -51,7 +51,8 @@ internal static class ReceivableAging
         }
         var lastPayDate = pays.Where(p => p.Amount > 0).Select(p => (DateTime?)p.Date).DefaultIfEmpty(null).Max();
         // 합계: 양수(미수↑/매입↑)·음수(수금/매출환입/매입환출) 모두 잡힌 가장 최근 거래일.
-        var lastRecordDate = pays.Where(p => p.Amount != 0).Select(p => (DateTime?)p.Date).DefaultIfEmpty(null).Max();
+        var lastRecordDate = pays.Where(p => p.Amount != 0).Select(p => (DateTime?)p.Date)
+            .Concat(txs.Where(t => t.Delta != 0).Select(t => (DateTime?)t.Date)).DefaultIfEmpty(null).Max();
         return new Aging(buckets, oldest, lastPayDate, lastRecordDate);
     }
 
