@@ -92,7 +92,7 @@ sealed class ReceiveMainForm : Form
         _docs.Columns.Add(new DataGridViewTextBoxColumn { Name = "Token", Visible = false });
         _docs.ReadOnly = true;
         _docs.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        _docs.SelectionChanged += (_, _) => OpenSelectedDoc();
+        _docs.SelectionChanged += DocsSelectionChanged;
         var left = new Panel { Dock = DockStyle.Fill };
         left.Controls.Add(_docs);
         left.Controls.Add(new Label { Text = "📥 받은 명세서", Dock = DockStyle.Top, Height = 28, Font = new Font("맑은 고딕", 10.5f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft });
@@ -432,7 +432,8 @@ sealed class ReceiveMainForm : Form
         using var d = new SaveFileDialog { Filter = "CSV (엑셀)|*.csv", FileName = ReceiveLogic.SafeFileName($"매입_{_doc.Supplier}_{_doc.SaleDate}.csv") };
         if (d.ShowDialog(this) != DialogResult.OK) return;
         // The file is written as UTF-8 without a byte-order mark.
-        File.WriteAllText(d.FileName, ReceiveLogic.Csv(_doc), new System.Text.UTF8Encoding(false));
+        try { File.WriteAllText(d.FileName, ReceiveLogic.Csv(_doc), new System.Text.UTF8Encoding(false)); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Say("저장하지 못했습니다: " + ex.Message); return; }
         _status.Text = "저장했습니다: " + d.FileName;
         Touch("file");
     }
