@@ -30,6 +30,7 @@ internal static class RelayLink
     static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
     static readonly object Gate = new();
     static readonly Dictionary<string, (long Phone, DateTime At)> Sessions = new(StringComparer.Ordinal);
+    static readonly HashSet<string> UsedNonces = new(StringComparer.Ordinal);
 
     static CancellationTokenSource? _cts;
 
@@ -144,6 +145,8 @@ internal static class RelayLink
         var session = Base64Url(RandomNumberGenerator.GetBytes(24));
         lock (Gate)
         {
+            // A nonce that already opened a session for this phone is not accepted again.
+            if (!UsedNonces.Add($"{phone}:{nonce}")) return new { ok = false, error = "pin" };
             PruneSessions(t);
             Sessions[session] = (phone, t);
         }
