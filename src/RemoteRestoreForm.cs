@@ -86,6 +86,7 @@ internal sealed class RemoteRestoreForm : FitDialogForm
         try
         {
             _remote = await RemoteBackupService.ListAsync(_db, _serial.Text, Biz);
+            _askEscrow.Enabled = true;
             if (!_proveOnly)
             {
                 _list.Items.Clear();
