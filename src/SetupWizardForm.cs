@@ -774,6 +774,11 @@ namespace JalvaTec
 
         internal async Task RunImportAsync()
         {
+            if (_busy)
+            {
+                SetStatus("작업 중입니다. 끝난 뒤 해 주세요.");
+                return;
+            }
             if (_ws == null)
             {
                 SetStatus("먼저 ② 점검 자료를 여세요.");
@@ -886,7 +891,7 @@ namespace JalvaTec
 
         private void ResetWorkspace()
         {
-            if (_report == null)
+            if (_report == null || _busy)
             {
                 return;
             }
@@ -1294,7 +1299,15 @@ namespace JalvaTec
             // replaces the file.
             var file = Path.Combine(dir, $"세팅인계서_{new string(doc.Store.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray())}_{DateTime.Now:yyyyMMdd}.pdf");
             Directory.CreateDirectory(dir);
-            File.WriteAllBytes(file, bytes);
+            try
+            {
+                File.WriteAllBytes(file, bytes);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                SetStatus("인계서를 저장하지 못했습니다(열려 있는 PDF를 닫고 다시 해 보세요): " + e.Message);
+                return null;
+            }
             _kitLog.AppendText(Environment.NewLine + "인계서를 저장했습니다: " + file);
             SetStatus("인계서를 저장했습니다. 인쇄해 고객께 드리세요.");
             // The viewer opens only for the interactive save, not when a target is passed in.
@@ -1313,6 +1326,11 @@ namespace JalvaTec
 
         private void WipeWorkspace()
         {
+            if (_busy)
+            {
+                SetStatus("작업 중입니다. 끝난 뒤 해 주세요.");
+                return;
+            }
             if (_ws == null || !Directory.Exists(_ws.Dir))
             {
                 SetStatus("지울 작업 자료가 없습니다.");
