@@ -14,8 +14,8 @@ sealed class SlipBatchCopyDialog : Form
     readonly Label _info = new() { AutoSize = true, ForeColor = UiTheme.TextSecondary, Margin = new Padding(0, 8, 12, 0) };
     readonly Button _ok = UiHelpers.PrimaryButton("등록");
     /// <summary>
-    /// Grid row i shows _rows[i]. Reload adds rows in list order, and Picked and UpdateInfo index
-    /// _rows by grid row.
+    /// Each grid row's Tag holds its index in _rows, set by Reload. Picked returns those indexes,
+    /// so they still match after the grid is sorted.
     /// </summary>
     List<SlipBatchCopy.Row> _rows = [];
 
@@ -98,6 +98,7 @@ sealed class SlipBatchCopyDialog : Form
     {
         _rows = SlipBatchCopy.Plan(_db, _ids, _date.Value);
         _grid.Rows.Clear();
+        var index = 0;
         foreach (var r in _rows)
         {
             var src = r.Source;
@@ -106,6 +107,7 @@ sealed class SlipBatchCopyDialog : Form
             var items = src.Lines.Count == 0 ? "-" : src.Lines[0].ProductName + (src.Lines.Count > 1 ? $" 외 {src.Lines.Count - 1}건" : "");
             // A row starts ticked unless it is flagged as a likely duplicate on the new date.
             var row = _grid.Rows.Add(!r.Duplicate, src.Date.ToString("yyyy-MM-dd"), src.PartnerName, items, UiHelpers.Money(r.Total), r.Duplicate ? $"⚠ {_date.Value:MM-dd}에 같은 금액 전표 있음" : "");
+            _grid.Rows[row].Tag = index++;
             if (r.Duplicate) _grid.Rows[row].Cells["Check"].Style.ForeColor = UiTheme.Warning;
         }
         UpdateInfo();
@@ -114,9 +116,11 @@ sealed class SlipBatchCopyDialog : Form
     const int CheckColumn = 0;           // 등록 꺾쇠 칸 — "등록" 열을 맨 앞에서 추가한다
     const string PickColumn = "Pick";
     /// <summary>
-    /// Only a boxed true counts as picked. Null or false is unticked.
+    /// Only a boxed true counts as picked. Null or false is unticked. A row whose Tag is not set
+    /// yet is passed over: Mono raises CellValueChanged while Rows.Add fills the row, before Reload
+    /// sets the Tag, and Reload counts again at its end.
     /// </summary>
-    List<int> Picked() => Enumerable.Range(0, _grid.Rows.Count).Where(i => _grid.Rows[i].Cells[PickColumn].Value is true).ToList();
+    List<int> Picked() => Enumerable.Range(0, _grid.Rows.Count).Where(i => _grid.Rows[i].Cells[PickColumn].Value is true && _grid.Rows[i].Tag is int).Select(i => (int)_grid.Rows[i].Tag!).ToList();
 
     void UpdateInfo()
     {
