@@ -731,9 +731,14 @@ internal sealed class StockAreasPage : UserControl, IPageActivated
         try
         {
             _db.SaveStockAreaItemOrder(area, current);
-            // After reordering, the moved item sits at index next, so the current cell follows it
-            // and keeps focus for repeated moves.
-            if (_grids.TryGetValue(area, out var grid)) { ReorderRows(grid, current); grid.CurrentCell = grid.Rows[next].Cells[0]; grid.Focus(); }
+            // After reordering, the current cell follows the moved item by product id and keeps
+            // focus for repeated moves. Only items shown in the grid take part in the row order.
+            if (_grids.TryGetValue(area, out var grid))
+            {
+                var shown = grid.Rows.Cast<DataGridViewRow>().Select(r => (long)r.Tag!).ToHashSet();
+                var order = current.Where(shown.Contains).ToList();
+                ReorderRows(grid, order); grid.CurrentCell = grid.Rows[order.IndexOf(product)].Cells[0]; grid.Focus();
+            }
             _sync.Start();
         }
         catch (InvalidOperationException ex) { _status.Text = ex.Message; }
