@@ -626,10 +626,10 @@ internal static class StoreOrderLink
                 link = mine.Link;
                 pin = mine.Pin;
             }
-            else if (mine == null)
+            else
             {
-                // With no local record for this id the address is unknown. A new address and PIN
-                // are issued, and the result is not reported as kept.
+                // With no local record or no saved address for this id the address is unknown. A
+                // new address and PIN are issued, and the result is not reported as kept.
                 using var re = await PostAsync(db, "/j/pc/reissue", new { link_id = id }).ConfigureAwait(false);
                 link = Str(re.RootElement, "link");
                 pin = Str(re.RootElement, "pin");
