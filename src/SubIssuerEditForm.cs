@@ -79,6 +79,23 @@ internal sealed class SubIssuerEditForm : FitDialogForm
         _fiscal = new NumericUpDown { Width = 70, Minimum = 1, Maximum = 12 };
         // 사업자등록번호를 손대면 법인 여부를 번호로 다시 판단 — 사용자가 직접 바꾼 뒤엔 안 건드림
         _bizNo.TextChanged += (_, _) => { if (!_corpTouched) { _corp.Checked = IssuerProfiles.LooksCorporation(_bizNo.Text); _corpTouched = false; } };
+        if (editing != null)
+        {
+            _name.Text = editing.CorpName;
+            _ceo.Text = editing.CeoName;
+            if (DateTime.TryParse(editing.OpenDate, out var openDate))
+                _openDate.Value = openDate;
+            _addr.Text = editing.Addr;
+            _bizType.Text = editing.BizType;
+            _bizClass.Text = editing.BizClass;
+            _contact.Text = editing.ContactName;
+            _email.Text = editing.Email;
+            _tel.Text = editing.Tel;
+            _label.Text = editing.Label;
+            _corp.Checked = editing.Corporation ?? IssuerProfiles.LooksCorporation(editing.BizNo);
+            if (editing.FiscalEndMonth is >= 1 and <= 12)
+                _fiscal.Value = (int)editing.FiscalEndMonth;
+        }
 
         var addrSearch = new Button { Text = "주소검색", AutoSize = false, Size = new Size(82, 30) };
         UiTheme.StyleButton(addrSearch);
