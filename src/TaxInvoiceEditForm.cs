@@ -761,10 +761,10 @@ internal sealed class TaxInvoiceEditForm : FitDialogForm
         var total = rows.Sum(x => x.TotalAmount);
         // A VAT-included total is divided by 1.1 with halves rounded away from zero, and the tax
         // is the remainder, so supply + tax always equals the ledger total: 1,000 gives 909 and
-        // 91. Otherwise the tax is 10% of the total rounded half to even. Exempt puts everything
-        // in supply.
+        // 91. Otherwise the tax is 10% of the total rounded half to even. Exempt and zero-rate put
+        // everything in supply.
         decimal supply, tax;
-        if (Exempt) { supply = total; tax = 0; }                    // 면세는 전액이 공급가액, 세액 없음
+        if (Exempt || Zero) { supply = total; tax = 0; }            // 면세·영세율은 전액이 공급가액, 세액 없음
         else if (dialog.VatIncluded) { supply = Math.Round(total / 1.1m, 0, MidpointRounding.AwayFromZero); tax = total - supply; }
         else { supply = total; tax = Math.Round(total * 0.1m, 0); }
 
