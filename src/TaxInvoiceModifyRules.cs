@@ -160,9 +160,10 @@ internal static class TaxInvoiceModifyRules
                     // The amount is proportional to quantity. For example, returning 1 of 4 with a
                     // supply of 1000 gives 250.
                     decimal ratio = q / it.Qty;
-                    decimal amount = Math.Round(it.Supply * ratio, 0, MidpointRounding.AwayFromZero);
-                    decimal taxAmount = withTax ? Math.Round(it.Tax * ratio, 0,
-                        MidpointRounding.AwayFromZero) : 0;
+                    decimal amount = q == left.Quantity ? left.Supply
+                        : Math.Round(it.Supply * ratio, 0, MidpointRounding.AwayFromZero);
+                    decimal taxAmount = !withTax ? 0 : q == left.Quantity ? left.Tax
+                        : Math.Round(it.Tax * ratio, 0, MidpointRounding.AwayFromZero);
                     // A return that takes the whole remaining quantity must also take exactly the
                     // remaining supply and tax, so no rounding remainder is left on the line.
                     if (amount > left.Supply || taxAmount > left.Tax
