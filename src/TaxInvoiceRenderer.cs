@@ -61,7 +61,7 @@ static class TaxInvoiceRenderer
             bizNo.Trim().Length > 0 ? bizNo.Trim() : partner?.BusinessNumber ?? "",
             TaxInvoiceRules.BuyerName(trimmed, TaxInvoiceRules.StripParen(db)),
             partner?.Representative ?? "",
-            partner?.Address ?? "",
+            ((partner?.Address ?? "") + " " + (partner?.AddressDetail ?? "")).Trim(),
             partner?.BusinessType ?? "",
             partner?.BusinessItem ?? "");
     }
