@@ -184,12 +184,18 @@ internal static class TelegramService
         foreach (var update in results.EnumerateArray())
         {
             if (update.TryGetProperty("update_id", out var uid)) maxUpdateId = Math.Max(maxUpdateId, uid.GetInt64());
-            if (update.TryGetProperty("message", out var message))
-                await HandleMessage(db, botToken, message, token);
-            else if (update.TryGetProperty("callback_query", out var callback))
-                await HandleCallback(db, botToken, callback, token);
+            try
+            {
+                if (update.TryGetProperty("message", out var message))
+                    await HandleMessage(db, botToken, message, token);
+                else if (update.TryGetProperty("callback_query", out var callback))
+                    await HandleCallback(db, botToken, callback, token);
+            }
+            // A failed update is skipped, so it cannot stall the bot; a network failure goes on to
+            // PollLoop, which fetches it again after the updates already handled.
+            catch (Exception ex) when (!token.IsCancellationRequested && ex is not (HttpRequestException or OperationCanceledException)) { }
+            if (maxUpdateId != offset) db.SaveSetting("telegram.update_offset", maxUpdateId.ToString());
         }
-        if (maxUpdateId != offset) db.SaveSetting("telegram.update_offset", maxUpdateId.ToString());
     }
 
     // ------------------------------------------------------------- 매입/매출 모드 + 대화형 메뉴
