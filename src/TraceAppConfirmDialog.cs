@@ -46,7 +46,7 @@ internal sealed class TraceAppConfirmDialog : Form
             string product = plan.Line.PartName.Length > 0 ? $"{plan.Line.PartName} ({plan.Line.PartCode})" : plan.Line.PartCode;
             string rowText = plan.Row is { } r ? $"{r.Date:MM-dd} {r.Supplier} · {r.Name} {r.Qty:0.##}{r.Unit}" : "(없음 — 건너뜀)";
             // Cell values follow the column order (Use, No, Trace, Part, Kg, Row, RowTrace, Note).
-            // Rows are added in plan order, and Review() relies on that order.
+            // Rows are added in plan order, and Review() finds each row by its Tag.
             int rowIndex = _grid.Rows.Add(plan.CanApply, plan.Line.No, plan.Line.Trace, product, plan.Line.Kg, rowText, plan.Row?.TraceNo ?? "", plan.Note);
             _grid.Rows[rowIndex].Tag = plan;
             // The tick box can only be edited on lines that can be applied; lines without
@@ -148,8 +148,8 @@ internal sealed class TraceAppConfirmDialog : Form
         dialog.Controls.Add(panel);
         // Cancelling or closing the window leaves all plans and grid rows unchanged.
         if (dialog.ShowDialog(this) != DialogResult.OK || combo.SelectedItem is not Choice choice) return;
-        // Grid row i and _plans[i] always refer to the same plan because rows were added in list
-        // order, so index i addresses both. _plans is the caller's own list, so these replacements
+        // The grid can be re-sorted, so the row for _plans[i] is found by its Tag rather than by
+        // index i. _plans is the caller's own list, so these replacements
         // are visible to the caller too.
         for (int i = 0; i < _plans.Count; i++)
         {
@@ -161,7 +161,7 @@ internal sealed class TraceAppConfirmDialog : Form
             // trimmed reason.
             var updated = current with { Row = choice.Row, ReviewReason = reason.Text.Trim() };
             _plans[i] = updated;
-            var row = _grid.Rows[i];
+            var row = _grid.Rows.Cast<DataGridViewRow>().First(r => ReferenceEquals(r.Tag, current));
             row.Tag = updated;
             row.ReadOnly = false;
             row.Cells["Use"].ReadOnly = false;
