@@ -22,7 +22,7 @@ internal static partial class TradeLink
         /// <summary>
         /// Any non-null NewDate counts as a change, even one equal to the saved date.
         /// </summary>
-        public bool HasChanges => NewDate is not null || Rows.Any(r => r.Change != RevisionChange.None);
+        public bool HasChanges => NewDate is not null || Rows.Any(r => r.Change != RevisionChange.Same);
     }
 
     private sealed record PayLine(string Name, string Spec, string Unit, string Origin,
