@@ -62,7 +62,7 @@ static class TrayMode
 
     /// <summary>창 X 버튼으로 닫을 때는 끄지 않고 숨기고, 트레이에 남겨 계속 돌린다.
     /// 메뉴의 종료와 그 밖의 닫기 사유는 그대로 닫는다.
-    /// <c>startHidden=true</c>(--tray로 시작)에서는 최소화 상태로 시작한다.
+    /// <c>startHidden=true</c>(--tray로 시작)에서는 창을 띄우지 않고 트레이에 숨긴 채 시작한다.
     /// 숨길 때 안내 말풍선을 띄우며, db가 있으면 처음 한 번만 띄운다.</summary>
     public static void Attach(MainForm form, bool startHidden, AppDb? db = null)
     {
@@ -119,6 +119,6 @@ static class TrayMode
         };
         if (!startHidden) return;
         form.WindowState = FormWindowState.Minimized;
-        form.Shown += (_, _) => AppInstance.Reveal(form);
+        form.Shown += (_, _) => form.Hide();
     }
 }
