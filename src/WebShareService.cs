@@ -1558,13 +1558,14 @@ load();$('scan').focus();
         var from = DateTime.TryParse(q["from"], out var f) ? f.Date : DateTime.Today;
         var to = DateTime.TryParse(q["to"], out var t) ? t.Date : DateTime.Today;
         long? partnerId = long.TryParse(q["partnerId"], out var pid) && pid > 0 ? pid : null;
-        var rows = db.GetLedgerRows(kind, partnerId, from, to)
+        var all = db.GetLedgerRows(kind, partnerId, from, to);
+        var rows = all
             .OrderByDescending(r => r.Date)
             .ThenByDescending(r => r.Id)
             .Take(200)
             .Select(r => new { id = r.Id, date = r.Date.ToString("yyyy-MM-dd"), kind = r.Kind == TransactionKind.Sale ? "매출" : "매입", partner = r.PartnerName, summary = r.Summary, total = r.TotalAmount })
             .ToList();
-        return new { count = rows.Count, total = rows.Sum(r => r.total), rows };
+        return new { count = all.Count, total = all.Sum(r => r.TotalAmount), rows };
     }
 
     private static object? ApiTxDetail(AppDb db, long id) {
