@@ -101,7 +101,7 @@ internal sealed class MeatReviewBatchForm : FitDialogForm
         _grid.EndEdit(); var entries = new List<MeatReviewEntry>();
         // Blank cells read as null rather than being parsed, so an empty kg stays unset.
         decimal? N(DataGridViewRow row,string key)=>TextValue(row,key).Length==0?null:MeatReviewCsv.Number(TextValue(row,key));
-        foreach (DataGridViewRow row in _grid.Rows)
+        foreach (DataGridViewRow row in _grid.Rows.Cast<DataGridViewRow>().OrderBy(r=>_plan.Rows.IndexOf((MeatReviewPlanRow)r.Tag!)))
         {
             var old = ((MeatReviewPlanRow)row.Tag!).Input;
             // Only a checkbox value of true counts as reviewed. A blank Page becomes 0, as for a
@@ -110,7 +110,7 @@ internal sealed class MeatReviewBatchForm : FitDialogForm
             entries.Add(old with { Reviewed=row.Cells["Reviewed"].Value is true, TraceNo=TextValue(row,"Trace"), VerifiedKg=N(row,"Kg"), AllocationKg=N(row,"Allocation"), Domain=TextValue(row,"Domain"), Species=TextValue(row,"Species"), Part=TextValue(row,"Part"), Grade=TextValue(row,"Grade"), Slaughterhouse=TextValue(row,"Slaughter"), Page=(int?)N(row,"Page")??0, ScalePluId=(long)(N(row,"Scale")??0), Reason=TextValue(row,"Reason") });
         }
         var rebuilt=_db.PrepareMeatReview(entries);
-        // Snapshots come from the plan as loaded, matched by row index, so grid rows must stay in
+        // Snapshots come from the plan as loaded, matched by row index, so grid rows are collected in
         // the same order as _plan.Rows. The scale snapshot is kept only while the scale PLU ID is
         // unchanged. A changed ID takes the rebuilt one.
         return rebuilt with { Rows=rebuilt.Rows.Select((r,i)=>r with{Snapshot=_plan.Rows[i].Snapshot,ScaleSnapshot=r.Input.ScalePluId==_plan.Rows[i].Input.ScalePluId?_plan.Rows[i].ScaleSnapshot:r.ScaleSnapshot}).ToList() };
