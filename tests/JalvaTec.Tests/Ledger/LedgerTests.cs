@@ -188,6 +188,18 @@ public class LedgerTests : IDisposable
     }
 
     [Fact]
+    public void PayDcSettlementLogsBothPayments()
+    {
+        Sale(_store, Day, 100_000);
+        var plan = PayDc.Plan(_db, TransactionKind.Sale, _store, Day, Day, new PayDcTerms(Rate: 3));
+        _db.SavePayDcSettlement(new PaymentRecord(0, _store, "수금", Day, plan.ToPay, "계좌이체", 0, 0),
+            plan, Day, Day, PaymentRegisterDialog.DcMemo(""));
+        var log = _db.GetActivityLog(new ActivityLogQuery()).Entries;
+        Assert.Contains(log, a => a.Action == "수금 등록");
+        Assert.Contains(log, a => a.Action == "수금 에누리 등록");
+    }
+
+    [Fact]
     public void ReceivablesAgeOldestChargesFirst()
     {
         Sale(_store, DateTime.Today.AddDays(-100), 30_000);
