@@ -512,11 +512,13 @@ internal sealed class ProductEditForm : FitDialogForm
                      MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2)) != DialogResult.Yes)
             { _spec.Focus(); _spec.SelectAll(); return; }
         }
+        // 500 g is kept as 0.5 kg: the quantity is scaled with the unit.
+        var measure = PackageMeasure.Resolve(_nominalQuantity.Value, _baseUnit.Text, "", "");
         Value = new Product(_id, _code.Text, _name.Text, _origin.Text, _spec.Text, string.IsNullOrWhiteSpace(_unit.Text) ? "개" : _unit.Text,
             _purchase.Value, _sale.Value, true, _category.Text.Trim(),
             string.IsNullOrWhiteSpace(_standard.Text) ? _name.Text.Trim() : _standard.Text.Trim(),
             _grade.Text.Trim(), _taxable.Checked,
-            _nominalQuantity.Value, _nominalQuantity.Value > 0 ? PackageMeasure.NormalizeBaseUnit(_baseUnit.Text) : "");
+            measure?.Quantity ?? 0m, measure?.BaseUnit ?? "");
         Pricing = new ProductPricingChoice(_fixPurchase.Checked, _fixSale.Checked, Rate(_targetRate), Rate(_minimumRate));
         _tierValues = _tiers.Select(t => t.Value).ToArray();
         /* 저장하면서 원산지·단위 목록에 새 값을 기억해 둔다 */

@@ -182,13 +182,10 @@ namespace JalvaTec
         /// <summary>상품의 매입단위 기준 분량(NominalQuantityInBase 우선, 없으면 규격·단위 파싱)</summary>
         private static PackageMeasure? EffectiveMeasure(Product p)
         {
-            var bu = PackageMeasure.NormalizeBaseUnit(p.BaseUnit);
             // NominalQuantityInBase wins only when it is positive and the base unit normalizes to
-            // a non-empty value. Otherwise Spec and Unit are parsed, giving null when parsing
-            // fails.
-            if (p.NominalQuantityInBase > 0 && bu.Length > 0)
-                return new PackageMeasure(p.NominalQuantityInBase, bu);
-            return PackageMeasure.TryParse(p.Spec, p.Unit, out var m) ? m : null;
+            // a non-empty value (g and ml scaled to kg and L). Otherwise Spec and Unit are parsed,
+            // giving null when parsing fails.
+            return PackageMeasure.Resolve(p.NominalQuantityInBase, p.BaseUnit, p.Spec, p.Unit);
         }
 
         private static string FormatSpecUnit(string? spec, string? unit)

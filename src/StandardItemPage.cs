@@ -143,6 +143,8 @@ internal sealed class StandardItemPage : UserControl
             var qty = text.Length == 0 ? 0m : decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var q) && q >= 0 ? q : -1m;
             var unit = PackageMeasure.NormalizeBaseUnit(Convert.ToString(row.Cells["Base"].Value) ?? "");
             if (qty < 0 || (qty > 0 && unit.Length == 0)) { bad.Add(p.Name + " " + p.Spec); continue; }
+            // 500 g is kept as 0.5 kg: the quantity is scaled with the unit.
+            if (qty > 0) qty = PackageMeasure.Resolve(qty, Convert.ToString(row.Cells["Base"].Value) ?? "", "", "")!.Value.Quantity;
             if (qty == p.NominalQuantityInBase && (qty == 0 || unit == p.BaseUnit)) continue;
             _db.SaveProduct(p with { NominalQuantityInBase = qty, BaseUnit = qty > 0 ? unit : "" }, "품목그룹 관리");
             saved++;
