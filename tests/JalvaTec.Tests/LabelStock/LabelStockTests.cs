@@ -242,6 +242,27 @@ public class ProductPriceTests
         Assert.Equal(2, page.Rename("햇당근"));
         Assert.All(t.Db.GetProducts(""), p => Assert.Equal("햇당근", p.StandardName));
     }
+
+    [Fact]
+    public void AGroupMeasureEnteredInGramsIsSavedInKilograms()
+    {
+        using var t = new SystemTestDb();
+        var id = t.Db.SaveProduct(new Product(0, "", "당근", "", "상품", "봉", 0m, 0m, true, StandardName: "당근"));
+        StandardItemPage.SuppressMessagesForTest = true;
+        using var page = new StandardItemPage(t.Db);
+        var row = page.GridForTest.Rows.Cast<DataGridViewRow>().Single(r => ((Product)r.Tag!).Id == id);
+        row.Cells["Qty"].Value = "500";
+        row.Cells["Base"].Value = "g";
+        Assert.Equal(1, page.SaveMeasures());
+        Assert.Equal((0.5m, "kg"), (t.Db.GetProduct(id)!.NominalQuantityInBase, t.Db.GetProduct(id)!.BaseUnit));
+    }
+
+    [Fact]
+    public void ABarcodeRoundedByExcelIntoExponentFormIsNotImported()
+    {
+        Assert.Equal("", ProductBarcodeImport.Clean("8.80123E+12"));
+        Assert.Equal("8801234567893", ProductBarcodeImport.Clean("8.801234567893E+12"));
+    }
 }
 
 /// <summary>재고: 폐기·로스, 바로 고치기, 0으로 정리.</summary>
@@ -387,6 +408,13 @@ public class PosScaleTests
         Assert.Equal(new[] { "8802", "8801" }, group.Select(x => x.Barcode));
         PosDuplicates.SaveHidden(t.Db, new[] { "8801" });
         Assert.Equal(new[] { "8802", "8803" }, PosScale.ForMatching(items, t.Db).Select(x => x.Barcode));
+    }
+
+    [Fact]
+    public void AShortNameThatOnlyStartsAPosItemNameIsNotPickedWithoutAsking()
+    {
+        var index = PosMatchIndex.Build(new List<PosItem> { new("8803", 3, "양파링", "", 1, 1000m, 1500m, 1) });
+        Assert.Null(PosMatch.AutoPick(new Product(0, "", "양파", "", "", "망", 0m, 0m, true), index));
     }
 
     [Fact]

@@ -47,6 +47,20 @@ public class OrdersTests
     }
 
     [Fact]
+    public void AWholeNumberWithAFractionSignIsReadAsOneQuantity()
+    {
+        var item = Assert.Single(OrderTextParser.Parse("양파 1½망"));
+        Assert.Equal(("양파", 1.5m), (item.Name, item.Qty));
+    }
+
+    [Fact]
+    public void AlternatingBarcodeAndNameLinesPairEachNameWithItsOwnBarcode()
+    {
+        Assert.Equal("8801234567890 양파\n8801234567891 대파",
+            PastedTextPrep.MergeBarcodeGroups("8801234567890\n양파\n8801234567891\n대파"));
+    }
+
+    [Fact]
     public void OrderRevisionSendsOnlyTheIncreaseAndFlagsADecrease()
     {
         GeminiScanLine Line(string name, decimal qty) => new() { Name = name, Unit = "개", Quantity = qty, UnitPrice = 1000m };
