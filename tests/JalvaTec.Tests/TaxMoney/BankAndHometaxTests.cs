@@ -73,6 +73,18 @@ public class BankAndHometaxTests
     }
 
     [Fact]
+    public void ADatedLineAboveTheAccountIsNotTakenForTheAccountNumber()
+    {
+        var file = BankStatement.Parse([
+            ["신한은행 거래내역 조회"],
+            ["조회기간", "2024-01-01 ~ 2024-01-31"],
+            ["계좌번호", "110-123-456789"],
+            ["거래일시", "적요", "입금", "출금", "잔액"],
+            ["2024-01-05 09:10", "타행이체", "50,000", "", "1,050,000"]]);
+        Assert.Equal("110-123-456789", file.AccountNo);
+    }
+
+    [Fact]
     public void BankNamesMatchWithoutCorporateMarksAndUnrelatedNamesDoNot()
     {
         Assert.True(BankMatcher.NameScore("(주)한빛식당", "한빛식당") < BankMatcher.NameScore("한빛", "청솔마트"));
