@@ -85,6 +85,19 @@ public class BankAndHometaxTests
     }
 
     [Fact]
+    public void AnOverdraftStatementKeepsItsNegativeBalances()
+    {
+        using var t = new SystemTestDb();
+        var path = Csv(t.Dir, "국민_거래내역.csv",
+            "거래일시,적요,입금액,출금액,잔액",
+            $"{Today:yyyy-MM-dd},체크카드,,\"30,000\",\"-30,000\"",
+            $"{Today:yyyy-MM-dd},체크카드,,\"20,000\",\"(50,000)\"");
+        var result = BankImport.RunFromFile(t.Db, path);
+        Assert.Equal(2, result.NewCount);
+        Assert.Equal(new[] { -30000m, -50000m }, t.Db.GetBankTransactionRaws(result.BatchId).Select(r => r.BalanceAmount).OrderByDescending(b => b));
+    }
+
+    [Fact]
     public void BankNamesMatchWithoutCorporateMarksAndUnrelatedNamesDoNot()
     {
         Assert.True(BankMatcher.NameScore("(주)한빛식당", "한빛식당") < BankMatcher.NameScore("한빛", "청솔마트"));
