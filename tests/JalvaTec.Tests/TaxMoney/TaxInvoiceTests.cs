@@ -120,6 +120,19 @@ public class TaxInvoiceTests
     }
 
     [Fact]
+    public void TheLastReturnOfALineTakesWhatRoundingLeft()
+    {
+        var org = Issued(Today.AddDays(-10)) with { SupplyAmount = 10000m, TaxAmount = 1000m,
+            ItemsJson = TaxInvoiceItems.ToJson([new TaxInvoiceItem(Today.ToString("MMdd"), "사과", "", "박스", 3, 3333, 10000, 1000)]) };
+        var (one, _) = TaxInvoiceModifyRules.Build(org, 3, Today, Today, [1m]);
+        var returned = org with { Id = 8, ModifyCode = 3, SupplyAmount = one!.Supply, TaxAmount = one.Tax, ItemsJson = TaxInvoiceItems.ToJson(one.Items) };
+        var left = TaxInvoiceModifyRules.Remaining(org, [returned, returned with { Id = 9 }]);
+        var (last, problems) = TaxInvoiceModifyRules.Build(org, 3, Today, Today, [1m], returnBalance: left);
+        Assert.Empty(problems);
+        Assert.Equal((-3334m, -334m), (last!.Supply, last.Tax));
+    }
+
+    [Fact]
     public void ModifyReasonsKeepTheirDateRulesAndOnlyIssuedOriginalsCanBeModified()
     {
         var org = Issued(Today.AddDays(-10));
