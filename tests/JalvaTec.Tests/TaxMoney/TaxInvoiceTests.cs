@@ -133,6 +133,17 @@ public class TaxInvoiceTests
     }
 
     [Fact]
+    public void EditingASubIssuerKeepsItsStoredDetails()
+    {
+        using var t = new SystemTestDb();
+        var stored = new IssuerProfile("2223344444", "가나상사", "김가나", Addr: "대전 유성구 1", BizType: "도소매", BizClass: "과일",
+            ContactName: "이담당", Email: "ga@example.kr", Tel: "010-1111-2222", Corporation: true, FiscalEndMonth: 9,
+            OpenDate: "2020-03-02", Label: "본점");
+        using var form = new SubIssuerEditForm(t.Db, stored);
+        Assert.Equal(stored, form.BuildProfile());
+    }
+
+    [Fact]
     public void ModifyReasonsKeepTheirDateRulesAndOnlyIssuedOriginalsCanBeModified()
     {
         var org = Issued(Today.AddDays(-10));
