@@ -380,6 +380,26 @@ public class LedgerTests : IDisposable
     }
 
     [Fact]
+    public void BatchCopyCopiesTheTickedSlipAfterTheGridIsSorted()
+    {
+        var first = Sale(_store, Day, 10_000);
+        var second = Sale(_store2, Day, 20_000);
+        SlipBatchCopyDialog.Quiet = true;
+        try
+        {
+            using var dialog = new SlipBatchCopyDialog(_db, [first, second], TransactionKind.Sale);
+            var grid = dialog.Controls.OfType<DataGridView>().Single();
+            grid.Sort(grid.Columns["Partner"], System.ComponentModel.ListSortDirection.Ascending);
+            // 늘봄식당이 위로 온다 — 그 줄의 체크를 풀면 한빛마트만 복사된다.
+            Assert.Equal("늘봄식당", grid.Rows[0].Cells["Partner"].Value);
+            grid.Rows[0].Cells["Pick"].Value = false;
+            dialog.SaveForTest();
+            Assert.Equal(_store, _db.GetTransaction(Assert.Single(dialog.NewIds))!.PartnerId);
+        }
+        finally { SlipBatchCopyDialog.Quiet = false; }
+    }
+
+    [Fact]
     public void SaleProfitAndDailyClosingUseTheDaysSlips()
     {
         _db.SaveTransaction(new TransactionDraft(0, DateTime.Today, TransactionKind.Purchase, _supplier, "가락청과", "",
