@@ -133,7 +133,7 @@ namespace JalvaTec
                 ("Supply","공급가액",105,true),("Tax","세액",85,true),("Total","합계",105,true),
                 ("Item","첫 품목",120,false),("Approval","승인번호",200,false)})
             {
-                var c = new DataGridViewTextBoxColumn { Name = col, HeaderText = head2, Width = w, ReadOnly = true };
+                var c = new DataGridViewTextBoxColumn { Name = col, HeaderText = head2, Width = w, ReadOnly = true, SortMode = DataGridViewColumnSortMode.NotSortable };
                 if (right) c.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
                 _grid.Columns.Add(c);
             }
