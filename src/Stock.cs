@@ -30,7 +30,7 @@ internal sealed class PdfBundleForm : FitDialogForm
         Font = UiHelpers.BaseFont;
         foreach (var (n, h) in new[] { ("Bundle", "묶음"), ("Page", "원본 쪽"), ("Partner", "업체명"), ("Biz", "사업자번호"), ("Date", "날짜"), ("Items", "품목 수"), ("Total", "인쇄 합계"), ("Status", "상태") })
         {
-            _pageGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = n, HeaderText = h, ReadOnly = n != "Bundle" });
+            _pageGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = n, HeaderText = h, ReadOnly = n != "Bundle", SortMode = DataGridViewColumnSortMode.NotSortable });
         }
 
         _pageGrid.ReadOnly = false;
