@@ -57,7 +57,7 @@ internal sealed class PalletContractForm : FitDialogForm
         foreach (var (n, t, w) in new[]
                      { ("Company", "회사", 70), ("No", "고객번호", 110), ("Type", "종류", 120), ("Daily", "임대료/일", 80), ("Loss", "분실 변상", 80), ("Period", "계약 기간", 190), ("Manager", "담당자", 110), ("File", "계약서", 60) })
         {
-            var c = new DataGridViewTextBoxColumn { Name = n, HeaderText = t, Width = w };
+            var c = new DataGridViewTextBoxColumn { Name = n, HeaderText = t, Width = w, SortMode = DataGridViewColumnSortMode.NotSortable };
             if (n is "Daily" or "Loss") c.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             Grid.Columns.Add(c);
         }
