@@ -235,9 +235,11 @@ if ($bj.ledger) {
             $ld = Join-Path $out '장부'
             New-Item -ItemType Directory -Force -Path $ld | Out-Null
             Say '· 지금 바로장부 장부 복사'
-            CopyShared $bjDb (Join-Path $ld 'barojangbu_cs.db')
-            if ($bj.walPresent) { CopyShared ($bjDb + '-wal') (Join-Path $ld 'barojangbu_cs.db-wal') }
-            $bj.ledgerCopied = '장부\barojangbu_cs.db'
+            try {
+                CopyShared $bjDb (Join-Path $ld 'barojangbu_cs.db')
+                if ($bj.walPresent) { CopyShared ($bjDb + '-wal') (Join-Path $ld 'barojangbu_cs.db-wal') }
+                $bj.ledgerCopied = '장부\barojangbu_cs.db'
+            } catch { [void]$notes.Add('지금 바로장부 장부를 복사하지 못했습니다: ' + $_.Exception.Message) }
         }
     }
 }
