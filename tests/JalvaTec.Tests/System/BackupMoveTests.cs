@@ -36,4 +36,29 @@ public class BackupMoveTests
         Assert.Equal("스캔완료", t.Db.GetAutoScanStatuses(new[] { id, 999L })[id]);
         Assert.Equal("가나상회", t.Db.GetAutoScanItems("purchase", DateTime.Today, DateTime.Today).Single(x => x.Id == id).PartnerName);
     }
+
+    [Fact]
+    public void RestoreStopsAndKeepsTheLedgerWhenNoSafetyCopyCanBeMade()
+    {
+        using var t = new SystemTestDb();
+        BackupService.BackupDirOverride = Path.Combine(t.Dir, "backups");
+        BackupService.DatabasePathOverride = t.Db.LedgerPath;
+        try
+        {
+            t.Db.SaveSetting("company.name", "예전상회");
+            Assert.True(BackupService.RunDailySnapshot(t.Db, includeExternal: false).LocalOk);
+            var backup = Assert.Single(BackupService.List()).Path;
+            t.Db.SaveSetting("company.name", "지금상회");
+            // No file can be made in this folder (even by root), so neither the snapshot nor the
+            // raw copy can be written.
+            BackupService.BackupDirOverride = "/proc";
+            Assert.Throws<InvalidOperationException>(() => BackupService.Restore(t.Db, backup, t.Db.LedgerPath, restoreLayout: false));
+            Assert.Equal("지금상회", new AppDb(t.Db.LedgerPath).GetSetting("company.name", ""));
+        }
+        finally
+        {
+            BackupService.BackupDirOverride = null;
+            BackupService.DatabasePathOverride = null;
+        }
+    }
 }
