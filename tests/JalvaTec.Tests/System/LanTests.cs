@@ -69,4 +69,21 @@ public class LanTests
         }
         finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
     }
+
+    [Fact]
+    public void SavingAPcSettingKeepsTheOthersWhenTheFileHoldsANumber()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "bjb-pc-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            Directory.CreateDirectory(dir);
+            var path = PcSettings.PathFor(dir);
+            File.WriteAllText(path, "{\"printer_label\": \"LabelPrinter\", \"scan.dpi\": 300}");
+            PcSettings.Set(path, "ui.screen_mode", "wide");
+            var all = PcSettings.Snapshot(path);
+            Assert.Equal("LabelPrinter", all["printer_label"]);
+            Assert.Equal("wide", all["ui.screen_mode"]);
+        }
+        finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
+    }
 }
