@@ -47,4 +47,15 @@ public class MeatRulesTests
         Assert.Equal("소 · 안심 · 포장처리 한빛포장 · 연락처 02-9", (detail with { PackerPhone = "02-9" }).PrintText("010-1"));
         Assert.Equal("", new MeatDetail("", "", "", "", "", "", null, "", "", false, 0).PrintText("010-1"));
     }
+
+    [Fact]
+    public void SiteDumpRowsWithANullCellAreStillRead()
+    {
+        var rows = MtraceSiteCheck.FromDump("""
+            [{"name":"입고대기","cols":["이력번호","날짜","부위코드","중량","비고"],
+              "rows":[["123456789012","2025-03-04","123456","12.5",null],["002012345678","2025-03-05","654321","8.0","메모"]]}]
+            """);
+        Assert.Equal(2, rows.Count);
+        Assert.Equal(new MtraceSiteRow("123456789012", new DateTime(2025, 3, 4), "123456", 12.5m), rows[0]);
+    }
 }
