@@ -443,6 +443,19 @@ public class OrdersTests
         Assert.Equal("김한빛", db.GetDoorSign(rid)!.Name);
     }
 
+    [Fact]
+    public void APaymentChangeWithAClockTimeIsAppliedOnce()
+    {
+        using var t = new SystemTestDb();
+        var store = Store(t.Db, "한빛식당");
+        var tx = t.Db.SaveTransaction(new TransactionDraft(0, Today, TransactionKind.Sale, store, "한빛식당", "매장 QR 명세표 250304-1 · 현금",
+            [new TransactionLine(0, "", "양파", "", "", "망", 1m, 12000m, 12000m, "")]));
+        t.Db.SaveSetting(DoorQrLink.SlipTxKey, $$"""{"r1":{{tx}}}""");
+        var sync = JsonDocument.Parse($$"""{"repays":[{"rid":"r1","pay":"card","at":"{{Today:yyyy-MM-dd}} 10:30"}]}""").RootElement;
+        Assert.Equal(1, DoorQrLink.ApplyRepays(t.Db, sync));
+        Assert.Equal(0, DoorQrLink.ApplyRepays(t.Db, sync));
+    }
+
     // ── 견적서 ──
 
     [Fact]
