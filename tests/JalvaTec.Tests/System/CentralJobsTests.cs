@@ -63,4 +63,18 @@ public class CentralJobsTests
         Assert.Equal(2, OperatorClient.CustomersAsync(t.Db, null, "nonsense").GetAwaiter().GetResult().Total);
         DemoMode.MarkerPathForTest = null;
     }
+
+    [Fact]
+    public void ThePhonesLedgerTotalCountsEverySaleOfThePeriod()
+    {
+        using var t = new SystemTestDb();
+        var store = t.Db.SavePartner(new Partner(0, PartnerKind.Store, "한빛식당", "", "", "", "", "", true));
+        for (var i = 0; i < 201; i++)
+            t.Db.SaveTransaction(new TransactionDraft(0, DateTime.Today, TransactionKind.Sale, store, "한빛식당", "",
+                [new TransactionLine(0, "", "양파", "", "", "망", 1m, 1000m, 1000m, "")]));
+        var q = new System.Collections.Specialized.NameValueCollection { ["kind"] = "sale", ["from"] = $"{DateTime.Today:yyyy-MM-dd}", ["to"] = $"{DateTime.Today:yyyy-MM-dd}" };
+        var (status, payload) = WebShareService.ReadApi(t.Db, "ledger", q);
+        var ledger = System.Text.Json.JsonDocument.Parse(System.Text.Json.JsonSerializer.Serialize(payload)).RootElement;
+        Assert.Equal((200, 201, 201000m, 200), (status, ledger.GetProperty("count").GetInt32(), ledger.GetProperty("total").GetDecimal(), ledger.GetProperty("rows").GetArrayLength()));
+    }
 }
