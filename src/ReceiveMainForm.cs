@@ -454,7 +454,8 @@ sealed class ReceiveMainForm : Form
         _db.SaveSetting(SupplierCodeKey(_doc.Supplier), _supplierCode.Text.Trim());
         using var d = new SaveFileDialog { Filter = "CSV|*.csv", FileName = ReceiveLogic.SafeFileName($"핸드터미널_{_doc.Supplier}_{_doc.SaleDate}.csv") };
         if (d.ShowDialog(this) != DialogResult.OK) return;
-        File.WriteAllText(d.FileName, ReceiveLogic.HandTerminalCsv(_doc, _supplierCode.Text), new System.Text.UTF8Encoding(false));
+        try { File.WriteAllText(d.FileName, ReceiveLogic.HandTerminalCsv(_doc, _supplierCode.Text), new System.Text.UTF8Encoding(false)); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Say("저장하지 못했습니다: " + ex.Message); return; }
         _status.Text = "저장했습니다: " + d.FileName;
         Touch("handterm");
     }
