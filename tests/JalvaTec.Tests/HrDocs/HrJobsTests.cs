@@ -145,6 +145,19 @@ public class HrJobsTests
     }
 
     [Fact]
+    public void PayrollReloadKeepingEditsShowsTheNetOfTheKeptPay()
+    {
+        var db = HrDb.New();
+        HrDb.Emp(db, "가", "2020-01-01", 2_000_000m);
+        using var page = new PayrollPage(db);
+        page.SetMonthForTest(2025, 3);
+        page.EditCellForTest(0, "Base", "2,500,000");
+        page.ReloadKeepingEditsForTest();              // as after adding an extra pay item
+        Assert.Equal("2,500,000", page.CellForTest(0, "Net"));
+        Assert.Equal("2,500,000", page.CellForTest(0, "Paid"));
+    }
+
+    [Fact]
     public void LeaveLedgerSubtractsTakenDaysFromTheGrant()
     {
         var db = HrDb.New();
