@@ -56,6 +56,17 @@ public class DocsJobsTests
     }
 
     [Fact]
+    public void ViewerTurnsAFileGivenByPath()
+    {
+        var db = HrDb.New();
+        var file = Png(120, 60);
+        using var viewer = new DocViewerForm(db, [new ViewItem { Title = "파일", FilePath = file }], 0, false);
+        Assert.Equal(new Size(120, 60), viewer.ImageSizeForTest);
+        viewer.RotateForTest();
+        Assert.Equal(new Size(60, 120), viewer.ImageSizeForTest);
+    }
+
+    [Fact]
     public void LegalFormSavesSignsAndArchivesWhenEverySignerHasSigned()
     {
         var db = HrDb.New();
