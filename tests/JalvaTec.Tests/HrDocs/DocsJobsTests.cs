@@ -129,6 +129,22 @@ public class DocsJobsTests
     }
 
     [Fact]
+    public void LaborContractDraftStaysWithItsEmployeeWhenTheTargetChanges()
+    {
+        var db = HrDb.New();
+        var a = HrDb.Emp(db, "가", "2020-01-01", 2_000_000m);
+        HrDb.Emp(db, "나", "2021-01-01", 2_000_000m);
+        LaborContractForm.SuppressMessagesForTest = true;
+        using var form = new LaborContractForm(db, db.GetEmployees(true), a);
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+        All(form).OfType<TextBox>().Single(b => b.Multiline).Text = "가의 특약";
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < 500) { Application.DoEvents(); Thread.Sleep(20); }   // the preview redraws; the draft save waits
+        form.SetEmployeeForTest(2);
+        Assert.Equal("가의 특약", JsonSerializer.Deserialize<LaborContractData>(db.GetSetting($"contract.draft.{a.Id}", ""))!.Extra);
+    }
+
+    [Fact]
     public void LaborSignLinkRejectsAChangedContract()
     {
         var db = HrDb.New();
