@@ -226,6 +226,21 @@ public class DocsJobsTests
     }
 
     [Fact]
+    public void PictureFiledWithoutStampNeedsNoCompanyStamp()
+    {
+        var db = HrDb.New();
+        var a = HrDb.Emp(db, "가", "2020-01-01", 2_000_000m);
+        DocStampForm.SuppressMessagesForTest = true;
+        using var form = new DocStampForm(db, db.GetEmployees(true), a, Png(620, 877));
+        form.SetNoStampForTest(true);
+        form.SaveToArchive();
+        Assert.True(form.SavedToArchive);
+        var doc = Assert.Single(db.GetHrDocuments(a.Id));
+        Assert.Contains("도장 없이", doc.Note);
+        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(ContractArchivePage.DocDir, doc.FileName)), 0, 4));
+    }
+
+    [Fact]
     public void OfficialLetterTakesItsNumberAndIsListed()
     {
         var db = HrDb.New();
