@@ -82,7 +82,7 @@ internal sealed record BackupLocationInfo(BackupLocationKind Kind, string Messag
     /// <summary>
     /// Every kind other than None and SameDrive counts as protective.
     /// </summary>
-    public bool Protects => Kind is not (BackupLocationKind.None or BackupLocationKind.SameDrive);
+    public bool Protects => Kind is not (BackupLocationKind.None or BackupLocationKind.SameDrive or BackupLocationKind.Missing);
 }
 
 // 백업 상태 경고 띠.
