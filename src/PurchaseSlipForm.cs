@@ -64,13 +64,14 @@ internal sealed class PurchaseSlipForm : Form
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Margin", HeaderText = "마진율", ReadOnly = true, FillWeight = 50 });
         UiHelpers.RightAlign(_grid, "Qty", "Cost", "Sale", "Margin");
         _grid.Columns["Sale"].DefaultCellStyle.BackColor = Color.FromArgb(255, 251, 235);
+        // Each row's Tag holds its index in _lines, which stays right after the user sorts.
         foreach (var l in _lines)
-            _grid.Rows.Add(l.No, l.Name, l.Spec, l.Quantity.ToString("#,0.##"), UiHelpers.Money(l.UnitCost), l.SalePrice is > 0 ? UiHelpers.Money(l.SalePrice.Value) : "", Margin(l));
+            _grid.Rows[_grid.Rows.Add(l.No, l.Name, l.Spec, l.Quantity.ToString("#,0.##"), UiHelpers.Money(l.UnitCost), l.SalePrice is > 0 ? UiHelpers.Money(l.SalePrice.Value) : "", Margin(l))].Tag = _grid.Rows.Count - 1;
         _grid.CellEndEdit += (_, e) =>
         {
             if (e.RowIndex < 0 || _grid.Columns[e.ColumnIndex].Name != "Sale") return;
             var price = UiHelpers.DecimalFrom(_grid.Rows[e.RowIndex].Cells["Sale"].Value);
-            SetSale(e.RowIndex, price > 0 ? price : null);
+            SetSale((int)_grid.Rows[e.RowIndex].Tag!, price > 0 ? price : null);
         };
 
         var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(12, 8, 12, 10) };
@@ -97,8 +98,9 @@ internal sealed class PurchaseSlipForm : Form
     private void SetSale(int index, decimal? price)
     {
         _lines[index] = _lines[index] with { SalePrice = price };
-        _grid.Rows[index].Cells["Sale"].Value = price is > 0 ? UiHelpers.Money(price.Value) : "";
-        _grid.Rows[index].Cells["Margin"].Value = Margin(_lines[index]);
+        var row = _grid.Rows.Cast<DataGridViewRow>().First(r => (int)r.Tag! == index);
+        row.Cells["Sale"].Value = price is > 0 ? UiHelpers.Money(price.Value) : "";
+        row.Cells["Margin"].Value = Margin(_lines[index]);
     }
 
     // 마진율·올림 단위로 모든 줄의 판매가를 다시 채운다.
