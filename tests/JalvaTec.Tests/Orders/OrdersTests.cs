@@ -156,6 +156,16 @@ public class OrdersTests
         OrderInputPage.BaroOrderConfirmForTest = null;
     }
 
+    [Fact]
+    public void AnOrderNumberFindsItsOwnOrderAndNotANewerOneItIsThePrefixOf()
+    {
+        using var t = new SystemTestDb();
+        var store = Store(t.Db, "한빛식당");
+        var own = t.Db.SaveCustomerOrder(store, "한빛식당", Today, "주문 링크", "", "양파 4\n※ 주문 번호 C1a2b3c4d");
+        t.Db.SaveCustomerOrder(store, "한빛식당", Today, "주문 링크", "", "대파 2\n※ 주문 번호 C1a2b3c4d5e6f");
+        Assert.Equal(own, t.Db.FindCustomerOrderByCoOrderId("c1a2b3c4d")?.id);
+    }
+
     // ── 배송 ──
 
     [Fact]
