@@ -100,6 +100,23 @@ public class LabelModeTests
     }
 
     [Fact]
+    public void AStockWrittenInFullWidthDigitsIsStillFlaggedWhenOrdersExceedIt()
+    {
+        using var t = new SystemTestDb();
+        t.Db.SaveLabelItem(new LabelItem(0, "배추", "", "", "３", 0, true));
+        t.Db.AddLabelOrders(Today, "터미널점", new[] { ("배추", 5) });
+        var alert = LabelLogic.StockAlerts(t.Db, DateTime.Today).Single();
+        Assert.Equal(("배추", 3, 5), (alert.Item.FullName, alert.Stock, alert.OrderQty));
+    }
+
+    [Fact]
+    public void AQuantityAndOriginInParenthesesStayOneItem()
+    {
+        var active = new List<LabelItem> { new(1, "마늘(중국)", "", "", "", 0, true) };
+        Assert.Equal(new[] { "마늘 (5 중국)" }, LabelOrderParser.SplitItems("마늘 (5 중국)", active));
+    }
+
+    [Fact]
     public void ALinkedLabelItemFollowsAProductRenameOrIsHeldWhenTheNewNameIsTaken()
     {
         using var t = new SystemTestDb();
@@ -205,6 +222,22 @@ public class ProductPriceTests
         var labels = panel.Labels();
         Assert.Equal(41400m, labels.Single(l => l.Product.Id == beef).Discounted);
         Assert.Null(labels.Single(l => l.Product.Id == pork).Discounted);
+    }
+
+    [Fact]
+    public void PromoPricesFollowTheirItemsAfterTheGridIsSorted()
+    {
+        using var t = new SystemTestDb();
+        var beef = t.Db.SaveProduct(new Product(0, "", "한우 등심", "국내", "1kg", "kg", 30000m, 46000m, true));
+        var pork = t.Db.SaveProduct(new Product(0, "", "돼지 목살", "국내", "", "kg", 12000m, 18000m, true));
+        using var dialog = PromotionFromPurchaseDialog.CreateForTest(t.Db, [(beef, "한우 등심", 46000m), (pork, "돼지 목살", 18000m)]);
+        dialog.SetPartnersForTest([], true);
+        dialog.SetForTest(DateTime.Today, DateTime.Today.AddDays(6), 10);
+        var grid = dialog.Controls.OfType<DataGridView>().Single();
+        grid.Sort(grid.Columns["Name"], System.ComponentModel.ListSortDirection.Ascending);
+        Assert.Equal(2, dialog.Save());
+        var promo = PriceDiscounts.Load(t.Db).ToDictionary(d => d.ProductIds.Single(), d => d.Value);
+        Assert.Equal((41400m, 16200m), (promo[beef], promo[pork]));
     }
 
     [Fact]
