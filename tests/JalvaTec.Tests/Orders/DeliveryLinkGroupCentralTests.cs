@@ -115,6 +115,24 @@ public class DeliveryLinkGroupCentralTests
     }
 
     [Fact]
+    public void UploadingForALinkTakenFromThePhoneIssuesItsAddressAndPin()
+    {
+        using var central = new OrdersCentral();
+        var db = central.Ledger("바로상회", "1112233333");
+        var store = Store(db, "새봄마트");
+        StoreOrderLink.SetConsent(db, true);
+        using var pair = PhoneLink.PostAsync(db, "/m/pc/pair", new { }).GetAwaiter().GetResult();
+        var code = pair.RootElement.GetProperty("url").GetString()!.Split('=')[1];
+        var token = JsonDocument.Parse(central.Post("/m/ph/join", $$"""{"code":"{{code}}","device":"사장님 폰"}""")).RootElement.GetProperty("token").GetString();
+        central.Post("/j/m/link", $$"""{"token":"{{token}}","label":"새봄마트"}""");
+        Assert.Equal(1, StoreOrderLink.AdoptPhoneLinksAsync(db).GetAwaiter().GetResult());
+        var link = StoreOrderLink.UploadAsync(db, db.GetPartner(store)!).GetAwaiter().GetResult();
+        Assert.False(link.Reused);
+        Assert.NotEqual("", link.Link);
+        Assert.Equal((link.Link, link.Pin), db.GetCoLinks().Where(l => l.PartnerId == store).Select(l => (l.Link, l.Pin)).Single());
+    }
+
+    [Fact]
     public void GroupBuySheetListsAStoreThatIsNoMemberOnceAsAGuestThatSendsThroughItsLink()
     {
         using var central = new OrdersCentral();
