@@ -544,15 +544,19 @@ internal sealed class PassSiteForm : FitDialogForm
       }
     })(window);
     // 이 사이트는 메뉴를 div로 그린다(a·li·span 0개) — 프레임워크 핸들러가 mousedown에 붙어 있는 경우가
-    // 많아 click()만으론 반응하지 않는다. 마우스 이벤트를 순서대로 흘려 주고 부모까지 한 번 더 시도한다.
+    // 많아 click()만으론 반응하지 않는다. 마우스 이벤트를 순서대로 흘려 주고, 클릭이 부모까지 닿지 않았으면 부모에 한 번 더 시도한다.
     function fire(e) {
       var opts = {bubbles: true, cancelable: true, view: window};
       var did = false;
       try { e.dispatchEvent(new MouseEvent('mousedown', opts)); did = true; } catch (x) {}
       try { e.dispatchEvent(new MouseEvent('mouseup', opts)); } catch (x) {}
+      var p = e.parentElement, reached = false;
+      function mark() { reached = true; }
+      try { if (p) { p.addEventListener('click', mark); } } catch (x) {}
       try { e.click(); did = true; } catch (x) {}
+      try { if (p) { p.removeEventListener('click', mark); } } catch (x) {}
       try {
-        if (e.parentElement) { e.parentElement.dispatchEvent(new MouseEvent('click', opts)); }
+        if (p && !reached) { p.dispatchEvent(new MouseEvent('click', opts)); }
       } catch (x) {}
       return did;
     }
