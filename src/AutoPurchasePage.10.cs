@@ -90,7 +90,7 @@ internal sealed partial class AutoPurchasePage : UserControl, IPageActivated
         // dialog suggests half, rounded to two places: 12.5 kg suggests 6.25.
         var qty = kg > 0 ? kg : UiHelpers.DecimalFrom(row.Cells["Qty"].Value);
         using var dlg = new MeatFieldsDialog($"행 나누기 — {Str(row, "Name")} ({(kg > 0 ? $"{kg:0.##}kg" : $"수량 {qty:0.##}")})",
-            [kg > 0 ? "새 줄로 옮길 kg" : "새 줄로 옮길 수량", "새 줄 이력번호"], [Math.Round(qty / 2, 2).ToString(CultureInfo.InvariantCulture), ""]);
+            [kg > 0 ? "새 줄로 옮길 kg" : "새 줄로 옮길 수량", "새 줄 이력번호"], [Math.Round(qty / 2, 2).ToString(CultureInfo.CurrentCulture), ""]);
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         // Non-numeric input throws here; SplitMeatRowCore checks the range.
         if (!decimal.TryParse(dlg.Values[0], NumberStyles.Number, CultureInfo.CurrentCulture, out var move)) throw new ArgumentException("숫자를 입력하세요.");

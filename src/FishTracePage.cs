@@ -165,7 +165,7 @@ internal sealed class FishTracePage : UserControl, IPageActivated
         using var dialog = new MeatFieldsDialog(lot == null ? "입고 LOT 넣기" : "입고 LOT 고치기",
             ["수입신고번호", "차수", "대상 품목(" + string.Join("·", FishTrace.Items.Take(4).Select(i => i.Name)) + "…)", "원산지", "공급자", "입고일 yyyy-MM-dd", "입고 kg", "메모"],
             [lot?.ImportNo ?? "", (lot?.Line ?? 1).ToString(CultureInfo.InvariantCulture), lot?.Item ?? "", lot?.Origin ?? "", lot?.Supplier ?? "",
-             (lot?.ReceivedDate ?? DateTime.Today).ToString("yyyy-MM-dd"), lot?.Kg.ToString(CultureInfo.InvariantCulture) ?? "", lot?.Memo ?? ""]);
+             (lot?.ReceivedDate ?? DateTime.Today).ToString("yyyy-MM-dd"), lot?.Kg.ToString(CultureInfo.CurrentCulture) ?? "", lot?.Memo ?? ""]);
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         var v = dialog.Values;
         if (v[0].Length == 0) throw new ArgumentException("수입신고번호를 적으세요.");

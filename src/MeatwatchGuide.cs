@@ -102,13 +102,13 @@ internal static class MeatwatchGuide
     {
         var s = r.FirstSite;
         // The weight is the total over every site row, and a total of zero leaves the field blank
-        // instead of showing 0. Invariant culture keeps "." as the decimal point on any locale.
+        // instead of showing 0. The current culture matches how the dialog's answer is parsed.
         var kg = r.SiteRows.Sum(x => x.Kg);
         return
         [
             r.TraceNo,
-            kg > 0 ? kg.ToString(System.Globalization.CultureInfo.InvariantCulture) : "",
-            r.SiteRows.Sum(x => x.Boxes).ToString(System.Globalization.CultureInfo.InvariantCulture),
+            kg > 0 ? kg.ToString(System.Globalization.CultureInfo.CurrentCulture) : "",
+            r.SiteRows.Sum(x => x.Boxes).ToString(System.Globalization.CultureInfo.CurrentCulture),
             $"사이트 매입 목록 {s?.Date:yyyy-MM-dd} {s?.Partner} {s?.Part}".Trim(),
         ];
     }
