@@ -299,6 +299,60 @@ public class MeatReportTests
     }
 
     [Fact]
+    public void PassSaleIdsKeepALastDaySaleStoredWithATime()
+    {
+        using var t = new SystemTestDb();
+        var store = t.Db.SavePartner(new Partner(0, PartnerKind.Store, "정육식당", "222-33-44444", "박식당", "", "대전 유성구 2", "", true));
+        var sale = t.Db.SaveTransaction(new TransactionDraft(0, Day, TransactionKind.Sale, store, "정육식당", "", new List<TransactionLine>
+            { new(0, "", "마늘 1kg", "중국산", "1kg", "봉", 10m, 5000m, 50000m) }));
+        using (var cn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(t.Dir, "barojangbu_cs.db")))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = $"update transactions set tx_date='{Day:yyyy-MM-dd} 14:30:00' where id={sale}";
+            cmd.ExecuteNonQuery();
+        }
+        Assert.Equal(new[] { sale }, t.Db.GetSaleTransactionIds(Day.AddDays(-1), Day));
+    }
+
+    [Fact]
+    public void PassUnitWeightReadsAThousandsCommaInGrams()
+    {
+        Assert.Equal(1.5m, PassService.TryParseWeightKg("냉동 마늘 1,500g", "봉"));
+    }
+
+    [Fact]
+    public void PassResyncKeepsTheUnsubmittedLossReports()
+    {
+        using var t = new SystemTestDb();
+        t.Db.SaveSetting(PassService.EnabledKey, "1");
+        var garlic = new Product(0, "", "마늘", "중국산", "1kg", "봉", 0m, 0m, true);
+        Assert.Equal(1, PassService.AddLossReport(t.Db, garlic, 3m, Day, "상함"));
+        PassService.ResyncPending(t.Db);
+        Assert.Equal(PassService.LossTradeType, t.Db.GetPassReports().Single().TradeType);
+    }
+
+    [Fact]
+    public void PassSubmissionLeavesAReportWithoutRowsUnsubmitted()
+    {
+        using var t = new SystemTestDb();
+        var store = t.Db.SavePartner(new Partner(0, PartnerKind.Store, "정육식당", "222-33-44444", "박식당", "", "대전 유성구 2", "", true));
+        t.Db.SaveSetting(PassService.EnabledKey, "1");
+        var lots = Path.Combine(t.Dir, "lots.xlsx");
+        MiniXlsx.Write(lots, "양수내역", new List<object?[]> {
+            new object?[] { "수입신고번호", "란번호", "유통식별번호", "거래일련번호", "품목", "원산지", "양도업체명", "양수일자", "양도물량", "잔량" },
+            new object?[] { "12345678901234", "001", "D0001", "1", "마늘", "중국", "수입상사", $"{Day:yyyy-MM-dd}", "100", "100" } }, false);
+        PassExcel.ImportLots(t.Db, lots);
+        PassService.SyncTransaction(t.Db, t.Db.SaveTransaction(new TransactionDraft(0, Day, TransactionKind.Sale, store, "정육식당", "", new List<TransactionLine>
+            { new(0, "", "마늘 1kg", "중국산", "1kg", "봉", 10m, 5000m, 50000m) })));
+        var bare = t.Db.InsertPassReport(new PassReport(0, 0, $"{Day:yyyy-MM-dd}", 0, "", PassService.LossTradeType, "마늘", "중국",
+            1m, 2m, 2m, $"{Day.AddDays(5):yyyy-MM-dd}", "", "제출준비", ""), []);
+        var file = PassExcel.BuildSubmissionFile(t.Db, t.Dir)!;
+        Assert.Equal(1, file.ReportCount);
+        Assert.Equal("제출준비", t.Db.GetPassReports().Single(r => r.Id == bare).Status);
+    }
+
+    [Fact]
     public void MeatwatchUploadFileAndInspectionPdfAreBuiltFromTheLedger()
     {
         using var t = new SystemTestDb();
