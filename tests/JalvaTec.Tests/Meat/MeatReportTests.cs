@@ -278,6 +278,36 @@ public class MeatReportTests
     }
 
     [Fact]
+    public void MeatReviewProgressDoesNotConfirmAStaleReviewHashOfASharedSource()
+    {
+        using var t = new SystemTestDb();
+        var (pork, _) = Seed(t.Db);
+        t.Db.SaveSetting("company.business_number", "111-22-33333");
+        var item = t.Db.GetMeatTradeRows(Day, Day).Single(r => r.Origin == "미국산");
+        var source = Path.Combine(t.Dir, "명세서.pdf");
+        File.WriteAllText(source, "%PDF-1.4");
+        var csv = Path.Combine(t.Dir, "review.csv");
+        File.WriteAllText(csv, "매입거래ID,매입행ID,거래일,기존거래처ID,원래수량,원래단위,원래금액,이력번호_원문확인만,실중량kg_확정만,국내수입구분,축종_원문확인만,원본파일,SHA256,원본행,원본쪽,검수확정,검수사유\n"
+            + $"1,{item.ItemId},{Day:yyyy-MM-dd},1,20,kg,300000,123456789012345678901234,20,수입,소,{source},{MeatReviewCsv.HashFile(source)},3,0,1,원본 명세서 대조함\n", Encoding.GetEncoding(949));
+        string plan = Path.Combine(t.Dir, "plan.json"), result = Path.Combine(t.Dir, "result.json"), db = Path.Combine(t.Dir, "barojangbu_cs.db");
+        Assert.Equal(0, Program.Main(new[] { "--meat-review-preview", csv, "--out", plan, "--db", db, "--reviewer", "사장" }));
+        Assert.Equal(0, Program.Main(new[] { "--meat-review-apply", plan, "--out", result, "--db", db, "--reviewer", "사장", "--yes" }));
+        var docId = System.Text.Json.JsonSerializer.Deserialize<MeatReviewResult>(File.ReadAllText(result))!.Rows.Single().DocumentId;
+        // The pork line, listed first, links the same document; the beef review keeps an older hash.
+        t.Db.LinkMeatLotDocument(pork, docId);
+        using (var cn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + db))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = $"update meat_link_reviews set source_hash='{new string('0', 64)}' where item_id={item.ItemId}";
+            Assert.Equal(1, cmd.ExecuteNonQuery());
+        }
+        var rows = t.Db.GetMeatReviewProgress(Day, Day);
+        Assert.Contains("해시 확인", rows.Single(r => r.ItemId != item.ItemId).Source);
+        Assert.DoesNotContain("해시 확인", rows.Single(r => r.ItemId == item.ItemId).Source);
+    }
+
+    [Fact]
     public void PassSubmissionFileReportsTheSaleAgainstTheImportedLot()
     {
         using var t = new SystemTestDb();
