@@ -368,6 +368,23 @@ public class OrdersTests
     // ── 주문장 · 파레트 · 고객 관리 ──
 
     [Fact]
+    public void DeliveryOrderCornersFollowTheSlipOrderInALongList()
+    {
+        using var t = new SystemTestDb();
+        var store = Store(t.Db, "한빛식당");
+        var sale = t.Db.SaveTransaction(new TransactionDraft(0, Today, TransactionKind.Sale, store, "한빛식당", "", new List<TransactionLine>
+            { new(0, "", "양파", "국산", "", "망", 3m, 10000m, 30000m, Corner: "1"), new(0, "", "양파", "국산", "", "망", 2m, 10000m, 20000m, Corner: "2") }));
+        DeliveryOrderRow Row(string name) => new(0, "한빛식당", Today, name, "", "국산", 1m, "망", "매출입력", "", false, "");
+        t.Db.AppendDeliveryOrders([Row("양파"), Row("양파")], sale);
+        t.Db.AppendDeliveryOrders(Enumerable.Range(0, 400).Select(_ => Row("대파")), 0);
+        var onions = t.Db.GetDeliveryOrders(Today, Today, "").Where(r => r.ProductName == "양파").Select(r => r.Id).OrderBy(id => id).ToList();
+        var others = t.Db.GetDeliveryOrders(Today, Today, "").Where(r => r.ProductName == "대파").Select(r => r.Id);
+        // The later onion order comes first and the earlier one after 400 others.
+        var corners = t.Db.GetDeliveryOrderCorners(new[] { onions[1] }.Concat(others).Append(onions[0]));
+        Assert.Equal(("1", "2"), (corners[onions[0]], corners[onions[1]]));
+    }
+
+    [Fact]
     public void DeliveryOrderPagePrintsTheDayAndMarksItPrinted()
     {
         using var t = new SystemTestDb();
