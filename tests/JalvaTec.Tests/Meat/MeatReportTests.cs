@@ -308,6 +308,22 @@ public class MeatReportTests
     }
 
     [Fact]
+    public void PurchaseChecksClearAnArchiveFailureOnceTheReceiptIsArchived()
+    {
+        using var t = new SystemTestDb();
+        var supplier = t.Db.SavePartner(new Partner(0, PartnerKind.Supplier, "한돈유통", "123-45-67890", "김공급", "", "", "", true));
+        var tx = t.Db.SaveTransaction(new TransactionDraft(0, Day, TransactionKind.Purchase, supplier, "한돈유통", "", new List<TransactionLine>
+            { new(0, "", "한돈 삼겹살", "국내산", "", "kg", 10m, 20000m, 200000m) }));
+        var image = Path.Combine(t.Dir, "영수증.jpg");
+        File.WriteAllBytes(image, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3 });
+        t.Db.RecordReceiptArchiveFailure(tx, image, "보관 폴더에 쓸 수 없음");
+        var kept = Path.Combine(Directory.CreateDirectory(Path.Combine(t.Dir, "receipts")).FullName, "영수증.jpg");
+        File.Copy(image, kept);
+        t.Db.SaveReceiptFile(new ReceiptFile(0, DateTime.Now, "매입", "한돈유통", 200000m, kept, "영수증.jpg", tx, ""));
+        Assert.All(t.Db.GetPurchaseChecks(Day, Day, includeOk: true), r => Assert.Equal("", r.FailedImage));
+    }
+
+    [Fact]
     public void PassSubmissionFileReportsTheSaleAgainstTheImportedLot()
     {
         using var t = new SystemTestDb();
