@@ -36,8 +36,12 @@ internal sealed class InsuranceReportPage : UserControl, IPageActivated
         bar.Controls.Add(UiHelpers.ToolbarTitle("🏥 4대보험 취득·상실",
             "입사한 달·그만둔 달의 직원을 4대사회보험 정보연계센터에 옮겨 적을 값으로 보여 줍니다.\n· 월 보수액·상실일 칸은 고쳐 쓸 수 있습니다.\n· 상실일 = 마지막으로 일한 날의 다음 날."));
         var copy = UiHelpers.ToolbarButton("📋 표 복사");
-        copy.Click += (_, _) => UiHelpers.CopyText(copy, string.Join(Environment.NewLine,
-            _grid.Rows.Cast<DataGridViewRow>().Select(r => string.Join("\t", r.Cells.Cast<DataGridViewCell>().Where(c => c.OwningColumn.Visible).Select(c => Convert.ToString(c.Value))))));
+        copy.Click += (_, _) =>
+        {
+            var text = string.Join(Environment.NewLine,
+                _grid.Rows.Cast<DataGridViewRow>().Select(r => string.Join("\t", r.Cells.Cast<DataGridViewCell>().Where(c => c.OwningColumn.Visible).Select(c => Convert.ToString(c.Value)))));
+            if (text.Length > 0) UiHelpers.CopyText(copy, text);
+        };
         _month.ValueChanged += (_, _) => LoadRows();
         _acquire.CheckedChanged += (_, _) => LoadRows();
         _all.CheckedChanged += (_, _) => LoadRows();
