@@ -44,7 +44,7 @@ internal sealed class CustomerCarePage : UserControl, IPageActivated
         foreach (var (name, text, width) in new[] { ("Date", "날짜", 90), ("Partner", "거래처", 150), ("Kind", "구분", 60), ("Content", "내용", 320), ("Follow", "할 일", 200), ("Done", "마침", 50) })
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = name, HeaderText = text, Width = width });
         _grid.Columns["Content"]!.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
-        _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Edit(_notes[e.RowIndex]); };
+        _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0 && _grid.Rows[e.RowIndex].Tag is PartnerNote n) Edit(n); };
         _partner.SelectedIndexChanged += (_, _) => LoadNotes();
         _openOnly.CheckedChanged += (_, _) => LoadNotes();
         Controls.Add(_grid);
@@ -76,13 +76,14 @@ internal sealed class CustomerCarePage : UserControl, IPageActivated
         foreach (var n in _notes)
         {
             var i = _grid.Rows.Add(n.NoteDate, names.GetValueOrDefault(n.PartnerId, ""), n.Kind, n.Content, n.FollowUp, n.Done ? "✔" : "");
+            _grid.Rows[i].Tag = n;
             if (n.FollowUp.Length > 0 && !n.Done) _grid.Rows[i].Cells["Follow"].Style.ForeColor = UiTheme.WarningDark;
         }
         var open = all.Count(n => n.FollowUp.Length > 0 && !n.Done);
         _summary.Text = $"기록 {_notes.Count}건 · 남은 할 일 {open}건";
     }
 
-    private PartnerNote? Selected => _grid.CurrentRow is { Index: >= 0 } r && r.Index < _notes.Count ? _notes[r.Index] : null;
+    private PartnerNote? Selected => _grid.CurrentRow?.Tag as PartnerNote;
 
     private void Edit(PartnerNote n)
     {

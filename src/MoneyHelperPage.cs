@@ -68,9 +68,9 @@ internal sealed class MoneyHelperPage : UserControl
         _grid.CurrentCellDirtyStateChanged += (_, _) => { if (_grid.IsCurrentCellDirty && _grid.CurrentCell?.OwningColumn?.Name == "Include") _grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
         _grid.CellValueChanged += (_, e) =>
         {
-            if (e.RowIndex < 0 || e.RowIndex >= _rows.Count || _grid.Columns[e.ColumnIndex].Name != "Include") return;
-            _rows[e.RowIndex].Include = _grid.Rows[e.RowIndex].Cells["Include"].Value is true;
-            _db.UpdateMoneyQueueRow(_rows[e.RowIndex]);
+            if (e.RowIndex < 0 || _grid.Rows[e.RowIndex].Tag is not MoneyHelperRow row || _grid.Columns[e.ColumnIndex].Name != "Include") return;
+            row.Include = _grid.Rows[e.RowIndex].Cells["Include"].Value is true;
+            _db.UpdateMoneyQueueRow(row);
             ShowSummary();
         };
         _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) PickPartner(); };
@@ -79,7 +79,7 @@ internal sealed class MoneyHelperPage : UserControl
         LoadQueue();
     }
 
-    private MoneyHelperRow? Current => _grid.CurrentRow is { Index: var i } && i >= 0 && i < _rows.Count ? _rows[i] : null;
+    private MoneyHelperRow? Current => _grid.CurrentRow?.Tag as MoneyHelperRow;
 
     /// <summary>지난 30일에 읽어 두고 아직 기록하지 않은 대기 줄(휴대폰 알림 포함).</summary>
     private void LoadQueue()
@@ -101,6 +101,7 @@ internal sealed class MoneyHelperPage : UserControl
         {
             int i = _grid.Rows.Add(r.Include, r.Kind, r.PartnerName, r.Who, UiHelpers.Money(r.Amount), r.ActualDate.ToString("MM-dd"),
                 r.Moved ? r.BookedDate.ToString("MM-dd") : "", r.Method, r.Judge, r.Raw.Replace("\n", " "));
+            _grid.Rows[i].Tag = r;
             _grid.Rows[i].Cells["Kind"].Style.ForeColor = r.Kind == MoneyHelper.Collect ? UiHelpers.SaleColor : r.Kind == MoneyHelper.Skip ? UiTheme.TextFaint : UiHelpers.PurchaseColor;
             if (r.Warn) _grid.Rows[i].Cells["Judge"].Style.ForeColor = UiTheme.DangerDark;
         }

@@ -109,13 +109,13 @@ internal sealed class PartnerSearchDialog : FitDialogForm
             .ToList();
         _grid.Rows.Clear();
         foreach (var p in _shown)
-            _grid.Rows.Add(p.Name, p.BusinessNumber, p.Representative, p.Phone, p.IsActive ? "" : "무효");
+            _grid.Rows[_grid.Rows.Add(p.Name, p.BusinessNumber, p.Representative, p.Phone, p.IsActive ? "" : "무효")].Tag = p;
     }
 
     private void Accept()
     {
         var row = _grid.CurrentRow;
-        Selected = row != null && row.Index < _shown.Count ? _shown[row.Index]
+        Selected = row?.Tag is Partner picked ? picked
             : _shown.Count == 1 ? _shown[0] : null;
         if (Selected == null) return;
         DialogResult = DialogResult.OK;

@@ -103,9 +103,9 @@ internal sealed class ProductSearchDialog : FitDialogForm
         _grid.SuspendLayout();
         _grid.Rows.Clear();
         foreach (var p in _shown)
-            _grid.Rows.Add(p.Code, p.Name, p.Spec, p.Unit,
+            _grid.Rows[_grid.Rows.Add(p.Code, p.Name, p.Spec, p.Unit,
                 UiHelpers.Money(_kind == TransactionKind.Sale ? p.DefaultSalePrice : p.DefaultPurchasePrice),
-                _recent.TryGetValue(p.Id, out var price) ? UiHelpers.Money(price) : "");
+                _recent.TryGetValue(p.Id, out var price) ? UiHelpers.Money(price) : "")].Tag = p;
         _grid.ResumeLayout();
         _count.Text = _shown.Count >= 500 ? "500개까지 보입니다 — 더 좁혀 찾으세요." : $"{_shown.Count:#,0}개";
     }
@@ -116,7 +116,7 @@ internal sealed class ProductSearchDialog : FitDialogForm
         var rows = _grid.SelectedRows.Cast<DataGridViewRow>().OrderBy(r => r.Index).ToList();
         if (rows.Count == 0 && _grid.CurrentRow != null) rows.Add(_grid.CurrentRow);
         if (rows.Count == 0 && _shown.Count == 1) Picked.Add(_shown[0]);
-        Picked.AddRange(rows.Where(r => r.Index < _shown.Count).Select(r => _shown[r.Index]));
+        Picked.AddRange(rows.Select(r => r.Tag).OfType<Product>());
         if (Picked.Count == 0) return;
         DialogResult = DialogResult.OK;
     }
