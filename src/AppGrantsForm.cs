@@ -100,12 +100,12 @@ internal sealed class AppGrantsForm : FitDialogForm
         foreach (var g in _grants)
         {
             var s = status?.GetValueOrDefault(g.Gid);
-            _grid.Rows.Add(g.Name, AppGrants.PermText(g.Perms), s?.Devices.ToString() ?? "", s?.LastUsed?.ToString("MM-dd HH:mm") ?? "", g.Created);
+            _grid.Rows[_grid.Rows.Add(g.Name, AppGrants.PermText(g.Perms), s?.Devices.ToString() ?? "", s?.LastUsed?.ToString("MM-dd HH:mm") ?? "", g.Created)].Tag = g;
         }
         ShowQr();
     }
 
-    private AppGrants.Grant? Selected => _grid.CurrentRow is { Index: >= 0 } r && r.Index < _grants.Count ? _grants[r.Index] : null;
+    private AppGrants.Grant? Selected => _grid.CurrentRow?.Tag as AppGrants.Grant;
 
     private void ShowQr()
     {

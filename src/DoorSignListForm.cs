@@ -17,14 +17,14 @@ internal sealed class DoorSignListForm : FitDialogForm
         grid.Columns.Add("Signed", "서명 시각");
         grid.Columns.Add("Received", "받은 때");
         grid.Columns.Add("Rid", "받을 곳 번호");
-        foreach (var i in infos) grid.Rows.Add(i.Name, i.SignedAt, i.ReceivedAt, i.Rid);
+        foreach (var i in infos) grid.Rows[grid.Rows.Add(i.Name, i.SignedAt, i.ReceivedAt, i.Rid)].Tag = i;
         var picture = new PictureBox { Dock = DockStyle.Right, Width = 300, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };
         grid.SelectionChanged += (_, _) =>
         {
             var old = picture.Image;
             picture.Image = null;
             old?.Dispose();
-            if (grid.CurrentRow is not { Index: >= 0 } r || r.Index >= infos.Count || infos[r.Index].Rid is not { } rid || db.GetDoorSign(rid) is not { } sign) return;
+            if (grid.CurrentRow?.Tag is not DoorSignInfo info || info.Rid is not { } rid || db.GetDoorSign(rid) is not { } sign) return;
             try { picture.Image = Image.FromStream(new MemoryStream(sign.Png)); } catch (ArgumentException) { }
         };
         var close = UiHelpers.SoftButton("닫기");

@@ -64,11 +64,11 @@ internal sealed class GroupBuyPage : UserControl, IPageActivated
         _campaigns = _campaigns.OrderBy(c => c.DeliveryDate).ToList();
         _mine.Rows.Clear();
         foreach (var c in _campaigns)
-            _mine.Rows.Add($"{c.DeliveryDate:M/d}({GroupBuy.Dow(c.DeliveryDate)})", $"{c.Icon} {c.Title}", GroupBuy.StateLabel(c.State), GroupBuy.DeadlineText(c.Deadline),
-                c.Stores + "곳", string.Join(", ", c.Totals.Where(t => t.Qty > 0).Select(t => $"{t.Name} {GroupBuy.Qty(t.Qty)}{t.Unit}")));
+            _mine.Rows[_mine.Rows.Add($"{c.DeliveryDate:M/d}({GroupBuy.Dow(c.DeliveryDate)})", $"{c.Icon} {c.Title}", GroupBuy.StateLabel(c.State), GroupBuy.DeadlineText(c.Deadline),
+                c.Stores + "곳", string.Join(", ", c.Totals.Where(t => t.Qty > 0).Select(t => $"{t.Name} {GroupBuy.Qty(t.Qty)}{t.Unit}")))].Tag = c;
         _invites.Rows.Clear();
         foreach (var i in _inviteRows)
-            _invites.Rows.Add(i.Organizer, i.Title, i.DeliveryDate, GroupBuy.DeadlineText(i.Deadline), i.Verified ? "✔ 바로장부" : "");
+            _invites.Rows[_invites.Rows.Add(i.Organizer, i.Title, i.DeliveryDate, GroupBuy.DeadlineText(i.Deadline), i.Verified ? "✔ 바로장부" : "")].Tag = i;
         _status.Text = $"{_month.Value:yyyy-MM} 공동구매 {_campaigns.Count}건 · 받은 초대 {_inviteRows.Count}건";
     }
 
@@ -80,15 +80,15 @@ internal sealed class GroupBuyPage : UserControl, IPageActivated
 
     private async Task OpenSheetAsync()
     {
-        if (_mine.CurrentRow is not { Index: >= 0 } r || r.Index >= _campaigns.Count) return;
-        await GroupBuySheetDialog.OpenAsync(FindForm() ?? (IWin32Window)this, _db, _campaigns[r.Index].Id);
+        if (_mine.CurrentRow?.Tag is not GbCalendarCampaign c) return;
+        await GroupBuySheetDialog.OpenAsync(FindForm() ?? (IWin32Window)this, _db, c.Id);
         await ReloadAsync();
     }
 
     private async Task OpenInviteAsync()
     {
-        if (_invites.CurrentRow is not { Index: >= 0 } r || r.Index >= _inviteRows.Count) return;
-        await GroupBuyEntryDialog.OpenAsync(FindForm() ?? (IWin32Window)this, _db, _inviteRows[r.Index].CampaignId, "");
+        if (_invites.CurrentRow?.Tag is not GbInvite i) return;
+        await GroupBuyEntryDialog.OpenAsync(FindForm() ?? (IWin32Window)this, _db, i.CampaignId, "");
         await ReloadAsync();
     }
 }
