@@ -54,13 +54,14 @@ internal sealed class CustomerOrderInboxPage : UserControl, IPageActivated
         foreach (var o in _rows)
         {
             var i = _grid.Rows.Add(o.Item1, o.Item4.ToString("MM-dd"), o.Item3, o.Item5, o.Item8, o.Item9);
+            _grid.Rows[i].Tag = o;
             if (o.Item8 == "대기") _grid.Rows[i].DefaultCellStyle.Font = UiHelpers.HeaderFont;
         }
         _summary.Text = $"대기 {_rows.Count(o => o.Item8 == "대기")}건 · 전체 {_rows.Count}건";
     }
 
     private (long, long, string, DateTime, string, string, string, string, string)? Selected()
-        => _grid.CurrentRow is { Index: >= 0 } r && r.Index < _rows.Count ? _rows[r.Index] : null;
+        => _grid.CurrentRow?.Tag as (long, long, string, DateTime, string, string, string, string, string)?;
 
     private void SendSelected()
     {
