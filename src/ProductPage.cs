@@ -62,7 +62,7 @@ internal sealed class ProductPage : UserControl
         }
         _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Edit(Current); };
         _grid.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { Edit(Current); e.Handled = true; } };
-        ProductGroupHierarchy.AttachGridBadges(_grid, row => row >= 0 && row < _shown.Count && _groups.TryGetValue(_shown[row].Id, out var g) ? g : default);
+        ProductGroupHierarchy.AttachGridBadges(_grid, row => _grid.Rows[row].Tag is Product p && _groups.TryGetValue(p.Id, out var g) ? g : default);
 
         Controls.Add(_grid);
         Controls.Add(filter);
@@ -71,7 +71,7 @@ internal sealed class ProductPage : UserControl
         Reload();
     }
 
-    private Product? Current => _grid.CurrentRow?.Index is int i && i >= 0 && i < _shown.Count ? _shown[i] : null;
+    private Product? Current => _grid.CurrentRow?.Tag as Product;
     internal DataGridView GridForTest => _grid;
     internal void SearchForTest(string text) => _search.Text = text;
 
@@ -79,7 +79,7 @@ internal sealed class ProductPage : UserControl
     {
         var rows = _grid.SelectedRows.Cast<DataGridViewRow>().Select(r => r.Index).Where(i => i >= 0 && i < _shown.Count).OrderBy(i => i).ToList();
         if (rows.Count == 0 && Current is { } c) return new List<Product> { c };
-        return rows.Select(i => _shown[i]).ToList();
+        return rows.Select(i => (Product)_grid.Rows[i].Tag!).ToList();
     }
 
     internal void Reload()
@@ -114,6 +114,7 @@ internal sealed class ProductPage : UserControl
                 _fixedTexts[p.Id] = fixedText = string.Join("·", new[] { ProductFixedCost.Load(_db, p.Id) > 0 ? "매입" : "", ProductFixedSale.Load(_db, p.Id) > 0 ? "판매" : "" }.Where(s => s.Length > 0));
             int r = _grid.Rows.Add(p.Code, p.Name, p.Spec, p.Origin, p.Unit, p.Category, p.StandardName, p.DefaultPurchasePrice, p.DefaultSalePrice,
                 p.IsTaxable ? "과세" : "", fixedText);
+            _grid.Rows[r].Tag = p;
             if (!p.IsActive) _grid.Rows[r].DefaultCellStyle.ForeColor = UiTheme.TextMuted;
         }
         _grid.ResumeLayout();
@@ -135,8 +136,8 @@ internal sealed class ProductPage : UserControl
 
     private void SelectId(long id)
     {
-        var at = _shown.FindIndex(p => p.Id == id);
-        if (at >= 0) _grid.CurrentCell = _grid.Rows[at].Cells["Name"];
+        var at = _grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (r.Tag as Product)?.Id == id);
+        if (at != null) _grid.CurrentCell = at.Cells["Name"];
     }
 
     /// <summary>고른 품목을 사용 중지하거나(쓰는 중이면) 다시 쓴다. 지우지 않는다.</summary>
