@@ -62,6 +62,26 @@ public class MoneyPagesTests
     }
 
     [Fact]
+    public void TheMoneyHelperRecordsTheTickedLineAfterTheGridIsSorted()
+    {
+        using var t = new SystemTestDb();
+        var nulbom = t.Db.SavePartner(new Partner(0, PartnerKind.Store, "늘봄식당", "", "", "", "", "", true));
+        var hanbit = t.Db.SavePartner(new Partner(0, PartnerKind.Store, "한빛식당", "", "", "", "", "", true));
+        using var page = new MoneyHelperPage(t.Db);
+        page.ReadForTest($"[Web발신]\n신한 {Today:MM/dd} 10:12\n입금 33,000원\n늘봄식당\n잔액 1,000,000원");
+        page.ReadForTest($"[Web발신]\n신한 {Today:MM/dd} 10:20\n입금 55,000원\n한빛식당\n잔액 1,055,000원");
+        var grid = page.Controls.OfType<TableLayoutPanel>().Single().Controls.OfType<DataGridView>().Single();
+        grid.Sort(grid.Columns["Partner"], System.ComponentModel.ListSortDirection.Ascending);
+        // 늘봄식당이 위로 온다 — 그 줄에 체크하면 늘봄식당의 33,000원만 기록된다.
+        Assert.Equal("늘봄식당", grid.Rows[0].Cells["Partner"].Value);
+        grid.Rows[0].Cells["Include"].Value = true;
+        var result = Assert.Single(page.RecordForTest());
+        Assert.True(result.PaymentId > 0, result.Error);
+        Assert.Single(t.Db.GetPayments(nulbom, "수금", Today.AddDays(-1), Today.AddDays(1)), p => p.Amount == 33000m);
+        Assert.Empty(t.Db.GetPayments(hanbit, "수금", Today.AddDays(-1), Today.AddDays(1)));
+    }
+
+    [Fact]
     public void CommissionAccruesOnPurchasesAndPaymentsReduceWhatIsUnpaid()
     {
         using var t = new SystemTestDb();
