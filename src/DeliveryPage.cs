@@ -161,7 +161,7 @@ internal sealed class DeliveryPage : UserControl, IPageActivated
             ReloadRecords();
             _staffRows = _db.GetDeliveryStaff();
             _staff.Rows.Clear();
-            foreach (var s in _staffRows) _staff.Rows.Add(s.Name, s.Zones, DeliveryLink.IsBoss(_db, s.Sid) ? "✔" : "", s.Link);
+            foreach (var s in _staffRows) _staff.Rows[_staff.Rows.Add(s.Name, s.Zones, DeliveryLink.IsBoss(_db, s.Sid) ? "✔" : "", s.Link)].Tag = s;
             _fixes.Rows.Clear();
             foreach (var f in DeliveryLink.PendingFixes)
             {
@@ -178,7 +178,7 @@ internal sealed class DeliveryPage : UserControl, IPageActivated
             foreach (var p in _storeRows)
             {
                 var mode = DeliveryLink.SignMode(_db, p.Id);
-                _stores.Rows.Add(p.Name, zones.GetValueOrDefault(p.Id, ""), DeliveryLink.SignModes.FirstOrDefault(m => m.Value == mode).Label ?? "");
+                _stores.Rows[_stores.Rows.Add(p.Name, zones.GetValueOrDefault(p.Id, ""), DeliveryLink.SignModes.FirstOrDefault(m => m.Value == mode).Label ?? "")].Tag = p;
             }
             _status.Text = (DeliveryLink.HoldText() is { Length: > 0 } hold ? hold + " · " : "") + $"담당자 {_staffRows.Count}명 · 확인할 수정 요청 {DeliveryLink.PendingFixes.Count}건";
         }
@@ -194,12 +194,13 @@ internal sealed class DeliveryPage : UserControl, IPageActivated
             var lines = DeliveryLink.ShadowLines(r.ItemsJson);
             var items = string.Join(", ", lines.Values.Take(3).Select(l => $"{l.Name} {l.Qty:#,0.###}" + (l.Ret > 0 ? $"(반품 {l.Ret:#,0.###})" : ""))) + (lines.Count > 3 ? $" 외 {lines.Count - 3}" : "");
             var i = _records.Rows.Add(r.StaffName, r.StoreLabel, items, r.DoneAt.ToString("HH:mm"), r.Status, r.Note);
+            _records.Rows[i].Tag = r;
             if (r.Cancelled || r.Status.Contains("확인")) _records.Rows[i].DefaultCellStyle.ForeColor = UiTheme.WarningDark;
         }
     }
 
-    private DeliveryStaff? SelectedStaff() => _staff.CurrentRow is { Index: >= 0 } r && r.Index < _staffRows.Count ? _staffRows[r.Index] : null;
-    private DeliveryRecord? SelectedRecord() => _records.CurrentRow is { Index: >= 0 } r && r.Index < _recordRows.Count ? _recordRows[r.Index] : null;
+    private DeliveryStaff? SelectedStaff() => _staff.CurrentRow?.Tag as DeliveryStaff;
+    private DeliveryRecord? SelectedRecord() => _records.CurrentRow?.Tag as DeliveryRecord;
 
     private void CopyGuide(DeliveryStaff s)
     {
@@ -246,8 +247,7 @@ internal sealed class DeliveryPage : UserControl, IPageActivated
 
     private void SaveStore(int row)
     {
-        if (_loading || row < 0 || row >= _storeRows.Count) return;
-        var p = _storeRows[row];
+        if (_loading || row < 0 || _stores.Rows[row].Tag is not Partner p) return;
         _db.SaveDeliveryZone(p.Id, Convert.ToString(_stores.Rows[row].Cells["Zone"].Value)?.Trim() ?? "");
         var label = Convert.ToString(_stores.Rows[row].Cells["Sign"].Value) ?? "";
         _db.SaveSetting(DeliveryLink.SignSettingKey(p.Id), DeliveryLink.SignModes.FirstOrDefault(m => m.Label == label).Value ?? "");
