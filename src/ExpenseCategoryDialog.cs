@@ -51,6 +51,7 @@ internal sealed class ExpenseCategoryDialog : FitDialogForm
         _grid.Columns.Add("Rows", "쓴 건수");
         _grid.Columns.Add("Amount", "금액");
         UiHelpers.RightAlign(_grid, "Rows", "Amount");
+        foreach (DataGridViewColumn column in _grid.Columns) column.SortMode = DataGridViewColumnSortMode.NotSortable;
         _grid.ReadOnly = true;
         _grid.MultiSelect = false;
         layout.Controls.Add(_grid, 0, 2);
