@@ -35,6 +35,7 @@ internal sealed class InboxScanPickDialog : Form
         _grid.Columns["Lines"].FillWeight = 45;
         _grid.Columns["Amount"].FillWeight = 60;
         _grid.Columns["Amount"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
+        foreach (DataGridViewColumn column in _grid.Columns) column.SortMode = DataGridViewColumnSortMode.NotSortable;
         foreach (var scan in pool)
             _grid.Rows.Add(scan.ScannedAt.ToString("MM-dd HH:mm"),
                 scan.PartnerName.Trim().Length > 0 ? scan.PartnerName : "(거래처 못 읽음)",
