@@ -12,7 +12,8 @@ internal sealed class MeatReportPage : UserControl
     readonly Label _status = new StandardIconLabel { Dock = DockStyle.Bottom, Height = 26,
         Font = UiHelpers.HeaderFont, ForeColor = UiTheme.TextSecondary, Padding = new(4, 4, 0, 0) };
     /// <summary>
-    /// Grid row i is _lines[i]. CurrentLine and OnEdited rely on the rows staying in this order.
+    /// Each grid row's Tag holds its line, set by RefreshGrid. CurrentLine and OnEdited read it, so
+    /// they still match after the grid is sorted.
     /// </summary>
     readonly List<MeatExport.MeatLine> _lines = new();
 
@@ -110,7 +111,7 @@ internal sealed class MeatReportPage : UserControl
     MeatExport.MeatLine CurrentLine()
     {
         var row = _grid.CurrentCell?.RowIndex ?? -1;
-        return row >= 0 && row < _lines.Count ? _lines[row] : null;
+        return row >= 0 ? _grid.Rows[row].Tag as MeatExport.MeatLine : null;
     }
 
     void LoadRows()
@@ -162,6 +163,7 @@ internal sealed class MeatReportPage : UserControl
                 part, l.LotNo, l.Quantity.ToString("0.##"),
                 l.WeightKg > 0m ? l.WeightKg.ToString("0.##") : "");
             var row = _grid.Rows[r];
+            row.Tag = l;
             row.Cells["Kind"].Style.ForeColor = UiHelpers.KindColor(l.Kind == TransactionKind.Sale);
             // 등록 전 손볼 곳 — 노랑(부위 미정)·빨강(이력번호 없음).
             if (l.PartCode.Length == 0) row.Cells["Part"].Style.BackColor = UiTheme.WarningTint;
@@ -174,8 +176,7 @@ internal sealed class MeatReportPage : UserControl
     /// (표의 나머지 열은 읽기 전용이다).</summary>
     void OnEdited(int rowIndex)
     {
-        if (rowIndex < 0 || rowIndex >= _lines.Count) return;
-        var l = _lines[rowIndex];
+        if (rowIndex < 0 || _grid.Rows[rowIndex].Tag is not MeatExport.MeatLine l) return;
         var row = _grid.Rows[rowIndex];
         // A null or unchecked value counts as not selected.
         l.Selected = row.Cells["Sel"].Value is true;
