@@ -169,6 +169,7 @@ internal sealed partial class TaxInvoiceIssueDialog : FitDialogForm
         _docs.Columns.Add("Tax", "세액");
         _docs.Columns.Add("Total", "합계");
         UiHelpers.RightAlign(_docs, "Count", "Supply", "Tax", "Total");
+        foreach (DataGridViewColumn column in _docs.Columns) column.SortMode = DataGridViewColumnSortMode.NotSortable;
         _docs.SelectionChanged += (_, _) => ShowItems();
         body.Controls.Add(_docs, 0, 2);
 
