@@ -42,6 +42,7 @@ internal sealed class PoProductLinkDialog : FitDialogForm
                      ("Factor", "환산(거래처 1 = 우리 ?)", 150, false), ("State", "", 90, true) })
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = name, HeaderText = text, Width = width, ReadOnly = ro });
         _grid.Columns["Factor"]!.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
+        foreach (DataGridViewColumn column in _grid.Columns) column.SortMode = DataGridViewColumnSortMode.NotSortable;
         _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) PickProduct(e.RowIndex); };
         _grid.CellEndEdit += (_, e) => { if (e.RowIndex >= 0 && _grid.Columns[e.ColumnIndex].Name == "Factor") SaveRow(e.RowIndex, null); };
         var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8, 6, 8, 6) };
