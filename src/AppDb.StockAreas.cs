@@ -156,7 +156,7 @@ where exists(select 1 from stock_areas where id=@a) and exists(select 1 from pro
         // One prepared command is rebound per product; 0L is only a placeholder until the loop
         // sets @p.
         cmd.CommandText = "delete from stock_area_items where area_id=@a and product_id=@p"; AddParam(cmd, "@a", area); AddParam(cmd, "@p", 0L);
-        foreach (var product in products.Distinct()) { ((SqliteParameter)cmd.Parameters["@p"]).Value = product; cmd.ExecuteNonQuery(); }
+        foreach (var product in products.Distinct()) { cmd.Parameters["@p"].Value = product; cmd.ExecuteNonQuery(); }
         tx.Commit(); BumpDataVersion();
     }
     public void SaveStockAreaCount(string area, long product, decimal? qty)

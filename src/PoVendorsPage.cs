@@ -416,7 +416,7 @@ internal sealed class PoVendorsPage : UserControl, IPageActivated
     /// 우측 표의 현재 순서대로 (재고 id, 자리) 목록.
     private List<ValueTuple<long, string>> CurrentItems() =>
         _items.Rows.Cast<DataGridViewRow>().Where(r => r.Tag is long)
-            .Select(r => (ValueTuple<long, string>)((long)r.Tag!, PurchaseOrders.NormalizeSlot(Convert.ToString(r.Cells["Slot"].Value)))).ToList();
+            .Select(r => ((long)r.Tag!, PurchaseOrders.NormalizeSlot(Convert.ToString(r.Cells["Slot"].Value)))).ToList();
 
     /// 발주 품목 저장 — items를 주면(품목 변경) 그 목록으로 통째로, 없으면(순서 변경) 표의 현재 모습으로.
     private void SaveItems(List<ValueTuple<long, string>>? items = null, long? focusProduct = null)

@@ -94,7 +94,7 @@ internal sealed class SubIssuerEditForm : FitDialogForm
             _label.Text = editing.Label;
             _corp.Checked = editing.Corporation ?? IssuerProfiles.LooksCorporation(editing.BizNo);
             if (editing.FiscalEndMonth is >= 1 and <= 12)
-                _fiscal.Value = (int)editing.FiscalEndMonth;
+                _fiscal.Value = editing.FiscalEndMonth;
         }
 
         var addrSearch = new Button { Text = "주소검색", AutoSize = false, Size = new Size(82, 30) };

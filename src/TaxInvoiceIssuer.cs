@@ -195,7 +195,7 @@ internal static class TaxInvoiceIssuer
         };
         // A code of 0 or less means an ordinary issue with no modify block.
         if (modifyCode > 0)
-            ((Dictionary<string, object?>)p)["modify"] = new { code = modifyCode, orgMgtKey };   // 수정 발행 — 수정사유 코드와 원본 문서번호
+            p["modify"] = new { code = modifyCode, orgMgtKey };   // 수정 발행 — 수정사유 코드와 원본 문서번호
         if (late is not null) p["late"] = late;                                                   // 선택: 익일 이후 발급 지연 확인
         if (emailSubject.Length > 0) p["emailSubject"] = emailSubject;
         if (sub is not null) p["corp"] = sub.Key;                                 // 서브 사업자 발행
