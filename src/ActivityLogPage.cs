@@ -121,9 +121,7 @@ internal sealed class ActivityLogPage : UserControl, IPageActivated
         foreach (var (label, days) in new[] { ("오늘", 0), ("7일", 6), ("한 달", 30), ("3개월", 91) })
         {
             var quick = UiHelpers.QuickRangeButton(label);
-            // Copy the loop value so each button's handler keeps its own day count.
-            var d = days;
-            quick.Click += (_, _) => SetPeriod(DateTime.Today.AddDays(-d), DateTime.Today);
+            quick.Click += (_, _) => SetPeriod(DateTime.Today.AddDays(-days), DateTime.Today);
             filter.Controls.Add(quick);
         }
 

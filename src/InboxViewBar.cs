@@ -41,8 +41,7 @@ internal sealed class InboxViewBar : FlowLayoutPanel
             btn.AutoSize = false;
             btn.Size = new Size(110, 30);
             btn.Margin = new Padding(0, 0, 8, 0);
-            var view2 = view;
-            btn.Click += (_, _) => Pick(view2);
+            btn.Click += (_, _) => Pick(view);
             _buttons[view] = btn;
             Controls.Add(btn);
         }

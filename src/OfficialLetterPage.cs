@@ -34,8 +34,7 @@ internal sealed class OfficialLetterPage : UserControl, IPageActivated
         var newMenu = new ContextMenuStrip { Font = Font };
         foreach (var kind in OfficialLetter.Kinds)
         {
-            var k = kind;
-            newMenu.Items.Add(kind, null, (_, _) => NewLetter(k));
+            newMenu.Items.Add(kind, null, (_, _) => NewLetter(kind));
         }
         addBtn.Click += (_, _) => UiHelpers.ShowMenuSmart(newMenu, addBtn);
         var openBtn = UiHelpers.ToolbarButton("📝 열기");

@@ -104,8 +104,7 @@ internal sealed partial class OrderInboxPage : UserControl, IPageActivated
             b.AutoSize = false;
             b.Size = new Size(110, 30);
             b.Margin = new Padding(0, 0, 8, 0);
-            var view = v;
-            b.Click += (_, _) => PickView(view);
+            b.Click += (_, _) => PickView(v);
             _viewButtons[v] = b;
             tabs.Controls.Add(b);
         }

@@ -24,8 +24,7 @@ internal sealed partial class OrderInputPage : UserControl, IPageActivated
                 .FirstOrDefault(l => l.StartsWith('·') || l.StartsWith('-')) ?? "";
             var item = new ToolStripMenuItem(
                 $"{o.Created:M/d} {o.Partner}{(first.Length > 0 ? "  " + first.TrimStart('·', '-', ' ') + " …" : "")}");
-            var pick = o;
-            item.Click += (_, _) => OpenWaitingOrder(pick);
+            item.Click += (_, _) => OpenWaitingOrder(o);
             menu.Items.Add(item);
         }
         menu.Items.Add(new ToolStripSeparator());

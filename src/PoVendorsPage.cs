@@ -183,10 +183,9 @@ internal sealed class PoVendorsPage : UserControl, IPageActivated
             var menu = new ContextMenuStrip();
             foreach (var name in PurchaseOrders.Slots(_db))   // 설정 표 그대로
             {
-                var slotName = name;                          // 메뉴 항목마다 자기 자리 이름을 씀
                 // An empty slot name clears the slot on the selected rows.
                 menu.Items.Add(name.Length == 0 ? "(자리 비우기)" : "🚚 " + name,
-                    null, (_, _) => ApplySlotToSelected(slotName));
+                    null, (_, _) => ApplySlotToSelected(name));
             }
             UiHelpers.ShowMenuSmart(menu, slotAll);
         };

@@ -172,9 +172,8 @@ namespace JalvaTec
             _body.Controls.Remove(wait);
             foreach (var a in agents)
             {
-                var agent = a;
                 // Busy agents still get a button; the text only marks them as busy.
-                AddButton($"{a.No}번 {a.Name} · {(a.Busy ? "다른 분 지원 중" : "대기 중")}", async (_, _) => await StartAsync(agent));
+                AddButton($"{a.No}번 {a.Name} · {(a.Busy ? "다른 분 지원 중" : "대기 중")}", async (_, _) => await StartAsync(a));
             }
             AddButton("취소", (_, _) => Close(), primary: false);
         }

@@ -155,9 +155,8 @@ internal sealed partial class TransactionEditForm : FitDialogForm
             // The vendor list is read once when the menu is built; the default vendor is starred.
             foreach (var vendor in _commissionVendors.Where(x => x.IsActive))
             {
-                var captured = vendor;
                 var text = $"{(vendor.IsDefault ? "★ " : "")}{vendor.Name} ({vendor.CommissionRate:0.##}%)";
-                up.DropDownItems.Add(text, null, (_, _) => ApplyCommission(_items.CurrentRow, captured));
+                up.DropDownItems.Add(text, null, (_, _) => ApplyCommission(_items.CurrentRow, vendor));
             }
             if (!_commissionVendors.Any(x => x.IsActive))
             {
@@ -241,10 +240,9 @@ internal sealed partial class TransactionEditForm : FitDialogForm
         var menu = new ContextMenuStrip { Font = UiHelpers.MenuFont };
         foreach (var vendor in _commissionVendors.Where(x => x.IsActive))
         {
-            var captured = vendor;
             var text = $"{(vendor.IsDefault ? "★ 기본 · " : "")}{vendor.Name}  {vendor.CommissionRate:0.##}%";
             // Choices act on this captured row even if the current row changes before a click.
-            menu.Items.Add(text, null, (_, _) => ApplyCommission(row, captured));
+            menu.Items.Add(text, null, (_, _) => ApplyCommission(row, vendor));
         }
         if (!_commissionVendors.Any(x => x.IsActive))
         {

@@ -332,12 +332,11 @@ internal static class TutorialGuide
             {
                 var header = col.HeaderText.Trim();
                 if (header.Length == 0) continue;
-                DataGridViewColumn c = col;
                 // The header is tried first, then the column name, so internally named columns
                 // still match. Lookup ignores case, and columns without an entry are skipped.
                 if (ColumnHelp.TryGetValue(header, out var m) || ColumnHelp.TryGetValue(col.Name, out m))
                 {
-                    steps.Add(new TutorialStep(() => ColumnRect(grid, c), "표의 ‘" + header + "’ 열", m));
+                    steps.Add(new TutorialStep(() => ColumnRect(grid, col), "표의 ‘" + header + "’ 열", m));
                     // The cap of 15 only stops column steps. Sale editing has 8 steps before any
                     // columns, which leaves room for 7.
                     if (steps.Count >= 15) return steps;
