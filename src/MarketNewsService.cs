@@ -550,7 +550,7 @@ internal static class MarketNewsService
 
     /// <summary>최근 60일 거래 줄로 가게 품목 목록을 만든다.</summary>
     public static List<MarketStoreItem> StoreItems(AppDb db, MarketNewsData data, DateTime today)
-        => StoreItems(db.GetMarketStoreLines(today.AddDays(-60), today), data);
+        => StoreItems(db.GetMarketStoreLines(today.AddDays(-StoreDays), today), data);
 
     /// <summary>품목의 기준 행 하나: 구분(기본 도매 "02")과 품종을 맞추고 상품 등급을 우선한다.</summary>
     internal static MarketPriceRow? DefaultRow(IReadOnlyList<MarketPriceRow> rows, string item,

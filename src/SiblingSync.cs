@@ -193,7 +193,7 @@ internal static class SiblingSync
     /// 이 PC에 없는 품목·가게는 보내지 않는다.</summary>
     internal static List<(string Key, object Data, string Date)> HqOrderItems(AppDb db, DateTime today)
     {
-        return HqOrderLines(db, today.AddDays(-7), today.AddDays(30))
+        return HqOrderLines(db, today.AddDays(-WindowBackDays), today.AddDays(WindowAheadDays))
             .Select(l => (l.Key, (object)new { date = l.Date, store = l.Store, store_key = l.StoreKey,
                 item = l.Item, item_key = l.ItemKey, qty = l.Qty }, l.Date)).ToList();
     }
@@ -467,8 +467,8 @@ internal static class SiblingSync
     internal static (List<(string Key, object Data, string Date)> Current,
         List<(string Key, object Data, string Date)> Prints) ShopItems(AppDb db, DateTime today)
     {
-        var from = Day(today.AddDays(-7));
-        var to = Day(today.AddDays(30));
+        var from = Day(today.AddDays(-WindowBackDays));
+        var to = Day(today.AddDays(WindowAheadDays));
         // GetLabelHqKeys maps HQ key to local id, and this inverts it. Each local id must carry
         // only one key, because ToDictionary throws on a repeat.
         var storeKeys = db.GetLabelHqKeys("label_stores").ToDictionary(kv => kv.Value, kv => kv.Key);
@@ -540,7 +540,7 @@ internal static class SiblingSync
     {
         var day = (today ?? DateTime.Today).Date;
         var status = await StatusAsync(db).ConfigureAwait(false);
-        var from = Day(day.AddDays(-7));
+        var from = Day(day.AddDays(-WindowBackDays));
 
         if (status.IsBranch)
         {
@@ -564,7 +564,7 @@ internal static class SiblingSync
             {
                 // Closing flags use the same window as orders, from 7 days back to 30 days ahead.
                 // The flag's value, the closing time, travels as "at".
-                var closed = db.GetLabelDayFlags("closed", from, Day(day.AddDays(30)))
+                var closed = db.GetLabelDayFlags("closed", from, Day(day.AddDays(WindowAheadDays)))
                     .Select(c => ("c:" + c.Item1, (object)new { date = c.Item1, at = c.Item2 }, c.Item1)).ToList();
                 await PushDailyAsync(db, ShopClose, closed, from).ConfigureAwait(false);
             }
