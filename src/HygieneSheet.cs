@@ -47,7 +47,7 @@ internal static class HygieneSheet
         float itemW = 230;
         // The date columns share 833 px, so 31 days gives about 26.9 px each and 28 days gives
         // 29.75 px.
-        float colW = (1123 - 30 - itemW - 30) / days;
+        float colW = (W - 30 - itemW - 30) / days;
         float rowH = 21;
         g.DrawRectangle(pen, left, gridTop, itemW, rowH);
         g.DrawString("점검 항목 \\ 날짜", small, Brushes.Black, left + 4, gridTop + 4);

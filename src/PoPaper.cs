@@ -168,7 +168,7 @@ internal static class PoPaper
 
         // Three columns share the printable width with two 7 px gaps: (827 − 60 − 14) / 3 = 251 px
         // each.
-        float colW = (avail - 14f) / 3;
+        float colW = (avail - 14f) / ColumnCount;
         float sum = widths.Sum();
         float[] w = widths.Select(r => colW * r / sum).ToArray();
         using var headOut = new SolidBrush(head);

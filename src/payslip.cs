@@ -139,7 +139,7 @@ internal static class Payslip
         var leftMid = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
         var rightMid = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center };
 
-        float left = 70, right = 794 - 70, width = right - left, y = 70;   // 좌우 여백 70
+        float left = 70, right = PageW - 70, width = right - left, y = 70;   // 좌우 여백 70
 
         g.DrawString("임 금 명 세 서", title, navy, new RectangleF(left, y, width, 44), center); y += 46;
         g.DrawString(d.MonthText + "  ·  지급일 " + KDate(d.PayDate) + (pages.Count > 1 ? $"  ·  {page + 1}/{pages.Count}쪽" : ""),
