@@ -33,9 +33,8 @@ internal static class LabelRenderer
         try
         {
             Draw(g, p, t, PointF.Empty);
-            // The literal 5f has the same value as MinReadablePt. Newlines become spaces so
-            // multi-line texts list on one line, and Distinct drops repeated texts.
-            return _probe.Where(x => !x.Ok || x.Pt < 5f).Select(x => x.Text.Replace("\n", " ")).Distinct().ToList();
+            // Newlines become spaces so multi-line texts list on one line, and Distinct drops repeated texts.
+            return _probe.Where(x => !x.Ok || x.Pt < MinReadablePt).Select(x => x.Text.Replace("\n", " ")).Distinct().ToList();
         }
         finally
         {

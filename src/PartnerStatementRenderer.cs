@@ -27,7 +27,7 @@ internal sealed class PartnerStatementRenderer : IStatementRenderer
     public static readonly string[] ItemViewNames = { "요약(○○ 외 N건)", "품목 다 적기", "품목별 줄(단가·금액)" };
     public static string ItemViewKey(long partnerId) => $"statement.item_view.{partnerId}";
     public static int ItemViewFor(AppDb db, long partnerId)
-        => int.TryParse(db.GetSetting(ItemViewKey(partnerId), ""), out var v) && v is >= 0 and <= 2 ? v : ViewSummary;
+        => int.TryParse(db.GetSetting(ItemViewKey(partnerId), ""), out var v) && v is >= ViewSummary and <= ViewLines ? v : ViewSummary;
     public int ItemView { get; }
 
     public TransactionKind Kind { get; }
