@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 
 namespace JalvaTec;
 
-// (§149) 큰 장부의 기간 집계를 SQL로 통째 내린다 — 행을 전부 만들지 않고 DB가 합친다.
+// 큰 장부의 기간 집계를 SQL로 통째 내린다 — 행을 전부 만들지 않고 DB가 합친다.
 // 기간의 장부에 적힌 제품명·묶음 키·총액, 기간의 결제액. 쪽수·집계는 전부 SQL.
 internal sealed partial class AppDb
 {
@@ -76,13 +76,13 @@ internal sealed partial class AppDb
         || System.Text.RegularExpressions.Regex.IsMatch(key, "(?i)(key|token|secret|password|passwd|pwd|pin|hmac|license)",
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
-    // ── (§93) 큰 장부의 기간 집계를 SQL로 내린다 ──
-    // 기간은 그대로 날짜만(§89) — `between`이 사전순 비교라 TEXT 날짜 칸에 맞는다.
+    // ── 큰 장부의 기간 집계를 SQL로 내린다 ──
+    // 기간은 그대로 날짜만 — `between`이 사전순 비교라 TEXT 날짜 칸에 맞는다.
 
     // 기간 거래 한 건의 총액 — 종류·날짜·거래처 이름과 함께.
     internal sealed record AggLedgerTotal(long Id, string Kind, string Date, string Partner, decimal Total);
 
-    // 기간(from~to, 날짜 그대로 — §89)의 거래처별 거래 쪽수·총액.
+    // 기간(from~to, 날짜 그대로)의 거래처별 거래 쪽수·총액.
     public Dictionary<long, AggPartnerLedgerSummary> GetPartnerLedgerSummaries(
         TransactionKind kind, DateTime from, DateTime to)
     {
@@ -202,12 +202,12 @@ internal sealed partial class AppDb
         TransactionKind kind, DateTime ancient, DateTime before)
         => AggChargesByPartner(kind, ancient, before).ToDictionary(x => x.Key, x => x.Value.Item2);
 
-    // (§131) 기간의 쪽·총액을 "종류 필터"가 한 질문으로 처리.
+    // 기간의 쪽·총액을 "종류 필터"가 한 질문으로 처리.
     public Dictionary<long, (int Count, decimal Total)> GetPeriodLinesByPartner(
         TransactionKind kind, DateTime from, DateTime to)
         => AggChargesByPartner(kind, from, to);
 
-    // 기간의 결제 거래처별 쪽수·총액 — (§158) 한 방의 합으로.
+    // 기간의 결제 거래처별 쪽수·총액 — 한 방의 합으로.
     public Dictionary<long, (int Count, decimal Total)> AggPaymentsByPartner(
         string kind, DateTime from, DateTime to)
     {
@@ -347,7 +347,7 @@ internal sealed partial class AppDb
         return acc;
     }
 
-    // ── (§114) 화면 캐시 — 데이터 버전과 장부 표식이 그대로면 집계를 다시 돌리지 않는다 ──
+    // ── 화면 캐시 — 데이터 버전과 장부 표식이 그대로면 집계를 다시 돌리지 않는다 ──
     // 버전이 바뀌면 옛 버전의 항목은 모두 버린다.
     private T AggMemo<T>(string key, string stamp, Func<T> compute) where T : class
     {
@@ -412,12 +412,12 @@ internal sealed partial class AppDb
         => AggMemo<Dictionary<long, AggPartnerLedgerSummary>>($"partner_ledger|{kind}|{D(from)}|{D(to)}", AggLedgerStamp(),
             () => GetPartnerLedgerSummaries(kind, from, to));
 
-    // (§125) 품목 표식과 장부 표식이 모두 같을 때만 캐시를 쓴다.
+    // 품목 표식과 장부 표식이 모두 같을 때만 캐시를 쓴다.
     public IReadOnlyDictionary<long, DateTime> AggCachedProductLastDates()
         => AggMemo<Dictionary<long, DateTime>>("product_last_dates", AggProductsStamp() + "|" + AggLedgerStamp(),
             AggProductLastDates);
 
-    // (§126) 가져온 거래·결제 id — 가져오기 참조 표식이 같으면 캐시.
+    // 가져온 거래·결제 id — 가져오기 참조 표식이 같으면 캐시.
     public IReadOnlySet<long> AggImportedTransactionIds()
         => AggMemo<HashSet<long>>("imported_tx_ids", AggImportRefsStamp(), GetImportedTransactionIds);
 

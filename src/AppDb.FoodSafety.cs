@@ -261,7 +261,7 @@ internal sealed partial class AppDb
         return dict;
     }
 
-    // ------------------------------------------------------------------ (노무) 건강진단·사무직·식품교육 (업무 모듈 설계서 §16, 선택 B)
+    // ------------------------------------------------------------------ (노무) 건강진단·사무직·식품교육
     /// <summary>(노무) 직원별 건강·식품교육 정보 테이블(대표 선택 B). 급여의 employees와 짝이 되는 수기 정보.</summary>
     private void EnsureHrInfo(SqliteConnection db)
     {
@@ -302,7 +302,7 @@ internal sealed partial class AppDb
         cmd.ExecuteNonQuery();
     }
 
-    // ------------------------------------------------------------------ (위생) 세척검사·교육 (업무 모듈 설계서 §15.3 — v26)
+    // ------------------------------------------------------------------ (위생) 세척검사·교육
     private void EnsureHygieneSchema(SqliteConnection db)
     {
         if (_hygieneReady) return;

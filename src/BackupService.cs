@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 namespace JalvaTec;
 
 /// <summary>
-/// 장부 백업(요건정의서 §8.4, §13.1): 매일 자동 백업(임시 파일 작성 → 검사 → 이름 확정), 수동 백업,
+/// 장부 백업: 매일 자동 백업(임시 파일 작성 → 검사 → 이름 확정), 수동 백업,
 /// 외부 백업 폴더(USB·NAS 등) 복사와 사유서·영수증 사진 폴더 거울 복사, 백업 상태·경고, 복원.
 /// 자동 삭제 대상은 파일명이 `barojangbu_cs_` 패턴과 일치하는 것으로만 한정한다.
 /// </summary>
@@ -299,7 +299,7 @@ internal static class BackupService
             string.Join("\n", errors));
     }
 
-    // 사용자가 누르는 수동 백업은 항상 새 파일로 만든다(요건정의서 §8.4.9). 외부 폴더가 정해져 있으면
+    // 사용자가 누르는 수동 백업은 항상 새 파일로 만든다. 외부 폴더가 정해져 있으면
     // 외부 복사·사진 거울·외부 정리까지 한다 — 외부 복사만 실패해도 로컬 백업은 성공으로 남긴다.
     public static BackupRunResult BackupNowFull(AppDb db)
     {
@@ -394,7 +394,7 @@ internal static class BackupService
         => CreateVerifiedSnapshot(db, path);
 
     /// <summary>
-    /// 임시 .tmp 파일에 쓰고 → 검사하고 → 통과한 것만 최종 이름으로 옮긴다(요건정의서 §13.1 R1).
+    /// 임시 .tmp 파일에 쓰고 → 검사하고 → 통과한 것만 최종 이름으로 옮긴다.
     /// 검사에 실패하면 임시 파일을 지우고 오류 문구를 돌려준다.
     /// </summary>
     private static (bool Ok, string Error) CreateVerifiedSnapshot(AppDb db, string finalPath)
@@ -961,7 +961,7 @@ internal static class BackupService
         }
     }
 
-    // ── 백업 목록·상세(복원 대상 선택의 기초, 요건정의서 §8.4.10) ──
+    // ── 백업 목록·상세(복원 대상 선택의 기초) ──
 
     public static List<BackupEntry> List() => List(BackupDir);
 
@@ -1048,7 +1048,7 @@ internal static class BackupService
         }
     }
 
-    // ── 복원(요건정의서 §8.4.6: 받기 전 현재 장부를 백업으로 남긴다) ──
+    // ── 복원(받기 전 현재 장부를 백업으로 남긴다) ──
 
     /// <summary>
     /// 백업 파일로 장부를 되돌리고 복원 전 안전복사본 경로를 돌려준다. targetDbPath는 시험에서 장부 경로를
@@ -1084,7 +1084,7 @@ internal static class BackupService
         }
         try
         {
-            // 현재 장부가 사라질 수 있으니 먼저 안전복사본을 남긴다(§13.1 R1-1).
+            // 현재 장부가 사라질 수 있으니 먼저 안전복사본을 남긴다.
             string safety = MakeSafetyCopy(db, target);
             // Pooled connections can keep the ledger file open and block the move below, so all
             // pools are cleared first.
@@ -1120,7 +1120,7 @@ internal static class BackupService
                 // file, so they are removed before it is next opened.
                 TryDelete(target + suffix);
             }
-            // 장부가 복원된 뒤 백업에 담긴 레이아웃 정보를 꺼내 되돌린다(요건정의서 §15.5.5).
+            // 장부가 복원된 뒤 백업에 담긴 레이아웃 정보를 꺼내 되돌린다.
             bool? layoutRestore = restoreLayout;
             // An explicit restoreLayout wins. Without one, layout is extracted only when restoring
             // the real ledger, never a test target path.

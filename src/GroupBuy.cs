@@ -8,7 +8,7 @@ internal sealed record GbInviteResult(string Result, string InviteeId, string Li
 internal sealed record GbPrice(string InviteeId, int ItemNo, decimal Price);
 
 /// <summary>
-/// 공동구매(group-buy §13). PC 앱이 중계서버의 /g/pc/* 와 사장 본인 인증으로 직접 통신하고,
+/// 공동구매. PC 앱이 중계서버의 /g/pc/* 와 사장 본인 인증으로 직접 통신하고,
 /// 응답을 캘린더·입력표·초대함·손님 화면으로 해석하며, 날짜별 합계표를 조립한다.
 /// </summary>
 internal static class GroupBuy
@@ -18,7 +18,7 @@ internal static class GroupBuy
     public const string ReceiveSetting = "xdoc.receive_enabled";
     public const string InboxFilePrefix = "gb:";
 
-    /// <summary>자동 검증 훅(§1.12) — 정상 배선에서는 null이다.</summary>
+    /// <summary>자동 검증 훅 — 정상 배선에서는 null이다.</summary>
     internal static Func<string, object, JsonDocument>? TransportForTest;
 
     /// <summary>중계서버 POST(사장 본인 인증 — /g/pc/*).</summary>
@@ -27,7 +27,7 @@ internal static class GroupBuy
         // The test hook also bypasses the license check below.
         var hook = TransportForTest;
         if (hook is not null) return hook(path, payload);
-        // 공동구매는 라이선스를 가진 사장님의 PC에서 켜진다 — 라이선스가 없으면 설치 비밀로 직접 인증한다(§2.29).
+        // 공동구매는 라이선스를 가진 사장님의 PC에서 켜진다 — 라이선스가 없으면 설치 비밀로 직접 인증한다.
         if (db.GetSetting("license.key", "").Trim().Length == 0
             && CentralPublisher.InstallSecret(db).Length == 0)
             throw new InvalidOperationException("공동구매는 라이선스를 등록한 PC에서 쓸 수 있습니다.");
@@ -126,7 +126,7 @@ internal static class GroupBuy
         return list;
     }
 
-    /// <summary>pc_sheet — 입력표의 원천(§13.5). 숫자 키는 JSON에서 문자열("11")이므로 int로 되읽는다.</summary>
+    /// <summary>pc_sheet — 입력표의 원천. 숫자 키는 JSON에서 문자열("11")이므로 int로 되읽는다.</summary>
     public static async Task<GbSheet> SheetAsync(AppDb db, string campaignId)
     {
         using var doc = await PostAsync(db, "/g/pc/sheet", new { campaign_id = campaignId });
@@ -173,7 +173,7 @@ internal static class GroupBuy
         icon = i.Icon,
     }).ToArray();
 
-    /// <summary>캠페인 생성(§13.4).</summary>
+    /// <summary>캠페인 생성.</summary>
     public static async Task<string> CreateAsync(AppDb db, string title, string note, DateTime delivery,
         DateTime deadline, bool perInvitee, IReadOnlyList<GbItem> items)
     {
@@ -191,7 +191,7 @@ internal static class GroupBuy
         return Str(doc.RootElement, "id");
     }
 
-    /// <summary>캠페인 수정(§13.4) — 품목은 통째로 보내고, 손으로 정한 단가는 따로 싣는다.</summary>
+    /// <summary>캠페인 수정 — 품목은 통째로 보내고, 손으로 정한 단가는 따로 싣는다.</summary>
     public static async Task UpdateAsync(AppDb db, string id, int ver, string title, string note,
         DateTime delivery, DateTime deadline, bool perInvitee, IReadOnlyList<GbItem> items,
         IReadOnlyList<GbPrice> prices)
@@ -207,7 +207,7 @@ internal static class GroupBuy
         });
     }
 
-    /// <summary>초대(§13.4). 서버가 돌려준 결과·링크·확인번호를 그대로 돌려준다.</summary>
+    /// <summary>초대. 서버가 돌려준 결과·링크·확인번호를 그대로 돌려준다.</summary>
     public static async Task<GbInviteResult> InviteAsync(AppDb db, string id, string label, string biz, bool guest,
         IEnumerable<(int itemNo, decimal price)>? prices = null)
     {
@@ -232,7 +232,7 @@ internal static class GroupBuy
         return (Str(doc.RootElement, "pin"), Str(doc.RootElement, "link"));
     }
 
-    /// <summary>무효·잠금 해제·재오픈·취소·다시 보내기(§13.4).</summary>
+    /// <summary>무효·잠금 해제·재오픈·취소·다시 보내기.</summary>
     public static async Task SimpleAsync(AppDb db, string action, string id, string inviteeId = "")
     {
         // action becomes the path suffix unchanged. The (object) cast gives the two different
@@ -286,7 +286,7 @@ internal static class GroupBuy
         return new GbView(Campaign(c), Str(c, "organizer"), items);
     }
 
-    /// <summary>입력 저장(§13.5).</summary>
+    /// <summary>입력 저장.</summary>
     public static async Task EntryAsync(AppDb db, string id, IEnumerable<(int itemNo, decimal qty)> entries)
     {
         using var doc = await PostAsync(db, "/g/pc/entry", new
@@ -350,7 +350,7 @@ internal static class GroupBuy
     /// <summary>확인번호 문자: "공동구매 확인번호: NNNN".</summary>
     public static string PinNotice(string pin) => $"공동구매 확인번호: {pin}";
 
-    /// <summary>날짜의 합계표 뼈대(§13.12): 납품처 행 × 품목 열.</summary>
+    /// <summary>날짜의 합계표 뼈대: 납품처 행 × 품목 열.</summary>
     public static (List<(string CampaignId, GbItem Item, string Header)> Columns,
         List<(string Label, decimal[] Cells)> Rows, decimal[] Totals)
         DaySheet(IReadOnlyList<GbSheet> sheets)

@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace JalvaTec;
 
-/// <summary>공동구매 만들기 창(새로 만들기·고치기·이어 만들기 공용). DESIGN §4.11, docs/GROUP_BUY.md §4~5.</summary>
+/// <summary>공동구매 만들기 창(새로 만들기·고치기·이어 만들기 공용).</summary>
 internal sealed class GroupBuyEditorDialog : FitDialogForm
 {
     private readonly AppDb _db;

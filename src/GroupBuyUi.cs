@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace JalvaTec;
 
 /// <summary>
-/// 공동구매 화면 조각(DESIGN §4.11, docs/GROUP_BUY.md).
+/// 공동구매 화면 조각.
 /// 에디터·수신함·취합표가 같이 쓰는 안내·확인창·금액 칸.
 /// </summary>
 internal static class GroupBuyUi
@@ -27,7 +27,7 @@ internal static class GroupBuyUi
         MessageBox.Show(owner, text, title);
     }
 
-    /// <summary>예/아니요 확인창. 아니요·×는 false(매장 확인창 규칙, DESIGN §8.6).</summary>
+    /// <summary>예/아니요 확인창. 아니요·×는 false(매장 확인창 규칙).</summary>
     public static bool Confirm(IWin32Window? owner, string text, string title = "공동구매")
     {
         LastNotice = text;

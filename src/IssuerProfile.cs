@@ -22,7 +22,7 @@ internal sealed record IssuerProfile(
     string Tel = "",                   // 연락처 (공급자연락처)
     string TaxTypeCd = "",             // 과세종류 코드 (NTS IssuerSnapshot.taxationType)
     bool? Corporation = null,          // 법인사업자 여부 — 국세청 bsnm 터미네이터(법인/개별), null=불명
-    int FiscalEndMonth = 12,           // 사업연도 종료월 — 9월 결산 법인은 다르다(PRD §4)
+    int FiscalEndMonth = 12,           // 사업연도 종료월 — 9월 결산 법인은 다르다
     string OpenDate = "",              // 개업일 (비움=모름)
     string Label = "",                 // 지점/용도 구분명 — 미기재면 국세청 상호를 쓴다
     string ServerStatus = "",          // 서버 연결 시 등록 상태: verified/mismatch/unreachable/"" (미확인)
@@ -33,7 +33,7 @@ internal sealed record IssuerProfile(
     [JsonIgnore]
     public bool IsMain { get; init; }
 
-    /// <summary>신원 키(숫자만 10자리) — 본 사업자는 ""(키 필드 null, PRD §4 #5).
+    /// <summary>신원 키(숫자만 10자리) — 본 사업자는 ""(키 필드 null).
     /// 일감에 까먹음 없이 기록되는 값이며 서버의 공급자별 배분 단위다.</summary>
     [JsonIgnore]
     public string Key => IsMain ? "" : TaxInvoiceRules.Digits(BizNo);

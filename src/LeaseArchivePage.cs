@@ -176,7 +176,7 @@ internal sealed class LeaseArchivePage : UserControl, IPageActivated
         LoadLeases();
     }
 
-    /// <summary>선택한 계약을 상가건물·주택 임대차 표준 양식으로 작성합니다(명세 §2.33).</summary>
+    /// <summary>선택한 계약을 상가건물·주택 임대차 표준 양식으로 작성합니다.</summary>
     private void WriteDoc()
     {
         var r = Current();

@@ -7,7 +7,7 @@ using Microsoft.Data.Sqlite;
 
 namespace JalvaTec;
 
-/// 대시보드 "시세 정보" 카드 — displays/market-news.md §3~§6, §10
+/// 대시보드 "시세 정보" 카드
 internal sealed class MarketNewsCard : TableLayoutPanel
 {
     internal static Font Fit(Font f)
@@ -69,7 +69,7 @@ internal sealed class MarketNewsCard : TableLayoutPanel
         Reload();
     }
 
-    /// 검증 캡슐 DOM 검사용 — 카드에 실제 그려진 줄 (§10.1)
+    /// 검증 캡슐 DOM 검사용 — 카드에 실제 그려진 줄
     internal MarketCardView? View { get; private set; }
 
     public void Reload()
@@ -86,7 +86,7 @@ internal sealed class MarketNewsCard : TableLayoutPanel
             _store = _data is not null && _data.Rows.Count > 0 && !MarketNewsService.IsStale(_data, DateTime.Now)
                 ? MarketNewsService.StoreItems(_db, _data, DateTime.Today) : [];
         }
-        // 시세 저장소/관심 목록 조회 실패가 카드 표시를 막으면 안 된다 (§4.2.13, §6.6)
+        // 시세 저장소/관심 목록 조회 실패가 카드 표시를 막으면 안 된다
         catch (SqliteException) { }
         // Bind stays outside the try so the card is rebuilt even after a database failure.
         Bind(MarketWatch.BuildCard(_data, _store, watch));
@@ -249,7 +249,7 @@ internal sealed class MarketNewsCard : TableLayoutPanel
             if (IsDisposed) return;
             // 확인으로 닫으면 카드를 다시 읽는다
             if (dialog.DialogResult == DialogResult.OK) Reload();
-            // 다시 시도: 카드를 다시 읽고 창을 다시 연다 (§6.2 ①)
+            // 다시 시도: 카드를 다시 읽고 창을 다시 연다
             if (dialog.DialogResult == DialogResult.Retry) { Reload(); BeginInvoke(OpenDetail); }
         };
         DashboardPopup.Show(dialog, FindForm());
@@ -258,7 +258,7 @@ internal sealed class MarketNewsCard : TableLayoutPanel
     internal IReadOnlyList<MarketLineView> LinesForTest => Controls.OfType<MarketLineView>().ToList();
 }
 
-/// 줄 그리기 전담 컨트롤 — 줄 안 크기·굵기 다른 조각(앞글·굵은 변화·가격) (§3.3~§3.5)
+/// 줄 그리기 전담 컨트롤 — 줄 안 크기·굵기 다른 조각(앞글·굵은 변화·가격)
 internal sealed class MarketLineView : Control
 {
     static readonly Font LeadFont = new("맑은 고딕", 10.0f);
@@ -283,7 +283,7 @@ internal sealed class MarketLineView : Control
         // Height fits the bold change glyph plus 8 px, never below 26.
         Height = Math.Max(26, TextRenderer.MeasureText("가▲", _changeFont, Size.Empty, Flags).Height + 8);
         BackColor = Color.White;
-        // 잘린 줄은 마우스를 가져가면 말풍선으로 보인다 (§2)
+        // 잘린 줄은 마우스를 가져가면 말풍선으로 보인다
         _tip.SetToolTip(this, (line.Text + (line.PriceText.Length > 0 ? "  ·  " + line.PriceText : "")).Trim());
     }
 
@@ -293,7 +293,7 @@ internal sealed class MarketLineView : Control
         base.Dispose(disposing);
     }
 
-    /// 그림이 쓰는 줄 — 검증 캡슐이 DOM으로 검사한다 (§10.1)
+    /// 그림이 쓰는 줄 — 검증 캡슐이 DOM으로 검사한다
     public MarketCardLine Line { get; }
 
     Color ChangeColor => Line.Direction switch
@@ -303,7 +303,7 @@ internal sealed class MarketLineView : Control
         _ => UiTheme.TextSecondary,
     };
 
-    /// 폭에 맞춰 그릴 앞글과 가격 표시 여부를 정한다 — 그릴 때와 같은 글꼴·플래그로 잰다 (§3.7)
+    /// 폭에 맞춰 그릴 앞글과 가격 표시 여부를 정한다 — 그릴 때와 같은 글꼴·플래그로 잰다
     internal (string Lead, bool ShowPrice, bool Collapsed, int Width) LayoutFor(int width)
     {
         int leadWidth = TextRenderer.MeasureText(Line.Lead, _leadFont, Size.Empty, Flags).Width;
@@ -311,10 +311,10 @@ internal sealed class MarketLineView : Control
             ? TextRenderer.MeasureText(Line.Change, _changeFont, Size.Empty, Flags).Width : 0;
         int priceWidth = Line.PriceText.Length > 0 ? PriceGap
             + TextRenderer.MeasureText(Line.PriceText, _priceFont, Size.Empty, Flags).Width : 0;
-        // 좁으면 가격부터 뺀다 (§3.5)
+        // 좁으면 가격부터 뺀다
         if (leadWidth + changeWidth + priceWidth <= width) return (Line.Lead, priceWidth > 0, false, leadWidth + changeWidth + priceWidth);
         if (leadWidth + changeWidth <= width) return (Line.Lead, false, false, leadWidth + changeWidth);
-        // 더 좁으면 앞글(품목명)을 "…"으로 줄이고 변화 값은 끝까지 남긴다 (§3.5)
+        // 더 좁으면 앞글(품목명)을 "…"으로 줄이고 변화 값은 끝까지 남긴다
         string lead = Line.Lead.TrimEnd();
         // At least one character is kept, so with a very narrow width the result can still be
         // wider than width.

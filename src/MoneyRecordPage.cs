@@ -107,7 +107,7 @@ sealed class MoneyRecordPage : UserControl
                 vatMenu.DropDownItems.Add(text, null, (_, _) => SetVatForSelected(vat));
             menu.Items.Add(vatMenu);
             var catMenu = new ToolStripMenuItem("분류 변경");
-            // 분류는 초기설정 목록과 카드 매입장부 가운데 하나를 바로 고를 수 있게 한다(AGENTS.md §19-1).
+            // 분류는 초기설정 목록과 카드 매입장부 가운데 하나를 바로 고를 수 있게 한다.
             catMenu.DropDownItems.Add("(불러오는 중)");
             catMenu.DropDownOpening += (_, _) =>
             {
@@ -149,14 +149,14 @@ sealed class MoneyRecordPage : UserControl
         _grid.Rows.Clear();
         // .Date drops the time of day, so the pickers' time part never shifts the period bounds.
         var records = _db.GetMoneyRecords(_kind, _from.Value.Date, _to.Value.Date);
-        // 카드 매입장부에서 업종 정리를 저장했으면 건별로 어떤 내역이 합쳐졌는지 보인다(AGENTS.md §18-6·§19).
+        // 카드 매입장부에서 업종 정리를 저장했으면 건별로 어떤 내역이 합쳐졌는지 보인다.
         var itemsById = _kind == "카드지출" ? _db.GetCardMailItemsByMoneyId() : new Dictionary<long, string>();
         foreach (var e in records)
             _grid.Rows.Add(e.Id, e.Date.ToString("yyyy-MM-dd"), e.Category, e.PartnerName, UiHelpers.Money(e.Amount),
                 e.PaymentMethod, OverseasExpense.VatText(e) + (e.Evidence.Length > 0 ? " 📎" : ""),
                 itemsById.TryGetValue(e.Id, out var item) ? item : "", e.Memo);
         var overseas = records.Where(OverseasExpense.IsOverseas).ToList();
-        // 면세 매입은 우리 회사의 면세 매출과 짝을 맞춰 봐야 하므로 따로 센다(AGENTS.md §19-6).
+        // 면세 매입은 우리 회사의 면세 매출과 짝을 맞춰 봐야 하므로 따로 센다.
         var duty = records.Where(x => x.VatClass == "면세매입").ToList();
         // The main count and total include every row in the period. The duty-free and overseas
         // figures are extra breakdowns, shown only when they are not zero.

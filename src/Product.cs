@@ -20,7 +20,7 @@ sealed record Product(long Id, string Code, string Name,
                decimal NominalQuantityInBase = 0m,
                string BaseUnit = "");
 
-/// <summary>품명 입력 시 노출할 필터. §3 #9.5 — 사용 불가 표시항목은 노출 대상에서 제외.</summary>
+/// <summary>품명 입력 시 노출할 필터. 사용 불가 표시항목은 노출 대상에서 제외.</summary>
 internal static class ProductEntryFilter
 {
     /// <summary>
@@ -32,19 +32,19 @@ internal static class ProductEntryFilter
 }
 
 /// <summary>
-/// 거래처 입력/조회 시 노출할 필터. §3 #9.5 — 사용 불가(IsActive=false) 표시항목은 신규 입력창에서 숨김.
+/// 거래처 입력/조회 시 노출할 필터. 사용 불가(IsActive=false) 표시항목은 신규 입력창에서 숨김.
 /// <para>화면(ComboBox·QuickPick) 준비 전용이다(2026-05-21). 매칭·재계산 경로는 이 필터를 쓰지 않는다.</para>
 /// </summary>
 internal static class PartnerEntryFilter
 {
-    /// <summary>준비 전용: 사용 가능한 거래처. §3 #9.5 — IsActive=false 거래처는 노출 대상에서 제외.</summary>
+    /// <summary>준비 전용: 사용 가능한 거래처. IsActive=false 거래처는 노출 대상에서 제외.</summary>
     public static List<Partner> ForNewEntry(this IEnumerable<Partner> partners)
         => partners.Where(p => p.IsActive).ToList();
 
     /// <summary>
     /// 준비 전용: 신규 거래 입력용 거래처 해석(2026-05-21). <paramref name="name"/>과 정확히 일치하는
     /// 사용 가능(IsActive) 거래처를 반환하고, 없거나 비활성이면 null — 거래처 미지정으로 둔다.
-    /// <para>§3 #9.5: 비활성 합의명을 신규 거래에 붙이지 않는 입력 편의일 뿐, 매칭 정책이 아니다 —
+    /// <para>비활성 합의명을 신규 거래에 붙이지 않는 입력 편의일 뿐, 매칭 정책이 아니다 —
     /// 저장된 거래에는 합의명 텍스트가 그대로 보존되고 COALESCE 역참조 그룹으로 합쳐져 보인다.
     /// 매칭·재계산 경로는 IsActive를 보지 않으므로 과거 거래 귀속 회귀 없음.</para>
     /// </summary>
@@ -55,7 +55,7 @@ internal static class PartnerEntryFilter
     /// 거래처명으로 합의명을 해석한다(2026-05-21). 정확 일치 후보가 여럿이면 사용 가능(IsActive)한 것을
     /// 우선하고, 그래도 동률이면 먼저 정의된 것을 채택한다(<see cref="PartnerAccounts.Unique"/>) —
     /// 예전 <c>First()</c>의 원본 순서 의존을 결정적인 규칙으로 대체(ITEM-262).
-    /// <para>화면 선택값 해석(거래처별 전표 대상·거래 입력/수정 창)의 단일 경로 — DB 엔그램 교체 §4-2
+    /// <para>화면 선택값 해석(거래처별 전표 대상·거래 입력/수정 창)의 단일 경로
     /// 그룹화 재설계의 합의명 해석 기반. 화면별로 복제하던 이 로직을 한 곳으로 모은다.</para>
     /// </summary>
     public static Partner? FindByName(this IEnumerable<Partner> partners, string name, bool ignoreSpaces = false)
@@ -80,7 +80,7 @@ internal static class PartnerEntryFilter
 }
 
 /// <summary>
-/// 선별 장부 한 행: N건의 매수/매도. §4, §4-2.
+/// 선별 장부 한 행: N건의 매수/매도.
 /// 여러 묶음이 한 거래(Transaction)로 엄연히 별개 요청으로 보관·분할·수정된다.
 /// 대표 집계 지표만 담고 있으며 하위 매수 2건, 매도 3건도 최초 3.0.2d부터 분리 보관한다.
 /// 화면 "금액"은 TotalAmount이며, Balance는 이 행까지 반영한 거래처 미수금/미지급금 잔액.

@@ -89,7 +89,7 @@ internal static class TaxInvoiceIssuer
             : "✖ " + who + "가 면세사업자로 확인됐습니다 — 과세 세금계산서가 아니라 계산서만 발행합니다. 품목의 과세 표시를 확인해 주세요.";
     }
 
-    /// <summary>발행 가능 여부와 안내 문구(서버 /pb/status, 가이드 Pr3 §1). 쓸 수 없으면 '장부에만 기록'으로 안내한다.</summary>
+    /// <summary>발행 가능 여부와 안내 문구(서버 /pb/status). 쓸 수 없으면 '장부에만 기록'으로 안내한다.</summary>
     public static async Task<PbStatus> StatusAsync(AppDb db, IssuerProfile? issuer = null)
     {
         // With neither a license key nor an install secret, the request is not sent at all.
@@ -113,7 +113,7 @@ internal static class TaxInvoiceIssuer
         { return new(false, false, false, Tag + "바로장부 서버에 연결하지 못했습니다 — 지금은 장부에만 기록할 수 있습니다.", 0, 0); }
     }
 
-    /// <summary>상태 응답 JSON 해석(서버 /pb/status — 단위테스트용으로 분리, Pr3 §8).
+    /// <summary>상태 응답 JSON 해석(서버 /pb/status — 단위테스트용으로 분리).
     /// member가 없으면(구 서버) 가입 전으로 본다.</summary>
     internal static PbStatus FromStatusJson(JsonElement r, bool sub, string tag = "")
     {
@@ -300,7 +300,7 @@ internal static class TaxInvoiceIssuer
         return result;
     }
 
-    /// <summary>상태 응답 JSON 해석(서버 /pb/states 응답 = MgtKey → {stateCode, text} — 단위테스트용, Pr3 §8).</summary>
+    /// <summary>상태 응답 JSON 해석(서버 /pb/states 응답 = MgtKey → {stateCode, text} — 단위테스트용).</summary>
     internal static Dictionary<string, DocState> ParseStates(JsonElement root)
     {
         string S(JsonElement value, string key) => value.TryGetProperty(key, out var e) && e.ValueKind == JsonValueKind.String

@@ -273,7 +273,7 @@ internal static class TutorialGuide
         new HelpTip().SetToolTip(bulb, "이 화면 사용법 보기 (간단 도움말)\n오른쪽 클릭: 도움말 버튼 끄기");
         // Rechecked at click time, because operator mode can change after the bulb is attached.
         bulb.Click += (_, _) => { if (IsAllowed) Start(host, title, intro, pageKey); };
-        // 우클릭 메뉴(강화안 §4.6): 눌렀다가 여기서 갔다가를 반복하지 않도록.
+        // 우클릭 메뉴: 눌렀다가 여기서 갔다가를 반복하지 않도록.
         var menu = new ContextMenuStrip { Font = UiHelpers.MenuFont };
         menu.Items.Add("도움말 단추 숨기기", null, (_, _) =>
         {
@@ -299,7 +299,7 @@ internal static class TutorialGuide
         TutorialStore.Changed += Sync;
         host.Disposed += (_, _) => TutorialStore.Changed -= Sync;
         Sync();
-        // 처음 열 때 자동으로 띄우지 않는다(강화안 2단계 §5.2 — 이 장부는 쓰던 사람이 쓰던 대로 씁니다).
+        // 처음 열 때 자동으로 띄우지 않는다(이 장부는 쓰던 사람이 쓰던 대로 씁니다).
         return bulb;
     }
 

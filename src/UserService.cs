@@ -8,10 +8,10 @@ internal static class UserService
 {
     public const string DefaultUser = "admin";
 
-    /// <summary>설계서 2.3의 처음 비밀번호. 실관리자 비밀번호가 정해지면 더는 받지 않는다.</summary>
+    /// <summary>처음 비밀번호. 실관리자 비밀번호가 정해지면 더는 받지 않는다.</summary>
     public const string DefaultPassword = "admin1234";
 
-    /// <summary>설계서 2.3의 첫 사용자 권한.</summary>
+    /// <summary>첫 사용자 권한.</summary>
     public const string AdminRole = "관리자";
 
     /// <summary>값이 "1"이면 기본 계정(admin/admin1234) 로그인은 다시 살아나지 않는다.</summary>
@@ -20,7 +20,7 @@ internal static class UserService
     /// <summary>새 비밀번호의 최소 길이.</summary>
     public const int MinPasswordLength = 6;
 
-    /// <summary>설계서 2.3: 값 "1"이면(실관리자가 있을 때) 로그인을 요구한다.</summary>
+    /// <summary>값 "1"이면(실관리자가 있을 때) 로그인을 요구한다.</summary>
     public const string LoginRequiredKey = "login.required";
 
     /// <summary>앞에 붙으면 새 방식(PBKDF2-HMAC-SHA256), 없으면 기존 DB의 UPPER(HEX(SHA256("JalvaTec|"||PIN))).</summary>
@@ -87,7 +87,7 @@ internal static class UserService
     }
 
     /// <summary>
-    /// 설계서 2.3의 로그인 요구 표시. 설정값이 "1"이고 실관리자 계정이 있을 때만 참이다.
+    /// 로그인 요구 표시. 설정값이 "1"이고 실관리자 계정이 있을 때만 참이다.
     /// </summary>
     public static bool LoginRequired(AppDb db) => db.GetSetting(LoginRequiredKey, "") == "1" && HasRealAdmin(db);
 
@@ -113,7 +113,7 @@ internal static class UserService
         return [.. db.GetSettingKeysWithPrefix("user.").Where(k => k.EndsWith(".password_hash", StringComparison.Ordinal) && k.Length > "user.".Length + ".password_hash".Length).Select(k => k[5..^".password_hash".Length])];
     }
 
-    /// <summary>새 비밀번호를 검증한다(해시하지 않고 검증만). 설계서 2.3: 공백 없이 6자 이상,
+    /// <summary>새 비밀번호를 검증한다(해시하지 않고 검증만). 공백 없이 6자 이상,
     /// 처음 비밀번호·아이디와 같은 것은 금지. (사유, null이면 통과) — 화면과 운영자 재설정이 같은 기준을 쓴다.</summary>
     public static string? ValidateNewPassword(string username, string password, string confirm)
     {
@@ -141,7 +141,7 @@ internal static class UserService
         if (db.GetSetting($"user.{username}.display_name", "").Length == 0)
             db.SaveSetting($"user.{username}.display_name", username == DefaultUser ? AdminRole : username);
         if (db.GetSetting($"user.{username}.role", "") == AdminRole) db.SaveSetting(RetiredKey, "1");
-        // 같은 아이디로 저장된 로그인이 있으면 새 비밀번호로 들어오게 옮겨 준다(설계서 2.3).
+        // 같은 아이디로 저장된 로그인이 있으면 새 비밀번호로 들어오게 옮겨 준다.
         if (db.GetSetting("login.saved_password", "").Length > 0
             && string.Equals(db.GetSetting("login.saved_username", ""), username, StringComparison.Ordinal))
         {
