@@ -206,11 +206,12 @@ internal static class LeaseDoc
 
     // ───────── 레이아웃(쪽수 계산과 그리기를 같은 함수로) ─────────
 
-    /// <summary>계약서 총 쪽수.</summary>
-    public static int PageCount(LeaseDocData d)
+    /// <summary>계약서 총 쪽수. scale은 그릴 때와 같은 배율로 재도록 Render가 넘긴다.</summary>
+    public static int PageCount(LeaseDocData d, float scale = 1f)
     {
         using var bmp = new Bitmap(8, 8);
         using var g = Graphics.FromImage(bmp);
+        g.ScaleTransform(scale, scale);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
         // The 8x8 bitmap only supplies a Graphics for MeasureString. With drawPage -1 nothing is
@@ -450,15 +451,7 @@ internal static class LeaseDoc
     /// <summary>모든 쪽을 비트맵으로. scale은 PDF용 확대와 미리보기에 쓴다.</summary>
     public static List<Bitmap> Render(LeaseDocData d, Signs? signs, float scale = 1f)
     {
-        int total;
-        using (var mb = new Bitmap(8, 8))
-        using (var mg = Graphics.FromImage(mb))
-        {
-            mg.ScaleTransform(scale, scale);
-            mg.SmoothingMode = SmoothingMode.AntiAlias;
-            mg.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-            total = Layout(mg, d, null, -1);
-        }
+        int total = PageCount(d, scale);
         var pages = new List<Bitmap>();
         for (int p = 0; p < total; p++)
         {
