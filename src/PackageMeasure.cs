@@ -48,7 +48,8 @@ internal readonly record struct PackageMeasure(decimal Quantity, string BaseUnit
         var baseUnit = NormalizeBaseUnit(explicitBaseUnit);
         if (explicitQuantity > 0m && baseUnit.Length > 0)
         {
-            var scale = NormalizeText(explicitBaseUnit).Replace(" ", "", StringComparison.Ordinal) is "g" or "그램" or "ml" or "cc" or "밀리리터" ? 0.001m : 1m;
+            // g and ml give 0.001 per unit, so 500 g is kept as 0.5 kg.
+            var scale = BareUnitMeasure(NormalizeText(explicitBaseUnit)) is { Quantity: > 0m } perUnit ? perUnit.Quantity : 1m;
             return new PackageMeasure(explicitQuantity * scale, baseUnit);
         }
 
@@ -89,16 +90,7 @@ internal readonly record struct PackageMeasure(decimal Quantity, string BaseUnit
             // An empty spec falls back to the unit text, and a bare-unit spec takes precedence
             // over the unit column.
             var unitSide = s.Length == 0 ? u : s;
-            var bareMeasure = unitSide.Replace(" ", "", StringComparison.Ordinal) switch
-            {
-                "kg" or "킬로" or "키로" or "킬로그램" or "킬로그람" or "키로그람" => new PackageMeasure(1m, "kg"),
-                "gr" or "그램" or "g" => new PackageMeasure(0.001m, "kg"),
-                "리터" or "l" => new PackageMeasure(1m, "L"),
-                "ml" or "cc" or "밀리리터" => new PackageMeasure(0.001m, "L"),
-                "포기" or "마리" or "ea" or "pcs" or "개" or "봉" or "수" or "알" or "입" or "통" or "팩" => new PackageMeasure(1m, "개"),
-                "박스" or "box" => new PackageMeasure(1m, "박스"),
-                _ => default,
-            };
+            var bareMeasure = BareUnitMeasure(unitSide);
             // An unmatched name gives default, whose zero quantity means no bare match, so parsing
             // continues with the patterns.
             if (bareMeasure.Quantity > 0m)
@@ -212,6 +204,18 @@ internal readonly record struct PackageMeasure(decimal Quantity, string BaseUnit
         "리터" or "ml" or "cc" or "포기" or "마리" or "ea" or "박스" or "킬로그램" or "키로그람" or "키로그램" or "밀리리터" or "pcs" or "box" => true,
         "l" => true, "개" or "봉" or "수" or "알" or "입" or "통" or "팩" => true,
         _ => false,
+    };
+
+    /// <summary>One of a bare unit name in base units (g gives 0.001 kg); default for any other text.</summary>
+    private static PackageMeasure BareUnitMeasure(string normalizedUnit) => normalizedUnit.Replace(" ", "", StringComparison.Ordinal) switch
+    {
+        "kg" or "킬로" or "키로" or "킬로그램" or "킬로그람" or "키로그람" => new PackageMeasure(1m, "kg"),
+        "gr" or "그램" or "g" => new PackageMeasure(0.001m, "kg"),
+        "리터" or "l" => new PackageMeasure(1m, "L"),
+        "ml" or "cc" or "밀리리터" => new PackageMeasure(0.001m, "L"),
+        "포기" or "마리" or "ea" or "pcs" or "개" or "봉" or "수" or "알" or "입" or "통" or "팩" => new PackageMeasure(1m, "개"),
+        "박스" or "box" => new PackageMeasure(1m, "박스"),
+        _ => default,
     };
 
     private static string NormalizeText(string? value)
