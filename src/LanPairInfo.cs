@@ -51,11 +51,12 @@ internal static class LanPairProtocol
         Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
 
     /// <summary>
-    /// The HMAC is keyed by the code and covers the sub's public key, which ties that key to the
-    /// code. Its 32 bytes give 64 uppercase hex characters.
+    /// The HMAC is keyed by the code's PBKDF2 key and covers the sub's public key, which ties that
+    /// key to the code; a captured proof costs each guess the same 20,000 rounds. Its 32 bytes give
+    /// 64 uppercase hex characters.
     /// </summary>
     public static string Proof(string code, string nonce, string subPublicKey) =>
-        Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes("bjb-pair2|" + code),
+        Convert.ToHexString(HMACSHA256.HashData(CodeKey(code, nonce),
             Encoding.UTF8.GetBytes(nonce + "|" + subPublicKey)));
 
     public static string BuildRequest(string code, string nonce, ECDiffieHellman subKey)
