@@ -340,7 +340,7 @@ internal sealed partial class IntegrationSettingsPage : UserControl, IPageActiva
         idRow.Controls.Add(fetchButton);
         idRow.Controls.Add(_telegramChatStatus);
         panel.Controls.Add(idRow);
-        panel.Controls.Add(HintLabel("일일마감 [텔레그램으로 요약 보내기]에만 쓰이며, 영수증 사진 수신에는 필요하지 않습니다."));
+        panel.Controls.Add(HintLabel("일일마감 [텔레그램으로 요약 보내기]에 쓰이며, 넣어 두면 봇은 이 채팅에서 온 사진·글만 받습니다. 비워 두어도 사진은 받습니다."));
         group.Controls.Add(panel);
         return group;
     }

@@ -278,7 +278,7 @@ internal static class TelegramService
         long chatId = 0;
         if (callback.TryGetProperty("message", out var cMsg) && cMsg.TryGetProperty("chat", out var cChat) && cChat.TryGetProperty("id", out var cId))
             chatId = cId.GetInt64();
-        if (chatId == 0) return;
+        if (chatId == 0 || !IsOwnChat(db, chatId)) return;
 
         switch (data)
         {
@@ -387,10 +387,17 @@ internal static class TelegramService
                $"명령: /start /mode /purchase /sale /status /prompt /help";
     }
 
+    /// <summary>채팅 ID를 저장해 두었으면 그 채팅만 받는다. 비워 두면(사진 수신만 쓰는 경우) 어느 채팅이든 받는다.</summary>
+    private static bool IsOwnChat(AppDb db, long chatId) =>
+        db.GetSetting("telegram.chat_id", "").Trim() is var own && (own.Length == 0 || own == chatId.ToString());
+
     private static async Task HandleMessage(AppDb db, string botToken, JsonElement message, CancellationToken token)
     {
         long chatId = 0;
         if (message.TryGetProperty("chat", out var chat) && chat.TryGetProperty("id", out var idProp)) chatId = idProp.GetInt64();
+        // /start answers any chat, since its reply tells the chat ID to enter in the settings.
+        if (!IsOwnChat(db, chatId) && !(message.TryGetProperty("text", out var startEl)
+                && (startEl.GetString() ?? "").Trim().Split(' ')[0].ToLowerInvariant() == "/start")) return;
 
         var sender = "";
         if (message.TryGetProperty("from", out var fromElem))

@@ -25,12 +25,16 @@ public class TelegramServiceTests
         {
             t.Db.SaveSetting("telegram.enabled", "1");
             t.Db.SaveSetting("telegram.bot_token", token);
+            t.Db.SaveSetting("telegram.chat_id", "555");
             TelegramService.StartIfEnabled(t.Db);
             Assert.Equal((false, "Unauthorized"), TelegramService.GetMeAsync("123456789:AAEwrongtokenwrongtoken").Result);
             Assert.True(TelegramService.GetMeAsync(token).Result.ok);
             Assert.Equal("barojangbu_test_bot", t.Db.GetSetting(TelegramService.BotUsernameKey, ""));
 
             Post(port, new { chat_id = 555, from = "kim", photo = Image(8, ImageFormat.Jpeg), caption = "영수증" });
+            // 저장한 채팅이 아닌 곳에서 온 사진·글은 받지 않는다.
+            Post(port, new { chat_id = 777, from = "lee", photo = Image(7, ImageFormat.Jpeg) });
+            Post(port, new { chat_id = 777, from = "lee", text = "양파 3망" });
             var last = Post(port, new { chat_id = 555, from = "kim", document = Image(9, ImageFormat.Png), file_name = "scan.png", mime_type = "image/png" });
             var until = DateTime.Now.AddSeconds(15);
             while (t.Db.GetSetting("telegram.update_offset", "0") != last && DateTime.Now < until) Thread.Sleep(100);
@@ -41,6 +45,7 @@ public class TelegramServiceTests
             Assert.Contains(items, x => x.FileName.EndsWith(".png"));
             using var sent = JsonDocument.Parse(Direct.GetStringAsync($"http://127.0.0.1:{port}/_test/sent?chat_id=555").Result);
             Assert.Equal(2, sent.RootElement.GetArrayLength());
+            Assert.Equal("[]", Direct.GetStringAsync($"http://127.0.0.1:{port}/_test/sent?chat_id=777").Result.Trim());
             Assert.All(sent.RootElement.EnumerateArray(), m => Assert.Contains("매입 접수 완료", m.GetProperty("text").GetString()));
             using var page = new TelegramInboxPage(t.Db, _ => { }, () => { });
             Assert.Equal(2, page.RowCountForTest);
