@@ -464,7 +464,7 @@ sealed class QuotationEditForm : FitDialogForm
         }
         // 임시저장은 '작성' 상태 유지. 이미 발행·종결된 문서를 다시 연 경우
         // 그 상태를 되돌리지는 않는다.
-        var status = draft ? "작성" : (_status == "작성" || _status.Length == 0 ? "발행" : _status);
+        var status = _status == "작성" || _status.Length == 0 ? (draft ? "작성" : "발행") : _status;
         Value = BuildValue(status);
         DialogResult = DialogResult.OK;
     }
@@ -487,9 +487,9 @@ sealed class QuotationEditForm : FitDialogForm
         _vatExcl.Checked = mode == "별도";
     }
     internal string NotesForTest => _notes.Text;
-    internal bool SaveForTest()
+    internal bool SaveForTest(bool draft = false)
     {
-        Save(false);
+        Save(draft);
         return DialogResult == DialogResult.OK;
     }
     internal int ItemCandCountForTest => _itemCands.Count;

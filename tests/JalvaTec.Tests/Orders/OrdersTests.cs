@@ -325,6 +325,35 @@ public class OrdersTests
         Assert.Equal((3m, 1), (sheet.Totals.Single().Qty, sheet.Totals.Single().Stores));
     }
 
+    [Fact]
+    public void AGroupBuyConversionThatFailsHalfwayLeavesNothingAndARetryMakesEachOrderOnce()
+    {
+        using var t = new SystemTestDb();
+        var campaign = new GbCampaign("gb-1", "딸기 공동구매", "", Today.AddDays(2), Today.AddDays(1), "closed", "", 1);
+        GbInvitee Invitee(string id, string label) => new(id, "guest", label, "", false, false, false, [], new() { [1] = 3m }, "");
+        var sheet = new GbSheet(campaign, [new GbItem(1, "딸기", "2kg", "박스", "국산", 20000m, 1m, "🍓")],
+            [Invitee("a", "한빛식당"), Invitee("b", "두리식당")], [], 2);
+        // 두 번째 집의 가매출을 쓰다가 장부가 실패한다.
+        Exec(t.Dir, "create trigger gb_fail before insert on draft_transactions when new.partner_name = '두리식당' begin select raise(abort, '디스크 오류'); end");
+        Assert.ThrowsAny<Exception>(() => GroupBuyConvert.Run(t.Db, sheet));
+        Assert.Empty(t.Db.GetDeliveryOrders(Today, Today.AddDays(7)));
+        Assert.Equal(0, t.Db.CountDraftTransactions(TransactionKind.Sale));
+
+        Exec(t.Dir, "drop trigger gb_fail");
+        Assert.True(GroupBuyConvert.Run(t.Db, sheet).Done);
+        Assert.Equal(2, t.Db.GetDeliveryOrders(Today, Today.AddDays(7)).Count);
+        Assert.Equal(2, t.Db.CountDraftTransactions(TransactionKind.Sale));
+    }
+
+    private static void Exec(string dir, string sql)
+    {
+        using var conn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(dir, "barojangbu_cs.db"));
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+    }
+
     // ── 발주 ──
 
     [Fact]
@@ -504,5 +533,17 @@ public class OrdersTests
         Assert.Equal(new[] { (onion, 60000m), (0L, 6000m) }, plan.Draft.Lines.Select(l => (l.ProductId, l.Amount)));
         // 견적서의 한글 금액은 0인 자리를 건너뛴다.
         Assert.Equal("일금 일억이천원정", KoreanMoney.Formal(100_002_000m));
+    }
+
+    [Fact]
+    public void ASubmittedQuotationSavedAsADraftKeepsItsStatus()
+    {
+        using var t = new SystemTestDb();
+        Store(t.Db, "한빛식당");
+        using var form = new QuotationEditForm(t.Db, new BusinessDocument(0, "견적서", Today, "한빛식당", "", 0m, "제출", "", "", "별도", 30, ""));
+        form.CreateControl();
+        form.SetItemForTest("양파", 5m, 12000m);
+        Assert.True(form.SaveForTest(draft: true));
+        Assert.Equal("제출", form.Value!.Status);
     }
 }
