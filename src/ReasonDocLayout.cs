@@ -320,7 +320,7 @@ internal static class ReasonDocLayout
         string reason = Or(d.ChangeReason, "-") + (d.DetailReason.Trim().Length > 0 ? " — " + d.DetailReason.Trim() : "");
         var rows = new List<RCell[]>
         {
-            new[] { L(""), L("공급가액"), L("세액"), L("합계") },
+            new[] { L(""), L("단가·금액"), L("공급가액"), L("세액") },
             new RCell[] { L("당초"), V(Or(d.PriceBefore, "-"), al: StringAlignment.Far), V(W(r.SupplyAmount), al: StringAlignment.Far), V(W(r.TaxAmount), al: StringAlignment.Far) },
             new RCell[] { L("변경 후"), V(Or(d.PriceAfter, "-"), al: StringAlignment.Far), V(W(r.SupplyAmount + d.NewSupply), al: StringAlignment.Far), V(W(r.TaxAmount + d.NewTax), al: StringAlignment.Far) },
             new RCell[] { L("변동"), V(""), V(Sw(d.NewSupply), al: StringAlignment.Far, bold: true), V(Sw(d.NewTax), al: StringAlignment.Far, bold: true) },

@@ -68,4 +68,17 @@ public class TaxCopyDocPrintTests
         var print = PartnerEditForm.EnumerateChildren(dialog).OfType<Button>().Single(b => b.Text == "🖨 인쇄");
         Assert.Equal(1, PrintedPdfs(t.Db, print.PerformClick));
     }
+
+    [Fact]
+    public void APriceChangeAgreementPrintsEachFigureUnderItsOwnHeading()
+    {
+        using var t = new SystemTestDb();
+        var record = new TaxInvoiceRecord(0, DateTime.Today.AddMonths(-1), "매출", "한빛식당", "2223344444", 40000m, 4000m, "작성", "");
+        var data = ReasonDocData.ForLate(t.Db, record, "", DateTime.Today);
+        (data.Kind, data.PriceBefore, data.NewSupply, data.NewTax) = (ReasonDocKind.PriceChange, "단가 10,000원", -4000m, -400m);
+        var table = ReasonDocLayout.Build(data).Blocks.OfType<RTable>().Single(b => b.HeaderRow && b.Rows[0].Any(c => c.Text == "세액"));
+        string Under(string heading, int row) => table.Rows[row][Array.FindIndex(table.Rows[0], c => c.Text == heading)].Text;
+        Assert.Equal(("40,000원", "4,000원"), (Under("공급가액", 1), Under("세액", 1)));
+        Assert.Equal(("36,000원", "3,600원"), (Under("공급가액", 2), Under("세액", 2)));
+    }
 }
