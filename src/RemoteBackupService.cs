@@ -795,10 +795,10 @@ internal static class RemoteBackupService
         if (!RunGate.Wait(0))
             throw new InvalidOperationException("이미 올리는 중입니다. 잠시 뒤 다시 눌러 주세요.");
         var bjbk = Path.Combine(BackupService.BackupDir, $"~원격잠금_{Guid.NewGuid():N}.bjbk");
-        // Stamped before any work, so a failed attempt counts toward RetryAfterFailure.
-        State.Set(KeyLastTry, Stamp(BackupService.Now));
         try
         {
+            // Stamped before any work, so a failed attempt counts toward RetryAfterFailure.
+            State.Set(KeyLastTry, Stamp(BackupService.Now));
             // Sealed DEK — login-only (SecretBox).
             var dekText = SecretBox.Unprotect(State.Get(KeyDek));
             if (dekText.Length == 0 || !int.TryParse(State.Get(KeyKeyId), out var keyId))

@@ -16,6 +16,21 @@ public class CentralJobsTests
     }
 
     [Fact]
+    public void AnUploadThatCannotWriteThisPcsStateLetsTheNextUploadTry()
+    {
+        using var t = new SystemTestDb();
+        // 이 PC의 상태 파일 자리에 폴더가 있어 쓰지 못한다.
+        RemoteBackupService.State.PathOverride = Directory.CreateDirectory(Path.Combine(t.Dir, "state")).FullName;
+        try
+        {
+            var first = Assert.Throws<InvalidOperationException>(() => RemoteBackupService.UploadAsync(t.Db, "snap.db", DateTime.Now).GetAwaiter().GetResult());
+            var second = Assert.Throws<InvalidOperationException>(() => RemoteBackupService.UploadAsync(t.Db, "snap.db", DateTime.Now).GetAwaiter().GetResult());
+            Assert.Equal(first.Message, second.Message);
+        }
+        finally { RemoteBackupService.State.PathOverride = null; }
+    }
+
+    [Fact]
     public void PhoneTextOrderIsFiledOnceAndThePhoneSeesTheNote()
     {
         using var t = new SystemTestDb();
