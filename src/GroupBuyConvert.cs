@@ -20,7 +20,10 @@ internal static class GroupBuyConvert
         if (!db.TryClaimGroupBuyConversion(c.Id, c.Title, c.DeliveryDate))
             return new Result(false, 0, 0, $"이미 주문으로 넘긴 공동구매입니다({db.GroupBuyConvertedAt(c.Id)}). " +
                                            "주문장·임시저장에서 확인해 주세요.");
-        // The try starts right after the claim, so any exception from here on releases the claim.
+        // The try starts right after the claim, so any exception from here on releases the claim
+        // and removes the order lines and drafts this run saved before it.
+        var savedOrders = new List<long>();
+        var savedDrafts = new List<long>();
         try
         {
         var partnerOf = db.GetGroupBuyInvitees(c.Id).ToDictionary(x => x.InviteeId);
@@ -41,7 +44,9 @@ internal static class GroupBuyConvert
             string name = li?.PartnerName is { Length: > 0 } n ? n : inv.Label;
             var rows = picked.Select(it => new DeliveryOrderRow(0, name, c.DeliveryDate, it.Name, it.Spec,
                 it.Origin, inv.Qty[it.ItemNo], it.Unit, source, "", false, "")).ToList();
+            var before = db.GetDeliveryOrders(c.DeliveryDate, c.DeliveryDate).Select(o => o.Id).ToHashSet();
             db.SaveDeliveryOrders(rows);
+            savedOrders.AddRange(db.GetDeliveryOrders(c.DeliveryDate, c.DeliveryDate).Select(o => o.Id).Where(id => !before.Contains(id)));
             lines += rows.Count;
 
             // 이름이 같은 품목 중 규격까지 같은 것을 먼저 쓰고, 없으면 첫 일치를 쓴다.
@@ -61,15 +66,17 @@ internal static class GroupBuyConvert
                 return new TransactionLine(pr?.Id ?? 0, pr?.Code ?? "", it.Name, it.Origin, it.Spec, it.Unit,
                     q, price, Math.Round(q * price, 0));
             }).ToList();
-            db.SaveDraftTransaction(new TransactionDraft(0, c.DeliveryDate, TransactionKind.Sale,
-                li?.PartnerId ?? 0, name, source, txLines), 0);
+            savedDrafts.Add(db.SaveDraftTransaction(new TransactionDraft(0, c.DeliveryDate, TransactionKind.Sale,
+                li?.PartnerId ?? 0, name, source, txLines), 0));
             drafts++;
         }
         return new Result(true, lines, drafts, $"주문장 {lines}줄 · 가매출(임시저장) {drafts}건을 만들었습니다.");
         }
         catch
         {
-            // 실패하면 전환 이력을 풀어 다시 시도할 수 있게 한다.
+            // 실패하면 이번에 만든 주문장 줄·가매출을 지우고 전환 이력을 풀어 다시 시도할 수 있게 한다.
+            db.DeleteDeliveryOrders(savedOrders);
+            foreach (var id in savedDrafts) db.DeleteDraftTransaction(id);
             db.ReleaseGroupBuyConversion(c.Id);
             // Rethrown after the release, so the caller still sees the original error.
             throw;
