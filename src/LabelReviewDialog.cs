@@ -110,14 +110,9 @@ internal sealed class LabelReviewDialog : Form
         }
         if (rest.Any())
         {
+            // Only the heading: a leftover item nobody ordered gets a row (of 1 sheet) only through
+            // ＋ 추가, so pressing 저장 never orders it by itself.
             _list.Controls.Add(Section("☐ 대장에 없는 품목", Color.FromArgb(220, 38, 38)));
-            // Bound to the leftover items. The picked name is read back from combo.Text, which
-            // shows FullName.
-            var combo = new ComboBox { Width = 310, DropDownStyle = ComboBoxStyle.DropDownList, DataSource = rest.ToList(), DisplayMember = "FullName" };
-            int safe = 1;
-            // First() is reached only after Any(). The row is labelled with the first leftover's
-            // name and spec and starts at 1 sheet.
-            AddRow(Shown(null, rest.First().FullName) + " " + rest.First().Spec, safe, combo, () => combo.Text);
         }
         scroll.Controls.Add(_list);
         layout.Controls.Add(scroll, 0, 0);
@@ -125,6 +120,8 @@ internal sealed class LabelReviewDialog : Form
         var add = new Button { Text = "＋ 추가", Width = 90, Height = 44, FlatStyle = FlatStyle.Flat, Font = new Font("맑은 고딕", 13, FontStyle.Bold) };
         add.Click += (_, _) =>
         {
+            // Bound to the leftover items. The picked name is read back from combo.Text, which
+            // shows FullName.
             var combo = new ComboBox { Width = 310, DropDownStyle = ComboBoxStyle.DropDownList, DataSource = rest.ToList(), DisplayMember = "FullName" };
             int safe = 1;
             AddRow(Shown(null, rest.First().FullName) + " " + rest.First().Spec, safe, combo, () => combo.Text);

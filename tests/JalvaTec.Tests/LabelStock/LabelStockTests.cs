@@ -47,6 +47,25 @@ public class LabelModeTests
     }
 
     [Fact]
+    public void ConfirmingAnAmbiguousLineOrdersOnlyWhatWasWritten()
+    {
+        using var t = new SystemTestDb();
+        Seed(t.Db);
+        t.Db.SaveLabelItem(new LabelItem(0, "한우 안심", "", "국내", "", 0, true));
+        var active = t.Db.GetLabelItems(true);
+        var beef = active.Where(i => i.Name.StartsWith("한우")).ToList();
+        var parsed = new LabelParseResult([], [new LabelAmbiguous("한우", "한우", 3, beef)], null);
+        LabelReviewDialog.ShowForTest = _ => DialogResult.OK;
+        try
+        {
+            // 주문에 없는 사과·봉투는 확인 창에 남은 품목으로만 보이고 주문 줄이 되지 않는다.
+            var picked = LabelReviewDialog.Run(null!, "터미널점", parsed, active);
+            Assert.Equal(3, Assert.Single(picked!).Value);
+        }
+        finally { LabelReviewDialog.ShowForTest = null; }
+    }
+
+    [Fact]
     public void PrintAllCountsOnePagePerOrderedLabelAndLeavesOutNoLabelItems()
     {
         using var t = new SystemTestDb();
