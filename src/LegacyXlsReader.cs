@@ -115,7 +115,7 @@ internal static partial class LegacyXlsReader
     private static Encoding GetKoreanEncoding()
     {
         try { return Encoding.GetEncoding(949); }
-        catch (ArgumentException) { return Encoding.UTF8; }
+        catch (Exception e) when (e is ArgumentException or NotSupportedException) { return Encoding.UTF8; }
     }
 
     // ── OLE2(CFB) 컨테이너에서 Workbook/Book 스트림을 꺼낸다 ──
