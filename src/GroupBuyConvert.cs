@@ -22,12 +22,13 @@ internal static class GroupBuyConvert
                                            "주문장·임시저장에서 확인해 주세요.");
         // The try starts right after the claim, so any exception from here on releases the claim
         // and removes the order lines and drafts this run saved before it.
-        var savedOrders = new List<long>();
+        var source = "공동구매:" + c.Title;
+        HashSet<long>? ordersBefore = null;
         var savedDrafts = new List<long>();
         try
         {
+        ordersBefore = db.GetDeliveryOrders(c.DeliveryDate, c.DeliveryDate).Select(o => o.Id).ToHashSet();
         var partnerOf = db.GetGroupBuyInvitees(c.Id).ToDictionary(x => x.InviteeId);
-        var source = "공동구매:" + c.Title;
         int lines = 0, drafts = 0;
         // Cached by item name, including a null when nothing matched, so each name hits the
         // database once per run.
@@ -44,9 +45,7 @@ internal static class GroupBuyConvert
             string name = li?.PartnerName is { Length: > 0 } n ? n : inv.Label;
             var rows = picked.Select(it => new DeliveryOrderRow(0, name, c.DeliveryDate, it.Name, it.Spec,
                 it.Origin, inv.Qty[it.ItemNo], it.Unit, source, "", false, "")).ToList();
-            var before = db.GetDeliveryOrders(c.DeliveryDate, c.DeliveryDate).Select(o => o.Id).ToHashSet();
             db.SaveDeliveryOrders(rows);
-            savedOrders.AddRange(db.GetDeliveryOrders(c.DeliveryDate, c.DeliveryDate).Select(o => o.Id).Where(id => !before.Contains(id)));
             lines += rows.Count;
 
             // 이름이 같은 품목 중 규격까지 같은 것을 먼저 쓰고, 없으면 첫 일치를 쓴다.
@@ -75,7 +74,11 @@ internal static class GroupBuyConvert
         catch
         {
             // 실패하면 이번에 만든 주문장 줄·가매출을 지우고 전환 이력을 풀어 다시 시도할 수 있게 한다.
-            db.DeleteDeliveryOrders(savedOrders);
+            // This run's order lines are the ones of its delivery date and source that were not
+            // there before it.
+            if (ordersBefore != null)
+                db.DeleteDeliveryOrders(db.GetDeliveryOrders(c.DeliveryDate, c.DeliveryDate)
+                    .Where(o => o.SourcePage == source && !ordersBefore.Contains(o.Id)).Select(o => o.Id));
             foreach (var id in savedDrafts) db.DeleteDraftTransaction(id);
             db.ReleaseGroupBuyConversion(c.Id);
             // Rethrown after the release, so the caller still sees the original error.
